@@ -1,0 +1,400 @@
+using System;
+using System.Collections.Generic;
+using System.ServiceProcess;
+using MelbeRa;
+using System.Configuration.Install;
+using System.Collections;
+using System.Threading;
+using System.Linq;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using BrasaDex;
+using A;
+using Newtonsoft.Json;
+using System.Timers;
+using BrasaDex.Objects;
+using BrasaDex.DataAccess;
+
+namespace A
+{
+	public sealed partial class HF : System.IDisposable
+	{
+		internal string Key { get; }
+		
+		/// <summary>
+		/// Brings the two threshold alarms of each queue in line with the queue's yellow and red
+		/// settings. If a queue has neither alarm yet, a default set of read-only and editable
+		/// alarms is created for it. Every touched alarm is published after the single save, even
+		/// when nothing changed in this pass.
+		/// </summary>
+		private void SyncQueueAlarms(System.Collections.Generic.IEnumerable<GC> queueInfos)
+		{
+			System.Collections.Generic.HashSet<long> alarmIds = new System.Collections.Generic.HashSet<long>();
+			using (BrasaDex.ExclusiveEntities db = new BrasaDex.ExclusiveEntities())
+			{
+				bool changed = false;
+				foreach (GC queueInfo in queueInfos)
+				{
+					bool created = false;
+					// Every queue info must resolve to a queue here, because its QUEUE_ID keys all
+					// alarm lookups below.
+					var queue = Queues.A(queueInfo.QID);
+					string objectType = BG.A(2400);
+					string totalCallsField = BG.A(25474);
+					var alarms = System.Linq.Queryable.Where<BrasaDex.ALARM>(((BrasaDex.FBEntities)db).ALARM,
+						e => e.OBJECT_TYPE == objectType && 
+							e.OBJECT_ID == queue.QUEUE_ID && 
+							e.FIELD_NAME == totalCallsField);
+					// Single() throws if more than one alarm matches the same type, queue and
+					// field, so each such triple must stay unique.
+					if (alarms.Any())
+					{
+						BrasaDex.ALARM alarm1 = alarms.Single();
+						if (((alarm1.THRESHOLD_LOWER != queueInfo.DEPTH_THRESHOLD_YELLOW) || 
+							(alarm1.THRESHOLD_UPPER != queueInfo.DEPTH_THRESHOLD_RED)))
+						{
+							alarm1.THRESHOLD_LOWER = queueInfo.DEPTH_THRESHOLD_YELLOW;
+							alarm1.THRESHOLD_UPPER = queueInfo.DEPTH_THRESHOLD_RED;
+							((System.Data.Entity.DbContext)db).Entry<BrasaDex.ALARM>(alarm1).State = System.Data.EntityState.Modified;
+							// Only alarms whose thresholds moved are collected. Matching ones are
+							// neither saved nor published.
+							alarmIds.Add(alarm1.ALARM_ID);
+							changed = true;
+						}
+					}
+					else
+					{
+						BrasaDex.ALARM alarm1 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = totalCallsField, THRESHOLD_LOWER = queueInfo.DEPTH_THRESHOLD_YELLOW, THRESHOLD_UPPER = queueInfo.DEPTH_THRESHOLD_RED, THRESHOLD_UNITS = BG.A(25499), IS_ACTIVE = false, IS_READONLY = true};
+						alarm1 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm1);
+						// A newly added alarm has no key assigned until SaveChanges runs. Every
+						// new alarm therefore adds the same unsaved value, which the set keeps
+						// once, and that value is what gets published.
+						alarmIds.Add(alarm1.ALARM_ID);
+						created = true;
+					}
+					string waitTimeField = BG.A(25510);
+					alarms = System.Linq.Queryable.Where<BrasaDex.ALARM>(((BrasaDex.FBEntities)db).ALARM,
+						e => e.OBJECT_TYPE == objectType && 
+							e.OBJECT_ID == queue.QUEUE_ID && 
+							e.FIELD_NAME == waitTimeField);
+					if (alarms.Any())
+					{
+						BrasaDex.ALARM alarm2 = alarms.Single();
+						if (((alarm2.THRESHOLD_LOWER != queueInfo.WAIT_THRESHOLD_YELLOW) || 
+							(alarm2.THRESHOLD_UPPER != queueInfo.WAIT_THRESHOLD_RED)))
+						{
+							alarm2.THRESHOLD_LOWER = queueInfo.WAIT_THRESHOLD_YELLOW;
+							alarm2.THRESHOLD_UPPER = queueInfo.WAIT_THRESHOLD_RED;
+							((System.Data.Entity.DbContext)db).Entry<BrasaDex.ALARM>(alarm2).State = System.Data.EntityState.Modified;
+							alarmIds.Add(alarm2.ALARM_ID);
+							changed = true;
+						}
+					}
+					else
+					{
+						BrasaDex.ALARM alarm2 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = waitTimeField, THRESHOLD_LOWER = queueInfo.WAIT_THRESHOLD_YELLOW, THRESHOLD_UPPER = queueInfo.WAIT_THRESHOLD_RED, THRESHOLD_UNITS = BG.A(25533), IS_ACTIVE = false, IS_READONLY = true};
+						alarm2 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm2);
+						alarmIds.Add(alarm2.ALARM_ID);
+						created = true;
+					}
+					// The remaining alarms are made only when at least one of the two threshold
+					// alarms was new, so an existing queue never gets them added a second time.
+					// They start inactive and editable, unlike the two mirrored ones, which are
+					// read-only.
+					if (created)
+					{
+						var alarm3 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = BG.A(25548), THRESHOLD_LOWER = 10, THRESHOLD_UPPER = 30, THRESHOLD_UNITS = BG.A(25533), IS_ACTIVE = false, IS_READONLY = false};
+						alarm3 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm3);
+						alarmIds.Add(alarm3.ALARM_ID);
+						// Here the lower bound (80) is above the upper (50), unlike the other
+						// defaults, so comparisons on this field must not assume lower is less
+						// than upper.
+						var alarm4 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = BG.A(25575), THRESHOLD_LOWER = 80, THRESHOLD_UPPER = 50, THRESHOLD_UNITS = BG.A(25600), IS_ACTIVE = false, IS_READONLY = false};
+						alarm4 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm4);
+						alarmIds.Add(alarm4.ALARM_ID);
+						var alarm5 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = BG.A(25603), THRESHOLD_LOWER = 20, THRESHOLD_UPPER = 50, THRESHOLD_UNITS = BG.A(25600), IS_ACTIVE = false, IS_READONLY = false};
+						alarm5 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm5);
+						alarmIds.Add(alarm5.ALARM_ID);
+						var alarm6 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = BG.A(25626), THRESHOLD_LOWER = 300, THRESHOLD_UPPER = 600, THRESHOLD_UNITS = BG.A(25533), IS_ACTIVE = false, IS_READONLY = false};
+						alarm6 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm6);
+						alarmIds.Add(alarm6.ALARM_ID);
+						var alarm7 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = BG.A(25649), THRESHOLD_LOWER = 120, THRESHOLD_UPPER = 300, THRESHOLD_UNITS = BG.A(25533), IS_ACTIVE = false, IS_READONLY = false};
+						alarm7 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm7);
+						alarmIds.Add(alarm7.ALARM_ID);
+						var alarm8 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = BG.A(25672), THRESHOLD_LOWER = 5, THRESHOLD_UPPER = 10, THRESHOLD_UNITS = BG.A(25499), IS_ACTIVE = false, IS_READONLY = false};
+						alarm8 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm8);
+						alarmIds.Add(alarm8.ALARM_ID);
+						var alarm9 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = BG.A(25711), THRESHOLD_LOWER = 10, THRESHOLD_UPPER = 20, THRESHOLD_UNITS = BG.A(25499), IS_ACTIVE = false, IS_READONLY = false};
+						alarm9 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm9);
+						alarmIds.Add(alarm9.ALARM_ID);
+						changed = true;
+					}
+				}
+				// One save covers every queue in the batch. An exception here leaves no alarm
+				// published, because publishing comes after.
+				if (changed)
+				{
+					((System.Data.Entity.DbContext)db).SaveChanges();
+				}
+				foreach (long alarmID in alarmIds)
+				{
+					BrasaDex.DataAccess.RedisAccess.PublishAlarmID(alarmID);
+				}
+			}
+		}
+		/// <summary>
+		/// Copies server details into the stored server row while holding the instance lock, then
+		/// raises the state change outside the lock so handlers cannot deadlock against it.
+		/// </summary>
+		private void OnServerInfo(object sender, PC e)
+		{
+			HC info = e.A;
+			KD stateChange = null;
+			bool changed = false;
+			bool lockTaken = false;
+			try
+			{
+				System.Threading.Monitor.Enter(this, ref lockTaken);
+				changed = false;
+				try
+				{
+					using (BrasaDex.ExclusiveEntities db = new BrasaDex.ExclusiveEntities(BG.A(1942)))
+					{
+						BrasaDex.FENSATIX_SERVER server = ((BrasaDex.FBEntities)db).FENSATIX_SERVER.Find(Server.FENSATIX_SERVER_ID);
+						if (server != null)
+						{
+							// Null or zero incoming fields are treated as "not reported" and leave
+							// the stored value as it is.
+							if ((info.NAME != null))
+							{
+								if ((server.NAME != info.NAME))
+								{
+									server.NAME = info.NAME;
+									changed = true;
+								}
+							}
+							if ((info.MODEL != null))
+							{
+								if ((server.MODEL != info.MODEL))
+								{
+									server.MODEL = info.MODEL;
+									hd.Model = info.MODEL;
+									changed = true;
+								}
+							}
+							if ((info.MAC != null))
+							{
+								if ((server.MAC != info.MAC))
+								{
+									server.MAC = info.MAC;
+									changed = true;
+								}
+							}
+							if ((info.VERSION != null))
+							{
+								if ((server.VERSION != info.VERSION))
+								{
+									server.VERSION = info.VERSION;
+									hd.Version = info.VERSION;
+									changed = true;
+								}
+							}
+							if ((info.EXTENSION_COUNT > 0))
+							{
+								if ((server.EXTENSION_COUNT != info.EXTENSION_COUNT))
+								{
+									server.EXTENSION_COUNT = info.EXTENSION_COUNT;
+									changed = true;
+								}
+							}
+							// An empty site name falls back to the server name, which may already
+							// have been updated above.
+							if (System.String.IsNullOrEmpty(server.SITE_NAME))
+							{
+								server.SITE_NAME = server.NAME;
+								hd.SiteName = server.NAME;
+								changed = true;
+							}
+							// The display-name map takes precedence over the zone-id map. A name
+							// missing from the map throws KeyNotFoundException and falls back to a
+							// fixed default entry. This branch always marks a change, even if
+							// LOCAL_TIME_ID ends up the same, so each message that carries a time
+							// zone causes a save and a publish.
+							if (!System.String.IsNullOrEmpty(info.DISPLAY_NAME_TZ) && (hh.Count > 0))
+							{
+								try
+								{
+									server.LOCAL_TIME_ID = hh[info.DISPLAY_NAME_TZ];
+								}
+								catch
+								{
+									server.LOCAL_TIME_ID = hh[BG.A(25750)];
+								}
+								changed = true;
+							}
+							else if (!System.String.IsNullOrEmpty(info.LOCAL_TIME_ZONE) && (hg.Count > 0))
+							{
+								try
+								{
+									server.LOCAL_TIME_ID = hg[info.LOCAL_TIME_ZONE];
+								}
+								catch
+								{
+									server.LOCAL_TIME_ID = hg[BG.A(10368)];
+								}
+								changed = true;
+							}
+						}
+						// If the server row is not found, changed stays false, so nothing is saved
+						// or announced.
+						if (changed)
+						{
+							((System.Data.Entity.DbContext)db).Entry<BrasaDex.FENSATIX_SERVER>(server).State = System.Data.EntityState.Modified;
+							((System.Data.Entity.DbContext)db).SaveChanges();
+							N();
+							// The cached Server is replaced only after a successful save, so it
+							// never holds unsaved values.
+							Server = server;
+							BrasaDex.DataAccess.RedisAccess.PublishFensatixServerID(Server.FENSATIX_SERVER_ID);
+						}
+					}
+				}
+				catch (System.Exception ex)
+				{
+					MelbeRa.ErrorLog.LogInfo(BG.A(1971), BG.A(24860), BG.A(25837), ex.Message);
+				}
+				// A database failure after hd was updated can still raise a change here, because
+				// hd.Model or hd.Version was set before the save was attempted.
+				if (changed)
+				{
+					stateChange = new KD(hd);
+				}
+			}
+			finally
+			{
+				if (lockTaken)
+				{
+					System.Threading.Monitor.Exit(this);
+				}
+			}
+			if (stateChange != null)
+			{
+				this.A(stateChange);
+			}
+		}
+		/// <summary>
+		/// The offset is kept in memory only, and an event is raised only when it actually changes.
+		/// </summary>
+		private void OnTimeOffset(object sender, System.TimeSpan offset)
+		{
+			KD stateChange = null;
+			bool lockTaken = false;
+			try
+			{
+				System.Threading.Monitor.Enter(this, ref lockTaken);
+				if ((hd.TimeOffset != offset))
+				{
+					hd.TimeOffset = offset;
+					stateChange = new KD(hd);
+				}
+			}
+			finally
+			{
+				if (lockTaken)
+				{
+					System.Threading.Monitor.Exit(this);
+				}
+			}
+			if (stateChange != null)
+			{
+				this.A(stateChange);
+			}
+		}
+		/// <summary>
+		/// Makes sure every listed peer has an active server row keyed by address, creating or
+		/// renaming as needed. It then applies the reported site name to this service's own server.
+		/// </summary>
+		private void OnServerList(object sender, QC e)
+		{
+			try
+			{
+				using (BrasaDex.ExclusiveEntities db = new BrasaDex.ExclusiveEntities(BG.A(1942)))
+				{
+					foreach (IC item in e.A)
+					{
+						var servers = System.Linq.Queryable.Where<BrasaDex.FENSATIX_SERVER>(((BrasaDex.FBEntities)db).FENSATIX_SERVER,
+							s => s.ADDRESS == item.ADDRESS && s.IS_ACTIVE == true);
+						// The match uses address only, so a port change on an existing address is
+						// ignored. If two active rows share an address, Single() throws and the
+						// rest of the list is skipped.
+						if (!System.Linq.Queryable.Any<BrasaDex.FENSATIX_SERVER>(servers))
+						{
+							var newServer = new BrasaDex.FENSATIX_SERVER();
+							newServer.ADDRESS = item.ADDRESS;
+							newServer.PORT = item.PORT;
+							newServer.SITE_NAME = item.SITE_NAME;
+							newServer.NAME = "";
+							newServer.MODEL = "";
+							newServer.VERSION = "";
+							newServer.LOCATION = "";
+							newServer.LOCAL_TIME_ID = 1;
+							newServer.IS_ACTIVE = true;
+							newServer.MONITORED = true;
+							newServer.ADD_TIME = System.DateTime.UtcNow;
+							// Saving for each new row gives it its generated id before publishing,
+							// which a batched save at the end would not.
+							newServer = ((BrasaDex.FBEntities)db).FENSATIX_SERVER.Add(newServer);
+							((System.Data.Entity.DbContext)db).SaveChanges();
+							
+							BrasaDex.DataAccess.RedisAccess.PublishFensatixServerID(newServer.FENSATIX_SERVER_ID);
+						}
+						else
+						{
+							BrasaDex.FENSATIX_SERVER fensatixServer = System.Linq.Queryable.Single<BrasaDex.FENSATIX_SERVER>(servers);
+							if ((fensatixServer.SITE_NAME != item.SITE_NAME))
+							{
+								fensatixServer.SITE_NAME = item.SITE_NAME;
+								((System.Data.Entity.DbContext)db).Entry<BrasaDex.FENSATIX_SERVER>(fensatixServer).State = System.Data.EntityState.Modified;
+								((System.Data.Entity.DbContext)db).SaveChanges();
+								
+								BrasaDex.DataAccess.RedisAccess.PublishFensatixServerID(fensatixServer.FENSATIX_SERVER_ID);
+							}
+						}
+					}
+					// Throws if the current server row has been deleted. The catch below logs
+					// this.
+					BrasaDex.FENSATIX_SERVER currentServer = System.Linq.Queryable.Single<BrasaDex.FENSATIX_SERVER>(System.Linq.Queryable.Where<BrasaDex.FENSATIX_SERVER>(((BrasaDex.FBEntities)db).FENSATIX_SERVER,
+						s => s.FENSATIX_SERVER_ID == Server.FENSATIX_SERVER_ID));
+					if (!System.String.IsNullOrEmpty(e.er))
+					{
+						if ((currentServer.SITE_NAME != e.er))
+						{
+							currentServer.SITE_NAME = e.er;
+							((System.Data.Entity.DbContext)db).Entry<BrasaDex.FENSATIX_SERVER>(currentServer).State = System.Data.EntityState.Modified;
+							((System.Data.Entity.DbContext)db).SaveChanges();
+							Server = currentServer;
+							BrasaDex.DataAccess.RedisAccess.PublishFensatixServerID(currentServer.FENSATIX_SERVER_ID);
+						}
+					}
+				}
+			}
+			catch (System.Exception ex)
+			{
+				MelbeRa.ErrorLog.LogInfo(BG.A(1971), BG.A(24860), BG.A(25871), ex.Message);
+			}
+		}
+		/// <summary>
+		/// Starts R on the thread pool and returns at once, so the second log entry marks the
+		/// launch, not completion. Exceptions from R stay on the discarded task.
+		/// </summary>
+		public void B()
+		{
+			PB.A(BG.A(25904), BG.A(1925), new System.Object[] {});
+			System.Threading.Tasks.Task task = System.Threading.Tasks.Task.Run(delegate ()
+					{
+						this.R();
+					});
+			PB.A(BG.A(25904), BG.A(1776), new System.Object[] {});
+		}
+	}
+}

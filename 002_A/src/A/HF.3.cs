@@ -1,0 +1,348 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using MelbeRa;
+using BrasaDex;
+using BrasaDex.BusinessLogic;
+using BrasaDex.DataAccess;
+using System.Threading;
+using System.Data;
+
+namespace A {
+    public sealed partial class HF : IDisposable {
+        internal string Name { get; }
+        A CreateAgent(FENSATIX_USER user) {
+            A agent = new A(user, jb, "Login");
+            using (BrasaDex.ExclusiveEntities db = new BrasaDex.ExclusiveEntities()) {
+                foreach (BrasaDex.ALARM alarm in db.ALARM.Where(item => item.OBJECT_TYPE == "TH")) {
+                    A(agent, alarm);
+                }
+
+                // The window reaches back one day plus the agent's state period, so the events
+                // rebuilt into the agent's state cover its whole period as well as the day before
+                // it.
+                var since = DateTime.UtcNow - TimeSpan.FromMinutes(1440) - agent.State.Period;
+
+                var recentEvents = db.AGENT_EVENT.Where(e => (e.EVENT_TIME >= since) && e.USER_ID == user.FENSATIX_USER_ID).OrderBy(e => e.EVENT_TIME);
+                DateTime lastTime = DateTime.MinValue;
+                if (recentEvents.Any()) {
+                    foreach (AGENT_EVENT agentEvent in recentEvents) {
+                        agent.NewEvents.Add(agentEvent);
+                    }
+                    // When no recent events exist, lastTime stays at DateTime.MinValue and the
+                    // agent's state is evaluated from that value.
+                    lastTime = recentEvents.Max(e => e.EVENT_TIME);
+                }
+
+                A(agent, lastTime);
+            }
+            return agent;
+        }
+        void LoadAgents() {
+            IEnumerable<FENSATIX_USER> users = CallMonitor.ActiveUsers.ts(Server.FENSATIX_SERVER_ID);
+            Dictionary<long, A> agents = new Dictionary<long, A>();
+            foreach (FENSATIX_USER user in users) {
+                using (BrasaDex.ExclusiveEntities db = new BrasaDex.ExclusiveEntities()) {
+                    var memberships = db.QUEUE_MEMBER.Where(m => (m.USER_ID == user.FENSATIX_USER_ID) && (m.IS_AGENT == true));
+
+                    // Users with no agent membership in any queue get no agent at all.
+                    if (!memberships.Any()) continue;
+                }
+
+                lock (this) {
+                    A agent = CreateAgent(user);
+                    agents.Add(user.FENSATIX_USER_ID, agent);
+                }
+            }
+            lock (this) {
+                // The whole map is replaced at once under the lock, so agents that were created
+                // earlier for users who are no longer active are dropped.
+                ip = agents;
+                foreach (A agent in agents.Values) {
+                    RedisAccessServer.Store(agent.State);
+                }
+            }
+        }
+        void OnAgentEvents(object sender, LC args) {
+            try {
+                FENSATIX_USER sourceUser = null;
+                QUEUE sourceQueue = null;
+                if (!string.IsNullOrEmpty(args.ei)) {
+                    sourceUser = CallMonitor.ActiveUsers.A(args.ei, Server.FENSATIX_SERVER_ID);
+                }
+
+                if (args.ej >= 0) {
+                    sourceQueue = Queues.A(args.ej);
+                }
+
+                long localTimeId = 0;
+                // A local time id mapped to the server takes precedence over the one looked up by
+                // the event's own key. When neither applies, the id stays 0. The lookup by key
+                // throws when the key is unknown, and the catch below then drops the whole batch.
+                if (hi.Count != 0 && hi.ContainsKey(Server.FENSATIX_SERVER_ID)) {
+                    localTimeId = hi[Server.FENSATIX_SERVER_ID];
+                }
+                else if (!string.IsNullOrEmpty(args.B)) {
+                    localTimeId = hg[args.B];
+                }
+
+                List<AGENT_EVENT> liveEvents = new List<AGENT_EVENT>();
+                // Each item takes the user and queue of the event source when one was given;
+                // otherwise it looks them up from the item's own fields.
+                foreach (DC item in args.A) {
+                    FENSATIX_USER eventUser = null;
+                    QUEUE eventQueue = null;
+                    if (sourceUser == null) {
+                        eventUser = CallMonitor.ActiveUsers.A(item.USER_NAME, Server.FENSATIX_SERVER_ID);
+                    }
+                    else {
+                        eventUser = sourceUser;
+                    }
+
+                    if (sourceQueue == null) {
+                        eventQueue = Queues.A(item.QID);
+                    }
+                    else {
+                        eventQueue = sourceQueue;
+                    }
+
+                    AGENT_EVENT agentEvent = new AGENT_EVENT();
+                    agentEvent.EVENT_TIME = item.EVENT_TIME;
+                    agentEvent.LOCAL_TIME_ID = localTimeId;
+                    agentEvent.UNIX_TIME = UnixTime.FromDateTime(item.EVENT_TIME);
+                    agentEvent.SEQUENCE_NUMBER = item.SEQUENCE_NUMBER;
+                    agentEvent.QUEUE_ID = eventQueue.QUEUE_ID;
+                    agentEvent.USER_ID = eventUser.FENSATIX_USER_ID;
+                    if (iq.TryGetValue(item.EVENT_TYPE, out long eventTypeId)) {
+                        agentEvent.AGENT_EVENT_TYPE_ID = eventTypeId;
+                    }
+                    else {
+                        ErrorLog.LogError("Error: Unrecognized event type: {0} ({1}, {2})", item.EVENT_TYPE, Server.ADDRESS, item.USER_NAME);
+                        // Items with an unknown type or status text are logged and skipped. The
+                        // other items in the same batch are still processed.
+                        continue;
+                    }
+
+                    // For status changes, EVENT_VALUE holds the status id rather than the raw
+                    // value. A reason text is kept only when the new status matches the one stored
+                    // in jd.
+                    if (agentEvent.AGENT_EVENT_TYPE_ID == ir) {
+                        if (iz.TryGetValue(item.EVENT_TEXT, out long statusId)) {
+                            agentEvent.EVENT_VALUE = statusId;
+                        }
+                        else {
+                            ErrorLog.LogError("Error: Unrecognized event text: {0} ({1}, {2})", item.EVENT_TEXT, Server.ADDRESS, item.USER_NAME);
+                            continue;
+                        }
+
+                        if (agentEvent.EVENT_VALUE == jd) {
+                            agentEvent.EVENT_TEXT = item.REASON;
+                        }
+
+                    }
+                    else {
+                        agentEvent.EVENT_VALUE = item.EVENT_VALUE;
+                        agentEvent.EVENT_TEXT = item.EVENT_TEXT;
+                    }
+
+                    // History events are only queued for the periodic database write. Live events
+                    // update the in-memory agents and the shared cache right away.
+                    if (args.eh) {
+                        lock (this) {
+                            jg.Add(agentEvent);
+                        }
+                    }
+                    else {
+                        liveEvents.Add(agentEvent);
+                    }
+
+                }
+                if (liveEvents.Any()) {
+                    lock (this) {
+                        A sourceAgent = null;
+                        if (sourceUser != null) {
+                            sourceAgent = GetAgent(sourceUser.FENSATIX_USER_ID, sourceUser);
+                        }
+
+                        foreach (AGENT_EVENT agentEvent in liveEvents) {
+                            A agent = null;
+                            if (sourceAgent == null) {
+                                agent = GetAgent(agentEvent.USER_ID);
+                            }
+                            else {
+                                agent = sourceAgent;
+                            }
+
+                            agent.NewEvents.Add(agentEvent);
+                            // When there is no single source user, each event is evaluated and
+                            // stored on its own. With a source user, the agent is evaluated once
+                            // after all of its events have been added, using the time carried by
+                            // the arguments.
+                            if (sourceUser == null) {
+                                A(agent, agentEvent.EVENT_TIME);
+                                RedisAccessServer.Store(agent.State);
+                            }
+
+                        }
+                        if (sourceUser != null) {
+                            A(sourceAgent, args.ek);
+                            RedisAccessServer.Store(sourceAgent.State);
+                        }
+                    }
+                    Task.Run(() => {
+                    });
+                }
+            }
+            catch (Exception ex) {
+                ErrorLog.Log(ex);
+            }
+        }
+        /// <summary>
+        /// Agents missing from the map are created and added on demand, so this method must be
+        /// called while holding the lock that guards the map.
+        /// </summary>
+        A GetAgent(long userId, FENSATIX_USER user = null) {
+            A agent = null;
+            if (user == null) {
+                user = CallMonitor.ActiveUsers.tr(userId);
+            }
+
+            if (!ip.TryGetValue(userId, out agent)) {
+                agent = CreateAgent(user);
+                ip.Add(userId, agent);
+            }
+
+            return agent;
+        }
+        void WriteHistoryEvents() {
+            HashSet<AGENT_EVENT> pending;
+            // The shared history set is copied and cleared under the lock so that event handlers
+            // can keep adding to it while the database work below runs without the lock.
+            lock (this) {
+                if (jg.Any()) {
+                    ErrorLog.LogInfo("Writing {0} Call History events as of {1} UTC ({2})", jg.Count, DateTime.UtcNow, Server.ADDRESS);
+                    pending = new HashSet<AGENT_EVENT>(jg);
+                    jg.Clear();
+                }
+                else {
+                    ErrorLog.LogInfo("Writing no Call History events as of {0} UTC ({1})", DateTime.UtcNow, Server.ADDRESS);
+                    return;
+                }
+            }
+
+            // Only stored rows at or after the earliest pending time can match a pending event, so
+            // the comparison set is loaded from that time onward, for this server only.
+            DateTime earliest = pending.Min(e => e.EVENT_TIME);
+            List<AGENT_EVENT> stored;
+            using (BrasaDex.ExclusiveEntities db = new BrasaDex.ExclusiveEntities()) {
+                stored = db.AGENT_EVENT.Where(e => e.EVENT_TIME >= earliest && e.FENSATIX_USER.FENSATIX_SERVER_ID == Server.FENSATIX_SERVER_ID).ToList();
+            }
+
+            var added = new HashSet<AGENT_EVENT>();
+            foreach (var agentEvent in pending) {
+                // An event counts as already stored when user, event time and sequence number all
+                // match. A pending event is never compared with the other pending events, only
+                // with rows already in the database.
+                Func<AGENT_EVENT, bool> matches = existing => existing.USER_ID == agentEvent.USER_ID && existing.EVENT_TIME == agentEvent.EVENT_TIME && existing.SEQUENCE_NUMBER == agentEvent.SEQUENCE_NUMBER;
+                if (!stored.Where(matches).Any()) {
+                    added.Add(agentEvent);
+                }
+            }
+
+            if (!added.Any()) return;
+
+            var batch = added.ToArray();
+            int start = 0;
+            // Events are saved in chunks of at most 100, each in its own context, so one
+            // SaveChanges never carries the whole backlog. For example, 250 new events are saved
+            // as 100, 100 and 50. When SaveChanges throws, the chunks already saved stay in the
+            // database and the rest of the batch is lost, because the events were already taken
+            // out of the shared set.
+            for (int count = batch.Length; start < count; ) {
+                var end = Math.Min(start + 100, count);
+                using (BrasaDex.ExclusiveEntities db = new BrasaDex.ExclusiveEntities()) {
+                    for (int index = start; index < end; index++) {
+                        db.AGENT_EVENT.Add(batch[index]);
+                    }
+
+                    db.SaveChanges();
+                }
+                start = end;
+                Thread.Yield();
+            }
+
+            // The count here is the number of events actually added, which can be smaller than the
+            // count logged above once stored duplicates are left out.
+            ErrorLog.LogInfo("Writing {0} Call History events as of {1} UTC ({2})", start, DateTime.UtcNow, Server.ADDRESS);
+            // The agents are rebuilt from the database so that each agent's state includes the
+            // history events that were just written.
+            LoadAgents();
+        }
+        void LoadEventTypes() {
+            iq = new Dictionary<string, long>();
+            using (BrasaDex.ExclusiveEntities db = new BrasaDex.ExclusiveEntities()) {
+                foreach (AGENT_EVENT_TYPE eventType in db.AGENT_EVENT_TYPE) {
+                    // Add throws on a duplicate description. The type ids that the handlers
+                    // compare against stay unset when the matching description is missing.
+                    iq.Add(eventType.DESCRIPTION, eventType.AGENT_EVENT_TYPE_ID);
+                    if (eventType.DESCRIPTION == "Status Change") {
+                        ir = eventType.AGENT_EVENT_TYPE_ID;
+                        continue;
+                    }
+                    else if (eventType.DESCRIPTION == "Call Ended") {
+                        iv = eventType.AGENT_EVENT_TYPE_ID;
+                        continue;
+                    }
+                    else if (eventType.DESCRIPTION == "Call Abandoned") {
+                        iu = eventType.AGENT_EVENT_TYPE_ID;
+                        continue;
+                    }
+                    else if (eventType.DESCRIPTION == "Call Answered") {
+                        it = eventType.AGENT_EVENT_TYPE_ID;
+                        continue;
+                    }
+                    else if (eventType.DESCRIPTION == "Call Transferred In") {
+                        iw = eventType.AGENT_EVENT_TYPE_ID;
+                        continue;
+                    }
+                    else if (eventType.DESCRIPTION == "Call Transferred Out") {
+                        ix = eventType.AGENT_EVENT_TYPE_ID;
+                        continue;
+                    }
+                    else if (eventType.DESCRIPTION == "Automatic Recording") {
+                        iy = eventType.AGENT_EVENT_TYPE_ID;
+                        continue;
+                    }
+                }
+            }
+        }
+        void LoadAgentStatuses() {
+            iz = new Dictionary<string, long>();
+            ja = new Dictionary<long, string>();
+            using (BrasaDex.ExclusiveEntities db = new BrasaDex.ExclusiveEntities()) {
+                foreach (AGENT_STATUS status in db.AGENT_STATUS) {
+                    // Both maps require unique descriptions and ids; a duplicate throws during
+                    // loading.
+                    iz.Add(status.DESCRIPTION, status.AGENT_STATUS_ID);
+                    ja.Add(status.AGENT_STATUS_ID, status.DESCRIPTION);
+                    if (status.DESCRIPTION == "Login") {
+                        jb = status.AGENT_STATUS_ID;
+                    }
+                    else if (status.DESCRIPTION == "Logout") {
+                        jc = status.AGENT_STATUS_ID;
+                    }
+                    else if (status.DESCRIPTION == "Courtesy 6") {
+                        je = status.AGENT_STATUS_ID;
+                    }
+                    else if (status.DESCRIPTION == "Idle") {
+                        jd = status.AGENT_STATUS_ID;
+                    }
+                    else if (status.DESCRIPTION == "Ready") {
+                        jf = status.AGENT_STATUS_ID;
+                    }
+                }
+            }
+        }
+    }
+}

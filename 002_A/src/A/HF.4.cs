@@ -1,0 +1,817 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using BrasaDex;
+using BrasaDex.DataAccess;
+using BrasaDex.Objects;
+using MelbeRa;
+
+namespace A
+{
+    public sealed partial class HF : IDisposable
+    {
+        internal string Name
+        {
+            get;
+        }
+
+        //
+        // Run through each queue event type record and map its description to its id.
+        //
+        private void L()
+        {
+            // The map is rebuilt from scratch. Dictionary.Add throws ArgumentException on
+            // duplicate descriptions, so each DESCRIPTION must be unique in the table.
+            this.hr = new Dictionary<string, long>();
+
+            using (var entities = new ExclusiveEntities())
+            {
+                foreach (var eventType in entities.QUEUE_EVENT_TYPE)
+                {
+                    this.hr.Add(eventType.DESCRIPTION, eventType.QUEUE_EVENT_TYPE_ID);
+
+                    // Each recognised description also sets its own id field. Descriptions that
+                    // match none of them are kept only in the map.
+                    if (eventType.DESCRIPTION == BG.A(17513))
+                    {
+                        this.hs = eventType.QUEUE_EVENT_TYPE_ID;
+                    }
+                    else if (eventType.DESCRIPTION == BG.A(17316))
+                    {
+                        this.ht = eventType.QUEUE_EVENT_TYPE_ID;
+                    }
+                    else if (eventType.DESCRIPTION == BG.A(17522))
+                    {
+                        this.hu = eventType.QUEUE_EVENT_TYPE_ID;
+                    }
+                    else if (eventType.DESCRIPTION == BG.A(17531))
+                    {
+                        this.hv = eventType.QUEUE_EVENT_TYPE_ID;
+                    }
+                    else if (eventType.DESCRIPTION == BG.A(17540))
+                    {
+                        this.hw = eventType.QUEUE_EVENT_TYPE_ID;
+                    }
+                    else if (eventType.DESCRIPTION == BG.A(17549))
+                    {
+                        this.hx = eventType.QUEUE_EVENT_TYPE_ID;
+                    }
+                    else if (eventType.DESCRIPTION == BG.A(17336))
+                    {
+                        this.hy = eventType.QUEUE_EVENT_TYPE_ID;
+                    }
+                    else if (eventType.DESCRIPTION == BG.A(17558))
+                    {
+                        this.hz = eventType.QUEUE_EVENT_TYPE_ID;
+                    }
+                    else if (eventType.DESCRIPTION == BG.A(17567))
+                    {
+                        this.ia = eventType.QUEUE_EVENT_TYPE_ID;
+                    }
+                    else if (eventType.DESCRIPTION == BG.A(17576))
+                    {
+                        this.ib = eventType.QUEUE_EVENT_TYPE_ID;
+                    }
+                    else if (eventType.DESCRIPTION == BG.A(17585))
+                    {
+                        this.ic = eventType.QUEUE_EVENT_TYPE_ID;
+                    }
+                    else if (eventType.DESCRIPTION == BG.A(17590))
+                    {
+                        this.id = eventType.QUEUE_EVENT_TYPE_ID;
+                    }
+                    else if (eventType.DESCRIPTION == BG.A(17599))
+                    {
+                        this.ie = eventType.QUEUE_EVENT_TYPE_ID;
+                    }
+                    else if (eventType.DESCRIPTION == BG.A(17608))
+                    {
+                        this.ig = eventType.QUEUE_EVENT_TYPE_ID;
+                    }
+                    else if (eventType.DESCRIPTION == BG.A(17613))
+                    {
+                        this.ih = eventType.QUEUE_EVENT_TYPE_ID;
+                    }
+                    else if (eventType.DESCRIPTION == BG.A(17622))
+                    {
+                        this.ii = eventType.QUEUE_EVENT_TYPE_ID;
+                    }
+                    else if (eventType.DESCRIPTION == BG.A(17343))
+                    {
+                        this.ij = eventType.QUEUE_EVENT_TYPE_ID;
+                    }
+                    else if (eventType.DESCRIPTION != BG.A(30153))
+                    {
+                        if (eventType.DESCRIPTION == BG.A(17352))
+                        {
+                            this.ik = eventType.QUEUE_EVENT_TYPE_ID;
+                        }
+                        else if (eventType.DESCRIPTION == BG.A(17631))
+                        {
+                            this.il = eventType.QUEUE_EVENT_TYPE_ID;
+                        }
+                    }
+                }
+            }
+        }
+
+        //
+        // Run through each time zone record and populate the name-to-id maps.
+        //
+        private void M()
+        {
+            // TZ names and IANA names get separate maps. When several rows share a name, the first
+            // row read keeps its id.
+            this.hg = new Dictionary<string, long>();
+            this.hh = new Dictionary<string, long>();
+
+            using (var entities = new ExclusiveEntities())
+            {
+                foreach (var localTime in entities.LOCAL_TIME)
+                {
+                    if (!this.hg.ContainsKey(localTime.TZ))
+                    {
+                        this.hg.Add(localTime.TZ, localTime.LOCAL_TIME_ID);
+                    }
+
+                    if (!this.hh.ContainsKey(localTime.IANA_TZ))
+                    {
+                        this.hh.Add(localTime.IANA_TZ, localTime.LOCAL_TIME_ID);
+                    }
+                }
+            }
+        }
+
+        //
+        // Run through each server record and populate the server-to-timezone map
+        //
+        private void N()
+        {
+            // When a server id appears more than once, only its first row is used. FirstOrDefault
+            // leaves a null LOCAL_TIME in the shared map when no time zone row matches.
+            hi = new Dictionary<long, long>();
+
+            Dictionary<long, LOCAL_TIME> serverTzId = new Dictionary<long, LOCAL_TIME>();
+            using (var entities = new ExclusiveEntities())
+            {
+                foreach (var server in entities.FENSATIX_SERVER)
+                {
+                    if (!hi.ContainsKey(server.FENSATIX_SERVER_ID))
+                    {
+                        hi.Add(server.FENSATIX_SERVER_ID, server.LOCAL_TIME_ID);
+
+                        // This runs one query per server while the outer enumeration is still
+                        // open.
+                        LOCAL_TIME localTime = entities.LOCAL_TIME.Where(m => m.LOCAL_TIME_ID == server.LOCAL_TIME_ID).FirstOrDefault();
+                        serverTzId.Add(server.FENSATIX_SERVER_ID, localTime);
+                    }
+                }
+            }
+            // The whole map is replaced in one assignment, so readers of A.B.A see either the old
+            // map or the new one.
+            global::A.B.A = serverTzId;
+        }
+
+        public void A(ALARM alarm)
+        {
+            KD job = null;
+
+            // The thresholds are updated under the lock, but the resulting job is handed off after
+            // the lock is released. The job captures hd as it is at that moment.
+            lock (this)
+            {
+                // Alarms whose field name matches neither key leave hd unchanged and queue no job.
+                if (alarm.FIELD_NAME == BG.A(30160))
+                {
+                    hd.BaseFeatureKeyAlarmIsEnabled = alarm.IS_ACTIVE;
+                    hd.BaseFeatureKeyThresholdLower = alarm.THRESHOLD_LOWER;
+                    hd.BaseFeatureKeyThresholdUpper = alarm.THRESHOLD_UPPER;
+                    job = new KD(hd);
+                }
+                else if (alarm.FIELD_NAME == BG.A(30189))
+                {
+                    hd.ACDFeatureKeyAlarmIsEnabled = alarm.IS_ACTIVE;
+                    hd.ACDFeatureKeyThresholdLower = alarm.THRESHOLD_LOWER;
+                    hd.ACDFeatureKeyThresholdUpper = alarm.THRESHOLD_UPPER;
+                    job = new KD(hd);
+                }
+            }
+
+            if (job != null)
+            {
+                this.A(job);
+            }
+        }
+
+        public void td(FENSATIX_USER user)
+        {
+            A agent;
+
+            lock (this)
+            {
+                // Any existing entry is replaced with a freshly built agent, so the agent's
+                // in-memory history and counters start over.
+                if (ip.TryGetValue(user.FENSATIX_USER_ID, out agent))
+                {
+                    ip.Remove(user.FENSATIX_USER_ID);
+                }
+
+                agent = this.A(user);
+                ip.Add(user.FENSATIX_USER_ID, agent);
+                // The new state is written to the cache while the lock is still held, so the cache
+                // receives states in the same order the lock was taken.
+                RedisAccessServer.Store(agent.State);
+            }
+        }
+
+        public void B(ALARM alarm)
+        {
+            lock (this)
+            {
+                // One alarm applies to every agent, and each agent's state is written to the cache
+                // separately.
+                foreach (var agent in ip.Values)
+                {
+                    this.A(agent, alarm);
+                    RedisAccessServer.Store(agent.State);
+                }
+            }
+        }
+
+        private void A(A agent, ALARM alarm)
+        {
+            // Field names that are null or not recognised are ignored, so the agent's thresholds
+            // stay as they were.
+            var text = alarm.FIELD_NAME;
+            if (text != null)
+            {
+                int index;
+                // The name-to-index table is built lazily on first use. Two threads running at
+                // once could both build it, and either result is equivalent.
+                if (ZF.C == null)
+                {
+                    var fieldIndexes = new Dictionary<string, int>(7)
+                    {
+                        {
+                            BG.A(30216),
+                            0
+                        },
+                        {
+                            BG.A(30253),
+                            1
+                        },
+                        {
+                            BG.A(30280),
+                            2
+                        },
+                        {
+                            BG.A(30303),
+                            3
+                        },
+                        {
+                            BG.A(30328),
+                            4
+                        },
+                        {
+                            BG.A(30367),
+                            5
+                        },
+                        {
+                            BG.A(30386),
+                            6
+                        }
+                    };
+                    ZF.C = fieldIndexes;
+                }
+
+                if (ZF.C.TryGetValue(text, out index))
+                {
+                    switch (index)
+                    {
+                        case 0:
+                            agent.State.AverageServiceTimeLower = alarm.THRESHOLD_LOWER;
+                            agent.State.AverageServiceTimeUpper = alarm.THRESHOLD_UPPER;
+                            agent.State.AverageServiceTimeIsActive = alarm.IS_ACTIVE;
+                            break;
+                        case 1:
+                            agent.State.CallsServicedLower = alarm.THRESHOLD_LOWER;
+                            agent.State.CallsServicedUpper = alarm.THRESHOLD_UPPER;
+                            agent.State.CallsServicedIsActive = alarm.IS_ACTIVE;
+                            break;
+                        case 2:
+                            agent.State.CallsMissedLower = alarm.THRESHOLD_LOWER;
+                            agent.State.CallsMissedUpper = alarm.THRESHOLD_UPPER;
+                            agent.State.CallsMissedIsActive = alarm.IS_ACTIVE;
+                            break;
+                        case 3:
+                            agent.State.TimeInStatusLower = alarm.THRESHOLD_LOWER;
+                            agent.State.TimeInStatusUpper = alarm.THRESHOLD_UPPER;
+                            agent.State.TimeInStatusIsActive = alarm.IS_ACTIVE;
+                            break;
+                        case 4:
+                            agent.State.AverageTimeToAnswerLower = alarm.THRESHOLD_LOWER;
+                            agent.State.AverageTimeToAnswerUpper = alarm.THRESHOLD_UPPER;
+                            agent.State.AverageTimeToAnswerIsActive = alarm.IS_ACTIVE;
+                            break;
+                        case 5:
+                            agent.State.OccupancyLower = alarm.THRESHOLD_LOWER;
+                            agent.State.OccupancyUpper = alarm.THRESHOLD_UPPER;
+                            agent.State.OccupancyIsActive = alarm.IS_ACTIVE;
+                            break;
+                        case 6:
+                            agent.State.TimeOfCallLower = alarm.THRESHOLD_LOWER;
+                            agent.State.TimeOfCallUpper = alarm.THRESHOLD_UPPER;
+                            agent.State.TimeOfCallIsActive = alarm.IS_ACTIVE;
+                            break;
+                        default:
+                            break;
+                    }
+                }
+            }
+        }
+
+        private void A(A agent, DateTime time)
+        {
+            var closure = new HF.BF();
+            // DateTime.MinValue means "no new time", and the previous UpdateTime is kept.
+            if (time != DateTime.MinValue)
+            {
+                agent.State.UpdateTime = time;
+            }
+
+            // Events whose time falls before this cutoff (now minus the agent's Period) are
+            // treated as expired below, and occupied intervals are clipped to start no earlier
+            // than it.
+            closure.ra = DateTime.UtcNow.Subtract(agent.State.Period);
+            var changedQueues = new HashSet<QueueHistory>();
+            foreach (var agentEvent in agent.NewEvents)
+            {
+                if (agentEvent.AGENT_EVENT_TYPE_ID == iu)
+                {
+                    agent.State.CallsServiced += agentEvent.EVENT_VALUE;
+                }
+                else if (agentEvent.AGENT_EVENT_TYPE_ID == iv)
+                {
+                    agent.State.CallsMissed += agentEvent.EVENT_VALUE;
+                }
+                else if (agentEvent.AGENT_EVENT_TYPE_ID == iw)
+                {
+                    agent.ServiceTimeHistory.Add(agentEvent);
+                }
+                else if (agentEvent.AGENT_EVENT_TYPE_ID == ix)
+                {
+                    agent.TimeToAnswerHistory.Add(agentEvent);
+                }
+                else if (agentEvent.AGENT_EVENT_TYPE_ID == iy)
+                {
+                    agent.HoldTimeHistory.Add(agentEvent);
+                }
+                else if (agentEvent.AGENT_EVENT_TYPE_ID == it)
+                {
+                    agent.State.STATION = agentEvent.EVENT_TEXT;
+                }
+                else if (agentEvent.AGENT_EVENT_TYPE_ID == ir)
+                {
+                    var eventValue = agentEvent.EVENT_VALUE;
+                    var statusId = agent.StatusID;
+                    if (eventValue == je)
+                    {
+                        // TimeOfCall keeps the first je time. It is reset to MinValue only when
+                        // the status moves to jf from another status, just below.
+                        if (agent.State.TimeOfCall == DateTime.MinValue)
+                        {
+                            agent.State.TimeOfCall = agentEvent.EVENT_TIME;
+                        }
+                    }
+
+                    // Call details are cleared only on the transition into jf. A repeated jf event
+                    // for an agent already in jf leaves them unchanged.
+                    if (eventValue == jf && eventValue != statusId)
+                    {
+                        agent.State.ActiveCallId = string.Empty;
+                        agent.State.CallerName = string.Empty;
+                        agent.State.CallerNumber = string.Empty;
+                        agent.State.TimeOfCall = DateTime.MinValue;
+                    }
+
+                    if (eventValue == jd)
+                    {
+                        if (agentEvent.EVENT_TEXT != null)
+                        {
+                            agent.State.BUSY_REASON = agentEvent.EVENT_TEXT;
+                        }
+                    }
+
+                    // Only the first je event opens an interval. Later je events are ignored until
+                    // the interval is closed, so the interval runs from the earliest one.
+                    if (eventValue == je)
+                    {
+                        if (agent.LastOccupiedEvent == null)
+                        {
+                            agent.LastOccupiedEvent = agentEvent;
+                        }
+                    }
+
+                    // Leaving the jf status closes the occupied interval that started at the first
+                    // je event. Intervals of zero or negative length are not stored, but the open
+                    // marker is still cleared.
+                    if (statusId == jf && eventValue != jf)
+                    {
+                        if (agent.LastOccupiedEvent != null)
+                        {
+                            var timeSpan = agentEvent.EVENT_TIME - agent.LastOccupiedEvent.EVENT_TIME;
+                            var ticks = timeSpan.Ticks;
+                            if (ticks > 0L)
+                            {
+                                agent.OccupiedIntervals[agent.LastOccupiedEvent.EVENT_TIME] = timeSpan;
+                            }
+
+                            agent.LastOccupiedEvent = null;
+                        }
+                    }
+
+                    // The indexer throws KeyNotFoundException if an event names a queue that has
+                    // no entry in hp.
+                    QueueHistory queueHistory = hp[agentEvent.QUEUE_ID];
+                    long queueStatusId;
+                    // A queue with no recorded status for this agent is treated as jb, so the
+                    // first event on that queue counts as a transition from jb.
+                    if (!agent.StatusIdByQueueID.TryGetValue(agentEvent.QUEUE_ID, out queueStatusId))
+                    {
+                        queueStatusId = jb;
+                    }
+
+                    // The agent's name moves from the set for the old per-queue status to the set
+                    // for the new one. Nothing changes when the status repeats, so each queue is
+                    // stored at most once per pass through changedQueues.
+                    if (eventValue != queueStatusId)
+                    {
+                        if (queueStatusId == jb)
+                        {
+                            queueHistory.State.AgentsLoggedIn.Add(agent.State.USER_NAME);
+                        }
+                        else if (queueStatusId == jc)
+                        {
+                            queueHistory.State.AgentsAvailable.Remove(agent.State.USER_NAME);
+                        }
+                        else if (queueStatusId == jd)
+                        {
+                            queueHistory.State.AgentsBusy.Remove(agent.State.USER_NAME);
+                        }
+                        else if (queueStatusId == je)
+                        {
+                            queueHistory.State.AgentsOnCall.Remove(agent.State.USER_NAME);
+                        }
+                        else if (queueStatusId == jf)
+                        {
+                            queueHistory.State.AgentsInWrapUp.Remove(agent.State.USER_NAME);
+                        }
+
+                        if (eventValue == jb)
+                        {
+                            queueHistory.State.AgentsLoggedIn.Remove(agent.State.USER_NAME);
+                        }
+                        else if (eventValue == jc)
+                        {
+                            queueHistory.State.AgentsAvailable.Add(agent.State.USER_NAME);
+                        }
+                        else if (eventValue == jd)
+                        {
+                            queueHistory.State.AgentsBusy.Add(agent.State.USER_NAME);
+                        }
+                        else if (eventValue == je)
+                        {
+                            queueHistory.State.AgentsOnCall.Add(agent.State.USER_NAME);
+                        }
+                        else if (eventValue == jf)
+                        {
+                            queueHistory.State.AgentsInWrapUp.Add(agent.State.USER_NAME);
+                        }
+
+                        changedQueues.Add(queueHistory);
+                    }
+
+                    // A jb event drops the agent from that queue. The overall status falls back to
+                    // jb only once no logged-in queues remain, so an agent still in other queues
+                    // keeps its current status.
+                    if (eventValue == jb)
+                    {
+                        agent.QueuesServed.Remove(agentEvent.QUEUE_ID);
+                        agent.State.QueuesLoggedIn.Remove(queueHistory.State.DESCRIPTION);
+                        if (!agent.State.QueuesLoggedIn.Any())
+                        {
+                            if (agent.StatusID != jb)
+                            {
+                                agent.StatusID = jb;
+                                agent.State.STATUS = ja[jb];
+                                agent.State.TimeOfStatus = agentEvent.EVENT_TIME;
+                            }
+                        }
+                    }
+                    else
+                    {
+                        if (!agent.QueuesServed.Contains(agentEvent.QUEUE_ID))
+                        {
+                            agent.State.QueuesLoggedIn.Add(queueHistory.State.DESCRIPTION);
+                            agent.QueuesServed.Add(agentEvent.QUEUE_ID);
+                        }
+
+                        if (agent.StatusID != eventValue)
+                        {
+                            agent.StatusID = eventValue;
+                            // The indexer throws if ja has no label for the event value.
+                            agent.State.STATUS = ja[eventValue];
+                            agent.State.TimeOfStatus = agentEvent.EVENT_TIME;
+                        }
+                    }
+
+                    agent.StatusIdByQueueID[agentEvent.QUEUE_ID] = eventValue;
+                }
+
+                // Every event, whatever its type, is kept so it can be aged out below. The counts
+                // and histories added above are reversed when it expires.
+                agent.ProcessedEvents.Add(agentEvent);
+            }
+
+            agent.NewEvents.Clear();
+            foreach (var changedQueue in changedQueues)
+            {
+                RedisAccessServer.Store(changedQueue.State);
+            }
+
+            // Expired events are copied into a list first so that ProcessedEvents can be changed
+            // while they are removed. Each removal undoes exactly the addition made when the event
+            // arrived.
+            var expiredEvents = agent.ProcessedEvents.Where(new Func<AGENT_EVENT, bool>(closure.A)).ToList();
+            foreach (var expiredEvent in expiredEvents)
+            {
+                if (expiredEvent.AGENT_EVENT_TYPE_ID == iu)
+                {
+                    agent.State.CallsServiced -= expiredEvent.EVENT_VALUE;
+                }
+                else if (expiredEvent.AGENT_EVENT_TYPE_ID == iv)
+                {
+                    agent.State.CallsMissed -= expiredEvent.EVENT_VALUE;
+                }
+                else if (expiredEvent.AGENT_EVENT_TYPE_ID == iw)
+                {
+                    agent.ServiceTimeHistory.Remove(expiredEvent);
+                }
+                else if (expiredEvent.AGENT_EVENT_TYPE_ID == ix)
+                {
+                    agent.TimeToAnswerHistory.Remove(expiredEvent);
+                }
+                else if (expiredEvent.AGENT_EVENT_TYPE_ID == iy)
+                {
+                    agent.HoldTimeHistory.Remove(expiredEvent);
+                }
+
+                agent.ProcessedEvents.Remove(expiredEvent);
+            }
+
+            // The agent is still occupied, so the open interval is measured up to the present.
+            // This entry is overwritten on each pass under the same start key until a closing
+            // event replaces it with the final length.
+            if (agent.LastOccupiedEvent != null)
+            {
+                var timeSpan = DateTime.UtcNow - agent.LastOccupiedEvent.EVENT_TIME;
+                var ticks = timeSpan.Ticks;
+                if (ticks > 0L)
+                {
+                    agent.OccupiedIntervals[agent.LastOccupiedEvent.EVENT_TIME] = timeSpan;
+                }
+            }
+
+            // The sort works on a copy because entries are removed from agent.OccupiedIntervals
+            // inside the loop. It walks oldest first and stops at the first interval that starts
+            // at or after the cutoff, since every later key is newer still.
+            var sortedDictionary = new SortedDictionary<DateTime, TimeSpan>(agent.OccupiedIntervals);
+            foreach (var keyValuePair in sortedDictionary)
+            {
+                if (keyValuePair.Key >= closure.ra)
+                {
+                    break;
+                }
+
+                agent.OccupiedIntervals.Remove(keyValuePair.Key);
+                // An interval that started before the cutoff but ends after it is re-keyed at the
+                // cutoff with only its remaining length. For example, a cutoff of 10:00 and an
+                // interval from 09:58 lasting 5 minutes leaves 3 minutes keyed at 10:00.
+                var dateTime = keyValuePair.Key.Add(keyValuePair.Value);
+                if (!(dateTime <= closure.ra))
+                {
+                    var timeSpan2 = dateTime.Subtract(closure.ra);
+                    var ticks2 = timeSpan2.Ticks;
+                    if (ticks2 > 0L)
+                    {
+                        agent.OccupiedIntervals[closure.ra] = timeSpan2;
+                    }
+                }
+            }
+
+            var occupiedIntervals = agent.OccupiedIntervals;
+            // The selector delegates are created once and then reused on later calls.
+            if (jw == null)
+            {
+                jw = new Func<KeyValuePair<DateTime, TimeSpan>, double>(HF.A);
+            }
+
+            var occupiedTotal = occupiedIntervals.Sum(jw);
+            // Occupancy is a whole percentage of the agent's Period. The cast truncates toward
+            // zero, so 1799 occupied seconds in a 3600 second period gives 49. A Period of zero
+            // would divide by zero, giving infinity or NaN before the cast.
+            agent.State.Occupancy = (long) ((occupiedTotal * 100.0) / agent.State.Period.TotalSeconds);
+            // An empty history gives 0 rather than letting Average throw
+            // InvalidOperationException.
+            if (agent.TimeToAnswerHistory.Any())
+            {
+                if (jx == null)
+                {
+                    jx = new Func<AGENT_EVENT, long>(tq);
+                }
+
+                agent.State.AverageTimeToAnswer = (long) agent.TimeToAnswerHistory.Average(jx);
+            }
+            else
+            {
+                agent.State.AverageTimeToAnswer = 0L;
+            }
+
+            if (agent.ServiceTimeHistory.Any())
+            {
+                if (jy == null)
+                {
+                    jy = new Func<AGENT_EVENT, long>(HF.B);
+                }
+
+                agent.State.AverageServiceTime = (long) agent.ServiceTimeHistory.Average(jy);
+            }
+            else
+            {
+                agent.State.AverageServiceTime = 0L;
+            }
+
+            if (agent.HoldTimeHistory.Any())
+            {
+                if (jz == null)
+                {
+                    jz = new Func<AGENT_EVENT, long>(HF.C);
+                }
+
+                agent.State.AverageHoldTime = (long) agent.HoldTimeHistory.Average(jz);
+            }
+            else
+            {
+                agent.State.AverageHoldTime = 0L;
+            }
+
+            // A busy reason is kept only while the agent's overall status is jd.
+            if (agent.StatusID != jd)
+            {
+                agent.State.BUSY_REASON = string.Empty;
+            }
+        }
+
+        public void A(long queueId)
+        {
+            lock (this)
+            {
+                // The queue is loaded before any existing entry is removed. Rebuilding it resets
+                // its history.
+                var queue = Queues.B(queueId);
+                QueueHistory queueHistory;
+                if (hp.TryGetValue(queueId, out queueHistory))
+                {
+                    hp.Remove(queueId);
+                }
+
+                queueHistory = this.A(queue);
+                hp.Add(queueId, queueHistory);
+                RedisAccessServer.Store(queueHistory.State);
+            }
+        }
+
+        public void C(ALARM alarm)
+        {
+            QueueHistory queueHistory;
+
+            lock (this)
+            {
+                // The indexer throws if the alarm names a queue that is not loaded.
+                // OBJECT_ID.Value throws InvalidOperationException when OBJECT_ID is null.
+                queueHistory = hp[alarm.OBJECT_ID.Value];
+                this.A(queueHistory, alarm);
+                RedisAccessServer.Store(queueHistory.State);
+            }
+        }
+
+        private void A(QueueHistory queueHistory, ALARM alarm)
+        {
+            // As with agent alarms, field names that are null or unknown leave the queue's
+            // thresholds unchanged.
+            var text = alarm.FIELD_NAME;
+            if (text != null)
+            {
+                int index;
+                if (ZF.D == null)
+                {
+                    var fieldIndexes = new Dictionary<string, int>(9)
+                    {
+                        {
+                            BG.A(25548),
+                            0
+                        },
+                        {
+                            BG.A(25575),
+                            1
+                        },
+                        {
+                            BG.A(25603),
+                            2
+                        },
+                        {
+                            BG.A(25626),
+                            3
+                        },
+                        {
+                            BG.A(25649),
+                            4
+                        },
+                        {
+                            BG.A(25672),
+                            5
+                        },
+                        {
+                            BG.A(25711),
+                            6
+                        },
+                        {
+                            BG.A(25474),
+                            7
+                        },
+                        {
+                            BG.A(25510),
+                            8
+                        }
+                    };
+                    ZF.D = fieldIndexes;
+                }
+
+                if (ZF.D.TryGetValue(text, out index))
+                {
+                    switch (index)
+                    {
+                        case 0:
+                            queueHistory.State.SpeedOfAnswerIsActive = alarm.IS_ACTIVE;
+                            queueHistory.State.SpeedOfAnswerLower = alarm.THRESHOLD_LOWER;
+                            queueHistory.State.SpeedOfAnswerUpper = alarm.THRESHOLD_UPPER;
+                            break;
+                        case 1:
+                            queueHistory.State.ServiceLevelIsActive = alarm.IS_ACTIVE;
+                            queueHistory.State.ServiceLevelLower = alarm.THRESHOLD_LOWER;
+                            queueHistory.State.ServiceLevelUpper = alarm.THRESHOLD_UPPER;
+                            break;
+                        case 2:
+                            queueHistory.State.AbandonRateIsActive = alarm.IS_ACTIVE;
+                            queueHistory.State.AbandonRateLower = alarm.THRESHOLD_LOWER;
+                            queueHistory.State.AbandonRateUpper = alarm.THRESHOLD_UPPER;
+                            break;
+                        case 3:
+                            queueHistory.State.WaitAverageIsActive = alarm.IS_ACTIVE;
+                            queueHistory.State.WaitAverageLower = alarm.THRESHOLD_LOWER;
+                            queueHistory.State.WaitAverageUpper = alarm.THRESHOLD_UPPER;
+                            break;
+                        case 4:
+                            queueHistory.State.WaitMaximumIsActive = alarm.IS_ACTIVE;
+                            queueHistory.State.WaitMaximumLower = alarm.THRESHOLD_LOWER;
+                            queueHistory.State.WaitMaximumUpper = alarm.THRESHOLD_UPPER;
+                            break;
+                        case 5:
+                            queueHistory.State.CallsWaitingAverageIsActive = alarm.IS_ACTIVE;
+                            queueHistory.State.CallsWaitingAverageLower = alarm.THRESHOLD_LOWER;
+                            queueHistory.State.CallsWaitingAverageUpper = alarm.THRESHOLD_UPPER;
+                            break;
+                        case 6:
+                            queueHistory.State.CallsWaitingMaximumIsActive = alarm.IS_ACTIVE;
+                            queueHistory.State.CallsWaitingMaximumLower = alarm.THRESHOLD_LOWER;
+                            queueHistory.State.CallsWaitingMaximumUpper = alarm.THRESHOLD_UPPER;
+                            break;
+                        case 7:
+                            queueHistory.State.CallsWaitingIsActive = alarm.IS_ACTIVE;
+                            queueHistory.State.CallsWaitingLower = alarm.THRESHOLD_LOWER;
+                            queueHistory.State.CallsWaitingUpper = alarm.THRESHOLD_UPPER;
+                            break;
+                        case 8:
+                            queueHistory.State.LongestWaitIsActive = alarm.IS_ACTIVE;
+                            queueHistory.State.LongestWaitLower = alarm.THRESHOLD_LOWER;
+                            queueHistory.State.LongestWaitUpper = alarm.THRESHOLD_UPPER;
+                            break;
+                        default:
+                            break;
+                    }
+                }
+            }
+        }
+    }
+}

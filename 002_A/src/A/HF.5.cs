@@ -1,0 +1,172 @@
+using BrasaDex;
+using BrasaDex.DataAccess;
+using System;
+
+namespace A
+{
+	public sealed partial class HF : IDisposable
+	{
+		private sealed partial class XE
+		{
+			/// <summary>
+			/// Saves the batch in qv to the event store, skipping placeholder events, then passes
+			/// the whole batch to qw. Forwarding happens only after the save and dispose finish; if
+			/// SaveChanges throws, qw is never called.
+			/// </summary>
+			public void A()
+			{
+				ExclusiveEntities context = new ExclusiveEntities();
+				try
+				{
+					AGENT_EVENT agentEvent;
+					foreach (AGENT_EVENT current in this.qv)
+					{
+						agentEvent = current;
+						// A SEQUENCE_NUMBER of -1 marks a placeholder event that is not stored.
+						if (agentEvent.SEQUENCE_NUMBER != -1L)
+						{
+							AGENT_EVENT addedEvent = context.AGENT_EVENT.Add(agentEvent);
+						}
+					}
+					int savedCount = context.SaveChanges();
+				}
+				finally
+				{
+					if (context != null)
+					{
+						((IDisposable)context).Dispose();
+					}
+				}
+				// The full list, placeholders included, is forwarded.
+				this.qw.A(this.qv);
+			}
+		}
+
+		private sealed class YE
+		{
+			public YE()
+			{
+			}
+
+			public DateTime A;
+
+			public HF qx;
+		}
+
+		private sealed class ZE
+		{
+			public ZE()
+			{
+			}
+
+			public bool A(AGENT_EVENT agentEvent)
+			{
+				// Events match only when sequence number, event time and event type all agree.
+				if (agentEvent.SEQUENCE_NUMBER == this.qz.SEQUENCE_NUMBER && agentEvent.EVENT_TIME == this.qz.EVENT_TIME)
+				{
+					return agentEvent.AGENT_EVENT_TYPE_ID == this.qz.AGENT_EVENT_TYPE_ID;
+				}
+				return false;
+			}
+
+			public YE qy;
+
+			public AGENT_EVENT qz;
+		}
+
+		private sealed class AF
+		{
+			public AF()
+			{
+			}
+
+			public FENSATIX_SERVER A;
+		}
+
+		private sealed class BF
+		{
+			public BF()
+			{
+			}
+
+			public bool A(AGENT_EVENT agentEvent)
+			{
+				// Strictly earlier than ra; events at exactly ra are excluded.
+				return agentEvent.EVENT_TIME < this.ra;
+			}
+
+			public DateTime ra;
+		}
+
+		private sealed class CF
+		{
+			public CF()
+			{
+			}
+
+			public bool A(QUEUE_EVENT queueEvent)
+			{
+				// B is the complement of this filter for events before rb: one keeps type ig, the
+				// other drops it.
+				return queueEvent.EVENT_TIME < this.rb && queueEvent.QUEUE_EVENT_TYPE_ID != this.rc.ig;
+			}
+
+			public bool B(QUEUE_EVENT queueEvent)
+			{
+				return queueEvent.EVENT_TIME < this.rb && queueEvent.QUEUE_EVENT_TYPE_ID == this.rc.ig;
+			}
+
+			public DateTime rb;
+
+			public HF rc;
+		}
+
+		private sealed class DF
+		{
+			public DF()
+			{
+			}
+
+			public QUEUE A;
+		}
+
+		private sealed class EF
+		{
+			public EF()
+			{
+			}
+
+			public DF A;
+
+			public DateTime rd;
+		}
+
+		private sealed class FF
+		{
+			public FF()
+			{
+			}
+
+			public bool A(RedisHistoricalDataKey key)
+			{
+				return key.ObjectID == this.re.QUEUE_ID;
+			}
+
+			public QUEUE re;
+		}
+
+		private sealed class GF
+		{
+			public GF()
+			{
+			}
+
+			public bool A(RedisHistoricalDataKey key)
+			{
+				return key.ObjectID == this.rf.FENSATIX_USER_ID;
+			}
+
+			public FENSATIX_USER rf;
+		}
+	}
+}

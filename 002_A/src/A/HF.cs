@@ -1,0 +1,559 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Newtonsoft.Json;
+using MelbeRa;
+using BrasaDex.Objects;
+using BrasaDex.DataAccess;
+using BrasaDex;
+using Newtonsoft.Json.Linq;
+
+namespace A
+{
+    public sealed partial class HF : IDisposable
+	{
+		private event EventHandler<KD> gy;
+		private event EventHandler<LD> gz;
+		private event EventHandler<KC> ha;
+		private event EventHandler hb;
+		private event EventHandler hc;
+
+		/// <summary>
+		/// Built once from the server given to the constructor; the parameterless constructor
+		/// leaves it null.
+		/// </summary>
+		private readonly ServerState hd;
+		private volatile bool he = false;
+		private JD hf;
+		private Dictionary<string, long> hg;
+		private Dictionary<string, long> hh;
+		public Dictionary<long, long> hi;
+		private readonly Dictionary<string, DateTime> hj;
+		private DateTime hk;
+		private volatile bool hl;
+		private PeriodicJob hm;
+		private PeriodicJob hn;
+		private readonly TimeSpan ho = TimeSpan.FromMinutes(1);
+		private Dictionary<long, QueueHistory> hp;
+		private readonly Dictionary<string, long> hq;
+		private Dictionary<string, long> hr;
+		private long hs;
+		private long ht;
+		private long hu;
+		private long hv;
+		private long hw;
+		private long hx;
+		private long hy;
+		private long hz;
+		private long ia;
+		private long ib;
+		private long ic;
+		private long id;
+		private long ie;
+		private long ig;
+		private long ih;
+		private long ii;
+		private long ij;
+		private long ik;
+		private long il;
+		private readonly HashSet<QUEUE_EVENT> im;
+		private readonly Dictionary<long, Dictionary<long, RedisHistoricalDataKey>> io;
+		private Dictionary<long, A> ip;
+		private Dictionary<string, long> iq;
+		private long ir;
+		private long it;
+		private long iu;
+		private long iv;
+		private long iw;
+		private long ix;
+		private long iy;
+		private Dictionary<string, long> iz;
+		private Dictionary<long, string> ja;
+		private long jb;
+		private long jc;
+		private long jd;
+		private long je;
+		private long jf;
+		private readonly HashSet<AGENT_EVENT> jg;
+		private readonly Dictionary<long, Dictionary<long, RedisHistoricalDataKey>> jh;
+		private readonly HashSet<EC> ji;
+		private bool jj;
+		private FENSATIX_SERVER jk;
+		private CC jl;
+		private VB jm;
+		private NB jn;
+		private int jo;
+
+		public HF()
+		{
+		}
+
+		public HF(
+		  FENSATIX_SERVER server,
+		  NB callMonitor)
+		{
+			he = true;
+			CallMonitor = callMonitor;
+			Server = server;
+			// Counter for the stale-call purge; it gates how often removals are logged, so it
+			// starts at zero per instance.
+			__removeOldActiveCallIDsEntryCount = 0;
+			hd = new ServerState(server);
+			hd.UserCount = (long)CallMonitor.ActiveUsers.ts(server.FENSATIX_SERVER_ID).Count<FENSATIX_USER>();
+			using (ExclusiveEntities exclusiveEntities = new ExclusiveEntities())
+			{
+				// Each dial-plan flag is loaded only when a matching ALARM row exists; with none,
+				// nothing is applied for that flag.
+				IQueryable<ALARM> source1 = exclusiveEntities.ALARM.Where<ALARM>(alarm => alarm.OBJECT_TYPE == "DialPlan" && alarm.FIELD_NAME == "dirty_flag");
+				if (source1.Any<ALARM>())
+					A(source1.First<ALARM>());
+				IQueryable<ALARM> source2 = exclusiveEntities.ALARM.Where<ALARM>(alarm => alarm.OBJECT_TYPE == "DialPlan" && alarm.FIELD_NAME == "enable_validation_flag");
+				if (source2.Any<ALARM>())
+					A(source2.First<ALARM>());
+			}
+			hj = new Dictionary<string, DateTime>();
+			// DateTime.MaxValue serves as the starting value for this timestamp, later than any
+			// real time.
+			hk = DateTime.MaxValue;
+			hl = false;
+			hp = new Dictionary<long, QueueHistory>();
+			hq = new Dictionary<string, long>();
+			io = new Dictionary<long, Dictionary<long, RedisHistoricalDataKey>>();
+			ip = new Dictionary<long, A>();
+			jh = new Dictionary<long, Dictionary<long, RedisHistoricalDataKey>>();
+			// These set-up calls run before Queues and LineGroups are assigned, so they must not
+			// depend on either.
+			M();
+			N();
+			J();
+			K();
+			L();
+			Queues = new CC(server.FENSATIX_SERVER_ID);
+			hd.QueueCount = (long)Queues.B().Count<QUEUE>();
+			LineGroups = new VB(server.FENSATIX_SERVER_ID);
+			O();
+			H();
+			jg = new HashSet<AGENT_EVENT>();
+			im = new HashSet<QUEUE_EVENT>();
+			ji = new HashSet<EC>();
+			// Handlers are hooked up before the first registration pass, so a config change or RPC
+			// request can arrive while A(server) is still running.
+			RedisAccess.ConfigParamEvent += new RedisAccess.ConfigParamEventHandler(A);
+			RedisRPCServer.RegisterRequestHandler(server.FENSATIX_SERVER_ID, new RedisRPCServer.JsonRpcRequestHandler(A));
+			// Runs the registration logic against the server already stored in Server, so the
+			// address/port comparison finds no change on this first pass.
+			A(server);
+			PB.A(BG.A(1650), "Exit", new object[0]);
+		}
+
+		public FENSATIX_SERVER Server
+		{
+			get
+			{
+				return jk;
+			}
+			protected set
+			{
+				jk = value;
+			}
+		}
+
+		public CC Queues
+		{
+			get
+			{
+				return jl;
+			}
+			protected set
+			{
+				jl = value;
+			}
+		}
+
+		public VB LineGroups
+		{
+			get
+			{
+				return jm;
+			}
+			protected set
+			{
+				jm = value;
+			}
+		}
+
+		private NB CallMonitor
+		{
+			get
+			{
+				return jn;
+			}
+			set
+			{
+				jn = value;
+			}
+		}
+
+		public event EventHandler<KD> ServerDataChanged
+		{
+			add
+			{
+				// Lock-free add: rebuild the delegate list and swap it in only if no other thread
+				// changed it in between, retrying otherwise. The other event accessors follow the
+				// same pattern.
+				EventHandler<KD> eventHandler = gy;
+				EventHandler<KD> comparand;
+				do
+				{
+					comparand = eventHandler;
+					EventHandler<KD> value2 = (EventHandler<KD>)Delegate.Combine(comparand, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler<KD>>(ref gy, value2, comparand);
+				}
+				while (eventHandler != comparand);
+			}
+			remove
+			{
+				EventHandler<KD> eventHandler = gy;
+				EventHandler<KD> comparand;
+				do
+				{
+					comparand = eventHandler;
+					EventHandler<KD> value2 = (EventHandler<KD>)Delegate.Remove(comparand, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler<KD>>(ref gy, value2, comparand);
+				}
+				while (eventHandler != comparand);
+			}
+		}
+
+		public event EventHandler<LD> ActiveCallIdsChanged
+		{
+			add
+			{
+				EventHandler<LD> eventHandler = gz;
+				EventHandler<LD> comparand;
+				do
+				{
+					comparand = eventHandler;
+					EventHandler<LD> value2 = (EventHandler<LD>)Delegate.Combine(comparand, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler<LD>>(ref gz, value2, comparand);
+				}
+				while (eventHandler != comparand);
+			}
+			remove
+			{
+				EventHandler<LD> eventHandler = gz;
+				EventHandler<LD> comparand;
+				do
+				{
+					comparand = eventHandler;
+					EventHandler<LD> value2 = (EventHandler<LD>)Delegate.Remove(comparand, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler<LD>>(ref gz, value2, comparand);
+				}
+				while (eventHandler != comparand);
+			}
+		}
+
+		public event EventHandler<KC> QueueHistoryChanged
+		{
+			add
+			{
+				EventHandler<KC> eventHandler = ha;
+				EventHandler<KC> comparand;
+				do
+				{
+					comparand = eventHandler;
+					EventHandler<KC> value2 = (EventHandler<KC>)Delegate.Combine(comparand, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler<KC>>(ref ha, value2, comparand);
+				}
+				while (eventHandler != comparand);
+			}
+			remove
+			{
+				EventHandler<KC> eventHandler = ha;
+				EventHandler<KC> comparand;
+				do
+				{
+					comparand = eventHandler;
+					EventHandler<KC> value2 = (EventHandler<KC>)Delegate.Remove(comparand, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler<KC>>(ref ha, value2, comparand);
+				}
+				while (eventHandler != comparand);
+			}
+		}
+
+		public event EventHandler MonitoringStarted
+		{
+			add
+			{
+				EventHandler eventHandler = hb;
+				EventHandler comparand;
+				do
+				{
+					comparand = eventHandler;
+					EventHandler value2 = (EventHandler)Delegate.Combine(comparand, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler>(ref hb, value2, comparand);
+				}
+				while (eventHandler != comparand);
+			}
+			remove
+			{
+				EventHandler eventHandler = hb;
+				EventHandler comparand;
+				do
+				{
+					comparand = eventHandler;
+					EventHandler value2 = (EventHandler)Delegate.Remove(comparand, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler>(ref hb, value2, comparand);
+				}
+				while (eventHandler != comparand);
+			}
+		}
+
+		public event EventHandler MonitoringStopped
+		{
+			add
+			{
+				EventHandler eventHandler = hc;
+				EventHandler comparand;
+				do
+				{
+					comparand = eventHandler;
+					EventHandler value2 = (EventHandler)Delegate.Combine(comparand, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler>(ref hc, value2, comparand);
+				}
+				while (eventHandler != comparand);
+			}
+			remove
+			{
+				EventHandler eventHandler = hc;
+				EventHandler comparand;
+				do
+				{
+					comparand = eventHandler;
+					EventHandler value2 = (EventHandler)Delegate.Remove(comparand, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler>(ref hc, value2, comparand);
+				}
+				while (eventHandler != comparand);
+			}
+		}
+
+		/// <summary>
+		/// Applies a new copy of the server record. The flags are worked out under the lock, but
+		/// restarting threads and setting status happen outside it, so the restart never holds the
+		/// lock.
+		/// </summary>
+		public void A(FENSATIX_SERVER server)
+		{
+			PB.A("FeatureMonitor.RegisterMonitoringServer", () => string.Format("server.JID={0}, server.ADDRESS={1}, server.MONITORED={2}, server.TICKET={3} base.he={4}", server.JID, server.ADDRESS, server.MONITORED, server.TICKET, he));
+			try
+			{
+				bool restartServerThreads = false;
+				bool restartMonitoringThread = false;
+				lock (this)
+				{
+					// A server that is unmonitored or has no ticket forces a thread restart only
+					// while he is false. The constructor sets he to true.
+					if (!server.MONITORED || string.IsNullOrEmpty(server.TICKET))
+					{
+						if (!he)
+							restartServerThreads = true;
+					}
+					if (server.MONITORED && !string.IsNullOrEmpty(server.TICKET))
+						restartMonitoringThread = true;
+					// A changed address or port restarts the threads only when the server is also
+					// going to be monitored.
+					if (Server.ADDRESS != server.ADDRESS || Server.PORT != server.PORT)
+					{
+						if (restartMonitoringThread)
+							restartServerThreads = true;
+					}
+				}
+				if (restartServerThreads)
+				{
+					PB.A("FeatureMonitor.RegisterMonitoringServer", () => "Restarting monitoring threads.");
+					D();
+					A(ServerStatus.Restarting, DateTime.UtcNow);
+					PB.A("FeatureMonitor.RegisterMonitoringServer", () => "Done restarting monitoring threads.");
+				}
+				// Removed is only a default; every branch below replaces it.
+				ServerStatus serverStatus = ServerStatus.Removed;
+				PB.A("FeatureMonitor.RegisterMonitoringServer", () => string.Format("add.restartServerThreads={0}, add.restartMonitoringThread={1}, add.JID={2}", restartServerThreads, restartMonitoringThread, server.JID));
+				lock (this)
+				{
+					Server = server;
+					if (!server.MONITORED)
+					{
+						serverStatus = ServerStatus.Unmonitored;
+						PB.A("FeatureMonitor.RegisterMonitoringServer", () => string.Format("add.serverStatus={0}", (object)serverStatus));
+					}
+					else
+					{
+						DateTime utcNow = DateTime.UtcNow;
+						// A server added less than 20 seconds ago is reported as Registering
+						// rather than Monitoring. For example, one added 5 s ago shows
+						// Registering, and one added 30 s ago shows Monitoring.
+						if (utcNow.Subtract(server.ADD_TIME) < TimeSpan.FromSeconds(20.0))
+						{
+							serverStatus = ServerStatus.Registering;
+							PB.A("FeatureMonitor.RegisterMonitoringServer", () => string.Format("add.serverStatus={0}", (object)serverStatus));
+						}
+						else
+						{
+							serverStatus = ServerStatus.Monitoring;
+							PB.A("FeatureMonitor.RegisterMonitoringServer", () => string.Format("add.serverStatus={0}", (object)serverStatus));
+						}
+					}
+				}
+				A(serverStatus, DateTime.UtcNow);
+				if (restartMonitoringThread)
+				{
+					PB.A("FeatureMonitor.RegisterMonitoringServer", () => string.Format("restartMonitoringThread.WakeUp(JID={0})", (object)server.JID));
+					C();
+					PB.A("FeatureMonitor.RegisterMonitoringServer", () => string.Format("Done with restartMonitoringThread.WakeUp(JID={0})", (object)server.JID));
+				}
+			}
+			catch (Exception ex)
+			{
+				ErrorLog.Log(ex);
+				PB.A("FeatureMonitor.RegisterMonitoringServer", () => string.Format("Exception={0}", (object)ex.Message));
+			}
+			PB.A("FeatureMonitor.RegisterMonitoringServer", "Exit", new object[0]);
+		}
+
+		public void Dispose()
+		{
+			// Repeat calls to Dispose are no-ops, so threads are stopped and the RPC handler is
+			// unregistered at most once.
+			if (jj)
+				return;
+			jj = true;
+			D();
+			RedisRPCServer.UnregisterRequestHandler(Server.FENSATIX_SERVER_ID);
+		}
+
+		public void A()
+		{
+			if (hf == null || !hf.D)
+				return;
+			hf.D();
+		}
+
+		private int __removeOldActiveCallIDsEntryCount
+		{
+			get
+			{
+				return jo;
+			}
+			set
+			{
+				jo = value;
+			}
+		}
+
+		/// <summary>
+		/// Returns a new set that leaves out call IDs whose latest CALL_STATE start is more than 24
+		/// hours from now in either direction. IDs with no CALL row are always kept.
+		/// </summary>
+		private WC A(WC activeCallIds)
+		{
+			List<string> remainingCallIds = activeCallIds.A.ToList<string>();
+			foreach (string callId in activeCallIds.A)
+			{
+				// A new context is opened for each call ID, so a long list costs one database
+				// round trip per ID.
+				using (FBEntities fbEntities = UnitTestAware.FBEntities())
+				{
+					CALL call = fbEntities.CALL.Where<CALL>(storedCall => storedCall.CALL_ID_STRING == callId).FirstOrDefault<CALL>();
+					if (call != null)
+					{
+						// Max throws if the call has no CALL_STATE rows; the exception is not
+						// caught here.
+						DateTime maxStartTime = call.CALL_STATE.Max<CALL_STATE, DateTime>(state => state.START_TIME);
+						TimeSpan endTime = DateTime.UtcNow - maxStartTime;
+						// Duration() makes the age absolute, so a start time more than 24 h in the
+						// future is dropped too.
+						if (endTime.Duration().TotalHours > 24.0)
+						{
+							// Logs only on every 120th invocation of this method (counts 0, 120,
+							// 240, ...). The counter goes up once per call, not once per removed
+							// ID.
+							if (__removeOldActiveCallIDsEntryCount % 120 == 0)
+								ErrorLog.LogInfo("Removing CallID string '{0}', from server state after 24 hours have passed.", (object)callId);
+							// Removal is done on the copy, because the source enumeration is still
+							// being iterated.
+							remainingCallIds.Remove(callId);
+						}
+					}
+				}
+			}
+			++__removeOldActiveCallIDsEntryCount;
+			return new WC((IEnumerable<string>)remainingCallIds);
+		}
+
+		/// <summary>
+		/// Brings every queue history into line with the cluster's active call list. Any ID that is
+		/// no longer active, or is older than 24 h, is removed from both wait-order and active
+		/// sets.
+		/// </summary>
+		private void A(object sender, WC clusterConfig)
+		{
+			PB.A("FeatureMonitor.HandleClusterConfig", "Enter", new object[0]);
+			lock (this)
+			{
+				clusterConfig = A(clusterConfig);
+				foreach (QueueHistory history in hp.Values)
+				{
+					bool callIdsByStartOfWaitChanged = false;
+					// Snapshots are taken with ToArray so entries can be removed from the live
+					// collections while looping.
+					KeyValuePair<DateTime, string>[] array = history.CallIdsByStartOfWait.ToArray<KeyValuePair<DateTime, string>>();
+					for (int index = 0; index < array.Length; ++index)
+					{
+						KeyValuePair<DateTime, string> entry = array[index];
+						if (!clusterConfig.A.Contains<string>(entry.Value))
+						{
+							PB.A("FeatureMonitor.HandleClusterConfig", () => "ActiveStateIDS changed, updating to new server copy.");
+							history.CallIdsByStartOfWait.Remove(entry.Key);
+							callIdsByStartOfWaitChanged = true;
+						}
+					}
+					bool serverStateActiveCallIdChanged = false;
+					string[] activeCallIds = history.State.ActiveCallIds.ToArray<string>();
+					for (int index = 0; index < activeCallIds.Length; ++index)
+					{
+						string callId = activeCallIds[index];
+						if (!clusterConfig.A.Contains<string>(callId))
+						{
+							PB.A("FeatureMonitor.HandleClusterConfig", () => "ActiveCallIds changed, updating to new server copy.");
+							history.State.ActiveCallIds.Remove(callId);
+							serverStateActiveCallIdChanged = true;
+						}
+					}
+					PB.A("FeatureMonitor.HandleClusterConfig", () => string.Format("serverStateActiveCallIdChanged={0}, callIdsByStartOfWaitChanged={1}", (object)serverStateActiveCallIdChanged, (object)callIdsByStartOfWaitChanged));
+					// && binds tighter than ||: a change to active IDs always stores the state,
+					// while a change only in wait order stores it only when A(history, null,
+					// false) returns true.
+					if (serverStateActiveCallIdChanged || callIdsByStartOfWaitChanged && A(history, (KC)null, false))
+					{
+						PB.A("FeatureMonitor.HandleClusterConfig", () => string.Format("Storing Server State: Current={0}", (object)history.State.ToJSONString()));
+						RedisAccessServer.Store(history.State);
+					}
+				}
+				// Trims hj down to the IDs that are still active; keys are copied first so they
+				// can be removed during the loop.
+				foreach (string callId in hj.Keys.ToArray<string>())
+				{
+					if (!clusterConfig.A.Contains<string>(callId))
+						hj.Remove(callId);
+				}
+			}
+			// The handler is copied to a local so an unsubscribe on another thread cannot null it
+			// between the check and the call. It is raised outside the lock.
+			EventHandler<LD> eventHandler = gz;
+			if (eventHandler != null)
+				eventHandler((object)this, new LD(Server.FENSATIX_SERVER_ID, clusterConfig.A));
+			PB.A("FeatureMonitor.HandleClusterConfig", "Exit", new object[0]);
+		}
+    }
+}

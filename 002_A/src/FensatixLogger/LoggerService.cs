@@ -1,0 +1,544 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Entity;
+using System.Linq;
+using MelbeRa;
+using BrasaDex;
+using BrasaDex.Objects;
+using BrasaDex.DataAccess;
+using BrasaDex.CallDetails;
+
+namespace FensatixLogger
+{
+    public sealed partial class LoggerService : IDisposable
+    {
+        internal string ErrorLogIdentifier { get; }
+        
+        /// <summary>
+        /// Commits queue events to the server in a batch transaction.
+        /// </summary>
+        private void CommitQueueEvents()
+        {
+            // Pending queue events are taken as a snapshot under the lock and the shared buffer is
+            // cleared, so producers can keep adding while the slow database work below runs
+            // outside the lock. Events that arrive after the snapshot wait for the next commit.
+            HashSet<QUEUE_EVENT> newEvents;
+            lock (this)
+            {
+                if (im.Any())
+                {
+                    ErrorLog.LogInfo("{0} Queue events retrieved at {1} for server {2})", im.Count, DateTime.UtcNow, Server.ADDRESS);
+                    newEvents = new HashSet<QUEUE_EVENT>(im);
+                    im.Clear();
+                }
+                else
+                {
+                    ErrorLog.LogInfo("No updated Queue events retrieved at {0} for server {1}", DateTime.UtcNow, Server.ADDRESS);
+                    return;
+                }
+            }
+
+            // The earliest event time bounds the duplicate lookup. Only stored rows at or after
+            // that time, for this server, can match an incoming event, so the query stays small.
+            // newEvents is never empty here because the empty case returned above.
+            DateTime eventCutoffTime = newEvents.Min(o => o.EVENT_TIME);
+
+            List<QUEUE_EVENT> existingEvents;
+            using (var _db = new ExclusiveEntities())
+            {
+                // This reads every stored event for this server from the cutoff onward into
+                // memory. A batch spanning a long time range therefore loads many rows.
+                existingEvents = _db.QUEUE_EVENT
+                    .Where(o => o.EVENT_TIME >= eventCutoffTime && o.QUEUE.FENSATIX_SERVER_ID == Server.FENSATIX_SERVER_ID)
+                    .ToList();
+            }
+
+            // Build the set of events we're going to actually commit. We can't just take the set
+            // since we can't be sure that the events are in time order.
+            var eventsToCommit = new HashSet<QUEUE_EVENT>();
+            // An event counts as already stored when time, queue RELATIVE_ID, VENDOR_ID and event
+            // type all match. Any other difference, such as value or sequence, does not make it
+            // new. Each check scans the whole existing list, so cost grows with new times
+            // existing.
+            foreach (var event1 in newEvents)
+            {
+                // If no event exists with the same time/offsets
+                if (!existingEvents.Where(o => o.EVENT_TIME == event1.EVENT_TIME
+                    && o.QUEUE.RELATIVE_ID == event1.QUEUE.RELATIVE_ID
+                    && o.VENDOR_ID == event1.VENDOR_ID
+                    && o.QUEUE_EVENT_TYPE_ID == event1.QUEUE_EVENT_TYPE_ID).Any())
+                {
+                    eventsToCommit.Add(event1);
+                }
+            }
+
+            // Everything in the snapshot was already stored. Returning here also skips the log
+            // line and the cache update below.
+            if (!eventsToCommit.Any())
+            {
+                return;
+            }
+
+            // Do the work in batched transactions so that we don't hit too many db locks or overrun buffers.
+            const int batchSize = 100;
+
+            // HashSet order is not defined, so the batches are not in time order. Nothing below
+            // depends on order.
+            var events = eventsToCommit.ToArray();
+
+            // With batchSize 100 and 250 events, the batches cover [0,100), [100,200) and
+            // [200,250). Min keeps the last batch inside the array.
+            int i = 0;
+            while (i < events.Length)
+            {
+                int iStart = i;
+                int iEnd = Math.Min(i + batchSize, events.Length);
+
+                // Each batch gets its own context and its own SaveChanges. If a batch fails,
+                // earlier batches stay committed, and the failed and later events are lost from
+                // memory because the buffer was already cleared.
+                using (var _db = new ExclusiveEntities())
+                {
+                    for (int j = iStart; j < iEnd; j++)
+                    {
+                        _db.QUEUE_EVENT.Add(events[j]);
+                    }
+                    var nRecordsChanged = _db.SaveChanges();
+                }
+
+                i = iEnd;
+
+                // Gives other ready threads a chance to run between batches.
+                System.Threading.Thread.Yield();
+            }
+
+            // When the loop finishes, i equals the number of events committed, not the number
+            // retrieved.
+            string message = "{0} Queue events processed at {1} for server {2})";
+            ErrorLog.LogInfo(message, i, DateTime.UtcNow, Server.ADDRESS);
+            // Runs only when at least one event was committed.
+            UpdateQueueEventEvaluationDataCache();
+        }
+
+        /// <summary>
+        /// Adds queue event values to their designated historical data records.
+        /// </summary>
+        private void AddQueueEventRedisHistoricalData(IEnumerable<QUEUE_EVENT> queueEvents)
+        {
+            // The lock is taken per event rather than around the whole loop, so key registration
+            // and removal can interleave between events. Events whose queue or event type has no
+            // registered key are dropped without notice.
+            foreach (var queueEvent in queueEvents)
+            {
+                lock (this)
+                {
+                    Dictionary<long, RedisHistoricalDataKey> rhdkDictionary;
+                    if (io.TryGetValue(queueEvent.QUEUE_ID, out rhdkDictionary))
+                    {
+                        RedisHistoricalDataKey historicalDataKey;
+                        if (rhdkDictionary.TryGetValue(queueEvent.QUEUE_EVENT_TYPE_ID, out historicalDataKey))
+                        {
+                            var historicalDate = new NumericEventValue()
+                            {
+                                EventTime = queueEvent.EVENT_TIME,
+                                Value = queueEvent.EVENT_VALUE,
+                                Sequence = queueEvent.SEQUENCE_NUMBER
+                            };
+                            RedisAccessServer.Store(historicalDataKey, historicalDate);
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Adds agent event values to their designated historical data records.
+        /// </summary>
+        private void AddUserEventRedisHistoricalData(IEnumerable<AGENT_EVENT> userEvents)
+        {
+            // Works the same way as the queue version, but is keyed by USER_ID and
+            // AGENT_EVENT_TYPE_ID through jh.
+            foreach (var userEvent in userEvents)
+            {
+                lock (this)
+                {
+                    Dictionary<long, RedisHistoricalDataKey> rhdkDictionary;
+                    if (jh.TryGetValue(userEvent.USER_ID, out rhdkDictionary))
+                    {
+                        RedisHistoricalDataKey historicalDataKey;
+                        if (rhdkDictionary.TryGetValue(userEvent.AGENT_EVENT_TYPE_ID, out historicalDataKey))
+                        {
+                            var historicalDate = new NumericEventValue()
+                            {
+                                EventTime = userEvent.EVENT_TIME,
+                                Value = userEvent.EVENT_VALUE,
+                                Sequence = userEvent.SEQUENCE_NUMBER
+                            };
+
+                            RedisAccessServer.Store(historicalDataKey, historicalDate);
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Adds a historical data key for a queue's data to its designated historical data record.
+        /// </summary>
+        public void AddQueueRedisHistoricalDataKey(RedisHistoricalDataKey historicalDataKey)
+        {
+            // Keys are indexed first by ObjectID, then by the event type id that feeds that
+            // channel. A channel name not listed in the switch still leaves an empty inner
+            // dictionary for the object.
+            lock (this)
+            {
+                Dictionary<long, RedisHistoricalDataKey> rhdkDictionary;
+                if (!io.TryGetValue(historicalDataKey.ObjectID, out rhdkDictionary))
+                {
+                    rhdkDictionary = new Dictionary<long, RedisHistoricalDataKey>();
+                    io.Add(historicalDataKey.ObjectID, rhdkDictionary);
+                }
+
+                switch (historicalDataKey.HistoricalDataName)
+                {
+                    case HistoricalDataChannels.RHDC_SINGLETON_PVQ:
+                        // The indexer overwrites, so registering a channel again replaces the
+                        // earlier key. It does not throw.
+                        rhdkDictionary[hs] = historicalDataKey;
+                        break;
+                    case HistoricalDataChannels.RHDC_SINGLETON_THR:
+                        rhdkDictionary[ht] = historicalDataKey;
+                        break;
+                    case HistoricalDataChannels.RHDC_SINGLETON_CQR:
+                        // This channel is fed by two event types, so the same key is stored under
+                        // both ids. Removal must clear both.
+                        rhdkDictionary[hw] = historicalDataKey;
+                        rhdkDictionary[hx] = historicalDataKey;
+                        break;
+                    case HistoricalDataChannels.RHDC_SINGLETON_CQW:
+                        rhdkDictionary[hu] = historicalDataKey;
+                        break;
+                    case HistoricalDataChannels.RHDC_SINGLETON_EC:
+                        rhdkDictionary[hv] = historicalDataKey;
+                        break;
+                    case HistoricalDataChannels.RHDC_SINGLETON_FREE_PHYSICAL_MEMORY_BYTES:
+                        rhdkDictionary[il] = historicalDataKey;
+                        break;
+                    case HistoricalDataChannels.RHDC_SINGLETON_FREE_VIRTUAL_MEMORY_BYTES:
+                        rhdkDictionary[hy] = historicalDataKey;
+                        break;
+                    case HistoricalDataChannels.RHDC_SINGLETON_AVG_FENSATIX_HOLD_TIME:
+                        rhdkDictionary[ig] = historicalDataKey;
+                        break;
+                    case HistoricalDataChannels.RHDC_SINGLETON_AVG_AA_PROMPT_TIME:
+                        rhdkDictionary[ij] = historicalDataKey;
+                        break;
+                    case HistoricalDataChannels.RHDC_SINGLETON_AVG_AA_HOLD_TIME:
+                        rhdkDictionary[ic] = historicalDataKey;
+                        break;
+                    case HistoricalDataChannels.RHDC_SINGLETON_LINES_IN_USE:
+                        rhdkDictionary[ii] = historicalDataKey;
+                        break;
+                    case HistoricalDataChannels.RHDC_SINGLETON_AVG_DEFAULT_AA_INTERACTION_TIME:
+                        rhdkDictionary[ih] = historicalDataKey;
+                        break;
+                    case HistoricalDataChannels.RHDC_PERSONAL_QUEUE_WAIT_TIME:
+                        // This channel is also fed by two event types, so both ids point to one
+                        // key.
+                        rhdkDictionary[id] = historicalDataKey;
+                        rhdkDictionary[ie] = historicalDataKey;
+                        break;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Adds a historical data key for a user's data to its designated historical data record.
+        /// </summary>
+        public void AddAgentRedisHistoricalDataKey(RedisHistoricalDataKey historicalDataKey)
+        {
+            lock (this)
+            {
+                Dictionary<long, RedisHistoricalDataKey> rhdkDictionary;
+                if (!jh.TryGetValue(historicalDataKey.ObjectID, out rhdkDictionary))
+                {
+                    rhdkDictionary = new Dictionary<long, RedisHistoricalDataKey>();
+                    jh.Add(historicalDataKey.ObjectID, rhdkDictionary);
+                }
+
+                switch (historicalDataKey.HistoricalDataName)
+                {
+                    case HistoricalDataChannels.RHDC_AGENT_AVAILABLE:
+                        rhdkDictionary[iu] = historicalDataKey;
+                        break;
+                    case HistoricalDataChannels.RHDC_AGENT_LOGGED_IN:
+                        rhdkDictionary[iv] = historicalDataKey;
+                        break;
+                    case HistoricalDataChannels.RHDC_AGENT_ON_PHONE:
+                        rhdkDictionary[iw] = historicalDataKey;
+                        break;
+                    case HistoricalDataChannels.RHDC_AGENT_ON_WEBPHONE:
+                        rhdkDictionary[ix] = historicalDataKey;
+                        break;
+                    case HistoricalDataChannels.RHDC_AGENT_ON_MOBILE:
+                        rhdkDictionary[iy] = historicalDataKey;
+                        break;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Removes a historical data key for a queue's data from its designated historical data record.
+        /// </summary>
+        public void RemoveQueueRedisHistoricalDataKey(RedisHistoricalDataKey historicalDataKey)
+        {
+            // Removal mirrors the mapping in AddQueueRedisHistoricalDataKey. A new case there
+            // needs a matching case here. An unknown object or channel is a no-op, and the inner
+            // dictionary is kept even when it becomes empty.
+            lock (this)
+            {
+                Dictionary<long, RedisHistoricalDataKey> rhdkDictionary;
+                if (!io.TryGetValue(historicalDataKey.ObjectID, out rhdkDictionary))
+                {
+                    return;
+                }
+
+                switch (historicalDataKey.HistoricalDataName)
+                {
+                    case HistoricalDataChannels.RHDC_SINGLETON_PVQ:
+                        rhdkDictionary.Remove(hs);
+                        break;
+                    case HistoricalDataChannels.RHDC_SINGLETON_THR:
+                        rhdkDictionary.Remove(ht);
+                        break;
+                    case HistoricalDataChannels.RHDC_SINGLETON_CQR:
+                        rhdkDictionary.Remove(hw);
+                        rhdkDictionary.Remove(hx);
+                        break;
+                    case HistoricalDataChannels.RHDC_SINGLETON_CQW:
+                        rhdkDictionary.Remove(hu);
+                        break;
+                    case HistoricalDataChannels.RHDC_SINGLETON_EC:
+                        rhdkDictionary.Remove(hv);
+                        break;
+                    case HistoricalDataChannels.RHDC_SINGLETON_FREE_PHYSICAL_MEMORY_BYTES:
+                        rhdkDictionary.Remove(il);
+                        break;
+                    case HistoricalDataChannels.RHDC_SINGLETON_FREE_VIRTUAL_MEMORY_BYTES:
+                        rhdkDictionary.Remove(hy);
+                        break;
+                    case HistoricalDataChannels.RHDC_SINGLETON_AVG_FENSATIX_HOLD_TIME:
+                        rhdkDictionary.Remove(ig);
+                        break;
+                    case HistoricalDataChannels.RHDC_SINGLETON_AVG_AA_PROMPT_TIME:
+                        rhdkDictionary.Remove(ij);
+                        break;
+                    case HistoricalDataChannels.RHDC_SINGLETON_AVG_AA_HOLD_TIME:
+                        rhdkDictionary.Remove(ic);
+                        break;
+                    case HistoricalDataChannels.RHDC_SINGLETON_LINES_IN_USE:
+                        rhdkDictionary.Remove(ii);
+                        break;
+                    case HistoricalDataChannels.RHDC_SINGLETON_AVG_DEFAULT_AA_INTERACTION_TIME:
+                        rhdkDictionary.Remove(ih);
+                        break;
+                    case HistoricalDataChannels.RHDC_PERSONAL_QUEUE_WAIT_TIME:
+                        rhdkDictionary.Remove(id);
+                        rhdkDictionary.Remove(ie);
+                        break;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Removes a historical data key for a user's data from its designated historical data record.
+        /// </summary>
+        public void RemoveAgentRedisHistoricalDataKey(RedisHistoricalDataKey historicalDataKey)
+        {
+            // Removal mirrors the mapping in AddAgentRedisHistoricalDataKey. Unknown objects or
+            // channels are ignored.
+            lock (this)
+            {
+                Dictionary<long, RedisHistoricalDataKey> rhdkDictionary;
+                if (!jh.TryGetValue(historicalDataKey.ObjectID, out rhdkDictionary))
+                {
+                    return;
+                }
+
+                switch (historicalDataKey.HistoricalDataName)
+                {
+                    case HistoricalDataChannels.RHDC_AGENT_AVAILABLE:
+                        rhdkDictionary.Remove(iu);
+                        break;
+                    case HistoricalDataChannels.RHDC_AGENT_LOGGED_IN:
+                        rhdkDictionary.Remove(iv);
+                        break;
+                    case HistoricalDataChannels.RHDC_AGENT_ON_PHONE:
+                        rhdkDictionary.Remove(iw);
+                        break;
+                    case HistoricalDataChannels.RHDC_AGENT_ON_WEBPHONE:
+                        rhdkDictionary.Remove(ix);
+                        break;
+                    case HistoricalDataChannels.RHDC_AGENT_ON_MOBILE:
+                        rhdkDictionary.Remove(iy);
+                        break;
+                }
+            }
+        }
+
+        #region Line event processing
+        private void QueueInstanceHandleEvent(object sender, QueueInstanceChangeData eventData)
+        {
+            // Additions only queue line group instances for CommitLineEvents. Non-additions update
+            // the live lines-in-use count instead and are not stored.
+            if (eventData.IsAddition)
+            {
+                lock (this)
+                {
+                    foreach (var lgi in eventData.LineGroupInstances)
+                    {
+                        ji.Add(lgi);
+                    }
+                }
+            }
+            else
+            {
+                // The count is computed outside the lock so that the lock covers only the
+                // compare-and-set on hd.
+                var linesInUse = LineGroups.GetLinesInUse(eventData.LineGroupInstances);
+
+                ServerStateChangeData serverStateChangeData = null;
+                lock (this)
+                {
+                    if (hd.LinesInUse != linesInUse)
+                    {
+                        hd.LinesInUse = linesInUse;
+                        // The snapshot is built inside the lock, so the forwarded data matches the
+                        // value just set. Forwarding happens outside the lock and only when the
+                        // count changed.
+                        serverStateChangeData = new ServerStateChangeData(hd);
+                    }
+                }
+                if (serverStateChangeData != null)
+                {
+                    DoQueueInstanceChangeForwarding(serverStateChangeData);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Commits line events to the server in a batch transaction.
+        /// </summary>
+        private void CommitLineEvents()
+        {
+            HashSet<LineEventSet> toProcess;
+            lock (this)
+            {
+                if (ji.Any())
+                {
+                    string message = "{0} Line events retrieved at {1} for server {2})";
+                    ErrorLog.LogInfo(message, ji.Count, DateTime.UtcNow, Server.ADDRESS);
+
+                    // Takes a snapshot of pending line data and clears the buffer under the lock,
+                    // the same pattern as CommitQueueEvents.
+                    toProcess = new HashSet<LineEventSet>(ji);
+                    ji.Clear();
+                }
+                else
+                {
+                    string message = "No updated Line events retrieved at {0} for server {1}";
+                    ErrorLog.LogInfo(message, DateTime.UtcNow, Server.ADDRESS);
+                    return;
+                }
+            }
+
+            LineEventConverter converter = new LineEventConverter(Server.FENSATIX_SERVER_ID);
+            // Sets are ordered by lastEvent before conversion, so the converter sees them in time
+            // order.
+            IEnumerable<LINE_EVENT> lineEvents = converter.ConvertToLineEvents((from e in toProcess orderby e.lastEvent select e).ToList());
+
+            // The converter can return nothing even when there was input. lineEvents may be lazy,
+            // so each Count and Min call may enumerate it again.
+            if (lineEvents.Count() == 0)
+            {
+                string message = "No Line events retrieved at {0} for server {1}";
+                ErrorLog.LogWarning(message, DateTime.UtcNow, Server.ADDRESS);
+                return;
+            }
+            else
+            {
+                string message = "Processing {2} Line events retrieved at {0} for server {1}";
+                // The format puts the count third, at {2}, to match the order of the arguments.
+                ErrorLog.LogInfo(message, DateTime.UtcNow, Server.ADDRESS, lineEvents.Count());
+            }
+
+            // Determine the new cutoff threshold.
+            DateTime eventCutoffTime = lineEvents.Min(o => o.EVENT_TIME);
+
+            List<LINE_EVENT> existingEvents;
+            using (var _db = new ExclusiveEntities())
+            {
+                // As with queue events, this loads every stored line event for this server from
+                // the earliest incoming time onward.
+                existingEvents = _db.LINE_EVENT
+                    .Where(o => o.EVENT_TIME >= eventCutoffTime && o.LINE_GROUP.FENSATIX_SERVER_ID == Server.FENSATIX_SERVER_ID)
+                    .ToList();
+            }
+
+            // Build the set of events we're going to actually commit. We can't just take the set
+            // since we can't be sure that the events are in time order.
+            var eventsToCommit = new HashSet<LINE_EVENT>();
+            // Duplicate means the same time, line group RELATIVE_ID, VENDOR_ID and event type.
+            // Each check is a linear scan of existingEvents.
+            foreach (var event1 in lineEvents)
+            {
+                // If no event exists with the same time/offsets
+                if (!existingEvents.Where(o => o.EVENT_TIME == event1.EVENT_TIME
+                    && o.LINE_GROUP.RELATIVE_ID == event1.LINE_GROUP.RELATIVE_ID
+                    && o.VENDOR_ID == event1.VENDOR_ID
+                    && o.LINE_EVENT_TYPE_ID == event1.LINE_EVENT_TYPE_ID).Any())
+                {
+                    eventsToCommit.Add(event1);
+                }
+            }
+
+            if (!eventsToCommit.Any())
+            {
+                return;
+            }
+
+            // Do the work in batched transactions so that we don't hit too many db locks.
+            const int batchSize = 100;
+
+            // Batching works as in CommitQueueEvents: 100 per context, and earlier batches stay
+            // committed if a later one fails.
+            var events = eventsToCommit.ToArray();
+
+            int i = 0;
+            while (i < events.Length)
+            {
+                int iStart = i;
+                int iEnd = Math.Min(i + batchSize, events.Length);
+
+                using (var _db = new ExclusiveEntities())
+                {
+                    for (int j = iStart; j < iEnd; j++)
+                    {
+                        _db.LINE_EVENT.Add(events[j]);
+                    }
+                    var nRecordsChanged = _db.SaveChanges();
+                }
+
+                i = iEnd;
+
+                bool fYield = System.Threading.Thread.Yield();
+            }
+
+            // i is the committed count. Unlike queue events, no cache update follows the line
+            // commit.
+            string message2 = "{0} Line events processed at {1} for server {2})";
+            ErrorLog.LogInfo(message2, i, DateTime.UtcNow, Server.ADDRESS);
+        }
+        #endregion Line event processing
+    }
+}

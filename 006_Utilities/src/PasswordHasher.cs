@@ -1,0 +1,69 @@
+using System;
+
+namespace Utilities
+{
+    public sealed class PasswordHasher
+    {
+        public const int SaltLength = 24;
+        public const int HashLength = 24;
+        public const int IterationCount = 1000;
+        public const int VersionZero = 0;
+        public const int VersionOne = 1;
+        public const int VersionTwo = 2;
+
+        public PasswordHasher()
+        {
+        }
+
+        public static string Hash(string password)
+        {
+            var provider = new System.Security.Cryptography.RNGCryptoServiceProvider();
+            var salt = new byte[SaltLength];
+            provider.GetBytes(salt);
+            var bytes = DeriveBytes(password, salt, IterationCount, HashLength);
+            // Stored form is "iterations:salt:hash", e.g. "1000:" followed by two 32-character
+            // Base64 strings, since 24 bytes encode to 32 characters; Verify reads these three
+            // fields back in this order.
+            return IterationCount + ":" + Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(bytes);
+        }
+
+        /// <summary>
+        /// Throws if correctHash lacks three colon-separated fields, has a non-numeric count or
+        /// invalid Base64; the stored hash length, not HashLength, sets how many bytes are derived.
+        /// </summary>
+        public static bool Verify(string password, string correctHash)
+        {
+            var chArray = new char[] { ':' };
+            var strArray = correctHash.Split(chArray);
+            var num = int.Parse(strArray[0]);
+            var salt = Convert.FromBase64String(strArray[1]);
+            var str = Convert.FromBase64String(strArray[2]);
+            var bytes = DeriveBytes(password, salt, num, str.Length);
+            return SlowEquals(str, bytes);
+        }
+
+        /// <summary>
+        /// Checks every byte of the shorter array instead of stopping at the first difference, and
+        /// folds a length mismatch into the result, so arrays of unequal length never compare
+        /// equal.
+        /// </summary>
+        private static bool SlowEquals(byte[] first, byte[] second)
+        {
+            var num = (uint)(first.Length ^ second.Length);
+            for (var i = 0; i < first.Length && i < second.Length; i++)
+            {
+                num |= (uint)(first[i] ^ second[i]);
+            }
+            return num == 0;
+        }
+
+        private static byte[] DeriveBytes(string password, byte[] salt, int iterations, int outputBytes)
+        {
+            // Rfc2898DeriveBytes is PBKDF2 with HMAC-SHA1; the iteration count must be set before
+            // GetBytes to take effect.
+            var bytes = new System.Security.Cryptography.Rfc2898DeriveBytes(password, salt);
+            bytes.IterationCount = iterations;
+            return bytes.GetBytes(outputBytes);
+        }
+    }
+}

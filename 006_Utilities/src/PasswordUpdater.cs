@@ -1,0 +1,221 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using FirebirdSql.Data.FirebirdClient;
+using System.Security.Principal;
+
+namespace Utilities
+{
+    internal sealed class PasswordUpdater
+    {
+        private const string SuccessMessage = "ViewAdmin password successfully changed";
+        private const string NotChangedMessage = "ViewAdmin password was not changed";
+        private const string PasswordMismatchMessage = "\nPasswords did not match";
+        private const string NotAdministratorMessage = "\nMust run as an administrator";
+        private const string DatabaseErrorMessage = "Database Error";
+        private const string ExceptionMessage = "Exception during password update";
+        private const string EnterPasswordPrompt = "Enter new ViewAdmin password: ";
+        private const string ConfirmPasswordPrompt = "Confirm new ViewAdmin password: ";
+        private const string UpdatePasswordSql = "UPDATE FENSATIX_USER SET PASSWORD = @PW WHERE LOWER(USER_NAME) = 'viewadmin'";
+        private const string UpdateAccessSql = "UPDATE FENSATIX_USER SET HAS_ACCESS = @ACC WHERE LOWER(USER_NAME) = 'viewadmin'";
+        private const string UpdateFailedMessage = "\nDatabase password update failed";
+
+        public PasswordUpdater()
+        {
+        }
+
+        private static bool IsAdministrator()
+        {
+            bool isAdmin = false;
+            WindowsIdentity wi = WindowsIdentity.GetCurrent();
+            WindowsPrincipal wp = new WindowsPrincipal(wi);
+            isAdmin = wp.IsInRole(WindowsBuiltInRole.Administrator);
+            return isAdmin;
+        }
+
+        public static string ReadPassword(char mask)
+        {
+            // Keys in this list are ignored: NUL (which non-character keys such as arrows report),
+            // Escape, Tab and line feed.
+            var allowedChars = new[] { '\0', (char)27, (char)9, (char)10 };
+            var stack = new Stack<char>();
+            char c = '\0';
+            // Enter ends input; the key is read without echo so only the mask is shown.
+            while ((c = Console.ReadKey(true).KeyChar) != '\r')
+            {
+                // Backspace on an empty buffer is ignored so the cursor never moves back over the
+                // prompt.
+                if (c == '\b')
+                {
+                    if (stack.Count > 0)
+                    {
+                        Console.Write("\b \b");
+                        char char0 = stack.Pop();
+                    }
+                }
+                else if (c == '\u007f')
+                {
+                    while (stack.Count > 0)
+                    {
+                        Console.Write("\b \b");
+                        char char3 = stack.Pop();
+                    }
+                }
+                else if (allowedChars.Count(x => x == c) <= 0)
+                {
+                    stack.Push(c);
+                    Console.Write(mask);
+                }
+            }
+            Console.WriteLine();
+            // Stack enumeration runs from last pushed to first, so it is reversed to restore
+            // typing order.
+            return new string(stack.Reverse().ToArray());
+        }
+
+        public static string ReadMaskedPassword()
+        {
+            return ReadPassword('*');
+        }
+
+        private static FbConnectionStringBuilder BuildConnectionString(ConnectionSettings settings)
+        {
+            var builder = new FbConnectionStringBuilder();
+            builder.DataSource = settings.DataSource;
+            builder.Port = settings.Port;
+            builder.Database = settings.DatabasePath;
+            builder.UserID = settings.UserId;
+            builder.Password = settings.Password;
+            builder.ConnectionLifeTime = settings.ConnectionLifeTime;
+            builder.Pooling = settings.Pooling;
+            builder.MinPoolSize = settings.MinPoolSize;
+            builder.MaxPoolSize = settings.MaxPoolSize;
+            builder.ServerType = settings.ServerType;
+            return builder;
+        }
+
+        /// <summary>
+        /// On success the out value holds the hash, never the plain text; on mismatch it is empty
+        /// and false is returned. Empty entries that match are accepted and hashed.
+        /// </summary>
+        private static bool PromptNewPassword(out string hashedPassword)
+        {
+            Console.Write(EnterPasswordPrompt);
+            hashedPassword = ReadMaskedPassword();
+            Console.Write(ConfirmPasswordPrompt);
+            string str = ReadMaskedPassword();
+            if (hashedPassword == str)
+            {
+                hashedPassword = PasswordHasher.Hash(hashedPassword);
+                return true;
+            }
+            hashedPassword = string.Empty;
+            return false;
+        }
+
+        private static void Main(string[] args)
+        {
+            string output = SuccessMessage;
+            bool flag = false;
+            try
+            {
+                if (IsAdministrator())
+                {
+                    var data = new ConnectionSettings();
+                    var builder = BuildConnectionString(data);
+                    var str3 = builder.ToString();
+                    using (var connection = new FbConnection(str3))
+                    {
+                        try
+                        {
+                            connection.Open();
+                            // Access is enabled before the password prompt, in its own
+                            // transaction, and is committed only when exactly one row matches;
+                            // otherwise the transaction is disposed without commit. This result is
+                            // not reported.
+                            if (connection.State == System.Data.ConnectionState.Open)
+                            {
+                                using (FbTransaction trans = connection.BeginTransaction())
+                                {
+                                    using (FbCommand command = new FbCommand(UpdateAccessSql, connection))
+                                    {
+                                        var item = command.Parameters.Add("@ACC", 1);
+                                        command.Transaction = trans;
+                                        int num = command.ExecuteNonQuery();
+                                        if (num == 1)
+                                        {
+                                            trans.Commit();
+                                        }
+                                    }
+                                }
+                                // The prompt happens while the connection is open, so a slow user
+                                // keeps it open.
+                                string str4;
+                                if (PromptNewPassword(out str4))
+                                {
+                                    using (FbTransaction trans2 = connection.BeginTransaction())
+                                    {
+                                        using (FbCommand command2 = new FbCommand(UpdatePasswordSql, connection))
+                                        {
+                                            var item2 = command2.Parameters.Add("@PW", str4);
+                                            command2.Transaction = trans2;
+                                            // The name match ignores case; anything other than
+                                            // exactly one row, none or duplicates, is rolled back
+                                            // and reported as a failure.
+                                            int num2 = command2.ExecuteNonQuery();
+                                            if (num2 == 1)
+                                            {
+                                                trans2.Commit();
+                                            }
+                                            else
+                                            {
+                                                trans2.Rollback();
+                                                flag = true;
+                                                output = NotChangedMessage + UpdateFailedMessage;
+                                            }
+                                        }
+                                    }
+                                }
+                                else
+                                {
+                                    flag = true;
+                                    output = NotChangedMessage + PasswordMismatchMessage;
+                                }
+                            }
+                        }
+                        catch (FbException exception)
+                        {
+                            flag = true;
+                            output = DatabaseErrorMessage + ": " + exception.Message;
+                        }
+                        catch (Exception exception)
+                        {
+                            flag = true;
+                            output = ExceptionMessage + ": " + exception.Message;
+                        }
+                    }
+                }
+                else
+                {
+                    flag = true;
+                    output = NotChangedMessage + NotAdministratorMessage;
+                }
+            }
+            catch (Exception exception)
+            {
+                output = "General Exception" + exception.Message;
+                flag = true;
+            }
+            // Failures go to standard error and success to standard output, so callers can tell
+            // them apart by stream.
+            if (flag)
+            {
+                Console.Error.WriteLine(output);
+            }
+            else
+            {
+                Console.Out.WriteLine(output);
+            }
+        }
+    }
+}
