@@ -21,10 +21,12 @@ namespace Tests
         [Fact]
         public void PasswordHasher_VerifiesPbkdf2HmacSha1Vector()
         {
-            // RFC 6070: P = "password", S = "salt", c = 1, dkLen = 20
-            var hash = new byte[] { 0x0c, 0x60, 0xc8, 0x0f, 0x96, 0x1f, 0x0e, 0x71, 0xf3, 0xa9, 0xb5, 0x24, 0xaf, 0x60, 0x12, 0x06, 0x2f, 0xe0, 0x37, 0xa6 };
-            var stored = "1:" + Convert.ToBase64String(Encoding.ASCII.GetBytes("salt")) + ":" + Convert.ToBase64String(hash);
-            Assert.True(PasswordHasher.Verify("password", stored));
+            // RFC 6070: P = "passwordPASSWORDpassword", S = "saltSALTsaltSALTsaltSALTsaltSALTsalt", c = 4096, dkLen = 25
+            var hex = "3d2eec4fe41c849b80c8d83662c0e44a8b291a964cf2f07038";
+            var hash = new byte[hex.Length / 2];
+            for (var i = 0; i < hash.Length; i++) hash[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
+            var stored = "4096:" + Convert.ToBase64String(Encoding.ASCII.GetBytes("saltSALTsaltSALTsaltSALTsaltSALTsalt")) + ":" + Convert.ToBase64String(hash);
+            Assert.True(PasswordHasher.Verify("passwordPASSWORDpassword", stored));
             Assert.Throws<FormatException>(() => PasswordHasher.Verify("password", "x:salt"));
         }
     }

@@ -8,14 +8,24 @@ namespace MelbeRa
         /// <summary>
         /// Always equals FailOnly | SuccessOnly, so the values can be tested as bit flags.
         /// </summary>
-        Always = 3
+        Always = 3,
+        Error = 4,
+        Warning = 8
     }
 
     public enum NotifySecureTypes
     {
         None = 0,
         TLS = 1,
-        SSL = 2
+        SSL = 2,
+        /// <summary>
+        /// TLS from the connect on (the SSL connection of SslTcpClient).
+        /// </summary>
+        Implicit = SSL,
+        /// <summary>
+        /// TLS asked for after the greeting.
+        /// </summary>
+        Explicit = TLS
     }
 
     /// <summary>

@@ -32,13 +32,13 @@ namespace MelbeRa
 
             // foreach byte in secret key
             // if it was small, we would need to pad it
-            // since it is too big, we will change it according to the spec.
+            // since it is too big, we will change it according to the spec:
+            // the 16 bytes of its MD5 hash become the key.
+            byte[] keyBytesValid = keyBytes;
             if (keyBytes.Length > 64)
             {
-                byte[] unused;
-                secretKey = GetMD5Hash(keyBytes, out unused);
+                GetMD5Hash(keyBytes, out keyBytesValid);
             }
-            byte[] keyBytesValid = System.Text.Encoding.UTF8.GetBytes(secretKey);
             for (i = 0; i < keyBytesValid.Length; i++)
             {
                 keyOpad[i] = (byte)((int)keyOpad[i] ^ (int)keyBytesValid[i]);
