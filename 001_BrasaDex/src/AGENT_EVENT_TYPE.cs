@@ -111,6 +111,7 @@ namespace BrasaDex
         public System.DateTime ADD_TIME { get; set; }
         public Nullable<System.DateTime> DELETE_TIME { get; set; }
         public string MAC { get; set; }
+        public string JID { get; set; }
     
         public virtual LOCAL_TIME LOCAL_TIME { get; set; }
         public virtual ICollection<QUEUE> QUEUE { get; set; }

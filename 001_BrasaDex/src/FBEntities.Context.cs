@@ -3,8 +3,7 @@ namespace BrasaDex
     using System;
     using System.Data.Entity;
     using System.Data.Entity.Infrastructure;
-    using System.Data.Objects;
-    using System.Data.Objects.DataClasses;
+    using System.Data.Entity.Core.Objects;
     
     /// <summary>
     /// Entity Framework context mapped from the "FBEntities" connection string entry, which must

@@ -45,6 +45,7 @@ namespace BrasaDex
         public Nullable<System.DateTime> DELETE_TIME { get; set; }
         public string PASSWORD { get; set; }
         public bool HAS_CALL_ACCESS { get; set; }
+        public long USER_MAILBOX { get; set; }
     
         /// <summary>
         /// Virtual navigation properties let Entity Framework load them lazily through a proxy when

@@ -7,6 +7,12 @@ namespace BrasaDex
     /// </summary>
     public class QUEUE_EVENT_TYPE
     {
+        /// <summary>
+        /// Descriptions of the event types the queue reports look for by name.
+        /// </summary>
+        public const string ENT = "ENT";
+        public const string RING = "RING";
+
         public QUEUE_EVENT_TYPE()
         {
             this.QUEUE_EVENT = new HashSet<QUEUE_EVENT>();

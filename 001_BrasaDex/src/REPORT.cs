@@ -33,6 +33,11 @@ namespace BrasaDex
         /// Shared flag, separate from ownership by USER_ID.
         /// </summary>
         public bool IS_SHARED { get; set; }
+        /// <summary>
+        /// Display formats of the report's whole and fractional values.
+        /// </summary>
+        public string FORMAT { get; set; }
+        public string FORMAT_DOUBLE { get; set; }
     
         public virtual FENSATIX_USER FENSATIX_USER { get; set; }
         public virtual REPORT_TYPE REPORT_TYPE { get; set; }

@@ -16,6 +16,7 @@ using System.Threading.Tasks;
 using BrasaDex.Objects;
 using BrasaDex.BusinessLogic;
 using System.IO;
+using TimeSpan = System.TimeSpan;
 
 namespace ReportScheduling
 {
@@ -167,9 +168,9 @@ namespace ReportScheduling
             lock (this)
             {
                 // LastRun holds the start of the occurrences now due, and the next search begins
-                // there. WhatIsNow is copied and cleared under the lock so the jobs can run
-                // outside it.
-                dayTime = LastRun;
+                // just after it, so they are not found and fired again. WhatIsNow is copied and
+                // cleared under the lock so the jobs can run outside it.
+                dayTime = LastRun.AddTicks(1);
                 wnn = new HashSet<ScheduledTodo>(WhatIsNow);
                 WhatIsNow.Clear();
             }
@@ -188,13 +189,13 @@ namespace ReportScheduling
                     try
                     {
                         // An event matching neither category is ignored.
-                        if (ev.Event.CATEGORIES.Contains("Backup"))
-                        {
-                            ProcessReportingEvent(ev.Event);
-                        }
-                        else if (ev.Event.CATEGORIES.Contains("ConfigBackup"))
+                        if (ev.Event.CATEGORIES.Contains("ConfigBackup"))
                         {
                             ProcessConfigBackupEvent(ev.Event);
+                        }
+                        else if (ev.Event.CATEGORIES.Contains("Backup"))
+                        {
+                            ProcessReportingEvent(ev.Event);
                         }
                     }
                     catch (Exception e)

@@ -10,7 +10,7 @@ namespace Utilities
         private const string DatabaseFileName = "CRA.FDB";
         private const string EmptyDatabaseFileName = "CRA_Empty.FDB";
         private const int DefaultMinPoolSize = 0;
-        private const int DefaultMaxPoolSize = 0;
+        private const int DefaultMaxPoolSize = 100;
         private const bool DefaultPooling = true;
         private const int DefaultPort = 3059;
         private const FbServerType DefaultServerType = FbServerType.Default;

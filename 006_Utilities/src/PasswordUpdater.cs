@@ -36,12 +36,13 @@ namespace Utilities
         public static string ReadPassword(char mask)
         {
             // Keys in this list are ignored: NUL (which non-character keys such as arrows report),
-            // Escape, Tab and line feed.
-            var allowedChars = new[] { '\0', (char)27, (char)9, (char)10 };
+            // Escape and Tab.
+            var allowedChars = new[] { '\0', (char)27, (char)9 };
             var stack = new Stack<char>();
             char c = '\0';
-            // Enter ends input; the key is read without echo so only the mask is shown.
-            while ((c = Console.ReadKey(true).KeyChar) != '\r')
+            // Enter ends input (carriage return on Windows, line feed under Mono); the key is read
+            // without echo so only the mask is shown.
+            while ((c = Console.ReadKey(true).KeyChar) != '\r' && c != '\n')
             {
                 // Backspace on an empty buffer is ignored so the cursor never moves back over the
                 // prompt.
@@ -121,7 +122,10 @@ namespace Utilities
             {
                 if (IsAdministrator())
                 {
-                    var data = new ConnectionSettings();
+                    // The server, port and password come from the program's settings where it has
+                    // them; the database directory from the install registry.
+                    var settings = System.Configuration.ConfigurationManager.AppSettings;
+                    var data = new ConnectionSettings(settings["DataSource"], settings["Port"] == null ? (int?)null : int.Parse(settings["Port"]), null, settings["UserName"], settings["Password"]);
                     var builder = BuildConnectionString(data);
                     var str3 = builder.ToString();
                     using (var connection = new FbConnection(str3))

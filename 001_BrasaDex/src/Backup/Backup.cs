@@ -16,7 +16,7 @@ namespace BrasaDex.Backup
     {
         private const String className = "Backup";
 
-        private static readonly String bp = "\\";
+        private static readonly String bp = Path.DirectorySeparatorChar.ToString();
 
         public static readonly String BACKUP_PATH = "backupPath";
         private static readonly String B = "";
@@ -32,7 +32,7 @@ namespace BrasaDex.Backup
         private static readonly String J = "data source";
 
         public static readonly String BACKUP_FILE_NAME_DATE_FMT = "yyyyMMdd-HHmm";
-        private static readonly String K = "BrasaDex." + BACKUP_FILE_NAME_DATE_FMT + ".fbk";
+        private static readonly String K = "BrasaDex.{0:" + BACKUP_FILE_NAME_DATE_FMT + "}.fbk";
 
         private String BackupPath { get; set; }
         private String GBakBinPath { get; set; }
@@ -58,7 +58,7 @@ namespace BrasaDex.Backup
                 GBakBinPath = ConfigurationManager.AppSettings[C];
                 if (GBakBinPath != null)
                 {
-                    GFixBinPath = GBakBinPath.Replace("gbak.exe", "gfix.exe");
+                    GFixBinPath = GBakBinPath.Replace("gbak", "gfix");
                     if (GFixBinPath == GBakBinPath) // If gbak is lower or upper case, this will fail. Then be prepared to assume that BOTH executables are in the default location
                     {
                         GFixBinPath = E;
@@ -174,7 +174,7 @@ namespace BrasaDex.Backup
 
                 gBakInfo = new ProcessStartInfo();
                 gBakInfo.FileName = GBakBinPath;
-                gBakInfo.Arguments = String.Format("-b -g -v -user {0} -password {1} {2} stdout", 
+                gBakInfo.Arguments = String.Format("-b -g -v -user {0} -password {1} {3}:{2} stdout", 
                     QuoteArgument(connuser), QuoteArgument(connpass), QuoteArgument(conndb), QuoteArgument(connport), QuoteArgument(dbpath));
                 gBakInfo.StandardOutputEncoding = Encoding.GetEncoding(MagicStrings.MAGIC_NUMBER_CP1252);
                 gBakInfo.RedirectStandardOutput = true;
@@ -247,7 +247,7 @@ namespace BrasaDex.Backup
 
             if (success)
             {
-                message = message + "Restore process completed successfully.";
+                message = message + fs.Name;
                 ErrorLog.LogInfo(className, "Status: " + message);
             }
             else
@@ -293,7 +293,7 @@ namespace BrasaDex.Backup
 
                 gRestInfo = new ProcessStartInfo();
                 gRestInfo.FileName = GBakBinPath;
-                gRestInfo.Arguments = String.Format("-r -v -user {0} -password {1} - {2}", // NOTE - specify the stdin by omitting the filename
+                gRestInfo.Arguments = String.Format("-rep -v -user {0} -password {1} stdin {3}:{2}", // NOTE - the backup is read from stdin
                     QuoteArgument(connuser), QuoteArgument(connpass), QuoteArgument(conndb), QuoteArgument(connport), QuoteArgument(dbpath));
                 gRestInfo.RedirectStandardInput = true;
                 gRestInfo.RedirectStandardError = true;
@@ -305,7 +305,7 @@ namespace BrasaDex.Backup
 
                 gFix1Info = new ProcessStartInfo();
                 gFix1Info.FileName = GFixBinPath;
-                gFix1Info.Arguments = String.Format("-shut -force 0 -user {0} -password {1} {2}",
+                gFix1Info.Arguments = String.Format("-shut -force 0 -user {0} -password {1} {3}:{2}",
                     QuoteArgument(connuser), QuoteArgument(connpass), QuoteArgument(conndb), QuoteArgument(connport), QuoteArgument(dbpath));
                 gFix1Info.RedirectStandardOutput = true;
                 gFix1Info.RedirectStandardError = true;
@@ -315,7 +315,7 @@ namespace BrasaDex.Backup
 
                 gFix2Info = new ProcessStartInfo();
                 gFix2Info.FileName = GFixBinPath;
-                gFix2Info.Arguments = String.Format("-online -user {0} -password {1} {2}",
+                gFix2Info.Arguments = String.Format("-online -user {0} -password {1} {3}:{2}",
                     QuoteArgument(connuser), QuoteArgument(connpass), QuoteArgument(conndb), QuoteArgument(connport), QuoteArgument(dbpath));
                 gFix2Info.RedirectStandardOutput = true;
                 gFix2Info.RedirectStandardError = true;
@@ -407,6 +407,8 @@ namespace BrasaDex.Backup
 
                             ErrorLog.LogInfo(className, "Starting GBak");
                             fixProcess = Process.Start(gRestInfo);
+                            fixProcess.BeginOutputReadLine();
+                            fixProcess.BeginErrorReadLine();
 
                             if (key != null)
                             {

@@ -2,7 +2,6 @@ namespace BrasaDex.BusinessLogic
 {
     using BrasaDex;
     using BrasaDex.Model;
-    using Microsoft.Ajax.Utilities;
     using System;
     using System.Diagnostics.CodeAnalysis;
     using System.Security.Policy;
@@ -40,7 +39,7 @@ namespace BrasaDex.BusinessLogic
                 }
 
                 // GROUP_BY is "group" or "group,groupX"; parts after the second are ignored.
-                if (!report.GROUP_BY.IsNullOrWhiteSpace())
+                if (!string.IsNullOrWhiteSpace(report.GROUP_BY))
                 {
                     string[] group = report.GROUP_BY.Split(',');
 
@@ -161,7 +160,7 @@ namespace BrasaDex.BusinessLogic
 
                 // Unlike GetReportView, an empty GROUP_BY sets GROUPBY to "" rather than leaving
                 // it unset.
-                if (report.GROUP_BY.IsNullOrWhiteSpace())
+                if (string.IsNullOrWhiteSpace(report.GROUP_BY))
                 {
                     reportView.GROUPBY = "";
                 }
@@ -371,9 +370,9 @@ namespace BrasaDex.BusinessLogic
             // A null USER_ID becomes 0; non-numeric text throws FormatException.
             report.USER_ID = Convert.ToInt64(reportView.USER_ID);
 
-            // Start and end times are stored only when RANGE is exactly ":", giving ":,start,end",
-            // which GetReportView splits back apart.
-            if (reportView.RANGE == ":")
+            // Start and end times are stored only for a "Custom Days" range, giving
+            // "Custom Days,start,end", which GetReportView splits back apart.
+            if (reportView.RANGE == "Custom Days")
             {
                 report.INTERVAL = reportView.RANGE + "," + reportView.START_TIME + "," + reportView.END_TIME;
             }
@@ -408,7 +407,7 @@ namespace BrasaDex.BusinessLogic
             report.REPORT_NAME = reportView.REPORT_NAME;
             report.USER_ID = Convert.ToInt64(reportView.USER_ID);
 
-            if (reportView.RANGE == ":")
+            if (reportView.RANGE == "Custom Days")
             {
                 report.INTERVAL = reportView.RANGE + "," + reportView.START_TIME + "," + reportView.END_TIME;
             }

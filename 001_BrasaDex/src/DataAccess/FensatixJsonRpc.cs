@@ -60,6 +60,19 @@ namespace BrasaDex.DataAccess
         private static readonly string ParamRespectEnd = "respect_end";
 
         /// <summary>
+        /// Member names of the envelope, the same ones JsonRpc writes: the result, the error
+        /// object, its message, and the method. CRA is the admin flag inside an auth_password
+        /// result.
+        /// </summary>
+        public static string RESULT { get { return A.VG.A(7829); } }
+        public static string ERROR { get { return A.VG.A(7842); } }
+        public static string MESSAGE { get { return A.VG.A(7853); } }
+        public static string SuccessPropertyName { get { return RESULT; } }
+        public static string MethodPropertyName { get { return A.VG.A(9561); } }
+        public static readonly string SuccessText = "success";
+        public static readonly string CRA = "cra";
+
+        /// <summary>
         /// The user name is sent as the bare "object" value, with no other fields.
         /// </summary>
         public static JsonRpcRequest RequestUser(string userName)

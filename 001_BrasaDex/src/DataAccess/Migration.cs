@@ -4,10 +4,8 @@ using System.Data.Common;
 using System.Data.Entity;
 using System.Linq;
 using System.Data.Entity.Infrastructure;
-using System.Data.Objects;
 using FirebirdSql.Data.FirebirdClient;
 using Resources;
-using MelbeRa.DateTime;
 using BrasaDex.BusinessLogic;
 
 namespace BrasaDex.DataAccess

@@ -5,7 +5,6 @@ using Microsoft.AspNet.SignalR.Hubs;
 
 using System.Threading;
 using BrasaDex.Objects;
-using ACRADataAccess;
 
 namespace BrasaDex.DataAccess
 {

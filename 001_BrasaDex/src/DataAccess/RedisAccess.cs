@@ -190,8 +190,9 @@ namespace BrasaDex.DataAccess
         /// <summary>
         /// Groups travel as their integer values, so Group_SMTP is 0 and Group_Other is 1.
         /// Reordering or inserting values changes their meaning for other processes.
+        /// EmailNotifications is the name the mail notifier uses for the SMTP group.
         /// </summary>
-        public enum ConfigParamGroup {Group_SMTP, Group_Other };
+        public enum ConfigParamGroup {Group_SMTP, Group_Other, EmailNotifications = Group_SMTP };
         /// <summary>
         /// A null name is not written by protobuf, so subscribers receive null for Name.
         /// </summary>

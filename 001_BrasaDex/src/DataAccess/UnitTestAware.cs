@@ -1,9 +1,8 @@
 using BrasaDex;
-using BrasaDex.Query;
 using MelbeRa;
 using System;
 using System.Configuration;
-using System.Data.EntityClient;
+using System.Data.Entity.Core.EntityClient;
 using System.Linq;
 
 namespace BrasaDex.DataAccess

@@ -1,4 +1,4 @@
-using BrasaDex.Query;
+using MelbeRa;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -27,7 +27,7 @@ namespace BrasaDex.Objects {
 						curr.Value = e.Value;
 						curr.StartTime = e.EventTime;
 						curr.EndTime = DateTime.UtcNow;
-					} else if (curr.Value != e.Value) {
+					} else if (curr.Value != e.Value && e.EventTime != curr.StartTime) {
 						var oldstart = curr.StartTime;
 						sdict[curr.StartTime] = curr;
 						curr = new StateInterval() { StartTime = e.EventTime, EndTime = oldstart, Value = e.Value };
@@ -105,7 +105,7 @@ namespace BrasaDex.Objects {
 						curr.Value = ev.Value;
 						curr.StartTime = ev.EventTime;
 						curr.EndTime = DateTime.UtcNow;
-					} else if (curr.Value != ev.Value) {
+					} else if (curr.Value != ev.Value && ev.EventTime != curr.StartTime) {
 						var oldstart = curr.StartTime;
 						sdict[curr.StartTime] = curr;
 						curr = new StateInterval() { StartTime = ev.EventTime, EndTime = oldstart, Value = ev.Value };
@@ -172,7 +172,7 @@ namespace BrasaDex.Objects {
 						curr.Value = e.EVENT_VALUE;
 						curr.StartTime = e.EVENT_TIME;
 						curr.EndTime = DateTime.UtcNow;
-					} else if (curr.Value != e.EVENT_VALUE) {
+					} else if (curr.Value != e.EVENT_VALUE && e.EVENT_TIME != curr.StartTime) {
 						var oldstart = curr.StartTime;
 						sdict[curr.StartTime] = curr;
 						curr = new StateInterval() { StartTime = e.EVENT_TIME, EndTime = oldstart, Value = e.EVENT_VALUE };

@@ -1,7 +1,7 @@
 using System;
+using MelbeRa;
 using System.Collections.Generic;
 using System.Linq;
-using System.Web.Mvc;
 using System.Data.SqlClient;
 using System.Data.Entity.Infrastructure;
 

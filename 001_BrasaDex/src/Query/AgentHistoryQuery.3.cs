@@ -1,4 +1,3 @@
-using BrasaDex.Model;
 using System;
 using A;
 

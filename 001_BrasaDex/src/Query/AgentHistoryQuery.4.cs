@@ -1,4 +1,5 @@
 using BrasaDex.DataAccess;
+using MelbeRa;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -144,7 +145,7 @@ namespace BrasaDex.Query
 
                 writer.Write(writer.NewLine);
 
-                foreach (var data in stats)
+                foreach (dynamic data in stats)
                 {
                     ExpandoObject temporary = data;
                     var dictionary = (IDictionary<string, object>)temporary;

@@ -6,6 +6,7 @@ using System.Dynamic;
 using System.IO;
 using MelbeRa;
 using BrasaDex.Model;
+using TimeSpan = System.TimeSpan;
 using BrasaDex.BusinessLogic;
 
 namespace BrasaDex.Query
@@ -170,7 +171,7 @@ namespace BrasaDex.Query
             }
         }
 
-        protected Stream WriteHtml(out bool landscape, string headerQuery)
+        protected override Stream WriteHtml(out bool landscape, string headerQuery)
         {
             MemoryStream ms = new MemoryStream();
             StreamWriter sw = new StreamWriter(ms, Encoding.UTF8);
@@ -259,7 +260,7 @@ namespace BrasaDex.Query
                         {
                             // QUEUE_ID is passed through spec_range instead of being printed raw,
                             // and it is formatted even when null.
-                            sw.Write(@"<td style=""text-align: center"">{0}</td>", spec_range(data[name]));
+                            sw.Write(@"<td style=""text-align: center"">{0}</td>", GetQueueList(data[name]));
                         }
                         else
                         {
@@ -434,9 +435,9 @@ namespace BrasaDex.Query
             {
                 case "TOTAL_CALLS":
                     return Resources.Resources.Total_Calls;
-                case "LOGGEDIN":
+                case "START_TIME":
                     return Resources.Resources.Logged_In;
-                case "LOGGEDOUT":
+                case "END_TIME":
                     return Resources.Resources.Logged_Out;
                 case "QUEUE_ID":
                     return Resources.Resources.Logged_In_Queues;

@@ -1,6 +1,5 @@
 using System.Web;
 
-using BrasaDex.Table;
 
 namespace BrasaDex.Query
 {

@@ -4,10 +4,6 @@ using System.Collections.Generic;
 using System.Net;
 using MelbeRa;
 using BrasaDex.DataAccess;
-using MelbeRa.Filter;
-using BrasaDex.Trends;
-using Microsoft.AspNet.SignalR;
-using BrasaDex.CraThread;
 using Newtonsoft.Json;
 
 namespace BrasaDex.Query
@@ -143,7 +139,7 @@ namespace BrasaDex.Query
 
             foreach (String column in columns)
             {
-                returnValue += "<th>" + GetTableColumnTitle(column) + "</th>";
+                returnValue += "<th>" + GetTitle_AgentHistoryReport(column) + "</th>";
             }
 
             returnValue += "</tr>";

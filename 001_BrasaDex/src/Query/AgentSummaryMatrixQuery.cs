@@ -6,15 +6,26 @@ using System.Dynamic;
 using System.Linq;
 using System.Text;
 using System.Web.UI.WebControls;
-using BrasaDex.Constants;
-using BrasaDex.Extensions;
-using BrasaDex.Query.Helpers;
 using MelbeRa;
 
 namespace BrasaDex.Query
 {
     public class AgentSummaryMatrixQuery : BaseMatrixQuery
     {
+        // Columns of the query below, by the names it gives them.
+        private const string AGENT = "PARTY";
+        private const string NAME = "NAME";
+        private const string START_TIME = "START_TIME";
+        private const string ANSWER_TIME = "ANSWER_TIME";
+        private const string END_TIME = "END_TIME";
+        private const string INCOMING_ANSWER = "INCOMING_ANSWER";
+        private const string OUTGOING_ANSWER = "OUTGOING_ANSWER";
+        private const string TOTAL_ANSWER = "TOTAL_ANSWER";
+        private const string INCOMING_NA = "INCOMING_NA";
+        private const string OUTGOING_FAIL = "OUTGOING_FAIL";
+        private const string TRANSFERED_NA = "TRANSFERED_NA";
+        private const string DURATION = "DURATION";
+
         public AgentSummaryMatrixQuery(REPORT reportSpec)
             : base(reportSpec)
         {
@@ -50,7 +61,7 @@ ORDER BY AGENT";
         /// Positional indexes into each row's item array, shared by every Organize method and by
         /// CalcAggregate. Reordering the SELECT list moves what these indexes point at.
         /// </summary>
-        private static readonly int _startTimeColumn = 5;
+        private static readonly int _startTimeColumn = 2;
         private static readonly int _keyColumn = 6;
         private static readonly int _valueColumn = 7;
 
@@ -550,9 +561,7 @@ ORDER BY AGENT";
                 case AggregateType.Count:
                     {
                         recordCount = dataset.Where(_ => ((dynamic)_)[_keyColumn].ToString() == getFormatKey(colName)).Count();
-                        // Each value is passed through dynamic to Count's predicate, so it must
-                        // evaluate as a bool.
-                        result = recordCount <= 0 ? 0L : dataset.Where(_ => ((dynamic)_)[_keyColumn].ToString() == getFormatKey(colName)).Count(_ => ((dynamic)_)[_valueColumn]);
+                        result = recordCount <= 0 ? 0L : dataset.Where(_ => ((dynamic)_)[_keyColumn].ToString() == getFormatKey(colName)).Count();
                         break;
                     }
                 case AggregateType.Maximum:

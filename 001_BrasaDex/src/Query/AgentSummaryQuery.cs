@@ -50,14 +50,14 @@ GROUP BY X.GROUP_TIME, MEMBERID, CALLING_USERID, COALESCE(CALLING_USER,RTRIM(CAL
         /// These are positional indexes into the rows loaded from the reader. Reordering the SELECT
         /// list changes what each index reads.
         /// </summary>
-        private static readonly int _memberIdColumn = 0;
+        private static readonly int _memberIdColumn = 1;
         private static readonly int _memberNameColumn = 1;
-        private static readonly int _memberColumn = 2;
-        private static readonly int _callingUserIdColumn = 3;
-        private static readonly int _callingUserColumn = 4;
-        private static readonly int _grouptimeColumn = 5;
-        private static readonly int _callDisplayStateColumn = 6;
-        private static readonly int _totalCallsColumn = 7;
+        private static readonly int _memberColumn = 1;
+        private static readonly int _callingUserIdColumn = 2;
+        private static readonly int _callingUserColumn = 3;
+        private static readonly int _grouptimeColumn = 0;
+        private static readonly int _callDisplayStateColumn = 4;
+        private static readonly int _totalCallsColumn = 5;
        
         public AgentSummaryQuery(REPORT reportSpec)
             : base(reportSpec)
@@ -66,7 +66,7 @@ GROUP BY X.GROUP_TIME, MEMBERID, CALLING_USERID, COALESCE(CALLING_USER,RTRIM(CAL
             {
                 // The interval is resolved for the report's user; a missing user id falls back to
                 // 0.
-                var interval = DateTimeExtensions.GetInterval(_reportSpec.INTERVAL, DateTimeExtensions.MinDateFrom.Bottom, _reportSpec.USER_ID.HasValue ? _reportSpec.USER_ID.Value : 0);
+                var interval = DateTimeExtensions.GetInterval(_reportSpec.INTERVAL, DateTimeExtensions.MinDateFrom.call, _reportSpec.USER_ID.HasValue ? _reportSpec.USER_ID.Value : 0);
                 _startTime = interval.Start;
                 _endTime = interval.End;
                 // GROUP_BY chooses how ProcessPeriod buckets the rows and how the time column is

@@ -1,11 +1,11 @@
 using System;
+using MelbeRa;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using BrasaDex.DataAccess;
 using System.Data.Common;
 using System.Data;
-using BrasaDex.ChartObjects;
 namespace BrasaDex.Query
 {
     public abstract class BaseMatrixQuery : BaseQuery
@@ -680,7 +680,7 @@ namespace BrasaDex.Query
         {
             // This uses the TimePeriod ordering operators. The outer period must be strictly
             // greater than the inner one, so equal periods throw as well.
-            if (outerPeriod <= innerPeriod)
+            if (!(outerPeriod > innerPeriod))
             {
                 throw new QueryException("Outer Period Must Be Greater Than Inner Period");
             }
@@ -805,7 +805,7 @@ namespace BrasaDex.Query
         /// </summary>
         protected virtual void SetDateFormats(TimePeriod outerPeriod, TimePeriod innerPeriod, out DateTimeFormat outerDTFmt, out DateTimeFormat innerDTFmt)
         {
-            if (outerPeriod <= innerPeriod)
+            if (!(outerPeriod > innerPeriod))
             {
                 throw new QueryException("Outer Period Must Be Greater Than Inner Period");
             }

@@ -634,6 +634,32 @@ ORDER BY START_TIME DESC ROWS @rowCount;";
             return result;
         }
 
+        /// <summary>
+        /// Condition of one span filter, with the names of the parameters it takes (a time and a
+        /// state filter add their own); records the row it adds and reports one row set.
+        /// </summary>
+        private string SetTmpCallSpan(FilterQueryBuilder.Filter filter, int paramNum, FilterQueryBuilder.Filter timeFilter, FilterQueryBuilder.Filter stateFilter,
+            out string paramNameText, out string paramNameTime, out string paramNameState, int rowCount, out int filterSet)
+        {
+            paramNameText = String.Format("@SPAN{0}_VALUE", paramNum);
+            paramNameTime = timeFilter == null ? null : String.Format("@SPAN{0}_TIME", paramNum);
+            paramNameState = stateFilter == null ? null : String.Format("@SPAN{0}_STATE", paramNum);
+
+            String condition = BuildFilterWhereClauseUsingWhereField(filter, paramNameText);
+            if (timeFilter != null)
+            {
+                condition += " AND " + BuildFilterWhereClauseUsingWhereField(timeFilter, paramNameTime);
+            }
+            if (stateFilter != null)
+            {
+                condition += " AND " + BuildFilterWhereClauseUsingWhereField(stateFilter, paramNameState);
+            }
+
+            _spanIds.Add(rowCount);
+            filterSet = 1;
+            return String.Format("({0})", condition);
+        }
+
         protected int InsertCallsInRangeToTemp(FbTransaction trans, Dictionary<String, Object> parms)
         {
             int result = 0;

@@ -238,7 +238,7 @@ namespace BrasaDex.Query
                             string where_descriptor = CallDetail.GetColumnNames(keys.ElementAt(i));
                             WHERE = new KeyValuePair<string, string>(where_descriptor,
                                 "" + ops.ElementAt(i) + "" +
-                                System.Web.HttpUtility.HtmlEncode(System.Web.HttpUtility.UrlDecode(value.ElementAt(i))) + "");
+                                System.Net.WebUtility.HtmlEncode(System.Web.HttpUtility.UrlDecode(value.ElementAt(i))) + "");
                             where.Add(WHERE);
                             break;
                     }
@@ -528,7 +528,7 @@ namespace BrasaDex.Query
                                     // Free-text values are URL-decoded first and then
                                     // HTML-encoded, so that the HTML writers can decode and
                                     // re-encode them in HtmlText without double-escaping.
-                                    WHERE = new KeyValuePair<string, string>(where_descriptor, "" + ops.ElementAt(i) + "" + System.Web.HttpUtility.HtmlEncode(System.Web.HttpUtility.UrlDecode(value.ElementAt(i))) + "");
+                                    WHERE = new KeyValuePair<string, string>(where_descriptor, "" + ops.ElementAt(i) + "" + System.Net.WebUtility.HtmlEncode(System.Web.HttpUtility.UrlDecode(value.ElementAt(i))) + "");
                                     where.Add(WHERE);
                                     break;
                             }
@@ -581,7 +581,7 @@ namespace BrasaDex.Query
         /// </summary>
         private static string HtmlText(string value)
         {
-            return System.Web.HttpUtility.HtmlEncode(System.Web.HttpUtility.HtmlDecode(value));
+            return System.Net.WebUtility.HtmlEncode(System.Net.WebUtility.HtmlDecode(value));
         }
 
         /// <summary>
@@ -592,8 +592,8 @@ namespace BrasaDex.Query
         {
             string query = "<br />";
             // For named ranges the dates are recomputed from the range name at render time. For
-            // "Custom", the stored start and end strings are shown as they are.
-            if (rV.RANGE != "Custom")
+            // "Custom Days", the stored start and end strings are shown as they are.
+            if (rV.RANGE != "Custom Days")
             {
                 ReportInterval interval = DateTimeExtensions.GetIntervalForQueryString(rV.RANGE, DateTimeExtensions.MinDateFrom.agentevent, Convert.ToInt64(rV.USER_ID));
                 // The time zone id comes from the user's stored setting and must be a system time
@@ -605,7 +605,7 @@ namespace BrasaDex.Query
                 DateTime Start = TimeZoneInfo.ConvertTimeFromUtc(interval.Start, zone);
                 DateTime End = TimeZoneInfo.ConvertTimeFromUtc(interval.End, zone);
                 query +=
-                    "<div id=\"QueryInformation\"> <span style =\"font-weight:700px; color:#801f1f\">" + System.Web.HttpUtility.HtmlEncode(rV.RANGE.GetRealNames()) +
+                    "<div id=\"QueryInformation\"> <span style =\"font-weight:700px; color:#801f1f\">" + System.Net.WebUtility.HtmlEncode(rV.RANGE.GetRealNames()) +
                     "</span><span style=\"font-size:16px; color: #000;\">&nbsp;&nbsp;&nbsp;&nbsp;00 : 00&nbsp;&nbsp;-&nbsp;&nbsp;" +
                     Start.ToShortDateString() + " " + Start.ToShortTimeString() +
                     "&nbsp;-&nbsp;&nbsp;23 : 59&nbsp;&nbsp;-&nbsp;&nbsp;" + End.ToShortDateString() + " " + End.ToShortTimeString() +
@@ -614,10 +614,10 @@ namespace BrasaDex.Query
             else
             {
                 query +=
-                    "<div id=\"QueryInformation\"> <span style =\"font-weight:700px; color:#801f1f\">" + System.Web.HttpUtility.HtmlEncode(rV.RANGE.GetRealNames()) +
+                    "<div id=\"QueryInformation\"> <span style =\"font-weight:700px; color:#801f1f\">" + System.Net.WebUtility.HtmlEncode(rV.RANGE.GetRealNames()) +
                     "</span><span style=\"font-size:16px; color: #000;\">&nbsp;&nbsp;&nbsp;&nbsp;00 : 00&nbsp;&nbsp;-&nbsp;&nbsp;" +
-                    System.Web.HttpUtility.HtmlEncode(rV.START_TIME) +
-                    "&nbsp;-&nbsp;&nbsp;23 : 59&nbsp;&nbsp;-&nbsp;&nbsp;" + System.Web.HttpUtility.HtmlEncode(rV.END_TIME) +
+                    System.Net.WebUtility.HtmlEncode(rV.START_TIME) +
+                    "&nbsp;-&nbsp;&nbsp;23 : 59&nbsp;&nbsp;-&nbsp;&nbsp;" + System.Net.WebUtility.HtmlEncode(rV.END_TIME) +
                     " </span> </div >";
             }
 
@@ -627,28 +627,28 @@ namespace BrasaDex.Query
             if (!string.IsNullOrEmpty(result.USERS_DESCRIPTION))
             {
                 query += "<div id=\"QueryInformation\">" +
-                         "<span style=\"font-weight:700px; color:#801f1f\">" + System.Web.HttpUtility.HtmlEncode(result.USERS_DESCRIPTION) + "&nbsp;</span>" +
-                         "<span style=\"font-size:16px; color: #000;\"> " + System.Web.HttpUtility.HtmlEncode(result.USERS);
+                         "<span style=\"font-weight:700px; color:#801f1f\">" + System.Net.WebUtility.HtmlEncode(result.USERS_DESCRIPTION) + "&nbsp;</span>" +
+                         "<span style=\"font-size:16px; color: #000;\"> " + System.Net.WebUtility.HtmlEncode(result.USERS);
             }
 
             if (!string.IsNullOrEmpty(result.WHERE_DESCRIPTION_1))
             {
                 query += "<div id=\"QueryInformation\"><span style=\"font-weight:700px; color:#801f1f\">" +
-                         System.Web.HttpUtility.HtmlEncode(result.WHERE_DESCRIPTION_1) + "&nbsp;</span>" +
+                         System.Net.WebUtility.HtmlEncode(result.WHERE_DESCRIPTION_1) + "&nbsp;</span>" +
                          "<span style=\"font-size:16px; color: #000;\"> " + HtmlText(result.WHERE_1);
             }
 
             if (!string.IsNullOrEmpty(result.WHERE_DESCRIPTION_2))
             {
                 query += "<div id=\"QueryInformation\"><span style=\"font-weight:700px; color:#801f1f\">" +
-                         System.Web.HttpUtility.HtmlEncode(result.WHERE_DESCRIPTION_2) + "&nbsp;</span>" +
+                         System.Net.WebUtility.HtmlEncode(result.WHERE_DESCRIPTION_2) + "&nbsp;</span>" +
                          "<span style=\"font-size:16px; color: #000;\"> " + HtmlText(result.WHERE_2);
             }
 
             if (!string.IsNullOrEmpty(result.WHERE_DESCRIPTION_3))
             {
                 query += "<div id=\"QueryInformation\"><span style=\"font-weight:700px; color:#801f1f\">" +
-                         System.Web.HttpUtility.HtmlEncode(result.WHERE_DESCRIPTION_3) + "&nbsp;</span>" +
+                         System.Net.WebUtility.HtmlEncode(result.WHERE_DESCRIPTION_3) + "&nbsp;</span>" +
                          "<span style=\"font-size:16px; color: #000;\"> " + HtmlText(result.WHERE_3);
             }
 
@@ -657,7 +657,7 @@ namespace BrasaDex.Query
                 query += "<div id=\"QueryInformation\">" +
                          "<span style=\"font-weight:700px; color:#801f1f\">" +
                          "Group By&nbsp;</span>" +
-                         "<span style=\"font-size:16px; color: #000;\"> " + System.Web.HttpUtility.HtmlEncode(result.GROUP_BY);
+                         "<span style=\"font-size:16px; color: #000;\"> " + System.Net.WebUtility.HtmlEncode(result.GROUP_BY);
             }
 
             if (!string.IsNullOrEmpty(result.GROUP_BY_X))
@@ -665,7 +665,7 @@ namespace BrasaDex.Query
                 query += "<div id=\"QueryInformation\">" +
                          "<span style=\"font-weight:700px; color:#801f1f\">" +
                          "Group By&nbsp;</span>" +
-                         "<span style=\"font-size:16px; color: #000;\"> " + System.Web.HttpUtility.HtmlEncode(result.GROUP_BY_X);
+                         "<span style=\"font-size:16px; color: #000;\"> " + System.Net.WebUtility.HtmlEncode(result.GROUP_BY_X);
             }
 
             if (!string.IsNullOrEmpty(result.SELECT))
@@ -673,7 +673,7 @@ namespace BrasaDex.Query
                 query += "<div id=\"QueryInformation\">" +
                          "<span style=\"font-weight:700px; color:#801f1f\">" +
                          "Selected Fields&nbsp;</span>" +
-                         "<span style=\"font-size:16px; color: #000;\"> " + System.Web.HttpUtility.HtmlEncode(result.SELECT);
+                         "<span style=\"font-size:16px; color: #000;\"> " + System.Net.WebUtility.HtmlEncode(result.SELECT);
             }
 
             return query;
@@ -685,7 +685,7 @@ namespace BrasaDex.Query
         public static string BuildQueryDetailCSV(ReportView rV)
         {
             string query = "\n";
-            if (rV.RANGE != "Custom")
+            if (rV.RANGE != "Custom Days")
             {
                 ReportInterval interval = DateTimeExtensions.GetIntervalForQueryString(rV.RANGE, DateTimeExtensions.MinDateFrom.agentevent, Convert.ToInt64(rV.USER_ID));
                 TimeZoneInfo zone = TimeZoneInfo.FindSystemTimeZoneById(UnitTestAware.UserTimeZone(Convert.ToInt64(rV.USER_ID)));
@@ -708,7 +708,7 @@ namespace BrasaDex.Query
 
             // Only a null VALUE_STRING is touched here, so a non-null value is passed on
             // unchanged.
-            if (rV.VALUE_STRING == null) rV.VALUE_STRING = System.Web.HttpUtility.HtmlEncode(rV.VALUE_STRING);
+            if (rV.VALUE_STRING == null) rV.VALUE_STRING = System.Net.WebUtility.HtmlEncode(rV.VALUE_STRING);
 
             QueryDetail result = BuildQueryDetail(rV);
             if (!string.IsNullOrEmpty(result.USERS_DESCRIPTION))
@@ -722,11 +722,11 @@ namespace BrasaDex.Query
                 // Agent lists skip CsvQuote so that each agent becomes a separate cell, and " @ "
                 // is removed, which joins the user name directly to the site name.
                 if(result.WHERE_DESCRIPTION_1 == "Agents"){
-                    query += "" + result.WHERE_DESCRIPTION_1 + ",:," + System.Web.HttpUtility.HtmlDecode(result.WHERE_1.Replace(" @ ", "")) + "\n";
+                    query += "" + result.WHERE_DESCRIPTION_1 + ",:," + System.Net.WebUtility.HtmlDecode(result.WHERE_1.Replace(" @ ", "")) + "\n";
                 } else { 
                     // Other values are quoted for CSV first and then HTML-decoded, because the
                     // stored text may contain entities.
-                    query += "" + result.WHERE_DESCRIPTION_1 + ",:," + System.Web.HttpUtility.HtmlDecode(result.WHERE_1.CsvQuote()) + "\n";
+                    query += "" + result.WHERE_DESCRIPTION_1 + ",:," + System.Net.WebUtility.HtmlDecode(result.WHERE_1.CsvQuote()) + "\n";
                 }
             }
 
@@ -734,11 +734,11 @@ namespace BrasaDex.Query
             {
                 if (result.WHERE_DESCRIPTION_2 == "Agents")
                 {
-                    query += "" + result.WHERE_DESCRIPTION_2 + ",:," + System.Web.HttpUtility.HtmlDecode(result.WHERE_2.Replace(" @ ", "")) + "\n";
+                    query += "" + result.WHERE_DESCRIPTION_2 + ",:," + System.Net.WebUtility.HtmlDecode(result.WHERE_2.Replace(" @ ", "")) + "\n";
                 }
                 else
                 {
-                     query += "" + result.WHERE_DESCRIPTION_2 + ",:," + System.Web.HttpUtility.HtmlDecode(result.WHERE_2.CsvQuote()) + "\n";
+                     query += "" + result.WHERE_DESCRIPTION_2 + ",:," + System.Net.WebUtility.HtmlDecode(result.WHERE_2.CsvQuote()) + "\n";
                 }
             }
 
@@ -746,11 +746,11 @@ namespace BrasaDex.Query
             {
                 if (result.WHERE_DESCRIPTION_3 == "Agents")
                 {
-                    query += "" + result.WHERE_DESCRIPTION_3 + ",:," + System.Web.HttpUtility.HtmlDecode(result.WHERE_3.Replace(" @ ", "")) + "\n";
+                    query += "" + result.WHERE_DESCRIPTION_3 + ",:," + System.Net.WebUtility.HtmlDecode(result.WHERE_3.Replace(" @ ", "")) + "\n";
                 }
                 else
                 {
-                    query += "" + result.WHERE_DESCRIPTION_3 + ",:," + System.Web.HttpUtility.HtmlDecode(result.WHERE_3.CsvQuote()) + "\n";
+                    query += "" + result.WHERE_DESCRIPTION_3 + ",:," + System.Net.WebUtility.HtmlDecode(result.WHERE_3.CsvQuote()) + "\n";
                 }
             }
 
@@ -778,7 +778,7 @@ namespace BrasaDex.Query
         public static string BuildQueryDetailElmah(ReportView rV)
         {
             string query = "";
-            if (rV.RANGE != "Custom")
+            if (rV.RANGE != "Custom Days")
             {
                 ReportInterval interval = DateTimeExtensions.GetIntervalForQueryString(rV.RANGE, DateTimeExtensions.MinDateFrom.agentevent, Convert.ToInt64(rV.USER_ID));
                 TimeZoneInfo zone = TimeZoneInfo.FindSystemTimeZoneById(UnitTestAware.UserTimeZone(Convert.ToInt64(rV.USER_ID)));
@@ -811,17 +811,17 @@ namespace BrasaDex.Query
 
             if (!string.IsNullOrEmpty(result.WHERE_DESCRIPTION_1))
             {
-                query += " || " + result.WHERE_DESCRIPTION_1 + " || " + System.Web.HttpUtility.HtmlDecode(result.WHERE_1.Replace(" || ", " | "));
+                query += " || " + result.WHERE_DESCRIPTION_1 + " || " + System.Net.WebUtility.HtmlDecode(result.WHERE_1.Replace(" || ", " | "));
             }
 
             if (!string.IsNullOrEmpty(result.WHERE_DESCRIPTION_2))
             {
-                query += " || " + result.WHERE_DESCRIPTION_2 + " || " + System.Web.HttpUtility.HtmlDecode(result.WHERE_2.Replace(" || ", " | "));
+                query += " || " + result.WHERE_DESCRIPTION_2 + " || " + System.Net.WebUtility.HtmlDecode(result.WHERE_2.Replace(" || ", " | "));
             }
 
             if (!string.IsNullOrEmpty(result.WHERE_DESCRIPTION_3))
             {
-                query += " || " + result.WHERE_DESCRIPTION_3 + " || " + System.Web.HttpUtility.HtmlDecode(result.WHERE_3.Replace(" || ", " | "));
+                query += " || " + result.WHERE_DESCRIPTION_3 + " || " + System.Net.WebUtility.HtmlDecode(result.WHERE_3.Replace(" || ", " | "));
             }
 
             if (!string.IsNullOrEmpty(result.GROUP_BY))
@@ -851,14 +851,14 @@ namespace BrasaDex.Query
         public static string BuildQueryDetailPdfHtml(ReportView rV)
         {
             string query = "";
-            if (rV.RANGE != "Custom")
+            if (rV.RANGE != "Custom Days")
             {
                 ReportInterval interval = DateTimeExtensions.GetIntervalForQueryString(rV.RANGE, DateTimeExtensions.MinDateFrom.agentevent, Convert.ToInt64(rV.USER_ID));
                 TimeZoneInfo zone = TimeZoneInfo.FindSystemTimeZoneById(UnitTestAware.UserTimeZone(Convert.ToInt64(rV.USER_ID)));
                 DateTime Start = TimeZoneInfo.ConvertTimeFromUtc(interval.Start, zone);
                 DateTime End = TimeZoneInfo.ConvertTimeFromUtc(interval.End, zone);
                 query += 
-                    "<div id=\"QueryInformation\"> <span style =\"font-weight:700px; color:#801f1f\">" + System.Web.HttpUtility.HtmlEncode(rV.RANGE.GetRealNames())+
+                    "<div id=\"QueryInformation\"> <span style =\"font-weight:700px; color:#801f1f\">" + System.Net.WebUtility.HtmlEncode(rV.RANGE.GetRealNames())+
                     "</span><span style=\"font-size:16px; color: #000;\">&nbsp;&nbsp;&nbsp;&nbsp;00 : 00&nbsp;&nbsp;-&nbsp;&nbsp;" +
                     Start.ToShortDateString() +" "+ Start.ToShortTimeString() +
                     "&nbsp;-&nbsp;&nbsp;23 : 59&nbsp;&nbsp;-&nbsp;&nbsp;" + End.ToShortDateString() + " " + End.ToShortTimeString() +
@@ -867,10 +867,10 @@ namespace BrasaDex.Query
             else
             {
                 query +=
-                    "<div id=\"QueryInformation\"> <span style =\"font-weight:700px; color:#801f1f\">" + System.Web.HttpUtility.HtmlEncode(rV.RANGE.GetRealNames()) +
+                    "<div id=\"QueryInformation\"> <span style =\"font-weight:700px; color:#801f1f\">" + System.Net.WebUtility.HtmlEncode(rV.RANGE.GetRealNames()) +
                     "</span><span style=\"font-size:16px; color: #000;\">&nbsp;&nbsp;&nbsp;&nbsp;00 : 00&nbsp;&nbsp;-&nbsp;&nbsp;" +
-                    System.Web.HttpUtility.HtmlEncode(rV.START_TIME) +
-                    "&nbsp;-&nbsp;&nbsp;23 : 59&nbsp;&nbsp;-&nbsp;&nbsp;" + System.Web.HttpUtility.HtmlEncode(rV.END_TIME) +
+                    System.Net.WebUtility.HtmlEncode(rV.START_TIME) +
+                    "&nbsp;-&nbsp;&nbsp;23 : 59&nbsp;&nbsp;-&nbsp;&nbsp;" + System.Net.WebUtility.HtmlEncode(rV.END_TIME) +
                     " </span> </div >";
             }
 
@@ -878,25 +878,25 @@ namespace BrasaDex.Query
             if (!string.IsNullOrEmpty(result.USERS_DESCRIPTION))
             {
                 query += "<div id=\"QueryInformation\">" +
-                         "<span style=\"font-weight:700px; color:#801f1f\">" + System.Web.HttpUtility.HtmlEncode(result.USERS_DESCRIPTION) + "&nbsp;</span>" +
-                         "<span style=\"font-size:16px; color: #000;\"> " + System.Web.HttpUtility.HtmlEncode(result.USERS);
+                         "<span style=\"font-weight:700px; color:#801f1f\">" + System.Net.WebUtility.HtmlEncode(result.USERS_DESCRIPTION) + "&nbsp;</span>" +
+                         "<span style=\"font-size:16px; color: #000;\"> " + System.Net.WebUtility.HtmlEncode(result.USERS);
             }
 
             if (!string.IsNullOrEmpty(result.WHERE_DESCRIPTION_1))
             {
-                query += "<div id=\"QueryInformation\"><span style=\"font-weight:700px; color:#801f1f\">" + System.Web.HttpUtility.HtmlEncode(result.WHERE_DESCRIPTION_1) + "&nbsp;</span>" +
+                query += "<div id=\"QueryInformation\"><span style=\"font-weight:700px; color:#801f1f\">" + System.Net.WebUtility.HtmlEncode(result.WHERE_DESCRIPTION_1) + "&nbsp;</span>" +
                          "<span style=\"font-size:16px; color: #000;\"> " + HtmlText(result.WHERE_1);
             }
 
             if (!string.IsNullOrEmpty(result.WHERE_DESCRIPTION_2))
             {
-                query += "<div id=\"QueryInformation\"><span style=\"font-weight:700px; color:#801f1f\">" + System.Web.HttpUtility.HtmlEncode(result.WHERE_DESCRIPTION_2) + "&nbsp;</span>" +
+                query += "<div id=\"QueryInformation\"><span style=\"font-weight:700px; color:#801f1f\">" + System.Net.WebUtility.HtmlEncode(result.WHERE_DESCRIPTION_2) + "&nbsp;</span>" +
                          "<span style=\"font-size:16px; color: #000;\"> " + HtmlText(result.WHERE_2);
             }
 
             if (!string.IsNullOrEmpty(result.WHERE_DESCRIPTION_3))
             {
-                query += "<div id=\"QueryInformation\"><span style=\"font-weight:700px; color:#801f1f\">" + System.Web.HttpUtility.HtmlEncode(result.WHERE_DESCRIPTION_3) + "&nbsp;</span>" +
+                query += "<div id=\"QueryInformation\"><span style=\"font-weight:700px; color:#801f1f\">" + System.Net.WebUtility.HtmlEncode(result.WHERE_DESCRIPTION_3) + "&nbsp;</span>" +
                          "<span style=\"font-size:16px; color: #000;\"> " + HtmlText(result.WHERE_3);
             }
 
@@ -905,7 +905,7 @@ namespace BrasaDex.Query
                 query += "<div id=\"QueryInformation\">" +
                          "<span style=\"font-weight:700px; color:#801f1f\">"+
                          "Group By&nbsp;</span>" +
-                         "<span style=\"font-size:16px; color: #000;\"> " + System.Web.HttpUtility.HtmlEncode(result.GROUP_BY);
+                         "<span style=\"font-size:16px; color: #000;\"> " + System.Net.WebUtility.HtmlEncode(result.GROUP_BY);
             }
 
             if (!string.IsNullOrEmpty(result.GROUP_BY_X))
@@ -913,7 +913,7 @@ namespace BrasaDex.Query
                 query += "<div id=\"QueryInformation\">" +
                          "<span style=\"font-weight:700px; color:#801f1f\">" +
                          "Group By&nbsp;</span>" +
-                         "<span style=\"font-size:16px; color: #000;\"> " + System.Web.HttpUtility.HtmlEncode(result.GROUP_BY_X);
+                         "<span style=\"font-size:16px; color: #000;\"> " + System.Net.WebUtility.HtmlEncode(result.GROUP_BY_X);
             }
 
             if (!string.IsNullOrEmpty(result.SELECT))
@@ -921,7 +921,7 @@ namespace BrasaDex.Query
                 query += "<div id=\"QueryInformation\">" +
                          "<span style=\"font-weight:700px; color:#801f1f\">" +
                          "Selected Fields&nbsp;</span>" +
-                         "<span style=\"font-size:16px; color: #000;\"> " + System.Web.HttpUtility.HtmlEncode(result.SELECT);
+                         "<span style=\"font-size:16px; color: #000;\"> " + System.Net.WebUtility.HtmlEncode(result.SELECT);
             }
 
             return query;

@@ -141,7 +141,7 @@ namespace BrasaDex.Query
 
 			while (reader.HasRows && reader.Read())
 			{
-				tmp.Add(new {CALL_ID = reader[1], CALL_STATE_ID = reader[2], START_TIME = reader[3], QUEUE_ID = reader[4], QUEUE_DESC = reader[5]});
+				tmp.Add(new {CALL_ID = reader[0], CALL_STATE_ID = reader[1], START_TIME = reader[2], QUEUE_ID = reader[3], QUEUE_DESC = reader[4]});
 			}
 
 			InternalQueuedStates state = null;

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using IxlaVan.Model.EntityFramework;
 using Newtonsoft.Json;
 using System.Data.Entity;
 using System.IO;
@@ -20,6 +19,20 @@ namespace BrasaDex.Query
         /// </summary>
         private IEnumerable<object> m_query;
         private IEnumerable<ColumnDetail> m_columns;
+
+        public CallLifeCycleQuery(REPORT reportSpec)
+            : base(reportSpec)
+        {
+            m_query = new List<object>();
+        }
+
+        /// <summary>
+        /// The rows of the history table: the same rows the query holds.
+        /// </summary>
+        private IEnumerable<object> CallHistoryTableQuery()
+        {
+            return m_query;
+        }
 
         protected override IEnumerable<object> ExecuteInternal()
         {

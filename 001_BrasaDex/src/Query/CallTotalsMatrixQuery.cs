@@ -1,4 +1,5 @@
 using System;
+using MelbeRa;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
@@ -372,6 +373,11 @@ namespace BrasaDex.Query
                 default:
                     return "";
             }
+        }
+
+        protected override string GetColumnTitle(string fieldName)
+        {
+            return fieldName;
         }
 
         protected override AggregateType AggregateFromColumnName(string colName)

@@ -1,22 +1,36 @@
 using BrasaDex.DataAccess;
-using FilterQueryBuilder;
+using MelbeRa;
+using static BrasaDex.Query.FilterQueryBuilder;
 using System.Collections.Generic;
 using System.Linq;
 using System.Dynamic;
 using System;
 using BrasaDex.BusinessLogic;
-using BrasaDex.Extensions;
 using FirebirdSql.Data.FirebirdClient;
 using System.Data;
 using System.Data.Entity;
 using BrasaDex.Query;
 using System.Data.Common;
-using BrasaDex.Providers;
 
 namespace BrasaDex.Query
 {
     public class CallTotalsQuery : BaseQuery
     {
+        // Row keys of the totals (as ExecuteInternal writes them), their formats and templates.
+        private const string FIELD_HOUR = "Hour";
+        private const string FIELD_CNT_REC = "CALL_SCOPE_REC";
+        private const string FIELD_CNT_INT = "CALL_SCOPE_INT";
+        private const string FIELD_CNT_OUT = "CALL_SCOPE_OUT";
+        private const string FIELD_DIRECTION = "DIRECTION";
+        private const string FIELD_STATE_QUEUED = "STATE_QUEUED";
+        private const string FORMAT_HOUR_DATE = "{0:MM/dd/yyyy hh:mm tt}";
+        private const string FORMAT_DATE = "{0:MM/dd/yyyy}";
+        private const string FORMAT_MONTH = "{0:MM/yyyy}";
+        private const string TEMPLATE_HOUR = "#= kendo.toString(kendo.parseDate(";
+        private const string TEMPLATE_HOUR_END = "), 'MM/dd/yyyy hh:mm tt') #";
+        private const string TEMPLATE_DATE_END = "), 'MM/dd/yyyy') #";
+        private const string TEMPLATE_MONTH_END = "), 'MM/yyyy') #";
+
         public CallTotalsQuery(REPORT reportSpec) : base(reportSpec)
         {
             if (reportSpec != null)
@@ -62,7 +76,7 @@ namespace BrasaDex.Query
 
             if (!string.IsNullOrEmpty(_reportSpec.WHERE_STRING))
             {
-                filters = FilterQueryBuilder.FilterQueryBuilder.GetFilterQuery(_reportSpec, true);
+                filters = FilterQueryBuilder.GetFilterQuery(_reportSpec, true);
 
                 ReplaceFilterListWithAQueryableFieldName(filters);
                 WrapBadOpsWithAQueryableOp(filters);
@@ -209,7 +223,7 @@ namespace BrasaDex.Query
                         if (data[i, 2] != null)
                             call_scope_out = (long)((Tuple<int, int>)data[i, 2]).Item1;
                         if (data[i, 3] != null)
-                            direction = (long)data[i, 3];
+                            direction = (long)((Tuple<int, int>)data[i, 3]).Item1;
 
 
                         row.CALL_SCOPE_REC = call_scope_rec;

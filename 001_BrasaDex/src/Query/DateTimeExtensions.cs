@@ -6,7 +6,6 @@ using System.Linq.Expressions;
 using MelbeRa;
 using BrasaDex.DataAccess;
 using BrasaDex.Query;
-using BrasaDex.Utilities;
 
 namespace BrasaDex.Query
 {
@@ -68,24 +67,24 @@ namespace BrasaDex.Query
         /// With no zone given, the day boundaries are taken in UTC and "All" starts from the
         /// earliest call.
         /// </summary>
-        public static ReportInterval GetInterval(string reportinterval)
+        public static ReportInterval GetInterval(this string reportinterval)
         {
             return (GetInterval( reportinterval, MinDateFrom.call, TimeZoneInfo.Utc));
         }
         /// <summary>
         /// This overload uses the server's local zone, not a user's zone.
         /// </summary>
-        public static ReportInterval GetInterval(string reportinterval,MinDateFrom mdf)
+        public static ReportInterval GetInterval(this string reportinterval,MinDateFrom mdf)
         {
             return GetInterval(reportinterval, mdf, TimeZoneInfo.Local);
         }
 
-        public static ReportInterval GetInterval(string reportinterval,TimeZoneInfo tzi)
+        public static ReportInterval GetInterval(this string reportinterval,TimeZoneInfo tzi)
         {
             return GetInterval( reportinterval, MinDateFrom.call, tzi);
         }
 
-        public static ReportInterval GetInterval(string reportinterval, MinDateFrom mdf, long userid)
+        public static ReportInterval GetInterval(this string reportinterval, MinDateFrom mdf, long userid)
         {
             // The user's zone string must be a system time zone id, otherwise
             // FindSystemTimeZoneById throws TimeZoneNotFoundException.
@@ -95,7 +94,7 @@ namespace BrasaDex.Query
         {
             return GetIntervalForQueryString(reportinterval, mdf, TimeZoneInfo.FindSystemTimeZoneById(UnitTestAware.UserTimeZone(userid)));
         }
-        public static ReportInterval GetInterval(string reportinterval, MinDateFrom mdf, TimeZoneInfo tzi)
+        public static ReportInterval GetInterval(this string reportinterval, MinDateFrom mdf, TimeZoneInfo tzi)
         {
             // The expected format is "Name" or "Custom Days,start,end". A name that matches no
             // case leaves Start and End at their default values.
@@ -318,7 +317,7 @@ namespace BrasaDex.Query
         /// <summary>
         /// Keys with no case are returned unchanged as their own title.
         /// </summary>
-        public static string GetRealNames(string col)
+        public static string GetRealNames(this string col)
         {
             switch (col)
             {

@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
+using System.Data;
+using BrasaDex.Objects;
 
 namespace BrasaDex.Query
 {
@@ -35,6 +37,57 @@ namespace BrasaDex.Query
             retString = retString.Replace("\"\"\"\"", "\"");
 
             return retString;
+        }
+
+        /// <summary>
+        /// Applies the test to the value, so a condition on a computed value can stay inline.
+        /// </summary>
+        public static bool Let<T>(this T value, Func<T, bool> test)
+        {
+            return test(value);
+        }
+
+        /// <summary>
+        /// True for a text that reads as true ("True", "TRUE"); false for anything else, null
+        /// included.
+        /// </summary>
+        public static bool ToBool(this string text)
+        {
+            bool value;
+            return bool.TryParse(text, out value) && value;
+        }
+
+        /// <summary>
+        /// Title of a metric: its name as the report stores it.
+        /// </summary>
+        public static string CustomerLabelReplace(this string text)
+        {
+            return text;
+        }
+
+        /// <summary>
+        /// The column's value as a double; an empty (NULL) value counts as 0.
+        /// </summary>
+        public static double Double(this DataRow row, string column)
+        {
+            return row[column] == DBNull.Value ? 0d : Convert.ToDouble(row[column]);
+        }
+
+        public static int GetInt32Value(this DataRow row, string column)
+        {
+            return Convert.ToInt32(row[column]);
+        }
+
+        /// <summary>
+        /// The statistic value that holds from the row's begin time on.
+        /// </summary>
+        public static NumericEventValue ToNumericEventValue(this DataRow row)
+        {
+            return new NumericEventValue
+            {
+                EventTime = DateTime.SpecifyKind((DateTime)row["STAT_TIME_BEGIN"], DateTimeKind.Utc),
+                Value = Convert.ToInt64(row["STAT_VALUE_BEGIN"])
+            };
         }
 
         public static string HttpStatusSanitize(this string text)

@@ -1,4 +1,5 @@
 using System;
+using MelbeRa;
 using System.Collections.Generic;
 using System.Dynamic;
 using System.Linq;
@@ -273,13 +274,13 @@ namespace BrasaDex.Query
                             {
                                 // The usage lookup uses the UTC period key. The result is stored
                                 // under the local key, converted below.
-                                long utcPeriod = Period.A(periodStart, OuterPeriod);
+                                long utcPeriod = Period.GetHourlyBased(periodStart, OuterPeriod);
                                 total += AvgLinesInPeriod(utcPeriod, lineUseHistory.LineUsageByUTC[utcPeriod]);
                             }
                             // This assumes periodStart holds UTC, so the stored key is in the
                             // user's local time like MaxLinesInUseByLocalTime.
                             DateTime localTime = TimeZoneInfo.ConvertTimeFromUtc(periodStart, TZInfo);
-                            avgLinesInUse[Period.A(localTime, OuterPeriod)] = total;
+                            avgLinesInUse[Period.GetHourlyBased(localTime, OuterPeriod)] = total;
                             periodStart = QueryExtensions.IncrementByPeriods(periodStart, Period, 1, TZInfo);
                             periodEnd = QueryExtensions.IncrementByPeriods(periodEnd, Period, 1, TZInfo);
                         }
@@ -405,7 +406,7 @@ namespace BrasaDex.Query
                     {
                         // The event is applied before counting. Only an event that turns a line on
                         // can raise the count, so off-events skip the recount.
-                        LineHistories[item.LineEvent.LINE_NUMBER - 1].A(item);
+                        LineHistories[item.LineEvent.LINE_NUMBER - 1].ProcessEvent(item);
                         if (item.LineEvent.IN_USE)
                         {
                             long inUseCount = LineHistories.Count((LineUseHistory ouh) => ouh.InUse);
@@ -424,7 +425,7 @@ namespace BrasaDex.Query
                     {
                         long ticks = Period.LongPeriodToLocalPeriod(utcPeriod, TZInfo);
                         DateTime localTime = new DateTime(ticks, DateTimeKind.Unspecified);
-                        localPeriod = Period.A(localTime, OuterPeriod);
+                        localPeriod = Period.GetHourlyBased(localTime, OuterPeriod);
                     }
                     else
                     {

@@ -1,4 +1,5 @@
 using System;
+using MelbeRa;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -171,7 +172,7 @@ namespace BrasaDex.Query {
 
                     // Month and day-of-week periods are keyed from the local-time bucket start;
                     // once OuterBucket is set it stays local for all later buckets.
-                    long Bucket = Period.LongPeriod((OuterBucket == DateTime.MinValue ? BucketStart : OuterBucket), OuterPeriod);
+                    long Bucket = Period.GetHourlyBased((OuterBucket == DateTime.MinValue ? BucketStart : OuterBucket), OuterPeriod);
 
                     if (!LineUsageByUTC.ContainsKey(Bucket)) { //required because leap years lead to a double cycling if we just used last year
 
@@ -229,7 +230,7 @@ namespace BrasaDex.Query {
                     OuterBucket = BucketStart.ToUserLocal(TZInfo);
                 }
 
-                long Bucket = Period.LongPeriod((OuterBucket == DateTime.MinValue ? BucketStart : OuterBucket), OuterPeriod);
+                long Bucket = Period.GetHourlyBased((OuterBucket == DateTime.MinValue ? BucketStart : OuterBucket), OuterPeriod);
 
                 if (!LineUsageByUTC.ContainsKey(Bucket)) { //required because leap years lead to a double cycling if we just used last year
 

@@ -1,4 +1,5 @@
 using System;
+using MelbeRa;
 using System.Collections.Generic;
 using System.Dynamic;
 using System.IO;
@@ -30,7 +31,7 @@ namespace BrasaDex.Query
             _result = null;
             if (reportSpec != null)
             {
-                ReportInterval interval = DateTimeExtensions.GetInterval(_reportSpec.INTERVAL, DateTimeExtensions.MinDateFrom(), (long)_reportSpec.USER_ID);
+                ReportInterval interval = DateTimeExtensions.GetInterval(_reportSpec.INTERVAL, DateTimeExtensions.MinDateFrom.call, (long)_reportSpec.USER_ID);
                 _startTime = interval.Start;
                 _endTime = interval.End;
                 _tzUserLocal = TimeZoneHelper.FensatixServerTZ((long)_reportSpec.USER_ID);
@@ -40,7 +41,7 @@ namespace BrasaDex.Query
                 string[] groups = _reportSpec.GROUP_BY.Split(',');
 
                 //Need to set report start date to Sunday...
-                if (groups[0].ToLower() == "dayofweek")
+                if (groups[0].ToLower() == "day of week")
                 {
                     // DayOfWeek counts Sunday as 0, so this moves the start back to Sunday and the
                     // end forward to Saturday. For example, a Wednesday start (3) moves back 3
@@ -52,7 +53,7 @@ namespace BrasaDex.Query
                 }
                 _periodY = new TimePeriod(groups[0]);
                 //Need to set report start date to Sunday...
-                if (groups[1].ToLower() == "dayofweek")
+                if (groups[1].ToLower() == "day of week")
                 {
                     // Running this a second time changes nothing if the first grouping already
                     // aligned the range, because a Sunday start and a Saturday end both give a
@@ -114,12 +115,12 @@ namespace BrasaDex.Query
             string[] columns = _reportSpec.GROUP_BY.Split(',');
 
             //Need to set report start date to Sunday...
-            if (columns[0] == "DayOfWeek" ||
-                columns[0] == "DayOfWeek2" ||
-                columns[1] == "DayOfWeek" ||
-                columns[1] == "DayOfWeek2")
+            if (columns[0] == "Day of Week" ||
+                columns[0] == "Day of Week 2" ||
+                columns[1] == "Day of Week" ||
+                columns[1] == "Day of Week 2")
             {
-                if (columns[0] != "DayOfWeek" || columns[0] != "DayOfWeek")
+                if (columns[0] != "Day of Week" || columns[0] != "Day of Week")
                 {
                     // The start is pulled back to the Sunday of its week whenever either grouping
                     // is a day of week, so weekday columns begin at index 0.
@@ -756,7 +757,7 @@ namespace BrasaDex.Query
                     switch (_periodX.Type)
                     {
                         case TimePeriodType.DayOfWeek:
-                            curTitle = TimePeriod.Days[key];
+                            curTitle = TimePeriod.Days[(int)key];
                             break;
 
                         case TimePeriodType.Week:
@@ -998,6 +999,43 @@ namespace BrasaDex.Query
         protected override string GetColumnTitle(string fieldName)
         {
             return fieldName;
+        }
+
+        // The lines-in-use grid is built from GroupUseHistory in ExecuteInternal; OrganizeData and
+        // the row aggregates of the SQL-based matrices are never reached from this class.
+        protected override object CalcAggregate(IEnumerable<object> dataset, string colName)
+        {
+            throw new NotSupportedException();
+        }
+
+        protected override AggregateType AggregateFromColumnName(string colName)
+        {
+            throw new NotSupportedException();
+        }
+
+        protected override SortedDictionary<long, SortedDictionary<long, IEnumerable<object>>> OrganizeOuterDowInnerSeconds(ref TimePeriod outerPeriod, ref TimePeriod innerPeriod, ref System.Data.DataTable data)
+        {
+            throw new NotSupportedException();
+        }
+
+        protected override SortedDictionary<long, SortedDictionary<long, IEnumerable<object>>> OrganizeOuterMonthInnerDow(ref TimePeriod outerPeriod, ref TimePeriod innerPeriod, ref System.Data.DataTable data)
+        {
+            throw new NotSupportedException();
+        }
+
+        protected override SortedDictionary<long, SortedDictionary<long, IEnumerable<object>>> OrganizeOuterMonthInnerSeconds(ref TimePeriod outerPeriod, ref TimePeriod innerPeriod, ref System.Data.DataTable data)
+        {
+            throw new NotSupportedException();
+        }
+
+        protected override SortedDictionary<long, SortedDictionary<long, IEnumerable<object>>> OrganizeOuterSecondsInnerDow(ref TimePeriod outerPeriod, ref TimePeriod innerPeriod, ref System.Data.DataTable data)
+        {
+            throw new NotSupportedException();
+        }
+
+        protected override SortedDictionary<long, SortedDictionary<long, IEnumerable<object>>> OrganizeOuterSecondsInnerSeconds(ref TimePeriod outerPeriod, ref TimePeriod innerPeriod, ref System.Data.DataTable data)
+        {
+            throw new NotSupportedException();
         }
 
         #endregion Abstract methods

@@ -1,4 +1,5 @@
 using System;
+using MelbeRa;
 using System.Collections;
 using System.Collections.Generic;
 using System.Dynamic;
@@ -8,8 +9,6 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using BrasaDex.DataAccess;
-using BrasaDex.DataAccess.Protos;
-using BrasaDex.Grid;
 using FirebirdSql.Data.FirebirdClient;
 
 namespace BrasaDex.Query
@@ -25,16 +24,16 @@ namespace BrasaDex.Query
         {
             if (reportSpec != null)
             {
-                ReportInterval interval = reportSpec.INTERVAL.GetInterval(DateTimeExtensions.MinDateFrom, reportSpec.USER_ID.Value);
+                ReportInterval interval = reportSpec.INTERVAL.GetInterval(DateTimeExtensions.MinDateFrom.call, reportSpec.USER_ID.Value);
                 _startTime = interval.Start;
                 _endTime = interval.End;
                 var periodType = _reportSpec.GROUP_BY.ToString(CultureInfo.InvariantCulture);
 
-                if (periodType.ToLower() == "week")
+                if (periodType.ToLower() == "day of week")
                 {
-                    // A week grouping reaches TimePeriod as the period name with "2" appended, not
-                    // as the plain name.
-                    periodType += "2";
+                    // A day-of-week grouping reaches TimePeriod as "Day of Week 2", whose rows are
+                    // the seven days.
+                    periodType += " 2";
                 }
                 else if (periodType.ToLower() == "hour")
                 {
@@ -200,7 +199,7 @@ namespace BrasaDex.Query
                                 }
                                 LineUseHistory.UE ue = null;
                                 // A line with no entry for this bucket gets 0.
-                                var found = group.LineHistories[i].Values.TryGetValue(val, out ue);
+                                var found = group.LineHistories[i].LineUsageByLocal.TryGetValue(val, out ue);
                                 double avg = 0;
                                 if (ue != null && ue.NPeriods > 0)
                                 {
@@ -283,7 +282,7 @@ namespace BrasaDex.Query
                             for (int j = 0; j < group.LINE_COUNT; j++)
                             {
                                 LineUseHistory.UE ue = null;
-                                var found = group.LineHistories[j].Values.TryGetValue(i64, out ue);
+                                var found = group.LineHistories[j].LineUsageByLocal.TryGetValue(i64, out ue);
                                 double avg = 0;
                                 if (ue != null && ue.NPeriods > 0)
                                 {
@@ -322,6 +321,7 @@ namespace BrasaDex.Query
                                                      conn);
 
                 cmd.Parameters.Add("@GroupId", group.LINE_GROUP_ID);
+                cmd.Parameters.Add("@FensatixId", group.FENSATIX_SERVER_ID);
                 var result = cmd.ExecuteScalar();
                 // A DBNull result leaves the count at 0.
                 if (!(result is DBNull))

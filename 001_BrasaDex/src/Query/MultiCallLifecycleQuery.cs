@@ -1,6 +1,5 @@
 using BrasaDex.DataAccess;
 using BrasaDex.Model;
-using BrasaDex.Report;
 using MelbeRa;
 using FirebirdSql.Data.FirebirdClient;
 using System;
@@ -19,7 +18,7 @@ namespace BrasaDex.Query
         {
             if (reportSpec != null)
             {
-                ReportInterval range = _reportSpec.INTERVAL.GetInterval(DateTimeExtensions.MinDateFrom.CurrentDate, _reportSpec.USER_ID ?? 0);
+                ReportInterval range = _reportSpec.INTERVAL.GetInterval(DateTimeExtensions.MinDateFrom.call, _reportSpec.USER_ID ?? 0);
                 _startTime = range.Start;
                 _endTime = range.End;
             }
@@ -33,7 +32,7 @@ namespace BrasaDex.Query
         {
             if (reportSpec != null)
             {
-                ReportInterval range = _reportSpec.INTERVAL.GetInterval(DateTimeExtensions.MinDateFrom.CurrentDate, _reportSpec.USER_ID ?? 0);
+                ReportInterval range = _reportSpec.INTERVAL.GetInterval(DateTimeExtensions.MinDateFrom.call, _reportSpec.USER_ID ?? 0);
                 _startTime = range.Start;
                 _endTime = range.End;
             }

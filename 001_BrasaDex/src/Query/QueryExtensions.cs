@@ -1,7 +1,7 @@
 using System;
+using MelbeRa;
 using System.Linq;
 using System.Linq.Expressions;
-using BrasaDex.Models;
 using System.Data.Entity;
 
 namespace BrasaDex.Query

@@ -1,8 +1,8 @@
 using System;
+using MelbeRa;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.EntityClient;
 using System.Dynamic;
 using System.Linq;
 using BrasaDex.DataAccess;
@@ -12,6 +12,57 @@ namespace BrasaDex.Query
 {
     public class QueueSummaryMatrixQuery : BaseMatrixQuery
     {
+        /// <summary>
+        /// The queue's events in the window, in time order: time, sequence, value, server, the
+        /// event type's description and the value as a number.
+        /// </summary>
+        private const string REPORT_QUEUE_SUMMARY = @"SELECT QE.EVENT_TIME, QE.SEQUENCE_NUMBER, QE.EVENT_VALUE, Q.FENSATIX_SERVER_ID,
+    QET.DESCRIPTION, CAST(QE.EVENT_VALUE AS DOUBLE PRECISION)
+FROM QUEUE_EVENT QE
+JOIN QUEUE_EVENT_TYPE QET ON QET.QUEUE_EVENT_TYPE_ID = QE.QUEUE_EVENT_TYPE_ID
+JOIN QUEUE Q ON Q.QUEUE_ID = QE.QUEUE_ID
+WHERE QE.QUEUE_ID = @QUEUEID AND Q.FENSATIX_SERVER_ID = @DNID
+    AND QE.EVENT_TIME >= @START_TIME AND QE.EVENT_TIME <= @END_TIME
+ORDER BY QE.EVENT_TIME, QE.SEQUENCE_NUMBER";
+        private const string START_TIME = "@START_TIME";
+        private const string END_TIME = "@END_TIME";
+        private const string QUEUEID = "@QUEUEID";
+        private const string DNID = "@DNID";
+
+        // Row keys and formats of the grid.
+        private const string COL_DATETIME = "date";
+        private const string COL_NUMERIC_PREFIX = "col";
+        private const string CUST_LABEL_ENT_TIME = "Time";
+        private const string NUMBER_FORMAT = "{0:n0}";
+        private const string TWO_NUMBER_FORMAT = "{0:n2}";
+
+        // The metrics a report can select (SELECT_STRING); a metric read from events is the
+        // description of their QUEUE_EVENT_TYPE.
+        private const string SERVICED_COL = "Calls Serviced";
+        private const string TO_QUEUE_COL = "Queued Calls";
+        private const string TO_QUEUE_COUNT = "Queued Calls Count";
+        private const string ENDED_COL = "Calls Ended";
+        private const string ENDED_RATIO = "Ended Ratio";
+        private const string CB_COL = "Callbacks";
+        private const string VM_COL = "Voicemails";
+        private const string HOLD_TIME_COL = "Hold Time";
+        private const string AVG_HOLD_TIME_COL = "Average Hold Time";
+        private const string HOLD_COUNT = "Hold Count";
+        private const string ENTERED_COUNT = "Entered Count";
+        private const string IN_QUEUE_MAX = "In Queue Max";
+        private const string ENTERED_COL = "Entered";
+        private const string AVG_RINGS_COL = "Average Rings";
+        private const string MAX_RINGS_COL = "Max Rings";
+        private const string RINGS_COL = "Rings";
+        private const string ABANDONED_COL = "Calls Abandoned";
+        private const string MAX_ABANDONED_COL = "Max Abandoned";
+        private const string ABANDONED_COUNT = "Abandoned Count";
+        private const string ANSWERED_COL = "Calls Handled";
+        private const string ANSWER_COUNT = "Answer Count";
+        private const string LEFT_MM_RATIO = "Left Main Menu Ratio";
+        private const string LEFT_MM_COL = "Left Main Menu";
+        private const string POST_RING_COL = "Post Ring";
+
         private Dictionary<string, object> parameters;
 
         public QueueSummaryMatrixQuery(REPORT reportSpec)
@@ -19,7 +70,7 @@ namespace BrasaDex.Query
         {            
             // The report window comes from the stored interval setting and is fixed here. Every
             // organize method enumerates its buckets between _startTime and _endTime.
-            var interval = DateTimeExtensions.GetInterval(_reportSpec.INTERVAL, DateTimeExtensions.MinDateFrom.CDR, _reportSpec.USER_ID.HasValue ? _reportSpec.USER_ID.Value : 0);
+            var interval = DateTimeExtensions.GetInterval(_reportSpec.INTERVAL, DateTimeExtensions.MinDateFrom.queueevent, _reportSpec.USER_ID.HasValue ? _reportSpec.USER_ID.Value : 0);
 
             _startTime = interval.Start;
             _endTime = interval.End;
@@ -485,8 +536,7 @@ namespace BrasaDex.Query
 
                 case AggregateType.Count:
                     count = (long)dataset.Where(r => r[SQL_COLUMN_GROUP].Trim() == GetColEventType(colName)).Count();
-                    retVal = (count > 0) ? (long)dataset.Where(r => r[SQL_COLUMN_GROUP].Trim() == GetColEventType(colName)).Count(q =>
-                        q[SQL_COLUMN_QUEUEID]) : 0;
+                    retVal = (count > 0) ? (long)dataset.Where(r => r[SQL_COLUMN_GROUP].Trim() == GetColEventType(colName)).Count() : 0;
                     break;
 
                 case AggregateType.Maximum:
@@ -524,7 +574,8 @@ namespace BrasaDex.Query
 
             using (var db = UnitTestAware.FBEntities())
             {
-                var q = db.QUEUE_EVENT.Where(r => r.QUEUE_EVENT_TYPE.DESCRIPTION == "ENT" && r.EVENT_TIME >= startTime && r.EVENT_TIME <= endTime)
+                long queueId = (long)parameters[QUEUEID];
+                var q = db.QUEUE_EVENT.Where(r => r.QUEUE_ID == queueId && r.QUEUE_EVENT_TYPE.DESCRIPTION == "ENT" && r.EVENT_TIME >= startTime && r.EVENT_TIME <= endTime)
                     .OrderByDescending(r => r.EVENT_TIME).ToList();
 
                 if (q.Count > 0)

@@ -1,18 +1,15 @@
 using System;
+using MelbeRa;
 using System.Collections.Generic;
 using System.Data;
 using System.Dynamic;
 using System.Linq;
 using BrasaDex.Objects;
-using Resources.Properties;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using BrasaDex.Source;
-using Source=BrasaDex.Source;
-using Type=BrasaDex.Source.Type;
 namespace BrasaDex.Query
 {
-    public class QueueSummaryQuery : BaseQuery
+    public partial class QueueSummaryQuery : BaseQuery
     {
         /// <summary>
         /// Builds one summary row per interval from _period between _startTime and _endTime. Every
@@ -41,7 +38,7 @@ namespace BrasaDex.Query
                     {
                         // The stored ticks carry no zone, so they are marked Unspecified before
                         // being converted between the user zone and the reference zone.
-                        Time = TimeZoneInfo.ConvertTime(DateTime.SpecifyKind(new DateTime(a.Field<long>("qstarttime")), DateTimeKind.Unspecified), _usertz, _reftz),
+                        EventTime = TimeZoneInfo.ConvertTime(DateTime.SpecifyKind(new DateTime(a.Field<long>("qstarttime")), DateTimeKind.Unspecified), _usertz, _reftz),
                         Value = a.Field<long>("qcount")
                     },
                 MonthIntervals);
@@ -57,7 +54,7 @@ namespace BrasaDex.Query
                 var queueRows = from a in agentQueueRows
                                 where a.Field<long>("qstarttime") != 0 &&
                                 a.Field<long>("qstarttime") >= intervalTime.Ticks &&
-                                a.Field<long>("qstarttime") < _period.Increment(intervalTime, usertz).Ticks
+                                a.Field<long>("qstarttime") < _period.Next(intervalTime.Ticks)
                                 select a;
 
                 timeInterval = intervalTime.ToGridDateTime();
@@ -87,8 +84,8 @@ namespace BrasaDex.Query
 
                 // These monthly figures are looked up by the interval, not by this interval's
                 // rows.
-                var avgQueDurMonth = states.GetAvgByMonth(interval, usertz);
-                var maxQueDurMonth = (long)states.GetMaxByMonth(interval, usertz);
+                var avgQueDurMonth = states.GetAvgByMonth(new DateTime(interval).Month, usertz);
+                var maxQueDurMonth = (long)states.GetMaxByMonth(new DateTime(interval).Month, usertz);
                 int recsCount = (from row in queueRows where row.Field<long>("qend") != 0 select row).Count();
                 // Average and Max throw on an empty sequence, so both are guarded by the count of
                 // rows with a non-zero "qend".

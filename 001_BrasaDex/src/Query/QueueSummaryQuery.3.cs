@@ -98,7 +98,7 @@ namespace BrasaDex.Query
 
                 dynamic row = new System.Dynamic.ExpandoObject();
 
-                row.DayOfWeek = dayOfWeek;
+                row.date = dayOfWeek;
                 row.TotalCalls = totalCalls;
                 row.InQueueCount = inQueueCount;
                 row.CallsAnswered = keptCalls;

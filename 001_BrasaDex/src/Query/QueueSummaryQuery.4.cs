@@ -1,4 +1,5 @@
 using System;
+using MelbeRa;
 using System.Collections.Generic;
 using System.Data;
 using System.Dynamic;
@@ -7,7 +8,7 @@ using BrasaDex.Objects;
 
 namespace BrasaDex.Query
 {
-    public class QueueSummaryQuery : BaseQuery
+    public partial class QueueSummaryQuery : BaseQuery
     {
         /// <summary>
         /// Builds one summary row per period between _startTime and _endTime, returned as dynamic
@@ -57,9 +58,9 @@ namespace BrasaDex.Query
                                   // This series is keyed by Last_Event_Timestamp, while the
                                   // per-period totals below use FirstDateTime, so the two can
                                   // place the same row in different periods.
-                                  TimeStamp =
+                                  EventTime =
                                       q.Field<DateTime>(Column.Last_Event_Timestamp),
-                                  RawValue = q.Field<int?>(Column.Agents_Invite) ?? 0
+                                  Value = q.Field<int?>(Column.Agents_Invite) ?? 0
                               };
 
             // avgByBucket and longestQueueTime come from this history over queue-filtered
@@ -73,9 +74,9 @@ namespace BrasaDex.Query
                 // The period end goes through the time zone helper, so a period crossing a
                 // daylight-saving change can be longer or shorter than Span in UTC.
                 var bucketEnd = TimeZoneHelper.AddPeriodToTime(partialStamp, tz, _period.Span.TotalSeconds);
-                // Both bounds are inclusive, so a row stamped exactly at bucketEnd matches this
-                // period and also the next one, which starts at that instant.
-                var summaryResults = currentResult.Where(row => partialStamp <= row.Field<DateTime>(Column.FirstDateTime) && bucketEnd >= row.Field<DateTime>(Column.FirstDateTime));
+                // The period includes its start and excludes its end, so a row stamped exactly at
+                // bucketEnd belongs to the next period only.
+                var summaryResults = currentResult.Where(row => partialStamp <= row.Field<DateTime>(Column.FirstDateTime) && bucketEnd > row.Field<DateTime>(Column.FirstDateTime));
                 // The grid key is in the user's local time, while bucket matching stays in UTC.
                 date = TimeZoneHelper.ToUserLocal(partialStamp, tz).ToGridDateTime();
 
@@ -120,7 +121,7 @@ namespace BrasaDex.Query
 
                 // Send the Couning Data
                 dynamic details = new ExpandoObject();
-                details.key = date;
+                details.date = date;
                 details.eventTs = eventTs;
                 details.countInvited = countInvited;
                 details.agentsInviteTs = agentsInviteTs;

@@ -1,7 +1,7 @@
 using System;
+using MelbeRa;
 using System.Collections.Generic;
 using System.Linq;
-using BrasaDex.Spatial.Temporal.DTypes;
 
 namespace BrasaDex.Query
 {
@@ -14,6 +14,11 @@ namespace BrasaDex.Query
         private long Seconds { get; set; }
         public TimePeriodType Type { get; set; }
         public IEnumerable<long> EnumUsed { get; private set; }
+
+        /// <summary>
+        /// Prefix of the numbered value fields of a matrix row; field n holds column n.
+        /// </summary>
+        public const string AggregateFieldByNumber = "Aggregate_";
         
         /// <summary>
         /// Keys match the integer values of System.DayOfWeek (Sunday = 0), so a DayOfWeek cast to

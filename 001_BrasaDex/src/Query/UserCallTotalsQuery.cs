@@ -204,9 +204,9 @@ namespace BrasaDex.Query
                                 var taskID = (long)rdr[0];
                                 var startTime = DateTime.SpecifyKind((DateTime)rdr[1], DateTimeKind.Utc);
                                 var state = (string)rdr[3];
-                                var duration = (long)rdr[4];
-                                var connectedCGID = System.Convert.IsDBNull(rdr[5]) ? null : (long?)rdr[5];
-                                var connectedID = System.Convert.IsDBNull(rdr[6]) ? null : (long?)rdr[6];
+                                var duration = (long)rdr[2];
+                                var connectedCGID = System.Convert.IsDBNull(rdr[8]) ? null : (long?)rdr[8];
+                                var connectedID = System.Convert.IsDBNull(rdr[5]) ? null : (long?)rdr[5];
 
                                 DateTime interval;
                                 // The interval is fixed by the first row read for a call. Later

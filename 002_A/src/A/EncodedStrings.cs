@@ -28,7 +28,7 @@ namespace A
                 using (var encodedArraysPackage = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(encodedString))
                 {
                     /* Decode the Arrays Package */
-                    data = AG.A(97, encodedArraysPackage);
+                    data = ResourceDecoder.Decode(97, encodedArraysPackage);
                 }
             }
         }

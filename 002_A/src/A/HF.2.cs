@@ -14,6 +14,7 @@ using Newtonsoft.Json;
 using System.Timers;
 using BrasaDex.Objects;
 using BrasaDex.DataAccess;
+using DebugLog = RenveTec.DebugLog;
 
 namespace A
 {
@@ -27,20 +28,20 @@ namespace A
 		/// alarms is created for it. Every touched alarm is published after the single save, even
 		/// when nothing changed in this pass.
 		/// </summary>
-		private void SyncQueueAlarms(System.Collections.Generic.IEnumerable<GC> queueInfos)
+		private void SyncQueueAlarms(System.Collections.Generic.IEnumerable<QueueRealtimeInfo> queueInfos)
 		{
-			System.Collections.Generic.HashSet<long> alarmIds = new System.Collections.Generic.HashSet<long>();
+			System.Collections.Generic.HashSet<BrasaDex.ALARM> alarmIds = new System.Collections.Generic.HashSet<BrasaDex.ALARM>();
 			using (BrasaDex.ExclusiveEntities db = new BrasaDex.ExclusiveEntities())
 			{
 				bool changed = false;
-				foreach (GC queueInfo in queueInfos)
+				foreach (QueueRealtimeInfo queueInfo in queueInfos)
 				{
 					bool created = false;
 					// Every queue info must resolve to a queue here, because its QUEUE_ID keys all
 					// alarm lookups below.
-					var queue = Queues.A(queueInfo.QID);
-					string objectType = BG.A(2400);
-					string totalCallsField = BG.A(25474);
+					var queue = Queues.GetQueue(queueInfo.QID);
+					string objectType = EncodedStrings.Get(2400);
+					string totalCallsField = EncodedStrings.Get(25474);
 					var alarms = System.Linq.Queryable.Where<BrasaDex.ALARM>(((BrasaDex.FBEntities)db).ALARM,
 						e => e.OBJECT_TYPE == objectType && 
 							e.OBJECT_ID == queue.QUEUE_ID && 
@@ -55,24 +56,23 @@ namespace A
 						{
 							alarm1.THRESHOLD_LOWER = queueInfo.DEPTH_THRESHOLD_YELLOW;
 							alarm1.THRESHOLD_UPPER = queueInfo.DEPTH_THRESHOLD_RED;
-							((System.Data.Entity.DbContext)db).Entry<BrasaDex.ALARM>(alarm1).State = System.Data.EntityState.Modified;
+							((System.Data.Entity.DbContext)db).Entry<BrasaDex.ALARM>(alarm1).State = System.Data.Entity.EntityState.Modified;
 							// Only alarms whose thresholds moved are collected. Matching ones are
 							// neither saved nor published.
-							alarmIds.Add(alarm1.ALARM_ID);
+							alarmIds.Add(alarm1);
 							changed = true;
 						}
 					}
 					else
 					{
-						BrasaDex.ALARM alarm1 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = totalCallsField, THRESHOLD_LOWER = queueInfo.DEPTH_THRESHOLD_YELLOW, THRESHOLD_UPPER = queueInfo.DEPTH_THRESHOLD_RED, THRESHOLD_UNITS = BG.A(25499), IS_ACTIVE = false, IS_READONLY = true};
+						BrasaDex.ALARM alarm1 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = totalCallsField, THRESHOLD_LOWER = queueInfo.DEPTH_THRESHOLD_YELLOW, THRESHOLD_UPPER = queueInfo.DEPTH_THRESHOLD_RED, THRESHOLD_UNITS = EncodedStrings.Get(25499), IS_ACTIVE = false, IS_READONLY = true};
 						alarm1 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm1);
-						// A newly added alarm has no key assigned until SaveChanges runs. Every
-						// new alarm therefore adds the same unsaved value, which the set keeps
-						// once, and that value is what gets published.
-						alarmIds.Add(alarm1.ALARM_ID);
+						// A newly added alarm has no key assigned until SaveChanges runs, so the
+						// alarm itself is kept and its id is read after the save.
+						alarmIds.Add(alarm1);
 						created = true;
 					}
-					string waitTimeField = BG.A(25510);
+					string waitTimeField = EncodedStrings.Get(25510);
 					alarms = System.Linq.Queryable.Where<BrasaDex.ALARM>(((BrasaDex.FBEntities)db).ALARM,
 						e => e.OBJECT_TYPE == objectType && 
 							e.OBJECT_ID == queue.QUEUE_ID && 
@@ -85,16 +85,16 @@ namespace A
 						{
 							alarm2.THRESHOLD_LOWER = queueInfo.WAIT_THRESHOLD_YELLOW;
 							alarm2.THRESHOLD_UPPER = queueInfo.WAIT_THRESHOLD_RED;
-							((System.Data.Entity.DbContext)db).Entry<BrasaDex.ALARM>(alarm2).State = System.Data.EntityState.Modified;
-							alarmIds.Add(alarm2.ALARM_ID);
+							((System.Data.Entity.DbContext)db).Entry<BrasaDex.ALARM>(alarm2).State = System.Data.Entity.EntityState.Modified;
+							alarmIds.Add(alarm2);
 							changed = true;
 						}
 					}
 					else
 					{
-						BrasaDex.ALARM alarm2 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = waitTimeField, THRESHOLD_LOWER = queueInfo.WAIT_THRESHOLD_YELLOW, THRESHOLD_UPPER = queueInfo.WAIT_THRESHOLD_RED, THRESHOLD_UNITS = BG.A(25533), IS_ACTIVE = false, IS_READONLY = true};
+						BrasaDex.ALARM alarm2 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = waitTimeField, THRESHOLD_LOWER = queueInfo.WAIT_THRESHOLD_YELLOW, THRESHOLD_UPPER = queueInfo.WAIT_THRESHOLD_RED, THRESHOLD_UNITS = EncodedStrings.Get(25533), IS_ACTIVE = false, IS_READONLY = true};
 						alarm2 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm2);
-						alarmIds.Add(alarm2.ALARM_ID);
+						alarmIds.Add(alarm2);
 						created = true;
 					}
 					// The remaining alarms are made only when at least one of the two threshold
@@ -103,30 +103,30 @@ namespace A
 					// read-only.
 					if (created)
 					{
-						var alarm3 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = BG.A(25548), THRESHOLD_LOWER = 10, THRESHOLD_UPPER = 30, THRESHOLD_UNITS = BG.A(25533), IS_ACTIVE = false, IS_READONLY = false};
+						var alarm3 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = EncodedStrings.Get(25548), THRESHOLD_LOWER = 10, THRESHOLD_UPPER = 30, THRESHOLD_UNITS = EncodedStrings.Get(25533), IS_ACTIVE = false, IS_READONLY = false};
 						alarm3 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm3);
-						alarmIds.Add(alarm3.ALARM_ID);
+						alarmIds.Add(alarm3);
 						// Here the lower bound (80) is above the upper (50), unlike the other
 						// defaults, so comparisons on this field must not assume lower is less
 						// than upper.
-						var alarm4 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = BG.A(25575), THRESHOLD_LOWER = 80, THRESHOLD_UPPER = 50, THRESHOLD_UNITS = BG.A(25600), IS_ACTIVE = false, IS_READONLY = false};
+						var alarm4 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = EncodedStrings.Get(25575), THRESHOLD_LOWER = 80, THRESHOLD_UPPER = 50, THRESHOLD_UNITS = EncodedStrings.Get(25600), IS_ACTIVE = false, IS_READONLY = false};
 						alarm4 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm4);
-						alarmIds.Add(alarm4.ALARM_ID);
-						var alarm5 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = BG.A(25603), THRESHOLD_LOWER = 20, THRESHOLD_UPPER = 50, THRESHOLD_UNITS = BG.A(25600), IS_ACTIVE = false, IS_READONLY = false};
+						alarmIds.Add(alarm4);
+						var alarm5 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = EncodedStrings.Get(25603), THRESHOLD_LOWER = 20, THRESHOLD_UPPER = 50, THRESHOLD_UNITS = EncodedStrings.Get(25600), IS_ACTIVE = false, IS_READONLY = false};
 						alarm5 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm5);
-						alarmIds.Add(alarm5.ALARM_ID);
-						var alarm6 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = BG.A(25626), THRESHOLD_LOWER = 300, THRESHOLD_UPPER = 600, THRESHOLD_UNITS = BG.A(25533), IS_ACTIVE = false, IS_READONLY = false};
+						alarmIds.Add(alarm5);
+						var alarm6 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = EncodedStrings.Get(25626), THRESHOLD_LOWER = 300, THRESHOLD_UPPER = 600, THRESHOLD_UNITS = EncodedStrings.Get(25533), IS_ACTIVE = false, IS_READONLY = false};
 						alarm6 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm6);
-						alarmIds.Add(alarm6.ALARM_ID);
-						var alarm7 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = BG.A(25649), THRESHOLD_LOWER = 120, THRESHOLD_UPPER = 300, THRESHOLD_UNITS = BG.A(25533), IS_ACTIVE = false, IS_READONLY = false};
+						alarmIds.Add(alarm6);
+						var alarm7 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = EncodedStrings.Get(25649), THRESHOLD_LOWER = 120, THRESHOLD_UPPER = 300, THRESHOLD_UNITS = EncodedStrings.Get(25533), IS_ACTIVE = false, IS_READONLY = false};
 						alarm7 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm7);
-						alarmIds.Add(alarm7.ALARM_ID);
-						var alarm8 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = BG.A(25672), THRESHOLD_LOWER = 5, THRESHOLD_UPPER = 10, THRESHOLD_UNITS = BG.A(25499), IS_ACTIVE = false, IS_READONLY = false};
+						alarmIds.Add(alarm7);
+						var alarm8 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = EncodedStrings.Get(25672), THRESHOLD_LOWER = 5, THRESHOLD_UPPER = 10, THRESHOLD_UNITS = EncodedStrings.Get(25499), IS_ACTIVE = false, IS_READONLY = false};
 						alarm8 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm8);
-						alarmIds.Add(alarm8.ALARM_ID);
-						var alarm9 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = BG.A(25711), THRESHOLD_LOWER = 10, THRESHOLD_UPPER = 20, THRESHOLD_UNITS = BG.A(25499), IS_ACTIVE = false, IS_READONLY = false};
+						alarmIds.Add(alarm8);
+						var alarm9 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = EncodedStrings.Get(25711), THRESHOLD_LOWER = 10, THRESHOLD_UPPER = 20, THRESHOLD_UNITS = EncodedStrings.Get(25499), IS_ACTIVE = false, IS_READONLY = false};
 						alarm9 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm9);
-						alarmIds.Add(alarm9.ALARM_ID);
+						alarmIds.Add(alarm9);
 						changed = true;
 					}
 				}
@@ -136,9 +136,9 @@ namespace A
 				{
 					((System.Data.Entity.DbContext)db).SaveChanges();
 				}
-				foreach (long alarmID in alarmIds)
+				foreach (BrasaDex.ALARM alarm in alarmIds)
 				{
-					BrasaDex.DataAccess.RedisAccess.PublishAlarmID(alarmID);
+					BrasaDex.DataAccess.RedisAccess.PublishAlarmID(alarm.ALARM_ID);
 				}
 			}
 		}
@@ -146,10 +146,10 @@ namespace A
 		/// Copies server details into the stored server row while holding the instance lock, then
 		/// raises the state change outside the lock so handlers cannot deadlock against it.
 		/// </summary>
-		private void OnServerInfo(object sender, PC e)
+		private void OnServerInfo(object sender, SystemShowEventArgs e)
 		{
-			HC info = e.A;
-			KD stateChange = null;
+			SystemInfo info = e.Info;
+			ServerStateEventArgs stateChange = null;
 			bool changed = false;
 			bool lockTaken = false;
 			try
@@ -158,7 +158,7 @@ namespace A
 				changed = false;
 				try
 				{
-					using (BrasaDex.ExclusiveEntities db = new BrasaDex.ExclusiveEntities(BG.A(1942)))
+					using (BrasaDex.ExclusiveEntities db = new BrasaDex.ExclusiveEntities(EncodedStrings.Get(1942)))
 					{
 						BrasaDex.FENSATIX_SERVER server = ((BrasaDex.FBEntities)db).FENSATIX_SERVER.Find(Server.FENSATIX_SERVER_ID);
 						if (server != null)
@@ -228,7 +228,7 @@ namespace A
 								}
 								catch
 								{
-									server.LOCAL_TIME_ID = hh[BG.A(25750)];
+									server.LOCAL_TIME_ID = hh[EncodedStrings.Get(25750)];
 								}
 								changed = true;
 							}
@@ -240,7 +240,7 @@ namespace A
 								}
 								catch
 								{
-									server.LOCAL_TIME_ID = hg[BG.A(10368)];
+									server.LOCAL_TIME_ID = hg[EncodedStrings.Get(10368)];
 								}
 								changed = true;
 							}
@@ -249,7 +249,7 @@ namespace A
 						// or announced.
 						if (changed)
 						{
-							((System.Data.Entity.DbContext)db).Entry<BrasaDex.FENSATIX_SERVER>(server).State = System.Data.EntityState.Modified;
+							((System.Data.Entity.DbContext)db).Entry<BrasaDex.FENSATIX_SERVER>(server).State = System.Data.Entity.EntityState.Modified;
 							((System.Data.Entity.DbContext)db).SaveChanges();
 							N();
 							// The cached Server is replaced only after a successful save, so it
@@ -261,13 +261,13 @@ namespace A
 				}
 				catch (System.Exception ex)
 				{
-					MelbeRa.ErrorLog.LogInfo(BG.A(1971), BG.A(24860), BG.A(25837), ex.Message);
+					MelbeRa.ErrorLog.LogInfo(EncodedStrings.Get(1971), EncodedStrings.Get(24860), EncodedStrings.Get(25837), ex.Message);
 				}
 				// A database failure after hd was updated can still raise a change here, because
 				// hd.Model or hd.Version was set before the save was attempted.
 				if (changed)
 				{
-					stateChange = new KD(hd);
+					stateChange = new ServerStateEventArgs(hd);
 				}
 			}
 			finally
@@ -279,7 +279,7 @@ namespace A
 			}
 			if (stateChange != null)
 			{
-				this.A(stateChange);
+				this.ServerStatusChanged(stateChange);
 			}
 		}
 		/// <summary>
@@ -287,7 +287,7 @@ namespace A
 		/// </summary>
 		private void OnTimeOffset(object sender, System.TimeSpan offset)
 		{
-			KD stateChange = null;
+			ServerStateEventArgs stateChange = null;
 			bool lockTaken = false;
 			try
 			{
@@ -295,7 +295,7 @@ namespace A
 				if ((hd.TimeOffset != offset))
 				{
 					hd.TimeOffset = offset;
-					stateChange = new KD(hd);
+					stateChange = new ServerStateEventArgs(hd);
 				}
 			}
 			finally
@@ -307,20 +307,20 @@ namespace A
 			}
 			if (stateChange != null)
 			{
-				this.A(stateChange);
+				this.ServerStatusChanged(stateChange);
 			}
 		}
 		/// <summary>
 		/// Makes sure every listed peer has an active server row keyed by address, creating or
 		/// renaming as needed. It then applies the reported site name to this service's own server.
 		/// </summary>
-		private void OnServerList(object sender, QC e)
+		private void OnServerList(object sender, SitesEventArgs e)
 		{
 			try
 			{
-				using (BrasaDex.ExclusiveEntities db = new BrasaDex.ExclusiveEntities(BG.A(1942)))
+				using (BrasaDex.ExclusiveEntities db = new BrasaDex.ExclusiveEntities(EncodedStrings.Get(1942)))
 				{
-					foreach (IC item in e.A)
+					foreach (SiteInfo item in e.Sites)
 					{
 						var servers = System.Linq.Queryable.Where<BrasaDex.FENSATIX_SERVER>(((BrasaDex.FBEntities)db).FENSATIX_SERVER,
 							s => s.ADDRESS == item.ADDRESS && s.IS_ACTIVE == true);
@@ -354,7 +354,7 @@ namespace A
 							if ((fensatixServer.SITE_NAME != item.SITE_NAME))
 							{
 								fensatixServer.SITE_NAME = item.SITE_NAME;
-								((System.Data.Entity.DbContext)db).Entry<BrasaDex.FENSATIX_SERVER>(fensatixServer).State = System.Data.EntityState.Modified;
+								((System.Data.Entity.DbContext)db).Entry<BrasaDex.FENSATIX_SERVER>(fensatixServer).State = System.Data.Entity.EntityState.Modified;
 								((System.Data.Entity.DbContext)db).SaveChanges();
 								
 								BrasaDex.DataAccess.RedisAccess.PublishFensatixServerID(fensatixServer.FENSATIX_SERVER_ID);
@@ -365,12 +365,12 @@ namespace A
 					// this.
 					BrasaDex.FENSATIX_SERVER currentServer = System.Linq.Queryable.Single<BrasaDex.FENSATIX_SERVER>(System.Linq.Queryable.Where<BrasaDex.FENSATIX_SERVER>(((BrasaDex.FBEntities)db).FENSATIX_SERVER,
 						s => s.FENSATIX_SERVER_ID == Server.FENSATIX_SERVER_ID));
-					if (!System.String.IsNullOrEmpty(e.er))
+					if (!System.String.IsNullOrEmpty(e.ServerName))
 					{
-						if ((currentServer.SITE_NAME != e.er))
+						if ((currentServer.SITE_NAME != e.ServerName))
 						{
-							currentServer.SITE_NAME = e.er;
-							((System.Data.Entity.DbContext)db).Entry<BrasaDex.FENSATIX_SERVER>(currentServer).State = System.Data.EntityState.Modified;
+							currentServer.SITE_NAME = e.ServerName;
+							((System.Data.Entity.DbContext)db).Entry<BrasaDex.FENSATIX_SERVER>(currentServer).State = System.Data.Entity.EntityState.Modified;
 							((System.Data.Entity.DbContext)db).SaveChanges();
 							Server = currentServer;
 							BrasaDex.DataAccess.RedisAccess.PublishFensatixServerID(currentServer.FENSATIX_SERVER_ID);
@@ -380,21 +380,21 @@ namespace A
 			}
 			catch (System.Exception ex)
 			{
-				MelbeRa.ErrorLog.LogInfo(BG.A(1971), BG.A(24860), BG.A(25871), ex.Message);
+				MelbeRa.ErrorLog.LogInfo(EncodedStrings.Get(1971), EncodedStrings.Get(24860), EncodedStrings.Get(25871), ex.Message);
 			}
 		}
 		/// <summary>
-		/// Starts R on the thread pool and returns at once, so the second log entry marks the
-		/// launch, not completion. Exceptions from R stay on the discarded task.
+		/// Starts RestoreQueueStatesFromRedis on the thread pool and returns at once, so the second log entry marks the
+		/// launch, not completion. Its exceptions stay on the discarded task.
 		/// </summary>
-		public void B()
+		public void UpdateMemoryState()
 		{
-			PB.A(BG.A(25904), BG.A(1925), new System.Object[] {});
+			DebugLog.Write(EncodedStrings.Get(25904), EncodedStrings.Get(1925), new System.Object[] {});
 			System.Threading.Tasks.Task task = System.Threading.Tasks.Task.Run(delegate ()
 					{
-						this.R();
+						this.RestoreQueueStatesFromRedis();
 					});
-			PB.A(BG.A(25904), BG.A(1776), new System.Object[] {});
+			DebugLog.Write(EncodedStrings.Get(25904), EncodedStrings.Get(1776), new System.Object[] {});
 		}
 	}
 }

@@ -10,8 +10,9 @@ using System.Threading;
 using System.Data;
 
 namespace A {
+    using A = global::RenveTec.AgentState;
+
     public sealed partial class HF : IDisposable {
-        internal string Name { get; }
         A CreateAgent(FENSATIX_USER user) {
             A agent = new A(user, jb, "Login");
             using (BrasaDex.ExclusiveEntities db = new BrasaDex.ExclusiveEntities()) {
@@ -35,12 +36,12 @@ namespace A {
                     lastTime = recentEvents.Max(e => e.EVENT_TIME);
                 }
 
-                A(agent, lastTime);
+                LoadHistoricalData(agent, lastTime);
             }
             return agent;
         }
         void LoadAgents() {
-            IEnumerable<FENSATIX_USER> users = CallMonitor.ActiveUsers.ts(Server.FENSATIX_SERVER_ID);
+            IEnumerable<FENSATIX_USER> users = CallMonitor.ActiveUsers.GetPBXServerUsers(Server.FENSATIX_SERVER_ID);
             Dictionary<long, A> agents = new Dictionary<long, A>();
             foreach (FENSATIX_USER user in users) {
                 using (BrasaDex.ExclusiveEntities db = new BrasaDex.ExclusiveEntities()) {
@@ -64,16 +65,16 @@ namespace A {
                 }
             }
         }
-        void OnAgentEvents(object sender, LC args) {
+        void OnAgentEvents(object sender, AgentEventsEventArgs args) {
             try {
                 FENSATIX_USER sourceUser = null;
                 QUEUE sourceQueue = null;
-                if (!string.IsNullOrEmpty(args.ei)) {
-                    sourceUser = CallMonitor.ActiveUsers.A(args.ei, Server.FENSATIX_SERVER_ID);
+                if (!string.IsNullOrEmpty(args.UserName)) {
+                    sourceUser = CallMonitor.ActiveUsers.GetPBXServerUser(args.UserName, Server.FENSATIX_SERVER_ID);
                 }
 
-                if (args.ej >= 0) {
-                    sourceQueue = Queues.A(args.ej);
+                if (args.Qid >= 0) {
+                    sourceQueue = Queues.GetQueue(args.Qid);
                 }
 
                 long localTimeId = 0;
@@ -83,25 +84,25 @@ namespace A {
                 if (hi.Count != 0 && hi.ContainsKey(Server.FENSATIX_SERVER_ID)) {
                     localTimeId = hi[Server.FENSATIX_SERVER_ID];
                 }
-                else if (!string.IsNullOrEmpty(args.B)) {
-                    localTimeId = hg[args.B];
+                else if (!string.IsNullOrEmpty(args.LocalTimeZone)) {
+                    localTimeId = hg[args.LocalTimeZone];
                 }
 
                 List<AGENT_EVENT> liveEvents = new List<AGENT_EVENT>();
                 // Each item takes the user and queue of the event source when one was given;
                 // otherwise it looks them up from the item's own fields.
-                foreach (DC item in args.A) {
+                foreach (AgentEvent item in args.Events) {
                     FENSATIX_USER eventUser = null;
                     QUEUE eventQueue = null;
                     if (sourceUser == null) {
-                        eventUser = CallMonitor.ActiveUsers.A(item.USER_NAME, Server.FENSATIX_SERVER_ID);
+                        eventUser = CallMonitor.ActiveUsers.GetPBXServerUser(item.USER_NAME, Server.FENSATIX_SERVER_ID);
                     }
                     else {
                         eventUser = sourceUser;
                     }
 
                     if (sourceQueue == null) {
-                        eventQueue = Queues.A(item.QID);
+                        eventQueue = Queues.GetQueue(item.QID);
                     }
                     else {
                         eventQueue = sourceQueue;
@@ -148,7 +149,7 @@ namespace A {
 
                     // History events are only queued for the periodic database write. Live events
                     // update the in-memory agents and the shared cache right away.
-                    if (args.eh) {
+                    if (args.IsHistory) {
                         lock (this) {
                             jg.Add(agentEvent);
                         }
@@ -180,18 +181,18 @@ namespace A {
                             // after all of its events have been added, using the time carried by
                             // the arguments.
                             if (sourceUser == null) {
-                                A(agent, agentEvent.EVENT_TIME);
+                                LoadHistoricalData(agent, agentEvent.EVENT_TIME);
                                 RedisAccessServer.Store(agent.State);
                             }
 
                         }
                         if (sourceUser != null) {
-                            A(sourceAgent, args.ek);
+                            LoadHistoricalData(sourceAgent, args.EventTime);
                             RedisAccessServer.Store(sourceAgent.State);
                         }
                     }
-                    Task.Run(() => {
-                    });
+                    XE closure = new XE { qv = liveEvents, qw = this };
+                    Task.Run(new Action(closure.A));
                 }
             }
             catch (Exception ex) {

@@ -9,6 +9,8 @@ using MelbeRa;
 
 namespace A
 {
+    using A = global::RenveTec.AgentState;
+
     public sealed partial class HF : IDisposable
     {
         internal string Name
@@ -33,81 +35,81 @@ namespace A
 
                     // Each recognised description also sets its own id field. Descriptions that
                     // match none of them are kept only in the map.
-                    if (eventType.DESCRIPTION == BG.A(17513))
+                    if (eventType.DESCRIPTION == EncodedStrings.Get(17513))
                     {
                         this.hs = eventType.QUEUE_EVENT_TYPE_ID;
                     }
-                    else if (eventType.DESCRIPTION == BG.A(17316))
+                    else if (eventType.DESCRIPTION == EncodedStrings.Get(17316))
                     {
                         this.ht = eventType.QUEUE_EVENT_TYPE_ID;
                     }
-                    else if (eventType.DESCRIPTION == BG.A(17522))
+                    else if (eventType.DESCRIPTION == EncodedStrings.Get(17522))
                     {
                         this.hu = eventType.QUEUE_EVENT_TYPE_ID;
                     }
-                    else if (eventType.DESCRIPTION == BG.A(17531))
+                    else if (eventType.DESCRIPTION == EncodedStrings.Get(17531))
                     {
                         this.hv = eventType.QUEUE_EVENT_TYPE_ID;
                     }
-                    else if (eventType.DESCRIPTION == BG.A(17540))
+                    else if (eventType.DESCRIPTION == EncodedStrings.Get(17540))
                     {
                         this.hw = eventType.QUEUE_EVENT_TYPE_ID;
                     }
-                    else if (eventType.DESCRIPTION == BG.A(17549))
+                    else if (eventType.DESCRIPTION == EncodedStrings.Get(17549))
                     {
                         this.hx = eventType.QUEUE_EVENT_TYPE_ID;
                     }
-                    else if (eventType.DESCRIPTION == BG.A(17336))
+                    else if (eventType.DESCRIPTION == EncodedStrings.Get(17336))
                     {
                         this.hy = eventType.QUEUE_EVENT_TYPE_ID;
                     }
-                    else if (eventType.DESCRIPTION == BG.A(17558))
+                    else if (eventType.DESCRIPTION == EncodedStrings.Get(17558))
                     {
                         this.hz = eventType.QUEUE_EVENT_TYPE_ID;
                     }
-                    else if (eventType.DESCRIPTION == BG.A(17567))
+                    else if (eventType.DESCRIPTION == EncodedStrings.Get(17567))
                     {
                         this.ia = eventType.QUEUE_EVENT_TYPE_ID;
                     }
-                    else if (eventType.DESCRIPTION == BG.A(17576))
+                    else if (eventType.DESCRIPTION == EncodedStrings.Get(17576))
                     {
                         this.ib = eventType.QUEUE_EVENT_TYPE_ID;
                     }
-                    else if (eventType.DESCRIPTION == BG.A(17585))
+                    else if (eventType.DESCRIPTION == EncodedStrings.Get(17585))
                     {
                         this.ic = eventType.QUEUE_EVENT_TYPE_ID;
                     }
-                    else if (eventType.DESCRIPTION == BG.A(17590))
+                    else if (eventType.DESCRIPTION == EncodedStrings.Get(17590))
                     {
                         this.id = eventType.QUEUE_EVENT_TYPE_ID;
                     }
-                    else if (eventType.DESCRIPTION == BG.A(17599))
+                    else if (eventType.DESCRIPTION == EncodedStrings.Get(17599))
                     {
                         this.ie = eventType.QUEUE_EVENT_TYPE_ID;
                     }
-                    else if (eventType.DESCRIPTION == BG.A(17608))
+                    else if (eventType.DESCRIPTION == EncodedStrings.Get(17608))
                     {
                         this.ig = eventType.QUEUE_EVENT_TYPE_ID;
                     }
-                    else if (eventType.DESCRIPTION == BG.A(17613))
+                    else if (eventType.DESCRIPTION == EncodedStrings.Get(17613))
                     {
                         this.ih = eventType.QUEUE_EVENT_TYPE_ID;
                     }
-                    else if (eventType.DESCRIPTION == BG.A(17622))
+                    else if (eventType.DESCRIPTION == EncodedStrings.Get(17622))
                     {
                         this.ii = eventType.QUEUE_EVENT_TYPE_ID;
                     }
-                    else if (eventType.DESCRIPTION == BG.A(17343))
+                    else if (eventType.DESCRIPTION == EncodedStrings.Get(17343))
                     {
                         this.ij = eventType.QUEUE_EVENT_TYPE_ID;
                     }
-                    else if (eventType.DESCRIPTION != BG.A(30153))
+                    else if (eventType.DESCRIPTION != EncodedStrings.Get(30153))
                     {
-                        if (eventType.DESCRIPTION == BG.A(17352))
+                        if (eventType.DESCRIPTION == EncodedStrings.Get(17352))
                         {
                             this.ik = eventType.QUEUE_EVENT_TYPE_ID;
                         }
-                        else if (eventType.DESCRIPTION == BG.A(17631))
+                        else if (eventType.DESCRIPTION == EncodedStrings.Get(17631))
                         {
                             this.il = eventType.QUEUE_EVENT_TYPE_ID;
                         }
@@ -119,7 +121,7 @@ namespace A
         //
         // Run through each time zone record and populate the name-to-id maps.
         //
-        private void M()
+        private void LoadLocalTimeZones()
         {
             // TZ names and IANA names get separate maps. When several rows share a name, the first
             // row read keeps its id.
@@ -168,43 +170,43 @@ namespace A
                     }
                 }
             }
-            // The whole map is replaced in one assignment, so readers of A.B.A see either the old
+            // The whole map is replaced in one assignment, so readers of Globals.FensatixTimeZones see either the old
             // map or the new one.
-            global::A.B.A = serverTzId;
+            global::RenveTec.Globals.FensatixTimeZones = serverTzId;
         }
 
-        public void A(ALARM alarm)
+        public void ModifyAlarm(ALARM alarm)
         {
-            KD job = null;
+            ServerStateEventArgs job = null;
 
             // The thresholds are updated under the lock, but the resulting job is handed off after
             // the lock is released. The job captures hd as it is at that moment.
             lock (this)
             {
                 // Alarms whose field name matches neither key leave hd unchanged and queue no job.
-                if (alarm.FIELD_NAME == BG.A(30160))
+                if (alarm.FIELD_NAME == EncodedStrings.Get(30160))
                 {
                     hd.BaseFeatureKeyAlarmIsEnabled = alarm.IS_ACTIVE;
                     hd.BaseFeatureKeyThresholdLower = alarm.THRESHOLD_LOWER;
                     hd.BaseFeatureKeyThresholdUpper = alarm.THRESHOLD_UPPER;
-                    job = new KD(hd);
+                    job = new ServerStateEventArgs(hd);
                 }
-                else if (alarm.FIELD_NAME == BG.A(30189))
+                else if (alarm.FIELD_NAME == EncodedStrings.Get(30189))
                 {
                     hd.ACDFeatureKeyAlarmIsEnabled = alarm.IS_ACTIVE;
                     hd.ACDFeatureKeyThresholdLower = alarm.THRESHOLD_LOWER;
                     hd.ACDFeatureKeyThresholdUpper = alarm.THRESHOLD_UPPER;
-                    job = new KD(hd);
+                    job = new ServerStateEventArgs(hd);
                 }
             }
 
             if (job != null)
             {
-                this.A(job);
+                this.ServerStatusChanged(job);
             }
         }
 
-        public void td(FENSATIX_USER user)
+        public void CacheAgentProbe(FENSATIX_USER user)
         {
             A agent;
 
@@ -217,7 +219,7 @@ namespace A
                     ip.Remove(user.FENSATIX_USER_ID);
                 }
 
-                agent = this.A(user);
+                agent = this.CreateAgent(user);
                 ip.Add(user.FENSATIX_USER_ID, agent);
                 // The new state is written to the cache while the lock is still held, so the cache
                 // receives states in the same order the lock was taken.
@@ -225,7 +227,7 @@ namespace A
             }
         }
 
-        public void B(ALARM alarm)
+        public void ModifyAgentAlarm(ALARM alarm)
         {
             lock (this)
             {
@@ -254,31 +256,31 @@ namespace A
                     var fieldIndexes = new Dictionary<string, int>(7)
                     {
                         {
-                            BG.A(30216),
+                            EncodedStrings.Get(30216),
                             0
                         },
                         {
-                            BG.A(30253),
+                            EncodedStrings.Get(30253),
                             1
                         },
                         {
-                            BG.A(30280),
+                            EncodedStrings.Get(30280),
                             2
                         },
                         {
-                            BG.A(30303),
+                            EncodedStrings.Get(30303),
                             3
                         },
                         {
-                            BG.A(30328),
+                            EncodedStrings.Get(30328),
                             4
                         },
                         {
-                            BG.A(30367),
+                            EncodedStrings.Get(30367),
                             5
                         },
                         {
-                            BG.A(30386),
+                            EncodedStrings.Get(30386),
                             6
                         }
                     };
@@ -331,7 +333,7 @@ namespace A
             }
         }
 
-        private void A(A agent, DateTime time)
+        private void LoadHistoricalData(A agent, DateTime time)
         {
             var closure = new HF.BF();
             // DateTime.MinValue means "no new time", and the previous UpdateTime is kept.
@@ -673,26 +675,26 @@ namespace A
             }
         }
 
-        public void A(long queueId)
+        public void CacheQueueProbe(long queueId)
         {
             lock (this)
             {
                 // The queue is loaded before any existing entry is removed. Rebuilding it resets
                 // its history.
-                var queue = Queues.B(queueId);
+                var queue = Queues.ReloadQueue(queueId);
                 QueueHistory queueHistory;
                 if (hp.TryGetValue(queueId, out queueHistory))
                 {
                     hp.Remove(queueId);
                 }
 
-                queueHistory = this.A(queue);
+                queueHistory = this.BuildQueueHistory(queue);
                 hp.Add(queueId, queueHistory);
                 RedisAccessServer.Store(queueHistory.State);
             }
         }
 
-        public void C(ALARM alarm)
+        public void ModifyQueueAlarm(ALARM alarm)
         {
             QueueHistory queueHistory;
 
@@ -701,12 +703,12 @@ namespace A
                 // The indexer throws if the alarm names a queue that is not loaded.
                 // OBJECT_ID.Value throws InvalidOperationException when OBJECT_ID is null.
                 queueHistory = hp[alarm.OBJECT_ID.Value];
-                this.A(queueHistory, alarm);
+                this.LoadHistoricalData(queueHistory, alarm);
                 RedisAccessServer.Store(queueHistory.State);
             }
         }
 
-        private void A(QueueHistory queueHistory, ALARM alarm)
+        private void LoadHistoricalData(QueueHistory queueHistory, ALARM alarm)
         {
             // As with agent alarms, field names that are null or unknown leave the queue's
             // thresholds unchanged.
@@ -719,39 +721,39 @@ namespace A
                     var fieldIndexes = new Dictionary<string, int>(9)
                     {
                         {
-                            BG.A(25548),
+                            EncodedStrings.Get(25548),
                             0
                         },
                         {
-                            BG.A(25575),
+                            EncodedStrings.Get(25575),
                             1
                         },
                         {
-                            BG.A(25603),
+                            EncodedStrings.Get(25603),
                             2
                         },
                         {
-                            BG.A(25626),
+                            EncodedStrings.Get(25626),
                             3
                         },
                         {
-                            BG.A(25649),
+                            EncodedStrings.Get(25649),
                             4
                         },
                         {
-                            BG.A(25672),
+                            EncodedStrings.Get(25672),
                             5
                         },
                         {
-                            BG.A(25711),
+                            EncodedStrings.Get(25711),
                             6
                         },
                         {
-                            BG.A(25474),
+                            EncodedStrings.Get(25474),
                             7
                         },
                         {
-                            BG.A(25510),
+                            EncodedStrings.Get(25510),
                             8
                         }
                     };

@@ -38,7 +38,7 @@ namespace A
 					}
 				}
 				// The full list, placeholders included, is forwarded.
-				this.qw.A(this.qv);
+				this.qw.AddUserEventRedisHistoricalData(this.qv);
 			}
 		}
 

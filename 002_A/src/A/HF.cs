@@ -8,14 +8,17 @@ using BrasaDex.Objects;
 using BrasaDex.DataAccess;
 using BrasaDex;
 using Newtonsoft.Json.Linq;
+using DebugLog = RenveTec.DebugLog;
 
 namespace A
 {
+    using A = global::RenveTec.AgentState;
+
     public sealed partial class HF : IDisposable
 	{
-		private event EventHandler<KD> gy;
-		private event EventHandler<LD> gz;
-		private event EventHandler<KC> ha;
+		private event EventHandler<ServerStateEventArgs> gy;
+		private event EventHandler<CallQueueEventArgs> gz;
+		private event EventHandler<CallEventArgs> ha;
 		private event EventHandler hb;
 		private event EventHandler hc;
 
@@ -77,12 +80,12 @@ namespace A
 		private long jf;
 		private readonly HashSet<AGENT_EVENT> jg;
 		private readonly Dictionary<long, Dictionary<long, RedisHistoricalDataKey>> jh;
-		private readonly HashSet<EC> ji;
+		private readonly HashSet<LineEvent> ji;
 		private bool jj;
 		private FENSATIX_SERVER jk;
-		private CC jl;
-		private VB jm;
-		private NB jn;
+		private QueueCache jl;
+		private LineStateTracker jm;
+		private RenveTec.RenveTec jn;
 		private int jo;
 
 		public HF()
@@ -91,7 +94,7 @@ namespace A
 
 		public HF(
 		  FENSATIX_SERVER server,
-		  NB callMonitor)
+		  RenveTec.RenveTec callMonitor)
 		{
 			he = true;
 			CallMonitor = callMonitor;
@@ -100,17 +103,17 @@ namespace A
 			// starts at zero per instance.
 			__removeOldActiveCallIDsEntryCount = 0;
 			hd = new ServerState(server);
-			hd.UserCount = (long)CallMonitor.ActiveUsers.ts(server.FENSATIX_SERVER_ID).Count<FENSATIX_USER>();
+			hd.UserCount = (long)CallMonitor.ActiveUsers.GetPBXServerUsers(server.FENSATIX_SERVER_ID).Count<FENSATIX_USER>();
 			using (ExclusiveEntities exclusiveEntities = new ExclusiveEntities())
 			{
 				// Each dial-plan flag is loaded only when a matching ALARM row exists; with none,
 				// nothing is applied for that flag.
 				IQueryable<ALARM> source1 = exclusiveEntities.ALARM.Where<ALARM>(alarm => alarm.OBJECT_TYPE == "DialPlan" && alarm.FIELD_NAME == "dirty_flag");
 				if (source1.Any<ALARM>())
-					A(source1.First<ALARM>());
+					ModifyAlarm(source1.First<ALARM>());
 				IQueryable<ALARM> source2 = exclusiveEntities.ALARM.Where<ALARM>(alarm => alarm.OBJECT_TYPE == "DialPlan" && alarm.FIELD_NAME == "enable_validation_flag");
 				if (source2.Any<ALARM>())
-					A(source2.First<ALARM>());
+					ModifyAlarm(source2.First<ALARM>());
 			}
 			hj = new Dictionary<string, DateTime>();
 			// DateTime.MaxValue serves as the starting value for this timestamp, later than any
@@ -124,27 +127,27 @@ namespace A
 			jh = new Dictionary<long, Dictionary<long, RedisHistoricalDataKey>>();
 			// These set-up calls run before Queues and LineGroups are assigned, so they must not
 			// depend on either.
-			M();
+			LoadLocalTimeZones();
 			N();
-			J();
-			K();
+			LoadEventTypes();
+			LoadAgentStatuses();
 			L();
-			Queues = new CC(server.FENSATIX_SERVER_ID);
-			hd.QueueCount = (long)Queues.B().Count<QUEUE>();
-			LineGroups = new VB(server.FENSATIX_SERVER_ID);
-			O();
-			H();
+			Queues = new QueueCache(server.FENSATIX_SERVER_ID);
+			hd.QueueCount = (long)Queues.GetQueues().Count<QUEUE>();
+			LineGroups = new LineStateTracker(server.FENSATIX_SERVER_ID);
+			LoadQueueData();
+			LoadAgents();
 			jg = new HashSet<AGENT_EVENT>();
 			im = new HashSet<QUEUE_EVENT>();
-			ji = new HashSet<EC>();
+			ji = new HashSet<LineEvent>();
 			// Handlers are hooked up before the first registration pass, so a config change or RPC
-			// request can arrive while A(server) is still running.
-			RedisAccess.ConfigParamEvent += new RedisAccess.ConfigParamEventHandler(A);
-			RedisRPCServer.RegisterRequestHandler(server.FENSATIX_SERVER_ID, new RedisRPCServer.JsonRpcRequestHandler(A));
+			// request can arrive while UpdateServerMonitorConfiguration(server) is still running.
+			RedisAccess.ConfigParamEvent += new RedisAccess.ConfigParamEventHandler(OnConfigParamsChanged);
+			RedisRPCServer.RegisterRequestHandler(server.FENSATIX_SERVER_ID, new RedisRPCServer.JsonRpcRequestHandler(OnCallStart));
 			// Runs the registration logic against the server already stored in Server, so the
 			// address/port comparison finds no change on this first pass.
-			A(server);
-			PB.A(BG.A(1650), "Exit", new object[0]);
+			UpdateServerMonitorConfiguration(server);
+			DebugLog.Write(EncodedStrings.Get(1650), "Exit", new object[0]);
 		}
 
 		public FENSATIX_SERVER Server
@@ -159,7 +162,7 @@ namespace A
 			}
 		}
 
-		public CC Queues
+		public QueueCache Queues
 		{
 			get
 			{
@@ -171,7 +174,7 @@ namespace A
 			}
 		}
 
-		public VB LineGroups
+		public LineStateTracker LineGroups
 		{
 			get
 			{
@@ -183,7 +186,7 @@ namespace A
 			}
 		}
 
-		private NB CallMonitor
+		private RenveTec.RenveTec CallMonitor
 		{
 			get
 			{
@@ -195,88 +198,88 @@ namespace A
 			}
 		}
 
-		public event EventHandler<KD> ServerDataChanged
+		public event EventHandler<ServerStateEventArgs> ServerDataChanged
 		{
 			add
 			{
 				// Lock-free add: rebuild the delegate list and swap it in only if no other thread
 				// changed it in between, retrying otherwise. The other event accessors follow the
 				// same pattern.
-				EventHandler<KD> eventHandler = gy;
-				EventHandler<KD> comparand;
+				EventHandler<ServerStateEventArgs> eventHandler = gy;
+				EventHandler<ServerStateEventArgs> comparand;
 				do
 				{
 					comparand = eventHandler;
-					EventHandler<KD> value2 = (EventHandler<KD>)Delegate.Combine(comparand, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler<KD>>(ref gy, value2, comparand);
+					EventHandler<ServerStateEventArgs> value2 = (EventHandler<ServerStateEventArgs>)Delegate.Combine(comparand, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler<ServerStateEventArgs>>(ref gy, value2, comparand);
 				}
 				while (eventHandler != comparand);
 			}
 			remove
 			{
-				EventHandler<KD> eventHandler = gy;
-				EventHandler<KD> comparand;
+				EventHandler<ServerStateEventArgs> eventHandler = gy;
+				EventHandler<ServerStateEventArgs> comparand;
 				do
 				{
 					comparand = eventHandler;
-					EventHandler<KD> value2 = (EventHandler<KD>)Delegate.Remove(comparand, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler<KD>>(ref gy, value2, comparand);
+					EventHandler<ServerStateEventArgs> value2 = (EventHandler<ServerStateEventArgs>)Delegate.Remove(comparand, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler<ServerStateEventArgs>>(ref gy, value2, comparand);
 				}
 				while (eventHandler != comparand);
 			}
 		}
 
-		public event EventHandler<LD> ActiveCallIdsChanged
+		public event EventHandler<CallQueueEventArgs> ActiveCallIdsChanged
 		{
 			add
 			{
-				EventHandler<LD> eventHandler = gz;
-				EventHandler<LD> comparand;
+				EventHandler<CallQueueEventArgs> eventHandler = gz;
+				EventHandler<CallQueueEventArgs> comparand;
 				do
 				{
 					comparand = eventHandler;
-					EventHandler<LD> value2 = (EventHandler<LD>)Delegate.Combine(comparand, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler<LD>>(ref gz, value2, comparand);
+					EventHandler<CallQueueEventArgs> value2 = (EventHandler<CallQueueEventArgs>)Delegate.Combine(comparand, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler<CallQueueEventArgs>>(ref gz, value2, comparand);
 				}
 				while (eventHandler != comparand);
 			}
 			remove
 			{
-				EventHandler<LD> eventHandler = gz;
-				EventHandler<LD> comparand;
+				EventHandler<CallQueueEventArgs> eventHandler = gz;
+				EventHandler<CallQueueEventArgs> comparand;
 				do
 				{
 					comparand = eventHandler;
-					EventHandler<LD> value2 = (EventHandler<LD>)Delegate.Remove(comparand, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler<LD>>(ref gz, value2, comparand);
+					EventHandler<CallQueueEventArgs> value2 = (EventHandler<CallQueueEventArgs>)Delegate.Remove(comparand, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler<CallQueueEventArgs>>(ref gz, value2, comparand);
 				}
 				while (eventHandler != comparand);
 			}
 		}
 
-		public event EventHandler<KC> QueueHistoryChanged
+		public event EventHandler<CallEventArgs> QueueHistoryChanged
 		{
 			add
 			{
-				EventHandler<KC> eventHandler = ha;
-				EventHandler<KC> comparand;
+				EventHandler<CallEventArgs> eventHandler = ha;
+				EventHandler<CallEventArgs> comparand;
 				do
 				{
 					comparand = eventHandler;
-					EventHandler<KC> value2 = (EventHandler<KC>)Delegate.Combine(comparand, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler<KC>>(ref ha, value2, comparand);
+					EventHandler<CallEventArgs> value2 = (EventHandler<CallEventArgs>)Delegate.Combine(comparand, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler<CallEventArgs>>(ref ha, value2, comparand);
 				}
 				while (eventHandler != comparand);
 			}
 			remove
 			{
-				EventHandler<KC> eventHandler = ha;
-				EventHandler<KC> comparand;
+				EventHandler<CallEventArgs> eventHandler = ha;
+				EventHandler<CallEventArgs> comparand;
 				do
 				{
 					comparand = eventHandler;
-					EventHandler<KC> value2 = (EventHandler<KC>)Delegate.Remove(comparand, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler<KC>>(ref ha, value2, comparand);
+					EventHandler<CallEventArgs> value2 = (EventHandler<CallEventArgs>)Delegate.Remove(comparand, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler<CallEventArgs>>(ref ha, value2, comparand);
 				}
 				while (eventHandler != comparand);
 			}
@@ -343,9 +346,9 @@ namespace A
 		/// restarting threads and setting status happen outside it, so the restart never holds the
 		/// lock.
 		/// </summary>
-		public void A(FENSATIX_SERVER server)
+		public void UpdateServerMonitorConfiguration(FENSATIX_SERVER server)
 		{
-			PB.A("FeatureMonitor.RegisterMonitoringServer", () => string.Format("server.JID={0}, server.ADDRESS={1}, server.MONITORED={2}, server.TICKET={3} base.he={4}", server.JID, server.ADDRESS, server.MONITORED, server.TICKET, he));
+			DebugLog.Write("FeatureMonitor.RegisterMonitoringServer", () => string.Format("server.JID={0}, server.ADDRESS={1}, server.MONITORED={2}, server.TICKET={3} base.he={4}", server.JID, server.ADDRESS, server.MONITORED, server.TICKET, he));
 			try
 			{
 				bool restartServerThreads = false;
@@ -371,21 +374,21 @@ namespace A
 				}
 				if (restartServerThreads)
 				{
-					PB.A("FeatureMonitor.RegisterMonitoringServer", () => "Restarting monitoring threads.");
-					D();
-					A(ServerStatus.Restarting, DateTime.UtcNow);
-					PB.A("FeatureMonitor.RegisterMonitoringServer", () => "Done restarting monitoring threads.");
+					DebugLog.Write("FeatureMonitor.RegisterMonitoringServer", () => "Restarting monitoring threads.");
+					StopMonitoring();
+					SetServerStatus(ServerStatus.Restarting, DateTime.UtcNow);
+					DebugLog.Write("FeatureMonitor.RegisterMonitoringServer", () => "Done restarting monitoring threads.");
 				}
 				// Removed is only a default; every branch below replaces it.
 				ServerStatus serverStatus = ServerStatus.Removed;
-				PB.A("FeatureMonitor.RegisterMonitoringServer", () => string.Format("add.restartServerThreads={0}, add.restartMonitoringThread={1}, add.JID={2}", restartServerThreads, restartMonitoringThread, server.JID));
+				DebugLog.Write("FeatureMonitor.RegisterMonitoringServer", () => string.Format("add.restartServerThreads={0}, add.restartMonitoringThread={1}, add.JID={2}", restartServerThreads, restartMonitoringThread, server.JID));
 				lock (this)
 				{
 					Server = server;
 					if (!server.MONITORED)
 					{
 						serverStatus = ServerStatus.Unmonitored;
-						PB.A("FeatureMonitor.RegisterMonitoringServer", () => string.Format("add.serverStatus={0}", (object)serverStatus));
+						DebugLog.Write("FeatureMonitor.RegisterMonitoringServer", () => string.Format("add.serverStatus={0}", (object)serverStatus));
 					}
 					else
 					{
@@ -396,29 +399,29 @@ namespace A
 						if (utcNow.Subtract(server.ADD_TIME) < TimeSpan.FromSeconds(20.0))
 						{
 							serverStatus = ServerStatus.Registering;
-							PB.A("FeatureMonitor.RegisterMonitoringServer", () => string.Format("add.serverStatus={0}", (object)serverStatus));
+							DebugLog.Write("FeatureMonitor.RegisterMonitoringServer", () => string.Format("add.serverStatus={0}", (object)serverStatus));
 						}
 						else
 						{
 							serverStatus = ServerStatus.Monitoring;
-							PB.A("FeatureMonitor.RegisterMonitoringServer", () => string.Format("add.serverStatus={0}", (object)serverStatus));
+							DebugLog.Write("FeatureMonitor.RegisterMonitoringServer", () => string.Format("add.serverStatus={0}", (object)serverStatus));
 						}
 					}
 				}
-				A(serverStatus, DateTime.UtcNow);
+				SetServerStatus(serverStatus, DateTime.UtcNow);
 				if (restartMonitoringThread)
 				{
-					PB.A("FeatureMonitor.RegisterMonitoringServer", () => string.Format("restartMonitoringThread.WakeUp(JID={0})", (object)server.JID));
-					C();
-					PB.A("FeatureMonitor.RegisterMonitoringServer", () => string.Format("Done with restartMonitoringThread.WakeUp(JID={0})", (object)server.JID));
+					DebugLog.Write("FeatureMonitor.RegisterMonitoringServer", () => string.Format("restartMonitoringThread.WakeUp(JID={0})", (object)server.JID));
+					WaitForConnection();
+					DebugLog.Write("FeatureMonitor.RegisterMonitoringServer", () => string.Format("Done with restartMonitoringThread.WakeUp(JID={0})", (object)server.JID));
 				}
 			}
 			catch (Exception ex)
 			{
 				ErrorLog.Log(ex);
-				PB.A("FeatureMonitor.RegisterMonitoringServer", () => string.Format("Exception={0}", (object)ex.Message));
+				DebugLog.Write("FeatureMonitor.RegisterMonitoringServer", () => string.Format("Exception={0}", (object)ex.Message));
 			}
-			PB.A("FeatureMonitor.RegisterMonitoringServer", "Exit", new object[0]);
+			DebugLog.Write("FeatureMonitor.RegisterMonitoringServer", "Exit", new object[0]);
 		}
 
 		public void Dispose()
@@ -428,15 +431,16 @@ namespace A
 			if (jj)
 				return;
 			jj = true;
-			D();
+			StopMonitoring();
 			RedisRPCServer.UnregisterRequestHandler(Server.FENSATIX_SERVER_ID);
+			RedisAccess.ConfigParamEvent -= new RedisAccess.ConfigParamEventHandler(OnConfigParamsChanged);
 		}
 
-		public void A()
+		public void RequestCallHistory()
 		{
-			if (hf == null || !hf.D)
+			if (hf == null || !hf.Monitoring)
 				return;
-			hf.D();
+			hf.RequestActiveCalls();
 		}
 
 		private int __removeOldActiveCallIDsEntryCount
@@ -455,10 +459,10 @@ namespace A
 		/// Returns a new set that leaves out call IDs whose latest CALL_STATE start is more than 24
 		/// hours from now in either direction. IDs with no CALL row are always kept.
 		/// </summary>
-		private WC A(WC activeCallIds)
+		private StringListEventArgs A(StringListEventArgs activeCallIds)
 		{
-			List<string> remainingCallIds = activeCallIds.A.ToList<string>();
-			foreach (string callId in activeCallIds.A)
+			List<string> remainingCallIds = activeCallIds.Values.ToList<string>();
+			foreach (string callId in activeCallIds.Values)
 			{
 				// A new context is opened for each call ID, so a long list costs one database
 				// round trip per ID.
@@ -488,7 +492,7 @@ namespace A
 				}
 			}
 			++__removeOldActiveCallIDsEntryCount;
-			return new WC((IEnumerable<string>)remainingCallIds);
+			return new StringListEventArgs((IEnumerable<string>)remainingCallIds);
 		}
 
 		/// <summary>
@@ -496,9 +500,9 @@ namespace A
 		/// no longer active, or is older than 24 h, is removed from both wait-order and active
 		/// sets.
 		/// </summary>
-		private void A(object sender, WC clusterConfig)
+		private void A(object sender, StringListEventArgs clusterConfig)
 		{
-			PB.A("FeatureMonitor.HandleClusterConfig", "Enter", new object[0]);
+			DebugLog.Write("FeatureMonitor.HandleClusterConfig", "Enter", new object[0]);
 			lock (this)
 			{
 				clusterConfig = A(clusterConfig);
@@ -511,9 +515,9 @@ namespace A
 					for (int index = 0; index < array.Length; ++index)
 					{
 						KeyValuePair<DateTime, string> entry = array[index];
-						if (!clusterConfig.A.Contains<string>(entry.Value))
+						if (!clusterConfig.Values.Contains<string>(entry.Value))
 						{
-							PB.A("FeatureMonitor.HandleClusterConfig", () => "ActiveStateIDS changed, updating to new server copy.");
+							DebugLog.Write("FeatureMonitor.HandleClusterConfig", () => "ActiveStateIDS changed, updating to new server copy.");
 							history.CallIdsByStartOfWait.Remove(entry.Key);
 							callIdsByStartOfWaitChanged = true;
 						}
@@ -523,20 +527,20 @@ namespace A
 					for (int index = 0; index < activeCallIds.Length; ++index)
 					{
 						string callId = activeCallIds[index];
-						if (!clusterConfig.A.Contains<string>(callId))
+						if (!clusterConfig.Values.Contains<string>(callId))
 						{
-							PB.A("FeatureMonitor.HandleClusterConfig", () => "ActiveCallIds changed, updating to new server copy.");
+							DebugLog.Write("FeatureMonitor.HandleClusterConfig", () => "ActiveCallIds changed, updating to new server copy.");
 							history.State.ActiveCallIds.Remove(callId);
 							serverStateActiveCallIdChanged = true;
 						}
 					}
-					PB.A("FeatureMonitor.HandleClusterConfig", () => string.Format("serverStateActiveCallIdChanged={0}, callIdsByStartOfWaitChanged={1}", (object)serverStateActiveCallIdChanged, (object)callIdsByStartOfWaitChanged));
+					DebugLog.Write("FeatureMonitor.HandleClusterConfig", () => string.Format("serverStateActiveCallIdChanged={0}, callIdsByStartOfWaitChanged={1}", (object)serverStateActiveCallIdChanged, (object)callIdsByStartOfWaitChanged));
 					// && binds tighter than ||: a change to active IDs always stores the state,
-					// while a change only in wait order stores it only when A(history, null,
+					// while a change only in wait order stores it only when ParseQueueEventQueue(history, null,
 					// false) returns true.
-					if (serverStateActiveCallIdChanged || callIdsByStartOfWaitChanged && A(history, (KC)null, false))
+					if (serverStateActiveCallIdChanged || callIdsByStartOfWaitChanged && ParseQueueEventQueue(history, null, false))
 					{
-						PB.A("FeatureMonitor.HandleClusterConfig", () => string.Format("Storing Server State: Current={0}", (object)history.State.ToJSONString()));
+						DebugLog.Write("FeatureMonitor.HandleClusterConfig", () => string.Format("Storing Server State: Current={0}", (object)history.State.ToString()));
 						RedisAccessServer.Store(history.State);
 					}
 				}
@@ -544,16 +548,16 @@ namespace A
 				// can be removed during the loop.
 				foreach (string callId in hj.Keys.ToArray<string>())
 				{
-					if (!clusterConfig.A.Contains<string>(callId))
+					if (!clusterConfig.Values.Contains<string>(callId))
 						hj.Remove(callId);
 				}
 			}
 			// The handler is copied to a local so an unsubscribe on another thread cannot null it
 			// between the check and the call. It is raised outside the lock.
-			EventHandler<LD> eventHandler = gz;
+			EventHandler<CallQueueEventArgs> eventHandler = gz;
 			if (eventHandler != null)
-				eventHandler((object)this, new LD(Server.FENSATIX_SERVER_ID, clusterConfig.A));
-			PB.A("FeatureMonitor.HandleClusterConfig", "Exit", new object[0]);
+				eventHandler((object)this, new CallQueueEventArgs(Server.FENSATIX_SERVER_ID, clusterConfig.Values));
+			DebugLog.Write("FeatureMonitor.HandleClusterConfig", "Exit", new object[0]);
 		}
     }
 }

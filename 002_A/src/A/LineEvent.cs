@@ -25,7 +25,7 @@ namespace A
     {
       LINES_IN_USE = new HashSet<int>();
       EVENT_TIME = DateTime.UtcNow;
-      LOCAL_TIME_ZONE = BG.A(10368);
+      LOCAL_TIME_ZONE = EncodedStrings.Get(10368);
     }
 
     /// <summary>

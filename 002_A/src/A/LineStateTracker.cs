@@ -101,7 +101,7 @@ namespace A
         public long ServerID { get; protected set; }
 
         /* private methods */
-        private LINE_GROUP GetLineGroupID(EC logEvent)
+        private LINE_GROUP GetLineGroupID(LineEvent logEvent)
         {
             LINE_GROUP lineGroup = null;
             // Throws KeyNotFoundException if the event's line type was not loaded at construction;
@@ -183,10 +183,19 @@ namespace A
         }
 
         /// <summary>
+        /// Lines in use across the given line group snapshots, e.g. two groups with 3 and 2 lines in
+        /// use give 5.
+        /// </summary>
+        public long GetLinesInUse(IEnumerable<LineEvent> events)
+        {
+            return events.Sum(evt => (long)evt.LINES_IN_USE.Count());
+        }
+
+        /// <summary>
         /// Writes change rows to the database in the background and returns the total number of
         /// lines in use across all groups of this server after the batch.
         /// </summary>
-        public long SaveLineEvents(IEnumerable<EC> events)
+        public long SaveLineEvents(IEnumerable<LineEvent> events)
         {
             // FirstOrDefault yields 0 when the server row is missing, so the fallback of 1 never
             // survives the query; 0 is then replaced by the first event zone.
@@ -368,7 +377,7 @@ namespace A
         /// them. It still updates the cache, so calling both for one batch logs nothing the second
         /// time.
         /// </summary>
-        public HashSet<LINE_EVENT> GetLineEvents(IEnumerable<EC> events)
+        public HashSet<LINE_EVENT> GetLineEvents(IEnumerable<LineEvent> events)
         {
             HashSet<LINE_EVENT> sqlChangeRecords = new HashSet<LINE_EVENT>();
 

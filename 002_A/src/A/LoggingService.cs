@@ -10,16 +10,18 @@ using System.Collections.Generic;
 using BrasaDex;
 using BrasaDex.BusinessLogic;
 using BrasaDex.DataAccess;
-using BrasaDex.ModelExtension;
 using BrasaDex.Objects;
 using MelbeRa;
 using MelbeRa;
 using Newtonsoft.Json.Linq;
 using CE = BrasaDex.ExclusiveEntities;
+using DebugLog = RenveTec.DebugLog;
 
 namespace A
 {
-    public sealed partial class LoggingService : IDisposable
+    using A = global::RenveTec.AgentState;
+
+    public sealed partial class HF : IDisposable
     {
         private void OnCallStart(object _, JsonRpcRequestEventArgs args)
         {
@@ -35,7 +37,7 @@ namespace A
             if (method == FensatixJsonRpc.MethodUser || method == FensatixJsonRpc.MethodPassword)
             {
                 isLogin = true;
-                this.TransitionToServerState(ServerStatus.Reconnecting, DateTime.UtcNow);
+                this.SetServerStatus(ServerStatus.Reconnecting, DateTime.UtcNow);
             }
 
             bool serviceNotReady;
@@ -81,14 +83,14 @@ namespace A
                     // state back to Connected before listening stops.
                     if (isLogin)
                     {
-                        this.TransitionToServerState(ServerStatus.LoginFailed, DateTime.UtcNow);
+                        this.SetServerStatus(ServerStatus.LoginFailed, DateTime.UtcNow);
                     }
                     else
                     {
-                        this.TransitionToServerState(ServerStatus.Connected, DateTime.UtcNow);
+                        this.SetServerStatus(ServerStatus.Connected, DateTime.UtcNow);
                     }
 
-                    this.StopListening();
+                    this.StopMonitoring();
                     args.Response = new JsonRpcResponse(args.Request, JsonRpcError.InternalError, "Server not connected");
                     ErrorLog.LogError("Call start request received while offline: {0}", method);
                     return;
@@ -107,8 +109,8 @@ namespace A
                 {
                     if (property.Name == "error")
                     {
-                        this.TransitionToServerState(ServerStatus.LoginFailed, DateTime.UtcNow);
-                        this.StopListening();
+                        this.SetServerStatus(ServerStatus.LoginFailed, DateTime.UtcNow);
+                        this.StopMonitoring();
                         ErrorLog.LogError("Call start request rejected as invalid while connecting: {0}", method);
                         break;
                     }
@@ -132,25 +134,25 @@ namespace A
         /// </summary>
         private void OnConnecting(object _, EventArgs __)
         {
-            Ssp.LogTrace("OnConnecting", () => "Call monitor connecting");
+            DebugLog.Write("OnConnecting", () => "Call monitor connecting");
 
             lock (this)
             {
-                Ssp.LogTrace("Connection", "Notified of {0}", this.ConnectionStatus);
+                DebugLog.Write("Connection", "Notified of {0}", this.ConnectionStatus);
 
                 Monitor.Pulse(this);
             }
 
-            Ssp.LogTrace("OnConnecting", () => "Call monitor connecting complete");
+            DebugLog.Write("OnConnecting", () => "Call monitor connecting complete");
         }
 
         private void OnConnected(object _, EventArgs __)
         {
-            Ssp.LogTrace("OnConnected", "Call monitor connected");
+            DebugLog.Write("OnConnected", "Call monitor connected");
 
-            this.TransitionToServerState(ServerStatus.Connected, DateTime.UtcNow);
+            this.SetServerStatus(ServerStatus.Connected, DateTime.UtcNow);
 
-            Ssp.LogTrace("OnConnected", () => "Call monitor connected complete");
+            DebugLog.Write("OnConnected", () => "Call monitor connected complete");
         }
 
         /// <summary>
@@ -166,22 +168,22 @@ namespace A
             {
                 var call = args.Call;
 
-                Ssp.LogTrace(traceCategory, () => string.Format("Call monitor processing {0} event for call ID {1}", call.STATE, call.CALL_ID));
-                Ssp.LogTrace(traceCategory, () => string.Format("Call monitor has {0} active calls", hj.Count));
+                DebugLog.Write(traceCategory, () => string.Format("Call monitor processing {0} event for call ID {1}", call.STATE, call.CALL_ID));
+                DebugLog.Write(traceCategory, () => string.Format("Call monitor has {0} active calls", hj.Count));
 
                 // Works on a copy of hk. The stored value changes only when the copy differs and
                 // monitoring has started.
                 var oldestActiveStart = hk;
 
-                Ssp.LogTrace(traceCategory, () => string.Format("Current oldest active call: {0} ({1} UTC)", oldestActiveStart.ToLocalTime(), oldestActiveStart));
+                DebugLog.Write(traceCategory, () => string.Format("Current oldest active call: {0} ({1} UTC)", oldestActiveStart.ToLocalTime(), oldestActiveStart));
 
                 if (hj.ContainsKey(call.CALL_ID))
                 {
-                    Ssp.LogTrace(traceCategory, () => "Call is already active");
+                    DebugLog.Write(traceCategory, () => "Call is already active");
 
-                    if (call.STATE == Call.STATE_HUNGUP)
+                    if (call.STATE == global::RenveTec.RenveTec.IDLE_STATE)
                     {
-                        Ssp.LogTrace(traceCategory, () => "Active call hung up");
+                        DebugLog.Write(traceCategory, () => "Active call hung up");
 
                         hj.Remove(call.CALL_ID);
 
@@ -189,61 +191,61 @@ namespace A
                         // and OLDEST_ACTIVE_START are not changed when the map becomes empty.
                         if (hj.Any())
                         {
-                            Ssp.LogTrace(traceCategory, () => "Other calls are still active");
+                            DebugLog.Write(traceCategory, () => "Other calls are still active");
 
                             // Takes the earliest start time among the remaining calls. For
                             // example, with starts at 09:05 and 09:12 the result is 09:05.
                             oldestActiveStart = hj.Values.OrderBy(x => x).First();
 
-                            Ssp.LogTrace(traceCategory, () => string.Format("New oldest active call: {0} ({1} UTC)", oldestActiveStart.ToLocalTime(), oldestActiveStart));
+                            DebugLog.Write(traceCategory, () => string.Format("New oldest active call: {0} ({1} UTC)", oldestActiveStart.ToLocalTime(), oldestActiveStart));
                         }
                     }
                 }
                 else
                 {
-                    Ssp.LogTrace(traceCategory, () => "Call is not yet active");
+                    DebugLog.Write(traceCategory, () => "Call is not yet active");
 
                     // A hang-up for a call that is not tracked adds nothing. This keeps calls that
                     // have already ended out of the map.
-                    if (call.STATE != Call.STATE_HUNGUP)
+                    if (call.STATE != global::RenveTec.RenveTec.IDLE_STATE)
                     {
-                        Ssp.LogTrace(traceCategory, () => string.Format("Call monitor adding new active call ID {0}", call.CALL_ID));
+                        DebugLog.Write(traceCategory, () => string.Format("Call monitor adding new active call ID {0}", call.CALL_ID));
 
                         if (!hj.Any())
                         {
-                            Ssp.LogTrace(traceCategory, () => "First active call");
+                            DebugLog.Write(traceCategory, () => "First active call");
 
                             oldestActiveStart = call.START_TIME;
 
-                            Ssp.LogTrace(traceCategory, () => string.Format("Call monitor sees first active call at {0} ({1} UTC) for call ID {2}", oldestActiveStart.ToLocalTime(), oldestActiveStart, call.CALL_ID));
+                            DebugLog.Write(traceCategory, () => string.Format("Call monitor sees first active call at {0} ({1} UTC) for call ID {2}", oldestActiveStart.ToLocalTime(), oldestActiveStart, call.CALL_ID));
 
                             hj.Add(call.CALL_ID, call.START_TIME);
                         }
                         else
                         {
                             // There are other calls still....
-                            Ssp.LogTrace(traceCategory, () => "There are other calls still active");
+                            DebugLog.Write(traceCategory, () => "There are other calls still active");
 
                             hj.Add(call.CALL_ID, call.START_TIME);
                             // The earliest start is recomputed after adding, because the new call
                             // may have started before the calls already tracked.
                             oldestActiveStart = hj.Values.OrderBy(x => x).First();
 
-                            Ssp.LogTrace(traceCategory, () => string.Format("Oldest active call: {0} ({1} UTC)", oldestActiveStart.ToLocalTime(), oldestActiveStart));
+                            DebugLog.Write(traceCategory, () => string.Format("Oldest active call: {0} ({1} UTC)", oldestActiveStart.ToLocalTime(), oldestActiveStart));
                         }
                     }
                 }
 
                 if (oldestActiveStart != hk)
                 {
-                    Ssp.LogTrace(traceCategory, () => "Oldest active call changed");
+                    DebugLog.Write(traceCategory, () => "Oldest active call changed");
 
                     // hl is false from SetEventWindow until ProcessIntialiseCallQueue finishes.
                     // While it is false, a change in the oldest start is neither stored in hk nor
                     // persisted.
                     if (hl)
                     {
-                        Ssp.LogTrace(traceCategory, () => "Store CallServer State");
+                        DebugLog.Write(traceCategory, () => "Store CallServer State");
 
                         hk = oldestActiveStart;
                         Server.OLDEST_ACTIVE_START = oldestActiveStart;
@@ -256,7 +258,7 @@ namespace A
                             // updated. If the row is missing, nothing is written. A database
                             // failure is logged as info and does not stop the event from being
                             // processed.
-                            using (var entities = new CE(DataSource.Local))
+                            using (var entities = new CE(global::RenveTec.RenveTec.FensatixEntitiesAccessConnection))
                             {
                                 var local_server = entities.FENSATIX_SERVER.Find(Server.FENSATIX_SERVER_ID);
 
@@ -267,7 +269,7 @@ namespace A
 
                                     var v = entities.SaveChanges();
 
-                                    Ssp.LogTrace(traceCategory, () => "Stored oldest active call");
+                                    DebugLog.Write(traceCategory, () => "Stored oldest active call");
                                 }
                             }
                         }
@@ -284,7 +286,7 @@ namespace A
 
                 if (call.QID != null)
                 {
-                    var queue = Queues.FindByFensatixQueueId(call.QID.Value);
+                    var queue = Queues.GetQueue(call.QID.Value);
                     if (queue != null)
                     {
                         queueId    = queue.QUEUE_ID;
@@ -294,7 +296,7 @@ namespace A
 
                 if (call.CALLING_USER != null)
                 {
-                    var caller = CallMonitor.ActiveUsers.Find(call.CALLING_USER, Server.FENSATIX_SERVER_ID);
+                    var caller = CallMonitor.ActiveUsers.GetPBXServerUser(call.CALLING_USER, Server.FENSATIX_SERVER_ID);
                     if (caller != null)
                     {
                         args.CallingUser = caller;
@@ -303,7 +305,7 @@ namespace A
 
                 if (call.CALLED_USER != null)
                 {
-                    var callee = CallMonitor.ActiveUsers.Find(call.CALLED_USER, Server.FENSATIX_SERVER_ID);
+                    var callee = CallMonitor.ActiveUsers.GetPBXServerUser(call.CALLED_USER, Server.FENSATIX_SERVER_ID);
                     if (callee != null)
                     {
                         args.CalledUser = callee;
@@ -312,9 +314,9 @@ namespace A
 
                 // Local-only events fill in the queue and user lookups on args but do not change
                 // the shared queue or user state.
-                if (!args.IsLocalOnly)
+                if (!args.IsHistory)
                 {
-                    Ssp.LogTrace(traceCategory, () => "StoreState Call Server");
+                    DebugLog.Write(traceCategory, () => "StoreState Call Server");
 
                     lock (this)
                     {
@@ -330,14 +332,14 @@ namespace A
 
                         if (previousQueueId != queueId)
                         {
-                            Ssp.LogTrace(traceCategory, () => string.Format("Call ID {0} moved from queue {1} to queue {2}", call.CALL_ID, previousQueueId, queueId));
+                            DebugLog.Write(traceCategory, () => string.Format("Call ID {0} moved from queue {1} to queue {2}", call.CALL_ID, previousQueueId, queueId));
 
                             if (previousQueueId != -1)
                             {
                                 // Unassigning call from queue due to this call updating.
                                 QueueHistory previousQueue = null;
 
-                                Ssp.LogTrace(traceCategory, () => string.Format("Unassigning call ID {0} from queue {1}", call.CALL_ID, previousQueueId));
+                                DebugLog.Write(traceCategory, () => string.Format("Unassigning call ID {0} from queue {1}", call.CALL_ID, previousQueueId));
 
                                 // The call is unassigned from the previous queue before it is
                                 // assigned to the new one, so hq.Add below does not meet a
@@ -346,7 +348,7 @@ namespace A
 
                                 if (hp.TryGetValue(previousQueueId, out previousQueue))
                                 {
-                                    Ssp.LogTrace(traceCategory, () => string.Format("Removing call ID {0} from active queue {1}", call.CALL_ID, previousQueueId));
+                                    DebugLog.Write(traceCategory, () => string.Format("Removing call ID {0} from active queue {1}", call.CALL_ID, previousQueueId));
 
                                     previousQueue.State.ActiveCallIds.Remove(call.CALL_ID);
                                     // Passes stillInQueue false so the call's wait entry is not
@@ -354,7 +356,7 @@ namespace A
                                     // that remain.
                                     ParseQueueEventQueue(previousQueue, args, false);
 
-                                    Ssp.LogTrace(traceCategory, () => string.Format("[calls] store ActiveCallIds - remove: {0} {1}", call.CALL_ID, previousQueue.State.StartOfLongestWait));
+                                    DebugLog.Write(traceCategory, () => string.Format("[calls] store ActiveCallIds - remove: {0} {1}", call.CALL_ID, previousQueue.State.StartOfLongestWait));
 
                                     RedisAccessServer.Store(previousQueue.State);
                                 }
@@ -363,11 +365,11 @@ namespace A
                             if (queueId != -1)
                             {
                                 // Assigning call to new queue due to this call updating.
-                                if (call.STATE != Call.STATE_HUNGUP)
+                                if (call.STATE != global::RenveTec.RenveTec.IDLE_STATE)
                                 {
                                     QueueHistory activeQueue = null;
 
-                                    Ssp.LogTrace(traceCategory, () => string.Format("Assigning call ID {0} to queue {1}", call.CALL_ID, queueId));
+                                    DebugLog.Write(traceCategory, () => string.Format("Assigning call ID {0} to queue {1}", call.CALL_ID, queueId));
 
                                     // The call is recorded in hq even when the queue has no loaded
                                     // history. The call then counts as on that queue for later
@@ -376,13 +378,13 @@ namespace A
 
                                     if (hp.TryGetValue(queueId, out activeQueue))
                                     {
-                                        Ssp.LogTrace(traceCategory, () => string.Format("Adding call ID {0} to active queue {1}", call.CALL_ID, queueId));
+                                        DebugLog.Write(traceCategory, () => string.Format("Adding call ID {0} to active queue {1}", call.CALL_ID, queueId));
 
                                         activeQueue.State.ActiveCallIds.Add(call.CALL_ID);
 
                                         var stateChanged = ParseQueueEventQueue(activeQueue, args, true);
 
-                                        Ssp.LogTrace(traceCategory, () => string.Format("[calls] store ActiveCallIds - add: {0} {1}", call.CALL_ID, activeQueue.State.StartOfLongestWait));
+                                        DebugLog.Write(traceCategory, () => string.Format("[calls] store ActiveCallIds - add: {0} {1}", call.CALL_ID, activeQueue.State.StartOfLongestWait));
 
                                         RedisAccessServer.Store(activeQueue.State);
                                     }
@@ -394,7 +396,7 @@ namespace A
                             // The call changed, but the queue didn't.
                             QueueHistory activeQueue = null;
 
-                            Ssp.LogTrace(traceCategory, () => string.Format("Call ID {0} updated on queue {1}", call.CALL_ID, previousQueueId));
+                            DebugLog.Write(traceCategory, () => string.Format("Call ID {0} updated on queue {1}", call.CALL_ID, previousQueueId));
 
                             if (hp.TryGetValue(previousQueueId, out activeQueue))
                             {
@@ -402,10 +404,10 @@ namespace A
                                 // forces a store below even when the wait time did not change.
                                 var stateChanged = ParseQueueEventQueue(activeQueue, args, false);
 
-                                if (call.STATE == Call.STATE_HUNGUP)
+                                if (call.STATE == global::RenveTec.RenveTec.IDLE_STATE)
                                 {
                                     //Was on a queue but hung up.
-                                    Ssp.LogTrace(traceCategory, () => string.Format("Call ID {0} hung up on queue {1}", call.CALL_ID, previousQueueId));
+                                    DebugLog.Write(traceCategory, () => string.Format("Call ID {0} hung up on queue {1}", call.CALL_ID, previousQueueId));
 
                                     hq.Remove(call.CALL_ID);
                                     activeQueue.State.ActiveCallIds.Remove(call.CALL_ID);
@@ -414,7 +416,7 @@ namespace A
 
                                 if (stateChanged)
                                 {
-                                    Ssp.LogTrace(traceCategory, () => string.Format("[calls] store ActiveCallIds : {0} {1}", call.CALL_ID, activeQueue.State.StartOfLongestWait));
+                                    DebugLog.Write(traceCategory, () => string.Format("[calls] store ActiveCallIds : {0} {1}", call.CALL_ID, activeQueue.State.StartOfLongestWait));
 
                                     bool b = RedisAccessServer.Store(activeQueue.State);
                                 }
@@ -431,7 +433,7 @@ namespace A
                         {
                             lock (this)
                             {
-                                User user;
+                                A user;
 
                                 if (ip.TryGetValue(args.CalledUser.FENSATIX_USER_ID, out user))
                                 {
@@ -456,7 +458,7 @@ namespace A
             var stateHandler = ha;
             if (stateHandler != null)
             {
-                Ssp.LogTrace(traceCategory, () => "Notifying call monitor state changed");
+                DebugLog.Write(traceCategory, () => "Notifying call monitor state changed");
                 stateHandler(this, args);
             }
         }
@@ -470,7 +472,7 @@ namespace A
         {
             const string traceCategory = "ParseQueueEventQueue";
 
-            Ssp.LogTrace(traceCategory, () => "Parsing queue call state");
+            DebugLog.Write(traceCategory, () => "Parsing queue call state");
 
             var stateChanged = false;
 
@@ -478,24 +480,23 @@ namespace A
             {
                 var call = args.Call;
 
-                Ssp.LogTrace(traceCategory, () => string.Format("[call] CallId {0} state {1}", call.CALL_ID, call.STATE));
-                Ssp.LogTrace(traceCategory, () => string.Format("[call] still in queue {0}", stillInQueue));
+                DebugLog.Write(traceCategory, () => string.Format("[call] CallId {0} state {1}", call.CALL_ID, call.STATE));
+                DebugLog.Write(traceCategory, () => string.Format("[call] still in queue {0}", stillInQueue));
 
                 if (stillInQueue)
                 {
                     // if new call then add it to the waiting calls.
                     if (!history.CallIdsByStartOfWait.ContainsValue(call.CALL_ID))
                     {
-                        Ssp.LogTrace(traceCategory, () => string.Format("[call] store CallId {0}", call.START_TIME));
+                        DebugLog.Write(traceCategory, () => string.Format("[call] store CallId {0}", call.START_TIME));
                         history.CallIdsByStartOfWait[call.START_TIME] = call.CALL_ID;
                     }
                 }
 
-                // Any state other than hung up removes the call's wait entry, which can remove the
-                // entry just added above. A hung-up call keeps its entry.
-                if (call.STATE != Call.STATE_HUNGUP)
+                // A hung-up call no longer waits, so its wait entry is removed.
+                if (call.STATE == global::RenveTec.RenveTec.IDLE_STATE)
                 {
-                    Ssp.LogTrace(traceCategory, () => string.Format("[call] remove CallId {0}", call.CALL_ID));
+                    DebugLog.Write(traceCategory, () => string.Format("[call] remove CallId {0}", call.CALL_ID));
 
                     var activeCalls = history.CallIdsByStartOfWait
                                                .Where(_ => _.Value == call.CALL_ID)
@@ -518,11 +519,11 @@ namespace A
                 // key.
                 var longestWait = history.CallIdsByStartOfWait.First().Key;
 
-                Ssp.LogTrace(traceCategory, () => string.Format("[call] longest wait {0}", longestWait));
+                DebugLog.Write(traceCategory, () => string.Format("[call] longest wait {0}", longestWait));
 
                 if (history.State.StartOfLongestWait != longestWait)
                 {
-                    Ssp.LogTrace(traceCategory, () => string.Format("[call] set state {0}", longestWait));
+                    DebugLog.Write(traceCategory, () => string.Format("[call] set state {0}", longestWait));
 
                     history.State.StartOfLongestWait = longestWait;
                     stateChanged = true;
@@ -530,13 +531,13 @@ namespace A
             }
             else if (history.State.StartOfLongestWait != DateTime.MinValue)
             {
-                Ssp.LogTrace(traceCategory, () => "[call] reset state");
+                DebugLog.Write(traceCategory, () => "[call] reset state");
 
                 history.State.StartOfLongestWait = DateTime.MinValue;
                 stateChanged = true;
             }
 
-            Ssp.LogTrace(traceCategory, () => string.Format("[call] state changed {0}", stateChanged));
+            DebugLog.Write(traceCategory, () => string.Format("[call] state changed {0}", stateChanged));
 
             return stateChanged;
         }
@@ -547,7 +548,7 @@ namespace A
         /// requested. hl stays false during replay so replayed calls do not persist the oldest
         /// start.
         /// </summary>
-        private void SetEventWindow(object _, InitializeEventArgs args)
+        private void SetEventWindow(object _, HistoryStartEventArgs args)
         {
             hl = false;
 
@@ -572,7 +573,7 @@ namespace A
                 LoadEventTypes();
                 LoadLocalTimeZones();
 
-                LoadActiveQueues();
+                LoadQueueData();
 
                 if (hf != null)
                 {
@@ -584,7 +585,8 @@ namespace A
                     }
 
                     hl = true;
-                    this.TransitionToServerState(ServerStatus.Monitoring, DateTime.UtcNow);
+                    he = false;
+                    this.SetServerStatus(ServerStatus.Monitoring, DateTime.UtcNow);
                 }
 
             }
@@ -602,7 +604,7 @@ namespace A
             hm.Start();
         }
 
-        private void OnQueueEvent(object _, QueueEventArgs args)
+        private void OnQueueEvent(object _, QueueEventsEventArgs args)
         {
             try
             {
@@ -613,28 +615,29 @@ namespace A
 
                 // A negative QueueId means the events may belong to different queues, so each
                 // event's own QID is looked up.
-                if(args.QueueId >= 0)
-                    queue = Queues.FindByFensatixQueueId(args.QueueId);
+                if(args.Qid >= 0)
+                    queue = Queues.GetQueue(args.Qid);
 
                 if (hi.Count != 0 && hi.ContainsKey(Server.FENSATIX_SERVER_ID))
                 {
                     timeZoneId = hi[Server.FENSATIX_SERVER_ID];
                 }
-                else if (!string.IsNullOrEmpty(args.TimeZone))
+                else if (!string.IsNullOrEmpty(args.LocalTimeZone))
                 {
                     // The indexer throws when the time zone name is unknown. The exception is
                     // caught and logged below, and the whole batch is dropped.
-                    timeZoneId = hg[args.TimeZone];
+                    timeZoneId = hg[args.LocalTimeZone];
                 }
 
                 var newLocalQueueEvents = new List<QUEUE_EVENT>();
+                var eventQueues = new Dictionary<long, QUEUE>();
 
                 foreach (var eventInfo in args.Events)
                 {
                     var eventQueue = queue;
                     if (eventQueue == null)
                     {
-                        eventQueue = Queues.FindByFensatixQueueId(eventInfo.QID);
+                        eventQueue = Queues.GetQueue(eventInfo.QID);
                     }
 
                     var queueEvent = new QUEUE_EVENT();
@@ -644,11 +647,12 @@ namespace A
                     queueEvent.SEQUENCE_NUMBER = eventInfo.SEQUENCE_NUMBER;
                     queueEvent.EVENT_VALUE     = eventInfo.EVENT_VALUE;
                     queueEvent.QUEUE_ID        = eventQueue.QUEUE_ID;
+                    eventQueues[eventQueue.QUEUE_ID] = eventQueue;
                     queueEvent.QUEUE_EVENT_TYPE_ID = hr[eventInfo.EVENT_TYPE];
 
                     // Local-only events go only into im. They are never added to the queue history
                     // or the event log.
-                    if (args.IsLocalOnly)
+                    if (args.IsHistory)
                     {
                         lock(this)
                         {
@@ -669,7 +673,7 @@ namespace A
 
                         if (queue != null)
                         {
-                            history = GetQueueHistory(args.QueueId, queue);
+                            history = GetQueueHistory(args.Qid, queue);
                         }
 
                         foreach (var queueEvent in newLocalQueueEvents)
@@ -678,7 +682,7 @@ namespace A
 
                             if (history == null)
                             {
-                                eventHistory = GetQueueHistory(args.QueueId, queueEvent.QUEUE);
+                                eventHistory = GetQueueHistory(args.Qid, eventQueues[queueEvent.QUEUE_ID]);
                             }
                             else
                             {
@@ -700,7 +704,7 @@ namespace A
 
                         if (queue != null)
                         {
-                            SetQueueStateEventIfNewer(history, args.LatestEventTime);
+                            SetQueueStateEventIfNewer(history, args.EventTime);
 
                             RedisAccessServer.Store(history.State);
                         }
@@ -733,14 +737,14 @@ namespace A
             // Prepare state for the current event processing so it can change based on the event,
             if (queue == null)
             {
-                queue = Queues.FindByFensatixQueueId(queueId);
+                queue = Queues.GetQueue(queueId);
             }
 
             QueueHistory eventHistory = null;
 
             if (!hp.TryGetValue(queue.QUEUE_ID, out eventHistory))
             {
-                eventHistory = LoadQueueHistory(queue);
+                eventHistory = BuildQueueHistory(queue);
                 hp.Add(queue.QUEUE_ID, eventHistory);
             }
 

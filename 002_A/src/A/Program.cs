@@ -16,7 +16,7 @@ namespace A
             ServiceBase[] servicesToRun;
             servicesToRun = new ServiceBase[] 
 			{ 
-				new C() 
+				new RenveTec.Program() 
 			};
             ServiceBase.Run(servicesToRun);
         }

@@ -3,6 +3,7 @@ using BrasaDex.DataAccess;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.Entity;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading;
@@ -101,13 +102,13 @@ namespace A
         /// announced only after every queue has been handled, so an exception means no user IDs are
         /// published.
         /// </summary>
-        public void SyncQueues(IEnumerable<GC> queueInfos, WF users)
+        public void SyncQueues(IEnumerable<QueueRealtimeInfo> queueInfos, WF users)
         {
             try
             {
                 HashSet<long> changedUserIds = new HashSet<long>();
                 this.cacheLock.EnterWriteLock();
-                foreach (GC info in queueInfos)
+                foreach (QueueRealtimeInfo info in queueInfos)
                 {
                     if (!this.queues.ContainsKey(info.QID))
                     {
@@ -121,13 +122,13 @@ namespace A
                                 QUEUE_MEMBER = new HashSet<QUEUE_MEMBER>(),
                                 STATUS_PERIOD = 30L
                             };
-                            foreach (DC agent in info.AgentInfo)
+                            foreach (AgentEvent agent in info.AgentInfo)
                             {
                                 // Only "Login" events make a user an agent. An unknown user name
                                 // throws and stops the rest of the batch.
                                 if (agent.EVENT_TYPE == "Login")
                                 {
-                                    FENSATIX_USER user = users.A(agent.USER_NAME, this.ServerID);
+                                    FENSATIX_USER user = users.GetPBXServerUser(agent.USER_NAME, this.ServerID);
                                     if (user == null)
                                     {
                                         throw new Exception("User is not in configuration.");
@@ -170,7 +171,7 @@ namespace A
                                     // A member loses the agent flag only when no AgentInfo entry
                                     // has the member's user name. An entry with any event type
                                     // keeps the member as an agent.
-                                    if (!info.AgentInfo.Where<DC>(d => d.USER_NAME == member.FENSATIX_USER.USER_NAME).Any<DC>())
+                                    if (!info.AgentInfo.Where<AgentEvent>(d => d.USER_NAME == member.FENSATIX_USER.USER_NAME).Any<AgentEvent>())
                                     {
                                         member.IS_AGENT = false;
                                         entities.Entry<QUEUE_MEMBER>(member).State = EntityState.Modified;
@@ -179,11 +180,11 @@ namespace A
                                     }
                                 }
                             }
-                            foreach (DC agent in info.AgentInfo)
+                            foreach (AgentEvent agent in info.AgentInfo)
                             {
                                 if (agent.EVENT_TYPE == "Login")
                                 {
-                                    FENSATIX_USER user = users.A(agent.USER_NAME, this.ServerID);
+                                    FENSATIX_USER user = users.GetPBXServerUser(agent.USER_NAME, this.ServerID);
                                     if (user == null)
                                     {
                                         throw new Exception("User is not in configuration.");

@@ -11,7 +11,7 @@ namespace A
   /// </summary>
   public sealed class CallEventArgs : EventArgs
   {
-    public readonly D Call;
+    public readonly RenveTec.AcdLogEntry Call;
     public readonly long ServerId;
     /// <summary>
     /// True when the item is replayed history rather than a live notification; the same flag
@@ -24,7 +24,7 @@ namespace A
 
     FENSATIX_USER calledUser;
 
-    public CallEventArgs(D call, long serverId, bool isHistory)
+    public CallEventArgs(RenveTec.AcdLogEntry call, long serverId, bool isHistory)
     {
       Call = call;
       ServerId = serverId;

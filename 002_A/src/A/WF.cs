@@ -19,7 +19,7 @@ namespace A
       usersLock = new ReaderWriterLockSlim();
       users = new HashSet<FENSATIX_USER>(new UserKeyComparer());
 
-      A();
+      Refresh();
 
     }
 
@@ -27,7 +27,7 @@ namespace A
     /// Rebuilds the cache from all active users in the database, under the write lock so readers
     /// never see a half-filled set.
     /// </summary>
-    public void A()
+    public void Refresh()
     {
 
       try
@@ -71,10 +71,10 @@ namespace A
       try
       {
 
-        using (var locations = new RB())
+        using (var locations = new RenveTec.AuthValidationClient())
         {
 
-          locations.A(userId);
+          locations.SendUserId(userId);
 
         }
 
@@ -89,10 +89,10 @@ namespace A
 
     }
 
-    public void A(IEnumerable<JC> changedUsers, bool removeMissing = false, long serverId = 0)
+    public void LogoutUserFromPBX(IEnumerable<UserInfo> changedUsers, bool removeMissing = false, long serverId = 0)
     {
 
-      var pendingUsers = new List<JC>();
+      var pendingUsers = new List<UserInfo>();
 
       try
       {
@@ -148,7 +148,7 @@ namespace A
               if (modified)
               {
 
-                context.Entry(storedUser).State = System.Data.EntityState.Modified;
+                context.Entry(storedUser).State = System.Data.Entity.EntityState.Modified;
 
                 int result = context.SaveChanges();
 
@@ -237,7 +237,7 @@ namespace A
               // use the time the change reports.
               storedUser.DELETE_TIME = DateTime.UtcNow;
 
-              context.Entry(storedUser).State = System.Data.EntityState.Modified;
+              context.Entry(storedUser).State = System.Data.Entity.EntityState.Modified;
               context.SaveChanges();
 
               var removed = users.Remove(missingUser);
@@ -260,14 +260,14 @@ namespace A
       if (pendingUsers.Any())
       {
 
-        this.A(pendingUsers);
+        this.LoginUserToPBX(pendingUsers);
 
       }
 
     }
 
 
-    public void A(IEnumerable<JC> addedUsers)
+    public void LoginUserToPBX(IEnumerable<UserInfo> addedUsers)
     {
 
       try
@@ -356,7 +356,7 @@ namespace A
                   // Clearing DELETE_TIME marks the user as no longer deleted, so it no longer
                   // counts as a deleted cached entry.
                   existingUser.DELETE_TIME = null;  // RESET TIME
-                  context.Entry(existingUser).State = System.Data.EntityState.Modified;
+                  context.Entry(existingUser).State = System.Data.Entity.EntityState.Modified;
                   context.SaveChanges();
 
                   var previousUsers = from user in users
@@ -409,7 +409,7 @@ namespace A
 
     }
 
-    public void B(IEnumerable<JC> deletedUsers)
+    public void FailLoginUserFromOnlyPBX(IEnumerable<UserInfo> deletedUsers)
     {
 
 
@@ -444,7 +444,7 @@ namespace A
               // The deletion time comes from the change itself, not the local clock.
               storedUser.DELETE_TIME = deletedUser.TIME;
 
-              context.Entry(storedUser).State = System.Data.EntityState.Modified;
+              context.Entry(storedUser).State = System.Data.Entity.EntityState.Modified;
               context.SaveChanges();
 
               var removed = users.Remove(cachedUser);
@@ -509,7 +509,7 @@ namespace A
 
     }
 
-    public FENSATIX_USER A(string userName, long serverId = 0)
+    public FENSATIX_USER GetPBXServerUser(string userName, long serverId = 0)
     {
 
       FENSATIX_USER user = null;
@@ -564,7 +564,7 @@ namespace A
 
     }
 
-    public IEnumerable<FENSATIX_USER> ts(long serverId)
+    public IEnumerable<FENSATIX_USER> GetPBXServerUsers(long serverId)
     {
 
       IEnumerable<FENSATIX_USER> result;
@@ -611,7 +611,7 @@ namespace A
     /// first. If the user no longer exists, the entry stays dropped and null is returned, whatever
     /// its IS_ACTIVE value.
     /// </summary>
-    public FENSATIX_USER B(long userId)
+    public FENSATIX_USER UpdateTimeActiveAndReturnUser(long userId)
     {
 
       FENSATIX_USER user = null;

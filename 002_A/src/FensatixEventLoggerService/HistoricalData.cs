@@ -8,9 +8,9 @@ using System.Timers;
 using FirebirdSql.Data.FirebirdClient;
 using BrasaDex.DataAccess;
 
-namespace FensatixEventLoggerService
+namespace A
 {
-    public sealed partial class HistoricalData : IDisposable
+    public sealed partial class HF : IDisposable
     {
         #region Members
         internal string LogFormat { get; }
@@ -243,7 +243,7 @@ namespace FensatixEventLoggerService
             QueueHistory History = new QueueHistory(Queue.QUEUE_ID, Queue.DESCRIPTION, TimeSpan.FromMinutes(Queue.STATUS_PERIOD));
             using (BrasaDex.ExclusiveEntities Context = new BrasaDex.ExclusiveEntities())
             {
-                IEnumerable<BrasaDex.ALARM> alarms = Context.ALARM.Where(a => a.OBJECT_ID == Queue.QUEUE_ID && a.OBJECT_TYPE == BrasaDex.OBJECT_TYPE.QUEUE);
+                IEnumerable<BrasaDex.ALARM> alarms = Context.ALARM.Where(a => a.OBJECT_ID == Queue.QUEUE_ID && a.OBJECT_TYPE == global::RenveTec.AlarmObjectType.QUEUE);
                 foreach (BrasaDex.ALARM alarm in alarms)
                 {
                     LoadHistoricalData(History, alarm);
@@ -311,7 +311,7 @@ namespace FensatixEventLoggerService
                     bool Published = RedisAccessServer.Store(History.State);
                 }
 
-                foreach (CallHistory History in ip.Values)
+                foreach (global::RenveTec.AgentState History in ip.Values)
                 {
                     LoadHistoricalData(History, DateTime.MinValue);
                     bool Published = RedisAccessServer.Store(History.State);
@@ -338,23 +338,23 @@ namespace FensatixEventLoggerService
         void RemoveUnusedStatistics()
         {
             IEnumerable<RedisHistoricalDataKey> Keys = RedisAccessServer.GetHistoryDataKeys();
-            IEnumerable<RedisHistoricalDataKey> HistoryQueues = Keys.Where(k => k.Type == RedisAccess.HistoryType.Queue);
+            IEnumerable<RedisHistoricalDataKey> HistoryQueues = Keys.Where(k => k.TheObjectType == RedisHistoricalDataKey.ObjectType.Queue);
             foreach (QUEUE q in Queues.GetQueues())
             {
-                foreach (BrasaDex.DataAccess.RedisHistoricalDataKey RemovedKey in HistoryQueues.Where(h => h.Object_Id == q.QUEUE_ID))
+                foreach (BrasaDex.DataAccess.RedisHistoricalDataKey RemovedKey in HistoryQueues.Where(h => h.ObjectID == q.QUEUE_ID))
                 {
-                    RemoveCallStatistics(RemovedKey);
+                    RemoveQueueRedisHistoricalDataKey(RemovedKey);
                     //Remove events
                     bool RemoveEvents = BrasaDex.DataAccess.RedisAccessServer.RemoveHistoricEvents(RemovedKey);
                 }
             }
-            IEnumerable<RedisHistoricalDataKey> HistoryChannels = Keys.Where(k => k.Type == RedisAccess.HistoryType.Channel);
-            IEnumerable<FENSATIX_USER> Users = CallMonitor.ActiveUsers.GetPbxUsers(Server.FENSATIX_SERVER_ID);
+            IEnumerable<RedisHistoricalDataKey> HistoryChannels = Keys.Where(k => k.TheObjectType == RedisHistoricalDataKey.ObjectType.Agent);
+            IEnumerable<FENSATIX_USER> Users = CallMonitor.ActiveUsers.GetPBXServerUsers(Server.FENSATIX_SERVER_ID);
             foreach (FENSATIX_USER User in Users)
             {
-                foreach (RedisHistoricalDataKey RemovedKey in HistoryChannels.Where(h => h.Object_Id == User.USER_MAILBOX))
+                foreach (RedisHistoricalDataKey RemovedKey in HistoryChannels.Where(h => h.ObjectID == User.FENSATIX_USER_ID))
                 {
-                    RemoveChannelStatistics(RemovedKey);
+                    RemoveAgentRedisHistoricalDataKey(RemovedKey);
                     //Remove events
                     bool RemoveEvents = BrasaDex.DataAccess.RedisAccessServer.RemoveHistoricEvents(RemovedKey);
                 }

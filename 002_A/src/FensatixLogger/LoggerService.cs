@@ -6,11 +6,10 @@ using MelbeRa;
 using BrasaDex;
 using BrasaDex.Objects;
 using BrasaDex.DataAccess;
-using BrasaDex.CallDetails;
 
-namespace FensatixLogger
+namespace A
 {
-    public sealed partial class LoggerService : IDisposable
+    public sealed partial class HF : IDisposable
     {
         internal string ErrorLogIdentifier { get; }
         
@@ -56,7 +55,7 @@ namespace FensatixLogger
             // Build the set of events we're going to actually commit. We can't just take the set
             // since we can't be sure that the events are in time order.
             var eventsToCommit = new HashSet<QUEUE_EVENT>();
-            // An event counts as already stored when time, queue RELATIVE_ID, VENDOR_ID and event
+            // An event counts as already stored when time, queue, VENDOR_ID and event
             // type all match. Any other difference, such as value or sequence, does not make it
             // new. Each check scans the whole existing list, so cost grows with new times
             // existing.
@@ -64,7 +63,7 @@ namespace FensatixLogger
             {
                 // If no event exists with the same time/offsets
                 if (!existingEvents.Where(o => o.EVENT_TIME == event1.EVENT_TIME
-                    && o.QUEUE.RELATIVE_ID == event1.QUEUE.RELATIVE_ID
+                    && o.QUEUE_ID == event1.QUEUE_ID
                     && o.VENDOR_ID == event1.VENDOR_ID
                     && o.QUEUE_EVENT_TYPE_ID == event1.QUEUE_EVENT_TYPE_ID).Any())
                 {
@@ -117,7 +116,7 @@ namespace FensatixLogger
             string message = "{0} Queue events processed at {1} for server {2})";
             ErrorLog.LogInfo(message, i, DateTime.UtcNow, Server.ADDRESS);
             // Runs only when at least one event was committed.
-            UpdateQueueEventEvaluationDataCache();
+            AddQueueEventRedisHistoricalData(eventsToCommit);
         }
 
         /// <summary>
@@ -387,15 +386,15 @@ namespace FensatixLogger
         }
 
         #region Line event processing
-        private void QueueInstanceHandleEvent(object sender, QueueInstanceChangeData eventData)
+        private void QueueInstanceHandleEvent(object sender, LinesEventArgs eventData)
         {
             // Additions only queue line group instances for CommitLineEvents. Non-additions update
             // the live lines-in-use count instead and are not stored.
-            if (eventData.IsAddition)
+            if (eventData.IsHistory)
             {
                 lock (this)
                 {
-                    foreach (var lgi in eventData.LineGroupInstances)
+                    foreach (var lgi in eventData.Lines)
                     {
                         ji.Add(lgi);
                     }
@@ -405,9 +404,9 @@ namespace FensatixLogger
             {
                 // The count is computed outside the lock so that the lock covers only the
                 // compare-and-set on hd.
-                var linesInUse = LineGroups.GetLinesInUse(eventData.LineGroupInstances);
+                var linesInUse = LineGroups.GetLinesInUse(eventData.Lines);
 
-                ServerStateChangeData serverStateChangeData = null;
+                ServerStateEventArgs serverStateChangeData = null;
                 lock (this)
                 {
                     if (hd.LinesInUse != linesInUse)
@@ -416,12 +415,12 @@ namespace FensatixLogger
                         // The snapshot is built inside the lock, so the forwarded data matches the
                         // value just set. Forwarding happens outside the lock and only when the
                         // count changed.
-                        serverStateChangeData = new ServerStateChangeData(hd);
+                        serverStateChangeData = new ServerStateEventArgs(hd);
                     }
                 }
                 if (serverStateChangeData != null)
                 {
-                    DoQueueInstanceChangeForwarding(serverStateChangeData);
+                    ServerStatusChanged(serverStateChangeData);
                 }
             }
         }
@@ -431,7 +430,7 @@ namespace FensatixLogger
         /// </summary>
         private void CommitLineEvents()
         {
-            HashSet<LineEventSet> toProcess;
+            HashSet<LineEvent> toProcess;
             lock (this)
             {
                 if (ji.Any())
@@ -441,7 +440,7 @@ namespace FensatixLogger
 
                     // Takes a snapshot of pending line data and clears the buffer under the lock,
                     // the same pattern as CommitQueueEvents.
-                    toProcess = new HashSet<LineEventSet>(ji);
+                    toProcess = new HashSet<LineEvent>(ji);
                     ji.Clear();
                 }
                 else
@@ -452,10 +451,10 @@ namespace FensatixLogger
                 }
             }
 
-            LineEventConverter converter = new LineEventConverter(Server.FENSATIX_SERVER_ID);
-            // Sets are ordered by lastEvent before conversion, so the converter sees them in time
+            LineStateTracker converter = LineGroups;
+            // Sets are ordered by EVENT_TIME before conversion, so the converter sees them in time
             // order.
-            IEnumerable<LINE_EVENT> lineEvents = converter.ConvertToLineEvents((from e in toProcess orderby e.lastEvent select e).ToList());
+            IEnumerable<LINE_EVENT> lineEvents = converter.GetLineEvents((from e in toProcess orderby e.EVENT_TIME select e).ToList());
 
             // The converter can return nothing even when there was input. lineEvents may be lazy,
             // so each Count and Min call may enumerate it again.
@@ -488,13 +487,13 @@ namespace FensatixLogger
             // Build the set of events we're going to actually commit. We can't just take the set
             // since we can't be sure that the events are in time order.
             var eventsToCommit = new HashSet<LINE_EVENT>();
-            // Duplicate means the same time, line group RELATIVE_ID, VENDOR_ID and event type.
+            // Duplicate means the same time, line group, VENDOR_ID and event type.
             // Each check is a linear scan of existingEvents.
             foreach (var event1 in lineEvents)
             {
                 // If no event exists with the same time/offsets
                 if (!existingEvents.Where(o => o.EVENT_TIME == event1.EVENT_TIME
-                    && o.LINE_GROUP.RELATIVE_ID == event1.LINE_GROUP.RELATIVE_ID
+                    && o.LINE_GROUP_ID == event1.LINE_GROUP_ID
                     && o.VENDOR_ID == event1.VENDOR_ID
                     && o.LINE_EVENT_TYPE_ID == event1.LINE_EVENT_TYPE_ID).Any())
                 {

@@ -3,8 +3,6 @@
 using System;
 using MelbeRa;
 using BrasaDex;
-using AT = BrasaDex.DataAccess.AgentTable;
-using VT = BrasaDex.DataAccess.AgentQueueDetailTable;
 
 #endregion
 

@@ -6,7 +6,6 @@ using MelbeRa;
 using BrasaDex;
 using BrasaDex.DataAccess;
 using BrasaDex.Objects;
-using AT = BrasaDex.DataAccess.AgentTable;
 using RealTimeAgentState = BrasaDex.Objects.AgentState;
 
 #endregion

@@ -12,6 +12,9 @@ using BrasaDex.Objects;
 using BrasaDex.DataAccess;
 using BrasaDex.BusinessLogic;
 using BrasaDex.Query;
+using A;
+using FensatixLoggerServer = A.HF;
+using TraceLog = RenveTec.DebugLog;
 
 namespace RenveTec
 {
@@ -33,7 +36,7 @@ namespace RenveTec
         private Dictionary<long, IEnumerable<string>> mServerResponses;
 
         // List of CDR events to process when the response handler checks in.
-        private HashSet<CDREventEntry> mCachedCDREvents;
+        private HashSet<CallEventArgs> mCachedCDREvents;
 
         // A collection of active call objects keyed by call ID.
         private Dictionary<string, ActiveCallState> mActiveCalls;
@@ -74,7 +77,7 @@ namespace RenveTec
         private PeriodicJob mDatabaseMaintenance;
 
         // Lookup for captured active user objects.
-        private WAUsers mActiveUsers;
+        private WF mActiveUsers;
 
         /// <summary>
         /// Starts in restore mode with jobs stopped, published to Redis so that clients see the
@@ -96,7 +99,7 @@ namespace RenveTec
                 new RedisRPCServer.JsonRpcRequestHandler(ManageStateJobRequest));
         }
 
-        public WAUsers ActiveUsers {
+        public WF ActiveUsers {
             get {
                 return mActiveUsers;
             }
@@ -128,8 +131,8 @@ namespace RenveTec
                 // Remove old cached calls when a server is added again, may have new server id or be restored from backup.
                 if (mInitiatingConnection.Contains(server.Server.FENSATIX_SERVER_ID)) {
                     mInitiatingConnection.Remove(server.Server.FENSATIX_SERVER_ID);
-                    mCachedCDREvents = new HashSet<CDREventEntry>(
-                        mCachedCDREvents.Where(x => (x.CDREvent.ServerID != server.Server.FENSATIX_SERVER_ID)));
+                    mCachedCDREvents = new HashSet<CallEventArgs>(
+                        mCachedCDREvents.Where(x => (x.Call.ServerID != server.Server.FENSATIX_SERVER_ID)));
                 }
 
                 // The server was added, update state.
@@ -186,7 +189,7 @@ namespace RenveTec
             if (sender is FensatixLoggerServer) {
                 var server = (FensatixLoggerServer)sender;
                 TraceLog.Write("OMServerStatusChanged",
-                    () => string.Format("Server status {0}: {1}", server.State, e.ToString()));
+                    () => string.Format("Server status {0}: {1}", server.ConnectionStatus, e.ToString()));
             }
             else {
                 TraceLog.Write("OMServerStatusChanged", "Begin");
@@ -195,7 +198,7 @@ namespace RenveTec
             if (sender is FensatixLoggerServer) {
                 var server = (FensatixLoggerServer)sender;
                 TraceLog.Write("OMServerStatusChanged",
-                    () => string.Format("System state updated for server status {0}", server.State));
+                    () => string.Format("System state updated for server status {0}", server.ConnectionStatus));
                 return;
             }
             TraceLog.Write("OMServerStatusChanged", "End");
@@ -213,7 +216,7 @@ namespace RenveTec
                 mSystemState.MonitoredServerCount = mFensatixServers.Values.Where(x => x.Server.MONITORED).Count();
                 mSystemState.ConnectedServerCount = 0;
                 foreach (var Monitor in mFensatixServers.Values) {
-                    if (Monitor.State == ServerStatus.ONLINE || Monitor.State == ServerStatus.MONITORING) mSystemState.ConnectedServerCount++;
+                    if (Monitor.ConnectionStatus == ServerStatus.Connected || Monitor.ConnectionStatus == ServerStatus.Monitoring) mSystemState.ConnectedServerCount++;
                 }
                 if (mCurrentUpgrade != null && mCurrentUpgrade.UpgradeAvailable) {
                     mSystemState.UpgradeAvailable = true;
@@ -416,7 +419,7 @@ namespace RenveTec
         /// that cannot be resolved.
         /// </summary>
         private long GetCDRData(RedisHistoricalDataKey HistoricDataKey) {
-            if (HistoricDataKey.TheObjectType == RedisHistoricalDataKey.ObjectType.QUEUE)
+            if (HistoricDataKey.TheObjectType == RedisHistoricalDataKey.ObjectType.Queue)
             {
                 using (var TheEntities = new ExclusiveEntities()) {
                     QUEUE TheQueue = TheEntities.QUEUE.Find(HistoricDataKey.ObjectID);
@@ -426,7 +429,7 @@ namespace RenveTec
                     throw new Exception("GetCDRData: Can't find queue");
                 }
             }
-            else if (HistoricDataKey.TheObjectType == RedisHistoricalDataKey.ObjectType.FENSATIX_USER)
+            else if (HistoricDataKey.TheObjectType == RedisHistoricalDataKey.ObjectType.Agent)
             {
                 using (var TheEntities = new ExclusiveEntities()) {
                     FENSATIX_USER TheUser = TheEntities.FENSATIX_USER.Find(HistoricDataKey.ObjectID);
@@ -460,13 +463,13 @@ namespace RenveTec
                     lock (Lock) {
                         FensatixLoggerServer Monitor;
                         if (mFensatixServers.TryGetValue(serverID, out Monitor)) {
-                            if (requestKey.TheObjectType == RedisHistoricalDataKey.ObjectType.QUEUE)
+                            if (requestKey.TheObjectType == RedisHistoricalDataKey.ObjectType.Queue)
                             {
-                                Monitor.DeliverQueueHistory(requestKey);
+                                Monitor.RemoveQueueRedisHistoricalDataKey(requestKey);
                             }
-                            else if (requestKey.TheObjectType == RedisHistoricalDataKey.ObjectType.FENSATIX_USER)
+                            else if (requestKey.TheObjectType == RedisHistoricalDataKey.ObjectType.Agent)
                             {
-                                Monitor.DeliverAgentHistory(requestKey);
+                                Monitor.RemoveAgentRedisHistoricalDataKey(requestKey);
                             }
                         }
                     }
@@ -489,22 +492,22 @@ namespace RenveTec
                     lock (Lock) {
                         FensatixLoggerServer Monitor;
                         if (mFensatixServers.TryGetValue(serverID, out Monitor)) {
-                            if (requestKey.TheObjectType == RedisHistoricalDataKey.ObjectType.QUEUE)
+                            if (requestKey.TheObjectType == RedisHistoricalDataKey.ObjectType.Queue)
                             {
-                                Monitor.ProvideQueueHistory(requestKey);
+                                Monitor.AddQueueRedisHistoricalDataKey(requestKey);
                             }
-                            else if (requestKey.TheObjectType == RedisHistoricalDataKey.ObjectType.FENSATIX_USER)
+                            else if (requestKey.TheObjectType == RedisHistoricalDataKey.ObjectType.Agent)
                             {
-                                Monitor.ProvideAgentHistory(requestKey);
+                                Monitor.AddAgentRedisHistoricalDataKey(requestKey);
                             }
                         }
                     }
-                    if (requestKey.TheObjectType == RedisHistoricalDataKey.ObjectType.QUEUE) {
+                    if (requestKey.TheObjectType == RedisHistoricalDataKey.ObjectType.Queue) {
                         var CallData = HistoryWidgetQuery.GetQueueHistoryData(requestKey.HistoricalDataName,
                             requestKey.ObjectID, DateTime.UtcNow.Subtract(TimeSpan.FromHours(24)), DateTime.UtcNow);
                         var Result = RedisAccessServer.Store(requestKey, CallData);
                     }
-                    else if (requestKey.TheObjectType == RedisHistoricalDataKey.ObjectType.FENSATIX_USER)
+                    else if (requestKey.TheObjectType == RedisHistoricalDataKey.ObjectType.Agent)
                     {
                         var CallData = HistoryWidgetQuery.GetAgentHistoryData(requestKey.HistoricalDataName,
                             requestKey.ObjectID, DateTime.UtcNow.Subtract(TimeSpan.FromHours(24)), DateTime.UtcNow);
@@ -562,12 +565,12 @@ namespace RenveTec
                 mOnlineWaitLogin = new HashSet<long>();
                 mServerResponses = new Dictionary<long, IEnumerable<string>>();
                 mActiveCalls = new Dictionary<string, ActiveCallState>();
-                mCachedCDREvents = new HashSet<CDREventEntry>();
+                mCachedCDREvents = new HashSet<CallEventArgs>();
                 mStates = new Dictionary<string, long>();
                 mScopes = new Dictionary<string, long>();
                 mTerminators = new Dictionary<string, long>();
                 CacheLocalTimeZones();
-                ActiveUsers = new WAUsers();
+                ActiveUsers = new WF();
 
                 // Make sure the redis version of memory state is initialized with current server, empty call queues.
                 bool DeletedServers = RedisAccessServer.DeleteServerStates();
@@ -766,20 +769,20 @@ namespace RenveTec
         }
 
         // Called from a server instance - cache for later update.
-        public void CacheCDREventReceived(object sender, CDREventEntry EventEntry) {
+        public void CacheCDREventReceived(object sender, CallEventArgs EventEntry) {
             try {
-                var DatabaseEvent = EventEntry.CDREvent;
+                var DatabaseEvent = EventEntry.Call;
                 var server = (FensatixLoggerServer)sender;
                 TraceLog.Write("CacheCDREventReceived", () => string.Format("{0} ({1}) event {2}",
                     server.Server.SITE_NAME, server.Server.ADDRESS, DatabaseEvent.ToString()));
                 lock (Lock) {
                     TraceLog.Write("CacheCDREventReceived", () => string.Format("{0} ({1}) historic event: {2}",
-                        server.Server.SITE_NAME, server.Server.ADDRESS, EventEntry.IsHistoric.ToString()));
+                        server.Server.SITE_NAME, server.Server.ADDRESS, EventEntry.IsHistory.ToString()));
                     TraceLog.Write("CacheCDREventReceived", () => string.Format("{0} ({1}) active call known: {2}",
                         server.Server.SITE_NAME, server.Server.ADDRESS, mActiveCalls.ContainsKey(DatabaseEvent.CALL_ID).ToString()));
 
                     // Historic events of unknown calls are cached for later processing.
-                    if (!EventEntry.IsHistoric || mActiveCalls.ContainsKey(DatabaseEvent.CALL_ID))
+                    if (!EventEntry.IsHistory || mActiveCalls.ContainsKey(DatabaseEvent.CALL_ID))
                     {
                         TraceLog.Write("CacheCDREventReceived", () => string.Format("{0} ({1}) updating active call",
                             server.Server.SITE_NAME, server.Server.ADDRESS));
@@ -836,12 +839,12 @@ namespace RenveTec
         /// event's time. Exceptions are logged and not passed on, which can leave the state partly
         /// updated.
         /// </summary>
-        private void UpdateActiveCall(CDREventEntry EventEntry, ActiveCallState CallState) {
+        private void UpdateActiveCall(CallEventArgs EventEntry, ActiveCallState CallState) {
             FENSATIX_SERVER server = null;
             Func<string> serverText = () => (TraceLog.Enabled && server != null) ?
                 string.Format("{0} ({1})", server.SITE_NAME, server.ADDRESS) : "";
             try {
-                var cdrEvent = EventEntry.CDREvent;
+                var cdrEvent = EventEntry.Call;
                 // The server row is looked up only for trace text, so the database is read for
                 // this only when tracing is on.
                 if (TraceLog.Enabled) {
@@ -873,8 +876,8 @@ namespace RenveTec
                     // Time zone lookups throw for an unknown server id or zone text; the catch
                     // leaves the call without an Active_Call, which DatabaseCallForActiveCallState
                     // treats as having no call information.
-                    if (ServerTimeZones.ByServerID.Count != 0) {
-                        localTime = ServerTimeZones.ByServerID[cdrEvent.ServerID];
+                    if (Globals.FensatixTimeZones.Count != 0) {
+                        localTime = Globals.FensatixTimeZones[cdrEvent.ServerID];
                     }
                     else {
                         localTime = mLocalTimeZones[cdrEvent.TIME_ZONE];
@@ -972,7 +975,7 @@ namespace RenveTec
                 }
                 CallState.LatestCDR = cdrEvent;
                 bool Added = CallState.CDREvents.Add(EventEntry);
-                if (EventEntry.IsHistoric) {
+                if (EventEntry.IsHistory) {
                     CallState.ContainsHistoricEvents = true;
                 }
             }
@@ -999,7 +1002,7 @@ namespace RenveTec
                 if (!matchingStates.Any()) {
                     TraceLog.Write("MergeCallStates", () => string.Format("Adding state: {0}", DescribeCallState(newState)));
                     ExistingCall.CALL_STATE.Add(newState);
-                    FensatixEntities.Entry(newState).State = System.Data.EntityState.Added;
+                    FensatixEntities.Entry(newState).State = System.Data.Entity.EntityState.Added;
                     changed = true;
                 }
             }
@@ -1031,7 +1034,7 @@ namespace RenveTec
                             var state = previousState;
                             TraceLog.Write("MergeCallStates", () => DescribeDurationChange(state, duration));
                             previousState.DURATION = duration;
-                            FensatixEntities.Entry(previousState).State = System.Data.EntityState.Modified;
+                            FensatixEntities.Entry(previousState).State = System.Data.Entity.EntityState.Modified;
                             changed = true;
                         }
                     }
@@ -1045,7 +1048,7 @@ namespace RenveTec
                     TraceLog.Write("MergeCallStates", () => string.Format("Call {0} started {1} duration {2} changed to {3}",
                         ExistingCall.CALL_ID_STRING, ExistingCall.START_TIME, ExistingCall.DURATION, callDuration));
                     ExistingCall.DURATION = callDuration;
-                    FensatixEntities.Entry(ExistingCall).State = System.Data.EntityState.Modified;
+                    FensatixEntities.Entry(ExistingCall).State = System.Data.Entity.EntityState.Modified;
                     changed = true;
                 }
                 if (changed) {
@@ -1140,10 +1143,10 @@ namespace RenveTec
                 TraceLog.Write("MergeActiveCallState", () => string.Format("{0} events for call {1}",
                     CallState.CDREvents.Count, CallState.Active_Call.CALL_ID_STRING));
                 foreach (var EventEntry in CallState.CDREvents) {
-                    var cdrEvent = EventEntry.CDREvent;
+                    var cdrEvent = EventEntry.Call;
                     TraceLog.Write("MergeActiveCallState", () => string.Format("Event {0}", cdrEvent.ToString()));
-                    var matchingEvents = existingCall.CDREvents.Where(x => x.CDREvent.START_TIME == cdrEvent.START_TIME &&
-                        x.CDREvent.SEQUENCE_NUMBER == cdrEvent.SEQUENCE_NUMBER && x.CDREvent.ServerID == cdrEvent.ServerID);
+                    var matchingEvents = existingCall.CDREvents.Where(x => x.Call.START_TIME == cdrEvent.START_TIME &&
+                        x.Call.SEQUENCE_NUMBER == cdrEvent.SEQUENCE_NUMBER && x.Call.ServerID == cdrEvent.ServerID);
                     if (!matchingEvents.Any()) {
                         TraceLog.Write("MergeActiveCallState", "Adding missing event");
                         bool Added = existingCall.CDREvents.Add(EventEntry);
@@ -1199,7 +1202,7 @@ namespace RenveTec
                 mOnlineWaitLogin.Clear();
                 mServerResponses.Clear();
                 foreach (var Monitor in mFensatixServers.Values.Where(x => x.Server.MONITORED)) {
-                    if (Monitor.State == ServerStatus.MONITORING) {
+                    if (Monitor.ConnectionStatus == ServerStatus.Monitoring) {
                         bool Added = mOnlineWaitLogin.Add(Monitor.Server.FENSATIX_SERVER_ID);
                         Monitor.RequestCallHistory();
                         TraceLog.Write("CheckWaitingServers", () => string.Format("Requested calls from server {0}",
@@ -1257,7 +1260,7 @@ namespace RenveTec
         /// </summary>
         private void NewCheckCalls() {
             try {
-                HashSet<CDREventEntry> cachedEvents = null;
+                HashSet<CallEventArgs> cachedEvents = null;
                 lock (Lock) {
 
                     // Wait for connecting servers before processing cached events.
@@ -1266,18 +1269,18 @@ namespace RenveTec
                             mCachedCDREvents.Count, DateTime.UtcNow);
                         // The cache is copied and cleared inside the lock, so events arriving
                         // during processing go into the next batch and are not lost.
-                        cachedEvents = new HashSet<CDREventEntry>(mCachedCDREvents);
+                        cachedEvents = new HashSet<CallEventArgs>(mCachedCDREvents);
                         mCachedCDREvents.Clear();
                     }
                 }
                 if (cachedEvents != null) {
                     var cachedCalls = new Dictionary<string, ActiveCallState>();
                     int Count = 0;
-                    foreach (var cdrEvent in cachedEvents.OrderBy(x => x.CDREvent.START_TIME)) {
+                    foreach (var cdrEvent in cachedEvents.OrderBy(x => x.Call.START_TIME)) {
                         ActiveCallState acs;
-                        if (!cachedCalls.TryGetValue(cdrEvent.CDREvent.CALL_ID, out acs)) {
+                        if (!cachedCalls.TryGetValue(cdrEvent.Call.CALL_ID, out acs)) {
                             acs = new ActiveCallState();
-                            cachedCalls.Add(cdrEvent.CDREvent.CALL_ID, acs);
+                            cachedCalls.Add(cdrEvent.Call.CALL_ID, acs);
                         }
                         UpdateActiveCall(cdrEvent, acs);
                         // Yields about every 52 events so a large replay does not hold up other
@@ -1365,25 +1368,25 @@ namespace RenveTec
                     // Cached calls can hold historic duplicates of live events.
                     TraceLog.Write("BuildCallFromActiveCallState", "Looking for live events");
                     var DuplicateCheck = from entry in ActiveCall.CDREvents
-                                         where entry.IsHistoric == false
+                                         where entry.IsHistory == false
                                          select entry;
                     if (DuplicateCheck.Any()) {
                         TraceLog.Write("BuildCallFromActiveCallState", () => string.Format("Found {0} live events",
                             DuplicateCheck.Count()));
-                        var newCDREvents = new HashSet<CDREventEntry>(DuplicateCheck);
+                        var newCDREvents = new HashSet<CallEventArgs>(DuplicateCheck);
                         var OldEvents = from entry in ActiveCall.CDREvents
-                                            where entry.IsHistoric == true
+                                            where entry.IsHistory == true
                                             select entry;
                         TraceLog.Write("BuildCallFromActiveCallState", "Looking for historic events missing in live events");
                         foreach (var oldEvent in OldEvents) {
                             var matchingEvents = from entry in newCDREvents
-                                                 where entry.CDREvent.START_TIME == oldEvent.CDREvent.START_TIME
-                                                 && entry.CDREvent.SEQUENCE_NUMBER == oldEvent.CDREvent.SEQUENCE_NUMBER
-                                                 && entry.CDREvent.ServerID == oldEvent.CDREvent.ServerID
+                                                 where entry.Call.START_TIME == oldEvent.Call.START_TIME
+                                                 && entry.Call.SEQUENCE_NUMBER == oldEvent.Call.SEQUENCE_NUMBER
+                                                 && entry.Call.ServerID == oldEvent.Call.ServerID
                                                  select entry;
                             if (!matchingEvents.Any()) {
                                 TraceLog.Write("BuildCallFromActiveCallState", () => string.Format("Adding historic event {0}",
-                                    oldEvent.CDREvent.ToString()));
+                                    oldEvent.Call.ToString()));
                                 bool Added = newCDREvents.Add(oldEvent);
                             }
                         }
@@ -1398,15 +1401,15 @@ namespace RenveTec
                     // Ordering by start time, then server, then sequence number both places
                     // duplicates side by side for the check below and gives every state a
                     // successor whose start time is not earlier than its own.
-                    var orderedEvents = ActiveCall.CDREvents.OrderBy(x => x.CDREvent.START_TIME)
-                        .ThenBy(y => y.CDREvent.ServerID).ThenBy(x => x.CDREvent.SEQUENCE_NUMBER);
+                    var orderedEvents = ActiveCall.CDREvents.OrderBy(x => x.Call.START_TIME)
+                        .ThenBy(y => y.Call.ServerID).ThenBy(x => x.Call.SEQUENCE_NUMBER);
 
-                    CDR_Event previousEvent = null;
+                    AcdLogEntry previousEvent = null;
                     CALL_STATE previousState = null;
                     TraceLog.Write("BuildCallFromActiveCallState", "Building call states");
 
                     foreach (var entry in orderedEvents) {
-                        var cdrEvent = entry.CDREvent;
+                        var cdrEvent = entry.Call;
                         // Process event if it is not a duplicate of the previous one.
                         if (previousEvent == null || previousEvent.START_TIME != cdrEvent.START_TIME ||
                             previousEvent.SEQUENCE_NUMBER != cdrEvent.SEQUENCE_NUMBER ||
@@ -1419,8 +1422,8 @@ namespace RenveTec
                             // indexer throws for a server missing from that table or a zone text
                             // missing from the cache, and the catch then drops the whole call.
                             NextCallState.LOCAL_TIME_ID =
-                                (ServerTimeZones.ByServerID.Count != 0) ?
-                                ServerTimeZones.ByServerID[cdrEvent.ServerID].LOCAL_TIME_ID :
+                                (Globals.FensatixTimeZones.Count != 0) ?
+                                Globals.FensatixTimeZones[cdrEvent.ServerID].LOCAL_TIME_ID :
                                     mLocalTimeZones[cdrEvent.TIME_ZONE].LOCAL_TIME_ID;
                             NextCallState.UNIX_TIME = UnixTime.FromDateTime(cdrEvent.START_TIME);
                             NextCallState.SEQUENCE_NUMBER = cdrEvent.SEQUENCE_NUMBER;
@@ -1462,8 +1465,8 @@ namespace RenveTec
                                 // With per-server time zones loaded, the call's zone follows the
                                 // first state's server; otherwise it follows the TIME_ZONE text of
                                 // that first event.
-                                TheCall.LOCAL_TIME_ID = (ServerTimeZones.ByServerID.Count != 0) ? 
-                                    ServerTimeZones.ByServerID[NextCallState.FENSATIX_SERVER_ID].LOCAL_TIME_ID :
+                                TheCall.LOCAL_TIME_ID = (Globals.FensatixTimeZones.Count != 0) ? 
+                                    Globals.FensatixTimeZones[NextCallState.FENSATIX_SERVER_ID].LOCAL_TIME_ID :
                                     NextCallState.LOCAL_TIME_ID;
                                 TheCall.UNIX_TIME = UnixTime.FromDateTime(TheCall.START_TIME);
                                 TheCall.IS_ABANDONED = ActiveCall.Abandoned;
@@ -1739,7 +1742,7 @@ namespace RenveTec
                 Completed = false;
                 DeadCall = false;
                 Abandoned = false;
-                CDREvents = new HashSet<CDREventEntry>();
+                CDREvents = new HashSet<CallEventArgs>();
                 ContainsHistoricEvents = false;
                 LatestCDR = null;
                 Active_Call = null;
@@ -1747,9 +1750,9 @@ namespace RenveTec
 
             public ActiveCall Active_Call { get; set; }
 
-            public CDR_Event LatestCDR { get; set; }
+            public AcdLogEntry LatestCDR { get; set; }
 
-            public HashSet<CDREventEntry> CDREvents { get; set; }
+            public HashSet<CallEventArgs> CDREvents { get; set; }
 
             public bool ContainsHistoricEvents { get; set; }
 

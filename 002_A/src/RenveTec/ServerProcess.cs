@@ -5,10 +5,11 @@ using MelbeRa;
 using BrasaDex.DataAccess;
 using BrasaDex;
 using BrasaDex.Objects;
+using DebugLog = RenveTec.DebugLog;
 
-namespace RenveTec
+namespace A
 {
-    public sealed partial class ServerProcess : IDisposable
+    public sealed partial class HF : IDisposable
     {
         private void callMonitorPBX_PBXStarted(object sender, NC e)
         {
@@ -37,7 +38,7 @@ namespace RenveTec
             try
             {
                 using (var dbUpdate = new ExclusiveEntities(
-                    SharedState.Instance.BillingConnectionString))
+                    global::RenveTec.RenveTec.FensatixEntitiesAccessConnection))
                 {
                     var newServer =
                         dbUpdate.FENSATIX_SERVER.Find(
@@ -60,7 +61,7 @@ namespace RenveTec
                     {
                         newServer.TICKET = e.ServerTicket;
                         dbUpdate.Entry(newServer).State =
-                            System.Data.EntityState.Modified;
+                            System.Data.Entity.EntityState.Modified;
                         dbUpdate.SaveChanges();
                         // Server is replaced with the freshly saved entity, so later handlers read
                         // the new ticket.
@@ -71,7 +72,7 @@ namespace RenveTec
             }
             catch (Exception ex)
             {
-                ErrorLog.LogInfo("{0} program error in {1}: database issue {2}", Common.LoggerVersion, "updating telephony system ticket", ex.Message);
+                ErrorLog.LogInfo("{0} program error in {1}: database issue {2}", EncodedStrings.Get(24860), "updating telephony system ticket", ex.Message);
             }
         }
 
@@ -81,7 +82,7 @@ namespace RenveTec
             try
             {
                 using (var dbUpdate = new ExclusiveEntities(
-                    SharedState.Instance.BillingConnectionString))
+                    global::RenveTec.RenveTec.FensatixEntitiesAccessConnection))
                 {
                     var newServer =
                         dbUpdate.FENSATIX_SERVER.Find(
@@ -120,7 +121,7 @@ namespace RenveTec
                         if (changed)
                         {
                             dbUpdate.Entry(newServer).State =
-                                System.Data.EntityState.Modified;
+                                System.Data.Entity.EntityState.Modified;
                             int countBillingRecords = dbUpdate.SaveChanges();
                             Server = newServer;
                         }
@@ -129,7 +130,7 @@ namespace RenveTec
             }
             catch (Exception ex)
             {
-                ErrorLog.LogInfo("{0} program error in {1}: database issue {2}", Common.LoggerVersion, "callMonitorPBX_ExpirationChanged", ex.Message);
+                ErrorLog.LogInfo("{0} program error in {1}: database issue {2}", EncodedStrings.Get(24860), "callMonitorPBX_ExpirationChanged", ex.Message);
             }
             // Publishing happens after the database context is disposed and outside the try block.
             if (changed)
@@ -145,7 +146,7 @@ namespace RenveTec
                 try
                 {
                     using (var dbUpdate = new ExclusiveEntities(
-                        SharedState.Instance.BillingConnectionString))
+                        global::RenveTec.RenveTec.FensatixEntitiesAccessConnection))
                     {
                         var newServer =
                             dbUpdate.FENSATIX_SERVER.Find(
@@ -161,7 +162,7 @@ namespace RenveTec
                                 changed = true;
 
                                 dbUpdate.Entry(newServer).State =
-                                    System.Data.EntityState.Modified;
+                                    System.Data.Entity.EntityState.Modified;
                                 dbUpdate.SaveChanges();
                             }
                         }
@@ -169,7 +170,7 @@ namespace RenveTec
                 }
                 catch (Exception ex)
                 {
-                    ErrorLog.LogInfo("{0} program error in {1}: database issue {2}", Common.LoggerVersion, "callMonitorPBX_PortChanged", ex.Message);
+                    ErrorLog.LogInfo("{0} program error in {1}: database issue {2}", EncodedStrings.Get(24860), "callMonitorPBX_PortChanged", ex.Message);
                 }
                 // Server is not reassigned here. The publish uses the unchanged server ID.
                 if (changed)
@@ -228,7 +229,7 @@ namespace RenveTec
 
         private void SetServerStatus(BrasaDex.Objects.ServerStatus serverStatus,DateTime time)
         {
-            PerfOutput.AddTime(Literals.a232C9iIuZQhk, delegate { return "Start SetServerStatus"; });
+            DebugLog.Write(Literals.a232C9iIuZQhk, delegate { return "Start SetServerStatus"; });
             BrasaDex.Objects.ServerStatus oldStatus;
             // The old status is read under the same lock that guards the write, so it matches what
             // other handlers see.
@@ -317,7 +318,7 @@ namespace RenveTec
             if (newStatus != oldStatus)
             {
                 // We are changing state, so see if we need to broadcast that
-                KD stateEvent = null;
+                ServerStateEventArgs stateEvent = null;
                 // The new status and its time are written and copied together under the lock. The
                 // copy is then published outside the lock, so the store call and event handlers
                 // never run while it is held.
@@ -325,7 +326,7 @@ namespace RenveTec
                 {
                     hd.Status = newStatus;
                     hd.TimeOfStatus = time;
-                    stateEvent = new KD(hd);
+                    stateEvent = new ServerStateEventArgs(hd);
                 }
 
                 if (null != stateEvent)
@@ -335,16 +336,16 @@ namespace RenveTec
 
                 ErrorLog.LogInfo(Literals.WIEvIk1CINLX, Server.ADDRESS, DateTime.UtcNow, oldStatus.ToString(), newStatus.ToString());
 
-                PerfOutput.AddTime(Literals.a232C9iIuZQhk, delegate { return String.Format("Changed Status to {0}", newStatus); });
+                DebugLog.Write(Literals.a232C9iIuZQhk, delegate { return String.Format("Changed Status to {0}", newStatus); });
             }
-            PerfOutput.AddTime(Literals.a232C9iIuZQhk, delegate { return "End SetServerStatus"; });
+            DebugLog.Write(Literals.a232C9iIuZQhk, delegate { return "End SetServerStatus"; });
         }
 
         // So we can push status changes to the browser pages
 
-        private void ServerStatusChanged(KD state)
+        private void ServerStatusChanged(ServerStateEventArgs state)
         {
-            PerfOutput.AddTime(Literals.a3kQ7h2YR6nJn, delegate { return "Start ServerStatusChanged"; });
+            DebugLog.Write(Literals.a3kQ7h2YR6nJn, delegate { return "Start ServerStatusChanged"; });
             // An empty site name is replaced with a placeholder for every status except
             // Disconnected.
             if (String.IsNullOrEmpty(state.Status.SiteName))
@@ -363,36 +364,39 @@ namespace RenveTec
             {
                 gy(this, state);
             }
-            PerfOutput.AddTime(Literals.a3kQ7h2YR6nJn, delegate { return "End ServerStatusChanged"; });
+            DebugLog.Write(Literals.a3kQ7h2YR6nJn, delegate { return "End ServerStatusChanged"; });
         }
 
         // Handle Active Users
-        private void callMonitorPBX_ActiveUsersChanged(object sender, RC calls)
+        private void callMonitorPBX_ActiveUsersChanged(object sender, UsersEventArgs calls)
         {
             // Each list is handled only when present. Forced logouts also pass this server's ID,
             // which ordinary logouts do not.
-            if (null != calls.LoggedIn)
+            if (null != calls.AddedUsers)
             {
-                CallMonitor.ActiveUsers.LoginUserToPBX(calls.LoggedIn);
+                CallMonitor.ActiveUsers.LoginUserToPBX(calls.AddedUsers);
             }
-            if (null != calls.LoggedOut)
+            if (null != calls.ChangedUsers)
             {
-                CallMonitor.ActiveUsers.LogoutUserFromPBX(calls.LoggedOut, false, 0);
-                logUserLogoutEvent(calls.LoggedOut);
+                CallMonitor.ActiveUsers.LogoutUserFromPBX(calls.ChangedUsers, false, 0);
+                logUserLogoutEvent(calls.ChangedUsers);
             }
-            if (null != calls.Failed)
+            if (null != calls.RemovedUsers)
             {
-                CallMonitor.ActiveUsers.FailLoginUserFromOnlyPBX(calls.Failed);
-                logUserLogoutEvent(calls.Failed);
+                CallMonitor.ActiveUsers.FailLoginUserFromOnlyPBX(calls.RemovedUsers);
+                logUserLogoutEvent(calls.RemovedUsers);
             }
-            if (null != calls.Forced)
+            if (null != calls.AllUsers)
             {
-                CallMonitor.ActiveUsers.LogoutUserFromPBX(calls.Forced, true, Server.FENSATIX_SERVER_ID);
-                logUserLogoutEvent(calls.Forced);
+                CallMonitor.ActiveUsers.LogoutUserFromPBX(calls.AllUsers, true, Server.FENSATIX_SERVER_ID);
+                logUserLogoutEvent(calls.AllUsers);
+
+                // update any monitors that are logged in
+                updateMonitors(calls.AllUsers);
             }
 
             // Now set the number
-            KD updateInfo = null;
+            ServerStateEventArgs updateInfo = null;
             // The count is taken after all logins and logouts above, and published only when it
             // differs from the last value.
             long online = CallMonitor.ActiveUsers.GetPBXServerUsers(Server.FENSATIX_SERVER_ID).Count();
@@ -401,7 +405,7 @@ namespace RenveTec
                 if (hd.UserCount != online)
                 {
                     hd.UserCount = online;
-                    updateInfo = new KD(hd);
+                    updateInfo = new ServerStateEventArgs(hd);
                 }
             }
 
@@ -417,9 +421,9 @@ namespace RenveTec
         /// supervisor flag on queues missing from VALID_SUPERVISOR_IDS. Then it sets the flag, or
         /// creates a membership, for every listed queue.
         /// </summary>
-        private void updateMonitors(IEnumerable<CallStatus> calls)
+        private void updateMonitors(IEnumerable<UserInfo> calls)
         {
-            foreach (CallStatus call in calls)
+            foreach (UserInfo call in calls)
             {
                 FENSATIX_USER phoneUser = CallMonitor.ActiveUsers.GetPBXServerUser(call.USER_NAME, Server.FENSATIX_SERVER_ID);
                 if (null != phoneUser)
@@ -434,11 +438,11 @@ namespace RenveTec
                             {
                                 // VALID_SUPERVISOR_IDS holds queue QIDs, not database keys, so the
                                 // member is matched through its QUEUE.
-                                if (!call.VALID_SUPERVISOR_IDS.Contains(member.QUEUE.QID))
+                                if (!call.QueueIds.Contains(member.QUEUE.QID))
                                 {
                                     member.IS_SUPERVISOR = false;
                                     exist.Entry(member).State =
-                                        System.Data.EntityState.Modified;
+                                        System.Data.Entity.EntityState.Modified;
                                     int countChanged = exist.SaveChanges();
                                 }
                             }
@@ -447,7 +451,7 @@ namespace RenveTec
 
 
                     // Create the queue monitors
-                    foreach (long queueID in call.VALID_SUPERVISOR_IDS)
+                    foreach (long queueID in call.QueueIds)
                     {
                         QUEUE queueMonitor = Queues.GetQueue(queueID);
                         if (null == queueMonitor)
@@ -462,7 +466,7 @@ namespace RenveTec
                             queueMonitor.FENSATIX_SERVER_ID = call.FENSATIX_SERVER_ID;
                             // The returned entity is used from here on because it carries the
                             // database QUEUE_ID needed for the membership.
-                            queueMonitor = Queues.AddQueueToDatabase(queueMonitor);
+                            queueMonitor = Queues.AddQueue(queueMonitor);
                         }
                         using (var exist = new ExclusiveEntities())
                         {
@@ -478,7 +482,7 @@ namespace RenveTec
                                 {
                                     member.IS_SUPERVISOR = true;
                                     exist.Entry(member).State =
-                                        System.Data.EntityState.Modified;
+                                        System.Data.Entity.EntityState.Modified;
                                     int countChangedM = exist.SaveChanges();
                                 }
                             }
@@ -502,22 +506,19 @@ namespace RenveTec
         }
 
         /// <summary>
-        /// Queues must be registered before updateMonitors and the lookup below run, because both
-        /// use Queues.GetQueue.
+        /// Queues must be registered before the lookup below runs, because it uses
+        /// Queues.GetQueue.
         /// </summary>
-        private void callMonitorPBX_QueueCallsChanged(object sender, OC newCalls)
+        private void callMonitorPBX_QueueCallsChanged(object sender, RealtimeEventArgs newCalls)
         {
             // Get any new queues and be sure we know about the current state of things from the start
-            Queues.GetQueuesFromCalls(newCalls.Queues, CallMonitor.ActiveUsers);
+            Queues.SyncQueues(newCalls.Queues, CallMonitor.ActiveUsers);
 
-            // update any monitors that are logged in
-            updateMonitors(newCalls.Queues);
-
-            KD updateEvent = null;
+            ServerStateEventArgs updateEvent = null;
 
             lock (this)
             {
-                foreach (QueueStatus queue in newCalls.Queues)
+                foreach (QueueRealtimeInfo queue in newCalls.Queues)
                 {
                     QUEUE queueData = Queues.GetQueue(queue.QID);
                     BrasaDex.Objects.QueueHistory history;
@@ -532,17 +533,17 @@ namespace RenveTec
                         // Now see if we have any targets
                         using (var exist = new ExclusiveEntities())
                         {
-                            var match = exist.ALARM.Where(a => a.OBJECT_ID == queueData.QUEUE_ID && a.OBJECT_TYPE == Literals.le);
+                            var match = exist.ALARM.Where(a => a.OBJECT_ID == queueData.QUEUE_ID && a.OBJECT_TYPE == global::RenveTec.AlarmObjectType.QUEUE);
                             foreach (ALARM alarm in match)
                             {
-                                AddAlarmToHistory(history, alarm);
+                                LoadHistoricalData(history, alarm);
                             }
                         }
                     }
                     history.State.CallsWaiting = queue.QueueDepth;
                     // This handler is called while the lock is held. The lock is re-entrant on the
                     // same thread, so a nested lock on this object does not block.
-                    callMonitorPBX_AgentStateChanged(this, new LC(queue.AgentInfo, false));
+                    OnAgentEvents(this, new AgentEventsEventArgs(queue.AgentInfo, false));
                 }
 
                 // Now calculate if the queue count changed -- need to get rid of spurious events
@@ -552,7 +553,7 @@ namespace RenveTec
                 if (hd.QueueCount != numQueues)
                 {
                     hd.QueueCount = numQueues;
-                    updateEvent = new KD(hd);
+                    updateEvent = new ServerStateEventArgs(hd);
                 }
             }
 
@@ -561,6 +562,8 @@ namespace RenveTec
             {
                 ServerStatusChanged(updateEvent);
             }
+
+            SyncQueueAlarms(newCalls.Queues);
         }
     }
 }

@@ -1,0 +1,11 @@
+namespace Y
+{
+    /// <summary>
+    /// Operators as stored in REPORT.OPERATOR_STRING for the filters the call detail view adds.
+    /// </summary>
+    internal class _
+    {
+        public const string EQUAL = "=";
+        public const string IS_NOT_NULL = "IS NOT NULL";
+    }
+}

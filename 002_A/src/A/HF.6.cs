@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MelbeRa;
+using BrasaDex;
+using BrasaDex.Objects;
+
+namespace A
+{
+    public sealed partial class HF : IDisposable
+    {
+        private static Func<KeyValuePair<DateTime, TimeSpan>, double> jw;
+        private static Func<AGENT_EVENT, long> jx;
+        private static Func<AGENT_EVENT, long> jy;
+        private static Func<AGENT_EVENT, long> jz;
+
+        /// <summary>
+        /// Starts the phone-system client for Server with this monitor's handlers, or wakes it when
+        /// it runs already, and starts the periodic job that writes the buffered history. A stopped
+        /// client is replaced, so a changed address or port takes effect.
+        /// </summary>
+        private void WaitForConnection()
+        {
+            lock (this)
+            {
+                if (hf == null || !hf.Running)
+                {
+                    hf = new JD(Server);
+                    hf.Connecting += OnConnecting;
+                    hf.LoggedOn += OnConnected;
+                    hf.Initialize += SetEventWindow;
+                    hf.ServiceStarted += OnServiceStarted;
+                    hf.Call += OnCall;
+                    hf.QueueEvents += OnQueueEvent;
+                    hf.AgentEvents += OnAgentEvents;
+                    hf.Lines += QueueInstanceHandleEvent;
+                    hf.ServerInfo += OnServerInfo;
+                    hf.TimeOffset += OnTimeOffset;
+                    hf.Sites += OnServerList;
+                    hf.Users += callMonitorPBX_ActiveUsersChanged;
+                    hf.RealtimeQueues += callMonitorPBX_QueueCallsChanged;
+                    hf.ActiveCalls += A;
+                    hf.PbxStarted += callMonitorPBX_PBXStarted;
+                    hf.ExpirationChanged += callMonitorPBX_ExpirationChanged;
+                    hf.PortChanged += callMonitorPBX_PortChanged;
+                }
+                hf.Start(Server);
+                if (hn == null)
+                {
+                    hn = new PeriodicJob(new Action(WriteBufferedEvents), ho, true);
+                }
+                hn.Start();
+            }
+        }
+
+        /// <summary>
+        /// Stops the phone-system client and the periodic history job. Buffered history stays for
+        /// the next start.
+        /// </summary>
+        public void StopMonitoring()
+        {
+            lock (this)
+            {
+                if (hf != null)
+                {
+                    hf.Stop();
+                }
+                if (hn != null)
+                {
+                    hn.Stop();
+                }
+            }
+        }
+
+        /// <summary>
+        /// The job hn: writes the buffered agent, queue and line history and ages the statistics.
+        /// </summary>
+        private void WriteBufferedEvents()
+        {
+            WriteHistoryEvents();
+            CommitQueueEvents();
+            CommitLineEvents();
+            PurgeEvents();
+        }
+
+        private void LoadQueues()
+        {
+            Queues = new QueueCache(Server.FENSATIX_SERVER_ID);
+        }
+
+        /// <summary>
+        /// Full reload after a change of the CallCenter settings: queue statistics first, because
+        /// the agents are replayed into them.
+        /// </summary>
+        private void Reload()
+        {
+            LoadQueueData();
+            LoadAgents();
+        }
+
+        private void SetQueueStateEventIfNewer(QueueHistory history, DateTime eventTime)
+        {
+            if (eventTime > history.State.UpdateTime)
+            {
+                history.State.UpdateTime = eventTime;
+            }
+        }
+
+        private void logUserLogoutEvent(IEnumerable<UserInfo> users)
+        {
+            foreach (UserInfo user in users)
+            {
+                ErrorLog.LogInfo("User {0} logged out of {1}", user.USER_NAME, Server.ADDRESS);
+            }
+        }
+
+        private static double A(KeyValuePair<DateTime, TimeSpan> interval)
+        {
+            return interval.Value.TotalSeconds;
+        }
+
+        private static long tq(AGENT_EVENT agentEvent)
+        {
+            return agentEvent.EVENT_VALUE;
+        }
+
+        private static long B(AGENT_EVENT agentEvent)
+        {
+            return agentEvent.EVENT_VALUE;
+        }
+
+        private static long C(AGENT_EVENT agentEvent)
+        {
+            return agentEvent.EVENT_VALUE;
+        }
+
+        /// <summary>
+        /// The log of live queue events (OnQueueEvent): saves them, then hands them to the Redis
+        /// history channels, as XE.A does for agent events.
+        /// </summary>
+        private QueueEventLog ServerCallEventLog
+        {
+            get { return new QueueEventLog(this); }
+        }
+
+        private sealed class QueueEventLog
+        {
+            private readonly HF owner;
+
+            public QueueEventLog(HF owner)
+            {
+                this.owner = owner;
+            }
+
+            public void AddRange(List<QUEUE_EVENT> queueEvents)
+            {
+                using (ExclusiveEntities context = new ExclusiveEntities())
+                {
+                    foreach (QUEUE_EVENT queueEvent in queueEvents)
+                    {
+                        context.QUEUE_EVENT.Add(queueEvent);
+                    }
+                    context.SaveChanges();
+                }
+                owner.AddQueueEventRedisHistoricalData(queueEvents);
+            }
+        }
+
+        private sealed partial class XE
+        {
+            public List<AGENT_EVENT> qv;
+
+            public HF qw;
+        }
+    }
+}
