@@ -10,7 +10,6 @@ using BrasaDex.DataAccess;
 using BrasaDex.Query;
 using FirebirdSql.Data.FirebirdClient;
 using Xunit;
-using ReportTypes = Resources.Resources_BrasaDex_Model_ACD.Default;
 
 namespace Tests
 {
@@ -43,11 +42,6 @@ namespace Tests
                     "DELETE FROM CALL_STATE WHERE CALL_ID BETWEEN 7100 AND 7199", "DELETE FROM CALL WHERE CALL_ID BETWEEN 7100 AND 7199",
                     "DELETE FROM QUEUE_MEMBER WHERE QUEUE_ID IN (7104, 7105)", "DELETE FROM QUEUE WHERE QUEUE_ID IN (7104, 7105)",
                     "DELETE FROM FENSATIX_USER WHERE FENSATIX_USER_ID BETWEEN 7101 AND 7103", "DELETE FROM FENSATIX_SERVER WHERE FENSATIX_SERVER_ID = 7100");
-                foreach (var type in typeof(ReportType).GetEnumValues().Cast<ReportType>())
-                {
-                    var description = typeof(ReportTypes).GetFields().Single(f => f.Name == "ReportType_" + TypeName(type)).GetValue(null);
-                    Sql("UPDATE OR INSERT INTO REPORT_TYPE (REPORT_TYPE_ID, DESCRIPTION) VALUES (" + (int)type + ", '" + description + "') MATCHING (REPORT_TYPE_ID)");
-                }
                 Sql("INSERT INTO FENSATIX_SERVER (FENSATIX_SERVER_ID, NAME, SITE_NAME, EXTENSION_COUNT, PORT, LOCAL_TIME_ID, IS_ACTIVE, ADD_TIME) VALUES (7100, 'qsrv', 'Query Site', 0, 0, 1, TRUE, '2023-01-01')",
                     "INSERT INTO FENSATIX_USER (FENSATIX_USER_ID, FENSATIX_SERVER_ID, USER_NAME, EXTENSION, IS_ADMIN, STATUS_PERIOD, IS_ACTIVE, ADD_TIME) VALUES (7101, 7100, 'qadmin', '100', TRUE, -1, TRUE, '2023-01-01')",
                     "INSERT INTO FENSATIX_USER (FENSATIX_USER_ID, FENSATIX_SERVER_ID, USER_NAME, EXTENSION, IS_ADMIN, STATUS_PERIOD, IS_ACTIVE, ADD_TIME) VALUES (7102, 7100, 'qagent', '201', FALSE, -1, TRUE, '2023-01-01')",
@@ -134,16 +128,6 @@ namespace Tests
                         command.ExecuteNonQuery();
                     }
                 }
-            }
-        }
-
-        static string TypeName(ReportType type)
-        {
-            switch (type)
-            {
-                case ReportType.UserCallTotals: return "UserCallTotalsPrompt";
-                case ReportType.MultiCallLifecycle: return "MultiCallLifecycleReport";
-                default: return type.ToString();
             }
         }
 

@@ -29,8 +29,15 @@ namespace RenveTec
         protected override void OnStop()
         {
             // Asks the service controller for 5000 ms more before the stop is treated as hung,
-            // giving the stop job time to finish.
-            RequestAdditionalTime(5000);
+            // giving the stop job time to finish. Mono's ServiceBase has no service controller to
+            // ask and throws NotImplementedException; the stop goes on without the extra time.
+            try
+            {
+                RequestAdditionalTime(5000);
+            }
+            catch (NotImplementedException)
+            {
+            }
             _startStopJob.Stop();
         }
 
