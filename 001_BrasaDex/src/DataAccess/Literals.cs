@@ -1,24 +1,24 @@
 namespace BrasaDex.DataAccess
 {
     /// <summary>
-    /// Names and texts the cache writer uses. The hash and channel names must equal the channel
+    /// Names and texts the cache writer uses. The hash and channel names are the channel
     /// constants of RedisAccess, which the subscribers listen on.
     /// </summary>
     internal static class Literals
     {
         public static class RedisKeys
         {
-            public const string QueueStates = "QueueState_";
-            public const string AgentStates = "AgentState_";
+            public const string QueueStates = RedisAccess.QueueStateKey;
+            public const string AgentStates = RedisAccess.AgentStateKey;
         }
 
         public static class RedisPublishKeys
         {
-            public const string ActiveCalls = "ActiveCall_";
-            public const string ServerStates = "ServerState_";
-            public const string SystemState = "SystemState_";
-            public const string LinesInUse = "LinesInUseChanged_";
-            public const string HistoryRequests = "HistoryDataKeys_";
+            public const string ActiveCalls = RedisAccess.ActiveCallKey;
+            public const string ServerStates = RedisAccess.ServerStateKey;
+            public const string SystemState = RedisAccess.SystemStateKey;
+            public const string LinesInUse = RedisAccess.LinesInUseKey;
+            public const string HistoryRequests = RedisAccess.HistoryDataKeysKey;
         }
 
         public static class Debugging

@@ -40,20 +40,20 @@ namespace BrasaDex.DataAccess
         public delegate void LinesInUseEventHandler(long serverId);
         public delegate void ConfigParamEventHandler(ConfigParamGroup group, string name);
 
-        protected const string QueueStateKey = "QueueState_";
-        protected const string AgentStateKey = "AgentState_";
-        protected const string ActiveCallKey = "ActiveCall_";
+        protected internal const string QueueStateKey = "QueueState_";
+        protected internal const string AgentStateKey = "AgentState_";
+        protected internal const string ActiveCallKey = "ActiveCall_";
         protected const string FensatixServerKey = "FensatixServerID_";
         protected const string AlarmKey = "AlarmID_";
         protected const string QueueKey = "QueueID_";
         protected const string UserKey = "UserID_";
-        protected const string LinesInUseKey = "LinesInUseChanged_";
-        protected const string ServerStateKey = "ServerState_";
-        protected const string SystemStateKey = "SystemState_";
+        protected internal const string LinesInUseKey = "LinesInUseChanged_";
+        protected internal const string ServerStateKey = "ServerState_";
+        protected internal const string SystemStateKey = "SystemState_";
         protected const string ConfigParamKey = "ConfigParam_";
         protected const string ScheduledEventKey = "ScheduledEventID_";
 
-        protected const string HistoryDataKeysKey = "HistoryDataKeys_";
+        protected internal const string HistoryDataKeysKey = "HistoryDataKeys_";
         #endregion
 
         protected static ConnectionMultiplexer _redisConn = null;
