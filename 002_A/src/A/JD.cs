@@ -388,16 +388,8 @@ namespace A
 
     private void Raise(EventHandler handler, EventArgs args)
     {
-      if (handler == null)
-        return;
-      try
-      {
-        handler(this, args);
-      }
-      catch (Exception ex)
-      {
-        ErrorLog.Log(ex);
-      }
+      if (handler != null)
+        Raise(new EventHandler<EventArgs>(handler), args);
     }
   }
 }
