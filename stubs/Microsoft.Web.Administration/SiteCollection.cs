@@ -1,13 +1,12 @@
 // Stand-in for Microsoft.Web.Administration's SiteCollection (IIS's management library is not to be
 // had): the <site> entries of applicationHost.config's <sites> section, found by name.
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 
 namespace Microsoft.Web.Administration
 {
-    public sealed class SiteCollection : IEnumerable<Site>
+    public sealed class SiteCollection
     {
         private readonly List<Site> sites;
 
@@ -22,16 +21,6 @@ namespace Microsoft.Web.Administration
         public Site this[string name]
         {
             get { return sites.FirstOrDefault(site => site.Name == name); }
-        }
-
-        public IEnumerator<Site> GetEnumerator()
-        {
-            return sites.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 }
