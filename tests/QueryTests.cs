@@ -14,19 +14,9 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The interval tests freeze the clock (UnitTestAware.SetNow), which the other parts' tests
-    /// must not see: this collection runs alone.
-    /// </summary>
-    [CollectionDefinition("Frozen clock", DisableParallelization = true)]
-    public class FrozenClock
-    {
-    }
-
-    /// <summary>
     /// The report library against the test database, on rows these tests insert (ids 7100-7199):
     /// two days of data in March 2023 plus rows outside the reported range.
     /// </summary>
-    [Collection("Frozen clock")]
     public class QueryTests : IClassFixture<QueryTests.Rows>
     {
         const long Server = 7100, Admin = 7101, Agent = 7102, Clerk = 7103, Queue = 7104, OtherQueue = 7105, Lines = 7106;

@@ -18,7 +18,8 @@ using Xunit;
 using ReportTypes = Resources.Resources_BrasaDex_Model_ACD.Default;
 
 // ReportScheduler follows the Redis system state (restore mode stops it), which other test
-// classes publish too; run the classes one after another so none stops it mid-test.
+// classes publish too, and QueryTests freezes the clock (UnitTestAware.SetNow), which the other
+// classes must not see; run the classes one after another.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests
