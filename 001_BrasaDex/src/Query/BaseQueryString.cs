@@ -12,7 +12,8 @@ namespace BrasaDex.Query
 {
     /// <summary>
     /// Produces readable filter summaries for saved reports in several output forms. All members
-    /// are static.
+    /// are static. HTML encoding goes through System.Net.WebUtility: under Mono, HttpUtility's
+    /// encoder starts System.Web's configuration, which can leave appSettings empty afterwards.
     /// </summary>
     public abstract class BaseQueryString
     {
