@@ -203,16 +203,6 @@ namespace Tests
             Assert.Equal("7104", rows[0]["QUEUE_ID"]);
         }
 
-        [Fact]
-        public void AgentHistory_CsvStopsAtTheHiddenDurationFormat()
-        {
-            BaseQuery query;
-            Run(ReportType.AgentHistory, null, Server + "," + Agent, "DATE_TIME,DURATION", out query);
-            var output = new MemoryStream();
-            query.WriteCSV(new StreamWriter(output));
-            Assert.Contains("encoded string table is not part of the source", System.Text.Encoding.UTF8.GetString(output.ToArray()));
-        }
-
         [Theory]
         [InlineData("Today", "2023-03-15 00:00:00", "2023-03-15 15:00:00")]
         [InlineData("Yesterday", "2023-03-14 00:00:00", "2023-03-15 00:00:00")]

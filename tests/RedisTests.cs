@@ -87,6 +87,27 @@ namespace Tests
         }
 
         [Fact]
+        public void ActiveCall_StoredAndPublishedByServer_AndRemovedAsEnded()
+        {
+            string callId = "redis-test-" + Id;
+            var call = new ActiveCall { CALL_ID_STRING = callId, CALLING_NUMBER = "100", STATE = "Talking" };
+            RedisAccess.ActiveCallEventHandler handler = null;
+            Func<Action, ActiveCall> published = act => WaitFor<ActiveCall>(set =>
+            {
+                handler = c => { if (c.CALL_ID_STRING == callId) set(c); };
+                RedisAccess.ActiveCallEvent += handler;
+                act();
+            }, TimeSpan.FromSeconds(5));
+            Assert.Equal("Talking", published(() => RedisAccessServer.Store(call)).STATE);
+            RedisAccess.ActiveCallEvent -= handler;
+            Assert.Equal("100", RedisAccessClient.GetActiveCall(callId).CALLING_NUMBER);
+
+            Assert.Equal("Ended", published(() => RedisAccessServer.RemoveActiveCall(call)).STATE);
+            RedisAccess.ActiveCallEvent -= handler;
+            Assert.Null(RedisAccessClient.GetActiveCall(callId));
+        }
+
+        [Fact]
         public void PublishedIds_ReachRedisAccessSubscribers()
         {
             var server = WaitFor<long>(set => { RedisAccess.FensatixServerIdEvent += id => { if (id == Id + 5) set(id); }; RedisAccess.PublishFensatixServerID(Id + 5); }, TimeSpan.FromSeconds(5));

@@ -13,8 +13,8 @@ namespace Tests
 {
     /// <summary>
     /// The service's caches (002_A) against the test database and Redis. Each test works on a server
-    /// row of its own. The server monitor HF and the call monitor RenveTec stop at hidden strings
-    /// (README), so their jobs are not run here.
+    /// row of its own. The server monitor HF stops at a hidden resource (README), so its jobs are not
+    /// run here; the call monitor runs in ServiceRunTests.
     /// </summary>
     [Collection("Database")]
     public class ServiceTests
@@ -151,11 +151,10 @@ namespace Tests
     }
 
     /// <summary>
-    /// The service as its README starts and stops it: mono-service runs A.exe's Main, which runs
-    /// RenveTec.Program, whose StartStopJob runs Async and SaveLogsToDb. Async creates the call
-    /// monitor, which publishes restore mode, and starts the report scheduler, which waits for the
-    /// end of restore mode. ManageState, CacheStateJobs, the monitor's call handling and the
-    /// restore-mode request on RPC channel 0 stop at hidden strings (README), so no test runs them.
+    /// The service as its README starts and stops it, beside the portal stand-in: mono-service runs
+    /// A.exe's Main, which runs RenveTec.Program, whose StartStopJob runs Async and SaveLogsToDb.
+    /// Async's call monitor publishes restore mode, then ManageState ends it and starts the monitors
+    /// and the periodic jobs; the report scheduler follows the published state.
     /// </summary>
     public class ServiceRunTests
     {
@@ -176,31 +175,71 @@ namespace Tests
         }
 
         [Fact]
-        public void Service_StartsUnderMonoService_PublishesRestoreMode_AndStopsOnKill()
+        public void Service_LeavesRestoreMode_PublishesServersAndUpgrade_RunsDueBackup_AndStopsOnKill()
         {
-            RedisAccessServer.Store(new SystemState { RestoreModeActive = false });
             string bin = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
             string log = Path.Combine(bin, "A.log");
             string lockFile = Path.Combine(Path.GetTempPath(), "A." + Guid.NewGuid().ToString("N") + ".lock");
             File.Delete(log);
+            var states = new System.Collections.Concurrent.ConcurrentQueue<SystemState>();
+            RedisAccess.SystemStateEventHandler published = states.Enqueue;
+            var portal = Process.Start(new ProcessStartInfo("mono", Path.Combine(bin, "Portal.exe") + " http://127.0.0.1:8095/ 99.0 next") { UseShellExecute = false, RedirectStandardOutput = true });
+            portal.StandardOutput.ReadLine();
+            long serverId, eventId;
+            using (var db = new ExclusiveEntities())
+            {
+                var server = db.FENSATIX_SERVER.Add(new FENSATIX_SERVER
+                {
+                    ADDRESS = "127.0.0.1", PORT = 0, NAME = "", SITE_NAME = "service run", MODEL = "", VERSION = "",
+                    LOCATION = "", LOCAL_TIME_ID = 1, IS_ACTIVE = true, MONITORED = true, ADD_TIME = DateTime.UtcNow
+                });
+                var due = DateTime.UtcNow.AddSeconds(20);
+                var backup = db.SCHEDULED_EVENT.Add(new SCHEDULED_EVENT { USER_ID = 1, NAME = "service backup", DTSTART = due.AddTicks(-(due.Ticks % TimeSpan.TicksPerSecond)), DTEND = due.AddMinutes(1), LOCAL_TIME_ID = 1, CATEGORIES = "ConfigBackup" });
+                db.SaveChanges();
+                serverId = server.FENSATIX_SERVER_ID;
+                eventId = backup.SCHEDULED_EVENT_ID;
+            }
             string pid = null;
+            RedisAccess.SystemStateEvent += published;
             try
             {
+                int active;
+                using (var db = new ExclusiveEntities())
+                    active = db.FENSATIX_SERVER.Count(s => s.IS_ACTIVE);
                 Process.Start(new ProcessStartInfo("mono-service", "-l:" + lockFile + " -d:" + bin + " " + Path.Combine(bin, "A.exe")) { UseShellExecute = false }).WaitForExit();
                 Func<string> logText = () => File.Exists(log) ? File.ReadAllText(log) : "";
-                for (int i = 0; i < 300 && !logText().Contains("ReportScheduler.StartUp()"); i++) Thread.Sleep(100);
+                for (int i = 0; i < 600 && !logText().Contains("Backup: Status:"); i++) Thread.Sleep(100);
                 pid = File.ReadAllText(lockFile).Trim();
-                Assert.Contains("Fensatix Reporting Service", logText());
-                Assert.Contains("ReportScheduler.StartUp() is in Restore mode", logText());
-                Assert.True(RedisAccessClient.GetSystemState().RestoreModeActive);
+                string text = logText();
+                Assert.Contains("Manage state setup complete", text);
+                // Each active server's monitor stops at its hidden queue-event names; the service goes on.
+                Assert.Equal(active, text.Split('\n').Count(l => l.Contains("Exception for RenveTec.AddServer > The type initializer for 'A.EncodedStrings' threw")));
+                Assert.Contains("Database maintenance complete", text);
+                Assert.Contains("Upgrade available: True, version 99.0", text);
+                Assert.Contains(states, s => !s.RestoreModeActive && s.ServerCount == active);
+                Assert.Contains(states, s => !s.RestoreModeActive && s.UpgradeAvailable && s.UpgradeVersion == "99.0");
+                Assert.Contains("ProcessConfigBackupEvent: Processing SCHEDULED_EVENT_ID: " + eventId + ",", text);
+                string created = text.Split('\n').Select(l => l.Trim()).Single(l => l.Contains("Backup: Created backup file ")).Split(new[] { "Created backup file " }, StringSplitOptions.None)[1];
+                Assert.True(new FileInfo(created).Length > 0);
+                Assert.Contains("Information: 0 : Backup: Status:", text);
 
                 Process.Start("kill", pid).WaitForExit();
                 for (int i = 0; i < 150 && Running(pid); i++) Thread.Sleep(100);
                 Assert.False(Running(pid), "the service did not stop");
+                Assert.Contains("Fensatix Reporting Service 0.0.0.0 stopped", logText());
+                Assert.True(RedisAccessClient.GetSystemState().RestoreModeActive);
             }
             finally
             {
+                RedisAccess.SystemStateEvent -= published;
                 if (pid != null && Running(pid)) Process.Start("kill", "-9 " + pid).WaitForExit();
+                portal.Kill();
+                using (var db = new ExclusiveEntities())
+                {
+                    db.FENSATIX_SERVER.Find(serverId).IS_ACTIVE = false;
+                    db.SCHEDULED_EVENT.Remove(db.SCHEDULED_EVENT.Find(eventId));
+                    db.SaveChanges();
+                }
                 RedisAccessServer.Store(new SystemState { RestoreModeActive = false });
             }
         }

@@ -1,10 +1,8 @@
-using System;
-
 namespace MelbeRa
 {
     /// <summary>
     /// Accessor of this part's encoded string table. The table is not part of the source, so
-    /// every lookup throws.
+    /// no lookup yields a string: every lookup returns null.
     /// </summary>
     internal sealed class Lookups
     {
@@ -12,7 +10,7 @@ namespace MelbeRa
 
         internal string A(int offset)
         {
-            throw new InvalidOperationException("Lookups: the encoded string table is not part of the source");
+            return null;
         }
     }
 }
