@@ -91,19 +91,27 @@ namespace Tests
         {
             string callId = "redis-test-" + Id;
             var call = new ActiveCall { CALL_ID_STRING = callId, CALLING_NUMBER = "100", STATE = "Talking" };
-            RedisAccess.ActiveCallEventHandler handler = null;
-            Func<Action, ActiveCall> published = act => WaitFor<ActiveCall>(set =>
+            Func<Action, ActiveCall> published = act =>
             {
-                handler = c => { if (c.CALL_ID_STRING == callId) set(c); };
-                RedisAccess.ActiveCallEvent += handler;
-                act();
-            }, TimeSpan.FromSeconds(5));
+                RedisAccess.ActiveCallEventHandler handler = null;
+                try
+                {
+                    return WaitFor<ActiveCall>(set =>
+                    {
+                        handler = c => { if (c.CALL_ID_STRING == callId) set(c); };
+                        RedisAccess.ActiveCallEvent += handler;
+                        act();
+                    }, TimeSpan.FromSeconds(5));
+                }
+                finally
+                {
+                    RedisAccess.ActiveCallEvent -= handler;
+                }
+            };
             Assert.Equal("Talking", published(() => RedisAccessServer.Store(call)).STATE);
-            RedisAccess.ActiveCallEvent -= handler;
             Assert.Equal("100", RedisAccessClient.GetActiveCall(callId).CALLING_NUMBER);
 
             Assert.Equal("Ended", published(() => RedisAccessServer.RemoveActiveCall(call)).STATE);
-            RedisAccess.ActiveCallEvent -= handler;
             Assert.Null(RedisAccessClient.GetActiveCall(callId));
         }
 

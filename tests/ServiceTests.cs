@@ -211,15 +211,16 @@ namespace Tests
                 for (int i = 0; i < 600 && !logText().Contains("Backup: Status:"); i++) Thread.Sleep(100);
                 pid = File.ReadAllText(lockFile).Trim();
                 string text = logText();
+                string[] lines = text.Split('\n');
                 Assert.Contains("Manage state setup complete", text);
                 // Each active server's monitor stops at its hidden queue-event names; the service goes on.
-                Assert.Equal(active, text.Split('\n').Count(l => l.Contains("Exception for RenveTec.AddServer > The type initializer for 'A.EncodedStrings' threw")));
+                Assert.Equal(active, lines.Count(l => l.Contains("Exception for RenveTec.AddServer > The type initializer for 'A.EncodedStrings' threw")));
                 Assert.Contains("Database maintenance complete", text);
                 Assert.Contains("Upgrade available: True, version 99.0", text);
                 Assert.Contains(states, s => !s.RestoreModeActive && s.ServerCount == active);
                 Assert.Contains(states, s => !s.RestoreModeActive && s.UpgradeAvailable && s.UpgradeVersion == "99.0");
                 Assert.Contains("ProcessConfigBackupEvent: Processing SCHEDULED_EVENT_ID: " + eventId + ",", text);
-                string created = text.Split('\n').Select(l => l.Trim()).Single(l => l.Contains("Backup: Created backup file ")).Split(new[] { "Created backup file " }, StringSplitOptions.None)[1];
+                string created = lines.Select(l => l.Trim()).Single(l => l.Contains("Backup: Created backup file ")).Split(new[] { "Created backup file " }, StringSplitOptions.None)[1];
                 Assert.True(new FileInfo(created).Length > 0);
                 Assert.Contains("Information: 0 : Backup: Status:", text);
 
