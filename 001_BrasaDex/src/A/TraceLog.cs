@@ -166,7 +166,7 @@ namespace A {
         }
 
         /// <summary>
-        /// Entries are serialized on the instance lock so header and text stay together in the
+        /// Entries are serialized on the static lock so header and text stay together in the
         /// file.
         /// </summary>
         public static void Log(string category, string format, params object[] args) {
@@ -178,7 +178,7 @@ namespace A {
             }
             bool lockTaken = false;
             try {
-                Monitor.Enter((object)TraceLog.Instance.m_sync, ref lockTaken);
+                Monitor.Enter(TraceLog.s_sync, ref lockTaken);
                 // Without arguments the text is still passed through string.Format, so it is
                 // rewritten first to keep its literal characters intact.
                 if (args.Length == 0) {
@@ -200,7 +200,7 @@ namespace A {
             }
             finally {
                 if (lockTaken) {
-                    Monitor.Exit((object)TraceLog.Instance.m_sync);
+                    Monitor.Exit(TraceLog.s_sync);
                 }
             }
         }
