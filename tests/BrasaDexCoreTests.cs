@@ -72,6 +72,14 @@ namespace Tests
         }
 
         [Fact]
+        public void ReportView_OfACallDetailReport_KeepsEachFilterValueWithItsField()
+        {
+            var view = ReportViewQuery.GetReportView(new REPORT { REPORT_TYPE_ID = 1, INTERVAL = "Today", SELECT_STRING = "SOURCE_DEVICE,DST_DEVICE", WHERE_STRING = "UnitID", OPERATOR_STRING = "=", VALUE_STRING = "1" });
+            Assert.Equal("UnitID,SRC_STATE,DST_STATE", view.WHERE_STRING);
+            Assert.Equal("1,,CALL_JOIN", view.VALUE_STRING);
+        }
+
+        [Fact]
         public void NumericalStateHistory_BucketsMaxAndTimeWeightedAverage()
         {
             var start = DateTime.UtcNow.AddHours(-2);

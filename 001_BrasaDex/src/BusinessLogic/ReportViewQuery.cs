@@ -294,9 +294,9 @@ namespace BrasaDex.BusinessLogic
 
                             rView.WHERE_STRING += convector + Y.A.SRC_STATE;
                             rView.OPERATOR_STRING += convector + Y._.IS_NOT_NULL;
-                            // Source cases append an operator but no value, so VALUE_STRING can
-                            // end up with fewer entries than OPERATOR_STRING.
-                            rView.VALUE_STRING += string.Empty;
+                            // Source cases append an operator and an empty value, so VALUE_STRING
+                            // keeps as many entries as OPERATOR_STRING.
+                            rView.VALUE_STRING += convector + string.Empty;
                             convector = ",";
                             break;
 
@@ -304,14 +304,14 @@ namespace BrasaDex.BusinessLogic
 
                             rView.WHERE_STRING += convector + Y.A.SRC_STATE;
                             rView.OPERATOR_STRING += convector + Y._.IS_NOT_NULL;
-                            rView.VALUE_STRING += string.Empty;
+                            rView.VALUE_STRING += convector + string.Empty;
                             convector =  ",";
                             break;
                         case Y.A.CN:
 
                             rView.WHERE_STRING += convector + Y.A.CN;
                             rView.OPERATOR_STRING += convector + Y._.IS_NOT_NULL;
-                            rView.VALUE_STRING += string.Empty;
+                            rView.VALUE_STRING += convector + string.Empty;
 
                             break;
 
@@ -319,7 +319,7 @@ namespace BrasaDex.BusinessLogic
 
                             rView.WHERE_STRING += convector + Y.A.CD;
                             rView.OPERATOR_STRING += convector + Y._.IS_NOT_NULL;
-                            rView.VALUE_STRING += string.Empty;
+                            rView.VALUE_STRING += convector + string.Empty;
 
                             break;
 
@@ -327,7 +327,7 @@ namespace BrasaDex.BusinessLogic
 
                             rView.WHERE_STRING += convector + Y.A.CALLED_USER;
                             rView.OPERATOR_STRING += convector + Y._.IS_NOT_NULL;
-                            rView.VALUE_STRING += string.Empty;
+                            rView.VALUE_STRING += convector + string.Empty;
 
                             break;
 
@@ -335,7 +335,7 @@ namespace BrasaDex.BusinessLogic
 
                             rView.WHERE_STRING += convector + Y.A.MAX_HOLD_TIME;
                             rView.OPERATOR_STRING += convector + Y._.IS_NOT_NULL;
-                            rView.VALUE_STRING += string.Empty;
+                            rView.VALUE_STRING += convector + string.Empty;
 
                             break;
 
