@@ -105,6 +105,7 @@ namespace Tests
                 Assert.Equal(2, value);
                 Assert.True(ConfigParameters.TryGetParamNumeric(connection, ConfigParameters.NAME_SchemaVersion, out value));
                 Assert.Equal(ConfigParameters.VALUE_SchemaVersion_Current, value);
+                Assert.False(ConfigParameters.TryGetParamNumeric(connection, Unique("Missing"), out value));
             }
         }
 

@@ -144,8 +144,9 @@ namespace BrasaDex.DataAccess
 
                 var x = cmd.Parameters.Add(new FirebirdSql.Data.FirebirdClient.FbParameter("@NAME", name));
 
-                value = Convert.ToInt64(cmd.ExecuteScalar());
-                bFound = true;
+                object scalar = cmd.ExecuteScalar();
+                bFound = scalar != null && scalar != DBNull.Value;
+                value = bFound ? Convert.ToInt64(scalar) : 0;
 
             }
 
