@@ -110,6 +110,27 @@ namespace Tests
         }
 
         [Fact]
+        public void Migration_LeavesADatabaseOfANewerReleaseAsItIs()
+        {
+            var entity = new EntityConnectionStringBuilder(ConfigurationManager.ConnectionStrings["FBEntities"].ConnectionString);
+            using (var connection = new FbConnection(entity.ProviderConnectionString))
+            {
+                connection.Open();
+                ConfigParameters.SetParamNumeric(connection, ConfigParameters.NAME_SchemaVersion, ConfigParameters.VALUE_SchemaVersion_Current + 1);
+                try
+                {
+                    Assert.True(System.Threading.Tasks.Task.Run(() => Migration.Migrate(entity.ProviderConnectionString)).Wait(TimeSpan.FromSeconds(20)));
+                    Assert.True(ConfigParameters.TryGetParamNumeric(connection, ConfigParameters.NAME_SchemaVersion, out long value));
+                    Assert.Equal(ConfigParameters.VALUE_SchemaVersion_Current + 1, value);
+                }
+                finally
+                {
+                    ConfigParameters.SetParamNumeric(connection, ConfigParameters.NAME_SchemaVersion, ConfigParameters.VALUE_SchemaVersion_Current);
+                }
+            }
+        }
+
+        [Fact]
         public void ConfigParameters_MissingParameter_AndWrongDatabasePassword()
         {
             var name = Unique("Missing");

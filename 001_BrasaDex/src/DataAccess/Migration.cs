@@ -17,8 +17,8 @@ namespace BrasaDex.DataAccess
     public class Migration
     {
         /// <summary>
-        /// This must equal the highest key in Migrations. Migrate stops only when the stored
-        /// version matches this value exactly.
+        /// This must equal the highest key in Migrations. Migrate stops once the stored
+        /// version reaches this value.
         /// </summary>
         private const long LATEST_MIGRATION_VERSION = 23;
 
@@ -57,7 +57,7 @@ namespace BrasaDex.DataAccess
                         origVersion = 0;
                     // Returning here also leaves the using block, so the connection is disposed
                     // even though Close is not reached.
-                    if (origVersion == LATEST_MIGRATION_VERSION) return;
+                    if (origVersion >= LATEST_MIGRATION_VERSION) return;
                     Migrate(conn, origVersion + 1);
                     conn.Close();
                 }
@@ -619,13 +619,13 @@ drop procedure replacewidget;
         {
             
             
-            // Without DISTINCT this inserts one permission row for view 10 per row of
-            // systgroup_xref, so a group listed several times gets several rows.
+            // DISTINCT gives one permission row for view 10 per group, even when a group is
+            // listed several times in systgroup_xref.
             string sql = $@"
 
 
 insert into aggregateviewpermission (aggregateviewid, groupuserid, accesstype) 
-select 10, groupid, 0 from systgroup_xref;
+select distinct 10, groupid, 0 from systgroup_xref;
 ";
             using (var cmd = new FbCommand(sql, conn))
                 cmd.ExecuteNonQuery();
