@@ -116,6 +116,7 @@ namespace BrasaDex.DataAccess
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
             }
             return entityBuilder;
@@ -179,6 +180,7 @@ namespace BrasaDex.DataAccess
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
             }
             return entityBuilder;
