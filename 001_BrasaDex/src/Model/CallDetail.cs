@@ -63,7 +63,7 @@ namespace BrasaDex.Model
 
         /// <summary>
         /// Maps a field name to its report column heading. Most fields map to themselves; the
-        /// exceptions are ABANDONED and CONFERENCE_ID. Any unlisted name, including an empty
+        /// exception is ABANDONED. Any unlisted name, including an empty
         /// string, is returned unchanged. Matching is case-sensitive, so "call_id" falls through to
         /// the default. A null argument is also returned as null, since switch on a null string
         /// goes to default.
@@ -135,9 +135,8 @@ namespace BrasaDex.Model
                 case "QUEUE":
                     return "QUEUE";
                 case "CONFERENCE_ID":
-                    // CONFERENCE_ID takes the "DNIS_NUMBER" heading, so two fields share one
-                    // heading and a reverse lookup from heading to field is ambiguous.
-                    return "DNIS_NUMBER";
+                    // CONFERENCE_ID takes its own heading, so no other field shares it.
+                    return "CONFERENCE_ID";
                 case "DST_DEVICE":
                     return "DST_DEVICE";
                 case "DST_DESCRIPTION":
