@@ -285,6 +285,8 @@ namespace BrasaDex.Model
                     return "TERMINATE";   
                 case "Server":
                     return "SERVER";
+                case "Call ID":
+                    return "CALL_ID";
                 case "DTMF":
                     return "DTMF";           
             }
@@ -343,8 +345,7 @@ namespace BrasaDex.Model
                     return "CallData";
                 case "Server":
                     return "CallData";
-                // "Call ID" has a group here but no case in GetColumnNames, so that method returns
-                // it unchanged, with the space.
+                // "Call ID" has a group here and maps to "CALL_ID" in GetColumnNames.
                 case "Call ID":
                     return "Scope";
                 case "DTMF":
