@@ -155,7 +155,7 @@ namespace BrasaDex.Objects
 		{
 			return string.Format("{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10},{11},{12},{13},{14},{15},{16},{17},{18},{19},{20}," +
 				"{21},{22},{23},{24},{25},{26},{27},{28},{29},{30},{31},{32},{33},{34},{35},{36},{37},{38},{39},{40},{41},{42}," +
-				"{43},{44},{45},{46}",
+				"{43},{44},{45},{46},{47},{48},{49}",
 				QueueID, DESCRIPTION, UpdateTime, Period.TotalMilliseconds, CallsWaiting, CallsArriving, CallsServiced, SpeedOfAnswer,
 				ServiceLevel, AbandonRate, WaitAverage, WaitMaximum, CallsWaitingAverage, CallsWaitingMaximum, TalkTimeAverage,
 				HoldTimeAverage, string.Join(",", ActiveCallIds), StartOfLongestWait, string.Join(",", AgentsLoggedIn),
