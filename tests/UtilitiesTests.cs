@@ -17,8 +17,8 @@ namespace Tests
         {
             var stored = PasswordHasher.Hash("s3cret");
             var fields = stored.Split(':');
-            Assert.Equal(new[] { 4, 32, 32 }, new[] { fields[0].Length, fields[1].Length, fields[2].Length });
-            Assert.Equal("1000", fields[0]);
+            Assert.Equal(new[] { 6, 32, 32 }, new[] { fields[0].Length, fields[1].Length, fields[2].Length });
+            Assert.Equal("100000", fields[0]);
             Assert.True(PasswordHasher.Verify("s3cret", stored));
             Assert.False(PasswordHasher.Verify("s3cret ", stored));
         }

@@ -6,7 +6,7 @@ namespace Utilities
     {
         public const int SaltLength = 24;
         public const int HashLength = 24;
-        public const int IterationCount = 1000;
+        public const int IterationCount = 100000;
         public const int VersionZero = 0;
         public const int VersionOne = 1;
         public const int VersionTwo = 2;
@@ -21,7 +21,7 @@ namespace Utilities
             var salt = new byte[SaltLength];
             provider.GetBytes(salt);
             var bytes = DeriveBytes(password, salt, IterationCount, HashLength);
-            // Stored form is "iterations:salt:hash", e.g. "1000:" followed by two 32-character
+            // Stored form is "iterations:salt:hash", e.g. "100000:" followed by two 32-character
             // Base64 strings, since 24 bytes encode to 32 characters; Verify reads these three
             // fields back in this order.
             return IterationCount + ":" + Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(bytes);

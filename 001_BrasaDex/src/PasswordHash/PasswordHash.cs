@@ -11,7 +11,7 @@ namespace PasswordHash
     {
         public const int SALT_BYTE_SIZE  = 24;
         public const int HASH_BYTE_SIZE  = 24;
-        public const int PBKDF2_ITERATIONS = 1000;
+        public const int PBKDF2_ITERATIONS = 100000;
 
         public const int ITERATION_INDEX = 0;
         public const int SALT_INDEX      = 1;
@@ -27,7 +27,7 @@ namespace PasswordHash
             // Hash the password and encode the parameters
             byte[] hash = PBKDF2(password, salt, PBKDF2_ITERATIONS, HASH_BYTE_SIZE);
             // Stored format is "iterations:salt:hash"; 24 bytes encode to 32 Base64 characters, so
-            // a default hash reads "1000:" plus 32 chars, ":", 32 chars.
+            // a default hash reads "100000:" plus 32 chars, ":", 32 chars.
             return PBKDF2_ITERATIONS + ":" +
                 Convert.ToBase64String(salt) + ":" +
                 Convert.ToBase64String(hash);
