@@ -775,7 +775,7 @@ ORDER BY START_TIME DESC ROWS @rowCount;";
                             whereClauses += String.Format("{0} {1} {2} OR ", filter.WhereField, filter.Op, userId);
                         }
 
-                        whereClauses = whereClauses.Substring(0, whereClauses.Length - 2);
+                        whereClauses = whereClauses.Substring(0, whereClauses.Length - 4);
 
                         return whereClauses;
                     }
