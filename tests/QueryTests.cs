@@ -147,6 +147,18 @@ namespace Tests
         }
 
         [Fact]
+        public void CallLifeCycle_HistoryCsvOfAnEmptyHistory_HasOneRowOfEmptyCells()
+        {
+            var csv = new MemoryStream();
+            var writer = new StreamWriter(csv);
+            new CallLifeCycleQuery(new REPORT()).WriteCSVHistoryTable(writer);
+            writer.Flush();
+            var lines = System.Text.Encoding.UTF8.GetString(csv.ToArray()).Split(new[] { writer.NewLine }, StringSplitOptions.None);
+            Assert.Equal("History Table", lines[0]);
+            Assert.Equal(string.Join(",", Enum.GetNames(typeof(CallHistoryColumns)).Select(c => "\"\"")), lines[2]);
+        }
+
+        [Fact]
         public void LinesInUseMatrix_MaxLinesPerDayAndHour()
         {
             BaseQuery query;

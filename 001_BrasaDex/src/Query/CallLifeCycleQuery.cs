@@ -58,7 +58,7 @@ namespace BrasaDex.Query
                         field = column,
                         width = 200,
                         format = "{0:c}",
-                        template = "## if (!data." + column + ") {##-##} else {## <div style='max-width:1000px'> <a class='sqlTooltipShow' tooltipVal='#=" + column + "#' href='javascript:void(0);' prefix='${' suffix='}'>Click here to view SQL Statement</a><textarea cols=100 rows =50 id='txtTooltip' class='sqlTooltip' style='display:none; font-size: 10px'>#show_placeholders(" + column + ")#</textarea></div> ##}##",
+                        template = "## if (!data." + column + ") {##-##} else {## <div style='max-width:1000px'> <a class='sqlTooltipShow' tooltipVal='#:" + column + "#' href='javascript:void(0);' prefix='${' suffix='}'>Click here to view SQL Statement</a><textarea cols=100 rows =50 id='txtTooltip' class='sqlTooltip' style='display:none; font-size: 10px'>#show_placeholders(" + column + ")#</textarea></div> ##}##",
                         title = GetColumnTitle(column)
                     });
                 } else {
@@ -106,7 +106,7 @@ namespace BrasaDex.Query
             // name. Each ColumnDetail.field is looked up by that name, so enum member names must
             // match the row's property names.
             var json = JsonConvert.SerializeObject(loop_query);
-            var loc_row = JsonConvert.DeserializeObject<Dictionary<string, dynamic>>(json);
+            var loc_row = JsonConvert.DeserializeObject<Dictionary<string, dynamic>>(json) ?? columns.ToDictionary(c => c.field, c => (dynamic)null);
 
      
 
@@ -183,7 +183,7 @@ namespace BrasaDex.Query
             var loop_query = query.FirstOrDefault();
 
             var json = JsonConvert.SerializeObject(loop_query);
-            var loc_row = JsonConvert.DeserializeObject<Dictionary<string, dynamic>>(json);
+            var loc_row = JsonConvert.DeserializeObject<Dictionary<string, dynamic>>(json) ?? columns.ToDictionary(c => c.field, c => (dynamic)null);
             foreach (var column in columns)
             {
                 // Values are HTML-encoded so that text in a field, such as SQL, cannot break the
@@ -218,7 +218,7 @@ namespace BrasaDex.Query
                         field = column,
                         width = 200,
                         format = "{0:c}",
-                        template = "## if (!data." + column + ") {##-##} else {## <div style='max-width:1000px'> <a class='sqlTooltipShow' tooltipVal='#=" + column + "#' href='javascript:void(0);' prefix='${' suffix='}'>Click here to view SQL Statement</a><textarea cols=100 rows =50 id='txtTooltip' class='sqlTooltip' style='display:none; font-size: 10px'>#show_placeholders(" + column + ")#</textarea></div> ##}##",
+                        template = "## if (!data." + column + ") {##-##} else {## <div style='max-width:1000px'> <a class='sqlTooltipShow' tooltipVal='#:" + column + "#' href='javascript:void(0);' prefix='${' suffix='}'>Click here to view SQL Statement</a><textarea cols=100 rows =50 id='txtTooltip' class='sqlTooltip' style='display:none; font-size: 10px'>#show_placeholders(" + column + ")#</textarea></div> ##}##",
                         title = GetColumnTitle(column)
                     });
                 }
@@ -350,7 +350,7 @@ namespace BrasaDex.Query
 
             writer.Write("<body>");
 
-            writer.Write(query_table_Html);
+            writer.Write("<table>" + query_table_Html + "</table>");
 
             try
             {
