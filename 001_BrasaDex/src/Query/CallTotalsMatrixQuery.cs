@@ -46,7 +46,7 @@ namespace BrasaDex.Query
                                     "CDR_EXT_NO = (CASE WHEN (try_cast ([CDR_EXT_NO] as int) IS NULL) THEN '-1' ELSE CDR_EXT_NO END), " +
                                     "[CDR_DIALED_NO] " +
                                  "from [cdr_raw] " + "";
-            string joins = selectFrom;
+            string joins = "";
             // The caller binds @p1 and @p2 to the UTC range start and end. Both bounds are
             // inclusive.
             string wheres = "where [CDR_TIME] >= @p1 " +
@@ -558,10 +558,11 @@ namespace BrasaDex.Query
                                                         TimeZoneHelper.ToUserLocal(new DateTime(((DateTime)c[_dateTimeIndex]).Ticks, DateTimeKind.Utc), _usertz).TimeOfDay <= end.TimeOfDay)
                                              .ToList();
                     }
-                    // Matched rows are rewritten to user-local time in place. The change stays in
-                    // data for every later slot and outer group.
+                    // Matched rows are copied and the copies rewritten to user-local time. The
+                    // rows in data keep their stored times for every later slot and outer group.
                     if (outer.Type != TimePeriodType.Week)
                     {
+                        subPoints = subPoints.Select(r => { var copy = r.Table.NewRow(); copy.ItemArray = r.ItemArray; return copy; }).ToList();
                         foreach (var n in subPoints)
                         {
                             n[_dateTimeIndex] = TimeZoneHelper.ToUserLocal(new DateTime(((DateTime)n[_dateTimeIndex]).Ticks, DateTimeKind.Utc), _usertz);
