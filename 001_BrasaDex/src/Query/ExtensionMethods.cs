@@ -24,13 +24,15 @@ namespace BrasaDex.Query
             // still yields a piece in the loop.
             var strings = text.Split(new[] { "\"" }, StringSplitOptions.None);
             var retString = "";
+            var index = 0;
 
             foreach (var s in strings)
             {
+                index++;
                 if (s.Contains(','))
                     retString += "\"" + s.Replace("\"","\"") + "\"";
                 else 
-                    retString += s + "\"";
+                    retString += s + (index < strings.Length ? "\"" : "");
             }
 
             retString = retString.Replace("\"", "\"");
