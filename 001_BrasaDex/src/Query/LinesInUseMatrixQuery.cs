@@ -956,7 +956,7 @@ namespace BrasaDex.Query
                                 // template that leaves zero cells blank.
                                 if (dlon != 0)
                                 {
-                                    sw.Write("\": \'" + column.format + "\'", eoDataRow[column.field]);
+                                    sw.Write("\"" + column.field + "\": \'" + column.format + "\',", eoDataRow[column.field]);
                                 }
                                 else
                                 {
