@@ -144,6 +144,14 @@ namespace Tests
             Assert.Contains("\"Lines In Use\"", text);
             Assert.Contains("Custom Days,2023-03-01 00:00:00,2023-03-03 00:00:00", text);
             Assert.Contains("\"03/01/2023 12:00:00 AM\",\"2\"", text);
+            // The HTML export writes the value cells, and a day-of-week report its day names.
+            var html = new MemoryStream();
+            query.WriteHTMLFile(html);
+            Assert.Contains("<tr><td>03/01/2023</td><td>2.00%</td></tr>", System.Text.Encoding.UTF8.GetString(html.ToArray()));
+            Run(ReportType.LinesInUse, "Day of Week", Lines.ToString(), "", out query);
+            html = new MemoryStream();
+            query.WriteHTMLFile(html);
+            Assert.Contains("<tr><td>Wednesday</td><td>2.00%</td></tr>", System.Text.Encoding.UTF8.GetString(html.ToArray()));
         }
 
         [Fact]

@@ -538,12 +538,11 @@ namespace BrasaDex.Query
                         {
                             if (!String.IsNullOrEmpty(column.template))
                             {
-                                if (column.template.Contains("#="))
+                                if (column.template.Contains("#=") && column.field == "periodName")
                                 {
-                                    // Any column with a "#=" template is read as a date string
-                                    // here. This happens before the numeric branch, so it applies
-                                    // to periodName and also to the value columns, which carry
-                                    // "#=" templates too.
+                                    // The period column with a "#=" template is read as a date
+                                    // string here, before the numeric branch. Value columns carry
+                                    // "#=" templates too and go on to the numeric branch.
                                     var dt = DateTime.Parse((string)row[column.field]);
                                     if (column.format.Contains("{0:"))
                                     {
@@ -561,7 +560,7 @@ namespace BrasaDex.Query
                             // cell is written as is.
                             if (_period.Type == TimePeriodType.DayOfWeek || _period.Type == TimePeriodType.DayOfWeek2)
                             {
-                                if (column.title.ToLower() == @"periodname")
+                                if (column.field == "periodName")
                                 {
                                     sWriter.Write("<td>{0}</td>", row[column.field]);
                                     continue;
