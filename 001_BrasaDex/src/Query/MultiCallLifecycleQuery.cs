@@ -118,10 +118,8 @@ SELECT c.callid";
             }
             if (_reportSpec.SELECT_STRING.Contains("disconnectreason"))
             {
-                // This column is read from sd, so it also needs the status detail join. The
-                // offeredpktstotemp join is added along with it.
+                // This column is read from sd, so it also needs the status detail join.
                 queryFields += @", sd.disconnectreason";
-                hasOfferedPackets = true;
                 hasStatusDetail = true;
             }
             if (_reportSpec.SELECT_STRING.Contains("lastonholdrecipient"))
@@ -443,19 +441,36 @@ ON (rdt.callid = allcallswithparkeddata.callid)
 
                             if (_reportSpec.SELECT_STRING.Contains("spannedstart"))
                             {
-                                dt = TimeZoneInfo.ConvertTimeFromUtc(Convert.ToDateTime(rdr[current++]), tz);
-                                obj.spannedstart = dt.ToGridDateTime();
+                                if (rdr[current] is DBNull)
+                                {
+                                    obj.spannedstart = "";
+                                    current++;
+                                }
+                                else
+                                {
+                                    dt = TimeZoneInfo.ConvertTimeFromUtc(Convert.ToDateTime(rdr[current++]), tz);
+                                    obj.spannedstart = dt.ToGridDateTime();
+                                }
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("callduration"))
                             {
-                                obj.callduration = Convert.ToInt64(rdr[current++]);
+                                obj.callduration = rdr[current] is DBNull ? (object)"" : Convert.ToInt64(rdr[current]);
+                                current++;
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("bridgestart"))
                             {
-                                dt = TimeZoneInfo.ConvertTimeFromUtc(Convert.ToDateTime(rdr[current++]), tz);
-                                obj.bridgestart = dt.ToGridDateTime();
+                                if (rdr[current] is DBNull)
+                                {
+                                    obj.bridgestart = "";
+                                    current++;
+                                }
+                                else
+                                {
+                                    dt = TimeZoneInfo.ConvertTimeFromUtc(Convert.ToDateTime(rdr[current++]), tz);
+                                    obj.bridgestart = dt.ToGridDateTime();
+                                }
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("disconnectreason"))
