@@ -98,9 +98,9 @@ namespace BrasaDex.Query
         {
             string tmp = thestr;
             // Tries the whole prefix, then ever shorter tails, stopping at the first tail found in
-            // the string. If no tail matches, the loop only ends on the exact tail "-". A prefix
-            // with no such tail reaches the empty string, which every string contains.
-            for (string s = prefix; s != "-"; s = s.Substring(1))
+            // the string. If no tail matches, the loop ends on the exact tail "-". A prefix
+            // with no such tail stops at the empty string, which is never tried.
+            for (string s = prefix; s != "-" && s != ""; s = s.Substring(1))
             {
                 if (thestr.Contains(s))
                 {
