@@ -268,11 +268,14 @@ namespace BrasaDex.Query
                                     if (pairList.Equals(new KeyValuePair<string, HashSet<string>>()) == false)
                                     {
                                         calcUserExtByAlwGrpMap?.Remove(pairList.Key);
-                                        // Add throws if name is already a key. That happens if a
+                                        // The indexer replaces the entry if name is already a key. That happens if a
                                         // second outbound extension, or a later record for the
                                         // same attendant, maps again after this one. Remove only
                                         // clears the old group key, not name.
-                                        calcUserExtByAlwGrpMap?.Add(name, pairList.Value);
+                                        if (calcUserExtByAlwGrpMap != null)
+                                        {
+                                            calcUserExtByAlwGrpMap[name] = pairList.Value;
+                                        }
                                     }
                                 }
 
@@ -284,7 +287,10 @@ namespace BrasaDex.Query
                                     if (pairList.Equals(new KeyValuePair<string, HashSet<string>>()) == false)
                                     {
                                         calcUserExtByAlwGrpMap?.Remove(pairList.Key);
-                                        calcUserExtByAlwGrpMap?.Add(name, pairList.Value);
+                                        if (calcUserExtByAlwGrpMap != null)
+                                        {
+                                            calcUserExtByAlwGrpMap[name] = pairList.Value;
+                                        }
                                     }
                                 }
                             }
@@ -343,7 +349,7 @@ namespace BrasaDex.Query
                                                 // even share of its answered calls. For example, 9
                                                 // calls over 3 entries adds 3.0 to ht[45]. If the
                                                 // agent is not listed, nothing is added.
-                                                ht[45] += ((double)record[2] / compositeList.Count);
+                                                ht[45] += ((double)(long)record[2] / compositeList.Count);
                                             }
                                             
                                         }
@@ -369,9 +375,9 @@ namespace BrasaDex.Query
                                                 numberOfLinesInAA++;
                                                 // list is only non-null when the array list exists
                                                 // and, for historic calls, the filter property is
-                                                // on. A null list makes this query throw.
+                                                // on. A null list is counted as empty.
                                                 var cntUserExtInArchitectArrayforAA =
-                                                    (from f in list where f.MemberExtension == ext select f)
+                                                    (from f in (list ?? Enumerable.Empty<AwCompositeLineCraQmodel>()) where f.MemberExtension == ext select f)
                                                     .Count();
 
                                                 // Counts an extension whose number of composite
@@ -387,7 +393,7 @@ namespace BrasaDex.Query
                                             {
                                                 numberOfLinesInAA++;
                                                 var cntUserExtInArchitectArrayforAA =
-                                                    (from f in list where f.MemberExtension == ext select f)
+                                                    (from f in (list ?? Enumerable.Empty<AwCompositeLineCraQmodel>()) where f.MemberExtension == ext select f)
                                                     .Count();
                                                 if (cntUserExtInArchitectArrayforAA < (int)statisticEntry.totalUsers)
                                                 {
