@@ -265,6 +265,10 @@ namespace Tests
             Assert.True(new TimePeriod("Week") > new TimePeriod("Day of Week"));
             Assert.True(new TimePeriod("Day of Week") > new TimePeriod("Hour"));
             Assert.False(new TimePeriod("Day") > new TimePeriod("Day of Week"));
+            Assert.False(new TimePeriod("Hour") < new TimePeriod("Hour"));
+            // Days of a range in the user's local time are keyed by their local midnights.
+            Assert.Equal(new[] { new DateTime(2023, 3, 1).Ticks, new DateTime(2023, 3, 2).Ticks },
+                new TimePeriod("Day").GetEnumerable(new DateTime(2023, 3, 1), new DateTime(2023, 3, 3), TimeZoneInfo.FindSystemTimeZoneById("America/New_York")));
             Assert.Equal(new long[] { 0, 1, 2, 3, 4, 5, 6 }, new TimePeriod("Day of Week").GetEnumerable(DateTime.UtcNow, DateTime.UtcNow, TimeZoneInfo.Utc));
             Assert.Throws<ArgumentOutOfRangeException>(() => new TimePeriod("Fortnight"));
         }

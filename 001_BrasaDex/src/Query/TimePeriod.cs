@@ -309,7 +309,7 @@ namespace BrasaDex.Query
                 if (!inUtc) // so they are in user's local
                 {
                     // since it's not UTC, it may not be a monotonic series if we enumerate these things
-                    ticksUtc = TimeZoneHelper.ToUserLocal(dtNew, tzi).Ticks;
+                    ticksUtc = dtNew.Ticks;
                     yield return ticksUtc;
                 }
                 else
@@ -552,9 +552,9 @@ namespace BrasaDex.Query
         }
         public static bool operator <(TimePeriod tp1, TimePeriod tp2)
         {
-            // Defined as "not the same instance and not greater", using reference comparison
+            // Defined as "not equal in type and length and not greater", comparing values
             // because no equality operator is declared.
-            return (tp1 != tp2) && !(tp1 > tp2);
+            return (tp1?.Type != tp2?.Type || tp1?.Seconds != tp2?.Seconds) && !(tp1 > tp2);
         }
 
         /// <summary>
