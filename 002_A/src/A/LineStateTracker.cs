@@ -347,9 +347,10 @@ namespace A
                         }
                     };
 
-                // The task is not awaited; a failing save is not reported to the caller, and the
-                // returned total does not wait for it.
+                // The task is not awaited; a failing save is logged but not reported to the caller,
+                // and the returned total does not wait for it.
                 var saveTask = Task.Run(saveToFDB);
+                saveTask.ContinueWith(t => MelbeRa.ErrorLog.Log(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
             }
 
             long totalLines = 0;
