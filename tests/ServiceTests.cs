@@ -111,6 +111,8 @@ namespace Tests
             var cache = new QueueCache(serverId);
             var info = new QueueRealtimeInfo { QID = 3, DESCRIPTION = "Support" };
             info.AgentInfo.Add(new AgentEvent("eve" + Run, 3, DateTime.UtcNow, "UTC", 1, "Login", 0L));
+            // A login reported twice makes one membership.
+            info.AgentInfo.Add(new AgentEvent("eve" + Run, 3, DateTime.UtcNow, "UTC", 2, "Login", 0L));
             cache.SyncQueues(new[] { info }, users);
             long queueId = cache.GetQueue(3).QUEUE_ID;
             Func<QUEUE_MEMBER> member = () =>

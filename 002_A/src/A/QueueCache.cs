@@ -139,7 +139,10 @@ namespace A
                                         IS_MONITOR = false,
                                         USER_ID = user.FENSATIX_USER_ID
                                     };
-                                    queue.QUEUE_MEMBER.Add(item);
+                                    if (!queue.QUEUE_MEMBER.Any<QUEUE_MEMBER>(m => m.USER_ID == item.USER_ID))
+                                    {
+                                        queue.QUEUE_MEMBER.Add(item);
+                                    }
                                     changedUserIds.Add(user.FENSATIX_USER_ID);
                                 }
                             }
