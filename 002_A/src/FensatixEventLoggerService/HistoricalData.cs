@@ -162,13 +162,13 @@ namespace A
                     {
                         History.HoldTime -= (int)e.EVENT_VALUE;
                     }
+                    History.CallsWaitingHistory.Remove(e);
                     History.ProcessedEvents.Remove(e);
                 }
             }
 
-            // Second pass over the same cutoff: events still older than the window after the first
-            // pass, such as waiting-count samples, are dropped from CallsWaitingHistory and
-            // ProcessedEvents.
+            // Second pass over the same cutoff: any events still older than the window after the
+            // first pass are dropped from CallsWaitingHistory and ProcessedEvents.
             AgedEvents = History.ProcessedEvents.Where(e => e.EVENT_TIME < QueueStart);
             if (AgedEvents.Any())
             {
