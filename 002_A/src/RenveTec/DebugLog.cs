@@ -157,7 +157,7 @@ namespace RenveTec
         {
           if (args.Length == 0)
           {
-            format = format.Replace("#", "##").Replace("{", "#{");
+            format = format.Replace("{", "{{").Replace("}", "}}");
           }
 
           // The stream is null when opening the file failed or after Shutdown. Calls then return
