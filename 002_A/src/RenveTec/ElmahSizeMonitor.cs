@@ -165,6 +165,7 @@ namespace RenveTec
                             // The upper bound is one millisecond before the cutoff, so the row at
                             // the cutoff itself survives. The range runs from the oldest timestamp
                             // up to that bound.
+                            reader.Close();
                             command.CommandText = string.Format("Vl____O".A(), oldestTime, cutoff.AddMilliseconds(-1));
                             int deleted = command.ExecuteNonQuery();
                             // Reaching this point means the threshold showed surplus rows, so
