@@ -110,6 +110,8 @@ namespace Tests
             {
                 var probe = new RpcAuthenticationRequest();
                 var login = new ServerLoginInfo { Host = "127.0.0.1", User = "admin", Password = "p1" };
+                // A probe aborted before is built again by the next CreateRequest.
+                probe.Abort();
                 probe.CreateRequest(login, ((IPEndPoint)listener.LocalEndpoint).Port, "/rpc");
                 var postGetResponse = typeof(RpcAuthenticationRequest).GetMethod("PostGetResponse", BindingFlags.Instance | BindingFlags.NonPublic);
                 Assert.Equal(valid, (bool)postGetResponse.Invoke(probe, null));

@@ -64,7 +64,7 @@ namespace Fensatix.Interact.Server
 
             lock (Lock)
             {
-                if (!Cancel)
+                if (Cancel)
                     Cancel = false;
             }
 
@@ -121,6 +121,9 @@ namespace Fensatix.Interact.Server
                 string data = getData();
                 Valid = this.Digest.ParseData(data);
             }
+
+            if (httpResponse != null)
+                httpResponse.Close();
 
             return (Valid);
         }//end PostGetResponse method
