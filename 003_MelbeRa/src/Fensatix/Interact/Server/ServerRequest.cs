@@ -139,6 +139,7 @@ namespace Fensatix.Interact.Server
                         bool alert = true;
 
                         LinkStatusValue = e.Status;
+                        httpResponse = null;
                         switch (e.Status)
                         {
                             case WebExceptionStatus.RequestCanceled:
@@ -310,7 +311,8 @@ namespace Fensatix.Interact.Server
         protected virtual string getData()
         {
             // If a string is required (instead of the raw bytes) always use this.
-            return Encoding.ASCII.GetString(getResponseData());
+            byte[] data = getResponseData();
+            return data == null ? null : Encoding.ASCII.GetString(data);
         }
         /// <summary>
         /// This method can be overridden to return the actual data of the response or null
@@ -329,12 +331,12 @@ namespace Fensatix.Interact.Server
                     Stream responseStream = httpResponse.GetResponseStream();
                     try
                     {
-                        if (contentLength >= 0)
+                        if (contentLength >= 0 || contentLength == -1)
                         {
                             using (MemoryStream received = new MemoryStream())
                             {
                                 byte[] chunk = new byte[8192];
-                                long pendingBytes = contentLength;
+                                long pendingBytes = contentLength >= 0 ? contentLength : long.MaxValue;
                                 while (pendingBytes > 0)
                                 {
                                     int readSize = responseStream.Read(chunk, 0, (int)Math.Min(chunk.Length, pendingBytes));
