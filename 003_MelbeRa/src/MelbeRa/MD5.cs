@@ -11,8 +11,10 @@ namespace MelbeRa
         public const Int32 MD5_BLOCK_BYTE_COUNT = 64;
         private const Int32 Md5BlockByteCount = 64;
         // Work buffer to store intermediate data
+        [ThreadStatic]
         private static UInt32[] M_Buffer = new UInt32[16];
         // Used to reverse byte order inside word
+        [ThreadStatic]
         private static byte[] M_Byte = null;
         // Least significant 32 bits of T[i] for 0 < i < 65
         // See http://www.w3.org/TR/1998/REC-DSig-label/#sig-algMD5 for calculation details
@@ -116,8 +118,9 @@ namespace MelbeRa
             context.ShiftBuffer[2] = 0x98badcfe;
             context.ShiftBuffer[3] = 0x10325476;
 
-            //Prompt this method to allocate the M_Byte
+            //Prompt this method to allocate the M_Byte and M_Buffer
             M_Byte = new byte[4];
+            M_Buffer = new UInt32[16];
         }
 
         /// <summary>
