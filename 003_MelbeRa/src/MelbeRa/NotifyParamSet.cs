@@ -297,11 +297,11 @@ namespace MelbeRa
         public bool IsDifferent(NotifyParamSet orig)
         {
             //This has to be the same ID.
-            if (ID.Equals(orig.ID))
+            if (String.Equals(ID, orig.ID))
             {
                 //Same notifier type and server
                 if (this.NotifyType == orig.NotifyType &&
-                    this.SMTPServer.Equals(orig.SMTPServer))
+                    String.Equals(this.SMTPServer, orig.SMTPServer))
                 {
                     //Same port
                     if (this.PortID == orig.PortID)
@@ -310,25 +310,25 @@ namespace MelbeRa
                         if (this.RequiresAuth == orig.RequiresAuth)
                         {
                             //Same user information
-                            if (this.UserID.Equals(orig.UserID))
+                            if (String.Equals(this.UserID, orig.UserID))
                             {
                                 //Same password
-                                if (this.PWord.Equals(orig.PWord))
+                                if (String.Equals(this.PWord, orig.PWord))
                                 {
                                     //Same security
                                     if (this.SecureType == orig.SecureType)
                                     {
                                         //Same addressWho
-                                        if (this.From.Equals(orig.From))
+                                        if (String.Equals(this.From, orig.From))
                                         {
                                             //Same addressees
-                                            if (this.To.Equals(orig.To))
+                                            if (String.Equals(this.To, orig.To))
                                             {
                                                 //Same ccs
-                                                if (this.Cc.Equals(orig.Cc))
+                                                if (String.Equals(this.Cc, orig.Cc))
                                                 {
                                                     //Same bccs
-                                                    return !this.Bcc.Equals(orig.Bcc);
+                                                    return !String.Equals(this.Bcc, orig.Bcc);
                                                 }//end if cc properties are the same
                                             }//end if not the same To headers
                                         }//end if From headers are the same
