@@ -69,6 +69,7 @@ namespace MelbeRa
                 m_bStopped = false;
 
                 m_Thr = new Thread(LoopForever);
+                m_Thr.IsBackground = true;
                 m_Thr.Start();
             }
         }//end StartThreadProcess method
