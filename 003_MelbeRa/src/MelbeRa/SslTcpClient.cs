@@ -618,7 +618,7 @@ namespace MelbeRa
                 Write(Lookups.I.A(4766));
                 Write(Lookups.I.A(3650));
 
-                Write(m_Package.MessageBody + Lookups.I.A(3650));
+                Write(DotStuff(m_Package.MessageBody) + Lookups.I.A(3650));
 
                 if (m_Package.Attachments != null)
                 {
@@ -790,6 +790,21 @@ namespace MelbeRa
             {
                 CloseConnection();
             }
+        }
+
+        private static string DotStuff(string text)
+        {
+            // Doubles a leading period on each line so the server keeps it as content.
+            if (string.IsNullOrEmpty(text)) { return text; }
+            string[] lines = text.Split('\n');
+            for (int i = 0; i < lines.Length; i++)
+            {
+                if (lines[i].Length > 0 && lines[i][0] == '.')
+                {
+                    lines[i] = "." + lines[i];
+                }
+            }
+            return string.Join("\n", lines);
         }
 
         private string Base64Encode(string strData)
