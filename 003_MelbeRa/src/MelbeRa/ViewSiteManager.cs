@@ -109,18 +109,18 @@ namespace MelbeRa
             if (cert.Count == 1)
             {
                 string subjectName = cert[0].SubjectName.Name;
-                var subjectParts = subjectName.Split(new char[] { '/' }, StringSplitOptions.None);
+                var subjectParts = subjectName.Split(new char[] { '/', ',' }, StringSplitOptions.None).Select(s => s.Trim());
                 var cn = subjectParts.Where(s => s.StartsWith(Lookups.I.A(5654)))
                                      .Select(s => s.Substring(s.IndexOf(Lookups.I.A(5654)) + Lookups.I.A(5654).Length)).FirstOrDefault();
 
                 string issuerName = cert[0].IssuerName.Name;
-                var issuerParts = issuerName.Split(new char[] { '/' }, StringSplitOptions.None);
+                var issuerParts = issuerName.Split(new char[] { '/', ',' }, StringSplitOptions.None).Select(s => s.Trim());
                 var issuerCN = issuerParts.Where(s => s.StartsWith(Lookups.I.A(5654)))
                                      .Select(s => s.Substring(s.IndexOf(Lookups.I.A(5654)) + Lookups.I.A(5654).Length)).FirstOrDefault();
 
                 if (cn != issuerCN) // If it's signed by itself, don't use it!
                 {
-                    if (!cn.Contains(Lookups.I.A(1583)))
+                    if (cn == null || !cn.Contains(Lookups.I.A(1583)))
                     {
                         return null;
                     }
