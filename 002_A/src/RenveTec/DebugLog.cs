@@ -153,7 +153,7 @@ namespace RenveTec
     {
       if (DebugLog.Instance.instanceLock != null && DebugLog.enabled)
       {
-        lock (DebugLog.Instance.instanceLock)
+        lock (DebugLog.syncRoot)
         {
           if (args.Length == 0)
           {
