@@ -64,6 +64,8 @@ namespace Fensatix.Interact.Portal
             m_sBasePath = portal.AbsolutePath.TrimEnd('/');
             if (!CreateRequest(new ServerLoginInfo { Host = portal.Host }, portal.Port) || !validResponse)
             {
+                if (httpResponse != null)
+                    httpResponse.Close();
                 return false;
             }
 
