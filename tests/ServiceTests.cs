@@ -13,7 +13,7 @@ namespace Tests
 {
     /// <summary>
     /// The service's caches (002_A) against the test database and Redis. Each test works on a server
-    /// row of its own. The server monitor HF stops at a hidden resource (README), so its jobs are not
+    /// row of its own. The server monitor FensatixLoggerServer stops at a hidden resource (README), so its jobs are not
     /// run here; the call monitor runs in ServiceRunTests.
     /// </summary>
     [Collection("Database")]

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace A
 {
   /// <summary>
-  /// The active call IDs one server reported, raised by HF.ActiveCallIdsChanged.
+  /// The active call IDs one server reported, raised by FensatixLoggerServer.ActiveCallIdsChanged.
   /// </summary>
   public sealed class CallQueueEventArgs : EventArgs
   {

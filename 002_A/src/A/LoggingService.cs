@@ -21,7 +21,7 @@ namespace A
 {
     using A = global::RenveTec.AgentState;
 
-    public sealed partial class HF : IDisposable
+    public sealed partial class FensatixLoggerServer : IDisposable
     {
         private void OnCallStart(object _, JsonRpcRequestEventArgs args)
         {

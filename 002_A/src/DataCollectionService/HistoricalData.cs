@@ -8,7 +8,7 @@ using DebugLog = RenveTec.DebugLog;
 
 namespace A
 {
-    public sealed partial class HF : IDisposable
+    public sealed partial class FensatixLoggerServer : IDisposable
     {
         /// <summary>
         /// Prefixes the type name with the site name and address so log lines can be told apart

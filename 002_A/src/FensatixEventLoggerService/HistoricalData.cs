@@ -10,7 +10,7 @@ using BrasaDex.DataAccess;
 
 namespace A
 {
-    public sealed partial class HF : IDisposable
+    public sealed partial class FensatixLoggerServer : IDisposable
     {
         #region Members
         internal string LogFormat { get; }

@@ -9,7 +9,7 @@ using BrasaDex.DataAccess;
 
 namespace A
 {
-    public sealed partial class HF : IDisposable
+    public sealed partial class FensatixLoggerServer : IDisposable
     {
         internal string ErrorLogIdentifier { get; }
         

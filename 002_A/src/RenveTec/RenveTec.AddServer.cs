@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using MelbeRa;
 using BrasaDex;
-using FensatixLoggerServer = A.HF;
+using A;
 
 namespace RenveTec
 {

@@ -13,7 +13,6 @@ using BrasaDex.DataAccess;
 using BrasaDex.BusinessLogic;
 using BrasaDex.Query;
 using A;
-using FensatixLoggerServer = A.HF;
 using TraceLog = RenveTec.DebugLog;
 
 namespace RenveTec

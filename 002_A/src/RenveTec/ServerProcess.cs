@@ -9,7 +9,7 @@ using DebugLog = RenveTec.DebugLog;
 
 namespace A
 {
-    public sealed partial class HF : IDisposable
+    public sealed partial class FensatixLoggerServer : IDisposable
     {
         private void callMonitorPBX_PBXStarted(object sender, NC e)
         {

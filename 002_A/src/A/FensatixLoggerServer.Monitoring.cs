@@ -7,7 +7,7 @@ using BrasaDex.Objects;
 
 namespace A
 {
-    public sealed partial class HF : IDisposable
+    public sealed partial class FensatixLoggerServer : IDisposable
     {
         private static Func<KeyValuePair<DateTime, TimeSpan>, double> jw;
         private static Func<AGENT_EVENT, long> jx;
@@ -145,9 +145,9 @@ namespace A
 
         private sealed class QueueEventLog
         {
-            private readonly HF owner;
+            private readonly FensatixLoggerServer owner;
 
-            public QueueEventLog(HF owner)
+            public QueueEventLog(FensatixLoggerServer owner)
             {
                 this.owner = owner;
             }
@@ -170,7 +170,7 @@ namespace A
         {
             public List<AGENT_EVENT> qv;
 
-            public HF qw;
+            public FensatixLoggerServer qw;
         }
     }
 }

@@ -18,7 +18,7 @@ using DebugLog = RenveTec.DebugLog;
 
 namespace A
 {
-	public sealed partial class HF : System.IDisposable
+	public sealed partial class FensatixLoggerServer : System.IDisposable
 	{
 		internal string Key { get; }
 		

@@ -14,7 +14,7 @@ namespace A
 {
     using A = global::RenveTec.AgentState;
 
-    public sealed partial class HF : IDisposable
+    public sealed partial class FensatixLoggerServer : IDisposable
 	{
 		private event EventHandler<ServerStateEventArgs> gy;
 		private event EventHandler<CallQueueEventArgs> gz;
@@ -88,11 +88,11 @@ namespace A
 		private RenveTec.RenveTec jn;
 		private int jo;
 
-		public HF()
+		public FensatixLoggerServer()
 		{
 		}
 
-		public HF(
+		public FensatixLoggerServer(
 		  FENSATIX_SERVER server,
 		  RenveTec.RenveTec callMonitor)
 		{

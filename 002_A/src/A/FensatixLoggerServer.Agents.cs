@@ -12,7 +12,7 @@ using System.Data;
 namespace A {
     using A = global::RenveTec.AgentState;
 
-    public sealed partial class HF : IDisposable {
+    public sealed partial class FensatixLoggerServer : IDisposable {
         A CreateAgent(FENSATIX_USER user) {
             A agent = new A(user, jb, "Login");
             using (BrasaDex.ExclusiveEntities db = new BrasaDex.ExclusiveEntities()) {

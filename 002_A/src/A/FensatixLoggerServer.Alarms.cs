@@ -11,7 +11,7 @@ namespace A
 {
     using A = global::RenveTec.AgentState;
 
-    public sealed partial class HF : IDisposable
+    public sealed partial class FensatixLoggerServer : IDisposable
     {
         internal string Name
         {
@@ -335,7 +335,7 @@ namespace A
 
         private void LoadHistoricalData(A agent, DateTime time)
         {
-            var closure = new HF.BF();
+            var closure = new FensatixLoggerServer.BF();
             // DateTime.MinValue means "no new time", and the previous UpdateTime is kept.
             if (time != DateTime.MinValue)
             {
@@ -616,7 +616,7 @@ namespace A
             // The selector delegates are created once and then reused on later calls.
             if (jw == null)
             {
-                jw = new Func<KeyValuePair<DateTime, TimeSpan>, double>(HF.A);
+                jw = new Func<KeyValuePair<DateTime, TimeSpan>, double>(FensatixLoggerServer.A);
             }
 
             var occupiedTotal = occupiedIntervals.Sum(jw);
@@ -644,7 +644,7 @@ namespace A
             {
                 if (jy == null)
                 {
-                    jy = new Func<AGENT_EVENT, long>(HF.B);
+                    jy = new Func<AGENT_EVENT, long>(FensatixLoggerServer.B);
                 }
 
                 agent.State.AverageServiceTime = (long) agent.ServiceTimeHistory.Average(jy);
@@ -658,7 +658,7 @@ namespace A
             {
                 if (jz == null)
                 {
-                    jz = new Func<AGENT_EVENT, long>(HF.C);
+                    jz = new Func<AGENT_EVENT, long>(FensatixLoggerServer.C);
                 }
 
                 agent.State.AverageHoldTime = (long) agent.HoldTimeHistory.Average(jz);

@@ -4,7 +4,7 @@ using System;
 
 namespace A
 {
-	public sealed partial class HF : IDisposable
+	public sealed partial class FensatixLoggerServer : IDisposable
 	{
 		private sealed partial class XE
 		{
@@ -50,7 +50,7 @@ namespace A
 
 			public DateTime A;
 
-			public HF qx;
+			public FensatixLoggerServer qx;
 		}
 
 		private sealed class ZE
@@ -118,7 +118,7 @@ namespace A
 
 			public DateTime rb;
 
-			public HF rc;
+			public FensatixLoggerServer rc;
 		}
 
 		private sealed class DF
