@@ -51,7 +51,7 @@ namespace Tests
         public void UsersCache_AddsUsers_FullListDeactivatesTheMissing_AndRemovedUsersAreDeleted()
         {
             long serverId = NewServer();
-            var users = new WF();
+            var users = new UserCache();
             users.LoginUserToPBX(new[] { User(serverId, "ann", admin: true), User(serverId, "bob") });
             var ann = Stored(serverId, "ann");
             Assert.True(ann.IS_ACTIVE && ann.HAS_CALL_ACCESS);
@@ -80,7 +80,7 @@ namespace Tests
         public void UsersCache_NameAloneFindsAUserOnlyWhenItIsUniqueAcrossServers()
         {
             long first = NewServer(), second = NewServer();
-            var users = new WF();
+            var users = new UserCache();
             users.LoginUserToPBX(new[] { User(first, "dan"), User(second, "dan") });
             Assert.Null(users.GetPBXServerUser("dan" + Run));
             Assert.Equal(second, users.GetPBXServerUser("dan" + Run, second).FENSATIX_SERVER_ID);
@@ -106,7 +106,7 @@ namespace Tests
         public void QueueCache_SyncMakesLoggedInAgentsMembers_AndDropsAgentsNoLongerReported()
         {
             long serverId = NewServer();
-            var users = new WF();
+            var users = new UserCache();
             users.LoginUserToPBX(new[] { User(serverId, "eve") });
             var cache = new QueueCache(serverId);
             var info = new QueueRealtimeInfo { QID = 3, DESCRIPTION = "Support" };

@@ -16,7 +16,7 @@ namespace BrasaDex.Query
         /// Wraps one line event with the period and time zone needed to work out its bucket key in
         /// A.
         /// </summary>
-        internal class KE
+        internal class BucketedLineEvent
         {
             private readonly TimePeriod period;
 
@@ -24,7 +24,7 @@ namespace BrasaDex.Query
 
             private TimeZoneInfo tzi;
 
-            public KE(LINE_EVENT lineEvent, TimePeriod period, TimeZoneInfo tzi)
+            public BucketedLineEvent(LINE_EVENT lineEvent, TimePeriod period, TimeZoneInfo tzi)
             {
                 this.period = period;
                 LineEvent = lineEvent;
@@ -337,7 +337,7 @@ namespace BrasaDex.Query
         /// example, 6 hours in use during a 24-hour period with NPeriods 1 gives 0.25. Summing this
         /// over all lines gives the average number of lines in use.
         /// </summary>
-        private double AvgLinesInPeriod(long periodTicks, LineUseHistory.UE usage)
+        private double AvgLinesInPeriod(long periodTicks, LineUseHistory.LineUsage usage)
         {
             return usage.TotalTicks / ((double)QueryExtensions.TicksInPeriod(new DateTime(periodTicks, DateTimeKind.Utc), Period, TZInfo) * (double)usage.NPeriods);
         }
@@ -364,14 +364,14 @@ namespace BrasaDex.Query
             // span opens. A line with no event in that window starts as not in use.
             DateTime oneDayPrev = StartTime.Subtract(TimeSpan.FromHours(24.0));
             List<LINE_EVENT> list = db.LINE_EVENT.Where((LINE_EVENT lineEvent) => lineEvent.LINE_GROUP_ID == LINE_GROUP_ID && lineEvent.EVENT_TIME < StartTime && lineEvent.EVENT_TIME >= oneDayPrev).ToList();
-            IEnumerable<KE> kEventsPreExtras = from lineEvent in list
-                                               select new KE(lineEvent, Period, TZInfo);
+            IEnumerable<BucketedLineEvent> kEventsPreExtras = from lineEvent in list
+                                               select new BucketedLineEvent(lineEvent, Period, TZInfo);
             for (long lineNumber = 1L; lineNumber <= LINE_COUNT; lineNumber++)
             {
-                IEnumerable<KE> source = kEventsPreExtras.Where((KE ke) => ke.LineEvent.LINE_NUMBER == lineNumber);
+                IEnumerable<BucketedLineEvent> source = kEventsPreExtras.Where((BucketedLineEvent ke) => ke.LineEvent.LINE_NUMBER == lineNumber);
                 // Newest first, so First() below is the latest event before StartTime and its
                 // IN_USE flag is the line's opening state.
-                IOrderedEnumerable<KE> source2 = source.OrderByDescending((KE ke) => ke.A);
+                IOrderedEnumerable<BucketedLineEvent> source2 = source.OrderByDescending((BucketedLineEvent ke) => ke.A);
                 bool inUse = false;
                 if (source2.Any())
                 {
@@ -390,7 +390,7 @@ namespace BrasaDex.Query
             {
                 // Events run from StartTime inclusive to EndTime exclusive. They are loaded once
                 // here, and each period filters them by key.
-                IEnumerable<KE> events = exclusiveEntities.LINE_EVENT.Where((LINE_EVENT lineEvent) => lineEvent.LINE_GROUP_ID == LINE_GROUP_ID && lineEvent.EVENT_TIME >= StartTime && lineEvent.EVENT_TIME < EndTime).ToList().Select((LINE_EVENT ke) => new KE(ke, Period, TZInfo));
+                IEnumerable<BucketedLineEvent> events = exclusiveEntities.LINE_EVENT.Where((LINE_EVENT lineEvent) => lineEvent.LINE_GROUP_ID == LINE_GROUP_ID && lineEvent.EVENT_TIME >= StartTime && lineEvent.EVENT_TIME < EndTime).ToList().Select((LINE_EVENT ke) => new BucketedLineEvent(ke, Period, TZInfo));
                 foreach (long utcPeriod in Period.GetEnumerable(StartTime, EndTime, TZInfo))
                 {
                     // Each period starts from the count of lines still in use from earlier events.
@@ -398,11 +398,11 @@ namespace BrasaDex.Query
                     long maxInUse = LineHistories.Count((LineUseHistory ouh) => ouh.InUse);
                     long nextPeriod = Period.Next(utcPeriod);
                     // Ordered by key so that each line's state changes are applied in time order.
-                    IOrderedEnumerable<KE> source = from ke in events
+                    IOrderedEnumerable<BucketedLineEvent> source = from ke in events
                                                     where ke.A >= utcPeriod && ke.A < nextPeriod
                                                     orderby ke.A
                                                     select ke;
-                    foreach (KE item in source)
+                    foreach (BucketedLineEvent item in source)
                     {
                         // The event is applied before counting. Only an event that turns a line on
                         // can raise the count, so off-events skip the recount.

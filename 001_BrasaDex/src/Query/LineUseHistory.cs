@@ -12,7 +12,7 @@ using System.Diagnostics.Contracts;
 
 namespace BrasaDex.Query {
     public class LineUseHistory {
-        private Dictionary<long, UE> _LineUsageByLocal;
+        private Dictionary<long, LineUsage> _LineUsageByLocal;
         private DateTime _CurrentIntervalStart;
         private DateTime _UseStartTimeUTC;
 
@@ -26,7 +26,7 @@ namespace BrasaDex.Query {
         private bool _InUse;
 
         private Dictionary<DateTime, TimeSpan> _InUseIntervalsByUTC;
-        private Dictionary<long, UE> _LineUsageByUTC;
+        private Dictionary<long, LineUsage> _LineUsageByUTC;
 
         /// <summary>
         /// inUse means the line was already in use at startTime, so usage is counted from startTime
@@ -43,7 +43,7 @@ namespace BrasaDex.Query {
             OuterPeriod = outerPeriod;
             TZInfo = tzInfo;
             InUseIntervalsByUTC = new Dictionary<DateTime, TimeSpan>();
-            LineUsageByUTC = new Dictionary<long,UE>();
+            LineUsageByUTC = new Dictionary<long,LineUsage>();
 
             _LineUsageByLocal = null;
 
@@ -99,7 +99,7 @@ namespace BrasaDex.Query {
             private set { _InUseIntervalsByUTC = value; }
         }
 
-        internal Dictionary<long, UE> LineUsageByUTC {
+        internal Dictionary<long, LineUsage> LineUsageByUTC {
             get { return _LineUsageByUTC; }
             private set { _LineUsageByUTC = value; }
         }
@@ -108,7 +108,7 @@ namespace BrasaDex.Query {
         /// Built lazily once; later changes to LineUsageByUTC are not reflected after the first
         /// read.
         /// </summary>
-        internal Dictionary<long, UE> LineUsageByLocal {
+        internal Dictionary<long, LineUsage> LineUsageByLocal {
             get {
                 if (_LineUsageByLocal == null)
                     CalcLineUsageByLocal();
@@ -117,8 +117,8 @@ namespace BrasaDex.Query {
         }
 
         private void CalcLineUsageByLocal() {
-            _LineUsageByLocal = new Dictionary<long, UE>();
-             foreach (KeyValuePair<long, UE> pair in LineUsageByUTC) {
+            _LineUsageByLocal = new Dictionary<long, LineUsage>();
+             foreach (KeyValuePair<long, LineUsage> pair in LineUsageByUTC) {
                  // Two UTC keys mapping to the same local period keep only the last value.
                  long newLongPeriod = Period.LongPeriodToLocalPeriod(pair.Key, TZInfo);
                  _LineUsageByLocal[newLongPeriod] = pair.Value;
@@ -129,8 +129,8 @@ namespace BrasaDex.Query {
         /// Per-bucket usage: total in-use ticks and how many periods were combined; + adds both
         /// fields into a new instance.
         /// </summary>
-        internal class UE {
-            public UE() {
+        internal class LineUsage {
+            public LineUsage() {
                 TotalTicks = 0;
                 NPeriods = 0;
             }
@@ -138,8 +138,8 @@ namespace BrasaDex.Query {
             public long TotalTicks { get; set; }
             public long NPeriods { get; set; }
 
-            public static UE operator +(UE v1, UE v2) {
-                UE returnVal = new UE();
+            public static LineUsage operator +(LineUsage v1, LineUsage v2) {
+                LineUsage returnVal = new LineUsage();
                 returnVal.TotalTicks = v1.TotalTicks + v2.TotalTicks;
                 returnVal.NPeriods = v1.NPeriods + v2.NPeriods;
                 return returnVal;
@@ -215,7 +215,7 @@ namespace BrasaDex.Query {
                             totalTicksUsed = ColumnTicks;
                         }
 
-                        LineUsageByUTC.Add(Bucket, new UE() { TotalTicks = totalTicksUsed, NPeriods = 1 });
+                        LineUsageByUTC.Add(Bucket, new LineUsage() { TotalTicks = totalTicksUsed, NPeriods = 1 });
                     }
 
                     BucketStart = BucketStart.IncrementByPeriods(Period, 1, TZInfo);
@@ -259,7 +259,7 @@ namespace BrasaDex.Query {
                         totalTicksUsed = ColumnTicks;
                     }
 
-                    LineUsageByUTC.Add(Bucket, new UE() { TotalTicks = totalTicksUsed, NPeriods = 1 });
+                    LineUsageByUTC.Add(Bucket, new LineUsage() { TotalTicks = totalTicksUsed, NPeriods = 1 });
                 }
 
                 BucketStart = BucketStart.IncrementByPeriods(Period, 1, TZInfo);
@@ -304,7 +304,7 @@ namespace BrasaDex.Query {
         /// Only a change of state matters; repeated in-use or not-in-use events while already in
         /// that state are ignored.
         /// </summary>
-        internal void ProcessEvent(GroupUseHistory.KE N) {
+        internal void ProcessEvent(GroupUseHistory.BucketedLineEvent N) {
             if (!N.LineEvent.IN_USE) {
                 //InUse interval was ended.
                 if (InUse) {

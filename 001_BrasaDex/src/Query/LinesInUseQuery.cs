@@ -197,7 +197,7 @@ namespace BrasaDex.Query
                                         val = tmpConvert.Ticks;
                                         break;
                                 }
-                                LineUseHistory.UE ue = null;
+                                LineUseHistory.LineUsage ue = null;
                                 // A line with no entry for this bucket gets 0.
                                 var found = group.LineHistories[i].LineUsageByLocal.TryGetValue(val, out ue);
                                 double avg = 0;
@@ -281,7 +281,7 @@ namespace BrasaDex.Query
                         {
                             for (int j = 0; j < group.LINE_COUNT; j++)
                             {
-                                LineUseHistory.UE ue = null;
+                                LineUseHistory.LineUsage ue = null;
                                 var found = group.LineHistories[j].LineUsageByLocal.TryGetValue(i64, out ue);
                                 double avg = 0;
                                 if (ue != null && ue.NPeriods > 0)

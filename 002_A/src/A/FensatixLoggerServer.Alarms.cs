@@ -251,7 +251,7 @@ namespace A
                 int index;
                 // The name-to-index table is built lazily on first use. Two threads running at
                 // once could both build it, and either result is equivalent.
-                if (ZF.C == null)
+                if (AlarmFieldIndexes.AgentFields == null)
                 {
                     var fieldIndexes = new Dictionary<string, int>(7)
                     {
@@ -284,10 +284,10 @@ namespace A
                             6
                         }
                     };
-                    ZF.C = fieldIndexes;
+                    AlarmFieldIndexes.AgentFields = fieldIndexes;
                 }
 
-                if (ZF.C.TryGetValue(text, out index))
+                if (AlarmFieldIndexes.AgentFields.TryGetValue(text, out index))
                 {
                     switch (index)
                     {
@@ -716,7 +716,7 @@ namespace A
             if (text != null)
             {
                 int index;
-                if (ZF.D == null)
+                if (AlarmFieldIndexes.QueueFields == null)
                 {
                     var fieldIndexes = new Dictionary<string, int>(9)
                     {
@@ -757,10 +757,10 @@ namespace A
                             8
                         }
                     };
-                    ZF.D = fieldIndexes;
+                    AlarmFieldIndexes.QueueFields = fieldIndexes;
                 }
 
-                if (ZF.D.TryGetValue(text, out index))
+                if (AlarmFieldIndexes.QueueFields.TryGetValue(text, out index))
                 {
                     switch (index)
                     {

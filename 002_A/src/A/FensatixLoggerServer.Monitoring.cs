@@ -25,7 +25,7 @@ namespace A
             {
                 if (hf == null || !hf.Running)
                 {
-                    hf = new JD(Server);
+                    hf = new PbxClient(Server);
                     hf.Connecting += OnConnecting;
                     hf.LoggedOn += OnConnected;
                     hf.Initialize += SetEventWindow;

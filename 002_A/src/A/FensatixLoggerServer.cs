@@ -28,7 +28,7 @@ namespace A
 		/// </summary>
 		private readonly ServerState hd;
 		private volatile bool he = false;
-		private JD hf;
+		private PbxClient hf;
 		private Dictionary<string, long> hg;
 		private Dictionary<string, long> hh;
 		public Dictionary<long, long> hi;

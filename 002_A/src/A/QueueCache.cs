@@ -102,7 +102,7 @@ namespace A
         /// announced only after every queue has been handled, so an exception means no user IDs are
         /// published.
         /// </summary>
-        public void SyncQueues(IEnumerable<QueueRealtimeInfo> queueInfos, WF users)
+        public void SyncQueues(IEnumerable<QueueRealtimeInfo> queueInfos, UserCache users)
         {
             try
             {

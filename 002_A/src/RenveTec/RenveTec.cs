@@ -76,7 +76,7 @@ namespace RenveTec
         private PeriodicJob mDatabaseMaintenance;
 
         // Lookup for captured active user objects.
-        private WF mActiveUsers;
+        private UserCache mActiveUsers;
 
         /// <summary>
         /// Starts in restore mode with jobs stopped, published to Redis so that clients see the
@@ -98,7 +98,7 @@ namespace RenveTec
                 new RedisRPCServer.JsonRpcRequestHandler(ManageStateJobRequest));
         }
 
-        public WF ActiveUsers {
+        public UserCache ActiveUsers {
             get {
                 return mActiveUsers;
             }
@@ -569,7 +569,7 @@ namespace RenveTec
                 mScopes = new Dictionary<string, long>();
                 mTerminators = new Dictionary<string, long>();
                 CacheLocalTimeZones();
-                ActiveUsers = new WF();
+                ActiveUsers = new UserCache();
 
                 // Make sure the redis version of memory state is initialized with current server, empty call queues.
                 bool DeletedServers = RedisAccessServer.DeleteServerStates();

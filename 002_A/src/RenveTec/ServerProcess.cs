@@ -139,7 +139,7 @@ namespace A
             }
         }
 
-        private void callMonitorPBX_PortChanged(object sender, UC e)
+        private void callMonitorPBX_PortChanged(object sender, PortChangedEventArgs e)
         {
             {
                 bool changed = false;

@@ -8,12 +8,12 @@ using System.Threading;
 
 namespace A
 {
-  public sealed class WF
+  public sealed class UserCache
   {
     ReaderWriterLockSlim usersLock;
     HashSet<FENSATIX_USER> users;
 
-    public WF()
+    public UserCache()
     {
 
       usersLock = new ReaderWriterLockSlim();

@@ -5,7 +5,7 @@ namespace A
   /// <summary>
   /// The port the phone system now listens on.
   /// </summary>
-  public sealed class UC : EventArgs
+  public sealed class PortChangedEventArgs : EventArgs
   {
     public long Port { get; set; }
   }

@@ -23,7 +23,7 @@ namespace A
   /// names: the history ones (call_history, queue_history, agent_history, line_use_history) replay
   /// what happened since the start times asked for, the others report live changes.
   /// </summary>
-  internal sealed class JD
+  internal sealed class PbxClient
   {
     private const string ParamObject = "object";
     private static readonly TimeSpan ReplyTimeout = TimeSpan.FromSeconds(30);
@@ -41,7 +41,7 @@ namespace A
     private volatile bool loggedIn;
     private volatile bool monitoring;
 
-    public JD(FENSATIX_SERVER server)
+    public PbxClient(FENSATIX_SERVER server)
     {
       this.server = server;
     }
@@ -71,7 +71,7 @@ namespace A
     public event EventHandler<StringListEventArgs> ActiveCalls;
     public event EventHandler<NC> PbxStarted;
     public event EventHandler<TC> ExpirationChanged;
-    public event EventHandler<UC> PortChanged;
+    public event EventHandler<PortChangedEventArgs> PortChanged;
 
     public bool Running
     {
@@ -307,7 +307,7 @@ namespace A
       else if (method == FensatixJsonRpc.MethodKeyInfo)
         Raise(ExpirationChanged, data.ToObject<TC>());
       else if (method == FensatixJsonRpc.MethodPortReconfig)
-        Raise(PortChanged, data.ToObject<UC>());
+        Raise(PortChanged, data.ToObject<PortChangedEventArgs>());
       else if (!monitoring)
         return;
       else if (method == FensatixJsonRpc.MethodCallHistory || method == FensatixJsonRpc.MethodCallDetails)
