@@ -71,13 +71,13 @@ namespace A {
                         string pathFormat = VG.A(149026);
                         // FileMode.CreateNew throws if the file exists; the catch below then
                         // leaves the stream null, so tracing stays enabled but writes nothing.
-                        s_stream = (Stream)new FileStream(string.Format(pathFormat, (object)Microsoft.Win32.Registry.GetValue(VG.A(149127), VG.A(149208), (object)VG.A(149233)), (object)DateTime.UtcNow, (object)(s_isRaw ? VG.A(149288) : ""), (object)s_logName), FileMode.CreateNew, FileAccess.Write, FileShare.Read);
+                        s_stream = new FileStream(string.Format(pathFormat, Microsoft.Win32.Registry.GetValue(VG.A(149127), VG.A(149208), VG.A(149233)), DateTime.UtcNow, (s_isRaw ? VG.A(149288) : ""), s_logName), FileMode.CreateNew, FileAccess.Write, FileShare.Read);
                         if (!s_isRaw) {
                             s_aes = new AesManaged();
                             s_cryptoStream = new CryptoStream(s_stream, s_aes.CreateEncryptor(s_key, s_iv), CryptoStreamMode.Write);
                             // From here on writes go through the encryptor, which owns the file
                             // stream underneath.
-                            s_stream = (Stream)s_cryptoStream;
+                            s_stream = s_cryptoStream;
                         }
                         WriteLine(s_stream, VG.A(149301), new object[0]);
                         s_stream.Flush();
@@ -160,8 +160,8 @@ namespace A {
                 TraceLog.Log(category, messageFactory.Invoke(), new object[0]);
             }
             catch (Exception ex) {
-                TraceLog.Log(category, VG.A(148834), (object)ex.Message);
-                TraceLog.Log(category, VG.A(148925), (object)ex.StackTrace);
+                TraceLog.Log(category, VG.A(148834), ex.Message);
+                TraceLog.Log(category, VG.A(148925), ex.StackTrace);
             }
         }
 
@@ -188,7 +188,7 @@ namespace A {
                     // Bare categories get only the category; others get a UTC time, process id and
                     // thread id header.
                     if (!TraceLog.IsBareCategory(category)) {
-                        TraceLog.Write(TraceLog.s_stream, VG.A(148753), (object)DateTime.UtcNow, category, (object)Process.GetCurrentProcess().Id, (object)Thread.CurrentThread.ManagedThreadId);
+                        TraceLog.Write(TraceLog.s_stream, VG.A(148753), DateTime.UtcNow, category, Process.GetCurrentProcess().Id, Thread.CurrentThread.ManagedThreadId);
                     }
                     else {
                         TraceLog.Write(TraceLog.s_stream, VG.A(1), category);
@@ -216,7 +216,7 @@ namespace A {
         }
 
         private static void WriteLine(Stream stream, string format, params object[] args) {
-            byte[] bytes = new ASCIIEncoding().GetBytes(string.Format(VG.A(148962), (object)string.Format(format, args), (object)Environment.NewLine));
+            byte[] bytes = new ASCIIEncoding().GetBytes(string.Format(VG.A(148962), string.Format(format, args), Environment.NewLine));
             stream.Write(bytes, 0, bytes.Length);
         }
     }

@@ -388,7 +388,7 @@ namespace A
 					if (!server.MONITORED)
 					{
 						serverStatus = ServerStatus.Unmonitored;
-						DebugLog.Write("FeatureMonitor.RegisterMonitoringServer", () => string.Format("add.serverStatus={0}", (object)serverStatus));
+						DebugLog.Write("FeatureMonitor.RegisterMonitoringServer", () => string.Format("add.serverStatus={0}", serverStatus));
 					}
 					else
 					{
@@ -399,27 +399,27 @@ namespace A
 						if (utcNow.Subtract(server.ADD_TIME) < TimeSpan.FromSeconds(20.0))
 						{
 							serverStatus = ServerStatus.Registering;
-							DebugLog.Write("FeatureMonitor.RegisterMonitoringServer", () => string.Format("add.serverStatus={0}", (object)serverStatus));
+							DebugLog.Write("FeatureMonitor.RegisterMonitoringServer", () => string.Format("add.serverStatus={0}", serverStatus));
 						}
 						else
 						{
 							serverStatus = ServerStatus.Monitoring;
-							DebugLog.Write("FeatureMonitor.RegisterMonitoringServer", () => string.Format("add.serverStatus={0}", (object)serverStatus));
+							DebugLog.Write("FeatureMonitor.RegisterMonitoringServer", () => string.Format("add.serverStatus={0}", serverStatus));
 						}
 					}
 				}
 				SetServerStatus(serverStatus, DateTime.UtcNow);
 				if (restartMonitoringThread)
 				{
-					DebugLog.Write("FeatureMonitor.RegisterMonitoringServer", () => string.Format("restartMonitoringThread.WakeUp(JID={0})", (object)server.JID));
+					DebugLog.Write("FeatureMonitor.RegisterMonitoringServer", () => string.Format("restartMonitoringThread.WakeUp(JID={0})", server.JID));
 					WaitForConnection();
-					DebugLog.Write("FeatureMonitor.RegisterMonitoringServer", () => string.Format("Done with restartMonitoringThread.WakeUp(JID={0})", (object)server.JID));
+					DebugLog.Write("FeatureMonitor.RegisterMonitoringServer", () => string.Format("Done with restartMonitoringThread.WakeUp(JID={0})", server.JID));
 				}
 			}
 			catch (Exception ex)
 			{
 				ErrorLog.Log(ex);
-				DebugLog.Write("FeatureMonitor.RegisterMonitoringServer", () => string.Format("Exception={0}", (object)ex.Message));
+				DebugLog.Write("FeatureMonitor.RegisterMonitoringServer", () => string.Format("Exception={0}", ex.Message));
 			}
 			DebugLog.Write("FeatureMonitor.RegisterMonitoringServer", "Exit", new object[0]);
 		}
@@ -483,7 +483,7 @@ namespace A
 							// 240, ...). The counter goes up once per call, not once per removed
 							// ID.
 							if (__removeOldActiveCallIDsEntryCount % 120 == 0)
-								ErrorLog.LogInfo("Removing CallID string '{0}', from server state after 24 hours have passed.", (object)callId);
+								ErrorLog.LogInfo("Removing CallID string '{0}', from server state after 24 hours have passed.", callId);
 							// Removal is done on the copy, because the source enumeration is still
 							// being iterated.
 							remainingCallIds.Remove(callId);
@@ -534,13 +534,13 @@ namespace A
 							serverStateActiveCallIdChanged = true;
 						}
 					}
-					DebugLog.Write("FeatureMonitor.HandleClusterConfig", () => string.Format("serverStateActiveCallIdChanged={0}, callIdsByStartOfWaitChanged={1}", (object)serverStateActiveCallIdChanged, (object)callIdsByStartOfWaitChanged));
+					DebugLog.Write("FeatureMonitor.HandleClusterConfig", () => string.Format("serverStateActiveCallIdChanged={0}, callIdsByStartOfWaitChanged={1}", serverStateActiveCallIdChanged, callIdsByStartOfWaitChanged));
 					// && binds tighter than ||: a change to active IDs always stores the state,
 					// while a change only in wait order stores it only when ParseQueueEventQueue(history, null,
 					// false) returns true.
 					if (serverStateActiveCallIdChanged || callIdsByStartOfWaitChanged && ParseQueueEventQueue(history, null, false))
 					{
-						DebugLog.Write("FeatureMonitor.HandleClusterConfig", () => string.Format("Storing Server State: Current={0}", (object)history.State.ToString()));
+						DebugLog.Write("FeatureMonitor.HandleClusterConfig", () => string.Format("Storing Server State: Current={0}", history.State.ToString()));
 						RedisAccessServer.Store(history.State);
 					}
 				}
@@ -556,7 +556,7 @@ namespace A
 			// between the check and the call. It is raised outside the lock.
 			EventHandler<CallQueueEventArgs> eventHandler = gz;
 			if (eventHandler != null)
-				eventHandler((object)this, new CallQueueEventArgs(Server.FENSATIX_SERVER_ID, clusterConfig.Values));
+				eventHandler(this, new CallQueueEventArgs(Server.FENSATIX_SERVER_ID, clusterConfig.Values));
 			DebugLog.Write("FeatureMonitor.HandleClusterConfig", "Exit", new object[0]);
 		}
     }

@@ -12,9 +12,7 @@ using BrasaDex.BusinessLogic;
 using BrasaDex.DataAccess;
 using BrasaDex.Objects;
 using MelbeRa;
-using MelbeRa;
 using Newtonsoft.Json.Linq;
-using CE = BrasaDex.ExclusiveEntities;
 using DebugLog = RenveTec.DebugLog;
 
 namespace A
@@ -258,7 +256,7 @@ namespace A
                             // updated. If the row is missing, nothing is written. A database
                             // failure is logged as info and does not stop the event from being
                             // processed.
-                            using (var entities = new CE(global::RenveTec.RenveTec.FensatixEntitiesAccessConnection))
+                            using (var entities = new ExclusiveEntities(global::RenveTec.RenveTec.FensatixEntitiesAccessConnection))
                             {
                                 var local_server = entities.FENSATIX_SERVER.Find(Server.FENSATIX_SERVER_ID);
 

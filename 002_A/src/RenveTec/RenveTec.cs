@@ -13,7 +13,6 @@ using BrasaDex.DataAccess;
 using BrasaDex.BusinessLogic;
 using BrasaDex.Query;
 using A;
-using TraceLog = RenveTec.DebugLog;
 
 namespace RenveTec
 {
@@ -187,20 +186,20 @@ namespace RenveTec
         private void OMServerStatusChanged(object sender, ServerStateEventArgs e) {
             if (sender is FensatixLoggerServer) {
                 var server = (FensatixLoggerServer)sender;
-                TraceLog.Write("OMServerStatusChanged",
+                DebugLog.Write("OMServerStatusChanged",
                     () => string.Format("Server status {0}: {1}", server.ConnectionStatus, e.ToString()));
             }
             else {
-                TraceLog.Write("OMServerStatusChanged", "Begin");
+                DebugLog.Write("OMServerStatusChanged", "Begin");
             }
             UpdateSystemState();
             if (sender is FensatixLoggerServer) {
                 var server = (FensatixLoggerServer)sender;
-                TraceLog.Write("OMServerStatusChanged",
+                DebugLog.Write("OMServerStatusChanged",
                     () => string.Format("System state updated for server status {0}", server.ConnectionStatus));
                 return;
             }
-            TraceLog.Write("OMServerStatusChanged", "End");
+            DebugLog.Write("OMServerStatusChanged", "End");
         }
 
         /// <summary>
@@ -209,7 +208,7 @@ namespace RenveTec
         /// ManageState counts active database rows.
         /// </summary>
         private void UpdateSystemState() {
-            TraceLog.Write("UpdateSystemState", "Begin");
+            DebugLog.Write("UpdateSystemState", "Begin");
             lock (Lock) {
                 mSystemState.ServerCount = mFensatixServers.Count;
                 mSystemState.MonitoredServerCount = mFensatixServers.Values.Where(x => x.Server.MONITORED).Count();
@@ -231,7 +230,7 @@ namespace RenveTec
                 }
                 bool DidStore = RedisAccessServer.Store(mSystemState);
             }
-            TraceLog.Write("UpdateSystemState", "End");
+            DebugLog.Write("UpdateSystemState", "End");
         }
         #region Managing Server Monitors
 
@@ -264,7 +263,7 @@ namespace RenveTec
             }
             else if (mServerResponses.ContainsKey(serverID)) {
                 bool removed = mServerResponses.Remove(serverID);
-                TraceLog.Write("RemoveServerMonitor",
+                DebugLog.Write("RemoveServerMonitor",
                     () => string.Format("Server {0} cache removed while waiting for response", serverID));
             }
 
@@ -279,7 +278,7 @@ namespace RenveTec
         /// </summary>
         void AddServerMonitor(long serverID) {
 
-            TraceLog.Write("AddServerMonitor", "Start");
+            DebugLog.Write("AddServerMonitor", "Start");
 
             lock (Lock) {
                 FENSATIX_SERVER currentServer = null;
@@ -314,22 +313,22 @@ namespace RenveTec
 
                     // Add or update the monitor.
                     if (currentServer.IS_ACTIVE) {
-                        TraceLog.Write("AddServerMonitor", () => string.Format("Add Server {0} ({1})",
+                        DebugLog.Write("AddServerMonitor", () => string.Format("Add Server {0} ({1})",
                             currentServer.SITE_NAME, currentServer.ADDRESS));
                         if (mFensatixServer == null)
                         {
-                            TraceLog.Write("AddServerMonitor", () => string.Format("No server monitor for {0} ({1}), adding",
+                            DebugLog.Write("AddServerMonitor", () => string.Format("No server monitor for {0} ({1}), adding",
                                 currentServer.SITE_NAME, currentServer.ADDRESS));
                             AddServer(currentServer);
                         }
                         else {
-                            TraceLog.Write("AddServerMonitor", () => string.Format("Have server monitor for {0} ({1}), updating",
+                            DebugLog.Write("AddServerMonitor", () => string.Format("Have server monitor for {0} ({1}), updating",
                                 currentServer.SITE_NAME, currentServer.ADDRESS));
                             mFensatixServer.UpdateServerMonitorConfiguration(currentServer);
                         }                
                     }
                     else {
-                        TraceLog.Write("AddServerMonitor", () => string.Format("Server {0} ({1}) is not active",
+                        DebugLog.Write("AddServerMonitor", () => string.Format("Server {0} ({1}) is not active",
                             currentServer.SITE_NAME, currentServer.ADDRESS));
                         ActiveUsers.Refresh();
                     }
@@ -337,7 +336,7 @@ namespace RenveTec
             }
             NewCheckCalls();
             UpdateSystemState();
-            TraceLog.Write("AddServerMonitor", "Complete");
+            DebugLog.Write("AddServerMonitor", "Complete");
         }
 
         void OMAlarmModified(long alarmID) {
@@ -374,9 +373,9 @@ namespace RenveTec
         }
 
         private void ProcessCachedData() {
-            TraceLog.Write("ProcessCachedData", "Start");
+            DebugLog.Write("ProcessCachedData", "Start");
             ProcessCompleteAndOldCalls();
-            TraceLog.Write("ProcessCachedData", "Complete");
+            DebugLog.Write("ProcessCachedData", "Complete");
         }
 
         private void ServerCheckIn() {
@@ -553,7 +552,7 @@ namespace RenveTec
         /// subscribes the handlers again, so it should be balanced by CacheStateJobs.
         /// </summary>
         public void ManageState() {
-            TraceLog.Write("ManageState", "Start");
+            DebugLog.Write("ManageState", "Start");
 
             lock (Lock) {
                 mShuttingDown = false;
@@ -642,7 +641,7 @@ namespace RenveTec
             }
 
             ErrorLog.LogInfo("Manage state setup complete at {0}", DateTime.UtcNow);
-            TraceLog.Write("ManageState", "Complete");
+            DebugLog.Write("ManageState", "Complete");
         }
 
         /// <summary>
@@ -651,7 +650,7 @@ namespace RenveTec
         /// the monitors. Calls still active stay in memory and are reset by the next ManageState.
         /// </summary>
         public void CacheStateJobs() {
-            TraceLog.Write("CacheStateJobs", "Start");
+            DebugLog.Write("CacheStateJobs", "Start");
             try {
                 lock (Lock) {
                     mShuttingDown = true;
@@ -679,11 +678,11 @@ namespace RenveTec
                 }
                 // Allow each Fensatix Server Monitor done before proceeding.
                 Thread.Sleep(3000);
-                TraceLog.Write("CacheStateJobs", "Monitoring suspended");
+                DebugLog.Write("CacheStateJobs", "Monitoring suspended");
 
                 // Only calls completed more than five seconds ago are stored here.
                 ProcessCompleteAndOldCalls();
-                TraceLog.Write("CacheStateJobs", "Completed calls stored");
+                DebugLog.Write("CacheStateJobs", "Completed calls stored");
 
                 lock (Lock) {
                     foreach (var monitor in mFensatixServers.Values) {
@@ -695,7 +694,7 @@ namespace RenveTec
             catch (Exception Ex) {
                 ErrorLog.Log(Ex);
             }
-            TraceLog.Write("CacheStateJobs", "Complete");
+            DebugLog.Write("CacheStateJobs", "Complete");
         }
 
         #endregion
@@ -772,25 +771,25 @@ namespace RenveTec
             try {
                 var DatabaseEvent = EventEntry.Call;
                 var server = (FensatixLoggerServer)sender;
-                TraceLog.Write("CacheCDREventReceived", () => string.Format("{0} ({1}) event {2}",
+                DebugLog.Write("CacheCDREventReceived", () => string.Format("{0} ({1}) event {2}",
                     server.Server.SITE_NAME, server.Server.ADDRESS, DatabaseEvent.ToString()));
                 lock (Lock) {
-                    TraceLog.Write("CacheCDREventReceived", () => string.Format("{0} ({1}) historic event: {2}",
+                    DebugLog.Write("CacheCDREventReceived", () => string.Format("{0} ({1}) historic event: {2}",
                         server.Server.SITE_NAME, server.Server.ADDRESS, EventEntry.IsHistory.ToString()));
-                    TraceLog.Write("CacheCDREventReceived", () => string.Format("{0} ({1}) active call known: {2}",
+                    DebugLog.Write("CacheCDREventReceived", () => string.Format("{0} ({1}) active call known: {2}",
                         server.Server.SITE_NAME, server.Server.ADDRESS, mActiveCalls.ContainsKey(DatabaseEvent.CALL_ID).ToString()));
 
                     // Historic events of unknown calls are cached for later processing.
                     if (!EventEntry.IsHistory || mActiveCalls.ContainsKey(DatabaseEvent.CALL_ID))
                     {
-                        TraceLog.Write("CacheCDREventReceived", () => string.Format("{0} ({1}) updating active call",
+                        DebugLog.Write("CacheCDREventReceived", () => string.Format("{0} ({1}) updating active call",
                             server.Server.SITE_NAME, server.Server.ADDRESS));
 
                         // Create the active call state if necessary.
                         ActiveCallState CurrentActiveCallState;
                         if (!mActiveCalls.TryGetValue(DatabaseEvent.CALL_ID, out CurrentActiveCallState))
                         {
-                            TraceLog.Write("CacheCDREventReceived", () => string.Format(
+                            DebugLog.Write("CacheCDREventReceived", () => string.Format(
                                 "{0} ({1}) server {2} new active call from server {3}",
                                 server.Server.SITE_NAME, server.Server.ADDRESS,
                                 server.Server.FENSATIX_SERVER_ID, DatabaseEvent.ServerID));
@@ -798,29 +797,29 @@ namespace RenveTec
                             mActiveCalls.Add(DatabaseEvent.CALL_ID, CurrentActiveCallState);
                         }
 
-                        TraceLog.Write("CacheCDREventReceived", () => string.Format("{0} ({1}) applying event",
+                        DebugLog.Write("CacheCDREventReceived", () => string.Format("{0} ({1}) applying event",
                             server.Server.SITE_NAME, server.Server.ADDRESS));
                         UpdateActiveCall(EventEntry, CurrentActiveCallState);
-                        TraceLog.Write("CacheCDREventReceived", () => string.Format("{0} ({1}) active call {2}",
+                        DebugLog.Write("CacheCDREventReceived", () => string.Format("{0} ({1}) active call {2}",
                             server.Server.SITE_NAME, server.Server.ADDRESS, CurrentActiveCallState.ToString()));
                         // Completed calls leave Redis at once but stay in mActiveCalls until
                         // ProcessCompleteAndOldCalls stores them.
                         if (CurrentActiveCallState.Completed)
                         {
-                            TraceLog.Write("CacheCDREventReceived", () => string.Format("{0} ({1}) call completed",
+                            DebugLog.Write("CacheCDREventReceived", () => string.Format("{0} ({1}) call completed",
                                 server.Server.SITE_NAME, server.Server.ADDRESS));
                             bool Removed = RedisAccessServer.RemoveActiveCall(CurrentActiveCallState.Active_Call);
                         }
                         else if (CurrentActiveCallState.Active_Call != null)
                         {
-                            TraceLog.Write("CacheCDREventReceived", () => string.Format("{0} ({1}) storing active call",
+                            DebugLog.Write("CacheCDREventReceived", () => string.Format("{0} ({1}) storing active call",
                                 server.Server.SITE_NAME, server.Server.ADDRESS));
                             bool DidStore = RedisAccessServer.Store(CurrentActiveCallState.Active_Call);
                         }
                     }
                     else
                     {
-                        TraceLog.Write("CacheCDREventReceived", () => string.Format("{0} ({1}) caching historic event",
+                        DebugLog.Write("CacheCDREventReceived", () => string.Format("{0} ({1}) caching historic event",
                             server.Server.SITE_NAME, server.Server.ADDRESS));
                         bool Added = mCachedCDREvents.Add(EventEntry);
                     }
@@ -840,13 +839,13 @@ namespace RenveTec
         /// </summary>
         private void UpdateActiveCall(CallEventArgs EventEntry, ActiveCallState CallState) {
             FENSATIX_SERVER server = null;
-            Func<string> serverText = () => (TraceLog.Enabled && server != null) ?
+            Func<string> serverText = () => (DebugLog.Enabled && server != null) ?
                 string.Format("{0} ({1})", server.SITE_NAME, server.ADDRESS) : "";
             try {
                 var cdrEvent = EventEntry.Call;
                 // The server row is looked up only for trace text, so the database is read for
                 // this only when tracing is on.
-                if (TraceLog.Enabled) {
+                if (DebugLog.Enabled) {
                     if (cdrEvent.ServerID > 0) {
                         using (var FensatixEntities = new FBEntities()) {
                             server = FensatixEntities.FENSATIX_SERVER
@@ -854,9 +853,9 @@ namespace RenveTec
                         }
                     }
                 }
-                TraceLog.Write("UpdateActiveCall", () => string.Format("{0} event {1}", serverText(), cdrEvent.ToString()));
+                DebugLog.Write("UpdateActiveCall", () => string.Format("{0} event {1}", serverText(), cdrEvent.ToString()));
                 if (cdrEvent.ABANDONED.HasValue && cdrEvent.ABANDONED.Value) {
-                    TraceLog.Write("UpdateActiveCall", () => string.Format("{0} call abandoned", serverText()));
+                    DebugLog.Write("UpdateActiveCall", () => string.Format("{0} call abandoned", serverText()));
                     CallState.Abandoned = true;
                 }
                 // An idle event from a server that reports it does not own the call is ignored, so
@@ -864,11 +863,11 @@ namespace RenveTec
                 // flag above is still applied first.
                 if (cdrEvent.STATE == RenveTec.IDLE_STATE &&
                     cdrEvent.IS_MS_OWNER.HasValue && !cdrEvent.IS_MS_OWNER.Value) {
-                    TraceLog.Write("UpdateActiveCall", () => string.Format("{0} idle event not owned, ignored", serverText()));
+                    DebugLog.Write("UpdateActiveCall", () => string.Format("{0} idle event not owned, ignored", serverText()));
                     return;
                 }
                 if (CallState.Active_Call == null) {
-                    TraceLog.Write("UpdateActiveCall", () => string.Format("{0} new active call", serverText()));
+                    DebugLog.Write("UpdateActiveCall", () => string.Format("{0} new active call", serverText()));
                     CallState.Active_Call = new ActiveCall();
                     CallState.Active_Call.START_TIME = cdrEvent.START_TIME;
                     LOCAL_TIME localTime;
@@ -981,7 +980,7 @@ namespace RenveTec
             catch (Exception Ex) {
                 ErrorLog.Log(Ex);
             }
-            TraceLog.Write("UpdateActiveCall", () => string.Format("{0} update complete", serverText()));
+            DebugLog.Write("UpdateActiveCall", () => string.Format("{0} update complete", serverText()));
         }
 
         /// <summary>
@@ -991,15 +990,15 @@ namespace RenveTec
         /// save.
         /// </summary>
         private void MergeCallStates(ExclusiveEntities FensatixEntities, CALL ExistingCall, CALL NewCall) {
-            TraceLog.Write("MergeCallStates", "Start");
-            TraceLog.Write("MergeCallStates", () => string.Format("Existing call: {0}", DescribeCall(ExistingCall)));
-            TraceLog.Write("MergeCallStates", () => string.Format("New call: {0}", DescribeCall(NewCall)));
+            DebugLog.Write("MergeCallStates", "Start");
+            DebugLog.Write("MergeCallStates", () => string.Format("Existing call: {0}", DescribeCall(ExistingCall)));
+            DebugLog.Write("MergeCallStates", () => string.Format("New call: {0}", DescribeCall(NewCall)));
             bool changed = false;
             foreach (var newState in NewCall.CALL_STATE) {
                 var matchingStates = ExistingCall.CALL_STATE.Where(x => x.START_TIME == newState.START_TIME &&
                     x.SEQUENCE_NUMBER == newState.SEQUENCE_NUMBER && x.FENSATIX_SERVER_ID == newState.FENSATIX_SERVER_ID);
                 if (!matchingStates.Any()) {
-                    TraceLog.Write("MergeCallStates", () => string.Format("Adding state: {0}", DescribeCallState(newState)));
+                    DebugLog.Write("MergeCallStates", () => string.Format("Adding state: {0}", DescribeCallState(newState)));
                     ExistingCall.CALL_STATE.Add(newState);
                     FensatixEntities.Entry(newState).State = System.Data.Entity.EntityState.Added;
                     changed = true;
@@ -1009,17 +1008,17 @@ namespace RenveTec
             // some other change also causes a save.
             if (!ExistingCall.IS_ABANDONED && NewCall.IS_ABANDONED) {
                 ExistingCall.IS_ABANDONED = NewCall.IS_ABANDONED;
-                TraceLog.Write("MergeCallStates", () => string.Format("Call abandoned: {0}", DescribeCall(ExistingCall)));
+                DebugLog.Write("MergeCallStates", () => string.Format("Call abandoned: {0}", DescribeCall(ExistingCall)));
             }
             if (changed) {
-                TraceLog.Write("MergeCallStates", "Saving added states");
+                DebugLog.Write("MergeCallStates", "Saving added states");
                 int resultCount = FensatixEntities.SaveChanges();
                 changed = false;
-                TraceLog.Write("MergeCallStates", "Recalculating state durations");
+                DebugLog.Write("MergeCallStates", "Recalculating state durations");
                 var orderedStates = ExistingCall.CALL_STATE.OrderBy(x => x.START_TIME);
                 CALL_STATE previousState = null;
                 CALL_STATE firstState = null;
-                TraceLog.Write("MergeCallStates", "Checking state durations");
+                DebugLog.Write("MergeCallStates", "Checking state durations");
                 foreach (var callState in orderedStates) {
                     if (firstState == null) {
                         firstState = callState;
@@ -1031,7 +1030,7 @@ namespace RenveTec
                         long duration = (long)callState.START_TIME.Subtract(previousState.START_TIME).TotalSeconds;
                         if (previousState.DURATION != duration) {
                             var state = previousState;
-                            TraceLog.Write("MergeCallStates", () => DescribeDurationChange(state, duration));
+                            DebugLog.Write("MergeCallStates", () => DescribeDurationChange(state, duration));
                             previousState.DURATION = duration;
                             FensatixEntities.Entry(previousState).State = System.Data.Entity.EntityState.Modified;
                             changed = true;
@@ -1044,18 +1043,18 @@ namespace RenveTec
                 // are always set here because at least one state was just added.
                 long callDuration = (long)previousState.START_TIME.Subtract(firstState.START_TIME).TotalSeconds + previousState.DURATION;
                 if (ExistingCall.DURATION != callDuration) {
-                    TraceLog.Write("MergeCallStates", () => string.Format("Call {0} started {1} duration {2} changed to {3}",
+                    DebugLog.Write("MergeCallStates", () => string.Format("Call {0} started {1} duration {2} changed to {3}",
                         ExistingCall.CALL_ID_STRING, ExistingCall.START_TIME, ExistingCall.DURATION, callDuration));
                     ExistingCall.DURATION = callDuration;
                     FensatixEntities.Entry(ExistingCall).State = System.Data.Entity.EntityState.Modified;
                     changed = true;
                 }
                 if (changed) {
-                    TraceLog.Write("MergeCallStates", "Saving durations");
+                    DebugLog.Write("MergeCallStates", "Saving durations");
                     int durationCount = FensatixEntities.SaveChanges();
                 }
             }
-            TraceLog.Write("MergeCallStates", "Complete");
+            DebugLog.Write("MergeCallStates", "Complete");
         }
 
         /// <summary>
@@ -1066,9 +1065,9 @@ namespace RenveTec
         /// the caller to insert, and an incomplete one is handed back to live tracking.
         /// </summary>
         private CALL DatabaseCallForActiveCallState(ActiveCallState ActiveCall) {
-            TraceLog.Write("DatabaseCallForActiveCallState", () => string.Format("Active call {0}", ActiveCall.ToString()));
+            DebugLog.Write("DatabaseCallForActiveCallState", () => string.Format("Active call {0}", ActiveCall.ToString()));
             if (ActiveCall.Active_Call == null) {
-                TraceLog.Write("DatabaseCallForActiveCallState", "No active call information");
+                DebugLog.Write("DatabaseCallForActiveCallState", "No active call information");
                 return null;
             }
             CALL NewCall = null;
@@ -1076,39 +1075,39 @@ namespace RenveTec
                 using (var FensatixEntities = new ExclusiveEntities()) {
                     var existingCalls = FensatixEntities.CALL.Where(x => x.CALL_ID_STRING == ActiveCall.Active_Call.CALL_ID_STRING);
                     if (existingCalls.Any()) {
-                        TraceLog.Write("DatabaseCallForActiveCallState", () => string.Format("Call {0} already stored",
+                        DebugLog.Write("DatabaseCallForActiveCallState", () => string.Format("Call {0} already stored",
                             ActiveCall.Active_Call.CALL_ID_STRING));
                         // Single throws if more than one row shares this call id string, so
                         // CALL_ID_STRING is expected to be unique.
                         CALL existingCall = existingCalls.Single();
-                        TraceLog.Write("DatabaseCallForActiveCallState", () => string.Format("Existing call: {0}", DescribeCall(existingCall)));
+                        DebugLog.Write("DatabaseCallForActiveCallState", () => string.Format("Existing call: {0}", DescribeCall(existingCall)));
                         ActiveCallState cachedCall;
                         if (mActiveCalls.TryGetValue(ActiveCall.Active_Call.CALL_ID_STRING, out cachedCall)) {
-                            TraceLog.Write("DatabaseCallForActiveCallState", () => string.Format("Cached call {0}", cachedCall.ToString()));
-                            TraceLog.Write("DatabaseCallForActiveCallState", () => string.Format("Removing cached call {0}",
+                            DebugLog.Write("DatabaseCallForActiveCallState", () => string.Format("Cached call {0}", cachedCall.ToString()));
+                            DebugLog.Write("DatabaseCallForActiveCallState", () => string.Format("Removing cached call {0}",
                                 cachedCall.Active_Call.CALL_ID_STRING));
                             bool RemovedActive = RedisAccessServer.RemoveActiveCall(ActiveCall.Active_Call);
                             bool Removed = mActiveCalls.Remove(ActiveCall.Active_Call.CALL_ID_STRING);
-                            TraceLog.Write("DatabaseCallForActiveCallState", () => string.Format("Building cached call {0}",
+                            DebugLog.Write("DatabaseCallForActiveCallState", () => string.Format("Building cached call {0}",
                                 cachedCall.Active_Call.CALL_ID_STRING));
                             CALL cachedDatabaseCall = BuildCallFromActiveCallState(cachedCall);
                             if (cachedDatabaseCall != null) {
-                                TraceLog.Write("DatabaseCallForActiveCallState", () => string.Format("Merging cached call {0}",
+                                DebugLog.Write("DatabaseCallForActiveCallState", () => string.Format("Merging cached call {0}",
                                     cachedCall.Active_Call.CALL_ID_STRING));
                                 MergeCallStates(FensatixEntities, existingCall, cachedDatabaseCall);
                             }
                         }
-                        TraceLog.Write("DatabaseCallForActiveCallState", () => string.Format("Building call {0}",
+                        DebugLog.Write("DatabaseCallForActiveCallState", () => string.Format("Building call {0}",
                             ActiveCall.Active_Call.CALL_ID_STRING));
                         CALL updatedCall = BuildCallFromActiveCallState(ActiveCall);
                         if (updatedCall != null) {
-                            TraceLog.Write("DatabaseCallForActiveCallState", () => string.Format("Merging call {0}",
+                            DebugLog.Write("DatabaseCallForActiveCallState", () => string.Format("Merging call {0}",
                                 ActiveCall.Active_Call.CALL_ID_STRING));
                             MergeCallStates(FensatixEntities, existingCall, updatedCall);
                         }
                     }
                     else if (ActiveCall.Completed) {
-                        TraceLog.Write("DatabaseCallForActiveCallState", () => string.Format("Building completed call {0}",
+                        DebugLog.Write("DatabaseCallForActiveCallState", () => string.Format("Building completed call {0}",
                             ActiveCall.Active_Call.CALL_ID_STRING));
                         NewCall = BuildCallFromActiveCallState(ActiveCall);
                         if (NewCall == null) {
@@ -1116,14 +1115,14 @@ namespace RenveTec
                         }
                     }
                     else {
-                        TraceLog.Write("DatabaseCallForActiveCallState", () => string.Format("Call {0} still active",
+                        DebugLog.Write("DatabaseCallForActiveCallState", () => string.Format("Call {0} still active",
                             ActiveCall.Active_Call.CALL_ID_STRING));
                         MergeActiveCallState(ActiveCall);
                     }
                 }
             }
             if (NewCall != null) {
-                TraceLog.Write("DatabaseCallForActiveCallState", () => string.Format("New call: {0}", DescribeCall(NewCall)));
+                DebugLog.Write("DatabaseCallForActiveCallState", () => string.Format("New call: {0}", DescribeCall(NewCall)));
             }
             return NewCall;
         }
@@ -1134,40 +1133,40 @@ namespace RenveTec
         /// becomes the live call and is published to Redis.
         /// </summary>
         private void MergeActiveCallState(ActiveCallState CallState) {
-            TraceLog.Write("MergeActiveCallState", () => string.Format("Active call {0}", CallState.ToString()));
+            DebugLog.Write("MergeActiveCallState", () => string.Format("Active call {0}", CallState.ToString()));
             ActiveCallState existingCall;
             if (mActiveCalls.TryGetValue(CallState.Active_Call.CALL_ID_STRING, out existingCall)) {
-                TraceLog.Write("MergeActiveCallState", () => string.Format("Merging {0} into call {1}",
+                DebugLog.Write("MergeActiveCallState", () => string.Format("Merging {0} into call {1}",
                     CallState.ToString(), existingCall.Active_Call.CALL_ID_STRING));
-                TraceLog.Write("MergeActiveCallState", () => string.Format("{0} events for call {1}",
+                DebugLog.Write("MergeActiveCallState", () => string.Format("{0} events for call {1}",
                     CallState.CDREvents.Count, CallState.Active_Call.CALL_ID_STRING));
                 foreach (var EventEntry in CallState.CDREvents) {
                     var cdrEvent = EventEntry.Call;
-                    TraceLog.Write("MergeActiveCallState", () => string.Format("Event {0}", cdrEvent.ToString()));
+                    DebugLog.Write("MergeActiveCallState", () => string.Format("Event {0}", cdrEvent.ToString()));
                     var matchingEvents = existingCall.CDREvents.Where(x => x.Call.START_TIME == cdrEvent.START_TIME &&
                         x.Call.SEQUENCE_NUMBER == cdrEvent.SEQUENCE_NUMBER && x.Call.ServerID == cdrEvent.ServerID);
                     if (!matchingEvents.Any()) {
-                        TraceLog.Write("MergeActiveCallState", "Adding missing event");
+                        DebugLog.Write("MergeActiveCallState", "Adding missing event");
                         bool Added = existingCall.CDREvents.Add(EventEntry);
                         // An idle event merged in completes the call. The completion time is now
                         // rather than the event time, so the call is still held for the five
                         // seconds ProcessCompleteAndOldCalls waits before storing it.
                         if (cdrEvent.STATE == RenveTec.IDLE_STATE && !existingCall.Completed) {
-                            TraceLog.Write("MergeActiveCallState", () => string.Format("Completing call {0}", existingCall.ToString()));
+                            DebugLog.Write("MergeActiveCallState", () => string.Format("Completing call {0}", existingCall.ToString()));
                             existingCall.Completed = true;
                             existingCall.CompletionTime = DateTime.UtcNow;
                             existingCall.LatestCDR = cdrEvent;
-                            TraceLog.Write("MergeActiveCallState", () => string.Format("Completed call {0}", existingCall.ToString()));
+                            DebugLog.Write("MergeActiveCallState", () => string.Format("Completed call {0}", existingCall.ToString()));
                         }
                     }
                 }
             }
             else {
-                TraceLog.Write("MergeActiveCallState", "Adding active call");
+                DebugLog.Write("MergeActiveCallState", "Adding active call");
                 mActiveCalls.Add(CallState.Active_Call.CALL_ID_STRING, CallState);
                 bool DidStore = RedisAccessServer.Store(CallState.Active_Call);
             }
-            TraceLog.Write("MergeActiveCallState", "Complete");
+            DebugLog.Write("MergeActiveCallState", "Complete");
         }
 
         private void AddCallQueue(object sender, CallQueueEventArgs args)
@@ -1183,7 +1182,7 @@ namespace RenveTec
                 }
                 CheckServerResponses();
             }
-            TraceLog.Write("AddCallQueue", () => string.Format("Call list received from server {0}", args.ServerID));
+            DebugLog.Write("AddCallQueue", () => string.Format("Call list received from server {0}", args.ServerID));
         }
 
         #endregion
@@ -1204,7 +1203,7 @@ namespace RenveTec
                     if (Monitor.ConnectionStatus == ServerStatus.Monitoring) {
                         bool Added = mOnlineWaitLogin.Add(Monitor.Server.FENSATIX_SERVER_ID);
                         Monitor.RequestCallHistory();
-                        TraceLog.Write("CheckWaitingServers", () => string.Format("Requested calls from server {0}",
+                        DebugLog.Write("CheckWaitingServers", () => string.Format("Requested calls from server {0}",
                             Monitor.Server.FENSATIX_SERVER_ID));
                     }
                 }
@@ -1228,7 +1227,7 @@ namespace RenveTec
                 }
                 // activeCallIDs is null when a server sent a null list, and ToArray on it throws
                 // here, before the null check below.
-                TraceLog.Write("CheckServerResponses", () => string.Format("Active calls: {0}",
+                DebugLog.Write("CheckServerResponses", () => string.Format("Active calls: {0}",
                     string.Join(", ", activeCallIDs.ToArray())));
                 if (activeCallIDs != null) {
                     foreach (var call in mActiveCalls) {
@@ -1243,7 +1242,7 @@ namespace RenveTec
                                 bool Removed = RedisAccessServer.RemoveActiveCall(call.Key);
                             }
                             var callKey = call.Key;
-                            TraceLog.Write("CheckServerResponses", () => string.Format("Call {0} marked dead", callKey));
+                            DebugLog.Write("CheckServerResponses", () => string.Format("Call {0} marked dead", callKey));
                         }
                     }
                 }
@@ -1356,7 +1355,7 @@ namespace RenveTec
         /// </summary>
         private CALL BuildCallFromActiveCallState(ActiveCallState ActiveCall) {
 
-            TraceLog.Write("BuildCallFromActiveCallState", () => string.Format("Active call {0}", ActiveCall.ToString()));
+            DebugLog.Write("BuildCallFromActiveCallState", () => string.Format("Active call {0}", ActiveCall.ToString()));
             CALL TheCall = null;
             try {
                 // Historic replays can repeat events that also arrived live. When live events
@@ -1365,18 +1364,18 @@ namespace RenveTec
                 if (ActiveCall.ContainsHistoricEvents) {
 
                     // Cached calls can hold historic duplicates of live events.
-                    TraceLog.Write("BuildCallFromActiveCallState", "Looking for live events");
+                    DebugLog.Write("BuildCallFromActiveCallState", "Looking for live events");
                     var DuplicateCheck = from entry in ActiveCall.CDREvents
                                          where entry.IsHistory == false
                                          select entry;
                     if (DuplicateCheck.Any()) {
-                        TraceLog.Write("BuildCallFromActiveCallState", () => string.Format("Found {0} live events",
+                        DebugLog.Write("BuildCallFromActiveCallState", () => string.Format("Found {0} live events",
                             DuplicateCheck.Count()));
                         var newCDREvents = new HashSet<CallEventArgs>(DuplicateCheck);
                         var OldEvents = from entry in ActiveCall.CDREvents
                                             where entry.IsHistory == true
                                             select entry;
-                        TraceLog.Write("BuildCallFromActiveCallState", "Looking for historic events missing in live events");
+                        DebugLog.Write("BuildCallFromActiveCallState", "Looking for historic events missing in live events");
                         foreach (var oldEvent in OldEvents) {
                             var matchingEvents = from entry in newCDREvents
                                                  where entry.Call.START_TIME == oldEvent.Call.START_TIME
@@ -1384,7 +1383,7 @@ namespace RenveTec
                                                  && entry.Call.ServerID == oldEvent.Call.ServerID
                                                  select entry;
                             if (!matchingEvents.Any()) {
-                                TraceLog.Write("BuildCallFromActiveCallState", () => string.Format("Adding historic event {0}",
+                                DebugLog.Write("BuildCallFromActiveCallState", () => string.Format("Adding historic event {0}",
                                     oldEvent.Call.ToString()));
                                 bool Added = newCDREvents.Add(oldEvent);
                             }
@@ -1396,7 +1395,7 @@ namespace RenveTec
                     }
                 }
                 if (ActiveCall.CDREvents.Any()) {
-                    TraceLog.Write("BuildCallFromActiveCallState", "Ordering events");
+                    DebugLog.Write("BuildCallFromActiveCallState", "Ordering events");
                     // Ordering by start time, then server, then sequence number both places
                     // duplicates side by side for the check below and gives every state a
                     // successor whose start time is not earlier than its own.
@@ -1405,7 +1404,7 @@ namespace RenveTec
 
                     AcdLogEntry previousEvent = null;
                     CALL_STATE previousState = null;
-                    TraceLog.Write("BuildCallFromActiveCallState", "Building call states");
+                    DebugLog.Write("BuildCallFromActiveCallState", "Building call states");
 
                     foreach (var entry in orderedEvents) {
                         var cdrEvent = entry.Call;
@@ -1451,13 +1450,13 @@ namespace RenveTec
                                 }
                             }
                             NextCallState.DTMF = cdrEvent.DTMF;
-                            TraceLog.Write("BuildCallFromActiveCallState", () => string.Format("Next state: {0}",
+                            DebugLog.Write("BuildCallFromActiveCallState", () => string.Format("Next state: {0}",
                                 DescribeCallState(NextCallState)));
                             // The first distinct event creates the call and copies the call-level
                             // fields from the active call snapshot; later events only add states
                             // and set the previous state's duration.
                             if (TheCall == null) {
-                                TraceLog.Write("BuildCallFromActiveCallState", "Building new call");
+                                DebugLog.Write("BuildCallFromActiveCallState", "Building new call");
                                 TheCall = new CALL();
                                 TheCall.CALL_ID_STRING = ActiveCall.Active_Call.CALL_ID_STRING;
                                 TheCall.START_TIME = ActiveCall.Active_Call.START_TIME;
@@ -1488,21 +1487,21 @@ namespace RenveTec
                                 TheCall.DNIS_NUMBER = ActiveCall.Active_Call.DNIS_NUMBER;
                                 TheCall.CALL_STATE.Add(NextCallState);
                                 var builtCall = TheCall;
-                                TraceLog.Write("BuildCallFromActiveCallState", () => string.Format("Partial call: {0}",
+                                DebugLog.Write("BuildCallFromActiveCallState", () => string.Format("Partial call: {0}",
                                     DescribeCall(builtCall)));
                             }
                             else {
-                                TraceLog.Write("BuildCallFromActiveCallState", () => string.Format("State update: {0}",
+                                DebugLog.Write("BuildCallFromActiveCallState", () => string.Format("State update: {0}",
                                     DescribeCallState(NextCallState)));
                                 // A state's duration is the whole seconds until the next distinct
                                 // state starts, cast down from TotalSeconds; for example, states
                                 // at 10:00:00 and 10:00:07.9 give the first state a duration of 7.
                                 previousState.DURATION = (long)(NextCallState.START_TIME - previousState.START_TIME).TotalSeconds;
                                 var lastState = previousState;
-                                TraceLog.Write("BuildCallFromActiveCallState", () => string.Format("Previous state duration {0}",
+                                DebugLog.Write("BuildCallFromActiveCallState", () => string.Format("Previous state duration {0}",
                                     lastState.DURATION));
                                 var builtCall = TheCall;
-                                TraceLog.Write("BuildCallFromActiveCallState", () => string.Format("Call: {0}",
+                                DebugLog.Write("BuildCallFromActiveCallState", () => string.Format("Call: {0}",
                                     DescribeCall(builtCall)));
                                 TheCall.CALL_STATE.Add(NextCallState);
                             }
@@ -1511,7 +1510,7 @@ namespace RenveTec
                             // be resolved, so a later event can still fill it in.
                             if (!TheCall.CALLING_USER_ID.HasValue) {
                                 if (cdrEvent.CALLING_USER != null) {
-                                    TraceLog.Write("BuildCallFromActiveCallState", "Setting calling user");
+                                    DebugLog.Write("BuildCallFromActiveCallState", "Setting calling user");
                                     if (entry.CallingUser != null) {
                                         TheCall.CALLING_USER_ID = entry.CallingUser.FENSATIX_USER_ID;
                                     }
@@ -1522,17 +1521,17 @@ namespace RenveTec
                             }
                             if (cdrEvent.STATE == RenveTec.IDLE_STATE)
                             {
-                                TraceLog.Write("BuildCallFromActiveCallState", "Idle state");
+                                DebugLog.Write("BuildCallFromActiveCallState", "Idle state");
                                 // Only the first idle event sets the terminator; later idle events
                                 // from other servers leave it as it is.
                                 if (TheCall.TERMINATOR_ID == 0)
                                 {
                                     if (!string.IsNullOrEmpty(cdrEvent.TERMINATOR)) {
-                                        TraceLog.Write("BuildCallFromActiveCallState", "Setting terminator");
+                                        DebugLog.Write("BuildCallFromActiveCallState", "Setting terminator");
                                         TheCall.TERMINATOR_ID = CallTerminatorIDForDescription(cdrEvent.TERMINATOR);
                                     }
                                     else {
-                                        TraceLog.Write("BuildCallFromActiveCallState", "No terminator");
+                                        DebugLog.Write("BuildCallFromActiveCallState", "No terminator");
                                         ErrorLog.LogError("No terminator for call {0}, using unknown terminator", 
                                             ActiveCall.Active_Call.CALL_ID_STRING);
                                         TheCall.TERMINATOR_ID = 
@@ -1547,7 +1546,7 @@ namespace RenveTec
                     // A dead call never reported an idle event, so its terminator is forced to the
                     // unknown terminator here, after the loop, overriding any value set there.
                     if (ActiveCall.DeadCall) {
-                        TraceLog.Write("BuildCallFromActiveCallState", "Dead call");
+                        DebugLog.Write("BuildCallFromActiveCallState", "Dead call");
                         TheCall.TERMINATOR_ID = CallTerminatorIDForDescription(RenveTec.UNKNOWN_TERMINATOR);
                     }
                     // Call duration is the span from the call start to the last state's start plus
@@ -1558,7 +1557,7 @@ namespace RenveTec
                     TheCall.DURATION = (long)(previousState.START_TIME.Subtract(TheCall.START_TIME).TotalSeconds) +
                         previousState.DURATION;
                     var finishedCall = TheCall;
-                    TraceLog.Write("BuildCallFromActiveCallState", () => string.Format("Call duration {0}", finishedCall.DURATION));
+                    DebugLog.Write("BuildCallFromActiveCallState", () => string.Format("Call duration {0}", finishedCall.DURATION));
                 }
             }
             catch (Exception e)
@@ -1566,7 +1565,7 @@ namespace RenveTec
                 ErrorLog.Log(e);
                 TheCall = null;
             }
-            TraceLog.Write("BuildCallFromActiveCallState", "Complete");
+            DebugLog.Write("BuildCallFromActiveCallState", "Complete");
             return TheCall;
         }
 
@@ -1574,9 +1573,9 @@ namespace RenveTec
          * Stores and forgets calls that completed more than five seconds ago.
          */
         private void ProcessCompleteAndOldCalls() {
-            TraceLog.Write("ProcessCompleteAndOldCalls", "Start");
+            DebugLog.Write("ProcessCompleteAndOldCalls", "Start");
             var Now = DateTime.UtcNow;
-            TraceLog.Write("ProcessCompleteAndOldCalls", () => string.Format("Processing completed calls at {0}", Now));
+            DebugLog.Write("ProcessCompleteAndOldCalls", () => string.Format("Processing completed calls at {0}", Now));
             var Sample = TimeSpan.FromSeconds(5);
             var completedCalls = new Dictionary<string, ActiveCallState>();
 
@@ -1585,34 +1584,34 @@ namespace RenveTec
                     if (call.Value.Completed) {
                         if ((Now - call.Value.CompletionTime) > Sample) {
                             var completedCall = call.Value;
-                            TraceLog.Write("ProcessCompleteAndOldCalls", () => string.Format("Completed call {0}",
+                            DebugLog.Write("ProcessCompleteAndOldCalls", () => string.Format("Completed call {0}",
                                 completedCall.ToString()));
                             completedCalls.Add(call.Key, call.Value);
                         }
                     }
                 }
                 foreach (var key in completedCalls.Keys) {
-                    TraceLog.Write("ProcessCompleteAndOldCalls", () => string.Format("Removing call {0}", key));
+                    DebugLog.Write("ProcessCompleteAndOldCalls", () => string.Format("Removing call {0}", key));
                     bool Removed = mActiveCalls.Remove(key);
                 }
             }
 
             // Save any calls we are being asked to forget.
             foreach (var call in completedCalls.Values) {
-                TraceLog.Write("ProcessCompleteAndOldCalls", () => string.Format("Storing call {0}", call.ToString()));
+                DebugLog.Write("ProcessCompleteAndOldCalls", () => string.Format("Storing call {0}", call.ToString()));
                 CALL newMasterCallUpdate = DatabaseCallForActiveCallState(call);
                 if (newMasterCallUpdate != null) {
                     using (var FensatixEntities = new ExclusiveEntities()) {
                         newMasterCallUpdate = FensatixEntities.CALL.Add(newMasterCallUpdate);
                         int resultCount = FensatixEntities.SaveChanges();
                         var storedCall = newMasterCallUpdate;
-                        TraceLog.Write("ProcessCompleteAndOldCalls", () => string.Format("Stored call {0}",
+                        DebugLog.Write("ProcessCompleteAndOldCalls", () => string.Format("Stored call {0}",
                             storedCall.CALL_ID_STRING));
                     }
                     Thread.Yield();
                 }
             }
-            TraceLog.Write("ProcessCompleteAndOldCalls", "Complete");
+            DebugLog.Write("ProcessCompleteAndOldCalls", "Complete");
         }
 
         private static string DescribeCall(CALL call) {
