@@ -268,81 +268,81 @@ namespace BrasaDex.BusinessLogic
                 {
                     switch (s)
                     {
-                        case Y.A.DST_DEVICE:
+                        case Y.ReportFields.DST_DEVICE:
 
                             // Prevents a second DST_STATE entry when the filter already names it.
-                            if (!whereString.Contains(Y.A.DST_STATE))
+                            if (!whereString.Contains(Y.ReportFields.DST_STATE))
                             {
-                                rView.WHERE_STRING += (convector + Y.A.DST_STATE);
-                                rView.OPERATOR_STRING += (convector + Y._.EQUAL);
-                                rView.VALUE_STRING += (convector + Y.A.CALL_JOIN);
+                                rView.WHERE_STRING += (convector + Y.ReportFields.DST_STATE);
+                                rView.OPERATOR_STRING += (convector + Y.ReportOperators.EQUAL);
+                                rView.VALUE_STRING += (convector + Y.ReportFields.CALL_JOIN);
                             }
                             convector = ",";
 
                             break;
 
-                        case Y.A.DST_DESC:
+                        case Y.ReportFields.DST_DESC:
 
-                            rView.WHERE_STRING += convector + Y.A.DST_STATE;
-                            rView.OPERATOR_STRING += convector + Y._.IS_NOT_NULL;
-                            rView.VALUE_STRING += convector + Y.A.CALL_JOIN;
+                            rView.WHERE_STRING += convector + Y.ReportFields.DST_STATE;
+                            rView.OPERATOR_STRING += convector + Y.ReportOperators.IS_NOT_NULL;
+                            rView.VALUE_STRING += convector + Y.ReportFields.CALL_JOIN;
                             convector = ",";
 
                             break;
 
-                        case Y.A.SOURCE_DEVICE:
+                        case Y.ReportFields.SOURCE_DEVICE:
 
-                            rView.WHERE_STRING += convector + Y.A.SRC_STATE;
-                            rView.OPERATOR_STRING += convector + Y._.IS_NOT_NULL;
+                            rView.WHERE_STRING += convector + Y.ReportFields.SRC_STATE;
+                            rView.OPERATOR_STRING += convector + Y.ReportOperators.IS_NOT_NULL;
                             // Source cases append an operator and an empty value, so VALUE_STRING
                             // keeps as many entries as OPERATOR_STRING.
                             rView.VALUE_STRING += convector + string.Empty;
                             convector = ",";
                             break;
 
-                        case Y.A.SOURCE_DESC:
+                        case Y.ReportFields.SOURCE_DESC:
 
-                            rView.WHERE_STRING += convector + Y.A.SRC_STATE;
-                            rView.OPERATOR_STRING += convector + Y._.IS_NOT_NULL;
+                            rView.WHERE_STRING += convector + Y.ReportFields.SRC_STATE;
+                            rView.OPERATOR_STRING += convector + Y.ReportOperators.IS_NOT_NULL;
                             rView.VALUE_STRING += convector + string.Empty;
                             convector =  ",";
                             break;
-                        case Y.A.CN:
+                        case Y.ReportFields.CN:
 
-                            rView.WHERE_STRING += convector + Y.A.CN;
-                            rView.OPERATOR_STRING += convector + Y._.IS_NOT_NULL;
+                            rView.WHERE_STRING += convector + Y.ReportFields.CN;
+                            rView.OPERATOR_STRING += convector + Y.ReportOperators.IS_NOT_NULL;
                             rView.VALUE_STRING += convector + string.Empty;
 
                             break;
 
-                        case Y.A.CD:
+                        case Y.ReportFields.CD:
 
-                            rView.WHERE_STRING += convector + Y.A.CD;
-                            rView.OPERATOR_STRING += convector + Y._.IS_NOT_NULL;
+                            rView.WHERE_STRING += convector + Y.ReportFields.CD;
+                            rView.OPERATOR_STRING += convector + Y.ReportOperators.IS_NOT_NULL;
                             rView.VALUE_STRING += convector + string.Empty;
 
                             break;
 
-                        case Y.A.CALLED_USER:
+                        case Y.ReportFields.CALLED_USER:
 
-                            rView.WHERE_STRING += convector + Y.A.CALLED_USER;
-                            rView.OPERATOR_STRING += convector + Y._.IS_NOT_NULL;
+                            rView.WHERE_STRING += convector + Y.ReportFields.CALLED_USER;
+                            rView.OPERATOR_STRING += convector + Y.ReportOperators.IS_NOT_NULL;
                             rView.VALUE_STRING += convector + string.Empty;
 
                             break;
 
-                        case Y.A.MAX_HOLD_TIME:
+                        case Y.ReportFields.MAX_HOLD_TIME:
 
-                            rView.WHERE_STRING += convector + Y.A.MAX_HOLD_TIME;
-                            rView.OPERATOR_STRING += convector + Y._.IS_NOT_NULL;
+                            rView.WHERE_STRING += convector + Y.ReportFields.MAX_HOLD_TIME;
+                            rView.OPERATOR_STRING += convector + Y.ReportOperators.IS_NOT_NULL;
                             rView.VALUE_STRING += convector + string.Empty;
 
                             break;
 
-                        case Y.A.STATE:
-                            rView.WHERE_STRING += convector + Y.A.STATE;
-                            rView.OPERATOR_STRING += convector + Y._.EQUAL;
-                            rView.VALUE_STRING += convector + Y.A.ANSWERED;
+                        case Y.ReportFields.STATE:
+                            rView.WHERE_STRING += convector + Y.ReportFields.STATE;
+                            rView.OPERATOR_STRING += convector + Y.ReportOperators.EQUAL;
+                            rView.VALUE_STRING += convector + Y.ReportFields.ANSWERED;
                             convector = ",";
                             break;
 

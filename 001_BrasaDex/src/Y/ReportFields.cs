@@ -4,7 +4,7 @@ namespace Y
     /// Report field keys as stored in REPORT.SELECT_STRING and WHERE_STRING; each key is its own
     /// name.
     /// </summary>
-    internal class A
+    internal class ReportFields
     {
         public const string ANSWERED = "ANSWERED";
         public const string ASSIGNED = "ASSIGNED";
