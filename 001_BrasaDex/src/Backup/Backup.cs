@@ -16,23 +16,23 @@ namespace BrasaDex.Backup
     {
         private const String className = "Backup";
 
-        private static readonly String bp = Path.DirectorySeparatorChar.ToString();
+        private static readonly String PATH_SEPARATOR = Path.DirectorySeparatorChar.ToString();
 
         public static readonly String BACKUP_PATH = "backupPath";
-        private static readonly String B = "";
+        private static readonly String DEFAULT_BACKUP_PATH = "";
 
-        private static readonly String C = "GBakBin";
-        private static readonly String D = "C:\\Program Files (x86)\\Firebird\\Firebird_2_5\\bin\\gbak.exe";
-        private static readonly String E = "C:\\Program Files (x86)\\Firebird\\Firebird_2_5\\bin\\gfix.exe";
+        private static readonly String GBAK_BIN = "GBakBin";
+        private static readonly String DEFAULT_GBAK_BIN_PATH = "C:\\Program Files (x86)\\Firebird\\Firebird_2_5\\bin\\gbak.exe";
+        private static readonly String DEFAULT_GFIX_BIN_PATH = "C:\\Program Files (x86)\\Firebird\\Firebird_2_5\\bin\\gfix.exe";
 
-        private static readonly String F = "user id";
-        private static readonly String G = "password";
-        private static readonly String H = "initial catalog";
-        private static readonly String I = "database";
-        private static readonly String J = "data source";
+        private static readonly String CONN_USER_ID = "user id";
+        private static readonly String CONN_PASSWORD = "password";
+        private static readonly String CONN_INITIAL_CATALOG = "initial catalog";
+        private static readonly String CONN_DATABASE = "database";
+        private static readonly String CONN_DATA_SOURCE = "data source";
 
         public static readonly String BACKUP_FILE_NAME_DATE_FMT = "yyyyMMdd-HHmm";
-        private static readonly String K = "BrasaDex.{0:" + BACKUP_FILE_NAME_DATE_FMT + "}.fbk";
+        private static readonly String BACKUP_FILE_NAME_FMT = "BrasaDex.{0:" + BACKUP_FILE_NAME_DATE_FMT + "}.fbk";
 
         private String BackupPath { get; set; }
         private String GBakBinPath { get; set; }
@@ -46,35 +46,35 @@ namespace BrasaDex.Backup
             }
             catch (ConfigurationErrorsException) // Absorb it. Check it in the next if statement
             {
-                BackupPath = B;
+                BackupPath = DEFAULT_BACKUP_PATH;
             }
             if (BackupPath == null)
             {
-                BackupPath = B;
+                BackupPath = DEFAULT_BACKUP_PATH;
             }
 
             try
             {
-                GBakBinPath = ConfigurationManager.AppSettings[C];
+                GBakBinPath = ConfigurationManager.AppSettings[GBAK_BIN];
                 if (GBakBinPath != null)
                 {
                     GFixBinPath = GBakBinPath.Replace("gbak", "gfix");
                     if (GFixBinPath == GBakBinPath) // If gbak is lower or upper case, this will fail. Then be prepared to assume that BOTH executables are in the default location
                     {
-                        GFixBinPath = E;
+                        GFixBinPath = DEFAULT_GFIX_BIN_PATH;
                     }
                 }
                 else
                 {
                     // While the config specifies this parameter, it may not be populated
-                    GBakBinPath = D;
-                    GFixBinPath = E;
+                    GBakBinPath = DEFAULT_GBAK_BIN_PATH;
+                    GFixBinPath = DEFAULT_GFIX_BIN_PATH;
                 }
             }
             catch (ConfigurationErrorsException) // Absorb it. Check it in the next if statement
             {
-                GBakBinPath = D;
-                GFixBinPath = E;
+                GBakBinPath = DEFAULT_GBAK_BIN_PATH;
+                GFixBinPath = DEFAULT_GFIX_BIN_PATH;
             }
 
             // BackupPath specified or it defaults to blank, so it must now be a fully qualified path, and it must exist
@@ -112,19 +112,19 @@ namespace BrasaDex.Backup
 
                 foreach (String str in parms)
                 {
-                    if (str.ToLower().Trim().StartsWith(F))
+                    if (str.ToLower().Trim().StartsWith(CONN_USER_ID))
                     {
                         user = str.Substring(str.IndexOf('=') + 1);
                     }
-                    else if (str.ToLower().Trim().StartsWith(G))
+                    else if (str.ToLower().Trim().StartsWith(CONN_PASSWORD))
                     {
                         psd = str.Substring(str.IndexOf('=') + 1);
                     }
-                    else if (str.ToLower().Trim().StartsWith(H) || str.ToLower().Trim().StartsWith(I))
+                    else if (str.ToLower().Trim().StartsWith(CONN_INITIAL_CATALOG) || str.ToLower().Trim().StartsWith(CONN_DATABASE))
                     {   // the db is often the same as initial catalog, sometimes not...
                         serv = str.Substring(str.IndexOf('=') + 1);
                     }
-                    else if (str.ToLower().Trim().StartsWith(J))
+                    else if (str.ToLower().Trim().StartsWith(CONN_DATA_SOURCE))
                     {
                         port = str.Substring(str.IndexOf('=') + 1);
                     }
@@ -148,7 +148,7 @@ namespace BrasaDex.Backup
         private String GetBackupFileName()
         {
             DateTime now = DateTime.Now;
-            return String.Format(K, now);
+            return String.Format(BACKUP_FILE_NAME_FMT, now);
         }
 
         public bool ExecuteBackup(out string message)
@@ -180,7 +180,7 @@ namespace BrasaDex.Backup
                 gBakInfo.RedirectStandardOutput = true;
                 gBakInfo.UseShellExecute = false;
 
-                String backupFileName = BackupPath + bp + GetBackupFileName();
+                String backupFileName = BackupPath + PATH_SEPARATOR + GetBackupFileName();
                 try
                 {
                     fs = new FileStream(backupFileName, FileMode.Create, FileAccess.Write);
