@@ -310,25 +310,25 @@ namespace BrasaDex.Query
         }
 
         /// <summary>
-        /// Matches the summary row by the trimmed text in column ve; surrounding whitespace in the
+        /// Matches the summary row by the trimmed text in column IndexEventType; surrounding whitespace in the
         /// stored name does not block the match.
         /// </summary>
-        private static bool Test(DataRow o)
+        private static bool IsSummaryQueueRow(DataRow o)
         {
-            return o[ve].ToString().Trim() == Strings.SummaryQueueName;
+            return o[IndexEventType].ToString().Trim() == Strings.SummaryQueueName;
         }
 
         /// <summary>
         /// Reads the event time as UTC without converting it; SpecifyKind only relabels the stored
         /// value. The cast to DateTime throws on a DBNull value.
         /// </summary>
-        private static NumericEventValue Maker(DataRow o)
+        private static NumericEventValue MakeNumericEventValue(DataRow o)
         {
             return new NumericEventValue
             {
-                EventTime = DateTime.SpecifyKind((DateTime)o[va], DateTimeKind.Utc),
-                Sequence = (long)o[vb],
-                Value = (long)(double)o[vf],
+                EventTime = DateTime.SpecifyKind((DateTime)o[IndexEventTime], DateTimeKind.Utc),
+                Sequence = (long)o[IndexSequence],
+                Value = (long)(double)o[IndexValue],
             };
         }
 
@@ -338,24 +338,24 @@ namespace BrasaDex.Query
         /// </summary>
         private static bool IsQueueIdRow(dynamic o)
         {
-            return o[ve].ToString().Trim() == Strings.QueueId;
+            return o[IndexEventType].ToString().Trim() == Strings.QueueId;
         }
 
         private static double GetQueueIdRowValue(dynamic o)
         {
-            // Column vf must hold a double for this cast to succeed.
-            return (double)o[vf];
+            // Column IndexValue must hold a double for this cast to succeed.
+            return (double)o[IndexValue];
         }
 
         private static bool IsQueueNameRow(dynamic o)
         {
-            return o[ve].ToString().Trim() == Strings.QueueName;
+            return o[IndexEventType].ToString().Trim() == Strings.QueueName;
         }
 
         private static double GetQueueNameRowValue(dynamic o)
         {
-            // Reads the same value column vf as the id row and returns it as a double.
-            return (double)o[vf];
+            // Reads the same value column IndexValue as the id row and returns it as a double.
+            return (double)o[IndexValue];
         }
     }
 }

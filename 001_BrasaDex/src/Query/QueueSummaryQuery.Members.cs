@@ -8,10 +8,10 @@ namespace BrasaDex.Query
         /// <summary>
         /// Positions in a queue event row: event-type text, numeric value, event time, sequence.
         /// </summary>
-        private static readonly int ve = 4;
-        private static readonly int vf = 5;
-        private static readonly int va = 0;
-        private static readonly int vb = 1;
+        private static readonly int IndexEventType = 4;
+        private static readonly int IndexValue = 5;
+        private static readonly int IndexEventTime = 0;
+        private static readonly int IndexSequence = 1;
 
         /// <summary>
         /// Zone the stored times are kept in.
