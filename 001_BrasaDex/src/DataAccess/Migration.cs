@@ -24,18 +24,18 @@ namespace BrasaDex.DataAccess
 
         // This dictionary says given the CURRENT version, invoke this method to migrate 
         // the database
-        private delegate void M(FbConnection conn);
+        private delegate void MigrationStep(FbConnection conn);
         /// <summary>
         /// Migrate looks up the stored version plus one, so each key is the version its step
-        /// produces. For example, a stored 7 runs M8, which records 8. A key with no entry runs
+        /// produces. For example, a stored 7 runs MigrateToVersion8, which records 8. A key with no entry runs
         /// nothing.
         /// </summary>
-        private static readonly Dictionary<long, M> Migrations = new Dictionary<long, M>()
+        private static readonly Dictionary<long, MigrationStep> Migrations = new Dictionary<long, MigrationStep>()
         {
-            { 1, M1 }, { 2, M2 }, { 3, M3 }, { 4, M4 }, { 5, M5 }, { 6, M6 }, { 7, M7 },
-            { 8, M8 }, { 9, M9 }, { 10, M10 }, { 11, M11 }, { 12, M12 }, { 13, M13 }, { 14, M14 },
-            { 15, M15 }, { 16, M16 }, { 17, M17 }, { 18, M18 }, { 19, M19 }, { 20, M20 }, { 21, M21 },
-            { 22, M22 }, { 23, M23 }
+            { 1, MigrateToVersion1 }, { 2, MigrateToVersion2 }, { 3, MigrateToVersion3 }, { 4, MigrateToVersion4 }, { 5, MigrateToVersion5 }, { 6, MigrateToVersion6 }, { 7, MigrateToVersion7 },
+            { 8, MigrateToVersion8 }, { 9, MigrateToVersion9 }, { 10, MigrateToVersion10 }, { 11, MigrateToVersion11 }, { 12, MigrateToVersion12 }, { 13, MigrateToVersion13 }, { 14, MigrateToVersion14 },
+            { 15, MigrateToVersion15 }, { 16, MigrateToVersion16 }, { 17, MigrateToVersion17 }, { 18, MigrateToVersion18 }, { 19, MigrateToVersion19 }, { 20, MigrateToVersion20 }, { 21, MigrateToVersion21 },
+            { 22, MigrateToVersion22 }, { 23, MigrateToVersion23 }
         };
 
         /// <summary>
@@ -51,7 +51,7 @@ namespace BrasaDex.DataAccess
                 using (var conn = new FbConnection(connectionString))
                 {
                     conn.Open();
-                    // A database with no version parameter is treated as version 0, so M1 runs
+                    // A database with no version parameter is treated as version 0, so MigrateToVersion1 runs
                     // first.
                     if (!ConfigParameters.TryGetParamNumeric(conn, Config.MigrationVersionName, out origVersion))
                         origVersion = 0;
@@ -77,7 +77,7 @@ namespace BrasaDex.DataAccess
         /// Only stamps version 1, which gives a database with no version parameter a starting
         /// point.
         /// </summary>
-        private static void M1(FbConnection conn)
+        private static void MigrateToVersion1(FbConnection conn)
         {
             ConfigParameters.SetParamNumeric(conn, Config.MigrationVersionName, 1);
 
@@ -86,7 +86,7 @@ namespace BrasaDex.DataAccess
         /// Deletes the PrintButton toolbar rows before the later steps. The renames write the same
         /// '_WorkTimeWithAbsences' name to the view with id 11 and to the calendar rows.
         /// </summary>
-        private static void M2(FbConnection conn)
+        private static void MigrateToVersion2(FbConnection conn)
         {
 
 
@@ -132,10 +132,10 @@ UPDATE DASHBOARD SET DASHBOARDTYP = '{DashboardType.Calendars}' WHERE DASHBOARDT
         }
 
         /// <summary>
-        /// Adds the JSON settings column that M8 fills. It then recreates WIDGET_BU0 so that every
+        /// Adds the JSON settings column that MigrateToVersion8 fills. It then recreates WIDGET_BU0 so that every
         /// update stamps lastmod.
         /// </summary>
-        private static void M3(FbConnection conn)
+        private static void MigrateToVersion3(FbConnection conn)
         {
             string sql;
 
@@ -189,7 +189,7 @@ update DASHBOARD set lastmod = current_timestamp;";
             ConfigParameters.SetParamNumeric(conn, Config.MigrationVersionName, 3);
         }
 
-        private static void M4(FbConnection conn)
+        private static void MigrateToVersion4(FbConnection conn)
         {
             string sql = @"
 DROP TRIGGER WIDGETTOOLBAR_BU0
@@ -202,7 +202,7 @@ DROP TRIGGER WIDGETTOOLBAR_BU0
             ConfigParameters.SetParamNumeric(conn, Config.MigrationVersionName, 4);
         }
 
-        private static void M5(FbConnection conn)
+        private static void MigrateToVersion5(FbConnection conn)
         {
             string sql = $@"ALTER TABLE WIDGET ALTER COLUMN LOADERCLASSNAME TYPE VARCHAR(2000)";
             using (var cmd = new FbCommand(sql, conn))
@@ -212,7 +212,7 @@ DROP TRIGGER WIDGETTOOLBAR_BU0
 
             ConfigParameters.SetParamNumeric(conn, Config.MigrationVersionName, 5);
         }
-        private static void M6(FbConnection conn)
+        private static void MigrateToVersion6(FbConnection conn)
         {
             string sql;
             sql = $@"alter table dashboard rename column description to title;";
@@ -221,7 +221,7 @@ DROP TRIGGER WIDGETTOOLBAR_BU0
 
             ConfigParameters.SetParamNumeric(conn, Config.MigrationVersionName, 6);
         }
-        private static void M7(FbConnection conn)
+        private static void MigrateToVersion7(FbConnection conn)
         {
             string sql;
             sql = $"true udf";
@@ -233,7 +233,7 @@ DROP TRIGGER WIDGETTOOLBAR_BU0
         /// <summary>
         /// Turns each toolbar row into widget settings JSON and stores it on the owning widget.
         /// </summary>
-        private static void M8(FbConnection conn)
+        private static void MigrateToVersion8(FbConnection conn)
         {
             string sql;
             sql = $@"
@@ -312,7 +312,7 @@ from widgettoolbar";
 
             ConfigParameters.SetParamNumeric(conn, Config.MigrationVersionName, 8);
         } 
-        private static void M9(FbConnection conn)
+        private static void MigrateToVersion9(FbConnection conn)
         {
             try
             {
@@ -389,7 +389,7 @@ commit;
             }
             
         }
-        private static void M10(FbConnection conn)
+        private static void MigrateToVersion10(FbConnection conn)
         {
             try
             {
@@ -412,7 +412,7 @@ truefalse udf
             }
 
         }
-        private static void M11(FbConnection conn)
+        private static void MigrateToVersion11(FbConnection conn)
         {
             try
             {
@@ -433,7 +433,7 @@ true udf
             }
 
         }
-        private static void M12(FbConnection conn)
+        private static void MigrateToVersion12(FbConnection conn)
         {
             try
             {
@@ -485,13 +485,13 @@ notlike udf
             }
 
         }
-        private static void M13(FbConnection conn)
+        private static void MigrateToVersion13(FbConnection conn)
         {
             try
             {
                 string sql;
                  
-                // The fixed id 13 here is the same id that M14 grants permissions on.
+                // The fixed id 13 here is the same id that MigrateToVersion14 grants permissions on.
                 sql = "" + Environment.NewLine +
                       "INSERT INTO AGGREGATEVIEW (AGGREGATEVIEWID, SMSRESOURCENAME, SMSCATEGORYID, NAME, CATEGORY, STYLE, DEFSORTORDER, SORTASC, TITLE, ISBILLABLE, ISINCOMING, ISOUTGOING, ISSENT, ISRECEIVED, ISQUEUED, CREATEDVIA, ATTACHMENTCOUNT, CHARSPERSMS, RECORDSPAGING, QUERYPAGING, PURGEWHATID) VALUES (13, NULL, NULL, 'Widget_testOnEdit', NULL, NULL, 13, '0', 'TestWidgetfortestingWidgetChanges', NULL, NULL, NULL, '0', '0', '0', '0', NULL, NULL, '0', NULL, NULL, NULL);" + Environment.NewLine +
                       "commit;" + Environment.NewLine;
@@ -511,7 +511,7 @@ notlike udf
             }
 
         }
-        private static void M14(FbConnection conn)
+        private static void MigrateToVersion14(FbConnection conn)
         {
             try
             {
@@ -534,7 +534,7 @@ notlike udf
             }
 
         }
-        private static void M15(FbConnection conn)
+        private static void MigrateToVersion15(FbConnection conn)
         {
             string sql;
 
@@ -573,7 +573,7 @@ drop PROCEDURE UPSERTWIDGET;
         /// The column type change runs under dialect 3, and the dialect is set back to 1
         /// afterwards. Later steps rely on that restored setting.
         /// </summary>
-        private static void M16(FbConnection conn)
+        private static void MigrateToVersion16(FbConnection conn)
         {
             string sql = $@"
 SET SQL DIALECT 3;
@@ -599,7 +599,7 @@ SET SQL DIALECT 1;
             ConfigParameters.SetParamNumeric(conn, Config.MigrationVersionName, 16);
 
         }
-        private static void M17(FbConnection conn)
+        private static void MigrateToVersion17(FbConnection conn)
         {
             
             string sql = $@"
@@ -615,7 +615,7 @@ drop procedure replacewidget;
         }
        
        
-        private static void M18(FbConnection conn)
+        private static void MigrateToVersion18(FbConnection conn)
         {
             
             
@@ -645,9 +645,9 @@ commit";
         }
         /// <summary>
         /// Dropping and re-adding WIDGETSETTINGSJSON leaves that column NULL for every widget,
-        /// including the values M8 wrote.
+        /// including the values MigrateToVersion8 wrote.
         /// </summary>
-        private static void M19(FbConnection conn)
+        private static void MigrateToVersion19(FbConnection conn)
         {
 
             string sql = $@"alter table widget drop WIDGETSETTINGSJSON;";
@@ -689,7 +689,7 @@ commit";
 
 
 
-            // The varchar(1000) width here matches the FUNCTIONALITY_CLS parameter that M21
+            // The varchar(1000) width here matches the FUNCTIONALITY_CLS parameter that MigrateToVersion21
             // declares.
             sql = "DROP GENERATOR WIDGETTOOLBAR_GEN";
             using (var cmd = new FbCommand(sql, conn))
@@ -1142,7 +1142,7 @@ SET SQL DIALECT 1;
 
             ConfigParameters.SetParamNumeric(conn, Config.MigrationVersionName, 19);
         }
-        private static void M20(FbConnection conn)
+        private static void MigrateToVersion20(FbConnection conn)
         {
             string sql = $@"drop TRIGGER CREATEWIDGETTOOLBAR_BU0";
             using (var cmd = new FbCommand(sql, conn))
@@ -1615,7 +1615,7 @@ END;
             ConfigParameters.SetParamNumeric(conn, Config.MigrationVersionName, 20);
 
         }
-        private static void M21(FbConnection conn)
+        private static void MigrateToVersion21(FbConnection conn)
         {
             string sql = @"
 drop Procedure CREATEWIDGETTOOLBAR";
@@ -1673,9 +1673,9 @@ commit";
             ConfigParameters.SetParamNumeric(conn, Config.MigrationVersionName, 21);
 
         }
-        private static void M22(FbConnection conn)
+        private static void MigrateToVersion22(FbConnection conn)
         {
-            // The procedure is dropped before it is recreated under dialect 3. M23 sets the
+            // The procedure is dropped before it is recreated under dialect 3. MigrateToVersion23 sets the
             // dialect back to 1.
             string sql = @"
 drop PROCEDURE UPSERTAGGREGATEVIEW;
@@ -1730,7 +1730,7 @@ END;
 
             ConfigParameters.SetParamNumeric(conn, Config.MigrationVersionName, 22);
         }
-        private static void M23(FbConnection conn)
+        private static void MigrateToVersion23(FbConnection conn)
         {
             string sql = @"
 drop PROCEDURE WIDGET_DELETE;
@@ -1756,7 +1756,7 @@ END;
             using (var cmd = new FbCommand(sql, conn))
                 cmd.ExecuteNonQuery();
 
-            // Restores the dialect that M22 switched to 3.
+            // Restores the dialect that MigrateToVersion22 switched to 3.
             sql = @"
 SET SQL DIALECT 1;
 ";
