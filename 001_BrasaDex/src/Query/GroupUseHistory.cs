@@ -14,7 +14,7 @@ namespace BrasaDex.Query
     {
         /// <summary>
         /// Wraps one line event with the period and time zone needed to work out its bucket key in
-        /// A.
+        /// BucketKey.
         /// </summary>
         internal class BucketedLineEvent
         {
@@ -62,7 +62,7 @@ namespace BrasaDex.Query
             /// down to midnight on the 1st of the month in the user's local time. DayOfWeek keeps
             /// the full local ticks. Every other period type keeps UTC ticks.
             /// </summary>
-            public long A
+            public long BucketKey
             {
                 get
                 {
@@ -371,7 +371,7 @@ namespace BrasaDex.Query
                 IEnumerable<BucketedLineEvent> source = kEventsPreExtras.Where((BucketedLineEvent ke) => ke.LineEvent.LINE_NUMBER == lineNumber);
                 // Newest first, so First() below is the latest event before StartTime and its
                 // IN_USE flag is the line's opening state.
-                IOrderedEnumerable<BucketedLineEvent> source2 = source.OrderByDescending((BucketedLineEvent ke) => ke.A);
+                IOrderedEnumerable<BucketedLineEvent> source2 = source.OrderByDescending((BucketedLineEvent ke) => ke.BucketKey);
                 bool inUse = false;
                 if (source2.Any())
                 {
@@ -399,8 +399,8 @@ namespace BrasaDex.Query
                     long nextPeriod = Period.Next(utcPeriod);
                     // Ordered by key so that each line's state changes are applied in time order.
                     IOrderedEnumerable<BucketedLineEvent> source = from ke in events
-                                                    where ke.A >= utcPeriod && ke.A < nextPeriod
-                                                    orderby ke.A
+                                                    where ke.BucketKey >= utcPeriod && ke.BucketKey < nextPeriod
+                                                    orderby ke.BucketKey
                                                     select ke;
                     foreach (BucketedLineEvent item in source)
                     {
