@@ -14,7 +14,7 @@ namespace BrasaDex.Query
 {
     public class CallDetailsQuery : CallDetailQuerySupportBase
     {
-        private List<FilterQueryBuilder.Filter> rq;
+        private List<FilterQueryBuilder.Filter> _filters;
 
         public CallDetailsQuery(REPORT reportSpec) : base(reportSpec)
         {
@@ -237,18 +237,18 @@ namespace BrasaDex.Query
 
         protected IEnumerable<FilterQueryBuilder.Filter> GetFilters()
         {
-            if (rq == null)
+            if (_filters == null)
             {
-                rq = new List<FilterQueryBuilder.Filter>();
+                _filters = new List<FilterQueryBuilder.Filter>();
                 if (!string.IsNullOrEmpty(_reportSpec.WHERE_STRING))
                 {
                     // query the filter where clause from the spec
-                    rq = FilterQueryBuilder.GetFilterQuery(_reportSpec, true);
-                    this.RemoveSectionFromFilterWhere(rq);
-                    this.ModifyFilterOps(rq);
+                    _filters = FilterQueryBuilder.GetFilterQuery(_reportSpec, true);
+                    this.RemoveSectionFromFilterWhere(_filters);
+                    this.ModifyFilterOps(_filters);
                 }
             }
-            return rq;
+            return _filters;
         }
 
         protected override IEnumerable<object> ExecuteInternal()
