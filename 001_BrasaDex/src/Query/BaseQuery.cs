@@ -33,9 +33,9 @@ namespace BrasaDex.Query
 
         private readonly HashSet<int> _spanIds = new HashSet<int>();
 
-        readonly string SQL24 = "/* temp values */SELECT FIRST @maxReportRows PARTITION_T.PARTITION_ID FROM PARTITION_TYPE PARTITION_T WHERE FIRST @maxReportRows PARTITION_T.PARTITION_ID IN ({0});";
-        readonly string SQL28 = "/* temp values */INSERT INTO FilteredCallSourceTemp (CALL_ID, START_TIME) SELECT DISTINCT CALL.CALL_ID, CALL_TABLE.START_TIME FROM CALL JOIN CALL_TABLE ON (CALL.CALL_TABLE_ID = CALL_TABLE.CALL_TABLE_ID) WHERE CALL.PARTITION_ID IN (?) AND CALL.{0} IN (?) AND CALL_TABLE.START_TIME >= ? AND CALL_TABLE.START_TIME <= ?";
-        readonly string SQL29 = "/* temp values */INSERT INTO FilteredCallSourceTemp (CALL_ID, START_TIME) SELECT DISTINCT CALL.CALL_ID, CALL_TABLE.START_TIME FROM CALL JOIN CALL_TABLE ON (CALL.CALL_TABLE_ID = CALL_TABLE.CALL_TABLE_ID) WHERE CALL.PARTITION_ID IN (?) AND CALL_TABLE.START_TIME >= ? AND CALL_TABLE.START_TIME <= ?";
+        readonly string SelectPartitionIdsSQL = "/* temp values */SELECT FIRST @maxReportRows PARTITION_T.PARTITION_ID FROM PARTITION_TYPE PARTITION_T WHERE FIRST @maxReportRows PARTITION_T.PARTITION_ID IN ({0});";
+        readonly string InsertSpanCallsInRangeSQL = "/* temp values */INSERT INTO FilteredCallSourceTemp (CALL_ID, START_TIME) SELECT DISTINCT CALL.CALL_ID, CALL_TABLE.START_TIME FROM CALL JOIN CALL_TABLE ON (CALL.CALL_TABLE_ID = CALL_TABLE.CALL_TABLE_ID) WHERE CALL.PARTITION_ID IN (?) AND CALL.{0} IN (?) AND CALL_TABLE.START_TIME >= ? AND CALL_TABLE.START_TIME <= ?";
+        readonly string InsertNameSpanCallsInRangeSQL = "/* temp values */INSERT INTO FilteredCallSourceTemp (CALL_ID, START_TIME) SELECT DISTINCT CALL.CALL_ID, CALL_TABLE.START_TIME FROM CALL JOIN CALL_TABLE ON (CALL.CALL_TABLE_ID = CALL_TABLE.CALL_TABLE_ID) WHERE CALL.PARTITION_ID IN (?) AND CALL_TABLE.START_TIME >= ? AND CALL_TABLE.START_TIME <= ?";
 
         public BaseQuery(REPORT reportSpec)
         {
@@ -952,7 +952,7 @@ ORDER BY START_TIME DESC ROWS @rowCount;";
             }
 
 
-            string theSQL = theSQLStatements.Count(s => string.IsNullOrEmpty(s)) != theSQLStatements.Length ? string.Format(SQL28, theSQLStatements) : String.Empty;
+            string theSQL = theSQLStatements.Count(s => string.IsNullOrEmpty(s)) != theSQLStatements.Length ? string.Format(InsertSpanCallsInRangeSQL, theSQLStatements) : String.Empty;
 
             if (!string.IsNullOrEmpty(theSQL))
             {
@@ -1033,7 +1033,7 @@ ORDER BY START_TIME DESC ROWS @rowCount;";
                 ++paramNum;
             }
 
-            string theSQL = theSQLStatements.Count(s => string.IsNullOrEmpty(s)) != theSQLStatements.Length ? string.Format(SQL29, theSQLStatements) : String.Empty;
+            string theSQL = theSQLStatements.Count(s => string.IsNullOrEmpty(s)) != theSQLStatements.Length ? string.Format(InsertNameSpanCallsInRangeSQL, theSQLStatements) : String.Empty;
 
             if (!string.IsNullOrEmpty(theSQL))
             {
