@@ -28,9 +28,9 @@ namespace MelbeRa
                 if (stop)
                 {
                     stop = false;
-                    t = new Thread(doThread);
-                    t.IsBackground = true;
-                    t.Start();
+                    workerThread = new Thread(doThread);
+                    workerThread.IsBackground = true;
+                    workerThread.Start();
                 }
             }
         }
@@ -55,7 +55,7 @@ namespace MelbeRa
             {
                 if (!stop)
                 {
-                    threadToStop = t;
+                    threadToStop = workerThread;
                     stop = true;
                     queue.Clear();
                     Monitor.Pulse(this);
@@ -72,7 +72,7 @@ namespace MelbeRa
         /// </summary>
         private volatile bool stop;
 
-        private Thread t;
+        private Thread workerThread;
         private Action<T> consumer;
         private readonly Queue<T> queue = new Queue<T>();
 

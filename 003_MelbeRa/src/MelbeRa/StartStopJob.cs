@@ -33,8 +33,8 @@ namespace MelbeRa
                 {
                     startArgs = args;
                     stop = false;
-                    t = new Thread(doThread);
-                    t.Start();
+                    workerThread = new Thread(doThread);
+                    workerThread.Start();
                 }
             }
         }
@@ -48,7 +48,7 @@ namespace MelbeRa
                 // check and Monitor.Wait.
                 if (!stop)
                 {
-                    threadToJoin = t;
+                    threadToJoin = workerThread;
                     stop = true;
                     Monitor.Pulse(this);
                 }
@@ -69,7 +69,7 @@ namespace MelbeRa
         /// </summary>
         private volatile bool stop;
 
-        private Thread t;
+        private Thread workerThread;
         private Action<string[]> startAction;
         private Action stopAction;
         private TimeSpan stopTimeLimit;
