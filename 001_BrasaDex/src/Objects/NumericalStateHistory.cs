@@ -10,7 +10,7 @@ namespace BrasaDex.Objects {
 		/// Each key is a bucket start; each value holds the pieces of state intervals clipped to
 		/// that bucket's range.
 		/// </summary>
-		Dictionary<DateTime, HashSet<StateInterval>> dictionary;
+		Dictionary<DateTime, HashSet<StateInterval>> intervalsByBucket;
 		public NumericalStateHistory(IEnumerable<NumericEventValue> events, DateTime start, TimeSpan bucketSize) {
 			var sdict = new SortedDictionary<DateTime, StateInterval>();
 			StateInterval curr;
@@ -52,11 +52,11 @@ namespace BrasaDex.Objects {
 				sdict[filler.StartTime] = filler;
 			}
 
-			dictionary = new Dictionary<DateTime, HashSet<StateInterval>>();
+			intervalsByBucket = new Dictionary<DateTime, HashSet<StateInterval>>();
 			var h = start;
 			var t = h + bucketSize;
 
-			dictionary[h] = new HashSet<StateInterval>();
+			intervalsByBucket[h] = new HashSet<StateInterval>();
 			foreach (var kvp in sdict) {
 				curr = kvp.Value;
 				// Buckets with no interval starting in them are still created, empty. Creation
@@ -64,7 +64,7 @@ namespace BrasaDex.Objects {
 				while (curr.StartTime >= t && t < DateTime.UtcNow) {
 					h += bucketSize;
 					t += bucketSize;
-					dictionary[h] = new HashSet<StateInterval>();
+					intervalsByBucket[h] = new HashSet<StateInterval>();
 				}
 
 				while (true) {
@@ -73,7 +73,7 @@ namespace BrasaDex.Objects {
 					// 10:45–10:50.
 					var tstart = curr.StartTime < h ? h : curr.StartTime;
 					var tend = curr.EndTime > t ? t : curr.EndTime;
-					dictionary[h].Add(new StateInterval() { StartTime = tstart, EndTime = tend, Value = curr.Value });
+					intervalsByBucket[h].Add(new StateInterval() { StartTime = tstart, EndTime = tend, Value = curr.Value });
 					if (curr.EndTime <= t)
 						break;
 					// The newest interval ends at UtcNow, so splitting stops at the bucket that
@@ -82,7 +82,7 @@ namespace BrasaDex.Objects {
 						break;
 					h += bucketSize;
 					t += bucketSize;
-					dictionary[h] = new HashSet<StateInterval>();
+					intervalsByBucket[h] = new HashSet<StateInterval>();
 				}
 			}
 		}
@@ -126,13 +126,13 @@ namespace BrasaDex.Objects {
 				sdict[filler.StartTime] = filler;
 			}
 			
-			dictionary = new Dictionary<DateTime, HashSet<StateInterval>>();
+			intervalsByBucket = new Dictionary<DateTime, HashSet<StateInterval>>();
 			var cnt = arr.Count();
 			var i = 0;
 			var h = arr[i];
 			var t = cnt > 1 ? arr[i + 1] : DateTime.MaxValue;
 
-			dictionary[h] = new HashSet<StateInterval>();
+			intervalsByBucket[h] = new HashSet<StateInterval>();
 			foreach (var kvp in sdict) {
 				curr = kvp.Value;
 				// There is no UtcNow bound here. Indexes past the array map to a bucket keyed
@@ -141,19 +141,19 @@ namespace BrasaDex.Objects {
 					i++;
 					h = i < cnt ? arr[i] : DateTime.MaxValue;
 					t = i < cnt - 1 ? arr[i + 1] : DateTime.MaxValue;
-					dictionary[h] = new HashSet<StateInterval>();
+					intervalsByBucket[h] = new HashSet<StateInterval>();
 				}
 
 				while (true) {
 					var tstart = curr.StartTime < h ? h : curr.StartTime;
 					var tend = curr.EndTime > t ? t : curr.EndTime;
-					dictionary[h].Add(new StateInterval() { StartTime = tstart, EndTime = tend, Value = curr.Value });
+					intervalsByBucket[h].Add(new StateInterval() { StartTime = tstart, EndTime = tend, Value = curr.Value });
 					if (curr.EndTime <= t)
 						break;
 					i++;
 					h = i < cnt ? arr[i] : DateTime.MaxValue;
 					t = i < cnt - 1 ? arr[i + 1] : DateTime.MaxValue;
-					dictionary[h] = new HashSet<StateInterval>();
+					intervalsByBucket[h] = new HashSet<StateInterval>();
 				}
 			}
 		}
@@ -192,24 +192,24 @@ namespace BrasaDex.Objects {
 				sdict[filler.StartTime] = filler;
 			}
 
-			dictionary = new Dictionary<DateTime, HashSet<StateInterval>>();
+			intervalsByBucket = new Dictionary<DateTime, HashSet<StateInterval>>();
 			var h = start;
 			var t = h + bucketSize;
 
-			dictionary[h] = new HashSet<StateInterval>();
+			intervalsByBucket[h] = new HashSet<StateInterval>();
 			foreach (var kvp in sdict) {
 				curr = kvp.Value;
 				while (curr.StartTime >= t && t < DateTime.UtcNow) {
 					h += bucketSize;
 					t += bucketSize;
-					dictionary[h] = new HashSet<StateInterval>();
+					intervalsByBucket[h] = new HashSet<StateInterval>();
 				}
 
 				while (true) {
 					
 					var tstart = curr.StartTime < h ? h : curr.StartTime;
 					var tend = curr.EndTime > t ? t : curr.EndTime;
-					dictionary[h].Add(new StateInterval() { StartTime = tstart, EndTime = tend, Value = curr.Value });
+					intervalsByBucket[h].Add(new StateInterval() { StartTime = tstart, EndTime = tend, Value = curr.Value });
 					
 					if (curr.EndTime <= t)
 						break;
@@ -217,26 +217,26 @@ namespace BrasaDex.Objects {
 						break;
 					h += bucketSize;
 					t += bucketSize;
-					dictionary[h] = new HashSet<StateInterval>();
+					intervalsByBucket[h] = new HashSet<StateInterval>();
 				}
 			}
 		}
 		//finds the interval of the given bucket with the latest end time
 		//then sets the end time of that interval to the given ticks
 		public void SetLastEndTime(DateTime dt, long endTime) {
-			if (dictionary.TryGetValue(dt, out HashSet<StateInterval> hashSet)) {
+			if (intervalsByBucket.TryGetValue(dt, out HashSet<StateInterval> hashSet)) {
 				var list = hashSet.ToList();
 				// If several intervals share the latest end time, only the first one found is
 				// changed. The set is rebuilt from the list after the change.
 				var mytm = list.Max(x => x.EndTime);
 				list.Find(x => x.EndTime == mytm).EndTime = new DateTime(endTime);
-				dictionary[dt] = new HashSet<StateInterval>(list);
+				intervalsByBucket[dt] = new HashSet<StateInterval>(list);
 			}
 
 		}
 		public double GetMaxByBucket(DateTime bucketStart) {
 			var ret = 0d;
-			if (dictionary.TryGetValue(bucketStart, out var bkt))
+			if (intervalsByBucket.TryGetValue(bucketStart, out var bkt))
 				if (bkt.Any())
 					ret = bkt.Max(b => b.Value);
 			return ret;
@@ -246,7 +246,7 @@ namespace BrasaDex.Objects {
 			HashSet <StateInterval>hs = new HashSet <StateInterval>();
 			// Bucket keys are treated as local to tzi and converted before their month is
 			// compared.
-			foreach (var hashSet in dictionary.Where(kvp => TimeZoneHelper.ToUTC(DateTime.SpecifyKind(kvp.Key, DateTimeKind.Unspecified), tzi).Month == month).Select(kvp => kvp.Value))
+			foreach (var hashSet in intervalsByBucket.Where(kvp => TimeZoneHelper.ToUTC(DateTime.SpecifyKind(kvp.Key, DateTimeKind.Unspecified), tzi).Month == month).Select(kvp => kvp.Value))
 				hs.UnionWith(hashSet);
 
 			if (hs.Any())
@@ -257,7 +257,7 @@ namespace BrasaDex.Objects {
 			var ret = 0d;
 			HashSet<StateInterval> hs = new HashSet<StateInterval>();
 			// DayOfWeek compares as an int, with Sunday as 0.
-			foreach (var hashSet in dictionary.Where(kvp =>
+			foreach (var hashSet in intervalsByBucket.Where(kvp =>
 				(int)TimeZoneHelper.ToUTC(DateTime.SpecifyKind(kvp.Key, DateTimeKind.Unspecified), tzi).DayOfWeek == dow)
 				.Select(kvp => kvp.Value))
 				hs.UnionWith(hashSet);
@@ -273,7 +273,7 @@ namespace BrasaDex.Objects {
 		public double GetMaxByDoWandToD(long dow, TimeSpan timeOfDay) {
 			var ret = 0d;
 			HashSet<StateInterval> hs = new HashSet<StateInterval>();
-			foreach (var hashSet in dictionary.Where(kvp => {
+			foreach (var hashSet in intervalsByBucket.Where(kvp => {
 				var t = kvp.Key;
 				return (int)t.DayOfWeek == dow && kvp.Key.TimeOfDay == timeOfDay;
 			}).Select(kvp => kvp.Value))
@@ -286,7 +286,7 @@ namespace BrasaDex.Objects {
 		public double GetMaxByToD(TimeSpan timeOfDay) {
 			var ret = 0d;
 			HashSet<StateInterval> hs = new HashSet<StateInterval>();
-			foreach (var hashSet in dictionary.Where(kvp => kvp.Key.TimeOfDay == timeOfDay).Select(kvp => kvp.Value))
+			foreach (var hashSet in intervalsByBucket.Where(kvp => kvp.Key.TimeOfDay == timeOfDay).Select(kvp => kvp.Value))
 				hs.UnionWith(hashSet);
 
 			if (hs.Any())
@@ -300,7 +300,7 @@ namespace BrasaDex.Objects {
 		/// </summary>
 		public double GetAvgByBucket(DateTime bucketStart) {
 			var ret = 0d;
-			if (dictionary.TryGetValue(bucketStart, out var bkt)) {
+			if (intervalsByBucket.TryGetValue(bucketStart, out var bkt)) {
 				long ticks = 0;
 				double total = 0;
 				foreach (var b in bkt) {
@@ -319,7 +319,7 @@ namespace BrasaDex.Objects {
 		/// </summary>
 		public double GetAvgByMonth(long month, TimeZoneInfo tzi) {
 			var ret = 0d;
-			var bkts = dictionary.Where(kvp => TimeZoneHelper.ToUTC(DateTime.SpecifyKind(kvp.Key, DateTimeKind.Unspecified), tzi).Month == month).Select(
+			var bkts = intervalsByBucket.Where(kvp => TimeZoneHelper.ToUTC(DateTime.SpecifyKind(kvp.Key, DateTimeKind.Unspecified), tzi).Month == month).Select(
 				kvp => kvp.Value);
 			long ticks = 0;
 			double total = 0;
@@ -335,7 +335,7 @@ namespace BrasaDex.Objects {
 		}
 		public double GetAvgByDoW(long dow, TimeZoneInfo tzi) {
 			var ret = 0d;
-			var bkts = dictionary.Where(kvp =>
+			var bkts = intervalsByBucket.Where(kvp =>
 				(int)TimeZoneHelper.ToUTC(DateTime.SpecifyKind(kvp.Key, DateTimeKind.Unspecified), tzi).DayOfWeek == dow).Select(
 				kvp => kvp.Value);
 			long ticks = 0;
@@ -352,7 +352,7 @@ namespace BrasaDex.Objects {
 		}
 		public double GetAvgByDoWandToD(long dow, TimeSpan timeOfDay) {
 			var ret = 0d;
-			var bkts = dictionary.Where(kvp => {
+			var bkts = intervalsByBucket.Where(kvp => {
 				var t = kvp.Key;
 				return (int)t.DayOfWeek == dow && kvp.Key.TimeOfDay == timeOfDay;
 			}).Select(
@@ -371,7 +371,7 @@ namespace BrasaDex.Objects {
 		}
 		public double GetAvgByToD(TimeSpan timeOfDay) {
 			var ret = 0d;
-			var bkts = dictionary.Where(kvp => kvp.Key.TimeOfDay == timeOfDay).Select(
+			var bkts = intervalsByBucket.Where(kvp => kvp.Key.TimeOfDay == timeOfDay).Select(
 				kvp => kvp.Value);
 			long ticks = 0;
 			double total = 0;
