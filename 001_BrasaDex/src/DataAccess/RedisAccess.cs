@@ -58,7 +58,7 @@ namespace BrasaDex.DataAccess
 
         protected static ConnectionMultiplexer _redisConn = null;
         protected static string _serverAddress;
-        protected static object _object = new object();
+        protected static object _connectionLock = new object();
         protected static bool _initialized = false;
 
         private const int _redisLockMaxWait = 350;
@@ -277,7 +277,7 @@ namespace BrasaDex.DataAccess
             {
                 // Serializes rebuilds, since every publish, lock and unlock failure calls this
                 // method and several threads can fail at once.
-                System.Threading.Monitor.Enter(_object, ref lockTaken);
+                System.Threading.Monitor.Enter(_connectionLock, ref lockTaken);
 
                 // The server is read from the RedisServer app setting on every rebuild. The value
                 // is parsed as a StackExchange.Redis configuration string, so it may hold options
@@ -508,7 +508,7 @@ namespace BrasaDex.DataAccess
             }
             finally
             {
-                if (lockTaken) System.Threading.Monitor.Exit(_object);
+                if (lockTaken) System.Threading.Monitor.Exit(_connectionLock);
             }
         }
         #endregion
