@@ -23,7 +23,7 @@ namespace BrasaDex.Query
         /// </summary>
         private static bool DATA_TABLE_CONTAINS_COMPLETING_QUEUE_STATE_EVENTS(DataRow d)
         {
-            return d[ve].ToString().Trim().Equals("" + LOG_EVENT_VALUE_START_COMPLETING);
+            return d[IndexEventType].ToString().Trim().Equals("" + LOG_EVENT_VALUE_START_COMPLETING);
         }
 
         private static NumericEventValue CREATE_NUMERIC_EVENT_VALUE_FROM_DATA_ROW(DataRow d)
@@ -31,11 +31,11 @@ namespace BrasaDex.Query
             NumericEventValue n = new NumericEventValue();
             // The stored time carries no kind; marking it UTC keeps later conversions from
             // shifting it.
-            n.EventTime = DateTime.SpecifyKind((DateTime)d[va], DateTimeKind.Utc);
-            n.Sequence = (long)d[vb];
+            n.EventTime = DateTime.SpecifyKind((DateTime)d[IndexEventTime], DateTimeKind.Utc);
+            n.Sequence = (long)d[IndexSequence];
             // The value column holds a double; casting truncates any fraction toward zero, so 2.9
             // becomes 2.
-            n.Value = (long)(double)d[vf];
+            n.Value = (long)(double)d[IndexValue];
             return n;
         }
     }

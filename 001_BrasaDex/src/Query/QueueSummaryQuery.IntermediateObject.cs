@@ -49,34 +49,34 @@ namespace BrasaDex.Query
         {
             // The comparison runs through dynamic binding and is then cast to bool; a row whose
             // column is null fails inside CallMember.
-            return (bool)((dynamic)CallMember(CallMember(row[ve], InnerMemberName), OuterMemberName) == FirstCategoryText);
+            return (bool)((dynamic)CallMember(CallMember(row[IndexEventType], InnerMemberName), OuterMemberName) == FirstCategoryText);
         }
 
         private static double GetRowAmount(dynamic row)
         {
             // Unboxing cast: the column must hold a double exactly, so an int or decimal value
             // throws InvalidCastException.
-            return (double)row[vf];
+            return (double)row[IndexValue];
         }
 
         private static bool IsFirstCategoryRowForTotals(dynamic row)
         {
-            return (bool)((dynamic)CallMember(CallMember(row[ve], InnerMemberName), OuterMemberName) == FirstCategoryText);
+            return (bool)((dynamic)CallMember(CallMember(row[IndexEventType], InnerMemberName), OuterMemberName) == FirstCategoryText);
         }
 
         private static double GetRowAmountForTotals(dynamic row)
         {
-            return (double)row[vf];
+            return (double)row[IndexValue];
         }
 
         private static bool IsSecondCategoryRow(dynamic row)
         {
-            return (bool)((dynamic)CallMember(CallMember(row[ve], InnerMemberName), OuterMemberName) == SecondCategoryText);
+            return (bool)((dynamic)CallMember(CallMember(row[IndexEventType], InnerMemberName), OuterMemberName) == SecondCategoryText);
         }
 
         private static double GetSecondCategoryAmount(dynamic row)
         {
-            return (double)row[vf];
+            return (double)row[IndexValue];
         }
     }
 }

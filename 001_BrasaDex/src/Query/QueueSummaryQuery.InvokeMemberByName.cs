@@ -27,8 +27,8 @@ namespace BrasaDex.Query
 
         private static bool AB(object row)
         {
-            object cell = ((dynamic)row)[ve];
-            // Calls two parameterless members in turn on the ve cell and compares the result as
+            object cell = ((dynamic)row)[IndexEventType];
+            // Calls two parameterless members in turn on the IndexEventType cell and compares the result as
             // text; a null cell throws before the comparison.
             object text = InvokeMemberByName(InvokeMemberByName(cell, global::A.VG.A(127222)), global::A.VG.A(139232));
             return (dynamic)text == global::A.VG.A(139225);
@@ -36,26 +36,26 @@ namespace BrasaDex.Query
 
         private static double bmp(object row)
         {
-            // The explicit double conversion is done at run time, so a vf value that is null or
+            // The explicit double conversion is done at run time, so a IndexValue value that is null or
             // cannot convert to double throws instead of counting as zero.
-            return (double)((dynamic)row)[vf];
+            return (double)((dynamic)row)[IndexValue];
         }
 
         private static bool BB(object row)
         {
-            object cell = ((dynamic)row)[ve];
+            object cell = ((dynamic)row)[IndexEventType];
             object text = InvokeMemberByName(InvokeMemberByName(cell, global::A.VG.A(127222)), global::A.VG.A(139232));
             return (dynamic)text == global::A.VG.A(139225);
         }
 
         private static double bmq(object row)
         {
-            return (double)((dynamic)row)[vf];
+            return (double)((dynamic)row)[IndexValue];
         }
 
         private static bool CB(object row)
         {
-            object cell = ((dynamic)row)[ve];
+            object cell = ((dynamic)row)[IndexEventType];
             object text = InvokeMemberByName(InvokeMemberByName(cell, global::A.VG.A(127222)), global::A.VG.A(139232));
             // Same test as AB and BB but against a different string, so CB selects a different set
             // of rows.
@@ -64,7 +64,7 @@ namespace BrasaDex.Query
 
         private static double bmr(object row)
         {
-            return (double)((dynamic)row)[vf];
+            return (double)((dynamic)row)[IndexValue];
         }
     }
 }

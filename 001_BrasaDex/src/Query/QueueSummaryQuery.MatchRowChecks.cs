@@ -10,7 +10,7 @@ namespace BrasaDex.Query
         /// </summary>
         private static bool IsFirstMatch(dynamic row)
         {
-            return row[ve].ToString().Trim() == "";
+            return row[IndexEventType].ToString().Trim() == "";
         }
 
         /// <summary>
@@ -18,27 +18,27 @@ namespace BrasaDex.Query
         /// </summary>
         private static double GetFirstValue(dynamic row)
         {
-            return (double)row[vf];
+            return (double)row[IndexValue];
         }
 
         private static bool IsSecondMatch(dynamic row)
         {
-            return row[ve].ToString().Trim() == "";
+            return row[IndexEventType].ToString().Trim() == "";
         }
 
         private static double GetSecondValue(dynamic row)
         {
-            return (double)row[vf];
+            return (double)row[IndexValue];
         }
 
         private static bool IsThirdMatch(dynamic row)
         {
-            return row[ve].ToString().Trim() == "";
+            return row[IndexEventType].ToString().Trim() == "";
         }
 
         private static double GetThirdValue(dynamic row)
         {
-            return (double)row[vf];
+            return (double)row[IndexValue];
         }
     }
 }

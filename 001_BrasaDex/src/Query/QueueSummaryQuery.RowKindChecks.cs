@@ -23,9 +23,9 @@ namespace BrasaDex.Query
 
         private static dynamic GetRowKind(object row)
         {
-            // Reads the category cell by the indexer key ve; the method names applied to it come
+            // Reads the category cell by the indexer key IndexEventType; the method names applied to it come
             // from global::A.VG.A lookups.
-            object cell = ((dynamic)row)[ve];
+            object cell = ((dynamic)row)[IndexEventType];
             return InvokeByName(InvokeByName(cell, global::A.VG.A(127222)), global::A.VG.A(139232));
         }
 
@@ -38,8 +38,8 @@ namespace BrasaDex.Query
 
         private static double GetFirstKindValue(object row)
         {
-            // The explicit cast throws if the cell under vf is null or not convertible to double.
-            return (double)((dynamic)row)[vf];
+            // The explicit cast throws if the cell under IndexValue is null or not convertible to double.
+            return (double)((dynamic)row)[IndexValue];
         }
 
         private static bool IsRowOfSecondKind(object row)
@@ -49,7 +49,7 @@ namespace BrasaDex.Query
 
         private static double GetSecondKindValue(object row)
         {
-            return (double)((dynamic)row)[vf];
+            return (double)((dynamic)row)[IndexValue];
         }
 
         private static bool IsRowOfThirdKind(object row)
@@ -59,7 +59,7 @@ namespace BrasaDex.Query
 
         private static double GetThirdKindValue(object row)
         {
-            return (double)((dynamic)row)[vf];
+            return (double)((dynamic)row)[IndexValue];
         }
     }
 }

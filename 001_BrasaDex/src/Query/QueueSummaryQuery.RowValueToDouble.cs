@@ -7,12 +7,12 @@ namespace BrasaDex.Query
         /// </summary>
         private static double RowValueToDouble(dynamic row)
         {
-            return (double)row[vf];
+            return (double)row[IndexValue];
         }
 
         private static double RowValueAsDouble(dynamic row)
         {
-            return (double)row[vf];
+            return (double)row[IndexValue];
         }
     }
 }

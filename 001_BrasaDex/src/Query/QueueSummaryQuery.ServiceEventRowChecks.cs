@@ -10,29 +10,29 @@ namespace BrasaDex.Query
         /// </summary>
         private static bool MatchesServiceEvent(object row)
         {
-            return ((dynamic)row)[ve].ToString().Trim() == Defs.SERV;
+            return ((dynamic)row)[IndexEventType].ToString().Trim() == Defs.SERV;
         }
 
         private static double ReadNumber(object row)
         {
             // Explicit cast needs the cell to box a double; a boxed int or decimal throws instead
             // of converting.
-            return (double)((dynamic)row)[vf];
+            return (double)((dynamic)row)[IndexValue];
         }
 
         private static bool MatchesEvent(object row)
         {
-            return ((dynamic)row)[ve].ToString().Trim() == "EVENT";
+            return ((dynamic)row)[IndexEventType].ToString().Trim() == "EVENT";
         }
 
         private static bool MatchesEventForTotals(object row)
         {
-            return ((dynamic)row)[ve].ToString().Trim() == "EVENT";
+            return ((dynamic)row)[IndexEventType].ToString().Trim() == "EVENT";
         }
 
         private static double ReadNumberForTotals(object row)
         {
-            return (double)((dynamic)row)[vf];
+            return (double)((dynamic)row)[IndexValue];
         }
     }
 }

@@ -11,29 +11,29 @@ namespace BrasaDex.Query
         {
             // Trimming ignores leading and trailing spaces in the field, so padded values still
             // match; a null field throws on ToString.
-            return row[ve].ToString().Trim() == "";
+            return row[IndexEventType].ToString().Trim() == "";
         }
 
         private static bool HasSecondState(dynamic row)
         {
-            return row[ve].ToString().Trim() == "";
+            return row[IndexEventType].ToString().Trim() == "";
         }
 
         private static double GetSummaryValue(dynamic row)
         {
             // The dynamic cast converts by the value's runtime type, so a DBNull or non-numeric
             // field throws at runtime.
-            return (double)row[vf];
+            return (double)row[IndexValue];
         }
 
         private static bool HasThirdState(dynamic row)
         {
-            return row[ve].ToString().Trim() == "";
+            return row[IndexEventType].ToString().Trim() == "";
         }
 
         private static double GetSummaryTotal(dynamic row)
         {
-            return (double)row[vf];
+            return (double)row[IndexValue];
         }
     }
 }

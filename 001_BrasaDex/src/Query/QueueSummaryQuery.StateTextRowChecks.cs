@@ -31,7 +31,7 @@ namespace BrasaDex.Query
         {
             dynamic data = row;
             // The cast fails at run time if the value column does not hold a boxed double.
-            return (double)data[vf];
+            return (double)data[IndexValue];
         }
 
         private static bool IsSecondState(object row)
@@ -42,7 +42,7 @@ namespace BrasaDex.Query
         private static double SecondStateValue(object row)
         {
             dynamic data = row;
-            return (double)data[vf];
+            return (double)data[IndexValue];
         }
 
         private static bool IsThirdState(object row)
@@ -53,13 +53,13 @@ namespace BrasaDex.Query
         private static double ThirdStateValue(object row)
         {
             dynamic data = row;
-            return (double)data[vf];
+            return (double)data[IndexValue];
         }
 
         private static bool StateTextEquals(object row, string expected)
         {
             dynamic data = row;
-            object cell = data[ve];
+            object cell = data[IndexEventType];
             // The inner call runs first on the cell, and its result is passed to the outer call,
             // giving the text that is compared.
             dynamic text = InvokeMember(ref outerTextSite, global::A.VG.A(139232), InvokeMember(ref innerTextSite, global::A.VG.A(127222), cell));

@@ -12,29 +12,29 @@ namespace BrasaDex.Query
         private static bool IsFirstStatus(dynamic row)
         {
             // Trim makes a status with padding still match; a null cell throws here.
-            return row[ve].ToString().Trim() == "STATUS_A";
+            return row[IndexEventType].ToString().Trim() == "STATUS_A";
         }
 
         private static double GetNumericValue(dynamic row)
         {
             // The cast to double is resolved at run time through dynamic binding, so a cell
             // holding null or a boxed non-double value throws at run time rather than converting.
-            return (double)row[vf];
+            return (double)row[IndexValue];
         }
 
         private static bool IsSecondStatus(dynamic row)
         {
-            return row[ve].ToString().Trim() == "STATUS_B";
+            return row[IndexEventType].ToString().Trim() == "STATUS_B";
         }
 
         private static double GetOtherNumericValue(dynamic row)
         {
-            return (double)row[vf];
+            return (double)row[IndexValue];
         }
 
         private static bool IsSecondStatusOther(dynamic row)
         {
-            return row[ve].ToString().Trim() == "STATUS_B";
+            return row[IndexEventType].ToString().Trim() == "STATUS_B";
         }
     }
 }

@@ -73,7 +73,7 @@ namespace BrasaDex.Query
             // The key read walks three steps: it indexes the record, invokes one member on that
             // field, then invokes another member on the result. Only after that does it compare
             // the final value to the given string.
-            var field = RecordIndexSite.Target(RecordIndexSite, record, ve);
+            var field = RecordIndexSite.Target(RecordIndexSite, record, IndexEventType);
             var inner = InnerMemberSite.Target(InnerMemberSite, field);
             var outer = OuterMemberSite.Target(OuterMemberSite, inner);
             var isEqual = EqualsSite.Target(EqualsSite, outer, value);
@@ -84,7 +84,7 @@ namespace BrasaDex.Query
 
         private static double ReadRecordField(object record)
         {
-            var field = RecordIndexSite.Target(RecordIndexSite, record, vf);
+            var field = RecordIndexSite.Target(RecordIndexSite, record, IndexValue);
             // This uses an explicit conversion, so numeric field types narrow or widen to double
             // without an error.
             return ToDoubleSite.Target(ToDoubleSite, field);

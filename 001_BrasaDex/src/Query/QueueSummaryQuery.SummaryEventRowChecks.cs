@@ -10,37 +10,37 @@ namespace BrasaDex.Query
         private static bool isFirstSummaryEvent(dynamic row)
         {
             // Trim makes padded fixed-width event type values match the expected name.
-            return row[ve].ToString().Trim() == VG.A(6211);
+            return row[IndexEventType].ToString().Trim() == VG.A(6211);
         }
 
         private static double getFirstSummaryValue(dynamic row)
         {
-            return (double)row[vf];
+            return (double)row[IndexValue];
         }
 
         private static bool isSecondSummaryEvent(dynamic row)
         {
-            return row[ve].ToString().Trim() == VG.A(6398);
+            return row[IndexEventType].ToString().Trim() == VG.A(6398);
         }
 
         private static double getSecondSummaryValue(dynamic row)
         {
-            return (double)row[vf];
+            return (double)row[IndexValue];
         }
 
         private static bool isThirdSummaryEvent(dynamic row)
         {
-            return row[ve].ToString().Trim() == VG.A(6424);
+            return row[IndexEventType].ToString().Trim() == VG.A(6424);
         }
 
         private static double getThirdSummaryValue(dynamic row)
         {
-            return (double)row[vf];
+            return (double)row[IndexValue];
         }
 
         private static bool isEventForQueue(DataRow row)
         {
-            return row[ve].ToString().Trim() == "QUEUE_COUNT";
+            return row[IndexEventType].ToString().Trim() == "QUEUE_COUNT";
         }
 
         /// <summary>
@@ -54,11 +54,11 @@ namespace BrasaDex.Query
 
             // SpecifyKind relabels the stored timestamp as UTC without shifting it, so the stored
             // value must already be in UTC or later conversions will be off by the local offset.
-            ret.EventTime = DateTime.SpecifyKind((DateTime)row[va], DateTimeKind.Utc);
-            ret.Sequence = (long)row[vb];
+            ret.EventTime = DateTime.SpecifyKind((DateTime)row[IndexEventTime], DateTimeKind.Utc);
+            ret.Sequence = (long)row[IndexSequence];
             // The value column is unboxed as double first, since unboxing directly to long would
             // throw; the cast then truncates toward zero, e.g. 7.9 becomes 7 and -2.5 becomes -2.
-            ret.Value = (long)((double)row[vf]);
+            ret.Value = (long)((double)row[IndexValue]);
             return ret;
         }
 

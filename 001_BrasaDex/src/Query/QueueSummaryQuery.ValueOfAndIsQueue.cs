@@ -6,7 +6,7 @@ namespace BrasaDex.Query
     {
         static double ValueOf(dynamic row)
         {
-            return (double)row[vf];
+            return (double)row[IndexValue];
         }
 
         /// <summary>
