@@ -14,7 +14,7 @@ namespace A {
 
     public sealed partial class FensatixLoggerServer : IDisposable {
         A CreateAgent(FENSATIX_USER user) {
-            A agent = new A(user, jb, "Login");
+            A agent = new A(user, loginStatusId, "Login");
             using (BrasaDex.ExclusiveEntities db = new BrasaDex.ExclusiveEntities()) {
                 foreach (BrasaDex.ALARM alarm in db.ALARM.Where(item => item.OBJECT_TYPE == "TH")) {
                     A(agent, alarm);
@@ -59,7 +59,7 @@ namespace A {
             lock (this) {
                 // The whole map is replaced at once under the lock, so agents that were created
                 // earlier for users who are no longer active are dropped.
-                ip = agents;
+                agentsByUserId = agents;
                 foreach (A agent in agents.Values) {
                     RedisAccessServer.Store(agent.State);
                 }
@@ -81,11 +81,11 @@ namespace A {
                 // A local time id mapped to the server takes precedence over the one looked up by
                 // the event's own key. When neither applies, the id stays 0. The lookup by key
                 // throws when the key is unknown, and the catch below then drops the whole batch.
-                if (hi.Count != 0 && hi.ContainsKey(Server.FENSATIX_SERVER_ID)) {
-                    localTimeId = hi[Server.FENSATIX_SERVER_ID];
+                if (localTimeIdsByServerId.Count != 0 && localTimeIdsByServerId.ContainsKey(Server.FENSATIX_SERVER_ID)) {
+                    localTimeId = localTimeIdsByServerId[Server.FENSATIX_SERVER_ID];
                 }
                 else if (!string.IsNullOrEmpty(args.LocalTimeZone)) {
-                    localTimeId = hg[args.LocalTimeZone];
+                    localTimeId = localTimeIdsByTz[args.LocalTimeZone];
                 }
 
                 List<AGENT_EVENT> liveEvents = new List<AGENT_EVENT>();
@@ -115,7 +115,7 @@ namespace A {
                     agentEvent.SEQUENCE_NUMBER = item.SEQUENCE_NUMBER;
                     agentEvent.QUEUE_ID = eventQueue.QUEUE_ID;
                     agentEvent.USER_ID = eventUser.FENSATIX_USER_ID;
-                    if (iq.TryGetValue(item.EVENT_TYPE, out long eventTypeId)) {
+                    if (agentEventTypeIds.TryGetValue(item.EVENT_TYPE, out long eventTypeId)) {
                         agentEvent.AGENT_EVENT_TYPE_ID = eventTypeId;
                     }
                     else {
@@ -127,9 +127,9 @@ namespace A {
 
                     // For status changes, EVENT_VALUE holds the status id rather than the raw
                     // value. A reason text is kept only when the new status matches the one stored
-                    // in jd.
-                    if (agentEvent.AGENT_EVENT_TYPE_ID == ir) {
-                        if (iz.TryGetValue(item.EVENT_TEXT, out long statusId)) {
+                    // in idleStatusId.
+                    if (agentEvent.AGENT_EVENT_TYPE_ID == statusChangeEventTypeId) {
+                        if (agentStatusIds.TryGetValue(item.EVENT_TEXT, out long statusId)) {
                             agentEvent.EVENT_VALUE = statusId;
                         }
                         else {
@@ -137,7 +137,7 @@ namespace A {
                             continue;
                         }
 
-                        if (agentEvent.EVENT_VALUE == jd) {
+                        if (agentEvent.EVENT_VALUE == idleStatusId) {
                             agentEvent.EVENT_TEXT = item.REASON;
                         }
 
@@ -151,7 +151,7 @@ namespace A {
                     // update the in-memory agents and the shared cache right away.
                     if (args.IsHistory) {
                         lock (this) {
-                            jg.Add(agentEvent);
+                            pendingAgentEvents.Add(agentEvent);
                         }
                     }
                     else {
@@ -209,9 +209,9 @@ namespace A {
                 user = CallMonitor.ActiveUsers.tr(userId);
             }
 
-            if (!ip.TryGetValue(userId, out agent)) {
+            if (!agentsByUserId.TryGetValue(userId, out agent)) {
                 agent = CreateAgent(user);
-                ip.Add(userId, agent);
+                agentsByUserId.Add(userId, agent);
             }
 
             return agent;
@@ -221,10 +221,10 @@ namespace A {
             // The shared history set is copied and cleared under the lock so that event handlers
             // can keep adding to it while the database work below runs without the lock.
             lock (this) {
-                if (jg.Any()) {
-                    ErrorLog.LogInfo("Writing {0} Call History events as of {1} UTC ({2})", jg.Count, DateTime.UtcNow, Server.ADDRESS);
-                    pending = new HashSet<AGENT_EVENT>(jg);
-                    jg.Clear();
+                if (pendingAgentEvents.Any()) {
+                    ErrorLog.LogInfo("Writing {0} Call History events as of {1} UTC ({2})", pendingAgentEvents.Count, DateTime.UtcNow, Server.ADDRESS);
+                    pending = new HashSet<AGENT_EVENT>(pendingAgentEvents);
+                    pendingAgentEvents.Clear();
                 }
                 else {
                     ErrorLog.LogInfo("Writing no Call History events as of {0} UTC ({1})", DateTime.UtcNow, Server.ADDRESS);
@@ -281,66 +281,66 @@ namespace A {
             LoadAgents();
         }
         void LoadEventTypes() {
-            iq = new Dictionary<string, long>();
+            agentEventTypeIds = new Dictionary<string, long>();
             using (BrasaDex.ExclusiveEntities db = new BrasaDex.ExclusiveEntities()) {
                 foreach (AGENT_EVENT_TYPE eventType in db.AGENT_EVENT_TYPE) {
                     // Add throws on a duplicate description. The type ids that the handlers
                     // compare against stay unset when the matching description is missing.
-                    iq.Add(eventType.DESCRIPTION, eventType.AGENT_EVENT_TYPE_ID);
+                    agentEventTypeIds.Add(eventType.DESCRIPTION, eventType.AGENT_EVENT_TYPE_ID);
                     if (eventType.DESCRIPTION == "Status Change") {
-                        ir = eventType.AGENT_EVENT_TYPE_ID;
+                        statusChangeEventTypeId = eventType.AGENT_EVENT_TYPE_ID;
                         continue;
                     }
                     else if (eventType.DESCRIPTION == "Call Ended") {
-                        iv = eventType.AGENT_EVENT_TYPE_ID;
+                        callEndedEventTypeId = eventType.AGENT_EVENT_TYPE_ID;
                         continue;
                     }
                     else if (eventType.DESCRIPTION == "Call Abandoned") {
-                        iu = eventType.AGENT_EVENT_TYPE_ID;
+                        callAbandonedEventTypeId = eventType.AGENT_EVENT_TYPE_ID;
                         continue;
                     }
                     else if (eventType.DESCRIPTION == "Call Answered") {
-                        it = eventType.AGENT_EVENT_TYPE_ID;
+                        callAnsweredEventTypeId = eventType.AGENT_EVENT_TYPE_ID;
                         continue;
                     }
                     else if (eventType.DESCRIPTION == "Call Transferred In") {
-                        iw = eventType.AGENT_EVENT_TYPE_ID;
+                        callTransferredInEventTypeId = eventType.AGENT_EVENT_TYPE_ID;
                         continue;
                     }
                     else if (eventType.DESCRIPTION == "Call Transferred Out") {
-                        ix = eventType.AGENT_EVENT_TYPE_ID;
+                        callTransferredOutEventTypeId = eventType.AGENT_EVENT_TYPE_ID;
                         continue;
                     }
                     else if (eventType.DESCRIPTION == "Automatic Recording") {
-                        iy = eventType.AGENT_EVENT_TYPE_ID;
+                        automaticRecordingEventTypeId = eventType.AGENT_EVENT_TYPE_ID;
                         continue;
                     }
                 }
             }
         }
         void LoadAgentStatuses() {
-            iz = new Dictionary<string, long>();
-            ja = new Dictionary<long, string>();
+            agentStatusIds = new Dictionary<string, long>();
+            agentStatusNames = new Dictionary<long, string>();
             using (BrasaDex.ExclusiveEntities db = new BrasaDex.ExclusiveEntities()) {
                 foreach (AGENT_STATUS status in db.AGENT_STATUS) {
                     // Both maps require unique descriptions and ids; a duplicate throws during
                     // loading.
-                    iz.Add(status.DESCRIPTION, status.AGENT_STATUS_ID);
-                    ja.Add(status.AGENT_STATUS_ID, status.DESCRIPTION);
+                    agentStatusIds.Add(status.DESCRIPTION, status.AGENT_STATUS_ID);
+                    agentStatusNames.Add(status.AGENT_STATUS_ID, status.DESCRIPTION);
                     if (status.DESCRIPTION == "Login") {
-                        jb = status.AGENT_STATUS_ID;
+                        loginStatusId = status.AGENT_STATUS_ID;
                     }
                     else if (status.DESCRIPTION == "Logout") {
-                        jc = status.AGENT_STATUS_ID;
+                        logoutStatusId = status.AGENT_STATUS_ID;
                     }
                     else if (status.DESCRIPTION == "Courtesy 6") {
-                        je = status.AGENT_STATUS_ID;
+                        courtesy6StatusId = status.AGENT_STATUS_ID;
                     }
                     else if (status.DESCRIPTION == "Idle") {
-                        jd = status.AGENT_STATUS_ID;
+                        idleStatusId = status.AGENT_STATUS_ID;
                     }
                     else if (status.DESCRIPTION == "Ready") {
-                        jf = status.AGENT_STATUS_ID;
+                        readyStatusId = status.AGENT_STATUS_ID;
                     }
                 }
             }

@@ -25,13 +25,13 @@ namespace A
         {
             // The map is rebuilt from scratch. Dictionary.Add throws ArgumentException on
             // duplicate descriptions, so each DESCRIPTION must be unique in the table.
-            this.hr = new Dictionary<string, long>();
+            this.queueEventTypeIds = new Dictionary<string, long>();
 
             using (var entities = new ExclusiveEntities())
             {
                 foreach (var eventType in entities.QUEUE_EVENT_TYPE)
                 {
-                    this.hr.Add(eventType.DESCRIPTION, eventType.QUEUE_EVENT_TYPE_ID);
+                    this.queueEventTypeIds.Add(eventType.DESCRIPTION, eventType.QUEUE_EVENT_TYPE_ID);
 
                     // Each recognised description also sets its own id field. Descriptions that
                     // match none of them are kept only in the map.
@@ -125,21 +125,21 @@ namespace A
         {
             // TZ names and IANA names get separate maps. When several rows share a name, the first
             // row read keeps its id.
-            this.hg = new Dictionary<string, long>();
-            this.hh = new Dictionary<string, long>();
+            this.localTimeIdsByTz = new Dictionary<string, long>();
+            this.localTimeIdsByIanaTz = new Dictionary<string, long>();
 
             using (var entities = new ExclusiveEntities())
             {
                 foreach (var localTime in entities.LOCAL_TIME)
                 {
-                    if (!this.hg.ContainsKey(localTime.TZ))
+                    if (!this.localTimeIdsByTz.ContainsKey(localTime.TZ))
                     {
-                        this.hg.Add(localTime.TZ, localTime.LOCAL_TIME_ID);
+                        this.localTimeIdsByTz.Add(localTime.TZ, localTime.LOCAL_TIME_ID);
                     }
 
-                    if (!this.hh.ContainsKey(localTime.IANA_TZ))
+                    if (!this.localTimeIdsByIanaTz.ContainsKey(localTime.IANA_TZ))
                     {
-                        this.hh.Add(localTime.IANA_TZ, localTime.LOCAL_TIME_ID);
+                        this.localTimeIdsByIanaTz.Add(localTime.IANA_TZ, localTime.LOCAL_TIME_ID);
                     }
                 }
             }
@@ -152,16 +152,16 @@ namespace A
         {
             // When a server id appears more than once, only its first row is used. FirstOrDefault
             // leaves a null LOCAL_TIME in the shared map when no time zone row matches.
-            hi = new Dictionary<long, long>();
+            localTimeIdsByServerId = new Dictionary<long, long>();
 
             Dictionary<long, LOCAL_TIME> serverTzId = new Dictionary<long, LOCAL_TIME>();
             using (var entities = new ExclusiveEntities())
             {
                 foreach (var server in entities.FENSATIX_SERVER)
                 {
-                    if (!hi.ContainsKey(server.FENSATIX_SERVER_ID))
+                    if (!localTimeIdsByServerId.ContainsKey(server.FENSATIX_SERVER_ID))
                     {
-                        hi.Add(server.FENSATIX_SERVER_ID, server.LOCAL_TIME_ID);
+                        localTimeIdsByServerId.Add(server.FENSATIX_SERVER_ID, server.LOCAL_TIME_ID);
 
                         // This runs one query per server while the outer enumeration is still
                         // open.
@@ -180,23 +180,23 @@ namespace A
             ServerStateEventArgs job = null;
 
             // The thresholds are updated under the lock, but the resulting job is handed off after
-            // the lock is released. The job captures hd as it is at that moment.
+            // the lock is released. The job captures serverState as it is at that moment.
             lock (this)
             {
-                // Alarms whose field name matches neither key leave hd unchanged and queue no job.
+                // Alarms whose field name matches neither key leave serverState unchanged and queue no job.
                 if (alarm.FIELD_NAME == EncodedStrings.Get(30160))
                 {
-                    hd.BaseFeatureKeyAlarmIsEnabled = alarm.IS_ACTIVE;
-                    hd.BaseFeatureKeyThresholdLower = alarm.THRESHOLD_LOWER;
-                    hd.BaseFeatureKeyThresholdUpper = alarm.THRESHOLD_UPPER;
-                    job = new ServerStateEventArgs(hd);
+                    serverState.BaseFeatureKeyAlarmIsEnabled = alarm.IS_ACTIVE;
+                    serverState.BaseFeatureKeyThresholdLower = alarm.THRESHOLD_LOWER;
+                    serverState.BaseFeatureKeyThresholdUpper = alarm.THRESHOLD_UPPER;
+                    job = new ServerStateEventArgs(serverState);
                 }
                 else if (alarm.FIELD_NAME == EncodedStrings.Get(30189))
                 {
-                    hd.ACDFeatureKeyAlarmIsEnabled = alarm.IS_ACTIVE;
-                    hd.ACDFeatureKeyThresholdLower = alarm.THRESHOLD_LOWER;
-                    hd.ACDFeatureKeyThresholdUpper = alarm.THRESHOLD_UPPER;
-                    job = new ServerStateEventArgs(hd);
+                    serverState.ACDFeatureKeyAlarmIsEnabled = alarm.IS_ACTIVE;
+                    serverState.ACDFeatureKeyThresholdLower = alarm.THRESHOLD_LOWER;
+                    serverState.ACDFeatureKeyThresholdUpper = alarm.THRESHOLD_UPPER;
+                    job = new ServerStateEventArgs(serverState);
                 }
             }
 
@@ -214,13 +214,13 @@ namespace A
             {
                 // Any existing entry is replaced with a freshly built agent, so the agent's
                 // in-memory history and counters start over.
-                if (ip.TryGetValue(user.FENSATIX_USER_ID, out agent))
+                if (agentsByUserId.TryGetValue(user.FENSATIX_USER_ID, out agent))
                 {
-                    ip.Remove(user.FENSATIX_USER_ID);
+                    agentsByUserId.Remove(user.FENSATIX_USER_ID);
                 }
 
                 agent = this.CreateAgent(user);
-                ip.Add(user.FENSATIX_USER_ID, agent);
+                agentsByUserId.Add(user.FENSATIX_USER_ID, agent);
                 // The new state is written to the cache while the lock is still held, so the cache
                 // receives states in the same order the lock was taken.
                 RedisAccessServer.Store(agent.State);
@@ -233,7 +233,7 @@ namespace A
             {
                 // One alarm applies to every agent, and each agent's state is written to the cache
                 // separately.
-                foreach (var agent in ip.Values)
+                foreach (var agent in agentsByUserId.Values)
                 {
                     this.A(agent, alarm);
                     RedisAccessServer.Store(agent.State);
@@ -349,47 +349,47 @@ namespace A
             var changedQueues = new HashSet<QueueHistory>();
             foreach (var agentEvent in agent.NewEvents)
             {
-                if (agentEvent.AGENT_EVENT_TYPE_ID == iu)
+                if (agentEvent.AGENT_EVENT_TYPE_ID == callAbandonedEventTypeId)
                 {
                     agent.State.CallsServiced += agentEvent.EVENT_VALUE;
                 }
-                else if (agentEvent.AGENT_EVENT_TYPE_ID == iv)
+                else if (agentEvent.AGENT_EVENT_TYPE_ID == callEndedEventTypeId)
                 {
                     agent.State.CallsMissed += agentEvent.EVENT_VALUE;
                 }
-                else if (agentEvent.AGENT_EVENT_TYPE_ID == iw)
+                else if (agentEvent.AGENT_EVENT_TYPE_ID == callTransferredInEventTypeId)
                 {
                     agent.ServiceTimeHistory.Add(agentEvent);
                 }
-                else if (agentEvent.AGENT_EVENT_TYPE_ID == ix)
+                else if (agentEvent.AGENT_EVENT_TYPE_ID == callTransferredOutEventTypeId)
                 {
                     agent.TimeToAnswerHistory.Add(agentEvent);
                 }
-                else if (agentEvent.AGENT_EVENT_TYPE_ID == iy)
+                else if (agentEvent.AGENT_EVENT_TYPE_ID == automaticRecordingEventTypeId)
                 {
                     agent.HoldTimeHistory.Add(agentEvent);
                 }
-                else if (agentEvent.AGENT_EVENT_TYPE_ID == it)
+                else if (agentEvent.AGENT_EVENT_TYPE_ID == callAnsweredEventTypeId)
                 {
                     agent.State.STATION = agentEvent.EVENT_TEXT;
                 }
-                else if (agentEvent.AGENT_EVENT_TYPE_ID == ir)
+                else if (agentEvent.AGENT_EVENT_TYPE_ID == statusChangeEventTypeId)
                 {
                     var eventValue = agentEvent.EVENT_VALUE;
                     var statusId = agent.StatusID;
-                    if (eventValue == je)
+                    if (eventValue == courtesy6StatusId)
                     {
-                        // TimeOfCall keeps the first je time. It is reset to MinValue only when
-                        // the status moves to jf from another status, just below.
+                        // TimeOfCall keeps the first courtesy6StatusId time. It is reset to MinValue only when
+                        // the status moves to readyStatusId from another status, just below.
                         if (agent.State.TimeOfCall == DateTime.MinValue)
                         {
                             agent.State.TimeOfCall = agentEvent.EVENT_TIME;
                         }
                     }
 
-                    // Call details are cleared only on the transition into jf. A repeated jf event
-                    // for an agent already in jf leaves them unchanged.
-                    if (eventValue == jf && eventValue != statusId)
+                    // Call details are cleared only on the transition into readyStatusId. A repeated readyStatusId event
+                    // for an agent already in readyStatusId leaves them unchanged.
+                    if (eventValue == readyStatusId && eventValue != statusId)
                     {
                         agent.State.ActiveCallId = string.Empty;
                         agent.State.CallerName = string.Empty;
@@ -397,7 +397,7 @@ namespace A
                         agent.State.TimeOfCall = DateTime.MinValue;
                     }
 
-                    if (eventValue == jd)
+                    if (eventValue == idleStatusId)
                     {
                         if (agentEvent.EVENT_TEXT != null)
                         {
@@ -405,9 +405,9 @@ namespace A
                         }
                     }
 
-                    // Only the first je event opens an interval. Later je events are ignored until
+                    // Only the first courtesy6StatusId event opens an interval. Later courtesy6StatusId events are ignored until
                     // the interval is closed, so the interval runs from the earliest one.
-                    if (eventValue == je)
+                    if (eventValue == courtesy6StatusId)
                     {
                         if (agent.LastOccupiedEvent == null)
                         {
@@ -415,10 +415,10 @@ namespace A
                         }
                     }
 
-                    // Leaving the jf status closes the occupied interval that started at the first
-                    // je event. Intervals of zero or negative length are not stored, but the open
+                    // Leaving the readyStatusId status closes the occupied interval that started at the first
+                    // courtesy6StatusId event. Intervals of zero or negative length are not stored, but the open
                     // marker is still cleared.
-                    if (statusId == jf && eventValue != jf)
+                    if (statusId == readyStatusId && eventValue != readyStatusId)
                     {
                         if (agent.LastOccupiedEvent != null)
                         {
@@ -434,14 +434,14 @@ namespace A
                     }
 
                     // The indexer throws KeyNotFoundException if an event names a queue that has
-                    // no entry in hp.
-                    QueueHistory queueHistory = hp[agentEvent.QUEUE_ID];
+                    // no entry in queueHistories.
+                    QueueHistory queueHistory = queueHistories[agentEvent.QUEUE_ID];
                     long queueStatusId;
-                    // A queue with no recorded status for this agent is treated as jb, so the
-                    // first event on that queue counts as a transition from jb.
+                    // A queue with no recorded status for this agent is treated as loginStatusId, so the
+                    // first event on that queue counts as a transition from loginStatusId.
                     if (!agent.StatusIdByQueueID.TryGetValue(agentEvent.QUEUE_ID, out queueStatusId))
                     {
-                        queueStatusId = jb;
+                        queueStatusId = loginStatusId;
                     }
 
                     // The agent's name moves from the set for the old per-queue status to the set
@@ -449,44 +449,44 @@ namespace A
                     // stored at most once per pass through changedQueues.
                     if (eventValue != queueStatusId)
                     {
-                        if (queueStatusId == jb)
+                        if (queueStatusId == loginStatusId)
                         {
                             queueHistory.State.AgentsLoggedIn.Add(agent.State.USER_NAME);
                         }
-                        else if (queueStatusId == jc)
+                        else if (queueStatusId == logoutStatusId)
                         {
                             queueHistory.State.AgentsAvailable.Remove(agent.State.USER_NAME);
                         }
-                        else if (queueStatusId == jd)
+                        else if (queueStatusId == idleStatusId)
                         {
                             queueHistory.State.AgentsBusy.Remove(agent.State.USER_NAME);
                         }
-                        else if (queueStatusId == je)
+                        else if (queueStatusId == courtesy6StatusId)
                         {
                             queueHistory.State.AgentsOnCall.Remove(agent.State.USER_NAME);
                         }
-                        else if (queueStatusId == jf)
+                        else if (queueStatusId == readyStatusId)
                         {
                             queueHistory.State.AgentsInWrapUp.Remove(agent.State.USER_NAME);
                         }
 
-                        if (eventValue == jb)
+                        if (eventValue == loginStatusId)
                         {
                             queueHistory.State.AgentsLoggedIn.Remove(agent.State.USER_NAME);
                         }
-                        else if (eventValue == jc)
+                        else if (eventValue == logoutStatusId)
                         {
                             queueHistory.State.AgentsAvailable.Add(agent.State.USER_NAME);
                         }
-                        else if (eventValue == jd)
+                        else if (eventValue == idleStatusId)
                         {
                             queueHistory.State.AgentsBusy.Add(agent.State.USER_NAME);
                         }
-                        else if (eventValue == je)
+                        else if (eventValue == courtesy6StatusId)
                         {
                             queueHistory.State.AgentsOnCall.Add(agent.State.USER_NAME);
                         }
-                        else if (eventValue == jf)
+                        else if (eventValue == readyStatusId)
                         {
                             queueHistory.State.AgentsInWrapUp.Add(agent.State.USER_NAME);
                         }
@@ -494,19 +494,19 @@ namespace A
                         changedQueues.Add(queueHistory);
                     }
 
-                    // A jb event drops the agent from that queue. The overall status falls back to
-                    // jb only once no logged-in queues remain, so an agent still in other queues
+                    // A loginStatusId event drops the agent from that queue. The overall status falls back to
+                    // loginStatusId only once no logged-in queues remain, so an agent still in other queues
                     // keeps its current status.
-                    if (eventValue == jb)
+                    if (eventValue == loginStatusId)
                     {
                         agent.QueuesServed.Remove(agentEvent.QUEUE_ID);
                         agent.State.QueuesLoggedIn.Remove(queueHistory.State.DESCRIPTION);
                         if (!agent.State.QueuesLoggedIn.Any())
                         {
-                            if (agent.StatusID != jb)
+                            if (agent.StatusID != loginStatusId)
                             {
-                                agent.StatusID = jb;
-                                agent.State.STATUS = ja[jb];
+                                agent.StatusID = loginStatusId;
+                                agent.State.STATUS = agentStatusNames[loginStatusId];
                                 agent.State.TimeOfStatus = agentEvent.EVENT_TIME;
                             }
                         }
@@ -522,8 +522,8 @@ namespace A
                         if (agent.StatusID != eventValue)
                         {
                             agent.StatusID = eventValue;
-                            // The indexer throws if ja has no label for the event value.
-                            agent.State.STATUS = ja[eventValue];
+                            // The indexer throws if agentStatusNames has no label for the event value.
+                            agent.State.STATUS = agentStatusNames[eventValue];
                             agent.State.TimeOfStatus = agentEvent.EVENT_TIME;
                         }
                     }
@@ -548,23 +548,23 @@ namespace A
             var expiredEvents = agent.ProcessedEvents.Where(new Func<AGENT_EVENT, bool>(closure.A)).ToList();
             foreach (var expiredEvent in expiredEvents)
             {
-                if (expiredEvent.AGENT_EVENT_TYPE_ID == iu)
+                if (expiredEvent.AGENT_EVENT_TYPE_ID == callAbandonedEventTypeId)
                 {
                     agent.State.CallsServiced -= expiredEvent.EVENT_VALUE;
                 }
-                else if (expiredEvent.AGENT_EVENT_TYPE_ID == iv)
+                else if (expiredEvent.AGENT_EVENT_TYPE_ID == callEndedEventTypeId)
                 {
                     agent.State.CallsMissed -= expiredEvent.EVENT_VALUE;
                 }
-                else if (expiredEvent.AGENT_EVENT_TYPE_ID == iw)
+                else if (expiredEvent.AGENT_EVENT_TYPE_ID == callTransferredInEventTypeId)
                 {
                     agent.ServiceTimeHistory.Remove(expiredEvent);
                 }
-                else if (expiredEvent.AGENT_EVENT_TYPE_ID == ix)
+                else if (expiredEvent.AGENT_EVENT_TYPE_ID == callTransferredOutEventTypeId)
                 {
                     agent.TimeToAnswerHistory.Remove(expiredEvent);
                 }
-                else if (expiredEvent.AGENT_EVENT_TYPE_ID == iy)
+                else if (expiredEvent.AGENT_EVENT_TYPE_ID == automaticRecordingEventTypeId)
                 {
                     agent.HoldTimeHistory.Remove(expiredEvent);
                 }
@@ -668,8 +668,8 @@ namespace A
                 agent.State.AverageHoldTime = 0L;
             }
 
-            // A busy reason is kept only while the agent's overall status is jd.
-            if (agent.StatusID != jd)
+            // A busy reason is kept only while the agent's overall status is idleStatusId.
+            if (agent.StatusID != idleStatusId)
             {
                 agent.State.BUSY_REASON = string.Empty;
             }
@@ -683,13 +683,13 @@ namespace A
                 // its history.
                 var queue = Queues.ReloadQueue(queueId);
                 QueueHistory queueHistory;
-                if (hp.TryGetValue(queueId, out queueHistory))
+                if (queueHistories.TryGetValue(queueId, out queueHistory))
                 {
-                    hp.Remove(queueId);
+                    queueHistories.Remove(queueId);
                 }
 
                 queueHistory = this.BuildQueueHistory(queue);
-                hp.Add(queueId, queueHistory);
+                queueHistories.Add(queueId, queueHistory);
                 RedisAccessServer.Store(queueHistory.State);
             }
         }
@@ -702,7 +702,7 @@ namespace A
             {
                 // The indexer throws if the alarm names a queue that is not loaded.
                 // OBJECT_ID.Value throws InvalidOperationException when OBJECT_ID is null.
-                queueHistory = hp[alarm.OBJECT_ID.Value];
+                queueHistory = queueHistories[alarm.OBJECT_ID.Value];
                 this.LoadHistoricalData(queueHistory, alarm);
                 RedisAccessServer.Store(queueHistory.State);
             }

@@ -23,33 +23,33 @@ namespace A
         {
             lock (this)
             {
-                if (hf == null || !hf.Running)
+                if (pbxClient == null || !pbxClient.Running)
                 {
-                    hf = new PbxClient(Server);
-                    hf.Connecting += OnConnecting;
-                    hf.LoggedOn += OnConnected;
-                    hf.Initialize += SetEventWindow;
-                    hf.ServiceStarted += OnServiceStarted;
-                    hf.Call += OnCall;
-                    hf.QueueEvents += OnQueueEvent;
-                    hf.AgentEvents += OnAgentEvents;
-                    hf.Lines += QueueInstanceHandleEvent;
-                    hf.ServerInfo += OnServerInfo;
-                    hf.TimeOffset += OnTimeOffset;
-                    hf.Sites += OnServerList;
-                    hf.Users += callMonitorPBX_ActiveUsersChanged;
-                    hf.RealtimeQueues += callMonitorPBX_QueueCallsChanged;
-                    hf.ActiveCalls += A;
-                    hf.PbxStarted += callMonitorPBX_PBXStarted;
-                    hf.ExpirationChanged += callMonitorPBX_ExpirationChanged;
-                    hf.PortChanged += callMonitorPBX_PortChanged;
+                    pbxClient = new PbxClient(Server);
+                    pbxClient.Connecting += OnConnecting;
+                    pbxClient.LoggedOn += OnConnected;
+                    pbxClient.Initialize += SetEventWindow;
+                    pbxClient.ServiceStarted += OnServiceStarted;
+                    pbxClient.Call += OnCall;
+                    pbxClient.QueueEvents += OnQueueEvent;
+                    pbxClient.AgentEvents += OnAgentEvents;
+                    pbxClient.Lines += QueueInstanceHandleEvent;
+                    pbxClient.ServerInfo += OnServerInfo;
+                    pbxClient.TimeOffset += OnTimeOffset;
+                    pbxClient.Sites += OnServerList;
+                    pbxClient.Users += callMonitorPBX_ActiveUsersChanged;
+                    pbxClient.RealtimeQueues += callMonitorPBX_QueueCallsChanged;
+                    pbxClient.ActiveCalls += A;
+                    pbxClient.PbxStarted += callMonitorPBX_PBXStarted;
+                    pbxClient.ExpirationChanged += callMonitorPBX_ExpirationChanged;
+                    pbxClient.PortChanged += callMonitorPBX_PortChanged;
                 }
-                hf.Start(Server);
-                if (hn == null)
+                pbxClient.Start(Server);
+                if (bufferedEventsJob == null)
                 {
-                    hn = new PeriodicJob(new Action(WriteBufferedEvents), ho, true);
+                    bufferedEventsJob = new PeriodicJob(new Action(WriteBufferedEvents), bufferedEventsInterval, true);
                 }
-                hn.Start();
+                bufferedEventsJob.Start();
             }
         }
 
@@ -61,19 +61,19 @@ namespace A
         {
             lock (this)
             {
-                if (hf != null)
+                if (pbxClient != null)
                 {
-                    hf.Stop();
+                    pbxClient.Stop();
                 }
-                if (hn != null)
+                if (bufferedEventsJob != null)
                 {
-                    hn.Stop();
+                    bufferedEventsJob.Stop();
                 }
             }
         }
 
         /// <summary>
-        /// The job hn: writes the buffered agent, queue and line history and ages the statistics.
+        /// The job bufferedEventsJob: writes the buffered agent, queue and line history and ages the statistics.
         /// </summary>
         private void WriteBufferedEvents()
         {

@@ -178,7 +178,7 @@ namespace A
 								if ((server.MODEL != info.MODEL))
 								{
 									server.MODEL = info.MODEL;
-									hd.Model = info.MODEL;
+									serverState.Model = info.MODEL;
 									changed = true;
 								}
 							}
@@ -195,7 +195,7 @@ namespace A
 								if ((server.VERSION != info.VERSION))
 								{
 									server.VERSION = info.VERSION;
-									hd.Version = info.VERSION;
+									serverState.Version = info.VERSION;
 									changed = true;
 								}
 							}
@@ -212,7 +212,7 @@ namespace A
 							if (System.String.IsNullOrEmpty(server.SITE_NAME))
 							{
 								server.SITE_NAME = server.NAME;
-								hd.SiteName = server.NAME;
+								serverState.SiteName = server.NAME;
 								changed = true;
 							}
 							// The display-name map takes precedence over the zone-id map. A name
@@ -220,27 +220,27 @@ namespace A
 							// fixed default entry. This branch always marks a change, even if
 							// LOCAL_TIME_ID ends up the same, so each message that carries a time
 							// zone causes a save and a publish.
-							if (!System.String.IsNullOrEmpty(info.DISPLAY_NAME_TZ) && (hh.Count > 0))
+							if (!System.String.IsNullOrEmpty(info.DISPLAY_NAME_TZ) && (localTimeIdsByIanaTz.Count > 0))
 							{
 								try
 								{
-									server.LOCAL_TIME_ID = hh[info.DISPLAY_NAME_TZ];
+									server.LOCAL_TIME_ID = localTimeIdsByIanaTz[info.DISPLAY_NAME_TZ];
 								}
 								catch
 								{
-									server.LOCAL_TIME_ID = hh[EncodedStrings.Get(25750)];
+									server.LOCAL_TIME_ID = localTimeIdsByIanaTz[EncodedStrings.Get(25750)];
 								}
 								changed = true;
 							}
-							else if (!System.String.IsNullOrEmpty(info.LOCAL_TIME_ZONE) && (hg.Count > 0))
+							else if (!System.String.IsNullOrEmpty(info.LOCAL_TIME_ZONE) && (localTimeIdsByTz.Count > 0))
 							{
 								try
 								{
-									server.LOCAL_TIME_ID = hg[info.LOCAL_TIME_ZONE];
+									server.LOCAL_TIME_ID = localTimeIdsByTz[info.LOCAL_TIME_ZONE];
 								}
 								catch
 								{
-									server.LOCAL_TIME_ID = hg[EncodedStrings.Get(10368)];
+									server.LOCAL_TIME_ID = localTimeIdsByTz[EncodedStrings.Get(10368)];
 								}
 								changed = true;
 							}
@@ -263,11 +263,11 @@ namespace A
 				{
 					MelbeRa.ErrorLog.LogInfo(EncodedStrings.Get(1971), EncodedStrings.Get(24860), EncodedStrings.Get(25837), ex.Message);
 				}
-				// A database failure after hd was updated can still raise a change here, because
-				// hd.Model or hd.Version was set before the save was attempted.
+				// A database failure after serverState was updated can still raise a change here, because
+				// serverState.Model or serverState.Version was set before the save was attempted.
 				if (changed)
 				{
-					stateChange = new ServerStateEventArgs(hd);
+					stateChange = new ServerStateEventArgs(serverState);
 				}
 			}
 			finally
@@ -292,10 +292,10 @@ namespace A
 			try
 			{
 				System.Threading.Monitor.Enter(this, ref lockTaken);
-				if ((hd.TimeOffset != offset))
+				if ((serverState.TimeOffset != offset))
 				{
-					hd.TimeOffset = offset;
-					stateChange = new ServerStateEventArgs(hd);
+					serverState.TimeOffset = offset;
+					stateChange = new ServerStateEventArgs(serverState);
 				}
 			}
 			finally

@@ -16,31 +16,31 @@ namespace A
 
     public sealed partial class FensatixLoggerServer : IDisposable
 	{
-		private event EventHandler<ServerStateEventArgs> gy;
-		private event EventHandler<CallQueueEventArgs> gz;
-		private event EventHandler<CallEventArgs> ha;
-		private event EventHandler hb;
-		private event EventHandler hc;
+		private event EventHandler<ServerStateEventArgs> serverDataChanged;
+		private event EventHandler<CallQueueEventArgs> activeCallIdsChanged;
+		private event EventHandler<CallEventArgs> queueHistoryChanged;
+		private event EventHandler monitoringStarted;
+		private event EventHandler monitoringStopped;
 
 		/// <summary>
 		/// Built once from the server given to the constructor; the parameterless constructor
 		/// leaves it null.
 		/// </summary>
-		private readonly ServerState hd;
-		private volatile bool he = false;
-		private PbxClient hf;
-		private Dictionary<string, long> hg;
-		private Dictionary<string, long> hh;
-		public Dictionary<long, long> hi;
-		private readonly Dictionary<string, DateTime> hj;
-		private DateTime hk;
-		private volatile bool hl;
-		private PeriodicJob hm;
-		private PeriodicJob hn;
-		private readonly TimeSpan ho = TimeSpan.FromMinutes(1);
-		private Dictionary<long, QueueHistory> hp;
-		private readonly Dictionary<string, long> hq;
-		private Dictionary<string, long> hr;
+		private readonly ServerState serverState;
+		private volatile bool notReady = false;
+		private PbxClient pbxClient;
+		private Dictionary<string, long> localTimeIdsByTz;
+		private Dictionary<string, long> localTimeIdsByIanaTz;
+		public Dictionary<long, long> localTimeIdsByServerId;
+		private readonly Dictionary<string, DateTime> activeCallStartTimes;
+		private DateTime storedOldestActiveStart;
+		private volatile bool initialLoadDone;
+		private PeriodicJob initialLoadJob;
+		private PeriodicJob bufferedEventsJob;
+		private readonly TimeSpan bufferedEventsInterval = TimeSpan.FromMinutes(1);
+		private Dictionary<long, QueueHistory> queueHistories;
+		private readonly Dictionary<string, long> queueIdsByCallId;
+		private Dictionary<string, long> queueEventTypeIds;
 		private long hs;
 		private long ht;
 		private long hu;
@@ -60,33 +60,33 @@ namespace A
 		private long ij;
 		private long ik;
 		private long il;
-		private readonly HashSet<QUEUE_EVENT> im;
-		private readonly Dictionary<long, Dictionary<long, RedisHistoricalDataKey>> io;
-		private Dictionary<long, A> ip;
-		private Dictionary<string, long> iq;
-		private long ir;
-		private long it;
-		private long iu;
-		private long iv;
-		private long iw;
-		private long ix;
-		private long iy;
-		private Dictionary<string, long> iz;
-		private Dictionary<long, string> ja;
-		private long jb;
-		private long jc;
-		private long jd;
-		private long je;
-		private long jf;
-		private readonly HashSet<AGENT_EVENT> jg;
-		private readonly Dictionary<long, Dictionary<long, RedisHistoricalDataKey>> jh;
-		private readonly HashSet<LineEvent> ji;
-		private bool jj;
-		private FENSATIX_SERVER jk;
-		private QueueCache jl;
-		private LineStateTracker jm;
-		private RenveTec.RenveTec jn;
-		private int jo;
+		private readonly HashSet<QUEUE_EVENT> pendingQueueEvents;
+		private readonly Dictionary<long, Dictionary<long, RedisHistoricalDataKey>> queueHistoricalDataKeys;
+		private Dictionary<long, A> agentsByUserId;
+		private Dictionary<string, long> agentEventTypeIds;
+		private long statusChangeEventTypeId;
+		private long callAnsweredEventTypeId;
+		private long callAbandonedEventTypeId;
+		private long callEndedEventTypeId;
+		private long callTransferredInEventTypeId;
+		private long callTransferredOutEventTypeId;
+		private long automaticRecordingEventTypeId;
+		private Dictionary<string, long> agentStatusIds;
+		private Dictionary<long, string> agentStatusNames;
+		private long loginStatusId;
+		private long logoutStatusId;
+		private long idleStatusId;
+		private long courtesy6StatusId;
+		private long readyStatusId;
+		private readonly HashSet<AGENT_EVENT> pendingAgentEvents;
+		private readonly Dictionary<long, Dictionary<long, RedisHistoricalDataKey>> agentHistoricalDataKeys;
+		private readonly HashSet<LineEvent> pendingLineEvents;
+		private bool disposed;
+		private FENSATIX_SERVER server;
+		private QueueCache queues;
+		private LineStateTracker lineGroups;
+		private RenveTec.RenveTec callMonitor;
+		private int removeOldActiveCallIDsEntryCount;
 
 		public FensatixLoggerServer()
 		{
@@ -96,14 +96,14 @@ namespace A
 		  FENSATIX_SERVER server,
 		  RenveTec.RenveTec callMonitor)
 		{
-			he = true;
+			notReady = true;
 			CallMonitor = callMonitor;
 			Server = server;
 			// Counter for the stale-call purge; it gates how often removals are logged, so it
 			// starts at zero per instance.
 			__removeOldActiveCallIDsEntryCount = 0;
-			hd = new ServerState(server);
-			hd.UserCount = (long)CallMonitor.ActiveUsers.GetPBXServerUsers(server.FENSATIX_SERVER_ID).Count<FENSATIX_USER>();
+			serverState = new ServerState(server);
+			serverState.UserCount = (long)CallMonitor.ActiveUsers.GetPBXServerUsers(server.FENSATIX_SERVER_ID).Count<FENSATIX_USER>();
 			using (ExclusiveEntities exclusiveEntities = new ExclusiveEntities())
 			{
 				// Each dial-plan flag is loaded only when a matching ALARM row exists; with none,
@@ -115,16 +115,16 @@ namespace A
 				if (source2.Any<ALARM>())
 					ModifyAlarm(source2.First<ALARM>());
 			}
-			hj = new Dictionary<string, DateTime>();
+			activeCallStartTimes = new Dictionary<string, DateTime>();
 			// DateTime.MaxValue serves as the starting value for this timestamp, later than any
 			// real time.
-			hk = DateTime.MaxValue;
-			hl = false;
-			hp = new Dictionary<long, QueueHistory>();
-			hq = new Dictionary<string, long>();
-			io = new Dictionary<long, Dictionary<long, RedisHistoricalDataKey>>();
-			ip = new Dictionary<long, A>();
-			jh = new Dictionary<long, Dictionary<long, RedisHistoricalDataKey>>();
+			storedOldestActiveStart = DateTime.MaxValue;
+			initialLoadDone = false;
+			queueHistories = new Dictionary<long, QueueHistory>();
+			queueIdsByCallId = new Dictionary<string, long>();
+			queueHistoricalDataKeys = new Dictionary<long, Dictionary<long, RedisHistoricalDataKey>>();
+			agentsByUserId = new Dictionary<long, A>();
+			agentHistoricalDataKeys = new Dictionary<long, Dictionary<long, RedisHistoricalDataKey>>();
 			// These set-up calls run before Queues and LineGroups are assigned, so they must not
 			// depend on either.
 			LoadLocalTimeZones();
@@ -133,13 +133,13 @@ namespace A
 			LoadAgentStatuses();
 			L();
 			Queues = new QueueCache(server.FENSATIX_SERVER_ID);
-			hd.QueueCount = (long)Queues.GetQueues().Count<QUEUE>();
+			serverState.QueueCount = (long)Queues.GetQueues().Count<QUEUE>();
 			LineGroups = new LineStateTracker(server.FENSATIX_SERVER_ID);
 			LoadQueueData();
 			LoadAgents();
-			jg = new HashSet<AGENT_EVENT>();
-			im = new HashSet<QUEUE_EVENT>();
-			ji = new HashSet<LineEvent>();
+			pendingAgentEvents = new HashSet<AGENT_EVENT>();
+			pendingQueueEvents = new HashSet<QUEUE_EVENT>();
+			pendingLineEvents = new HashSet<LineEvent>();
 			// Handlers are hooked up before the first registration pass, so a config change or RPC
 			// request can arrive while UpdateServerMonitorConfiguration(server) is still running.
 			RedisAccess.ConfigParamEvent += new RedisAccess.ConfigParamEventHandler(OnConfigParamsChanged);
@@ -154,11 +154,11 @@ namespace A
 		{
 			get
 			{
-				return jk;
+				return server;
 			}
 			protected set
 			{
-				jk = value;
+				server = value;
 			}
 		}
 
@@ -166,11 +166,11 @@ namespace A
 		{
 			get
 			{
-				return jl;
+				return queues;
 			}
 			protected set
 			{
-				jl = value;
+				queues = value;
 			}
 		}
 
@@ -178,11 +178,11 @@ namespace A
 		{
 			get
 			{
-				return jm;
+				return lineGroups;
 			}
 			protected set
 			{
-				jm = value;
+				lineGroups = value;
 			}
 		}
 
@@ -190,11 +190,11 @@ namespace A
 		{
 			get
 			{
-				return jn;
+				return callMonitor;
 			}
 			set
 			{
-				jn = value;
+				callMonitor = value;
 			}
 		}
 
@@ -205,25 +205,25 @@ namespace A
 				// Lock-free add: rebuild the delegate list and swap it in only if no other thread
 				// changed it in between, retrying otherwise. The other event accessors follow the
 				// same pattern.
-				EventHandler<ServerStateEventArgs> eventHandler = gy;
+				EventHandler<ServerStateEventArgs> eventHandler = serverDataChanged;
 				EventHandler<ServerStateEventArgs> comparand;
 				do
 				{
 					comparand = eventHandler;
 					EventHandler<ServerStateEventArgs> value2 = (EventHandler<ServerStateEventArgs>)Delegate.Combine(comparand, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler<ServerStateEventArgs>>(ref gy, value2, comparand);
+					eventHandler = Interlocked.CompareExchange<EventHandler<ServerStateEventArgs>>(ref serverDataChanged, value2, comparand);
 				}
 				while (eventHandler != comparand);
 			}
 			remove
 			{
-				EventHandler<ServerStateEventArgs> eventHandler = gy;
+				EventHandler<ServerStateEventArgs> eventHandler = serverDataChanged;
 				EventHandler<ServerStateEventArgs> comparand;
 				do
 				{
 					comparand = eventHandler;
 					EventHandler<ServerStateEventArgs> value2 = (EventHandler<ServerStateEventArgs>)Delegate.Remove(comparand, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler<ServerStateEventArgs>>(ref gy, value2, comparand);
+					eventHandler = Interlocked.CompareExchange<EventHandler<ServerStateEventArgs>>(ref serverDataChanged, value2, comparand);
 				}
 				while (eventHandler != comparand);
 			}
@@ -233,25 +233,25 @@ namespace A
 		{
 			add
 			{
-				EventHandler<CallQueueEventArgs> eventHandler = gz;
+				EventHandler<CallQueueEventArgs> eventHandler = activeCallIdsChanged;
 				EventHandler<CallQueueEventArgs> comparand;
 				do
 				{
 					comparand = eventHandler;
 					EventHandler<CallQueueEventArgs> value2 = (EventHandler<CallQueueEventArgs>)Delegate.Combine(comparand, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler<CallQueueEventArgs>>(ref gz, value2, comparand);
+					eventHandler = Interlocked.CompareExchange<EventHandler<CallQueueEventArgs>>(ref activeCallIdsChanged, value2, comparand);
 				}
 				while (eventHandler != comparand);
 			}
 			remove
 			{
-				EventHandler<CallQueueEventArgs> eventHandler = gz;
+				EventHandler<CallQueueEventArgs> eventHandler = activeCallIdsChanged;
 				EventHandler<CallQueueEventArgs> comparand;
 				do
 				{
 					comparand = eventHandler;
 					EventHandler<CallQueueEventArgs> value2 = (EventHandler<CallQueueEventArgs>)Delegate.Remove(comparand, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler<CallQueueEventArgs>>(ref gz, value2, comparand);
+					eventHandler = Interlocked.CompareExchange<EventHandler<CallQueueEventArgs>>(ref activeCallIdsChanged, value2, comparand);
 				}
 				while (eventHandler != comparand);
 			}
@@ -261,25 +261,25 @@ namespace A
 		{
 			add
 			{
-				EventHandler<CallEventArgs> eventHandler = ha;
+				EventHandler<CallEventArgs> eventHandler = queueHistoryChanged;
 				EventHandler<CallEventArgs> comparand;
 				do
 				{
 					comparand = eventHandler;
 					EventHandler<CallEventArgs> value2 = (EventHandler<CallEventArgs>)Delegate.Combine(comparand, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler<CallEventArgs>>(ref ha, value2, comparand);
+					eventHandler = Interlocked.CompareExchange<EventHandler<CallEventArgs>>(ref queueHistoryChanged, value2, comparand);
 				}
 				while (eventHandler != comparand);
 			}
 			remove
 			{
-				EventHandler<CallEventArgs> eventHandler = ha;
+				EventHandler<CallEventArgs> eventHandler = queueHistoryChanged;
 				EventHandler<CallEventArgs> comparand;
 				do
 				{
 					comparand = eventHandler;
 					EventHandler<CallEventArgs> value2 = (EventHandler<CallEventArgs>)Delegate.Remove(comparand, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler<CallEventArgs>>(ref ha, value2, comparand);
+					eventHandler = Interlocked.CompareExchange<EventHandler<CallEventArgs>>(ref queueHistoryChanged, value2, comparand);
 				}
 				while (eventHandler != comparand);
 			}
@@ -289,25 +289,25 @@ namespace A
 		{
 			add
 			{
-				EventHandler eventHandler = hb;
+				EventHandler eventHandler = monitoringStarted;
 				EventHandler comparand;
 				do
 				{
 					comparand = eventHandler;
 					EventHandler value2 = (EventHandler)Delegate.Combine(comparand, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler>(ref hb, value2, comparand);
+					eventHandler = Interlocked.CompareExchange<EventHandler>(ref monitoringStarted, value2, comparand);
 				}
 				while (eventHandler != comparand);
 			}
 			remove
 			{
-				EventHandler eventHandler = hb;
+				EventHandler eventHandler = monitoringStarted;
 				EventHandler comparand;
 				do
 				{
 					comparand = eventHandler;
 					EventHandler value2 = (EventHandler)Delegate.Remove(comparand, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler>(ref hb, value2, comparand);
+					eventHandler = Interlocked.CompareExchange<EventHandler>(ref monitoringStarted, value2, comparand);
 				}
 				while (eventHandler != comparand);
 			}
@@ -317,25 +317,25 @@ namespace A
 		{
 			add
 			{
-				EventHandler eventHandler = hc;
+				EventHandler eventHandler = monitoringStopped;
 				EventHandler comparand;
 				do
 				{
 					comparand = eventHandler;
 					EventHandler value2 = (EventHandler)Delegate.Combine(comparand, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler>(ref hc, value2, comparand);
+					eventHandler = Interlocked.CompareExchange<EventHandler>(ref monitoringStopped, value2, comparand);
 				}
 				while (eventHandler != comparand);
 			}
 			remove
 			{
-				EventHandler eventHandler = hc;
+				EventHandler eventHandler = monitoringStopped;
 				EventHandler comparand;
 				do
 				{
 					comparand = eventHandler;
 					EventHandler value2 = (EventHandler)Delegate.Remove(comparand, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler>(ref hc, value2, comparand);
+					eventHandler = Interlocked.CompareExchange<EventHandler>(ref monitoringStopped, value2, comparand);
 				}
 				while (eventHandler != comparand);
 			}
@@ -348,7 +348,7 @@ namespace A
 		/// </summary>
 		public void UpdateServerMonitorConfiguration(FENSATIX_SERVER server)
 		{
-			DebugLog.Write("FeatureMonitor.RegisterMonitoringServer", () => string.Format("server.JID={0}, server.ADDRESS={1}, server.MONITORED={2}, server.TICKET={3} base.he={4}", server.JID, server.ADDRESS, server.MONITORED, server.TICKET, he));
+			DebugLog.Write("FeatureMonitor.RegisterMonitoringServer", () => string.Format("server.JID={0}, server.ADDRESS={1}, server.MONITORED={2}, server.TICKET={3} base.he={4}", server.JID, server.ADDRESS, server.MONITORED, server.TICKET, notReady));
 			try
 			{
 				bool restartServerThreads = false;
@@ -356,10 +356,10 @@ namespace A
 				lock (this)
 				{
 					// A server that is unmonitored or has no ticket forces a thread restart only
-					// while he is false. The constructor sets he to true.
+					// while notReady is false. The constructor sets notReady to true.
 					if (!server.MONITORED || string.IsNullOrEmpty(server.TICKET))
 					{
-						if (!he)
+						if (!notReady)
 							restartServerThreads = true;
 					}
 					if (server.MONITORED && !string.IsNullOrEmpty(server.TICKET))
@@ -428,9 +428,9 @@ namespace A
 		{
 			// Repeat calls to Dispose are no-ops, so threads are stopped and the RPC handler is
 			// unregistered at most once.
-			if (jj)
+			if (disposed)
 				return;
-			jj = true;
+			disposed = true;
 			StopMonitoring();
 			RedisRPCServer.UnregisterRequestHandler(Server.FENSATIX_SERVER_ID);
 			RedisAccess.ConfigParamEvent -= new RedisAccess.ConfigParamEventHandler(OnConfigParamsChanged);
@@ -438,20 +438,20 @@ namespace A
 
 		public void RequestCallHistory()
 		{
-			if (hf == null || !hf.Monitoring)
+			if (pbxClient == null || !pbxClient.Monitoring)
 				return;
-			hf.RequestActiveCalls();
+			pbxClient.RequestActiveCalls();
 		}
 
 		private int __removeOldActiveCallIDsEntryCount
 		{
 			get
 			{
-				return jo;
+				return removeOldActiveCallIDsEntryCount;
 			}
 			set
 			{
-				jo = value;
+				removeOldActiveCallIDsEntryCount = value;
 			}
 		}
 
@@ -506,7 +506,7 @@ namespace A
 			lock (this)
 			{
 				clusterConfig = A(clusterConfig);
-				foreach (QueueHistory history in hp.Values)
+				foreach (QueueHistory history in queueHistories.Values)
 				{
 					bool callIdsByStartOfWaitChanged = false;
 					// Snapshots are taken with ToArray so entries can be removed from the live
@@ -544,17 +544,17 @@ namespace A
 						RedisAccessServer.Store(history.State);
 					}
 				}
-				// Trims hj down to the IDs that are still active; keys are copied first so they
+				// Trims activeCallStartTimes down to the IDs that are still active; keys are copied first so they
 				// can be removed during the loop.
-				foreach (string callId in hj.Keys.ToArray<string>())
+				foreach (string callId in activeCallStartTimes.Keys.ToArray<string>())
 				{
 					if (!clusterConfig.Values.Contains<string>(callId))
-						hj.Remove(callId);
+						activeCallStartTimes.Remove(callId);
 				}
 			}
 			// The handler is copied to a local so an unsubscribe on another thread cannot null it
 			// between the check and the call. It is raised outside the lock.
-			EventHandler<CallQueueEventArgs> eventHandler = gz;
+			EventHandler<CallQueueEventArgs> eventHandler = activeCallIdsChanged;
 			if (eventHandler != null)
 				eventHandler(this, new CallQueueEventArgs(Server.FENSATIX_SERVER_ID, clusterConfig.Values));
 			DebugLog.Write("FeatureMonitor.HandleClusterConfig", "Exit", new object[0]);

@@ -44,7 +44,7 @@ namespace A
             // value is consistent with the wait that follows.
             lock (this)
             {
-                serviceNotReady = he;
+                serviceNotReady = notReady;
 
                 if (serviceNotReady && !isLogin)
                 {
@@ -67,7 +67,7 @@ namespace A
                 // is already up, because a pulse sent before the wait would be missed.
                 lock (this)
                 {
-                    connected = this.hf.Connected;
+                    connected = this.pbxClient.Connected;
 
                     if (!connected)
                     {
@@ -97,7 +97,7 @@ namespace A
 
             // Send runs outside the lock, so a slow phone-system reply does not block event
             // handlers that take the same lock.
-            var response = this.hf.Send(args.Request);
+            var response = this.pbxClient.Send(args.Request);
 
             if (isLogin)
             {
@@ -122,7 +122,7 @@ namespace A
         {
             get
             {
-                return this.hd.Status;
+                return this.serverState.Status;
             }
         }
 
@@ -154,7 +154,7 @@ namespace A
         }
 
         /// <summary>
-        /// Keeps the active-call map (hj: call ID to start time) and the oldest active start (hk)
+        /// Keeps the active-call map (activeCallStartTimes: call ID to start time) and the oldest active start (storedOldestActiveStart)
         /// up to date. It then moves the call between queues and stores the changed queue and user
         /// state. Any exception is logged, and the state handler is still notified afterwards.
         /// </summary>
@@ -167,15 +167,15 @@ namespace A
                 var call = args.Call;
 
                 DebugLog.Write(traceCategory, () => string.Format("Call monitor processing {0} event for call ID {1}", call.STATE, call.CALL_ID));
-                DebugLog.Write(traceCategory, () => string.Format("Call monitor has {0} active calls", hj.Count));
+                DebugLog.Write(traceCategory, () => string.Format("Call monitor has {0} active calls", activeCallStartTimes.Count));
 
-                // Works on a copy of hk. The stored value changes only when the copy differs and
+                // Works on a copy of storedOldestActiveStart. The stored value changes only when the copy differs and
                 // monitoring has started.
-                var oldestActiveStart = hk;
+                var oldestActiveStart = storedOldestActiveStart;
 
                 DebugLog.Write(traceCategory, () => string.Format("Current oldest active call: {0} ({1} UTC)", oldestActiveStart.ToLocalTime(), oldestActiveStart));
 
-                if (hj.ContainsKey(call.CALL_ID))
+                if (activeCallStartTimes.ContainsKey(call.CALL_ID))
                 {
                     DebugLog.Write(traceCategory, () => "Call is already active");
 
@@ -183,17 +183,17 @@ namespace A
                     {
                         DebugLog.Write(traceCategory, () => "Active call hung up");
 
-                        hj.Remove(call.CALL_ID);
+                        activeCallStartTimes.Remove(call.CALL_ID);
 
-                        // When the last active call hangs up, the copy keeps its old value. So hk
+                        // When the last active call hangs up, the copy keeps its old value. So storedOldestActiveStart
                         // and OLDEST_ACTIVE_START are not changed when the map becomes empty.
-                        if (hj.Any())
+                        if (activeCallStartTimes.Any())
                         {
                             DebugLog.Write(traceCategory, () => "Other calls are still active");
 
                             // Takes the earliest start time among the remaining calls. For
                             // example, with starts at 09:05 and 09:12 the result is 09:05.
-                            oldestActiveStart = hj.Values.OrderBy(x => x).First();
+                            oldestActiveStart = activeCallStartTimes.Values.OrderBy(x => x).First();
 
                             DebugLog.Write(traceCategory, () => string.Format("New oldest active call: {0} ({1} UTC)", oldestActiveStart.ToLocalTime(), oldestActiveStart));
                         }
@@ -209,7 +209,7 @@ namespace A
                     {
                         DebugLog.Write(traceCategory, () => string.Format("Call monitor adding new active call ID {0}", call.CALL_ID));
 
-                        if (!hj.Any())
+                        if (!activeCallStartTimes.Any())
                         {
                             DebugLog.Write(traceCategory, () => "First active call");
 
@@ -217,35 +217,35 @@ namespace A
 
                             DebugLog.Write(traceCategory, () => string.Format("Call monitor sees first active call at {0} ({1} UTC) for call ID {2}", oldestActiveStart.ToLocalTime(), oldestActiveStart, call.CALL_ID));
 
-                            hj.Add(call.CALL_ID, call.START_TIME);
+                            activeCallStartTimes.Add(call.CALL_ID, call.START_TIME);
                         }
                         else
                         {
                             // There are other calls still....
                             DebugLog.Write(traceCategory, () => "There are other calls still active");
 
-                            hj.Add(call.CALL_ID, call.START_TIME);
+                            activeCallStartTimes.Add(call.CALL_ID, call.START_TIME);
                             // The earliest start is recomputed after adding, because the new call
                             // may have started before the calls already tracked.
-                            oldestActiveStart = hj.Values.OrderBy(x => x).First();
+                            oldestActiveStart = activeCallStartTimes.Values.OrderBy(x => x).First();
 
                             DebugLog.Write(traceCategory, () => string.Format("Oldest active call: {0} ({1} UTC)", oldestActiveStart.ToLocalTime(), oldestActiveStart));
                         }
                     }
                 }
 
-                if (oldestActiveStart != hk)
+                if (oldestActiveStart != storedOldestActiveStart)
                 {
                     DebugLog.Write(traceCategory, () => "Oldest active call changed");
 
-                    // hl is false from SetEventWindow until ProcessIntialiseCallQueue finishes.
-                    // While it is false, a change in the oldest start is neither stored in hk nor
+                    // initialLoadDone is false from SetEventWindow until ProcessIntialiseCallQueue finishes.
+                    // While it is false, a change in the oldest start is neither stored in storedOldestActiveStart nor
                     // persisted.
-                    if (hl)
+                    if (initialLoadDone)
                     {
                         DebugLog.Write(traceCategory, () => "Store CallServer State");
 
-                        hk = oldestActiveStart;
+                        storedOldestActiveStart = oldestActiveStart;
                         Server.OLDEST_ACTIVE_START = oldestActiveStart;
 
                         // for efficiency however we don't write the whole FENSATIX_SERVER record
@@ -279,7 +279,7 @@ namespace A
                 }
 
                 // -1 means the call is on no known queue. The same marker is used for entries that
-                // are missing from hq.
+                // are missing from queueIdsByCallId.
                 long queueId = -1;
 
                 if (call.QID != null)
@@ -320,10 +320,10 @@ namespace A
                     {
                         long previousQueueId;
 
-                        // hq maps a call ID to the queue it was last assigned to. Comparing that
+                        // queueIdsByCallId maps a call ID to the queue it was last assigned to. Comparing that
                         // queue with the current one decides whether the call is unassigned,
                         // assigned or only updated.
-                        if (!hq.TryGetValue(call.CALL_ID, out previousQueueId))
+                        if (!queueIdsByCallId.TryGetValue(call.CALL_ID, out previousQueueId))
                         {
                             previousQueueId = -1;
                         }
@@ -340,11 +340,11 @@ namespace A
                                 DebugLog.Write(traceCategory, () => string.Format("Unassigning call ID {0} from queue {1}", call.CALL_ID, previousQueueId));
 
                                 // The call is unassigned from the previous queue before it is
-                                // assigned to the new one, so hq.Add below does not meet a
+                                // assigned to the new one, so queueIdsByCallId.Add below does not meet a
                                 // duplicate key.
-                                hq.Remove(call.CALL_ID);
+                                queueIdsByCallId.Remove(call.CALL_ID);
 
-                                if (hp.TryGetValue(previousQueueId, out previousQueue))
+                                if (queueHistories.TryGetValue(previousQueueId, out previousQueue))
                                 {
                                     DebugLog.Write(traceCategory, () => string.Format("Removing call ID {0} from active queue {1}", call.CALL_ID, previousQueueId));
 
@@ -369,12 +369,12 @@ namespace A
 
                                     DebugLog.Write(traceCategory, () => string.Format("Assigning call ID {0} to queue {1}", call.CALL_ID, queueId));
 
-                                    // The call is recorded in hq even when the queue has no loaded
+                                    // The call is recorded in queueIdsByCallId even when the queue has no loaded
                                     // history. The call then counts as on that queue for later
                                     // events.
-                                    hq.Add(call.CALL_ID, queueId);
+                                    queueIdsByCallId.Add(call.CALL_ID, queueId);
 
-                                    if (hp.TryGetValue(queueId, out activeQueue))
+                                    if (queueHistories.TryGetValue(queueId, out activeQueue))
                                     {
                                         DebugLog.Write(traceCategory, () => string.Format("Adding call ID {0} to active queue {1}", call.CALL_ID, queueId));
 
@@ -396,7 +396,7 @@ namespace A
 
                             DebugLog.Write(traceCategory, () => string.Format("Call ID {0} updated on queue {1}", call.CALL_ID, previousQueueId));
 
-                            if (hp.TryGetValue(previousQueueId, out activeQueue))
+                            if (queueHistories.TryGetValue(previousQueueId, out activeQueue))
                             {
                                 // The result is true when the longest wait changed. A hang-up
                                 // forces a store below even when the wait time did not change.
@@ -407,7 +407,7 @@ namespace A
                                     //Was on a queue but hung up.
                                     DebugLog.Write(traceCategory, () => string.Format("Call ID {0} hung up on queue {1}", call.CALL_ID, previousQueueId));
 
-                                    hq.Remove(call.CALL_ID);
+                                    queueIdsByCallId.Remove(call.CALL_ID);
                                     activeQueue.State.ActiveCallIds.Remove(call.CALL_ID);
                                     stateChanged = true;
                                 }
@@ -426,14 +426,14 @@ namespace A
                     if (queueId != -1)
                     {
                         // The called user's record is updated only for calls on a queue, and only
-                        // if that user is loaded in ip.
+                        // if that user is loaded in agentsByUserId.
                         if (args.CalledUser != null)
                         {
                             lock (this)
                             {
                                 A user;
 
-                                if (ip.TryGetValue(args.CalledUser.FENSATIX_USER_ID, out user))
+                                if (agentsByUserId.TryGetValue(args.CalledUser.FENSATIX_USER_ID, out user))
                                 {
                                     user.State.ActiveCallId  = call.CALL_ID;
                                     user.State.CallerName    = call.CALLING_NAME;
@@ -453,7 +453,7 @@ namespace A
 
             // The handler is copied to a local before the null check, so it cannot become null
             // between the check and the call.
-            var stateHandler = ha;
+            var stateHandler = queueHistoryChanged;
             if (stateHandler != null)
             {
                 DebugLog.Write(traceCategory, () => "Notifying call monitor state changed");
@@ -543,12 +543,12 @@ namespace A
         /// <summary>
         /// Sets every history window to begin at the last stored oldest active start, so calls
         /// still active are replayed. If none is stored, the full history from DateTime.MinValue is
-        /// requested. hl stays false during replay so replayed calls do not persist the oldest
+        /// requested. initialLoadDone stays false during replay so replayed calls do not persist the oldest
         /// start.
         /// </summary>
         private void SetEventWindow(object _, HistoryStartEventArgs args)
         {
-            hl = false;
+            initialLoadDone = false;
 
             var OldestActiveStart = Server.OLDEST_ACTIVE_START ?? DateTime.MinValue;
 
@@ -561,7 +561,7 @@ namespace A
         /// <summary>
         /// Lookup data (queues, event types, time zones) is loaded before active queues. Monitoring
         /// begins only after that, so events can resolve their IDs. The Monitoring state is set
-        /// only when hf exists.
+        /// only when pbxClient exists.
         /// </summary>
         private void ProcessIntialiseCallQueue()
         {
@@ -573,17 +573,17 @@ namespace A
 
                 LoadQueueData();
 
-                if (hf != null)
+                if (pbxClient != null)
                 {
-                    hf.StartMonitoring();
-                    var started = this.hb;
+                    pbxClient.StartMonitoring();
+                    var started = this.monitoringStarted;
                     if (started != null)
                     {
                         started(this, new EventArgs());
                     }
 
-                    hl = true;
-                    he = false;
+                    initialLoadDone = true;
+                    notReady = false;
                     this.SetServerStatus(ServerStatus.Monitoring, DateTime.UtcNow);
                 }
 
@@ -598,8 +598,8 @@ namespace A
         {
             // The job is created with a zero interval, and the initial load runs on the job's
             // thread rather than the thread that raised the service-started event.
-            hm = new PeriodicJob(this.ProcessIntialiseCallQueue, TimeSpan.Zero, true);
-            hm.Start();
+            initialLoadJob = new PeriodicJob(this.ProcessIntialiseCallQueue, TimeSpan.Zero, true);
+            initialLoadJob.Start();
         }
 
         private void OnQueueEvent(object _, QueueEventsEventArgs args)
@@ -616,15 +616,15 @@ namespace A
                 if(args.Qid >= 0)
                     queue = Queues.GetQueue(args.Qid);
 
-                if (hi.Count != 0 && hi.ContainsKey(Server.FENSATIX_SERVER_ID))
+                if (localTimeIdsByServerId.Count != 0 && localTimeIdsByServerId.ContainsKey(Server.FENSATIX_SERVER_ID))
                 {
-                    timeZoneId = hi[Server.FENSATIX_SERVER_ID];
+                    timeZoneId = localTimeIdsByServerId[Server.FENSATIX_SERVER_ID];
                 }
                 else if (!string.IsNullOrEmpty(args.LocalTimeZone))
                 {
                     // The indexer throws when the time zone name is unknown. The exception is
                     // caught and logged below, and the whole batch is dropped.
-                    timeZoneId = hg[args.LocalTimeZone];
+                    timeZoneId = localTimeIdsByTz[args.LocalTimeZone];
                 }
 
                 var newLocalQueueEvents = new List<QUEUE_EVENT>();
@@ -646,15 +646,15 @@ namespace A
                     queueEvent.EVENT_VALUE     = eventInfo.EVENT_VALUE;
                     queueEvent.QUEUE_ID        = eventQueue.QUEUE_ID;
                     eventQueues[eventQueue.QUEUE_ID] = eventQueue;
-                    queueEvent.QUEUE_EVENT_TYPE_ID = hr[eventInfo.EVENT_TYPE];
+                    queueEvent.QUEUE_EVENT_TYPE_ID = queueEventTypeIds[eventInfo.EVENT_TYPE];
 
-                    // Local-only events go only into im. They are never added to the queue history
+                    // Local-only events go only into pendingQueueEvents. They are never added to the queue history
                     // or the event log.
                     if (args.IsHistory)
                     {
                         lock(this)
                         {
-                            var isNew = im.Add(queueEvent);
+                            var isNew = pendingQueueEvents.Add(queueEvent);
                         }
                     }
                     else
@@ -740,10 +740,10 @@ namespace A
 
             QueueHistory eventHistory = null;
 
-            if (!hp.TryGetValue(queue.QUEUE_ID, out eventHistory))
+            if (!queueHistories.TryGetValue(queue.QUEUE_ID, out eventHistory))
             {
                 eventHistory = BuildQueueHistory(queue);
-                hp.Add(queue.QUEUE_ID, eventHistory);
+                queueHistories.Add(queue.QUEUE_ID, eventHistory);
             }
 
             return eventHistory;

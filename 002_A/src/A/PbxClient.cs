@@ -15,7 +15,7 @@ using BrasaDex.DataAccess;
 namespace A
 {
   /// <summary>
-  /// The client of one phone server (FensatixLoggerServer.hf). It keeps a TCP connection to the server's
+  /// The client of one phone server (FensatixLoggerServer.pbxClient). It keeps a TCP connection to the server's
   /// ADDRESS:PORT and speaks the project's JSON-RPC (FensatixJsonRpc) over it, one JSON object a
   /// line each way. A line that carries the id of a request sent here is that request's reply; a
   /// line with the null request id (JsonRpc.NullJsonRpcRequestId) is a notification, named by its

@@ -190,7 +190,7 @@ namespace A
             History.State.HoldTimeAverage = (History.State.CallsServiced > 0) ? History.HoldTime / History.State.CallsServiced : 0;
 
             // If this is the first calculation or it has been greater than 1/10 of a revolution of the statistics cycle.
-            if (Update || ho.Ticks * 10 > History.State.Period.Ticks)
+            if (Update || bufferedEventsInterval.Ticks * 10 > History.State.Period.Ticks)
             {
                 if (History.WaitTimeHistory.Any())
                 {
@@ -273,7 +273,7 @@ namespace A
 
         /// <summary>
         /// Everything is built outside the lock so that database reads do not block PurgeEvents;
-        /// only the swap of hp and the publishing happen under the lock.
+        /// only the swap of queueHistories and the publishing happen under the lock.
         /// </summary>
         void LoadQueueData()
         {
@@ -288,7 +288,7 @@ namespace A
 
             lock (this)
             {
-                hp = Data;
+                queueHistories = Data;
                 foreach (QueueHistory History in Data.Values)
                 {
                     bool Stored = RedisAccessServer.Store(History.State);
@@ -304,14 +304,14 @@ namespace A
         {
             lock (this)
             {
-                foreach (QueueHistory History in hp.Values)
+                foreach (QueueHistory History in queueHistories.Values)
                 {
                     // MinValue keeps the stored update time and marks this as a recurring update.
                     LoadHistoricalData(History, DateTime.MinValue);
                     bool Published = RedisAccessServer.Store(History.State);
                 }
 
-                foreach (global::RenveTec.AgentState History in ip.Values)
+                foreach (global::RenveTec.AgentState History in agentsByUserId.Values)
                 {
                     LoadHistoricalData(History, DateTime.MinValue);
                     bool Published = RedisAccessServer.Store(History.State);

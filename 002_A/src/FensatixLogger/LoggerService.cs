@@ -24,11 +24,11 @@ namespace A
             HashSet<QUEUE_EVENT> newEvents;
             lock (this)
             {
-                if (im.Any())
+                if (pendingQueueEvents.Any())
                 {
-                    ErrorLog.LogInfo("{0} Queue events retrieved at {1} for server {2})", im.Count, DateTime.UtcNow, Server.ADDRESS);
-                    newEvents = new HashSet<QUEUE_EVENT>(im);
-                    im.Clear();
+                    ErrorLog.LogInfo("{0} Queue events retrieved at {1} for server {2})", pendingQueueEvents.Count, DateTime.UtcNow, Server.ADDRESS);
+                    newEvents = new HashSet<QUEUE_EVENT>(pendingQueueEvents);
+                    pendingQueueEvents.Clear();
                 }
                 else
                 {
@@ -132,7 +132,7 @@ namespace A
                 lock (this)
                 {
                     Dictionary<long, RedisHistoricalDataKey> rhdkDictionary;
-                    if (io.TryGetValue(queueEvent.QUEUE_ID, out rhdkDictionary))
+                    if (queueHistoricalDataKeys.TryGetValue(queueEvent.QUEUE_ID, out rhdkDictionary))
                     {
                         RedisHistoricalDataKey historicalDataKey;
                         if (rhdkDictionary.TryGetValue(queueEvent.QUEUE_EVENT_TYPE_ID, out historicalDataKey))
@@ -156,13 +156,13 @@ namespace A
         private void AddUserEventRedisHistoricalData(IEnumerable<AGENT_EVENT> userEvents)
         {
             // Works the same way as the queue version, but is keyed by USER_ID and
-            // AGENT_EVENT_TYPE_ID through jh.
+            // AGENT_EVENT_TYPE_ID through agentHistoricalDataKeys.
             foreach (var userEvent in userEvents)
             {
                 lock (this)
                 {
                     Dictionary<long, RedisHistoricalDataKey> rhdkDictionary;
-                    if (jh.TryGetValue(userEvent.USER_ID, out rhdkDictionary))
+                    if (agentHistoricalDataKeys.TryGetValue(userEvent.USER_ID, out rhdkDictionary))
                     {
                         RedisHistoricalDataKey historicalDataKey;
                         if (rhdkDictionary.TryGetValue(userEvent.AGENT_EVENT_TYPE_ID, out historicalDataKey))
@@ -192,10 +192,10 @@ namespace A
             lock (this)
             {
                 Dictionary<long, RedisHistoricalDataKey> rhdkDictionary;
-                if (!io.TryGetValue(historicalDataKey.ObjectID, out rhdkDictionary))
+                if (!queueHistoricalDataKeys.TryGetValue(historicalDataKey.ObjectID, out rhdkDictionary))
                 {
                     rhdkDictionary = new Dictionary<long, RedisHistoricalDataKey>();
-                    io.Add(historicalDataKey.ObjectID, rhdkDictionary);
+                    queueHistoricalDataKeys.Add(historicalDataKey.ObjectID, rhdkDictionary);
                 }
 
                 switch (historicalDataKey.HistoricalDataName)
@@ -259,28 +259,28 @@ namespace A
             lock (this)
             {
                 Dictionary<long, RedisHistoricalDataKey> rhdkDictionary;
-                if (!jh.TryGetValue(historicalDataKey.ObjectID, out rhdkDictionary))
+                if (!agentHistoricalDataKeys.TryGetValue(historicalDataKey.ObjectID, out rhdkDictionary))
                 {
                     rhdkDictionary = new Dictionary<long, RedisHistoricalDataKey>();
-                    jh.Add(historicalDataKey.ObjectID, rhdkDictionary);
+                    agentHistoricalDataKeys.Add(historicalDataKey.ObjectID, rhdkDictionary);
                 }
 
                 switch (historicalDataKey.HistoricalDataName)
                 {
                     case HistoricalDataChannels.RHDC_AGENT_AVAILABLE:
-                        rhdkDictionary[iu] = historicalDataKey;
+                        rhdkDictionary[callAbandonedEventTypeId] = historicalDataKey;
                         break;
                     case HistoricalDataChannels.RHDC_AGENT_LOGGED_IN:
-                        rhdkDictionary[iv] = historicalDataKey;
+                        rhdkDictionary[callEndedEventTypeId] = historicalDataKey;
                         break;
                     case HistoricalDataChannels.RHDC_AGENT_ON_PHONE:
-                        rhdkDictionary[iw] = historicalDataKey;
+                        rhdkDictionary[callTransferredInEventTypeId] = historicalDataKey;
                         break;
                     case HistoricalDataChannels.RHDC_AGENT_ON_WEBPHONE:
-                        rhdkDictionary[ix] = historicalDataKey;
+                        rhdkDictionary[callTransferredOutEventTypeId] = historicalDataKey;
                         break;
                     case HistoricalDataChannels.RHDC_AGENT_ON_MOBILE:
-                        rhdkDictionary[iy] = historicalDataKey;
+                        rhdkDictionary[automaticRecordingEventTypeId] = historicalDataKey;
                         break;
                 }
             }
@@ -297,7 +297,7 @@ namespace A
             lock (this)
             {
                 Dictionary<long, RedisHistoricalDataKey> rhdkDictionary;
-                if (!io.TryGetValue(historicalDataKey.ObjectID, out rhdkDictionary))
+                if (!queueHistoricalDataKeys.TryGetValue(historicalDataKey.ObjectID, out rhdkDictionary))
                 {
                     return;
                 }
@@ -359,7 +359,7 @@ namespace A
             lock (this)
             {
                 Dictionary<long, RedisHistoricalDataKey> rhdkDictionary;
-                if (!jh.TryGetValue(historicalDataKey.ObjectID, out rhdkDictionary))
+                if (!agentHistoricalDataKeys.TryGetValue(historicalDataKey.ObjectID, out rhdkDictionary))
                 {
                     return;
                 }
@@ -367,19 +367,19 @@ namespace A
                 switch (historicalDataKey.HistoricalDataName)
                 {
                     case HistoricalDataChannels.RHDC_AGENT_AVAILABLE:
-                        rhdkDictionary.Remove(iu);
+                        rhdkDictionary.Remove(callAbandonedEventTypeId);
                         break;
                     case HistoricalDataChannels.RHDC_AGENT_LOGGED_IN:
-                        rhdkDictionary.Remove(iv);
+                        rhdkDictionary.Remove(callEndedEventTypeId);
                         break;
                     case HistoricalDataChannels.RHDC_AGENT_ON_PHONE:
-                        rhdkDictionary.Remove(iw);
+                        rhdkDictionary.Remove(callTransferredInEventTypeId);
                         break;
                     case HistoricalDataChannels.RHDC_AGENT_ON_WEBPHONE:
-                        rhdkDictionary.Remove(ix);
+                        rhdkDictionary.Remove(callTransferredOutEventTypeId);
                         break;
                     case HistoricalDataChannels.RHDC_AGENT_ON_MOBILE:
-                        rhdkDictionary.Remove(iy);
+                        rhdkDictionary.Remove(automaticRecordingEventTypeId);
                         break;
                 }
             }
@@ -396,26 +396,26 @@ namespace A
                 {
                     foreach (var lgi in eventData.Lines)
                     {
-                        ji.Add(lgi);
+                        pendingLineEvents.Add(lgi);
                     }
                 }
             }
             else
             {
                 // The count is computed outside the lock so that the lock covers only the
-                // compare-and-set on hd.
+                // compare-and-set on serverState.
                 var linesInUse = LineGroups.GetLinesInUse(eventData.Lines);
 
                 ServerStateEventArgs serverStateChangeData = null;
                 lock (this)
                 {
-                    if (hd.LinesInUse != linesInUse)
+                    if (serverState.LinesInUse != linesInUse)
                     {
-                        hd.LinesInUse = linesInUse;
+                        serverState.LinesInUse = linesInUse;
                         // The snapshot is built inside the lock, so the forwarded data matches the
                         // value just set. Forwarding happens outside the lock and only when the
                         // count changed.
-                        serverStateChangeData = new ServerStateEventArgs(hd);
+                        serverStateChangeData = new ServerStateEventArgs(serverState);
                     }
                 }
                 if (serverStateChangeData != null)
@@ -433,15 +433,15 @@ namespace A
             HashSet<LineEvent> toProcess;
             lock (this)
             {
-                if (ji.Any())
+                if (pendingLineEvents.Any())
                 {
                     string message = "{0} Line events retrieved at {1} for server {2})";
-                    ErrorLog.LogInfo(message, ji.Count, DateTime.UtcNow, Server.ADDRESS);
+                    ErrorLog.LogInfo(message, pendingLineEvents.Count, DateTime.UtcNow, Server.ADDRESS);
 
                     // Takes a snapshot of pending line data and clears the buffer under the lock,
                     // the same pattern as CommitQueueEvents.
-                    toProcess = new HashSet<LineEvent>(ji);
-                    ji.Clear();
+                    toProcess = new HashSet<LineEvent>(pendingLineEvents);
+                    pendingLineEvents.Clear();
                 }
                 else
                 {

@@ -13,16 +13,16 @@ namespace A
     {
         private void callMonitorPBX_PBXStarted(object sender, NC e)
         {
-            if (hc != null)
+            if (monitoringStopped != null)
             {
-                hc(this, new EventArgs());
+                monitoringStopped(this, new EventArgs());
             }
             // These are cleared before the status is set, so work after the status change does not
             // see entries from before the start.
             lock (this)
             {
-                im.Clear();
-                jg.Clear();
+                pendingQueueEvents.Clear();
+                pendingAgentEvents.Clear();
             }
             // InitialStart separates a first start from a reboot. The two map to different allowed
             // transitions in SetServerStatus.
@@ -235,7 +235,7 @@ namespace A
             // other handlers see.
             lock (this)
             {
-                oldStatus = hd.Status;
+                oldStatus = serverState.Status;
             }
             // To handle the issue that on a server restart we may not detect the telephony coming back online before the
             // status is set to disconnected (race condition)
@@ -324,9 +324,9 @@ namespace A
                 // never run while it is held.
                 lock (this)
                 {
-                    hd.Status = newStatus;
-                    hd.TimeOfStatus = time;
-                    stateEvent = new ServerStateEventArgs(hd);
+                    serverState.Status = newStatus;
+                    serverState.TimeOfStatus = time;
+                    stateEvent = new ServerStateEventArgs(serverState);
                 }
 
                 if (null != stateEvent)
@@ -360,9 +360,9 @@ namespace A
             bool ret = RedisAccessServer.Store(state.Status);
 
             // Fire the event too
-            if (null != gy)
+            if (null != serverDataChanged)
             {
-                gy(this, state);
+                serverDataChanged(this, state);
             }
             DebugLog.Write(Literals.a3kQ7h2YR6nJn, delegate { return "End ServerStatusChanged"; });
         }
@@ -402,10 +402,10 @@ namespace A
             long online = CallMonitor.ActiveUsers.GetPBXServerUsers(Server.FENSATIX_SERVER_ID).Count();
             lock (this)
             {
-                if (hd.UserCount != online)
+                if (serverState.UserCount != online)
                 {
-                    hd.UserCount = online;
-                    updateInfo = new ServerStateEventArgs(hd);
+                    serverState.UserCount = online;
+                    updateInfo = new ServerStateEventArgs(serverState);
                 }
             }
 
@@ -524,11 +524,11 @@ namespace A
                     BrasaDex.Objects.QueueHistory history;
                     // A history entry is created once per QUEUE_ID, and its alarms are loaded only
                     // at that time. Alarms added later are not picked up here.
-                    if (!hp.TryGetValue(queueData.QUEUE_ID, out history))
+                    if (!queueHistories.TryGetValue(queueData.QUEUE_ID, out history))
                     {
                         // Novel queue since start so a direct lookup should work
                         history = new BrasaDex.Objects.QueueHistory(queueData.QUEUE_ID, queueData.DESCRIPTION, TimeSpan.FromMinutes(queueData.STATUS_PERIOD));
-                        hp.Add(queueData.QUEUE_ID, history);
+                        queueHistories.Add(queueData.QUEUE_ID, history);
 
                         // Now see if we have any targets
                         using (var exist = new ExclusiveEntities())
@@ -550,10 +550,10 @@ namespace A
                 long numQueues = Queues.GetQueues().Count();
                 // Only a change in the number of queues publishes, which keeps repeated queue
                 // reports from flooding updates.
-                if (hd.QueueCount != numQueues)
+                if (serverState.QueueCount != numQueues)
                 {
-                    hd.QueueCount = numQueues;
-                    updateEvent = new ServerStateEventArgs(hd);
+                    serverState.QueueCount = numQueues;
+                    updateEvent = new ServerStateEventArgs(serverState);
                 }
             }
 
