@@ -17,7 +17,7 @@ namespace A {
             A agent = new A(user, loginStatusId, "Login");
             using (BrasaDex.ExclusiveEntities db = new BrasaDex.ExclusiveEntities()) {
                 foreach (BrasaDex.ALARM alarm in db.ALARM.Where(item => item.OBJECT_TYPE == "TH")) {
-                    A(agent, alarm);
+                    ApplyAgentAlarm(agent, alarm);
                 }
 
                 // The window reaches back one day plus the agent's state period, so the events

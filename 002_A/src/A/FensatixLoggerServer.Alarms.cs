@@ -21,7 +21,7 @@ namespace A
         //
         // Run through each queue event type record and map its description to its id.
         //
-        private void L()
+        private void LoadQueueEventTypes()
         {
             // The map is rebuilt from scratch. Dictionary.Add throws ArgumentException on
             // duplicate descriptions, so each DESCRIPTION must be unique in the table.
@@ -148,7 +148,7 @@ namespace A
         //
         // Run through each server record and populate the server-to-timezone map
         //
-        private void N()
+        private void LoadServerTimeZones()
         {
             // When a server id appears more than once, only its first row is used. FirstOrDefault
             // leaves a null LOCAL_TIME in the shared map when no time zone row matches.
@@ -235,13 +235,13 @@ namespace A
                 // separately.
                 foreach (var agent in agentsByUserId.Values)
                 {
-                    this.A(agent, alarm);
+                    this.ApplyAgentAlarm(agent, alarm);
                     RedisAccessServer.Store(agent.State);
                 }
             }
         }
 
-        private void A(A agent, ALARM alarm)
+        private void ApplyAgentAlarm(A agent, ALARM alarm)
         {
             // Field names that are null or not recognised are ignored, so the agent's thresholds
             // stay as they were.
@@ -614,12 +614,12 @@ namespace A
 
             var occupiedIntervals = agent.OccupiedIntervals;
             // The selector delegates are created once and then reused on later calls.
-            if (jw == null)
+            if (intervalSecondsSelector == null)
             {
-                jw = new Func<KeyValuePair<DateTime, TimeSpan>, double>(FensatixLoggerServer.A);
+                intervalSecondsSelector = new Func<KeyValuePair<DateTime, TimeSpan>, double>(FensatixLoggerServer.IntervalSeconds);
             }
 
-            var occupiedTotal = occupiedIntervals.Sum(jw);
+            var occupiedTotal = occupiedIntervals.Sum(intervalSecondsSelector);
             // Occupancy is a whole percentage of the agent's Period. The cast truncates toward
             // zero, so 1799 occupied seconds in a 3600 second period gives 49. A Period of zero
             // would divide by zero, giving infinity or NaN before the cast.
@@ -628,12 +628,12 @@ namespace A
             // InvalidOperationException.
             if (agent.TimeToAnswerHistory.Any())
             {
-                if (jx == null)
+                if (timeToAnswerSelector == null)
                 {
-                    jx = new Func<AGENT_EVENT, long>(tq);
+                    timeToAnswerSelector = new Func<AGENT_EVENT, long>(TimeToAnswerValue);
                 }
 
-                agent.State.AverageTimeToAnswer = (long) agent.TimeToAnswerHistory.Average(jx);
+                agent.State.AverageTimeToAnswer = (long) agent.TimeToAnswerHistory.Average(timeToAnswerSelector);
             }
             else
             {
@@ -642,12 +642,12 @@ namespace A
 
             if (agent.ServiceTimeHistory.Any())
             {
-                if (jy == null)
+                if (serviceTimeSelector == null)
                 {
-                    jy = new Func<AGENT_EVENT, long>(FensatixLoggerServer.B);
+                    serviceTimeSelector = new Func<AGENT_EVENT, long>(FensatixLoggerServer.ServiceTimeValue);
                 }
 
-                agent.State.AverageServiceTime = (long) agent.ServiceTimeHistory.Average(jy);
+                agent.State.AverageServiceTime = (long) agent.ServiceTimeHistory.Average(serviceTimeSelector);
             }
             else
             {
@@ -656,12 +656,12 @@ namespace A
 
             if (agent.HoldTimeHistory.Any())
             {
-                if (jz == null)
+                if (holdTimeSelector == null)
                 {
-                    jz = new Func<AGENT_EVENT, long>(FensatixLoggerServer.C);
+                    holdTimeSelector = new Func<AGENT_EVENT, long>(FensatixLoggerServer.HoldTimeValue);
                 }
 
-                agent.State.AverageHoldTime = (long) agent.HoldTimeHistory.Average(jz);
+                agent.State.AverageHoldTime = (long) agent.HoldTimeHistory.Average(holdTimeSelector);
             }
             else
             {
@@ -703,12 +703,12 @@ namespace A
                 // The indexer throws if the alarm names a queue that is not loaded.
                 // OBJECT_ID.Value throws InvalidOperationException when OBJECT_ID is null.
                 queueHistory = queueHistories[alarm.OBJECT_ID.Value];
-                this.LoadHistoricalData(queueHistory, alarm);
+                this.ApplyQueueAlarm(queueHistory, alarm);
                 RedisAccessServer.Store(queueHistory.State);
             }
         }
 
-        private void LoadHistoricalData(QueueHistory queueHistory, ALARM alarm)
+        private void ApplyQueueAlarm(QueueHistory queueHistory, ALARM alarm)
         {
             // As with agent alarms, field names that are null or unknown leave the queue's
             // thresholds unchanged.

@@ -9,10 +9,10 @@ namespace A
 {
     public sealed partial class FensatixLoggerServer : IDisposable
     {
-        private static Func<KeyValuePair<DateTime, TimeSpan>, double> jw;
-        private static Func<AGENT_EVENT, long> jx;
-        private static Func<AGENT_EVENT, long> jy;
-        private static Func<AGENT_EVENT, long> jz;
+        private static Func<KeyValuePair<DateTime, TimeSpan>, double> intervalSecondsSelector;
+        private static Func<AGENT_EVENT, long> timeToAnswerSelector;
+        private static Func<AGENT_EVENT, long> serviceTimeSelector;
+        private static Func<AGENT_EVENT, long> holdTimeSelector;
 
         /// <summary>
         /// Starts the phone-system client for Server with this monitor's handlers, or wakes it when
@@ -39,7 +39,7 @@ namespace A
                     pbxClient.Sites += OnServerList;
                     pbxClient.Users += callMonitorPBX_ActiveUsersChanged;
                     pbxClient.RealtimeQueues += callMonitorPBX_QueueCallsChanged;
-                    pbxClient.ActiveCalls += A;
+                    pbxClient.ActiveCalls += OnActiveCalls;
                     pbxClient.PbxStarted += callMonitorPBX_PBXStarted;
                     pbxClient.ExpirationChanged += callMonitorPBX_ExpirationChanged;
                     pbxClient.PortChanged += callMonitorPBX_PortChanged;
@@ -114,22 +114,22 @@ namespace A
             }
         }
 
-        private static double A(KeyValuePair<DateTime, TimeSpan> interval)
+        private static double IntervalSeconds(KeyValuePair<DateTime, TimeSpan> interval)
         {
             return interval.Value.TotalSeconds;
         }
 
-        private static long tq(AGENT_EVENT agentEvent)
+        private static long TimeToAnswerValue(AGENT_EVENT agentEvent)
         {
             return agentEvent.EVENT_VALUE;
         }
 
-        private static long B(AGENT_EVENT agentEvent)
+        private static long ServiceTimeValue(AGENT_EVENT agentEvent)
         {
             return agentEvent.EVENT_VALUE;
         }
 
-        private static long C(AGENT_EVENT agentEvent)
+        private static long HoldTimeValue(AGENT_EVENT agentEvent)
         {
             return agentEvent.EVENT_VALUE;
         }

@@ -251,7 +251,7 @@ namespace A
 						{
 							((System.Data.Entity.DbContext)db).Entry<BrasaDex.FENSATIX_SERVER>(server).State = System.Data.Entity.EntityState.Modified;
 							((System.Data.Entity.DbContext)db).SaveChanges();
-							N();
+							LoadServerTimeZones();
 							// The cached Server is replaced only after a successful save, so it
 							// never holds unsaved values.
 							Server = server;

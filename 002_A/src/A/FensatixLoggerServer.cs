@@ -128,10 +128,10 @@ namespace A
 			// These set-up calls run before Queues and LineGroups are assigned, so they must not
 			// depend on either.
 			LoadLocalTimeZones();
-			N();
+			LoadServerTimeZones();
 			LoadEventTypes();
 			LoadAgentStatuses();
-			L();
+			LoadQueueEventTypes();
 			Queues = new QueueCache(server.FENSATIX_SERVER_ID);
 			serverState.QueueCount = (long)Queues.GetQueues().Count<QUEUE>();
 			LineGroups = new LineStateTracker(server.FENSATIX_SERVER_ID);
@@ -459,7 +459,7 @@ namespace A
 		/// Returns a new set that leaves out call IDs whose latest CALL_STATE start is more than 24
 		/// hours from now in either direction. IDs with no CALL row are always kept.
 		/// </summary>
-		private StringListEventArgs A(StringListEventArgs activeCallIds)
+		private StringListEventArgs RemoveOldActiveCallIds(StringListEventArgs activeCallIds)
 		{
 			List<string> remainingCallIds = activeCallIds.Values.ToList<string>();
 			foreach (string callId in activeCallIds.Values)
@@ -500,12 +500,12 @@ namespace A
 		/// no longer active, or is older than 24 h, is removed from both wait-order and active
 		/// sets.
 		/// </summary>
-		private void A(object sender, StringListEventArgs clusterConfig)
+		private void OnActiveCalls(object sender, StringListEventArgs clusterConfig)
 		{
 			DebugLog.Write("FeatureMonitor.HandleClusterConfig", "Enter", new object[0]);
 			lock (this)
 			{
-				clusterConfig = A(clusterConfig);
+				clusterConfig = RemoveOldActiveCallIds(clusterConfig);
 				foreach (QueueHistory history in queueHistories.Values)
 				{
 					bool callIdsByStartOfWaitChanged = false;

@@ -246,7 +246,7 @@ namespace A
                 IEnumerable<BrasaDex.ALARM> alarms = Context.ALARM.Where(a => a.OBJECT_ID == Queue.QUEUE_ID && a.OBJECT_TYPE == global::RenveTec.AlarmObjectType.QUEUE);
                 foreach (BrasaDex.ALARM alarm in alarms)
                 {
-                    LoadHistoricalData(History, alarm);
+                    ApplyQueueAlarm(History, alarm);
                 }
                 // STATUS_PERIOD is in minutes; adding 1440 reaches back a further 24 hours.
                 DateTime Limit = DateTime.UtcNow.Subtract(TimeSpan.FromMinutes(Queue.STATUS_PERIOD + 1440));

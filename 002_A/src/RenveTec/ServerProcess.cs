@@ -536,7 +536,7 @@ namespace A
                             var match = exist.ALARM.Where(a => a.OBJECT_ID == queueData.QUEUE_ID && a.OBJECT_TYPE == global::RenveTec.AlarmObjectType.QUEUE);
                             foreach (ALARM alarm in match)
                             {
-                                LoadHistoricalData(history, alarm);
+                                ApplyQueueAlarm(history, alarm);
                             }
                         }
                     }
