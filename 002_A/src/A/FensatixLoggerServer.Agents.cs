@@ -191,8 +191,8 @@ namespace A {
                             RedisAccessServer.Store(sourceAgent.State);
                         }
                     }
-                    XE closure = new XE { qv = liveEvents, qw = this };
-                    Task.Run(new Action(closure.A));
+                    AgentEventSave closure = new AgentEventSave { agentEvents = liveEvents, owner = this };
+                    Task.Run(new Action(closure.SaveAndForward));
                 }
             }
             catch (Exception ex) {

@@ -335,7 +335,7 @@ namespace A
 
         private void LoadHistoricalData(A agent, DateTime time)
         {
-            var closure = new FensatixLoggerServer.BF();
+            var closure = new FensatixLoggerServer.AgentEventCutoff();
             // DateTime.MinValue means "no new time", and the previous UpdateTime is kept.
             if (time != DateTime.MinValue)
             {
@@ -345,7 +345,7 @@ namespace A
             // Events whose time falls before this cutoff (now minus the agent's Period) are
             // treated as expired below, and occupied intervals are clipped to start no earlier
             // than it.
-            closure.ra = DateTime.UtcNow.Subtract(agent.State.Period);
+            closure.cutoff = DateTime.UtcNow.Subtract(agent.State.Period);
             var changedQueues = new HashSet<QueueHistory>();
             foreach (var agentEvent in agent.NewEvents)
             {
@@ -545,7 +545,7 @@ namespace A
             // Expired events are copied into a list first so that ProcessedEvents can be changed
             // while they are removed. Each removal undoes exactly the addition made when the event
             // arrived.
-            var expiredEvents = agent.ProcessedEvents.Where(new Func<AGENT_EVENT, bool>(closure.A)).ToList();
+            var expiredEvents = agent.ProcessedEvents.Where(new Func<AGENT_EVENT, bool>(closure.IsBeforeCutoff)).ToList();
             foreach (var expiredEvent in expiredEvents)
             {
                 if (expiredEvent.AGENT_EVENT_TYPE_ID == callAbandonedEventTypeId)
@@ -591,7 +591,7 @@ namespace A
             var sortedDictionary = new SortedDictionary<DateTime, TimeSpan>(agent.OccupiedIntervals);
             foreach (var keyValuePair in sortedDictionary)
             {
-                if (keyValuePair.Key >= closure.ra)
+                if (keyValuePair.Key >= closure.cutoff)
                 {
                     break;
                 }
@@ -601,13 +601,13 @@ namespace A
                 // cutoff with only its remaining length. For example, a cutoff of 10:00 and an
                 // interval from 09:58 lasting 5 minutes leaves 3 minutes keyed at 10:00.
                 var dateTime = keyValuePair.Key.Add(keyValuePair.Value);
-                if (!(dateTime <= closure.ra))
+                if (!(dateTime <= closure.cutoff))
                 {
-                    var timeSpan2 = dateTime.Subtract(closure.ra);
+                    var timeSpan2 = dateTime.Subtract(closure.cutoff);
                     var ticks2 = timeSpan2.Ticks;
                     if (ticks2 > 0L)
                     {
-                        agent.OccupiedIntervals[closure.ra] = timeSpan2;
+                        agent.OccupiedIntervals[closure.cutoff] = timeSpan2;
                     }
                 }
             }

@@ -6,20 +6,20 @@ namespace A
 {
 	public sealed partial class FensatixLoggerServer : IDisposable
 	{
-		private sealed partial class XE
+		private sealed partial class AgentEventSave
 		{
 			/// <summary>
-			/// Saves the batch in qv to the event store, skipping placeholder events, then passes
-			/// the whole batch to qw. Forwarding happens only after the save and dispose finish; if
-			/// SaveChanges throws, qw is never called.
+			/// Saves the batch in agentEvents to the event store, skipping placeholder events, then passes
+			/// the whole batch to owner. Forwarding happens only after the save and dispose finish; if
+			/// SaveChanges throws, owner is never called.
 			/// </summary>
-			public void A()
+			public void SaveAndForward()
 			{
 				ExclusiveEntities context = new ExclusiveEntities();
 				try
 				{
 					AGENT_EVENT agentEvent;
-					foreach (AGENT_EVENT current in this.qv)
+					foreach (AGENT_EVENT current in this.agentEvents)
 					{
 						agentEvent = current;
 						// A SEQUENCE_NUMBER of -1 marks a placeholder event that is not stored.
@@ -38,7 +38,7 @@ namespace A
 					}
 				}
 				// The full list, placeholders included, is forwarded.
-				this.qw.AddUserEventRedisHistoricalData(this.qv);
+				this.owner.AddUserEventRedisHistoricalData(this.agentEvents);
 			}
 		}
 
@@ -83,19 +83,19 @@ namespace A
 			public FENSATIX_SERVER A;
 		}
 
-		private sealed class BF
+		private sealed class AgentEventCutoff
 		{
-			public BF()
+			public AgentEventCutoff()
 			{
 			}
 
-			public bool A(AGENT_EVENT agentEvent)
+			public bool IsBeforeCutoff(AGENT_EVENT agentEvent)
 			{
-				// Strictly earlier than ra; events at exactly ra are excluded.
-				return agentEvent.EVENT_TIME < this.ra;
+				// Strictly earlier than cutoff; events at exactly cutoff are excluded.
+				return agentEvent.EVENT_TIME < this.cutoff;
 			}
 
-			public DateTime ra;
+			public DateTime cutoff;
 		}
 
 		private sealed class CF

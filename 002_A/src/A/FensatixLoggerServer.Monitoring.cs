@@ -136,7 +136,7 @@ namespace A
 
         /// <summary>
         /// The log of live queue events (OnQueueEvent): saves them, then hands them to the Redis
-        /// history channels, as XE.A does for agent events.
+        /// history channels, as AgentEventSave.SaveAndForward does for agent events.
         /// </summary>
         private QueueEventLog ServerCallEventLog
         {
@@ -166,11 +166,11 @@ namespace A
             }
         }
 
-        private sealed partial class XE
+        private sealed partial class AgentEventSave
         {
-            public List<AGENT_EVENT> qv;
+            public List<AGENT_EVENT> agentEvents;
 
-            public FensatixLoggerServer qw;
+            public FensatixLoggerServer owner;
         }
     }
 }
