@@ -10,11 +10,11 @@ using System.Threading;
 using System.Data;
 
 namespace A {
-    using A = global::RenveTec.AgentState;
+    using Agent = global::RenveTec.AgentState;
 
     public sealed partial class FensatixLoggerServer : IDisposable {
-        A CreateAgent(FENSATIX_USER user) {
-            A agent = new A(user, loginStatusId, "Login");
+        Agent CreateAgent(FENSATIX_USER user) {
+            Agent agent = new Agent(user, loginStatusId, "Login");
             using (BrasaDex.ExclusiveEntities db = new BrasaDex.ExclusiveEntities()) {
                 foreach (BrasaDex.ALARM alarm in db.ALARM.Where(item => item.OBJECT_TYPE == "TH")) {
                     ApplyAgentAlarm(agent, alarm);
@@ -42,7 +42,7 @@ namespace A {
         }
         void LoadAgents() {
             IEnumerable<FENSATIX_USER> users = CallMonitor.ActiveUsers.GetPBXServerUsers(Server.FENSATIX_SERVER_ID);
-            Dictionary<long, A> agents = new Dictionary<long, A>();
+            Dictionary<long, Agent> agents = new Dictionary<long, Agent>();
             foreach (FENSATIX_USER user in users) {
                 using (BrasaDex.ExclusiveEntities db = new BrasaDex.ExclusiveEntities()) {
                     var memberships = db.QUEUE_MEMBER.Where(m => (m.USER_ID == user.FENSATIX_USER_ID) && (m.IS_AGENT == true));
@@ -52,7 +52,7 @@ namespace A {
                 }
 
                 lock (this) {
-                    A agent = CreateAgent(user);
+                    Agent agent = CreateAgent(user);
                     agents.Add(user.FENSATIX_USER_ID, agent);
                 }
             }
@@ -60,7 +60,7 @@ namespace A {
                 // The whole map is replaced at once under the lock, so agents that were created
                 // earlier for users who are no longer active are dropped.
                 agentsByUserId = agents;
-                foreach (A agent in agents.Values) {
+                foreach (Agent agent in agents.Values) {
                     RedisAccessServer.Store(agent.State);
                 }
             }
@@ -161,13 +161,13 @@ namespace A {
                 }
                 if (liveEvents.Any()) {
                     lock (this) {
-                        A sourceAgent = null;
+                        Agent sourceAgent = null;
                         if (sourceUser != null) {
                             sourceAgent = GetAgent(sourceUser.FENSATIX_USER_ID, sourceUser);
                         }
 
                         foreach (AGENT_EVENT agentEvent in liveEvents) {
-                            A agent = null;
+                            Agent agent = null;
                             if (sourceAgent == null) {
                                 agent = GetAgent(agentEvent.USER_ID);
                             }
@@ -203,8 +203,8 @@ namespace A {
         /// Agents missing from the map are created and added on demand, so this method must be
         /// called while holding the lock that guards the map.
         /// </summary>
-        A GetAgent(long userId, FENSATIX_USER user = null) {
-            A agent = null;
+        Agent GetAgent(long userId, FENSATIX_USER user = null) {
+            Agent agent = null;
             if (user == null) {
                 user = CallMonitor.ActiveUsers.tr(userId);
             }

@@ -9,7 +9,7 @@ using MelbeRa;
 
 namespace A
 {
-    using A = global::RenveTec.AgentState;
+    using Agent = global::RenveTec.AgentState;
 
     public sealed partial class FensatixLoggerServer : IDisposable
     {
@@ -208,7 +208,7 @@ namespace A
 
         public void CacheAgentProbe(FENSATIX_USER user)
         {
-            A agent;
+            Agent agent;
 
             lock (this)
             {
@@ -241,7 +241,7 @@ namespace A
             }
         }
 
-        private void ApplyAgentAlarm(A agent, ALARM alarm)
+        private void ApplyAgentAlarm(Agent agent, ALARM alarm)
         {
             // Field names that are null or not recognised are ignored, so the agent's thresholds
             // stay as they were.
@@ -333,7 +333,7 @@ namespace A
             }
         }
 
-        private void LoadHistoricalData(A agent, DateTime time)
+        private void LoadHistoricalData(Agent agent, DateTime time)
         {
             var closure = new FensatixLoggerServer.AgentEventCutoff();
             // DateTime.MinValue means "no new time", and the previous UpdateTime is kept.

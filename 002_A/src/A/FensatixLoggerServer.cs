@@ -12,7 +12,7 @@ using DebugLog = RenveTec.DebugLog;
 
 namespace A
 {
-    using A = global::RenveTec.AgentState;
+    using Agent = global::RenveTec.AgentState;
 
     public sealed partial class FensatixLoggerServer : IDisposable
 	{
@@ -62,7 +62,7 @@ namespace A
 		private long il;
 		private readonly HashSet<QUEUE_EVENT> pendingQueueEvents;
 		private readonly Dictionary<long, Dictionary<long, RedisHistoricalDataKey>> queueHistoricalDataKeys;
-		private Dictionary<long, A> agentsByUserId;
+		private Dictionary<long, Agent> agentsByUserId;
 		private Dictionary<string, long> agentEventTypeIds;
 		private long statusChangeEventTypeId;
 		private long callAnsweredEventTypeId;
@@ -123,7 +123,7 @@ namespace A
 			queueHistories = new Dictionary<long, QueueHistory>();
 			queueIdsByCallId = new Dictionary<string, long>();
 			queueHistoricalDataKeys = new Dictionary<long, Dictionary<long, RedisHistoricalDataKey>>();
-			agentsByUserId = new Dictionary<long, A>();
+			agentsByUserId = new Dictionary<long, Agent>();
 			agentHistoricalDataKeys = new Dictionary<long, Dictionary<long, RedisHistoricalDataKey>>();
 			// These set-up calls run before Queues and LineGroups are assigned, so they must not
 			// depend on either.

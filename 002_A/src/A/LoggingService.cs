@@ -17,7 +17,7 @@ using DebugLog = RenveTec.DebugLog;
 
 namespace A
 {
-    using A = global::RenveTec.AgentState;
+    using Agent = global::RenveTec.AgentState;
 
     public sealed partial class FensatixLoggerServer : IDisposable
     {
@@ -431,7 +431,7 @@ namespace A
                         {
                             lock (this)
                             {
-                                A user;
+                                Agent user;
 
                                 if (agentsByUserId.TryGetValue(args.CalledUser.FENSATIX_USER_ID, out user))
                                 {
