@@ -336,9 +336,9 @@ namespace ReportScheduling
                 if (EventById.ContainsKey(eid))
                 {
                     existingEvent = EventById[eid];
-                    var todelete = ReportSchedule.Todos.Remove(existingEvent.TodoEntry);
-                    var rd = EventByTodo.Remove(existingEvent.TodoEntry);
-                    var re = EventById.Remove(eid);
+                    ReportSchedule.Todos.Remove(existingEvent.TodoEntry);
+                    EventByTodo.Remove(existingEvent.TodoEntry);
+                    EventById.Remove(eid);
                 }
                 var newEvent = new ScheduledTodo(ev);
                 EventById.Add(eid, newEvent);
@@ -362,9 +362,9 @@ namespace ReportScheduling
                 if (EventById.ContainsKey(Id))
                 {
                     var existingEvent = EventById[Id];
-                    var todelete = ReportSchedule.Todos.Remove(existingEvent.TodoEntry);
-                    var rd = EventByTodo.Remove(existingEvent.TodoEntry);
-                    var re = EventById.Remove(Id);
+                    ReportSchedule.Todos.Remove(existingEvent.TodoEntry);
+                    EventByTodo.Remove(existingEvent.TodoEntry);
+                    EventById.Remove(Id);
                 }
             }
             finally

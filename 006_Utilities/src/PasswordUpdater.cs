@@ -143,7 +143,7 @@ namespace Utilities
                                 {
                                     using (FbCommand command = new FbCommand(UpdateAccessSql, connection))
                                     {
-                                        var item = command.Parameters.Add("@ACC", 1);
+                                        command.Parameters.Add("@ACC", 1);
                                         command.Transaction = trans;
                                         int num = command.ExecuteNonQuery();
                                         if (num == 1)
@@ -161,7 +161,7 @@ namespace Utilities
                                     {
                                         using (FbCommand command2 = new FbCommand(UpdatePasswordSql, connection))
                                         {
-                                            var item2 = command2.Parameters.Add("@PW", str4);
+                                            command2.Parameters.Add("@PW", str4);
                                             command2.Transaction = trans2;
                                             // The name match ignores case; anything other than
                                             // exactly one row, none or duplicates, is rolled back

@@ -82,7 +82,7 @@ namespace BrasaDex.Backup
             {
                 try
                 {
-                    DirectoryInfo di = Directory.CreateDirectory(BackupPath);
+                    Directory.CreateDirectory(BackupPath);
                 }
                 catch // assume that the directory could not be created, because of permissions or whatever...
                 {
@@ -647,7 +647,7 @@ namespace BrasaDex.Backup
             {
                 if (fs.CanRead)
                 {
-                    long pos = fs.Seek(0, SeekOrigin.Begin);
+                    fs.Seek(0, SeekOrigin.Begin);
                     BinaryReader reader = new BinaryReader(fs, Encoding.GetEncoding(MagicStrings.MAGIC_NUMBER_CP1252));
                     this.Unique = new Guid(reader.ReadBytes( Guid.Empty.ToByteArray().Length ));
                     if (this.Unique == Guid.Empty)

@@ -61,7 +61,7 @@ namespace BrasaDex.BusinessLogic
                 // VALUE_STRING.
                 if (report.REPORT_TYPE_ID == 1)                // DETAIL CALL  REPORTS GET CALL SELECT STRING AND HANDLE DST_STATE AND SRC_STATE.
                 {
-                    ReportView rView2 = ReportViewQuery.ProcessCallStateSelectString(report.SELECT_STRING, reportView);
+                    ReportViewQuery.ProcessCallStateSelectString(report.SELECT_STRING, reportView);
                 }
                 if (report.REPORT_TYPE_ID == 5 || report.REPORT_TYPE_ID == 9)
                 {

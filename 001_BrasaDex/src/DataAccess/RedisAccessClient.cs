@@ -61,7 +61,7 @@ namespace BrasaDex.DataAccess
                 // connection shuts down. Passing true to CloseAsync lets pending commands finish,
                 // and the close is not awaited.
                 _redisConn.GetSubscriber().UnsubscribeAll();
-                Task task = _redisConn.CloseAsync(true);
+                _redisConn.CloseAsync(true);
             }
         }
 

@@ -69,7 +69,7 @@ namespace BrasaDex.DataAccess
             {
                 // With FireAndForget the publish does not wait for the broker, so its return value
                 // carries no subscriber count. Delivery is known only once the reply arrives.
-                var retVal = RedisAccessClient.Publish("RedisRPC", message, CommandFlags.FireAndForget);
+                RedisAccessClient.Publish("RedisRPC", message, CommandFlags.FireAndForget);
 
             }
             catch (Exception ex)

@@ -112,13 +112,13 @@ namespace BrasaDex.Query
 
                     //stored procedure: calcTmp
                     //1) calc totals based on date range
-                    int id1 = InsertCallsInRangeToTemp(trans, qp);
+                    InsertCallsInRangeToTemp(trans, qp);
 
                     //2) calc call states based on date range
-                    int id2 = InsertCallStatesInRangeToTemp(trans);
+                    InsertCallStatesInRangeToTemp(trans);
 
                     //3) get matching callids based on filter selection
-                    int id3 = InsertCallIDIntoFilteredCallsTemp(trans, filters);
+                    InsertCallIDIntoFilteredCallsTemp(trans, filters);
 
                     //query: execSP
                     var queryPrams = new Dictionary<string, object>();

@@ -357,9 +357,9 @@ ON (rdt.callid = allcallswithparkeddata.callid)
                     // These steps run in order. Calls in range are staged first, then their
                     // states, then the call ids that pass the user's filters. The final query
                     // reads only what these steps staged.
-                    int cnt = InsertCallsInRangeToTemp(trans, queryParams);
-                    int cnt2 = InsertCallStatesInRangeToTemp(trans);
-                    int cnt4 = InsertCallIDIntoFilteredCallsTemp(trans, filters);
+                    InsertCallsInRangeToTemp(trans, queryParams);
+                    InsertCallStatesInRangeToTemp(trans);
+                    InsertCallIDIntoFilteredCallsTemp(trans, filters);
 
                     // build final query
                     Dictionary<string, object> queryParamsNew = null;

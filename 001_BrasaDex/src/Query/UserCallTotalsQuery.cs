@@ -124,8 +124,8 @@ namespace BrasaDex.Query
                     var tx = (FirebirdSql.Data.FirebirdClient.FbTransaction)ctx.Database.Connection.BeginTransaction();
 
                     // create the temporary tables needed to get our data
-                    int created_table1 = InsertCallsInRangeToTemp(tx, qParams);
-                    int created_table2 = InsertCallStatesInRangeToTemp(tx);
+                    InsertCallsInRangeToTemp(tx, qParams);
+                    InsertCallStatesInRangeToTemp(tx);
 
                     InsertCallIDIntoFilteredCallsTemp(tx, filters);
 

@@ -265,7 +265,7 @@ namespace A
                                     local_server.OLDEST_ACTIVE_START = oldestActiveStart;
                                     entities.Entry(local_server).State = EntityState.Modified;
 
-                                    var v = entities.SaveChanges();
+                                    entities.SaveChanges();
 
                                     DebugLog.Write(traceCategory, () => "Stored oldest active call");
                                 }
@@ -416,7 +416,7 @@ namespace A
                                 {
                                     DebugLog.Write(traceCategory, () => string.Format("[calls] store ActiveCallIds : {0} {1}", call.CALL_ID, activeQueue.State.StartOfLongestWait));
 
-                                    bool b = RedisAccessServer.Store(activeQueue.State);
+                                    RedisAccessServer.Store(activeQueue.State);
                                 }
                             }
                         }

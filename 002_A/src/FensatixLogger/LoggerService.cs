@@ -530,7 +530,7 @@ namespace A
 
                 i = iEnd;
 
-                bool fYield = System.Threading.Thread.Yield();
+                System.Threading.Thread.Yield();
             }
 
             // i is the committed count. Unlike queue events, no cache update follows the line

@@ -1307,7 +1307,7 @@ namespace RenveTec
                                     FensatixEntities.SaveChanges();
                                 }
                                 newActiveCalls.Clear();
-                                bool yielded = Thread.Yield();
+                                Thread.Yield();
                             }
                         }
                     }

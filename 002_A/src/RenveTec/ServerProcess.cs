@@ -357,7 +357,7 @@ namespace A
             }
             // The status is stored before the event fires, so subscribers can read the stored
             // value.
-            bool ret = RedisAccessServer.Store(state.Status);
+            RedisAccessServer.Store(state.Status);
 
             // Fire the event too
             if (null != serverDataChanged)

@@ -762,7 +762,7 @@ namespace MelbeRa
                     if ((entryCount = entryCount - 1) > 0)
                     {
                         // more addresses to process
-                        var appended = sb.Append(Lookups.I.A(263));
+                        sb.Append(Lookups.I.A(263));
                     }
                 }
             }
