@@ -97,12 +97,12 @@ namespace BrasaDex.Backup
             }
         }
 
-        private void ExtractFromConnectionString(out String user, out String psd, out String serv, out String port, out String db)
+        private void ExtractFromConnectionString(out String user, out String psd, out String database, out String dataSource, out String db)
         {
             user = null;
             psd = null;
-            serv = null;
-            port = null;
+            database = null;
+            dataSource = null;
             db = null;
 
             using (FBEntities entities = UnitTestAware.FBEntities())
@@ -122,11 +122,11 @@ namespace BrasaDex.Backup
                     }
                     else if (str.ToLower().Trim().StartsWith(CONN_INITIAL_CATALOG) || str.ToLower().Trim().StartsWith(CONN_DATABASE))
                     {   // the db is often the same as initial catalog, sometimes not...
-                        serv = str.Substring(str.IndexOf('=') + 1);
+                        database = str.Substring(str.IndexOf('=') + 1);
                     }
                     else if (str.ToLower().Trim().StartsWith(CONN_DATA_SOURCE))
                     {
-                        port = str.Substring(str.IndexOf('=') + 1);
+                        dataSource = str.Substring(str.IndexOf('=') + 1);
                     }
                 }
 
@@ -165,17 +165,17 @@ namespace BrasaDex.Backup
             Guid pwd = Guid.Empty;
             BackupUniqueKey key = null;
             ProcessStartInfo gBakInfo = null;
-            String connuser, connpass, conndb, connport, dbpath;
+            String connuser, connpass, conndb, conndatasource, dbpath;
             String fpath = String.Empty;
 
             if (success)
             {
-                ExtractFromConnectionString(out connuser, out connpass, out conndb, out connport, out dbpath);
+                ExtractFromConnectionString(out connuser, out connpass, out conndb, out conndatasource, out dbpath);
 
                 gBakInfo = new ProcessStartInfo();
                 gBakInfo.FileName = GBakBinPath;
                 gBakInfo.Arguments = String.Format("-b -g -v -user {0} -password {1} {3}:{2} stdout", 
-                    QuoteArgument(connuser), QuoteArgument(connpass), QuoteArgument(conndb), QuoteArgument(connport), QuoteArgument(dbpath));
+                    QuoteArgument(connuser), QuoteArgument(connpass), QuoteArgument(conndb), QuoteArgument(conndatasource), QuoteArgument(dbpath));
                 gBakInfo.StandardOutputEncoding = Encoding.GetEncoding(MagicStrings.MAGIC_NUMBER_CP1252);
                 gBakInfo.RedirectStandardOutput = true;
                 gBakInfo.UseShellExecute = false;
@@ -284,17 +284,17 @@ namespace BrasaDex.Backup
             ProcessStartInfo gRestInfo = null;
             ProcessStartInfo gFix1Info = null;
             ProcessStartInfo gFix2Info = null;
-            String connuser, connpass, conndb, connport, dbpath;
+            String connuser, connpass, conndb, conndatasource, dbpath;
             String fpath = String.Empty;
 
             if (success)
             {
-                ExtractFromConnectionString(out connuser, out connpass, out conndb, out connport, out dbpath);
+                ExtractFromConnectionString(out connuser, out connpass, out conndb, out conndatasource, out dbpath);
 
                 gRestInfo = new ProcessStartInfo();
                 gRestInfo.FileName = GBakBinPath;
                 gRestInfo.Arguments = String.Format("-rep -v -user {0} -password {1} stdin {3}:{2}", // NOTE - the backup is read from stdin
-                    QuoteArgument(connuser), QuoteArgument(connpass), QuoteArgument(conndb), QuoteArgument(connport), QuoteArgument(dbpath));
+                    QuoteArgument(connuser), QuoteArgument(connpass), QuoteArgument(conndb), QuoteArgument(conndatasource), QuoteArgument(dbpath));
                 gRestInfo.RedirectStandardInput = true;
                 gRestInfo.RedirectStandardError = true;
                 gRestInfo.RedirectStandardOutput = true;
@@ -306,7 +306,7 @@ namespace BrasaDex.Backup
                 gFix1Info = new ProcessStartInfo();
                 gFix1Info.FileName = GFixBinPath;
                 gFix1Info.Arguments = String.Format("-shut -force 0 -user {0} -password {1} {3}:{2}",
-                    QuoteArgument(connuser), QuoteArgument(connpass), QuoteArgument(conndb), QuoteArgument(connport), QuoteArgument(dbpath));
+                    QuoteArgument(connuser), QuoteArgument(connpass), QuoteArgument(conndb), QuoteArgument(conndatasource), QuoteArgument(dbpath));
                 gFix1Info.RedirectStandardOutput = true;
                 gFix1Info.RedirectStandardError = true;
                 gFix1Info.StandardOutputEncoding = Encoding.GetEncoding(MagicStrings.MAGIC_NUMBER_CP1252); // looks like UTF8 (the default) is *NOT* right!!!!
@@ -316,7 +316,7 @@ namespace BrasaDex.Backup
                 gFix2Info = new ProcessStartInfo();
                 gFix2Info.FileName = GFixBinPath;
                 gFix2Info.Arguments = String.Format("-online -user {0} -password {1} {3}:{2}",
-                    QuoteArgument(connuser), QuoteArgument(connpass), QuoteArgument(conndb), QuoteArgument(connport), QuoteArgument(dbpath));
+                    QuoteArgument(connuser), QuoteArgument(connpass), QuoteArgument(conndb), QuoteArgument(conndatasource), QuoteArgument(dbpath));
                 gFix2Info.RedirectStandardOutput = true;
                 gFix2Info.RedirectStandardError = true;
                 gFix2Info.StandardOutputEncoding = Encoding.GetEncoding(MagicStrings.MAGIC_NUMBER_CP1252); // looks like UTF8 (the default) is *NOT* right!!!!
