@@ -33,13 +33,13 @@ namespace Utilities
         /// </summary>
         public static bool Verify(string password, string correctHash)
         {
-            var chArray = new char[] { ':' };
-            var strArray = correctHash.Split(chArray);
-            var num = int.Parse(strArray[0]);
-            var salt = Convert.FromBase64String(strArray[1]);
-            var str = Convert.FromBase64String(strArray[2]);
-            var bytes = DeriveBytes(password, salt, num, str.Length);
-            return SlowEquals(str, bytes);
+            var separators = new char[] { ':' };
+            var fields = correctHash.Split(separators);
+            var iterations = int.Parse(fields[0]);
+            var salt = Convert.FromBase64String(fields[1]);
+            var storedHash = Convert.FromBase64String(fields[2]);
+            var bytes = DeriveBytes(password, salt, iterations, storedHash.Length);
+            return SlowEquals(storedHash, bytes);
         }
 
         /// <summary>
@@ -49,12 +49,12 @@ namespace Utilities
         /// </summary>
         private static bool SlowEquals(byte[] first, byte[] second)
         {
-            var num = (uint)(first.Length ^ second.Length);
+            var difference = (uint)(first.Length ^ second.Length);
             for (var i = 0; i < first.Length && i < second.Length; i++)
             {
-                num |= (uint)(first[i] ^ second[i]);
+                difference |= (uint)(first[i] ^ second[i]);
             }
-            return num == 0;
+            return difference == 0;
         }
 
         private static byte[] DeriveBytes(string password, byte[] salt, int iterations, int outputBytes)

@@ -51,7 +51,7 @@ namespace Utilities
                     if (stack.Count > 0)
                     {
                         Console.Write("\b \b");
-                        char char0 = stack.Pop();
+                        char erasedChar = stack.Pop();
                     }
                 }
                 else if (c == '\u007f')
@@ -59,7 +59,7 @@ namespace Utilities
                     while (stack.Count > 0)
                     {
                         Console.Write("\b \b");
-                        char char3 = stack.Pop();
+                        char erasedChar = stack.Pop();
                     }
                 }
                 else if (allowedChars.Count(x => x == c) <= 0)
@@ -104,8 +104,8 @@ namespace Utilities
             Console.Write(EnterPasswordPrompt);
             hashedPassword = ReadMaskedPassword();
             Console.Write(ConfirmPasswordPrompt);
-            string str = ReadMaskedPassword();
-            if (hashedPassword == str)
+            string confirmation = ReadMaskedPassword();
+            if (hashedPassword == confirmation)
             {
                 hashedPassword = PasswordHasher.Hash(hashedPassword);
                 return true;
@@ -117,7 +117,7 @@ namespace Utilities
         private static void Main(string[] args)
         {
             string output = SuccessMessage;
-            bool flag = false;
+            bool failed = false;
             try
             {
                 if (IsAdministrator())
@@ -127,8 +127,8 @@ namespace Utilities
                     var settings = System.Configuration.ConfigurationManager.AppSettings;
                     var data = new ConnectionSettings(settings["DataSource"], settings["Port"] == null ? (int?)null : int.Parse(settings["Port"]), null, settings["UserName"], settings["Password"]);
                     var builder = BuildConnectionString(data);
-                    var str3 = builder.ToString();
-                    using (var connection = new FbConnection(str3))
+                    var connectionString = builder.ToString();
+                    using (var connection = new FbConnection(connectionString))
                     {
                         try
                         {
@@ -145,8 +145,8 @@ namespace Utilities
                                     {
                                         command.Parameters.Add("@ACC", 1);
                                         command.Transaction = trans;
-                                        int num = command.ExecuteNonQuery();
-                                        if (num == 1)
+                                        int accessRowsUpdated = command.ExecuteNonQuery();
+                                        if (accessRowsUpdated == 1)
                                         {
                                             trans.Commit();
                                         }
@@ -154,27 +154,27 @@ namespace Utilities
                                 }
                                 // The prompt happens while the connection is open, so a slow user
                                 // keeps it open.
-                                string str4;
-                                if (PromptNewPassword(out str4))
+                                string newPasswordHash;
+                                if (PromptNewPassword(out newPasswordHash))
                                 {
-                                    using (FbTransaction trans2 = connection.BeginTransaction())
+                                    using (FbTransaction passwordTransaction = connection.BeginTransaction())
                                     {
-                                        using (FbCommand command2 = new FbCommand(UpdatePasswordSql, connection))
+                                        using (FbCommand passwordCommand = new FbCommand(UpdatePasswordSql, connection))
                                         {
-                                            command2.Parameters.Add("@PW", str4);
-                                            command2.Transaction = trans2;
+                                            passwordCommand.Parameters.Add("@PW", newPasswordHash);
+                                            passwordCommand.Transaction = passwordTransaction;
                                             // The name match ignores case; anything other than
                                             // exactly one row, none or duplicates, is rolled back
                                             // and reported as a failure.
-                                            int num2 = command2.ExecuteNonQuery();
-                                            if (num2 == 1)
+                                            int passwordRowsUpdated = passwordCommand.ExecuteNonQuery();
+                                            if (passwordRowsUpdated == 1)
                                             {
-                                                trans2.Commit();
+                                                passwordTransaction.Commit();
                                             }
                                             else
                                             {
-                                                trans2.Rollback();
-                                                flag = true;
+                                                passwordTransaction.Rollback();
+                                                failed = true;
                                                 output = NotChangedMessage + UpdateFailedMessage;
                                             }
                                         }
@@ -182,37 +182,37 @@ namespace Utilities
                                 }
                                 else
                                 {
-                                    flag = true;
+                                    failed = true;
                                     output = NotChangedMessage + PasswordMismatchMessage;
                                 }
                             }
                         }
                         catch (FbException exception)
                         {
-                            flag = true;
+                            failed = true;
                             output = DatabaseErrorMessage + ": " + exception.Message;
                         }
                         catch (Exception exception)
                         {
-                            flag = true;
+                            failed = true;
                             output = ExceptionMessage + ": " + exception.Message;
                         }
                     }
                 }
                 else
                 {
-                    flag = true;
+                    failed = true;
                     output = NotChangedMessage + NotAdministratorMessage;
                 }
             }
             catch (Exception exception)
             {
                 output = "General Exception" + exception.Message;
-                flag = true;
+                failed = true;
             }
             // Failures go to standard error and success to standard output, so callers can tell
             // them apart by stream.
-            if (flag)
+            if (failed)
             {
                 Console.Error.WriteLine(output);
             }
