@@ -52,9 +52,9 @@ namespace BrasaDex.Model
         /// </summary>
         public static string GetColumnNames(string col)
         {
-            string str = col;
-            string str1 = str;
-            if (str != null)
+            string name = col;
+            string lookupName = name;
+            if (name != null)
             {
                 // Built on the first non-null call, then reused by every later call.
                 if (_columnNamesMap == null)
@@ -73,12 +73,12 @@ namespace BrasaDex.Model
                         { "MAX_WEEK", 9 }
                     };
                 }
-                int num = 0;
+                int caseNumber = 0;
                 // The dictionary only turns the name into a case number. Adding a name means
                 // adding it here and adding a matching case below.
-                if (_columnNamesMap.TryGetValue(str1, out num))
+                if (_columnNamesMap.TryGetValue(lookupName, out caseNumber))
                 {
-                    switch (num)
+                    switch (caseNumber)
                     {
                         case 0:
                         {
@@ -176,9 +176,9 @@ namespace BrasaDex.Model
         /// </summary>
         public static int GetRangeSpanByInterval(string interval)
         {
-            string str = interval;
-            string str1 = str;
-            if (str != null)
+            string name = interval;
+            string lookupName = name;
+            if (name != null)
             {
                 if (_rangeSpanByIntervalMap == null)
                 {
@@ -199,10 +199,10 @@ namespace BrasaDex.Model
                         { "CUMULATIVE", 10 }
                     };
                 }
-                int num = 0;
-                if (_rangeSpanByIntervalMap.TryGetValue(str1, out num))
+                int caseNumber = 0;
+                if (_rangeSpanByIntervalMap.TryGetValue(lookupName, out caseNumber))
                 {
-                    switch (num)
+                    switch (caseNumber)
                     {
                         case 0:
                         {
@@ -262,9 +262,9 @@ namespace BrasaDex.Model
         /// </summary>
         public static string GetTimeSpan(string col)
         {
-            string str = col;
-            string str1 = str;
-            if (str != null)
+            string name = col;
+            string lookupName = name;
+            if (name != null)
             {
                 if (_timeSpanMap == null)
                 {
@@ -282,10 +282,10 @@ namespace BrasaDex.Model
                         { "MAX_WEEK", 7 }
                     };
                 }
-                int num = 0;
-                if (_timeSpanMap.TryGetValue(str1, out num))
+                int caseNumber = 0;
+                if (_timeSpanMap.TryGetValue(lookupName, out caseNumber))
                 {
-                    switch (num)
+                    switch (caseNumber)
                     {
                         case 0:
                         {

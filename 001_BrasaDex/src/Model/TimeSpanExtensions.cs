@@ -16,9 +16,9 @@ namespace BrasaDex.Model
         public static TimeSpan GetTimeSpan(string timespan)
         {
             TimeSpan result = new TimeSpan();
-            string str = timespan;
-            string str1 = str;
-            if (str != null)
+            string name = timespan;
+            string lookupName = name;
+            if (name != null)
             {
                 if (_timeSpanMap == null)
                 {
@@ -37,10 +37,10 @@ namespace BrasaDex.Model
                 }
                 // The case number picks the length. Only Span is set, and Type keeps its default
                 // in every branch.
-                int num1 = 0;
-                if (_timeSpanMap.TryGetValue(str1, out num1))
+                int caseNumber = 0;
+                if (_timeSpanMap.TryGetValue(lookupName, out caseNumber))
                 {
-                    switch (num1)
+                    switch (caseNumber)
                     {
                         case 0:
                         {
