@@ -183,11 +183,11 @@ namespace BrasaDex.Query
                         foreach (var o in dict)
                         {
                             var group = o.Value;
-                            dynamic obj = new ExpandoObject();
+                            dynamic gridRow = new ExpandoObject();
                             int ind = 0;
                             // For day-of-week the key indexes TimePeriod.Days. Otherwise the key
                             // is ticks of the group's start.
-                            obj.Aggregate = outer.Type == TimePeriodType.DayOfWeek ? TimePeriod.Days[(int)o.Key] : new DateTime(o.Key, DateTimeKind.Unspecified).ToGridDateTime();
+                            gridRow.Aggregate = outer.Type == TimePeriodType.DayOfWeek ? TimePeriod.Days[(int)o.Key] : new DateTime(o.Key, DateTimeKind.Unspecified).ToGridDateTime();
                             foreach (var z in group)
                             {
                                 var subGroup = z.Value;
@@ -197,37 +197,37 @@ namespace BrasaDex.Query
                                 // ind is the inner position, so the key matches the EventCount_
                                 // column titles built in GetColumnsInternal.
                                 string key = "EventCount_" + ind;
-                                if (((IDictionary<string, object>)obj).ContainsKey(key))
+                                if (((IDictionary<string, object>)gridRow).ContainsKey(key))
                                 {
                                     // The cast expects a long, which the Count branch of
                                     // CalcAggregate returns.
-                                    object oldVal = ((IDictionary<string, object>)obj)[key];
-                                    ((IDictionary<string, object>)obj)[key] = (Int64)oldVal + evaluator;
+                                    object oldVal = ((IDictionary<string, object>)gridRow)[key];
+                                    ((IDictionary<string, object>)gridRow)[key] = (Int64)oldVal + evaluator;
                                 }
                                 else
                                 {
-                                    ((IDictionary<string, object>)obj).Add(key, evaluator);
+                                    ((IDictionary<string, object>)gridRow).Add(key, evaluator);
                                 }
                                 ind++;
                             }
-                            timeGrouping.Add(obj);
+                            timeGrouping.Add(gridRow);
                         }
                         result = timeGrouping.ToList();
                     }
                     else
                     {
-                        object array1 = null;
+                        object gridRows = null;
 
                         // Rows come from the inner members of the first outer group. Every outer
                         // group is expected to list the same inner members in the same order.
                         var count = dict.FirstOrDefault().Value;
-                        array1 = new ExpandoObject[count.Count];
+                        gridRows = new ExpandoObject[count.Count];
                         int row = 0;
                         foreach (var o in count)
                         {
-                            dynamic obj = new ExpandoObject();
-                            obj.Aggregate = inner.Type == TimePeriodType.DayOfWeek ? TimePeriod.Days[(int)o.Key] : new DateTime(o.Key, DateTimeKind.Unspecified).ToGridDateTime();
-                            ((dynamic[])array1)[row] = obj;
+                            dynamic gridRow = new ExpandoObject();
+                            gridRow.Aggregate = inner.Type == TimePeriodType.DayOfWeek ? TimePeriod.Days[(int)o.Key] : new DateTime(o.Key, DateTimeKind.Unspecified).ToGridDateTime();
+                            ((dynamic[])gridRows)[row] = gridRow;
                             row++;
                         }
                         int group_index = 0;
@@ -241,22 +241,22 @@ namespace BrasaDex.Query
                                 dynamic evaluator = CalcAggregate(subGroup, Aggregation(select));
                                 // Inner positions beyond the rows taken from the first group are
                                 // dropped.
-                                if (((dynamic[])array1).Length > ind)
+                                if (((dynamic[])gridRows).Length > ind)
                                 {
-                                    object obj = ((dynamic[])array1)[ind];
+                                    object gridRow = ((dynamic[])gridRows)[ind];
                                     // Here the column key follows the outer group index, not the
                                     // inner one.
                                     string key = "EventCount_" + group_index;
-                                    if (((IDictionary<string, object>)obj).ContainsKey(key))
+                                    if (((IDictionary<string, object>)gridRow).ContainsKey(key))
                                     {
 
-                                        object oldVal = ((IDictionary<string, object>)obj)[key];
+                                        object oldVal = ((IDictionary<string, object>)gridRow)[key];
                                         Int64 newVal = (Int64)oldVal + evaluator;
-                                        ((IDictionary<string, object>)obj)[key] = newVal;
+                                        ((IDictionary<string, object>)gridRow)[key] = newVal;
                                     }
                                     else
                                     {
-                                        ((IDictionary<string, object>)obj).Add(key, evaluator);
+                                        ((IDictionary<string, object>)gridRow).Add(key, evaluator);
                                     }
 
                                 }
@@ -265,7 +265,7 @@ namespace BrasaDex.Query
                             }
                             group_index++;
                         }
-                        result = ((dynamic[])array1).ToList();
+                        result = ((dynamic[])gridRows).ToList();
                     }
                 }
             }

@@ -157,7 +157,7 @@ ORDER BY QE.EVENT_TIME, QE.SEQUENCE_NUMBER";
 
                             foreach (var day in bucketDays)
                             {
-                                var num = day.Value;
+                                var dataset = day.Value;
 
                                 dynamic outerValue = null;
                                 // Only the entered-count column needs the slot's start and end
@@ -167,10 +167,10 @@ ORDER BY QE.EVENT_TIME, QE.SEQUENCE_NUMBER";
                                 {
                                     long val = CalcInitialValue(day.Key, inner, year.Key, outer);
                                     long lastVal = CalcFinalValue(day.Key, inner, year.Key, outer);
-                                    outerValue = CalcAggregate(num, select, val, lastVal);
+                                    outerValue = CalcAggregate(dataset, select, val, lastVal);
                                 }
                                 else
-                                    outerValue = CalcAggregate(num, select);
+                                    outerValue = CalcAggregate(dataset, select);
 
                                 var colName = COL_NUMERIC_PREFIX + days.ToString();
 
@@ -218,17 +218,17 @@ ORDER BY QE.EVENT_TIME, QE.SEQUENCE_NUMBER";
                             int days = 0;
                             foreach (var day in bucketDays)
                             {
-                                var num = day.Value;
+                                var dataset = day.Value;
 
                                 dynamic outerValue = null;
                                 if (select == ENTERED_COUNT)
                                 {
                                     long val = CalcInitialValue(day.Key, inner, year.Key, outer);
                                     long lastVal = CalcFinalValue(day.Key, inner, year.Key, outer);
-                                    outerValue = CalcAggregate(num, select, val, lastVal);
+                                    outerValue = CalcAggregate(dataset, select, val, lastVal);
                                 }
                                 else 
-                                    outerValue = CalcAggregate(num, select);
+                                    outerValue = CalcAggregate(dataset, select);
 
                                 // An outer bucket with more inner entries than the first one drops
                                 // the extra entries instead of indexing past the row array.

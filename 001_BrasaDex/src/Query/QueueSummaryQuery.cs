@@ -97,13 +97,13 @@ ORDER BY Y.FIRSTDATETIME";
             // An empty SELECT_STRING yields an empty result rather than an error.
             if (_reportSpec == null || string.IsNullOrEmpty(_reportSpec.SELECT_STRING))
                 return new List<object>();
-            var flag = _reportSpec.SELECT_STRING;
-            var second = _reportSpec.VALUE_STRING;
+            var selectString = _reportSpec.SELECT_STRING;
+            var valueString = _reportSpec.VALUE_STRING;
             // VALUE_STRING is read as "groupID,queueID". Fewer than two parts or non-numeric parts
             // throw here, before any data is read.
-            var strArray = second.Split(',');
-            var groupID = Convert.ToInt64(strArray[0]);
-            var queueID = Convert.ToInt64(strArray[1]);
+            var idParts = valueString.Split(',');
+            var groupID = Convert.ToInt64(idParts[0]);
+            var queueID = Convert.ToInt64(idParts[1]);
             // The membership check runs before the query, so a user outside the queue gets no rows
             // loaded.
             AccessHelper.CheckQueueMembership((long)_reportSpec.USER_ID,queueID);

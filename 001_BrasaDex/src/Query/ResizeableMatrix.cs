@@ -32,12 +32,12 @@ namespace BrasaDex.Query
         {
             get
             {
-                var array = new V[_rows.Count, _columns.Count];
+                var grid = new V[_rows.Count, _columns.Count];
                 foreach (var cell in _values)
                 {
-                    array[cell.Key.Item1, cell.Key.Item2] = cell.Value;
+                    grid[cell.Key.Item1, cell.Key.Item2] = cell.Value;
                 }
-                return array;
+                return grid;
             }
         }
 
