@@ -245,8 +245,8 @@ namespace A
         {
             // Field names that are null or not recognised are ignored, so the agent's thresholds
             // stay as they were.
-            var text = alarm.FIELD_NAME;
-            if (text != null)
+            var fieldName = alarm.FIELD_NAME;
+            if (fieldName != null)
             {
                 int index;
                 // The name-to-index table is built lazily on first use. Two threads running at
@@ -287,7 +287,7 @@ namespace A
                     AlarmFieldIndexes.AgentFields = fieldIndexes;
                 }
 
-                if (AlarmFieldIndexes.AgentFields.TryGetValue(text, out index))
+                if (AlarmFieldIndexes.AgentFields.TryGetValue(fieldName, out index))
                 {
                     switch (index)
                     {
@@ -422,11 +422,11 @@ namespace A
                     {
                         if (agent.LastOccupiedEvent != null)
                         {
-                            var timeSpan = agentEvent.EVENT_TIME - agent.LastOccupiedEvent.EVENT_TIME;
-                            var ticks = timeSpan.Ticks;
+                            var occupiedLength = agentEvent.EVENT_TIME - agent.LastOccupiedEvent.EVENT_TIME;
+                            var ticks = occupiedLength.Ticks;
                             if (ticks > 0L)
                             {
-                                agent.OccupiedIntervals[agent.LastOccupiedEvent.EVENT_TIME] = timeSpan;
+                                agent.OccupiedIntervals[agent.LastOccupiedEvent.EVENT_TIME] = occupiedLength;
                             }
 
                             agent.LastOccupiedEvent = null;
@@ -577,37 +577,37 @@ namespace A
             // event replaces it with the final length.
             if (agent.LastOccupiedEvent != null)
             {
-                var timeSpan = DateTime.UtcNow - agent.LastOccupiedEvent.EVENT_TIME;
-                var ticks = timeSpan.Ticks;
+                var occupiedLength = DateTime.UtcNow - agent.LastOccupiedEvent.EVENT_TIME;
+                var ticks = occupiedLength.Ticks;
                 if (ticks > 0L)
                 {
-                    agent.OccupiedIntervals[agent.LastOccupiedEvent.EVENT_TIME] = timeSpan;
+                    agent.OccupiedIntervals[agent.LastOccupiedEvent.EVENT_TIME] = occupiedLength;
                 }
             }
 
             // The sort works on a copy because entries are removed from agent.OccupiedIntervals
             // inside the loop. It walks oldest first and stops at the first interval that starts
             // at or after the cutoff, since every later key is newer still.
-            var sortedDictionary = new SortedDictionary<DateTime, TimeSpan>(agent.OccupiedIntervals);
-            foreach (var keyValuePair in sortedDictionary)
+            var sortedIntervals = new SortedDictionary<DateTime, TimeSpan>(agent.OccupiedIntervals);
+            foreach (var interval in sortedIntervals)
             {
-                if (keyValuePair.Key >= closure.cutoff)
+                if (interval.Key >= closure.cutoff)
                 {
                     break;
                 }
 
-                agent.OccupiedIntervals.Remove(keyValuePair.Key);
+                agent.OccupiedIntervals.Remove(interval.Key);
                 // An interval that started before the cutoff but ends after it is re-keyed at the
                 // cutoff with only its remaining length. For example, a cutoff of 10:00 and an
                 // interval from 09:58 lasting 5 minutes leaves 3 minutes keyed at 10:00.
-                var dateTime = keyValuePair.Key.Add(keyValuePair.Value);
-                if (!(dateTime <= closure.cutoff))
+                var intervalEnd = interval.Key.Add(interval.Value);
+                if (!(intervalEnd <= closure.cutoff))
                 {
-                    var timeSpan2 = dateTime.Subtract(closure.cutoff);
-                    var ticks2 = timeSpan2.Ticks;
-                    if (ticks2 > 0L)
+                    var remainingLength = intervalEnd.Subtract(closure.cutoff);
+                    var remainingTicks = remainingLength.Ticks;
+                    if (remainingTicks > 0L)
                     {
-                        agent.OccupiedIntervals[closure.cutoff] = timeSpan2;
+                        agent.OccupiedIntervals[closure.cutoff] = remainingLength;
                     }
                 }
             }
@@ -712,8 +712,8 @@ namespace A
         {
             // As with agent alarms, field names that are null or unknown leave the queue's
             // thresholds unchanged.
-            var text = alarm.FIELD_NAME;
-            if (text != null)
+            var fieldName = alarm.FIELD_NAME;
+            if (fieldName != null)
             {
                 int index;
                 if (AlarmFieldIndexes.QueueFields == null)
@@ -760,7 +760,7 @@ namespace A
                     AlarmFieldIndexes.QueueFields = fieldIndexes;
                 }
 
-                if (AlarmFieldIndexes.QueueFields.TryGetValue(text, out index))
+                if (AlarmFieldIndexes.QueueFields.TryGetValue(fieldName, out index))
                 {
                     switch (index)
                     {

@@ -59,15 +59,15 @@ namespace A
             // type all match. Any other difference, such as value or sequence, does not make it
             // new. Each check scans the whole existing list, so cost grows with new times
             // existing.
-            foreach (var event1 in newEvents)
+            foreach (var newEvent in newEvents)
             {
                 // If no event exists with the same time/offsets
-                if (!existingEvents.Where(o => o.EVENT_TIME == event1.EVENT_TIME
-                    && o.QUEUE_ID == event1.QUEUE_ID
-                    && o.VENDOR_ID == event1.VENDOR_ID
-                    && o.QUEUE_EVENT_TYPE_ID == event1.QUEUE_EVENT_TYPE_ID).Any())
+                if (!existingEvents.Where(o => o.EVENT_TIME == newEvent.EVENT_TIME
+                    && o.QUEUE_ID == newEvent.QUEUE_ID
+                    && o.VENDOR_ID == newEvent.VENDOR_ID
+                    && o.QUEUE_EVENT_TYPE_ID == newEvent.QUEUE_EVENT_TYPE_ID).Any())
                 {
-                    eventsToCommit.Add(event1);
+                    eventsToCommit.Add(newEvent);
                 }
             }
 
@@ -489,15 +489,15 @@ namespace A
             var eventsToCommit = new HashSet<LINE_EVENT>();
             // Duplicate means the same time, line group, VENDOR_ID and event type.
             // Each check is a linear scan of existingEvents.
-            foreach (var event1 in lineEvents)
+            foreach (var lineEvent in lineEvents)
             {
                 // If no event exists with the same time/offsets
-                if (!existingEvents.Where(o => o.EVENT_TIME == event1.EVENT_TIME
-                    && o.LINE_GROUP_ID == event1.LINE_GROUP_ID
-                    && o.VENDOR_ID == event1.VENDOR_ID
-                    && o.LINE_EVENT_TYPE_ID == event1.LINE_EVENT_TYPE_ID).Any())
+                if (!existingEvents.Where(o => o.EVENT_TIME == lineEvent.EVENT_TIME
+                    && o.LINE_GROUP_ID == lineEvent.LINE_GROUP_ID
+                    && o.VENDOR_ID == lineEvent.VENDOR_ID
+                    && o.LINE_EVENT_TYPE_ID == lineEvent.LINE_EVENT_TYPE_ID).Any())
                 {
-                    eventsToCommit.Add(event1);
+                    eventsToCommit.Add(lineEvent);
                 }
             }
 
@@ -535,8 +535,8 @@ namespace A
 
             // i is the committed count. Unlike queue events, no cache update follows the line
             // commit.
-            string message2 = "{0} Line events processed at {1} for server {2})";
-            ErrorLog.LogInfo(message2, i, DateTime.UtcNow, Server.ADDRESS);
+            string processedMessage = "{0} Line events processed at {1} for server {2})";
+            ErrorLog.LogInfo(processedMessage, i, DateTime.UtcNow, Server.ADDRESS);
         }
         #endregion Line event processing
     }

@@ -50,26 +50,26 @@ namespace A
 					// field, so each such triple must stay unique.
 					if (alarms.Any())
 					{
-						BrasaDex.ALARM alarm1 = alarms.Single();
-						if (((alarm1.THRESHOLD_LOWER != queueInfo.DEPTH_THRESHOLD_YELLOW) || 
-							(alarm1.THRESHOLD_UPPER != queueInfo.DEPTH_THRESHOLD_RED)))
+						BrasaDex.ALARM totalCallsAlarm = alarms.Single();
+						if (((totalCallsAlarm.THRESHOLD_LOWER != queueInfo.DEPTH_THRESHOLD_YELLOW) || 
+							(totalCallsAlarm.THRESHOLD_UPPER != queueInfo.DEPTH_THRESHOLD_RED)))
 						{
-							alarm1.THRESHOLD_LOWER = queueInfo.DEPTH_THRESHOLD_YELLOW;
-							alarm1.THRESHOLD_UPPER = queueInfo.DEPTH_THRESHOLD_RED;
-							((System.Data.Entity.DbContext)db).Entry<BrasaDex.ALARM>(alarm1).State = System.Data.Entity.EntityState.Modified;
+							totalCallsAlarm.THRESHOLD_LOWER = queueInfo.DEPTH_THRESHOLD_YELLOW;
+							totalCallsAlarm.THRESHOLD_UPPER = queueInfo.DEPTH_THRESHOLD_RED;
+							((System.Data.Entity.DbContext)db).Entry<BrasaDex.ALARM>(totalCallsAlarm).State = System.Data.Entity.EntityState.Modified;
 							// Only alarms whose thresholds moved are collected. Matching ones are
 							// neither saved nor published.
-							alarmIds.Add(alarm1);
+							alarmIds.Add(totalCallsAlarm);
 							changed = true;
 						}
 					}
 					else
 					{
-						BrasaDex.ALARM alarm1 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = totalCallsField, THRESHOLD_LOWER = queueInfo.DEPTH_THRESHOLD_YELLOW, THRESHOLD_UPPER = queueInfo.DEPTH_THRESHOLD_RED, THRESHOLD_UNITS = EncodedStrings.Get(25499), IS_ACTIVE = false, IS_READONLY = true};
-						alarm1 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm1);
+						BrasaDex.ALARM totalCallsAlarm = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = totalCallsField, THRESHOLD_LOWER = queueInfo.DEPTH_THRESHOLD_YELLOW, THRESHOLD_UPPER = queueInfo.DEPTH_THRESHOLD_RED, THRESHOLD_UNITS = EncodedStrings.Get(25499), IS_ACTIVE = false, IS_READONLY = true};
+						totalCallsAlarm = ((BrasaDex.FBEntities)db).ALARM.Add(totalCallsAlarm);
 						// A newly added alarm has no key assigned until SaveChanges runs, so the
 						// alarm itself is kept and its id is read after the save.
-						alarmIds.Add(alarm1);
+						alarmIds.Add(totalCallsAlarm);
 						created = true;
 					}
 					string waitTimeField = EncodedStrings.Get(25510);
@@ -79,22 +79,22 @@ namespace A
 							e.FIELD_NAME == waitTimeField);
 					if (alarms.Any())
 					{
-						BrasaDex.ALARM alarm2 = alarms.Single();
-						if (((alarm2.THRESHOLD_LOWER != queueInfo.WAIT_THRESHOLD_YELLOW) || 
-							(alarm2.THRESHOLD_UPPER != queueInfo.WAIT_THRESHOLD_RED)))
+						BrasaDex.ALARM waitTimeAlarm = alarms.Single();
+						if (((waitTimeAlarm.THRESHOLD_LOWER != queueInfo.WAIT_THRESHOLD_YELLOW) || 
+							(waitTimeAlarm.THRESHOLD_UPPER != queueInfo.WAIT_THRESHOLD_RED)))
 						{
-							alarm2.THRESHOLD_LOWER = queueInfo.WAIT_THRESHOLD_YELLOW;
-							alarm2.THRESHOLD_UPPER = queueInfo.WAIT_THRESHOLD_RED;
-							((System.Data.Entity.DbContext)db).Entry<BrasaDex.ALARM>(alarm2).State = System.Data.Entity.EntityState.Modified;
-							alarmIds.Add(alarm2);
+							waitTimeAlarm.THRESHOLD_LOWER = queueInfo.WAIT_THRESHOLD_YELLOW;
+							waitTimeAlarm.THRESHOLD_UPPER = queueInfo.WAIT_THRESHOLD_RED;
+							((System.Data.Entity.DbContext)db).Entry<BrasaDex.ALARM>(waitTimeAlarm).State = System.Data.Entity.EntityState.Modified;
+							alarmIds.Add(waitTimeAlarm);
 							changed = true;
 						}
 					}
 					else
 					{
-						BrasaDex.ALARM alarm2 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = waitTimeField, THRESHOLD_LOWER = queueInfo.WAIT_THRESHOLD_YELLOW, THRESHOLD_UPPER = queueInfo.WAIT_THRESHOLD_RED, THRESHOLD_UNITS = EncodedStrings.Get(25533), IS_ACTIVE = false, IS_READONLY = true};
-						alarm2 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm2);
-						alarmIds.Add(alarm2);
+						BrasaDex.ALARM waitTimeAlarm = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = waitTimeField, THRESHOLD_LOWER = queueInfo.WAIT_THRESHOLD_YELLOW, THRESHOLD_UPPER = queueInfo.WAIT_THRESHOLD_RED, THRESHOLD_UNITS = EncodedStrings.Get(25533), IS_ACTIVE = false, IS_READONLY = true};
+						waitTimeAlarm = ((BrasaDex.FBEntities)db).ALARM.Add(waitTimeAlarm);
+						alarmIds.Add(waitTimeAlarm);
 						created = true;
 					}
 					// The remaining alarms are made only when at least one of the two threshold
@@ -103,30 +103,30 @@ namespace A
 					// read-only.
 					if (created)
 					{
-						var alarm3 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = EncodedStrings.Get(25548), THRESHOLD_LOWER = 10, THRESHOLD_UPPER = 30, THRESHOLD_UNITS = EncodedStrings.Get(25533), IS_ACTIVE = false, IS_READONLY = false};
-						alarm3 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm3);
-						alarmIds.Add(alarm3);
+						var speedOfAnswerAlarm = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = EncodedStrings.Get(25548), THRESHOLD_LOWER = 10, THRESHOLD_UPPER = 30, THRESHOLD_UNITS = EncodedStrings.Get(25533), IS_ACTIVE = false, IS_READONLY = false};
+						speedOfAnswerAlarm = ((BrasaDex.FBEntities)db).ALARM.Add(speedOfAnswerAlarm);
+						alarmIds.Add(speedOfAnswerAlarm);
 						// Here the lower bound (80) is above the upper (50), unlike the other
 						// defaults, so comparisons on this field must not assume lower is less
 						// than upper.
-						var alarm4 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = EncodedStrings.Get(25575), THRESHOLD_LOWER = 80, THRESHOLD_UPPER = 50, THRESHOLD_UNITS = EncodedStrings.Get(25600), IS_ACTIVE = false, IS_READONLY = false};
-						alarm4 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm4);
-						alarmIds.Add(alarm4);
-						var alarm5 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = EncodedStrings.Get(25603), THRESHOLD_LOWER = 20, THRESHOLD_UPPER = 50, THRESHOLD_UNITS = EncodedStrings.Get(25600), IS_ACTIVE = false, IS_READONLY = false};
-						alarm5 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm5);
-						alarmIds.Add(alarm5);
-						var alarm6 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = EncodedStrings.Get(25626), THRESHOLD_LOWER = 300, THRESHOLD_UPPER = 600, THRESHOLD_UNITS = EncodedStrings.Get(25533), IS_ACTIVE = false, IS_READONLY = false};
-						alarm6 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm6);
-						alarmIds.Add(alarm6);
-						var alarm7 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = EncodedStrings.Get(25649), THRESHOLD_LOWER = 120, THRESHOLD_UPPER = 300, THRESHOLD_UNITS = EncodedStrings.Get(25533), IS_ACTIVE = false, IS_READONLY = false};
-						alarm7 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm7);
-						alarmIds.Add(alarm7);
-						var alarm8 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = EncodedStrings.Get(25672), THRESHOLD_LOWER = 5, THRESHOLD_UPPER = 10, THRESHOLD_UNITS = EncodedStrings.Get(25499), IS_ACTIVE = false, IS_READONLY = false};
-						alarm8 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm8);
-						alarmIds.Add(alarm8);
-						var alarm9 = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = EncodedStrings.Get(25711), THRESHOLD_LOWER = 10, THRESHOLD_UPPER = 20, THRESHOLD_UNITS = EncodedStrings.Get(25499), IS_ACTIVE = false, IS_READONLY = false};
-						alarm9 = ((BrasaDex.FBEntities)db).ALARM.Add(alarm9);
-						alarmIds.Add(alarm9);
+						var serviceLevelAlarm = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = EncodedStrings.Get(25575), THRESHOLD_LOWER = 80, THRESHOLD_UPPER = 50, THRESHOLD_UNITS = EncodedStrings.Get(25600), IS_ACTIVE = false, IS_READONLY = false};
+						serviceLevelAlarm = ((BrasaDex.FBEntities)db).ALARM.Add(serviceLevelAlarm);
+						alarmIds.Add(serviceLevelAlarm);
+						var abandonRateAlarm = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = EncodedStrings.Get(25603), THRESHOLD_LOWER = 20, THRESHOLD_UPPER = 50, THRESHOLD_UNITS = EncodedStrings.Get(25600), IS_ACTIVE = false, IS_READONLY = false};
+						abandonRateAlarm = ((BrasaDex.FBEntities)db).ALARM.Add(abandonRateAlarm);
+						alarmIds.Add(abandonRateAlarm);
+						var waitAverageAlarm = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = EncodedStrings.Get(25626), THRESHOLD_LOWER = 300, THRESHOLD_UPPER = 600, THRESHOLD_UNITS = EncodedStrings.Get(25533), IS_ACTIVE = false, IS_READONLY = false};
+						waitAverageAlarm = ((BrasaDex.FBEntities)db).ALARM.Add(waitAverageAlarm);
+						alarmIds.Add(waitAverageAlarm);
+						var waitMaximumAlarm = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = EncodedStrings.Get(25649), THRESHOLD_LOWER = 120, THRESHOLD_UPPER = 300, THRESHOLD_UNITS = EncodedStrings.Get(25533), IS_ACTIVE = false, IS_READONLY = false};
+						waitMaximumAlarm = ((BrasaDex.FBEntities)db).ALARM.Add(waitMaximumAlarm);
+						alarmIds.Add(waitMaximumAlarm);
+						var callsWaitingAverageAlarm = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = EncodedStrings.Get(25672), THRESHOLD_LOWER = 5, THRESHOLD_UPPER = 10, THRESHOLD_UNITS = EncodedStrings.Get(25499), IS_ACTIVE = false, IS_READONLY = false};
+						callsWaitingAverageAlarm = ((BrasaDex.FBEntities)db).ALARM.Add(callsWaitingAverageAlarm);
+						alarmIds.Add(callsWaitingAverageAlarm);
+						var callsWaitingMaximumAlarm = new BrasaDex.ALARM() {OBJECT_TYPE = objectType, OBJECT_ID = queue.QUEUE_ID, FIELD_NAME = EncodedStrings.Get(25711), THRESHOLD_LOWER = 10, THRESHOLD_UPPER = 20, THRESHOLD_UNITS = EncodedStrings.Get(25499), IS_ACTIVE = false, IS_READONLY = false};
+						callsWaitingMaximumAlarm = ((BrasaDex.FBEntities)db).ALARM.Add(callsWaitingMaximumAlarm);
+						alarmIds.Add(callsWaitingMaximumAlarm);
 						changed = true;
 					}
 				}

@@ -108,12 +108,12 @@ namespace A
 			{
 				// Each dial-plan flag is loaded only when a matching ALARM row exists; with none,
 				// nothing is applied for that flag.
-				IQueryable<ALARM> source1 = exclusiveEntities.ALARM.Where<ALARM>(alarm => alarm.OBJECT_TYPE == "DialPlan" && alarm.FIELD_NAME == "dirty_flag");
-				if (source1.Any<ALARM>())
-					ModifyAlarm(source1.First<ALARM>());
-				IQueryable<ALARM> source2 = exclusiveEntities.ALARM.Where<ALARM>(alarm => alarm.OBJECT_TYPE == "DialPlan" && alarm.FIELD_NAME == "enable_validation_flag");
-				if (source2.Any<ALARM>())
-					ModifyAlarm(source2.First<ALARM>());
+				IQueryable<ALARM> dirtyFlagAlarms = exclusiveEntities.ALARM.Where<ALARM>(alarm => alarm.OBJECT_TYPE == "DialPlan" && alarm.FIELD_NAME == "dirty_flag");
+				if (dirtyFlagAlarms.Any<ALARM>())
+					ModifyAlarm(dirtyFlagAlarms.First<ALARM>());
+				IQueryable<ALARM> enableValidationFlagAlarms = exclusiveEntities.ALARM.Where<ALARM>(alarm => alarm.OBJECT_TYPE == "DialPlan" && alarm.FIELD_NAME == "enable_validation_flag");
+				if (enableValidationFlagAlarms.Any<ALARM>())
+					ModifyAlarm(enableValidationFlagAlarms.First<ALARM>());
 			}
 			activeCallStartTimes = new Dictionary<string, DateTime>();
 			// DateTime.MaxValue serves as the starting value for this timestamp, later than any
@@ -210,8 +210,8 @@ namespace A
 				do
 				{
 					comparand = eventHandler;
-					EventHandler<ServerStateEventArgs> value2 = (EventHandler<ServerStateEventArgs>)Delegate.Combine(comparand, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler<ServerStateEventArgs>>(ref serverDataChanged, value2, comparand);
+					EventHandler<ServerStateEventArgs> updatedHandler = (EventHandler<ServerStateEventArgs>)Delegate.Combine(comparand, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler<ServerStateEventArgs>>(ref serverDataChanged, updatedHandler, comparand);
 				}
 				while (eventHandler != comparand);
 			}
@@ -222,8 +222,8 @@ namespace A
 				do
 				{
 					comparand = eventHandler;
-					EventHandler<ServerStateEventArgs> value2 = (EventHandler<ServerStateEventArgs>)Delegate.Remove(comparand, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler<ServerStateEventArgs>>(ref serverDataChanged, value2, comparand);
+					EventHandler<ServerStateEventArgs> updatedHandler = (EventHandler<ServerStateEventArgs>)Delegate.Remove(comparand, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler<ServerStateEventArgs>>(ref serverDataChanged, updatedHandler, comparand);
 				}
 				while (eventHandler != comparand);
 			}
@@ -238,8 +238,8 @@ namespace A
 				do
 				{
 					comparand = eventHandler;
-					EventHandler<CallQueueEventArgs> value2 = (EventHandler<CallQueueEventArgs>)Delegate.Combine(comparand, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler<CallQueueEventArgs>>(ref activeCallIdsChanged, value2, comparand);
+					EventHandler<CallQueueEventArgs> updatedHandler = (EventHandler<CallQueueEventArgs>)Delegate.Combine(comparand, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler<CallQueueEventArgs>>(ref activeCallIdsChanged, updatedHandler, comparand);
 				}
 				while (eventHandler != comparand);
 			}
@@ -250,8 +250,8 @@ namespace A
 				do
 				{
 					comparand = eventHandler;
-					EventHandler<CallQueueEventArgs> value2 = (EventHandler<CallQueueEventArgs>)Delegate.Remove(comparand, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler<CallQueueEventArgs>>(ref activeCallIdsChanged, value2, comparand);
+					EventHandler<CallQueueEventArgs> updatedHandler = (EventHandler<CallQueueEventArgs>)Delegate.Remove(comparand, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler<CallQueueEventArgs>>(ref activeCallIdsChanged, updatedHandler, comparand);
 				}
 				while (eventHandler != comparand);
 			}
@@ -266,8 +266,8 @@ namespace A
 				do
 				{
 					comparand = eventHandler;
-					EventHandler<CallEventArgs> value2 = (EventHandler<CallEventArgs>)Delegate.Combine(comparand, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler<CallEventArgs>>(ref queueHistoryChanged, value2, comparand);
+					EventHandler<CallEventArgs> updatedHandler = (EventHandler<CallEventArgs>)Delegate.Combine(comparand, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler<CallEventArgs>>(ref queueHistoryChanged, updatedHandler, comparand);
 				}
 				while (eventHandler != comparand);
 			}
@@ -278,8 +278,8 @@ namespace A
 				do
 				{
 					comparand = eventHandler;
-					EventHandler<CallEventArgs> value2 = (EventHandler<CallEventArgs>)Delegate.Remove(comparand, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler<CallEventArgs>>(ref queueHistoryChanged, value2, comparand);
+					EventHandler<CallEventArgs> updatedHandler = (EventHandler<CallEventArgs>)Delegate.Remove(comparand, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler<CallEventArgs>>(ref queueHistoryChanged, updatedHandler, comparand);
 				}
 				while (eventHandler != comparand);
 			}
@@ -294,8 +294,8 @@ namespace A
 				do
 				{
 					comparand = eventHandler;
-					EventHandler value2 = (EventHandler)Delegate.Combine(comparand, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler>(ref monitoringStarted, value2, comparand);
+					EventHandler updatedHandler = (EventHandler)Delegate.Combine(comparand, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler>(ref monitoringStarted, updatedHandler, comparand);
 				}
 				while (eventHandler != comparand);
 			}
@@ -306,8 +306,8 @@ namespace A
 				do
 				{
 					comparand = eventHandler;
-					EventHandler value2 = (EventHandler)Delegate.Remove(comparand, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler>(ref monitoringStarted, value2, comparand);
+					EventHandler updatedHandler = (EventHandler)Delegate.Remove(comparand, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler>(ref monitoringStarted, updatedHandler, comparand);
 				}
 				while (eventHandler != comparand);
 			}
@@ -322,8 +322,8 @@ namespace A
 				do
 				{
 					comparand = eventHandler;
-					EventHandler value2 = (EventHandler)Delegate.Combine(comparand, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler>(ref monitoringStopped, value2, comparand);
+					EventHandler updatedHandler = (EventHandler)Delegate.Combine(comparand, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler>(ref monitoringStopped, updatedHandler, comparand);
 				}
 				while (eventHandler != comparand);
 			}
@@ -334,8 +334,8 @@ namespace A
 				do
 				{
 					comparand = eventHandler;
-					EventHandler value2 = (EventHandler)Delegate.Remove(comparand, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler>(ref monitoringStopped, value2, comparand);
+					EventHandler updatedHandler = (EventHandler)Delegate.Remove(comparand, value);
+					eventHandler = Interlocked.CompareExchange<EventHandler>(ref monitoringStopped, updatedHandler, comparand);
 				}
 				while (eventHandler != comparand);
 			}
@@ -511,10 +511,10 @@ namespace A
 					bool callIdsByStartOfWaitChanged = false;
 					// Snapshots are taken with ToArray so entries can be removed from the live
 					// collections while looping.
-					KeyValuePair<DateTime, string>[] array = history.CallIdsByStartOfWait.ToArray<KeyValuePair<DateTime, string>>();
-					for (int index = 0; index < array.Length; ++index)
+					KeyValuePair<DateTime, string>[] callIdsByStartOfWait = history.CallIdsByStartOfWait.ToArray<KeyValuePair<DateTime, string>>();
+					for (int index = 0; index < callIdsByStartOfWait.Length; ++index)
 					{
-						KeyValuePair<DateTime, string> entry = array[index];
+						KeyValuePair<DateTime, string> entry = callIdsByStartOfWait[index];
 						if (!clusterConfig.Values.Contains<string>(entry.Value))
 						{
 							DebugLog.Write("FeatureMonitor.HandleClusterConfig", () => "ActiveStateIDS changed, updating to new server copy.");
