@@ -256,7 +256,7 @@ namespace A
                             if (current.Value != lastStateCache[current.Key])
                             {
                                 /* Log the transition */
-                                var entry1 = new LINE_EVENT
+                                var transitionEntry = new LINE_EVENT
                                 {
                                     EVENT_TIME = evt.EVENT_TIME,
                                     LOCAL_TIME_ID = timeZoneID,
@@ -269,13 +269,13 @@ namespace A
 
                                 // The set only removes duplicates if LINE_EVENT defines its own
                                 // equality; otherwise every entry is kept.
-                                bool success1 = sqlEntries.Add(entry1);
+                                bool transitionAdded = sqlEntries.Add(transitionEntry);
                             }
                         }
                         else
                         {
                             /* There is no last known state for this line */
-                            var entry2 = new LINE_EVENT
+                            var firstStateEntry = new LINE_EVENT
                             {
                                 EVENT_TIME = evt.EVENT_TIME,
                                 LOCAL_TIME_ID = timeZoneID,
@@ -286,7 +286,7 @@ namespace A
                                 IN_USE = true
                             };
 
-                            sqlEntries.Add(entry2);
+                            sqlEntries.Add(firstStateEntry);
                         }
                     }
 
@@ -429,7 +429,7 @@ namespace A
                             if (current.Value != lastStateCache[current.Key])
                             {
                                 /* Log the transition */
-                                LINE_EVENT entry1 = new LINE_EVENT
+                                LINE_EVENT transitionEntry = new LINE_EVENT
                                   {
                                       EVENT_TIME = evt.EVENT_TIME,
                                       LOCAL_TIME_ID = timeZoneID,
@@ -440,13 +440,13 @@ namespace A
                                       IN_USE = (current.Value == 0) ? false : true
                                   };
 
-                                bool success1 = sqlChangeRecords.Add(entry1);
+                                bool transitionAdded = sqlChangeRecords.Add(transitionEntry);
                             }
                         }
                         else
                         {
                             /* There is no last known state for this line */
-                            var entry2 = new LINE_EVENT
+                            var firstStateEntry = new LINE_EVENT
                             {
                                 EVENT_TIME = evt.EVENT_TIME,
                                 LOCAL_TIME_ID = timeZoneID,
@@ -457,7 +457,7 @@ namespace A
                                 IN_USE = true
                             };
 
-                            sqlChangeRecords.Add(entry2);
+                            sqlChangeRecords.Add(firstStateEntry);
                         }
                     }
 
@@ -469,7 +469,7 @@ namespace A
                     {
                         if (!lastStates.ContainsKey(current.Key))
                         {
-                            var entry2 = new LINE_EVENT
+                            var releasedEntry = new LINE_EVENT
                             {
                                 EVENT_TIME = evt.EVENT_TIME,
                                 LOCAL_TIME_ID = timeZoneID,
@@ -480,7 +480,7 @@ namespace A
                                 IN_USE = false,
                             };
 
-                            bool success = sqlChangeRecords.Add(entry2);
+                            bool success = sqlChangeRecords.Add(releasedEntry);
                         }
                     }
 
