@@ -129,16 +129,16 @@ namespace BrasaDex.Query
 
                     InsertCallIDIntoFilteredCallsTemp(tx, filters);
 
-                    Dictionary<string, object> qParams2 = null;
-                    string q = BuildQueryString(out qParams2);
+                    Dictionary<string, object> queryParams = null;
+                    string q = BuildQueryString(out queryParams);
 
                     var scopeNames = new string[] { };
 
-                    using (var ctx2 = UnitTestAware.FBEntities())
+                    using (var scopeContext = UnitTestAware.FBEntities())
                     {
                         // Scope names are read in a separate context so that the open connection
                         // and transaction of ctx are not used for this query.
-                        scopeNames = ctx2.SCOPE.OrderBy(t => t.DESCRIPTION).Select(t => t.DESCRIPTION).ToArray();
+                        scopeNames = scopeContext.SCOPE.OrderBy(t => t.DESCRIPTION).Select(t => t.DESCRIPTION).ToArray();
                     }
 
                     var opList = string.IsNullOrEmpty(_reportSpec.OPERATOR_STRING) ? new string[] { } : _reportSpec.OPERATOR_STRING.Split(',');
@@ -162,7 +162,7 @@ namespace BrasaDex.Query
                         // Every remaining item must parse as a long user id, otherwise a
                         // FormatException aborts the report.
                         long userID = long.Parse(user);
-                        qParams2["@objectID"] = userID;
+                        queryParams["@objectID"] = userID;
 
                         const string OUTGOING = "Outgoing";
                         const string OUT_OF_SCOPE = "Out of Scope";
@@ -195,7 +195,7 @@ namespace BrasaDex.Query
                             intervalTaskScopeIdTotalTime.Add(interval, scopeTimeMap);
                         }
 
-                        using (var rdr = BaseQuery.ReportReader(q, qParams2, tx))
+                        using (var rdr = BaseQuery.ReportReader(q, queryParams, tx))
                         {
                             while (rdr.Read())
                             {
@@ -288,9 +288,9 @@ namespace BrasaDex.Query
 
                         string userName;
 
-                        using (var ctx3 = UnitTestAware.FBEntities())
+                        using (var userContext = UnitTestAware.FBEntities())
                         {
-                                userName = ctx3.FENSATIX_USER.Find(userID).USER_NAME;
+                                userName = userContext.FENSATIX_USER.Find(userID).USER_NAME;
                         }
 
                         // generate tab totals per interval
@@ -369,7 +369,7 @@ namespace BrasaDex.Query
 
         protected override IEnumerable<ColumnDetail> GetColumnsInternal()
         {
-            var list = new List<ColumnDetail>();
+            var columns = new List<ColumnDetail>();
 
             if (null != _reportSpec)
             {
@@ -381,7 +381,7 @@ namespace BrasaDex.Query
                 // values, matching the row rule in ExecuteInternal.
                 if (extClauses - numIntClauses > 1)
                 {
-                    list.Add(new ColumnDetail
+                    columns.Add(new ColumnDetail
                     {
                         field = "Name",
                         title = GetColumnTitle("Name"),
@@ -427,7 +427,7 @@ namespace BrasaDex.Query
                     }
                     if (!string.IsNullOrEmpty(format) && !string.IsNullOrEmpty(template))
                     {
-                    list.Add(new ColumnDetail
+                    columns.Add(new ColumnDetail
                     {
                         field = "Time",
                         title = GetColumnTitle("Time"),
@@ -439,7 +439,7 @@ namespace BrasaDex.Query
                     else
                     {
                         // no format available, set field format as detail
-                        list.Add(new ColumnDetail
+                        columns.Add(new ColumnDetail
                         {
                             field = "Time",
                             title = GetColumnTitle("Time"),
@@ -454,7 +454,7 @@ namespace BrasaDex.Query
                     // Narrower columns are used for time fields and for the call total.
                     int columnWidth = fieldName.Contains("TIME") || fieldName == "TotOut" ? 80 : 100;
 
-                    list.Add(new ColumnDetail
+                    columns.Add(new ColumnDetail
                     {
                         field = fieldName,
                         title = GetColumnTitle(fieldName),
@@ -464,61 +464,61 @@ namespace BrasaDex.Query
             }
             else
             {
-                list.Add(new ColumnDetail
+                columns.Add(new ColumnDetail
                 {
                     field = "Name",
                     title = GetColumnTitle("Name"),
                     width = 100,
                 });
-                list.Add(new ColumnDetail
+                columns.Add(new ColumnDetail
                 {
                     field = "OutOfScope",
                     title = GetColumnTitle("OutOfScope"),
                     width = 80,
                 });
-                list.Add(new ColumnDetail
+                columns.Add(new ColumnDetail
                 {
                     field = "Internal",
                     title = GetColumnTitle("Internal"),
                     width = 80,
                 });
-                list.Add(new ColumnDetail
+                columns.Add(new ColumnDetail
                 {
                     field = "Inbound",
                     title = GetColumnTitle("Inbound"),
                     width = 80,
                 });
-                list.Add(new ColumnDetail
+                columns.Add(new ColumnDetail
                 {
                     field = "Outgoing",
                     title = GetColumnTitle("Outgoing"),
                     width = 80,
                 });
-                list.Add(new ColumnDetail
+                columns.Add(new ColumnDetail
                 {
                     field = "TotOut",
                     title = GetColumnTitle("TotOut"),
                     width = 80,
                 });
-                list.Add(new ColumnDetail
+                columns.Add(new ColumnDetail
                 {
                     field = "AvgOut",
                     title = GetColumnTitle("AvgOut"),
                     width = 100,
                 });
-                list.Add(new ColumnDetail
+                columns.Add(new ColumnDetail
                 {
                     field = "ScoreCallTotal",
                     title = GetColumnTitle("ScoreCallTotal"),
                     width = 100,
                 });
-                list.Add(new ColumnDetail
+                columns.Add(new ColumnDetail
                 {
                     field = "ScoreCallAvg",
                     title = GetColumnTitle("ScoreCallAvg"),
                     width = 100,
                 });
-                list.Add(new ColumnDetail
+                columns.Add(new ColumnDetail
                 {
                     field = "ScoreCallPctUsage",
                     title = GetColumnTitle("ScoreCallPctUsage"),
@@ -526,7 +526,7 @@ namespace BrasaDex.Query
                 });
             }
 
-            return list;
+            return columns;
         }
 
         protected override string GetColumnTitle(string fieldName)
