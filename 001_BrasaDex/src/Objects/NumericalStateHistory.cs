@@ -224,13 +224,13 @@ namespace BrasaDex.Objects {
 		//finds the interval of the given bucket with the latest end time
 		//then sets the end time of that interval to the given ticks
 		public void SetLastEndTime(DateTime dt, long endTime) {
-			if (intervalsByBucket.TryGetValue(dt, out HashSet<StateInterval> hashSet)) {
-				var list = hashSet.ToList();
+			if (intervalsByBucket.TryGetValue(dt, out HashSet<StateInterval> intervals)) {
+				var intervalList = intervals.ToList();
 				// If several intervals share the latest end time, only the first one found is
 				// changed. The set is rebuilt from the list after the change.
-				var mytm = list.Max(x => x.EndTime);
-				list.Find(x => x.EndTime == mytm).EndTime = new DateTime(endTime);
-				intervalsByBucket[dt] = new HashSet<StateInterval>(list);
+				var latestEndTime = intervalList.Max(x => x.EndTime);
+				intervalList.Find(x => x.EndTime == latestEndTime).EndTime = new DateTime(endTime);
+				intervalsByBucket[dt] = new HashSet<StateInterval>(intervalList);
 			}
 
 		}

@@ -67,9 +67,9 @@ namespace BrasaDex.Query
                 get
                 {
                     DateTime utcTime;
-                    DateTime dateTime = LineEvent.EVENT_TIME;
+                    DateTime eventTime = LineEvent.EVENT_TIME;
                     // EVENT_TIME is taken as UTC by relabelling its ticks, not by converting it.
-                    utcTime = new DateTime(dateTime.Ticks, DateTimeKind.Utc);
+                    utcTime = new DateTime(eventTime.Ticks, DateTimeKind.Utc);
                     DateTime localTime = TimeZoneHelper.ToUserLocal(utcTime, Tzi);
                     switch (period.Type)
                     {
@@ -363,19 +363,19 @@ namespace BrasaDex.Query
             // The group's events from the 24 hours before StartTime set each line's state when the
             // span opens. A line with no event in that window starts as not in use.
             DateTime oneDayPrev = StartTime.Subtract(TimeSpan.FromHours(24.0));
-            List<LINE_EVENT> list = db.LINE_EVENT.Where((LINE_EVENT lineEvent) => lineEvent.LINE_GROUP_ID == LINE_GROUP_ID && lineEvent.EVENT_TIME < StartTime && lineEvent.EVENT_TIME >= oneDayPrev).ToList();
-            IEnumerable<BucketedLineEvent> kEventsPreExtras = from lineEvent in list
+            List<LINE_EVENT> priorEvents = db.LINE_EVENT.Where((LINE_EVENT lineEvent) => lineEvent.LINE_GROUP_ID == LINE_GROUP_ID && lineEvent.EVENT_TIME < StartTime && lineEvent.EVENT_TIME >= oneDayPrev).ToList();
+            IEnumerable<BucketedLineEvent> kEventsPreExtras = from lineEvent in priorEvents
                                                select new BucketedLineEvent(lineEvent, Period, TZInfo);
             for (long lineNumber = 1L; lineNumber <= LINE_COUNT; lineNumber++)
             {
-                IEnumerable<BucketedLineEvent> source = kEventsPreExtras.Where((BucketedLineEvent ke) => ke.LineEvent.LINE_NUMBER == lineNumber);
+                IEnumerable<BucketedLineEvent> lineEvents = kEventsPreExtras.Where((BucketedLineEvent ke) => ke.LineEvent.LINE_NUMBER == lineNumber);
                 // Newest first, so First() below is the latest event before StartTime and its
                 // IN_USE flag is the line's opening state.
-                IOrderedEnumerable<BucketedLineEvent> source2 = source.OrderByDescending((BucketedLineEvent ke) => ke.BucketKey);
+                IOrderedEnumerable<BucketedLineEvent> newestFirst = lineEvents.OrderByDescending((BucketedLineEvent ke) => ke.BucketKey);
                 bool inUse = false;
-                if (source2.Any())
+                if (newestFirst.Any())
                 {
-                    LINE_EVENT lastEvent = source2.First().LineEvent;
+                    LINE_EVENT lastEvent = newestFirst.First().LineEvent;
                     inUse = lastEvent.IN_USE;
                 }
                 LineUseHistory lineUseHistory = new LineUseHistory(lineNumber, LINE_GROUP_ID, inUse, StartTime, EndTime, Period, TZInfo, OuterPeriod);
@@ -398,11 +398,11 @@ namespace BrasaDex.Query
                     long maxInUse = LineHistories.Count((LineUseHistory ouh) => ouh.InUse);
                     long nextPeriod = Period.Next(utcPeriod);
                     // Ordered by key so that each line's state changes are applied in time order.
-                    IOrderedEnumerable<BucketedLineEvent> source = from ke in events
+                    IOrderedEnumerable<BucketedLineEvent> periodEvents = from ke in events
                                                     where ke.BucketKey >= utcPeriod && ke.BucketKey < nextPeriod
                                                     orderby ke.BucketKey
                                                     select ke;
-                    foreach (BucketedLineEvent item in source)
+                    foreach (BucketedLineEvent item in periodEvents)
                     {
                         // The event is applied before counting. Only an event that turns a line on
                         // can raise the count, so off-events skip the recount.

@@ -20,19 +20,19 @@ namespace BrasaDex.Query
             var range = _period.GetEnumerable(_startTime, _endTime, _usertz);
             // Day starts from _startTime stepped by whole days, excluding _endTime;
             // NumericalStateHistory works over these instants.
-            var list = new List<DateTime>();
-            var dt1 = _startTime;
-            while (dt1 < _endTime)
+            var days = new List<DateTime>();
+            var day = _startTime;
+            while (day < _endTime)
             {
-                list.Add(dt1);
-                dt1 = dt1 + TimeSpan.FromDays(1);
+                days.Add(day);
+                day = day + TimeSpan.FromDays(1);
             }
 
             // Only rows with a STAT_VALUE_BEGIN value feed the agent-busy history; rows with
             // DBNull there still count in every other total.
             var nvs = dr.Where(d => d["STAT_VALUE_BEGIN"] != DBNull.Value).Select(d => d.ToNumericEventValue()).ToArray();
 
-            var nsh = new NumericalStateHistory(nvs, list);
+            var nsh = new NumericalStateHistory(nvs, days);
 
             foreach (var t in range)
             {
