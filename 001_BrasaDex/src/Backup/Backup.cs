@@ -110,23 +110,23 @@ namespace BrasaDex.Backup
                 String cstr = entities.Database.Connection.ConnectionString;
                 String[] parms = cstr.Split(';');
 
-                foreach (String str in parms)
+                foreach (String setting in parms)
                 {
-                    if (str.ToLower().Trim().StartsWith(CONN_USER_ID))
+                    if (setting.ToLower().Trim().StartsWith(CONN_USER_ID))
                     {
-                        user = str.Substring(str.IndexOf('=') + 1);
+                        user = setting.Substring(setting.IndexOf('=') + 1);
                     }
-                    else if (str.ToLower().Trim().StartsWith(CONN_PASSWORD))
+                    else if (setting.ToLower().Trim().StartsWith(CONN_PASSWORD))
                     {
-                        psd = str.Substring(str.IndexOf('=') + 1);
+                        psd = setting.Substring(setting.IndexOf('=') + 1);
                     }
-                    else if (str.ToLower().Trim().StartsWith(CONN_INITIAL_CATALOG) || str.ToLower().Trim().StartsWith(CONN_DATABASE))
+                    else if (setting.ToLower().Trim().StartsWith(CONN_INITIAL_CATALOG) || setting.ToLower().Trim().StartsWith(CONN_DATABASE))
                     {   // the db is often the same as initial catalog, sometimes not...
-                        database = str.Substring(str.IndexOf('=') + 1);
+                        database = setting.Substring(setting.IndexOf('=') + 1);
                     }
-                    else if (str.ToLower().Trim().StartsWith(CONN_DATA_SOURCE))
+                    else if (setting.ToLower().Trim().StartsWith(CONN_DATA_SOURCE))
                     {
-                        dataSource = str.Substring(str.IndexOf('=') + 1);
+                        dataSource = setting.Substring(setting.IndexOf('=') + 1);
                     }
                 }
 

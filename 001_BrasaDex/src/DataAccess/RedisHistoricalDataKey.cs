@@ -110,116 +110,116 @@ namespace BrasaDex.DataAccess
         /// </summary>
         public static IEnumerable<string> HistoricalFieldToDataKeys(string historicalFieldName)
         {
-            var list = new List<string>();
+            var dataKeys = new List<string>();
             switch (historicalFieldName)
             {
                 case TotalCallsReceived:
-                    list.Add(HD_CallsReceived);
+                    dataKeys.Add(HD_CallsReceived);
                     break;
 
                 case TotalCallsServiced:
-                    list.Add(HD_CallsServiced);
+                    dataKeys.Add(HD_CallsServiced);
                     break;
 
                 case TotalCallsTimedOut:
-                    list.Add(HD_CallsTimedOut);
+                    dataKeys.Add(HD_CallsTimedOut);
                     break;
 
                 case TotalCallsExitKey:
-                    list.Add(HD_CallsExitKey);
+                    dataKeys.Add(HD_CallsExitKey);
                     break;
 
                 case TotalCallsMissed:
-                    list.Add(HD_CallsMissed);
+                    dataKeys.Add(HD_CallsMissed);
                     break;
 
                 case TotalCallsNoAgent:
-                    list.Add(HD_CallsNoAgent);
+                    dataKeys.Add(HD_CallsNoAgent);
                     break;
 
                 case TotalCallsAbandoned:
-                    list.Add(HD_CallsAbandoned);
+                    dataKeys.Add(HD_CallsAbandoned);
                     break;
 
                 // The rate needs abandoned over received: 5 abandoned of 100 received gives 0.05.
                 case AbandonRate:
-                    list.Add(HD_CallsAbandoned);
-                    list.Add(HD_CallsReceived);
+                    dataKeys.Add(HD_CallsAbandoned);
+                    dataKeys.Add(HD_CallsReceived);
                     break;
 
                 // Average and maximum depth both come from the same single depth series, so
                 // neither needs a count.
                 case AverageQueueDepth:
                 case MaximumQueueDepth:
-                    list.Add(HD_QueueDepth);
+                    dataKeys.Add(HD_QueueDepth);
                     break;
                 
                 case MaximumTimeServiced:
                 case TotalTimeServiced:
-                    list.Add(HD_TimeServiced);
+                    dataKeys.Add(HD_TimeServiced);
                     break;
 
                 case AverageTimeServiced:
-                    list.Add(HD_TimeServiced);
-                    list.Add(HD_CallsServiced);
+                    dataKeys.Add(HD_TimeServiced);
+                    dataKeys.Add(HD_CallsServiced);
                     break;
 
                 case MaximumTimeToAnswer:
                 case TotalTimeToAnswer:
-                    list.Add(HD_TimeToAnswer);
+                    dataKeys.Add(HD_TimeToAnswer);
                     break;
 
                 case AverageTimeToAnswer:
-                    list.Add(HD_TimeToAnswer);
-                    list.Add(HD_CallsServiced);
+                    dataKeys.Add(HD_TimeToAnswer);
+                    dataKeys.Add(HD_CallsServiced);
                     break;
 
                 case MaximumWaitTime:
                 case TotalWaitTime:
-                    list.Add(HD_WaitTime);
+                    dataKeys.Add(HD_WaitTime);
                     break;
 
                 // Average wait is divided by serviced calls, not received calls.
                 case AverageWaitTime:
-                    list.Add(HD_WaitTime);
-                    list.Add(HD_CallsServiced);
+                    dataKeys.Add(HD_WaitTime);
+                    dataKeys.Add(HD_CallsServiced);
                     break;
 
                 case MaximumTimeOfHold:
                 case TotalTimeOfHold:
-                    list.Add(HD_TimeOfHold);
+                    dataKeys.Add(HD_TimeOfHold);
                     break;
 
                 case AverageTimeOfHold:
-                    list.Add(HD_TimeOfHold);
-                    list.Add(HD_CallsServiced);
+                    dataKeys.Add(HD_TimeOfHold);
+                    dataKeys.Add(HD_CallsServiced);
                     break;
 
                 case TotalAgentLoginTime:
-                    list.Add(HD_AgentLoginTime);
+                    dataKeys.Add(HD_AgentLoginTime);
                     break;
 
                 case TotalAgentServiceTime:
-                    list.Add(HD_AgentServiceTime);
+                    dataKeys.Add(HD_AgentServiceTime);
                     break;
 
                 // Wait until abandon is averaged over abandoned calls rather than serviced calls.
                 case AverageWaitUntilAbandon:
-                    list.Add(HD_WaitUntilAbandon);
-                    list.Add(HD_CallsAbandoned);
+                    dataKeys.Add(HD_WaitUntilAbandon);
+                    dataKeys.Add(HD_CallsAbandoned);
                     break;
 
                 case TotalWaitUntilAbandon:
-                    list.Add(HD_WaitUntilAbandon);
+                    dataKeys.Add(HD_WaitUntilAbandon);
                     break;
                 
                 // An unknown field yields a one-element list holding null, not an empty list.
                 // Callers must check the element itself.
                 default:
-                    list.Add( null );
+                    dataKeys.Add( null );
                     break;
             }
-            return list;
+            return dataKeys;
         }
 
         /// <summary>

@@ -267,7 +267,7 @@ namespace BrasaDex.Query
 
         protected override IEnumerable<ColumnDetail> GetColumnsInternal()
         {
-            var list = new List<ColumnDetail>();
+            var columns = new List<ColumnDetail>();
 
             string[] splits;
 
@@ -302,19 +302,19 @@ namespace BrasaDex.Query
                         column.field = split;
                         column.width = 200;
                         column.title = GetColumnTitle(split);
-                        list.Add(column);
+                        columns.Add(column);
                     }
                     else
                     {
-                        var  index = list.FindIndex(p => p.field.Equals(FIELD_STATE_QUEUED));
+                        var  index = columns.FindIndex(p => p.field.Equals(FIELD_STATE_QUEUED));
 
                         if (index == -1)
                         {
-                            list.Add(new ColumnDetail() { field = split, title = GetColumnTitle(split), width = 100 });
+                            columns.Add(new ColumnDetail() { field = split, title = GetColumnTitle(split), width = 100 });
                         }
                         else
                         {
-                            list.Insert(index, new ColumnDetail() { field = split, title = GetColumnTitle(split), width = 100 });
+                            columns.Insert(index, new ColumnDetail() { field = split, title = GetColumnTitle(split), width = 100 });
                         }
                     }
                 }
@@ -324,15 +324,15 @@ namespace BrasaDex.Query
             else
             {
                 //No Select String going the default
-                list.Add(new ColumnDetail() { field = FIELD_HOUR, title = GetColumnTitle(FIELD_HOUR), width = 100 });
-                list.Add(new ColumnDetail() { field = FIELD_CNT_REC, title = GetColumnTitle(FIELD_CNT_REC), width = 100 });
-                list.Add(new ColumnDetail() { field = FIELD_CNT_INT, title = GetColumnTitle(FIELD_CNT_INT), width = 100 });
-                list.Add(new ColumnDetail() { field = FIELD_CNT_OUT, title = GetColumnTitle(FIELD_CNT_OUT), width = 100 });
-                list.Add(new ColumnDetail() { field = FIELD_DIRECTION, title = GetColumnTitle(FIELD_DIRECTION), width = 100 });
-                list.Add(new ColumnDetail() { field = FIELD_STATE_QUEUED, title = GetColumnTitle(FIELD_STATE_QUEUED), width = 100 });
+                columns.Add(new ColumnDetail() { field = FIELD_HOUR, title = GetColumnTitle(FIELD_HOUR), width = 100 });
+                columns.Add(new ColumnDetail() { field = FIELD_CNT_REC, title = GetColumnTitle(FIELD_CNT_REC), width = 100 });
+                columns.Add(new ColumnDetail() { field = FIELD_CNT_INT, title = GetColumnTitle(FIELD_CNT_INT), width = 100 });
+                columns.Add(new ColumnDetail() { field = FIELD_CNT_OUT, title = GetColumnTitle(FIELD_CNT_OUT), width = 100 });
+                columns.Add(new ColumnDetail() { field = FIELD_DIRECTION, title = GetColumnTitle(FIELD_DIRECTION), width = 100 });
+                columns.Add(new ColumnDetail() { field = FIELD_STATE_QUEUED, title = GetColumnTitle(FIELD_STATE_QUEUED), width = 100 });
             }
 
-            return list;
+            return columns;
         }
 
         protected override string GetColumnTitle(string fieldName)
