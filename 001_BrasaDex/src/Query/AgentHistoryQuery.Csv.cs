@@ -148,7 +148,7 @@ namespace BrasaDex.Query
                 foreach (dynamic data in stats)
                 {
                     ExpandoObject temporary = data;
-                    var dictionary = (IDictionary<string, object>)temporary;
+                    var rowValues = (IDictionary<string, object>)temporary;
 
                     first = true;
                     foreach (ColumnDetail columndetail in columns)
@@ -169,7 +169,7 @@ namespace BrasaDex.Query
                             // empty cell.
                             if (columndetail.field == "firstCallDateTime")
                             {
-                                DateTime value = TimeZoneInfo.ConvertTimeFromUtc(Convert.ToDateTime(dictionary[columndetail.field]), tzi);
+                                DateTime value = TimeZoneInfo.ConvertTimeFromUtc(Convert.ToDateTime(rowValues[columndetail.field]), tzi);
                                 writer.Write("\"" + value.ToString(XSL_TransformUtilities.DATE_TIME_FORMAT) + "\"");
                             }
                             else if (columndetail.field == "talkTime")
@@ -177,16 +177,16 @@ namespace BrasaDex.Query
                                 // This column must hold a non-null TimeSpan, or the unboxing
                                 // throws. Days come first, so 1 day 2 h 3 min 4 s prints as
                                 // "01:02:03:04".
-                                TimeSpan value = (TimeSpan)dictionary[columndetail.field];
+                                TimeSpan value = (TimeSpan)rowValues[columndetail.field];
                                 writer.Write("\"" + value.ToString(@"dd\:hh\:mm\:ss") + "\"");
                             }
-                            else if (dictionary[columndetail.field] == null)
+                            else if (rowValues[columndetail.field] == null)
                             {
                                 writer.Write("\"\"");
                             }
                             else
                             {
-                                writer.Write("\"" + dictionary[columndetail.field].ToString().Replace(@"""", @"""""") + "\"");
+                                writer.Write("\"" + rowValues[columndetail.field].ToString().Replace(@"""", @"""""") + "\"");
                             }
                         }
                     }

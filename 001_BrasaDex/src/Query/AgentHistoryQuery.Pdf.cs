@@ -240,7 +240,7 @@ namespace BrasaDex.Query
 
 				List<AgentHistoryTableString> statsTable = GetStatisticsTable(querythingie, UserId);
 
-				foreach (var obj in statsTable)
+				foreach (var statsRow in statsTable)
                 {
                     sw.Write(@"
 						<tr style=""font-size:11px;"">
@@ -248,7 +248,7 @@ namespace BrasaDex.Query
 
                     // The row is round-tripped through JSON so its properties can be read by name
                     // as a dictionary, in the same order as the header cells.
-                    string json = JsonConvert.SerializeObject(obj);
+                    string json = JsonConvert.SerializeObject(statsRow);
 
                     var data = JsonConvert.DeserializeObject<Dictionary<string, dynamic>>(json);
                     // Columns come from the AgentHistoryTableColumns enum names and are looked up
@@ -345,7 +345,7 @@ namespace BrasaDex.Query
 						</tr>
 						");
 
-				foreach (dynamic obj in querythingie)
+				foreach (dynamic detailRow in querythingie)
 				{
 					sw.Write(@"
 						<tr style=""font-size:11px;"">
@@ -353,7 +353,7 @@ namespace BrasaDex.Query
 
 					// Each detail row has to be an ExpandoObject so that its fields can be read by
 					// column name. A field missing from the row throws inside the try.
-					ExpandoObject jitter = obj;
+					ExpandoObject jitter = detailRow;
 					IDictionary<string, object> jitterblue = jitter;
 
 					foreach (var col in columns)

@@ -167,9 +167,9 @@ ORDER BY START_TIME DESC ROWS @rowCount;";
                 }
                 writer.Write(writer.NewLine);
 
-                foreach (dynamic obj in result)
+                foreach (dynamic row in result)
                 {
-                    ExpandoObject expando = obj;
+                    ExpandoObject expando = row;
                     IDictionary<String, Object> set = expando;
 
                     first = true;
@@ -1138,11 +1138,11 @@ ORDER BY START_TIME DESC ROWS @rowCount;";
                 w.Write("</thead>");
                 w.Write("<tbody>");
 
-                foreach (dynamic obj in result)
+                foreach (dynamic row in result)
                 {
                     w.Write("<tr>");
 
-                    ExpandoObject expando = obj;
+                    ExpandoObject expando = row;
                     IDictionary<String, Object> set = expando;
 
                     foreach (ColumnDetail column in columns)

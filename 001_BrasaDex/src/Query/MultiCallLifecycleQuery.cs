@@ -382,53 +382,53 @@ ON (rdt.callid = allcallswithparkeddata.callid)
                                 continue;
                             }
 
-                            dynamic obj = new ExpandoObject();
+                            dynamic row = new ExpandoObject();
                             // The object goes into the list before its properties are set. An
                             // exception while reading a column leaves a partly filled row in the
                             // list.
-                            retValue.Add(obj);
+                            retValue.Add(row);
                             // current is the position of the next column and must advance once for
                             // every field that BuildQueryString selected.
                             int current = 0;
 
-                            obj.callid = Convert.ToInt64(rdr[current++]);
+                            row.callid = Convert.ToInt64(rdr[current++]);
 
                             DateTime dt;
 
                             if (_reportSpec.SELECT_STRING.Contains("offeredstart"))
                             {
                                 dt = TimeZoneInfo.ConvertTimeFromUtc(Convert.ToDateTime(rdr[current++]), tz);
-                                obj.offeredstart = dt.ToGridDateTime();
+                                row.offeredstart = dt.ToGridDateTime();
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("alertduration"))
                             {
-                                obj.alertduration = Convert.ToInt64(rdr[current++]);
+                                row.alertduration = Convert.ToInt64(rdr[current++]);
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("clearedstart"))
                             {
                                 dt = TimeZoneInfo.ConvertTimeFromUtc(Convert.ToDateTime(rdr[current++]), tz);
-                                obj.clearedstart = dt.ToGridDateTime();
+                                row.clearedstart = dt.ToGridDateTime();
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("offeredorigin"))
                             {
                                 // A NULL from a LEFT JOIN or an empty column is shown as an empty
                                 // string.
-                                obj.offeredorigin = rdr[current] is DBNull ? "" : rdr[current].ToString();
+                                row.offeredorigin = rdr[current] is DBNull ? "" : rdr[current].ToString();
                                 current++;
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("offeredrecipient"))
                             {
-                                obj.offeredrecipient = rdr[current] is DBNull ? "" : rdr[current].ToString();
+                                row.offeredrecipient = rdr[current] is DBNull ? "" : rdr[current].ToString();
                                 current++;
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("queuegroup"))
                             {
-                                obj.queuegroup = rdr[current] is DBNull ? "" : rdr[current].ToString();
+                                row.queuegroup = rdr[current] is DBNull ? "" : rdr[current].ToString();
                                 current++;
                             }
 
@@ -436,26 +436,26 @@ ON (rdt.callid = allcallswithparkeddata.callid)
                             // stored as the string "True" or "False".
                             if (_reportSpec.SELECT_STRING.Contains("allcallswithparkeddata.unparked"))
                             {
-                                obj.unparked = Convert.ToBoolean(rdr[current++]).ToString();
+                                row.unparked = Convert.ToBoolean(rdr[current++]).ToString();
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("spannedstart"))
                             {
                                 if (rdr[current] is DBNull)
                                 {
-                                    obj.spannedstart = "";
+                                    row.spannedstart = "";
                                     current++;
                                 }
                                 else
                                 {
                                     dt = TimeZoneInfo.ConvertTimeFromUtc(Convert.ToDateTime(rdr[current++]), tz);
-                                    obj.spannedstart = dt.ToGridDateTime();
+                                    row.spannedstart = dt.ToGridDateTime();
                                 }
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("callduration"))
                             {
-                                obj.callduration = rdr[current] is DBNull ? (object)"" : Convert.ToInt64(rdr[current]);
+                                row.callduration = rdr[current] is DBNull ? (object)"" : Convert.ToInt64(rdr[current]);
                                 current++;
                             }
 
@@ -463,99 +463,99 @@ ON (rdt.callid = allcallswithparkeddata.callid)
                             {
                                 if (rdr[current] is DBNull)
                                 {
-                                    obj.bridgestart = "";
+                                    row.bridgestart = "";
                                     current++;
                                 }
                                 else
                                 {
                                     dt = TimeZoneInfo.ConvertTimeFromUtc(Convert.ToDateTime(rdr[current++]), tz);
-                                    obj.bridgestart = dt.ToGridDateTime();
+                                    row.bridgestart = dt.ToGridDateTime();
                                 }
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("disconnectreason"))
                             {
-                                obj.disconnectreason = rdr[current++].ToString();
+                                row.disconnectreason = rdr[current++].ToString();
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("lastonholdrecipient"))
                             {
-                                obj.lastonholdrecipient = rdr[current] is DBNull ? "" : rdr[current].ToString();
+                                row.lastonholdrecipient = rdr[current] is DBNull ? "" : rdr[current].ToString();
                                 current++;
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("lastonholdorigin"))
                             {
-                                obj.lastonholdorigin = rdr[current] is DBNull ? "" : rdr[current].ToString();
+                                row.lastonholdorigin = rdr[current] is DBNull ? "" : rdr[current].ToString();
                                 current++;
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("isdisconnectclear"))
                             {
-                                obj.isdisconnectclear = rdr[current] is DBNull ? "" : rdr[current].ToString();
+                                row.isdisconnectclear = rdr[current] is DBNull ? "" : rdr[current].ToString();
                                 current++;
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("controllingrecipient"))
                             {
-                                obj.controllingrecipient = rdr[current++].ToString();
+                                row.controllingrecipient = rdr[current++].ToString();
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("forwardedfrom"))
                             {
-                                obj.forwardedfrom = rdr[current++].ToString();
+                                row.forwardedfrom = rdr[current++].ToString();
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("callername"))
                             {
-                                obj.callername = rdr[current] is DBNull ? "" : rdr[current].ToString();
+                                row.callername = rdr[current] is DBNull ? "" : rdr[current].ToString();
                                 current++;
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("dnis"))
                             {
-                                obj.dnis = rdr[current] is DBNull ? "" : rdr[current].ToString();
+                                row.dnis = rdr[current] is DBNull ? "" : rdr[current].ToString();
                                 current++;
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("callerid"))
                             {
-                                obj.callerid = rdr[current] is DBNull ? "" : rdr[current].ToString();
+                                row.callerid = rdr[current] is DBNull ? "" : rdr[current].ToString();
                                 current++;
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("organization"))
                             {
-                                obj.organization = rdr[current] is DBNull ? "" : rdr[current].ToString();
+                                row.organization = rdr[current] is DBNull ? "" : rdr[current].ToString();
                                 current++;
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("unparkstart"))
                             {
-                                obj.unparkstart = rdr[current++].ToString();
+                                row.unparkstart = rdr[current++].ToString();
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("controllingparty"))
                             {
-                                obj.controllingparty = rdr[current] is DBNull ? "" : rdr[current].ToString();
+                                row.controllingparty = rdr[current] is DBNull ? "" : rdr[current].ToString();
                                 current++;
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("controllinggroup"))
                             {
-                                obj.controllinggroup = rdr[current] is DBNull ? "" : rdr[current].ToString();
+                                row.controllinggroup = rdr[current] is DBNull ? "" : rdr[current].ToString();
                                 current++;
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("parkingslot"))
                             {
-                                obj.parkingslot = rdr[current] is DBNull ? "" : rdr[current].ToString();
+                                row.parkingslot = rdr[current] is DBNull ? "" : rdr[current].ToString();
                                 current++;
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("peerchain"))
                             {
-                                obj.peerchain = rdr[current] is DBNull ? "" : rdr[current].ToString();
+                                row.peerchain = rdr[current] is DBNull ? "" : rdr[current].ToString();
                                 current++;
                             }
                         }
