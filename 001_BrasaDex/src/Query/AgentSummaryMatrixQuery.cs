@@ -440,7 +440,7 @@ ORDER BY AGENT";
                             rowIndex++;
                         }
 
-                        int index2 = 0;
+                        int outerIndex = 0;
                         foreach (var outerItem in organizedData)
                         {
                             SortedDictionary<long, IEnumerable<Object>> outerValue = outerItem.Value;
@@ -457,7 +457,7 @@ ORDER BY AGENT";
                                 {
                                     dynamic row = rows[rowIndex];
 
-                                    var colName = CommonDBColumnTags.columnPrefix + index2;
+                                    var colName = CommonDBColumnTags.columnPrefix + outerIndex;
                                     if (((IDictionary<String, Object>)row).ContainsKey(colName))
                                     {
                                         var curVal = ((IDictionary<String, Object>)row)[colName];
@@ -471,7 +471,7 @@ ORDER BY AGENT";
                                 }
                             }
 
-                            index2++;
+                            outerIndex++;
                         }
                         result = rows.ToList();
                     }

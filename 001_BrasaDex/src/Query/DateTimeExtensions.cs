@@ -106,13 +106,13 @@ namespace BrasaDex.Query
             {
                 case "Custom Days":
                     {
-                        DateTime dt = DateTime.Parse(args[1]);
+                        DateTime customStart = DateTime.Parse(args[1]);
                         // The kind is reset to Unspecified because ConvertTimeToUtc throws when a
                         // Local-kind value, which Parse can return, is paired with a zone other
                         // than Local.
-                        ret.Start = TimeZoneInfo.ConvertTimeToUtc(new DateTime(dt.Ticks, DateTimeKind.Unspecified), tzi);
-                        DateTime dt2 = DateTime.Parse(args[2]);
-                        ret.End = TimeZoneInfo.ConvertTimeToUtc(new DateTime(dt2.Ticks, DateTimeKind.Unspecified), tzi);
+                        ret.Start = TimeZoneInfo.ConvertTimeToUtc(new DateTime(customStart.Ticks, DateTimeKind.Unspecified), tzi);
+                        DateTime customEnd = DateTime.Parse(args[2]);
+                        ret.End = TimeZoneInfo.ConvertTimeToUtc(new DateTime(customEnd.Ticks, DateTimeKind.Unspecified), tzi);
 
                         break;
                     }
@@ -213,10 +213,10 @@ namespace BrasaDex.Query
             {
                 case "Custom Days":
                     {
-                        DateTime dt = DateTime.Parse(args[1]);
-                        ret.Start = TimeZoneInfo.ConvertTimeToUtc(new DateTime(dt.Ticks, DateTimeKind.Unspecified), tzi);
-                        DateTime dt2 = DateTime.Parse(args[2]);
-                        ret.End = TimeZoneInfo.ConvertTimeToUtc(new DateTime(dt2.Ticks, DateTimeKind.Unspecified), tzi);
+                        DateTime customStart = DateTime.Parse(args[1]);
+                        ret.Start = TimeZoneInfo.ConvertTimeToUtc(new DateTime(customStart.Ticks, DateTimeKind.Unspecified), tzi);
+                        DateTime customEnd = DateTime.Parse(args[2]);
+                        ret.End = TimeZoneInfo.ConvertTimeToUtc(new DateTime(customEnd.Ticks, DateTimeKind.Unspecified), tzi);
 
                         break;
                     }

@@ -248,8 +248,8 @@ namespace BrasaDex.Query
                 {
                     // The day index widened to long is the key type used by the history
                     // dictionaries.
-                    var i64 = (long)i;
-                    var idx = (int)i64;
+                    var dayKey = (long)i;
+                    var idx = (int)dayKey;
                     foreach (var groups in groupHistories)
                     {
                         var group = groups.Value;
@@ -257,7 +257,7 @@ namespace BrasaDex.Query
                         {
                             try
                             {
-                                ((IDictionary<string, object>)results[idx]).Add("line_" + group.LINE_GROUP_ID + "_avg", group.AvgLinesInUseByLocalTime[i64]);
+                                ((IDictionary<string, object>)results[idx]).Add("line_" + group.LINE_GROUP_ID + "_avg", group.AvgLinesInUseByLocalTime[dayKey]);
                             }
                             catch
                             {
@@ -269,7 +269,7 @@ namespace BrasaDex.Query
                             try
                             {
                                 ((IDictionary<string, object>)results[idx]).Add("line_" + group.LINE_GROUP_ID + "_max",
-                                                                 group.MaxLinesInUseByLocalTime[i64]);
+                                                                 group.MaxLinesInUseByLocalTime[dayKey]);
                             }
                             catch
                             {
@@ -282,7 +282,7 @@ namespace BrasaDex.Query
                             for (int j = 0; j < group.LINE_COUNT; j++)
                             {
                                 LineUseHistory.LineUsage ue = null;
-                                var found = group.LineHistories[j].LineUsageByLocal.TryGetValue(i64, out ue);
+                                var found = group.LineHistories[j].LineUsageByLocal.TryGetValue(dayKey, out ue);
                                 double avg = 0;
                                 if (ue != null && ue.NPeriods > 0)
                                 {
