@@ -7,15 +7,15 @@ namespace BrasaDex.BusinessLogic {
 
          /*Getting the translated string. */
         /*get a string like string description of enum, based on the current culture your application runs*/
-        public static string EnumDescription(System.Enum enumerator) {
+        public static string EnumDescription(System.Enum enumValue) {
             //Getting the enum string value
-            string name = enumerator.ToString();
+            string name = enumValue.ToString();
             //Getting translated string from the resource manager
             var translatedString = _resManager.GetString(name);
             //If a translated value cannot be found
             //return the enum's ToString()
             if (translatedString == null) {
-                return enumerator.ToString();
+                return enumValue.ToString();
             } else {
                 return translatedString;
             }
