@@ -20,10 +20,10 @@ namespace MelbeRa
         /// <param name="message">Builds the record text</param>
         public static void Add(string category, Func<string> message)
         {
-            string text = message();
+            string recordText = message();
             lock (m_Records)
             {
-                m_Records.Add(new KeyValuePair<string, string>(category, text));
+                m_Records.Add(new KeyValuePair<string, string>(category, recordText));
             }
         }
 

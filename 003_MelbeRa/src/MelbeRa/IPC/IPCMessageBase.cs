@@ -35,10 +35,10 @@ namespace MelbeRa.IPC
         /// <summary>Gets the bytes of a string: UTF-8 length, then the UTF-8 bytes.</summary>
         protected byte[] GetBytes(string value)
         {
-            byte[] text = Encoding.UTF8.GetBytes(value);
-            byte[] data = new byte[sizeof(int) + text.Length];
-            Array.Copy(BitConverter.GetBytes(text.Length), 0, data, 0, sizeof(int));
-            Array.Copy(text, 0, data, sizeof(int), text.Length);
+            byte[] textBytes = Encoding.UTF8.GetBytes(value);
+            byte[] data = new byte[sizeof(int) + textBytes.Length];
+            Array.Copy(BitConverter.GetBytes(textBytes.Length), 0, data, 0, sizeof(int));
+            Array.Copy(textBytes, 0, data, sizeof(int), textBytes.Length);
             return data;
         }
 
