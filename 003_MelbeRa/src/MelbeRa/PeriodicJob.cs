@@ -145,10 +145,10 @@ namespace MelbeRa
                         {
                             throw;
                         }
-                        catch (Exception pEx2)
+                        catch (Exception pActionEx)
                         {
                             ErrorLog.LogError("Error attempting to excete subroutine intended for a periodic thread.");
-                            ErrorLog.Log(pEx2);
+                            ErrorLog.Log(pActionEx);
                         }
 
                         //Only wait if the flag permits
