@@ -282,12 +282,12 @@ namespace A
         /// </summary>
         public IEnumerable<QUEUE> GetAgentQueues()
         {
-            IEnumerable<QUEUE> enumerable;
+            IEnumerable<QUEUE> agentQueues;
             using (ExclusiveEntities entities = new ExclusiveEntities())
             {
-                enumerable = entities.QUEUE.Where<QUEUE>(p => (p.FENSATIX_SERVER_ID == this.ServerID) && p.QUEUE_MEMBER.Where<QUEUE_MEMBER>(c => c.IS_AGENT).Any<QUEUE_MEMBER>()).ToList<QUEUE>();
+                agentQueues = entities.QUEUE.Where<QUEUE>(p => (p.FENSATIX_SERVER_ID == this.ServerID) && p.QUEUE_MEMBER.Where<QUEUE_MEMBER>(c => c.IS_AGENT).Any<QUEUE_MEMBER>()).ToList<QUEUE>();
             }
-            return enumerable;
+            return agentQueues;
         }
 
         /// <summary>
@@ -300,12 +300,12 @@ namespace A
             try
             {
                 this.cacheLock.EnterWriteLock();
-                IEnumerable<QUEUE> enumerable = from p in this.queues.Values
+                IEnumerable<QUEUE> cachedMatches = from p in this.queues.Values
                     where p.QUEUE_ID == queueId
                     select p;
-                if (enumerable.Any<QUEUE>())
+                if (cachedMatches.Any<QUEUE>())
                 {
-                    this.queues.Remove(enumerable.Single<QUEUE>().QID);
+                    this.queues.Remove(cachedMatches.Single<QUEUE>().QID);
                 }
                 using (ExclusiveEntities entities = new ExclusiveEntities())
                 {
