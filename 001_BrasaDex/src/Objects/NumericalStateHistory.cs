@@ -246,8 +246,8 @@ namespace BrasaDex.Objects {
 			HashSet <StateInterval>hs = new HashSet <StateInterval>();
 			// Bucket keys are treated as local to tzi and converted before their month is
 			// compared.
-			foreach (var hashSet in intervalsByBucket.Where(kvp => TimeZoneHelper.ToUTC(DateTime.SpecifyKind(kvp.Key, DateTimeKind.Unspecified), tzi).Month == month).Select(kvp => kvp.Value))
-				hs.UnionWith(hashSet);
+			foreach (var bucketIntervals in intervalsByBucket.Where(kvp => TimeZoneHelper.ToUTC(DateTime.SpecifyKind(kvp.Key, DateTimeKind.Unspecified), tzi).Month == month).Select(kvp => kvp.Value))
+				hs.UnionWith(bucketIntervals);
 
 			if (hs.Any())
 				ret = hs.Max(b => b.Value);
@@ -257,10 +257,10 @@ namespace BrasaDex.Objects {
 			var ret = 0d;
 			HashSet<StateInterval> hs = new HashSet<StateInterval>();
 			// DayOfWeek compares as an int, with Sunday as 0.
-			foreach (var hashSet in intervalsByBucket.Where(kvp =>
+			foreach (var bucketIntervals in intervalsByBucket.Where(kvp =>
 				(int)TimeZoneHelper.ToUTC(DateTime.SpecifyKind(kvp.Key, DateTimeKind.Unspecified), tzi).DayOfWeek == dow)
 				.Select(kvp => kvp.Value))
-				hs.UnionWith(hashSet);
+				hs.UnionWith(bucketIntervals);
 
 			if (hs.Any())
 				ret = hs.Max(b => b.Value);
@@ -273,11 +273,11 @@ namespace BrasaDex.Objects {
 		public double GetMaxByDoWandToD(long dow, TimeSpan timeOfDay) {
 			var ret = 0d;
 			HashSet<StateInterval> hs = new HashSet<StateInterval>();
-			foreach (var hashSet in intervalsByBucket.Where(kvp => {
+			foreach (var bucketIntervals in intervalsByBucket.Where(kvp => {
 				var t = kvp.Key;
 				return (int)t.DayOfWeek == dow && kvp.Key.TimeOfDay == timeOfDay;
 			}).Select(kvp => kvp.Value))
-				hs.UnionWith(hashSet);
+				hs.UnionWith(bucketIntervals);
 
 			if (hs.Any())
 				ret = hs.Max(b => b.Value);
@@ -286,8 +286,8 @@ namespace BrasaDex.Objects {
 		public double GetMaxByToD(TimeSpan timeOfDay) {
 			var ret = 0d;
 			HashSet<StateInterval> hs = new HashSet<StateInterval>();
-			foreach (var hashSet in intervalsByBucket.Where(kvp => kvp.Key.TimeOfDay == timeOfDay).Select(kvp => kvp.Value))
-				hs.UnionWith(hashSet);
+			foreach (var bucketIntervals in intervalsByBucket.Where(kvp => kvp.Key.TimeOfDay == timeOfDay).Select(kvp => kvp.Value))
+				hs.UnionWith(bucketIntervals);
 
 			if (hs.Any())
 				ret = hs.Max(b => b.Value);

@@ -79,11 +79,11 @@ GROUP BY X.GROUP_TIME, MEMBERID, CALLING_USERID, COALESCE(CALLING_USER,RTRIM(CAL
         /// <summary>
         /// This builds the body of the IN list. An empty sequence yields an empty string.
         /// </summary>
-        string CommaSeparateIds(IEnumerable<long> enumerable)
+        string CommaSeparateIds(IEnumerable<long> ids)
         {
             StringBuilder sb = new StringBuilder();
             var first = true;
-            foreach (long id in enumerable)
+            foreach (long id in ids)
             {
                 if (!first)
                     sb.Append(",");

@@ -136,27 +136,27 @@ ORDER BY Y.FIRSTDATETIME";
                     dt.Columns.Add("ABANDONED_CALLS_EDG_SIDE_INCL_TIMEOUTS", typeof(int), "QUEUE_ABANDONED_CALLS");
                     dt.Columns.Add("ACTIVE_AGENT_HANDLING_CALL_COUNT", typeof(int), "KEPT_CALLS");
 
-                    var enumerable = from a in dt.AsEnumerable()
+                    var dataRows = from a in dt.AsEnumerable()
                                          select a;
 
-                    nlist.AddRange(QueryByGraphType(ref enumerable, _usertz));
+                    nlist.AddRange(QueryByGraphType(ref dataRows, _usertz));
                 }
             }
             return nlist;
         }
 
-        private List<object> QueryByGraphType(ref EnumerableRowCollection<DataRow> enumerable, TimeZoneInfo info)
+        private List<object> QueryByGraphType(ref EnumerableRowCollection<DataRow> dataRows, TimeZoneInfo info)
         {
             switch (_period.Type)
             {
                 case TimePeriodType.Month:
-                    return FormatQueueData(ref enumerable,info);
+                    return FormatQueueData(ref dataRows,info);
                 case TimePeriodType.DayOfWeek:
-                    return GetRows(ref enumerable,info);
+                    return GetRows(ref dataRows,info);
                 // DayOfWeek2 and any unlisted period type share the default grouping.
                 case TimePeriodType.DayOfWeek2:
                 default:
-                    return GraphData(ref enumerable, info);
+                    return GraphData(ref dataRows, info);
             }
         }
     }
