@@ -20,11 +20,11 @@ namespace Utilities
             var provider = new System.Security.Cryptography.RNGCryptoServiceProvider();
             var salt = new byte[SaltLength];
             provider.GetBytes(salt);
-            var bytes = DeriveBytes(password, salt, IterationCount, HashLength);
+            var hash = DeriveBytes(password, salt, IterationCount, HashLength);
             // Stored form is "iterations:salt:hash", e.g. "100000:" followed by two 32-character
             // Base64 strings, since 24 bytes encode to 32 characters; Verify reads these three
             // fields back in this order.
-            return IterationCount + ":" + Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(bytes);
+            return IterationCount + ":" + Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(hash);
         }
 
         /// <summary>
@@ -38,8 +38,8 @@ namespace Utilities
             var iterations = int.Parse(fields[0]);
             var salt = Convert.FromBase64String(fields[1]);
             var storedHash = Convert.FromBase64String(fields[2]);
-            var bytes = DeriveBytes(password, salt, iterations, storedHash.Length);
-            return SlowEquals(storedHash, bytes);
+            var derivedHash = DeriveBytes(password, salt, iterations, storedHash.Length);
+            return SlowEquals(storedHash, derivedHash);
         }
 
         /// <summary>
@@ -61,9 +61,9 @@ namespace Utilities
         {
             // Rfc2898DeriveBytes is PBKDF2 with HMAC-SHA1; the iteration count must be set before
             // GetBytes to take effect.
-            var bytes = new System.Security.Cryptography.Rfc2898DeriveBytes(password, salt);
-            bytes.IterationCount = iterations;
-            return bytes.GetBytes(outputBytes);
+            var pbkdf2 = new System.Security.Cryptography.Rfc2898DeriveBytes(password, salt);
+            pbkdf2.IterationCount = iterations;
+            return pbkdf2.GetBytes(outputBytes);
         }
     }
 }
