@@ -500,12 +500,12 @@ namespace A
 		/// no longer active, or is older than 24 h, is removed from both wait-order and active
 		/// sets.
 		/// </summary>
-		private void OnActiveCalls(object sender, StringListEventArgs clusterConfig)
+		private void OnActiveCalls(object sender, StringListEventArgs reportedCallIds)
 		{
 			DebugLog.Write("FeatureMonitor.HandleClusterConfig", "Enter", new object[0]);
 			lock (this)
 			{
-				clusterConfig = RemoveOldActiveCallIds(clusterConfig);
+				reportedCallIds = RemoveOldActiveCallIds(reportedCallIds);
 				foreach (QueueHistory history in queueHistories.Values)
 				{
 					bool callIdsByStartOfWaitChanged = false;
@@ -515,7 +515,7 @@ namespace A
 					for (int index = 0; index < callIdsByStartOfWait.Length; ++index)
 					{
 						KeyValuePair<DateTime, string> entry = callIdsByStartOfWait[index];
-						if (!clusterConfig.Values.Contains<string>(entry.Value))
+						if (!reportedCallIds.Values.Contains<string>(entry.Value))
 						{
 							DebugLog.Write("FeatureMonitor.HandleClusterConfig", () => "ActiveStateIDS changed, updating to new server copy.");
 							history.CallIdsByStartOfWait.Remove(entry.Key);
@@ -527,7 +527,7 @@ namespace A
 					for (int index = 0; index < activeCallIds.Length; ++index)
 					{
 						string callId = activeCallIds[index];
-						if (!clusterConfig.Values.Contains<string>(callId))
+						if (!reportedCallIds.Values.Contains<string>(callId))
 						{
 							DebugLog.Write("FeatureMonitor.HandleClusterConfig", () => "ActiveCallIds changed, updating to new server copy.");
 							history.State.ActiveCallIds.Remove(callId);
@@ -548,7 +548,7 @@ namespace A
 				// can be removed during the loop.
 				foreach (string callId in activeCallStartTimes.Keys.ToArray<string>())
 				{
-					if (!clusterConfig.Values.Contains<string>(callId))
+					if (!reportedCallIds.Values.Contains<string>(callId))
 						activeCallStartTimes.Remove(callId);
 				}
 			}
@@ -556,7 +556,7 @@ namespace A
 			// between the check and the call. It is raised outside the lock.
 			EventHandler<CallQueueEventArgs> eventHandler = activeCallIdsChanged;
 			if (eventHandler != null)
-				eventHandler(this, new CallQueueEventArgs(Server.FENSATIX_SERVER_ID, clusterConfig.Values));
+				eventHandler(this, new CallQueueEventArgs(Server.FENSATIX_SERVER_ID, reportedCallIds.Values));
 			DebugLog.Write("FeatureMonitor.HandleClusterConfig", "Exit", new object[0]);
 		}
     }
