@@ -441,16 +441,8 @@ ON (rdt.callid = allcallswithparkeddata.callid)
 
                             if (_reportSpec.SELECT_STRING.Contains("spannedstart"))
                             {
-                                if (rdr[current] is DBNull)
-                                {
-                                    row.spannedstart = "";
-                                    current++;
-                                }
-                                else
-                                {
-                                    dt = TimeZoneInfo.ConvertTimeFromUtc(Convert.ToDateTime(rdr[current++]), tz);
-                                    row.spannedstart = dt.ToGridDateTime();
-                                }
+                                row.spannedstart = rdr[current] is DBNull ? "" : TimeZoneInfo.ConvertTimeFromUtc(Convert.ToDateTime(rdr[current]), tz).ToGridDateTime();
+                                current++;
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("callduration"))
@@ -461,16 +453,8 @@ ON (rdt.callid = allcallswithparkeddata.callid)
 
                             if (_reportSpec.SELECT_STRING.Contains("bridgestart"))
                             {
-                                if (rdr[current] is DBNull)
-                                {
-                                    row.bridgestart = "";
-                                    current++;
-                                }
-                                else
-                                {
-                                    dt = TimeZoneInfo.ConvertTimeFromUtc(Convert.ToDateTime(rdr[current++]), tz);
-                                    row.bridgestart = dt.ToGridDateTime();
-                                }
+                                row.bridgestart = rdr[current] is DBNull ? "" : TimeZoneInfo.ConvertTimeFromUtc(Convert.ToDateTime(rdr[current]), tz).ToGridDateTime();
+                                current++;
                             }
 
                             if (_reportSpec.SELECT_STRING.Contains("disconnectreason"))
