@@ -326,29 +326,26 @@ namespace Fensatix.Interact.Server
                 // don't even bother reading the response if the request has been canceled.
                 if (!Cancel)
                 {
-                    // typical get response if content length is known, loop until we stop reading the response stream down below
+                    // reads up to the content length, or to the end of the stream when the length is unknown (-1)
                     long contentLength = httpResponse.ContentLength;
                     Stream responseStream = httpResponse.GetResponseStream();
                     try
                     {
-                        if (contentLength >= 0 || contentLength == -1)
+                        using (MemoryStream received = new MemoryStream())
                         {
-                            using (MemoryStream received = new MemoryStream())
+                            byte[] chunk = new byte[8192];
+                            long pendingBytes = contentLength >= 0 ? contentLength : long.MaxValue;
+                            while (pendingBytes > 0)
                             {
-                                byte[] chunk = new byte[8192];
-                                long pendingBytes = contentLength >= 0 ? contentLength : long.MaxValue;
-                                while (pendingBytes > 0)
+                                int readSize = responseStream.Read(chunk, 0, (int)Math.Min(chunk.Length, pendingBytes));
+                                if (readSize <= 0)
                                 {
-                                    int readSize = responseStream.Read(chunk, 0, (int)Math.Min(chunk.Length, pendingBytes));
-                                    if (readSize <= 0)
-                                    {
-                                        break;
-                                    }
-                                    received.Write(chunk, 0, readSize);
-                                    pendingBytes -= readSize;
+                                    break;
                                 }
-                                results = received.ToArray();
+                                received.Write(chunk, 0, readSize);
+                                pendingBytes -= readSize;
                             }
+                            results = received.ToArray();
                         }
                     }
                     catch (ProtocolViolationException)
