@@ -77,47 +77,40 @@ namespace BrasaDex.DataAccess
 
             if (runningUnitTests)
             {
-                try
+                // Both context factories start from the provider part of the "FBEntities"
+                // connection string. Each override that is set replaces one field, and the
+                // rest keep their configured values. For example, an override of only DBPort =
+                // 3051 changes just the port.
+                var builder = new EntityConnectionStringBuilder(ConfigurationManager.ConnectionStrings["FBEntities"].ConnectionString);
+                var providerConnectionStringBuilder = new FirebirdSql.Data.FirebirdClient.FbConnectionStringBuilder(builder.ProviderConnectionString);
+
+                if (!string.IsNullOrEmpty(DBInitialCatalog))
                 {
-                    // Both context factories start from the provider part of the "FBEntities"
-                    // connection string. Each override that is set replaces one field, and the
-                    // rest keep their configured values. For example, an override of only DBPort =
-                    // 3051 changes just the port.
-                    var builder = new EntityConnectionStringBuilder(ConfigurationManager.ConnectionStrings["FBEntities"].ConnectionString);
-                    var providerConnectionStringBuilder = new FirebirdSql.Data.FirebirdClient.FbConnectionStringBuilder(builder.ProviderConnectionString);
-
-                    if (!string.IsNullOrEmpty(DBInitialCatalog))
-                    {
-                        providerConnectionStringBuilder.Database = DBInitialCatalog; 
-                    }
-
-                    if (!string.IsNullOrEmpty(DBDataSource))
-                    {
-                        providerConnectionStringBuilder.DataSource = DBDataSource;
-                    }
-
-                    if (!string.IsNullOrEmpty(DBUserID))
-                    {
-                        providerConnectionStringBuilder.UserID = DBUserID;
-                    }
-
-                    if (!String.IsNullOrEmpty(DBPassword))
-                    {
-                        providerConnectionStringBuilder.Password = DBPassword;
-                    }
-
-                    if (DBPort != -1)
-                    {
-                        providerConnectionStringBuilder.Port = DBPort;
-                    }
-                    // The context receives the provider (store) connection string, not the entity
-                    // connection string parsed above.
-                    entityBuilder.Database.Connection.ConnectionString = providerConnectionStringBuilder.ConnectionString;
+                    providerConnectionStringBuilder.Database = DBInitialCatalog; 
                 }
-                catch (Exception)
+
+                if (!string.IsNullOrEmpty(DBDataSource))
                 {
-                    throw;
+                    providerConnectionStringBuilder.DataSource = DBDataSource;
                 }
+
+                if (!string.IsNullOrEmpty(DBUserID))
+                {
+                    providerConnectionStringBuilder.UserID = DBUserID;
+                }
+
+                if (!String.IsNullOrEmpty(DBPassword))
+                {
+                    providerConnectionStringBuilder.Password = DBPassword;
+                }
+
+                if (DBPort != -1)
+                {
+                    providerConnectionStringBuilder.Port = DBPort;
+                }
+                // The context receives the provider (store) connection string, not the entity
+                // connection string parsed above.
+                entityBuilder.Database.Connection.ConnectionString = providerConnectionStringBuilder.ConnectionString;
             }
             return entityBuilder;
         }
@@ -147,41 +140,34 @@ namespace BrasaDex.DataAccess
 
             if (runningUnitTests)
             {
-                try
+                var builder = new EntityConnectionStringBuilder(ConfigurationManager.ConnectionStrings["FBEntities"].ConnectionString);
+                var providerConnectionStringBuilder = new FirebirdSql.Data.FirebirdClient.FbConnectionStringBuilder(builder.ProviderConnectionString);
+
+                if (!string.IsNullOrEmpty(DBInitialCatalog))
                 {
-                    var builder = new EntityConnectionStringBuilder(ConfigurationManager.ConnectionStrings["FBEntities"].ConnectionString);
-                    var providerConnectionStringBuilder = new FirebirdSql.Data.FirebirdClient.FbConnectionStringBuilder(builder.ProviderConnectionString);
-
-                    if (!string.IsNullOrEmpty(DBInitialCatalog))
-                    {
-                        providerConnectionStringBuilder.Database = DBInitialCatalog;
-                    }
-
-                    if (!string.IsNullOrEmpty(DBDataSource))
-                    {
-                        providerConnectionStringBuilder.DataSource = DBDataSource;
-                    }
-
-                    if (!string.IsNullOrEmpty(DBUserID))
-                    {
-                        providerConnectionStringBuilder.UserID = DBUserID;
-                    }
-
-                    if (!String.IsNullOrEmpty(DBPassword))
-                    {
-                        providerConnectionStringBuilder.Password = DBPassword;
-                    }
-
-                    if (DBPort != -1)
-                    {
-                        providerConnectionStringBuilder.Port = DBPort;
-                    }
-                    entityBuilder.Database.Connection.ConnectionString = providerConnectionStringBuilder.ConnectionString;
+                    providerConnectionStringBuilder.Database = DBInitialCatalog;
                 }
-                catch (Exception)
+
+                if (!string.IsNullOrEmpty(DBDataSource))
                 {
-                    throw;
+                    providerConnectionStringBuilder.DataSource = DBDataSource;
                 }
+
+                if (!string.IsNullOrEmpty(DBUserID))
+                {
+                    providerConnectionStringBuilder.UserID = DBUserID;
+                }
+
+                if (!String.IsNullOrEmpty(DBPassword))
+                {
+                    providerConnectionStringBuilder.Password = DBPassword;
+                }
+
+                if (DBPort != -1)
+                {
+                    providerConnectionStringBuilder.Port = DBPort;
+                }
+                entityBuilder.Database.Connection.ConnectionString = providerConnectionStringBuilder.ConnectionString;
             }
             return entityBuilder;
         }
