@@ -64,6 +64,8 @@ namespace Tests
                 Assert.Equal(name + " renamed", queue.DESCRIPTION);
                 Assert.Equal("viewadmin", queue.QUEUE_MEMBER.Single().FENSATIX_USER.USER_NAME);
             }
+            // A queue not in the live state is described from its row.
+            Assert.Equal(name + " renamed", RedisAccessClient.GetQState(queueId).DESCRIPTION);
         }
 
         [Fact]

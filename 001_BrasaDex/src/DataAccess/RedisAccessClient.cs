@@ -144,11 +144,13 @@ namespace BrasaDex.DataAccess
                     var dbq = context.QUEUE.Find(queueID);
 
                     // The deleted suffix depends only on the queue's server having a DELETE_TIME.
-                    // When it is null, DESCRIPTION stays unset even though the queue row was
-                    // loaded.
                     if(dbserver.DELETE_TIME != null)
                     {
                         retVal.DESCRIPTION = dbq.DESCRIPTION + Resources.Resources.VAL_DELETED;
+                    }
+                    else
+                    {
+                        retVal.DESCRIPTION = dbq.DESCRIPTION;
                     }
                 }
             }
