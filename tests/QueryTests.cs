@@ -221,6 +221,7 @@ namespace Tests
             Assert.Equal(new[] { 10, 15, 5 }, rows.Take(3).Select(r => (int)((TimeSpan)r["DURATION"]).TotalMinutes));
             Assert.Equal(TimeSpan.FromHours(23.5), rows[3]["DURATION"]);
             Assert.Equal("7104", rows[0]["QUEUE_ID"]);
+            Assert.Equal("AgentHistoryQuery", new AgentHistoryQuery(null).WriteCSV(new StreamWriter(new MemoryStream())));
         }
 
         [Theory]

@@ -20,9 +20,10 @@ namespace BrasaDex.Query
         {
             FBEntities entities = UnitTestAware.FBEntities();
             // VALUE_STRING is comma-separated, and its second field is the user id. Fewer than two
-            // fields throws IndexOutOfRangeException before anything is written.
-            String[] intro = _reportSpec.VALUE_STRING.Split(',');
-            long id_extension = Convert.ToInt64(intro[1]);
+            // fields throws IndexOutOfRangeException before anything is written. With no spec the
+            // id is 0.
+            String[] intro = _reportSpec?.VALUE_STRING.Split(',');
+            long id_extension = intro == null ? 0 : Convert.ToInt64(intro[1]);
             // If no user matches, temp is null, and the "Agent" line and report name show an empty
             // name.
             var temp = entities.FENSATIX_USER.Where(e => e.FENSATIX_USER_ID == id_extension).Select(e => e.USER_NAME).FirstOrDefault();
@@ -36,7 +37,7 @@ namespace BrasaDex.Query
 
             // Both header times and firstCallDateTime are stored in UTC and are shown in the
             // server's time zone for this spec's user.
-            TimeZoneInfo tzi = TimeZoneHelper.FensatixServerTZ(Convert.ToInt64(_reportSpec.USER_ID));
+            TimeZoneInfo tzi = TimeZoneHelper.FensatixServerTZ(Convert.ToInt64(_reportSpec?.USER_ID));
 
             writer.Write("Agent History <SEPARATOR>");
             writer.Write(writer.NewLine);

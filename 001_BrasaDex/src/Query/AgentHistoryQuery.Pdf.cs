@@ -177,9 +177,9 @@ namespace BrasaDex.Query
             StreamWriter sw = new StreamWriter(ms, Encoding.UTF8);
 
             int totalWidth;
-            // This reads USER_ID directly, so it runs before the try and a failure here isn't
+            // This reads USER_ID (0 without a spec) before the try, so a failure here isn't
             // turned into an error message on the page.
-            TimeZoneInfo ServerTimeZone = TimeZoneHelper.FensatixServerTZ(Convert.ToInt64(_reportSpec.USER_ID));
+            TimeZoneInfo ServerTimeZone = TimeZoneHelper.FensatixServerTZ(Convert.ToInt64(_reportSpec?.USER_ID));
             sw.Write(@"
 					<table style=""font-family:Segoe UI;color:#6f6f6f;border-collapse:collapse;width:100%;height:90px; background-color:#f2f2f2"">
 						<tr>
