@@ -6,6 +6,7 @@ using BrasaDex;
 using BrasaDex.BusinessLogic;
 using BrasaDex.Model;
 using BrasaDex.Objects;
+using BrasaDex.Query;
 using IxlaVan.Backup.Encryption;
 using Xunit;
 using TimeSpan = System.TimeSpan;
@@ -77,6 +78,26 @@ namespace Tests
             var view = ReportViewQuery.GetReportView(new REPORT { REPORT_TYPE_ID = 1, INTERVAL = "Today", SELECT_STRING = "SOURCE_DEVICE,DST_DEVICE", WHERE_STRING = "UnitID", OPERATOR_STRING = "=", VALUE_STRING = "1" });
             Assert.Equal("UnitID,SRC_STATE,DST_STATE", view.WHERE_STRING);
             Assert.Equal("1,,CALL_JOIN", view.VALUE_STRING);
+        }
+
+        private class QueuedStates : CallDetailsQuery
+        {
+            public QueuedStates() : base((REPORT)null) { }
+
+            public int Count(long callId, params long[] sortedCallIds)
+            {
+                _queuedStates = sortedCallIds.Select((id, i) => new InternalQueuedStates(id, i, DateTime.MinValue, 0, "")).ToList();
+                return FindAllQueuedStates(callId).Count;
+            }
+        }
+
+        [Fact]
+        public void CallDetail_FindsEveryQueuedStateOfACall_TheLastOfTheListToo()
+        {
+            var states = new QueuedStates();
+            Assert.Equal(3, states.Count(7, 5, 7, 7, 7));
+            Assert.Equal(2, states.Count(7, 7, 7, 9));
+            Assert.Equal(0, states.Count(6, 5, 7));
         }
 
         [Fact]

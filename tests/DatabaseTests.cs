@@ -68,6 +68,37 @@ namespace Tests
             Assert.Equal(name + " renamed", RedisAccessClient.GetQState(queueId).DESCRIPTION);
         }
 
+        private static void QueryDetailOfAgentsNoLongerFound()
+        {
+            var gone = new BrasaDex.Model.ReportView { REPORT_TYPE_ID = 1, WHERE_STRING = "AgentIDs", WHERE_STRING_ORIGINAL = "AgentIDs", OPERATOR_STRING = "=", VALUE_STRING = "99999998:99999999", SELECT_STRING = "CALLING_NAME" };
+            Assert.Null(BrasaDex.Query.BaseQueryString.BuildQueryDetail(gone).WHERE_1);
+        }
+
+        [Fact]
+        public void QueryDetail_SkipsAgentsNoLongerFound_AndQuotesAFilterValueForCsv()
+        {
+            // The filter builder also uses System.Web, which under Mono empties the appSettings of
+            // the domain that runs it: it runs in a domain of its own.
+            var domain = AppDomain.CreateDomain("QueryDetail", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(QueryDetailOfAgentsNoLongerFound);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+            long serverId;
+            using (var db = new ExclusiveEntities())
+            {
+                var server = db.FENSATIX_SERVER.Add(new FENSATIX_SERVER { ADDRESS = "127.0.0.1", NAME = "", SITE_NAME = "Main, \"East\"", MODEL = "", VERSION = "", LOCATION = "", LOCAL_TIME_ID = 1, ADD_TIME = DateTime.UtcNow });
+                db.SaveChanges();
+                serverId = server.FENSATIX_SERVER_ID;
+            }
+            var site = new BrasaDex.Model.ReportView { REPORT_TYPE_ID = 10, RANGE = "Today", USER_ID = "1", SERVER_ID = serverId.ToString() };
+            Assert.Contains("Server,:,\"=Main, \"\"East\"\"\"\n", BrasaDex.Query.BaseQueryString.BuildQueryDetailCSV(site));
+        }
+
         [Fact]
         public void ConfigParameters_StoreAndReadBack_PlainNumericAndEncrypted()
         {

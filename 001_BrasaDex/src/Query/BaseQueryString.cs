@@ -457,7 +457,8 @@ namespace BrasaDex.Query
                                             }
                                         }
                                         // Strips the trailing ", ". If none of the ids were found,
-                                        // agentString is empty here and Substring throws.
+                                        // no entry is added, as with a single agent.
+                                        if (agentString.Length == 0) break;
                                         agentString = agentString.Substring(0, agentString.Length - 2);
                                         WHERE = new KeyValuePair<string, string>("Agents",
                                             "" + ops.ElementAt(i) + "" + agentString);
@@ -725,9 +726,9 @@ namespace BrasaDex.Query
                 if(result.WHERE_DESCRIPTION_1 == "Agents"){
                     query += "" + result.WHERE_DESCRIPTION_1 + ",:," + System.Net.WebUtility.HtmlDecode(result.WHERE_1.Replace(" @ ", "")) + "\n";
                 } else { 
-                    // Other values are quoted for CSV first and then HTML-decoded, because the
-                    // stored text may contain entities.
-                    query += "" + result.WHERE_DESCRIPTION_1 + ",:," + System.Net.WebUtility.HtmlDecode(result.WHERE_1.CsvQuote()) + "\n";
+                    // Other values are HTML-decoded, because the stored text may contain
+                    // entities, and then quoted for CSV with their quotes doubled.
+                    query += "" + result.WHERE_DESCRIPTION_1 + ",:,\"" + System.Net.WebUtility.HtmlDecode(result.WHERE_1).Replace("\"", "\"\"") + "\"\n";
                 }
             }
 
@@ -739,7 +740,7 @@ namespace BrasaDex.Query
                 }
                 else
                 {
-                     query += "" + result.WHERE_DESCRIPTION_2 + ",:," + System.Net.WebUtility.HtmlDecode(result.WHERE_2.CsvQuote()) + "\n";
+                     query += "" + result.WHERE_DESCRIPTION_2 + ",:,\"" + System.Net.WebUtility.HtmlDecode(result.WHERE_2).Replace("\"", "\"\"") + "\"\n";
                 }
             }
 
@@ -751,7 +752,7 @@ namespace BrasaDex.Query
                 }
                 else
                 {
-                    query += "" + result.WHERE_DESCRIPTION_3 + ",:," + System.Net.WebUtility.HtmlDecode(result.WHERE_3.CsvQuote()) + "\n";
+                    query += "" + result.WHERE_DESCRIPTION_3 + ",:,\"" + System.Net.WebUtility.HtmlDecode(result.WHERE_3).Replace("\"", "\"\"") + "\"\n";
                 }
             }
 

@@ -104,10 +104,10 @@ namespace BrasaDex.Query
 			test = ub;
 			do
 			{
+				ub = test;
 				if (test + 1 >= _queuedStates.Count)
 					break;
 
-				ub = test;
 				// Searches only the part after ub; stops at the end of the list or when no later
 				// match remains.
 				test = _queuedStates.BinarySearch(ub + 1, _queuedStates.Count - ub - 1, target, null);
