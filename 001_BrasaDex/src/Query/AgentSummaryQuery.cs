@@ -364,10 +364,10 @@ GROUP BY X.GROUP_TIME, MEMBERID, CALLING_USERID, COALESCE(CALLING_USER,RTRIM(CAL
                 // at 02:00 local.
                 var end = TimeZoneHelper.AddPeriodToTime(start, usertZ, _period.Span.TotalSeconds);
                 // Bucket bounds are local times converted to UTC for comparison with the stored
-                // UTC GROUP_TIME. Both ends are inclusive, so a row falling exactly on a boundary
-                // matches two adjacent spans.
+                // UTC GROUP_TIME. The start is inclusive and the end exclusive, so a row falling
+                // exactly on a boundary matches only the span it starts.
                 var q = qualified.Where(d => ((DateTime)d[_grouptimeColumn] >= TimeZoneHelper.ToUTC(start, usertZ)
-                    && (DateTime)d[_grouptimeColumn] <= TimeZoneHelper.ToUTC(end, usertZ)
+                    && (DateTime)d[_grouptimeColumn] < TimeZoneHelper.ToUTC(end, usertZ)
                     && callingUserId == (long)d[_callingUserIdColumn]));
                 strdate = TimeZoneHelper.ToUserLocal(start, usertZ).ToGridDateTime();
 
