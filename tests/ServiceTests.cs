@@ -201,6 +201,11 @@ namespace Tests
                 serverId = server.FENSATIX_SERVER_ID;
                 eventId = backup.SCHEDULED_EVENT_ID;
             }
+            // History requests older than an hour whose queue and agent are gone.
+            var redis = StackExchange.Redis.ConnectionMultiplexer.Connect(System.Configuration.ConfigurationManager.AppSettings["RedisServer"]).GetDatabase();
+            var stale = new[] { "Queue:HD_CallsServiced:7799991", "Agent:HD_WaitTime:7799992" };
+            foreach (var key in stale)
+                redis.HashSet("HistoryDataKeys_", key, DateTime.UtcNow.AddHours(-2).Ticks);
             string pid = null;
             RedisAccess.SystemStateEvent += published;
             try
@@ -225,6 +230,9 @@ namespace Tests
                 string created = lines.Select(l => l.Trim()).Single(l => l.Contains("Backup: Created backup file ")).Split(new[] { "Created backup file " }, StringSplitOptions.None)[1];
                 Assert.True(new FileInfo(created).Length > 0);
                 Assert.Contains("Information: 0 : Backup: Status:", text);
+                // The minute's history pass clears both.
+                for (int i = 0; i < 900 && stale.Any(key => redis.HashExists("HistoryDataKeys_", key)); i++) Thread.Sleep(100);
+                Assert.False(stale.Any(key => redis.HashExists("HistoryDataKeys_", key)));
 
                 Process.Start("kill", pid).WaitForExit();
                 for (int i = 0; i < 150 && Running(pid); i++) Thread.Sleep(100);
@@ -244,6 +252,8 @@ namespace Tests
                     db.SaveChanges();
                 }
                 RedisAccessServer.Store(new SystemState { RestoreModeActive = false });
+                foreach (var key in stale)
+                    redis.HashDelete("HistoryDataKeys_", key);
             }
         }
     }

@@ -455,9 +455,14 @@ namespace RenveTec
             foreach (var Request in Requests) {
                 var requestKey = Request.Key;
                 if (Request.Value < griptime) { // clear the request - 1 hour has elapsed
-                    // GetCDRData throws when the queue or user is gone; the exception ends the
-                    // whole pass, so later requests wait for the next minute.
-                    long serverID = GetCDRData(requestKey);
+                    // GetCDRData throws when the queue or user is gone; such a request has no
+                    // monitor to tell, and is cleared all the same.
+                    long serverID = 0;
+                    try {
+                        serverID = GetCDRData(requestKey);
+                    }
+                    catch (Exception) {
+                    }
                     lock (Lock) {
                         FensatixLoggerServer Monitor;
                         if (mFensatixServers.TryGetValue(serverID, out Monitor)) {
@@ -680,8 +685,8 @@ namespace RenveTec
                 Thread.Sleep(3000);
                 DebugLog.Write("CacheStateJobs", "Monitoring suspended");
 
-                // Only calls completed more than five seconds ago are stored here.
-                ProcessCompleteAndOldCalls();
+                // Every completed call is stored here, however recently it completed.
+                ProcessCompleteAndOldCalls(true);
                 DebugLog.Write("CacheStateJobs", "Completed calls stored");
 
                 lock (Lock) {
@@ -1570,9 +1575,10 @@ namespace RenveTec
         }
 
         /*
-         * Stores and forgets calls that completed more than five seconds ago.
+         * Stores and forgets calls that completed more than five seconds ago, or every completed
+         * call when allCompleted is set.
          */
-        private void ProcessCompleteAndOldCalls() {
+        private void ProcessCompleteAndOldCalls(bool allCompleted = false) {
             DebugLog.Write("ProcessCompleteAndOldCalls", "Start");
             var Now = DateTime.UtcNow;
             DebugLog.Write("ProcessCompleteAndOldCalls", () => string.Format("Processing completed calls at {0}", Now));
@@ -1582,7 +1588,7 @@ namespace RenveTec
             lock (Lock) {
                 foreach (var call in mActiveCalls) {
                     if (call.Value.Completed) {
-                        if ((Now - call.Value.CompletionTime) > Sample) {
+                        if (allCompleted || (Now - call.Value.CompletionTime) > Sample) {
                             var completedCall = call.Value;
                             DebugLog.Write("ProcessCompleteAndOldCalls", () => string.Format("Completed call {0}",
                                 completedCall.ToString()));
