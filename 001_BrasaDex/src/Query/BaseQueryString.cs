@@ -728,7 +728,7 @@ namespace BrasaDex.Query
                 } else { 
                     // Other values are HTML-decoded, because the stored text may contain
                     // entities, and then quoted for CSV with their quotes doubled.
-                    query += "" + result.WHERE_DESCRIPTION_1 + ",:,\"" + System.Net.WebUtility.HtmlDecode(result.WHERE_1).Replace("\"", "\"\"") + "\"\n";
+                    query += "" + result.WHERE_DESCRIPTION_1 + ",:," + System.Net.WebUtility.HtmlDecode(result.WHERE_1).CsvQuote() + "\n";
                 }
             }
 
@@ -740,7 +740,7 @@ namespace BrasaDex.Query
                 }
                 else
                 {
-                     query += "" + result.WHERE_DESCRIPTION_2 + ",:,\"" + System.Net.WebUtility.HtmlDecode(result.WHERE_2).Replace("\"", "\"\"") + "\"\n";
+                     query += "" + result.WHERE_DESCRIPTION_2 + ",:," + System.Net.WebUtility.HtmlDecode(result.WHERE_2).CsvQuote() + "\n";
                 }
             }
 
@@ -752,7 +752,7 @@ namespace BrasaDex.Query
                 }
                 else
                 {
-                    query += "" + result.WHERE_DESCRIPTION_3 + ",:,\"" + System.Net.WebUtility.HtmlDecode(result.WHERE_3).Replace("\"", "\"\"") + "\"\n";
+                    query += "" + result.WHERE_DESCRIPTION_3 + ",:," + System.Net.WebUtility.HtmlDecode(result.WHERE_3).CsvQuote() + "\n";
                 }
             }
 

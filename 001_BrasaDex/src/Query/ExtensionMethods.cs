@@ -19,26 +19,9 @@ namespace BrasaDex.Query
         {
             if (text == null)
                 return string.Empty;
-            
-            // StringSplitOptions.None keeps empty pieces, so a leading, trailing or doubled quote
-            // still yields a piece in the loop.
-            var strings = text.Split(new[] { "\"" }, StringSplitOptions.None);
-            var retString = "";
-            var index = 0;
 
-            foreach (var s in strings)
-            {
-                index++;
-                if (s.Contains(','))
-                    retString += "\"" + s.Replace("\"","\"") + "\"";
-                else 
-                    retString += s + (index < strings.Length ? "\"" : "");
-            }
-
-            retString = retString.Replace("\"", "\"");
-            retString = retString.Replace("\"\"\"\"", "\"");
-
-            return retString;
+            // The value is enclosed in quotes, and each quote inside it is doubled.
+            return "\"" + text.Replace("\"", "\"\"") + "\"";
         }
 
         /// <summary>
