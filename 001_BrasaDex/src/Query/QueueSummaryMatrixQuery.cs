@@ -485,8 +485,8 @@ ORDER BY QE.EVENT_TIME, QE.SEQUENCE_NUMBER";
                                 Value = (long)(double)q[SQL_COLUMN_QUEUEID]
                             });
 
-                        // With an empty dataset the seed is not used at all and the cell is 0.0.
-                        if (dataset.Count() > 0 && endedEvents != null)
+                        // Without slot bounds there is no seed, and the cell is 0.0.
+                        if (endedEvents.First() != null)
                         {
                             var startTime = new DateTime[] { endedEvents.First().EventTime };
                             var s = new NumericalStateHistory(endedEvents.Concat(oneEvents), startTime);
@@ -702,8 +702,10 @@ ORDER BY QE.EVENT_TIME, QE.SEQUENCE_NUMBER";
                         && TimeZoneHelper.ToUserLocal(new DateTime(((DateTime)_r[SQL_COLUMN_TIME]).Ticks, DateTimeKind.Utc), _usertz).TimeOfDay <= currentEndSpan
                         && LocalDayOfWeek((DateTime)_r[SQL_COLUMN_TIME], _usertz) == (int)outerTick).ToList();
 
-                    // Matched rows are rewritten in place to user local time. Later consumers such
-                    // as CalcAggregate read these rewritten times.
+                    // Matched rows are copied and the copies rewritten to user local time, which
+                    // later consumers such as CalcAggregate read. The rows in data keep their stored
+                    // UTC times for every later slot.
+                    pickedOut = pickedOut.Select(r => { var copy = r.Table.NewRow(); copy.ItemArray = r.ItemArray; return copy; }).ToList();
                     foreach (var row in pickedOut)
                         row[SQL_COLUMN_TIME] = TimeZoneHelper.ToUserLocal(new DateTime(((DateTime)row[SQL_COLUMN_TIME]).Ticks, DateTimeKind.Utc), _usertz);
 
@@ -732,12 +734,13 @@ ORDER BY QE.EVENT_TIME, QE.SEQUENCE_NUMBER";
                         && LocalMonth((DateTime)_r[SQL_COLUMN_TIME], _usertz) == time.Month
                         && LocalYear((DateTime)_r[SQL_COLUMN_TIME], _usertz) == time.Year).ToList();
 
+                    pickedOut = pickedOut.Select(r => { var copy = r.Table.NewRow(); copy.ItemArray = r.ItemArray; return copy; }).ToList();
                     foreach (var row in pickedOut)
                         row[SQL_COLUMN_TIME] = TimeZoneHelper.ToUserLocal(new DateTime(((DateTime)row[SQL_COLUMN_TIME]).Ticks, DateTimeKind.Utc), _usertz);
 
                     innerSeconds.Add(innerTick, pickedOut);
                 }
-                outerInner.Add(TimeZoneHelper.ToUserLocal(time, _usertz).Ticks, innerSeconds);
+                outerInner.Add(time.Ticks, innerSeconds);
             }
             return outerInner;
         }
@@ -764,16 +767,17 @@ ORDER BY QE.EVENT_TIME, QE.SEQUENCE_NUMBER";
                     var end = TimeZoneHelper.AddPeriodToTime(start, _usertz, inner.Span.Add(-TimeSpan.FromMilliseconds(1)).TotalSeconds);
                     var pickedOut = data.AsEnumerable().Where(_r => CompareMonthTimeOfDay((DateTime)_r[SQL_COLUMN_TIME], start, end)).ToList();
 
+                    pickedOut = pickedOut.Select(r => { var copy = r.Table.NewRow(); copy.ItemArray = r.ItemArray; return copy; }).ToList();
                     foreach (var row in pickedOut)
                         row[SQL_COLUMN_TIME] = TimeZoneHelper.ToUserLocal(new DateTime(((DateTime)row[SQL_COLUMN_TIME]).Ticks, DateTimeKind.Utc), _usertz);
 
                     // If two slots map to the same local key, the first one is kept and the later
                     // one is skipped instead of throwing.
-                    if (!innerSeconds.ContainsKey(TimeZoneHelper.ToUserLocal(start, _usertz).Ticks))
-                        innerSeconds.Add(TimeZoneHelper.ToUserLocal(start, _usertz).Ticks, pickedOut);
+                    if (!innerSeconds.ContainsKey(start.Ticks))
+                        innerSeconds.Add(start.Ticks, pickedOut);
                 }
 
-                outerInner.Add(TimeZoneHelper.ToUserLocal(time, _usertz).Ticks, innerSeconds);
+                outerInner.Add(time.Ticks, innerSeconds);
             }
             return outerInner;
         }
@@ -797,6 +801,7 @@ ORDER BY QE.EVENT_TIME, QE.SEQUENCE_NUMBER";
                         && (DateTime)_r[SQL_COLUMN_TIME] <= endTime
                         && BaseMatrixQuery.LocalDayOfWeek((DateTime)_r[SQL_COLUMN_TIME], _usertz) == (int)innerTick).ToList();
 
+                    pickedOut = pickedOut.Select(r => { var copy = r.Table.NewRow(); copy.ItemArray = r.ItemArray; return copy; }).ToList();
                     foreach (var row in pickedOut)
                         row[SQL_COLUMN_TIME] = TimeZoneHelper.ToUserLocal(new DateTime(((DateTime)row[SQL_COLUMN_TIME]).Ticks, DateTimeKind.Utc), _usertz);
 
@@ -857,19 +862,20 @@ ORDER BY QE.EVENT_TIME, QE.SEQUENCE_NUMBER";
                         data.AsEnumerable().Where(_r => TimeZoneHelper.ToUserLocal(new DateTime(((DateTime)_r[SQL_COLUMN_TIME]).Ticks, DateTimeKind.Utc), _usertz) >= newInnerStart
                             && TimeZoneHelper.ToUserLocal(new DateTime(((DateTime)_r[SQL_COLUMN_TIME]).Ticks, DateTimeKind.Utc), _usertz) <= newInnerEnd).ToList();
 
+                    pickedOut = pickedOut.Select(r => { var copy = r.Table.NewRow(); copy.ItemArray = r.ItemArray; return copy; }).ToList();
                     foreach (var row in pickedOut)
                         row[SQL_COLUMN_TIME] = TimeZoneHelper.ToUserLocal(new DateTime(((DateTime)row[SQL_COLUMN_TIME]).Ticks, DateTimeKind.Utc), _usertz);
 
                     if (outer.Type == TimePeriodType.Week || outer.Type == TimePeriodType.Day)
                     {
-                        if (!innerSeconds.ContainsKey(TimeZoneHelper.ToUserLocal(newInnerStart, _usertz).Ticks))
-                            innerSeconds.Add(TimeZoneHelper.ToUserLocal(newInnerStart, _usertz).Ticks, pickedOut);
+                        if (!innerSeconds.ContainsKey(newInnerStart.Ticks))
+                            innerSeconds.Add(newInnerStart.Ticks, pickedOut);
                     }
                     else
-                        innerSeconds.Add(TimeZoneHelper.AddPeriodToTime(TimeZoneHelper.ToUserLocal(
-                                newInnerStart, _usertz), _usertz, -TimeSpan.FromHours(newInnerStart.Hour).TotalSeconds).Ticks, pickedOut);
+                        innerSeconds.Add(TimeZoneHelper.AddPeriodToTime(
+                                newInnerStart, _usertz, -TimeSpan.FromHours(newInnerStart.Hour).TotalSeconds).Ticks, pickedOut);
                 }
-                outerInner.Add(TimeZoneHelper.ToUserLocal(startTime, _usertz).Ticks, innerSeconds);
+                outerInner.Add(startTime.Ticks, innerSeconds);
             }
             return outerInner;
         }
