@@ -281,6 +281,8 @@ namespace BrasaDex.Query
                     for (int i = 0; i < users.Length; i++)
                     {
                         long a = Convert.ToInt64(users[i]);
+                        // A user that is no longer found is left out, as in BuildQueryWhere.
+                        if (db.FENSATIX_USER.Find(a) == null) continue;
                         user[i] = "" + db.FENSATIX_USER.Find(a).USER_NAME +
                                  " @ " + db.FENSATIX_USER.Find(a).FENSATIX_SERVER.SITE_NAME + ")" + GetDeletedString(a, "Agent");
                     }
@@ -289,7 +291,7 @@ namespace BrasaDex.Query
                 result.USERS_DESCRIPTION = "Agent(s)";
                 // Joined with ", ". The CSV writer relies on this exact separator when it
                 // collapses the list into cells.
-                result.USERS = string.Join(", ", user);
+                result.USERS = string.Join(", ", user.Where(u => u != null));
             }
             if (!string.IsNullOrEmpty(reportView.GROUPBY))
             {

@@ -290,7 +290,7 @@ namespace BrasaDex.Query
 
                         using (var userContext = UnitTestAware.FBEntities())
                         {
-                                userName = userContext.FENSATIX_USER.Find(userID).USER_NAME;
+                                userName = userContext.FENSATIX_USER.Find(userID)?.USER_NAME;
                         }
 
                         // generate tab totals per interval
@@ -310,9 +310,9 @@ namespace BrasaDex.Query
 
                             if (null != _period)
                             {
-                                // Interval keys are already in user local time. The Time value is
-                                // taken from the converted start of each interval.
-                                var localStart = interval.ToUserLocal(_usertz);
+                                // Interval keys are already in user local time, so the Time value
+                                // is the start of each interval as it is.
+                                var localStart = interval;
 
                                 if (_period.Type == TimePeriodType.DayOfWeek)
                                 {
