@@ -589,8 +589,8 @@ GROUP BY X.GROUP_TIME, MEMBERID, CALLING_USERID, COALESCE(CALLING_USER,RTRIM(CAL
         {
             switch (fieldName)
             {
-                case "group_time": return "Time";
-                case "callingUser": return "User";
+                case "group_time": return "User";
+                case "callingUser": return "Time";
                 case "callingUserId": return "CallingUserId";
                 case "memberid": return "Members";
                 case "tquequed": return "Total calls quequed";

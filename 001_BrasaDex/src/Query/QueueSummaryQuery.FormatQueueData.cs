@@ -71,11 +71,11 @@ namespace BrasaDex.Query
                                      where row.Field<long>("qend") != 0
                                      select row.Field<long>("qcount")).Sum();
 
-                // The division only runs when totalCalls is non-zero, and the cast truncates the
-                // result, e.g. 3 of 4 gives 75.
-                var percOverflow = Convert.ToInt64(totalCalls) != 0 ? (long)(100.0 * Convert.ToInt64(totalQueued) / Convert.ToInt64(totalCalls)) : 0;
                 var accepted = (from row in queueRows where row.Field<long>("qend") != 0 && row.Field<long>("qcount") > 1 select row.Field<long>("qcount")).Sum();
                 var overflowed = (from row in queueRows where row.Field<long>("qend") != 0 && row.Field<long>("qcount") == 1 select row.Field<long>("qcount")).Sum();
+                // The overflowed share of totalCalls. The division only runs when totalCalls is
+                // non-zero, and the cast truncates the result, e.g. 3 of 4 gives 75.
+                var percOverflow = Convert.ToInt64(totalCalls) != 0 ? (long)(100.0 * Convert.ToInt64(overflowed) / Convert.ToInt64(totalCalls)) : 0;
                 // Counts only rows with a zero "qend" and a "qcount" of exactly 1.
                 var droppedCalls = (from row in queueRows where row.Field<long>("qend") == 0 && row.Field<long>("qcount") == 1 select row.Field<long>("qcount")).Sum();
                 double avgCallsQuQ = timedOutCalls == 0 ? 0 : (from row in queueRows
