@@ -107,6 +107,10 @@ namespace A {
                     else {
                         eventQueue = sourceQueue;
                     }
+                    // An item of a queue that is not loaded is skipped; the rest of the batch is kept.
+                    if (eventQueue == null) {
+                        continue;
+                    }
 
                     AGENT_EVENT agentEvent = new AGENT_EVENT();
                     agentEvent.EVENT_TIME = item.EVENT_TIME;

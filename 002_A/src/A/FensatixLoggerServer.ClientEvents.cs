@@ -637,6 +637,9 @@ namespace A
                     {
                         eventQueue = Queues.GetQueue(eventInfo.QID);
                     }
+                    // An event of a queue that is not loaded is skipped; the rest of the batch is kept.
+                    if (eventQueue == null)
+                        continue;
 
                     var queueEvent = new QUEUE_EVENT();
                     queueEvent.EVENT_TIME      = eventInfo.EVENT_TIME;

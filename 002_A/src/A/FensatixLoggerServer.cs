@@ -457,7 +457,8 @@ namespace A
 
 		/// <summary>
 		/// Returns a new set that leaves out call IDs whose latest CALL_STATE start is more than 24
-		/// hours from now in either direction. IDs with no CALL row are always kept.
+		/// hours from now in either direction. IDs with no CALL row, or no CALL_STATE row yet, are
+		/// always kept.
 		/// </summary>
 		private StringListEventArgs RemoveOldActiveCallIds(StringListEventArgs activeCallIds)
 		{
@@ -469,10 +470,8 @@ namespace A
 				using (FBEntities fbEntities = UnitTestAware.FBEntities())
 				{
 					CALL call = fbEntities.CALL.Where<CALL>(storedCall => storedCall.CALL_ID_STRING == callId).FirstOrDefault<CALL>();
-					if (call != null)
+					if (call != null && call.CALL_STATE.Any())
 					{
-						// Max throws if the call has no CALL_STATE rows; the exception is not
-						// caught here.
 						DateTime maxStartTime = call.CALL_STATE.Max<CALL_STATE, DateTime>(state => state.START_TIME);
 						TimeSpan endTime = DateTime.UtcNow - maxStartTime;
 						// Duration() makes the age absolute, so a start time more than 24 h in the
