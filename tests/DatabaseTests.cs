@@ -74,20 +74,27 @@ namespace Tests
             Assert.Null(BrasaDex.Query.BaseQueryString.BuildQueryDetail(gone).WHERE_1);
         }
 
-        [Fact]
-        public void QueryDetail_SkipsAgentsNoLongerFound_AndQuotesAFilterValueForCsv()
+        /// <summary>
+        /// The filter builder uses System.Web, which under Mono empties the appSettings of the
+        /// domain that runs it: what reaches it runs in a domain of its own.
+        /// </summary>
+        internal static void InOwnDomain(CrossAppDomainDelegate callback)
         {
-            // The filter builder also uses System.Web, which under Mono empties the appSettings of
-            // the domain that runs it: it runs in a domain of its own.
-            var domain = AppDomain.CreateDomain("QueryDetail", null, AppDomain.CurrentDomain.SetupInformation);
+            var domain = AppDomain.CreateDomain(callback.Method.Name, null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
-                domain.DoCallBack(QueryDetailOfAgentsNoLongerFound);
+                domain.DoCallBack(callback);
             }
             finally
             {
                 AppDomain.Unload(domain);
             }
+        }
+
+        [Fact]
+        public void QueryDetail_SkipsAgentsNoLongerFound_AndQuotesAFilterValueForCsv()
+        {
+            InOwnDomain(QueryDetailOfAgentsNoLongerFound);
             long serverId;
             using (var db = new ExclusiveEntities())
             {

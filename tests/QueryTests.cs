@@ -55,6 +55,8 @@ namespace Tests
                 QueueEvent(Queue, "2023-03-02 14:10:00", 4);
                 QueueEvent(Queue, "2023-03-06 10:00:00", 9);
                 QueueEvent(OtherQueue, "2023-03-01 10:05:00", 7);
+                // Two callers waiting in Sales from 09:30 of 1 March.
+                QueueEvent(Queue, "2023-03-01 09:30:00", 2, "ENT");
 
                 // The agent: logged in, a call, wrap-up, logged out - on each of the two days and
                 // once on 5 March.
@@ -89,9 +91,9 @@ namespace Tests
                     Sql(string.Format("INSERT INTO CALL_STATE (FENSATIX_SERVER_ID, CALL_ID, LOCAL_TIME_ID, START_TIME, UNIX_TIME, SEQUENCE_NUMBER, DURATION, STATE_ID) SELECT 7100, {0}, 1, DATEADD(SECOND, {1}, TIMESTAMP '{2}'), 0, 2, {3}, STATE_ID FROM STATE WHERE LOWER(DESCRIPTION) = 'talking'", id, wait, start, talk));
             }
 
-            static void QueueEvent(long queue, string time, long value)
+            static void QueueEvent(long queue, string time, long value, string type = "Calls Abandoned")
             {
-                Sql(string.Format("INSERT INTO QUEUE_EVENT (QUEUE_ID, LOCAL_TIME_ID, EVENT_TIME, UNIX_TIME, SEQUENCE_NUMBER, QUEUE_EVENT_TYPE_ID, EVENT_VALUE) SELECT {0}, 1, '{1}', 0, 1, QUEUE_EVENT_TYPE_ID, {2} FROM QUEUE_EVENT_TYPE WHERE DESCRIPTION = 'Calls Abandoned'", queue, time, value));
+                Sql(string.Format("INSERT INTO QUEUE_EVENT (QUEUE_ID, LOCAL_TIME_ID, EVENT_TIME, UNIX_TIME, SEQUENCE_NUMBER, QUEUE_EVENT_TYPE_ID, EVENT_VALUE) SELECT {0}, 1, '{1}', 0, 1, QUEUE_EVENT_TYPE_ID, {2} FROM QUEUE_EVENT_TYPE WHERE DESCRIPTION = '{3}'", queue, time, value, type));
             }
 
             static void AgentEvent(string time, string type, string status)
@@ -187,6 +189,27 @@ namespace Tests
             Assert.Equal(new object[] { 1L, 0L, 20.0, 50L }, new[] { rows[1]["eventTs"], rows[1]["sumAbandoned"], rows[1]["avg"], rows[1]["talkTime"] });
             Assert.Equal(Strings.DateTimeField, query.GetColumns().First().field);
             Assert.True(rows.All(r => r.ContainsKey(Strings.DateTimeField)));
+            // By month: no call of March waited exactly one second, so none overflowed.
+            rows = Run(ReportType.QueueSummary, "Month", Server + "," + Queue, "percOverflowedCalls", out query);
+            Assert.Equal(0L, rows[0]["percOverflowedCalls"]);
+        }
+
+        static void UserCallTotalsInNewYorkWithAUserGone()
+        {
+            UnitTestAware.SetTimeZone("America/New_York");
+            BaseQuery query;
+            // The second user no longer exists: its rows have no name.
+            var rows = Run(ReportType.UserCallTotals, "Day", Agent + ",7199", "TotOut", out query);
+            Assert.Equal(new[] { "03/01/2023 12:00:00 AM", "03/02/2023 12:00:00 AM" }, rows.Take(2).Select(r => (string)r["Time"]));
+            Assert.Equal("qagent", rows[0]["Name"]);
+            Assert.Null(rows.Last()["Name"]);
+        }
+
+        [Fact]
+        public void UserCallTotals_RowPerUserAndDay()
+        {
+            // Its logged filter summary goes through the filter builder.
+            DatabaseTests.InOwnDomain(UserCallTotalsInNewYorkWithAUserGone);
         }
 
         [Fact]
@@ -210,6 +233,23 @@ namespace Tests
             Assert.Equal(5L, Convert.ToInt64(rows[0]["col10"]));
             Assert.Equal(0L, Convert.ToInt64(rows[0]["col14"]));
             Assert.Equal(4L, Convert.ToInt64(rows[1]["col14"]));
+            // The callers waiting since 09:30 fill hour 11 too, where nothing happens.
+            rows = Run(ReportType.QueueSummaryMatrix, "Day,Hour", Server + "," + Queue, "Entered Count", out query);
+            Assert.Equal(2.0, Convert.ToDouble(rows[0]["col11"]));
+            // For a user east of UTC each day starts at local midnight and each event counts once, in its local hour.
+            UnitTestAware.SetTimeZone("Europe/Berlin");
+            try
+            {
+                rows = Run(ReportType.QueueSummaryMatrix, "Day,Hour", Server + "," + Queue, "Calls Abandoned", out query);
+                Assert.Equal("03/01/2023 12:00:00 AM", rows[0]["date"]);
+                Assert.Equal(new[] { 0L, 5L, 0L, 0L }, Enumerable.Range(10, 4).Select(h => Convert.ToInt64(rows[0]["col" + h])));
+                Assert.Equal(4L, Convert.ToInt64(rows[1]["col15"]));
+                Assert.Equal(0L, Convert.ToInt64(rows[1]["col16"]));
+            }
+            finally
+            {
+                UnitTestAware.ClearTimeZone();
+            }
         }
 
         [Fact]
