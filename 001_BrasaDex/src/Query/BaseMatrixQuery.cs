@@ -767,6 +767,19 @@ namespace BrasaDex.Query
         protected abstract AggregateType AggregateFromColumnName(string colName);
 
         /// <summary>
+        /// Copies of the rows with their time column rewritten from UTC to user-local time, which
+        /// later consumers such as CalcAggregate read. The rows themselves keep their stored UTC
+        /// times for every later slot and outer group.
+        /// </summary>
+        protected List<DataRow> LocalTimeCopies(IEnumerable<DataRow> rows, int timeColumn)
+        {
+            var copies = rows.Select(r => { var copy = r.Table.NewRow(); copy.ItemArray = r.ItemArray; return copy; }).ToList();
+            foreach (var copy in copies)
+                copy[timeColumn] = TimeZoneHelper.ToUserLocal(new DateTime(((DateTime)copy[timeColumn]).Ticks, DateTimeKind.Utc), _usertz);
+            return copies;
+        }
+
+        /// <summary>
         /// True when dbTime, read as UTC and converted to the user zone, falls in the same month
         /// and year as startDT and its time of day lies within startDT to endDT, inclusive at both
         /// ends. startDT and endDT are used exactly as given, without conversion. For example, with

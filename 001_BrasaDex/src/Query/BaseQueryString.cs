@@ -281,10 +281,11 @@ namespace BrasaDex.Query
                     for (int i = 0; i < users.Length; i++)
                     {
                         long a = Convert.ToInt64(users[i]);
+                        FENSATIX_USER userFind = db.FENSATIX_USER.Find(a);
                         // A user that is no longer found is left out, as in BuildQueryWhere.
-                        if (db.FENSATIX_USER.Find(a) == null) continue;
-                        user[i] = "" + db.FENSATIX_USER.Find(a).USER_NAME +
-                                 " @ " + db.FENSATIX_USER.Find(a).FENSATIX_SERVER.SITE_NAME + ")" + GetDeletedString(a, "Agent");
+                        if (userFind == null) continue;
+                        user[i] = "" + userFind.USER_NAME +
+                                 " @ " + userFind.FENSATIX_SERVER.SITE_NAME + ")" + GetDeletedString(a, "Agent");
                     }
                 }
 

@@ -562,11 +562,7 @@ namespace BrasaDex.Query
                     // rows in data keep their stored times for every later slot and outer group.
                     if (outer.Type != TimePeriodType.Week)
                     {
-                        subPoints = subPoints.Select(r => { var copy = r.Table.NewRow(); copy.ItemArray = r.ItemArray; return copy; }).ToList();
-                        foreach (var n in subPoints)
-                        {
-                            n[_dateTimeIndex] = TimeZoneHelper.ToUserLocal(new DateTime(((DateTime)n[_dateTimeIndex]).Ticks, DateTimeKind.Utc), _usertz);
-                        }
+                        subPoints = LocalTimeCopies(subPoints, _dateTimeIndex);
                     }
                     // Duplicate keys from daylight saving transitions are skipped, so the first
                     // slot for a key wins.

@@ -702,12 +702,9 @@ ORDER BY QE.EVENT_TIME, QE.SEQUENCE_NUMBER";
                         && TimeZoneHelper.ToUserLocal(new DateTime(((DateTime)_r[SQL_COLUMN_TIME]).Ticks, DateTimeKind.Utc), _usertz).TimeOfDay <= currentEndSpan
                         && LocalDayOfWeek((DateTime)_r[SQL_COLUMN_TIME], _usertz) == (int)outerTick).ToList();
 
-                    // Matched rows are copied and the copies rewritten to user local time, which
-                    // later consumers such as CalcAggregate read. The rows in data keep their stored
-                    // UTC times for every later slot.
-                    pickedOut = pickedOut.Select(r => { var copy = r.Table.NewRow(); copy.ItemArray = r.ItemArray; return copy; }).ToList();
-                    foreach (var row in pickedOut)
-                        row[SQL_COLUMN_TIME] = TimeZoneHelper.ToUserLocal(new DateTime(((DateTime)row[SQL_COLUMN_TIME]).Ticks, DateTimeKind.Utc), _usertz);
+                    // Matched rows are taken as copies in user local time, which later consumers
+                    // such as CalcAggregate read.
+                    pickedOut = LocalTimeCopies(pickedOut, SQL_COLUMN_TIME);
 
                     innerSeconds.Add(innerTick, pickedOut);
                 }
@@ -734,9 +731,7 @@ ORDER BY QE.EVENT_TIME, QE.SEQUENCE_NUMBER";
                         && LocalMonth((DateTime)_r[SQL_COLUMN_TIME], _usertz) == time.Month
                         && LocalYear((DateTime)_r[SQL_COLUMN_TIME], _usertz) == time.Year).ToList();
 
-                    pickedOut = pickedOut.Select(r => { var copy = r.Table.NewRow(); copy.ItemArray = r.ItemArray; return copy; }).ToList();
-                    foreach (var row in pickedOut)
-                        row[SQL_COLUMN_TIME] = TimeZoneHelper.ToUserLocal(new DateTime(((DateTime)row[SQL_COLUMN_TIME]).Ticks, DateTimeKind.Utc), _usertz);
+                    pickedOut = LocalTimeCopies(pickedOut, SQL_COLUMN_TIME);
 
                     innerSeconds.Add(innerTick, pickedOut);
                 }
@@ -767,9 +762,7 @@ ORDER BY QE.EVENT_TIME, QE.SEQUENCE_NUMBER";
                     var end = TimeZoneHelper.AddPeriodToTime(start, _usertz, inner.Span.Add(-TimeSpan.FromMilliseconds(1)).TotalSeconds);
                     var pickedOut = data.AsEnumerable().Where(_r => CompareMonthTimeOfDay((DateTime)_r[SQL_COLUMN_TIME], start, end)).ToList();
 
-                    pickedOut = pickedOut.Select(r => { var copy = r.Table.NewRow(); copy.ItemArray = r.ItemArray; return copy; }).ToList();
-                    foreach (var row in pickedOut)
-                        row[SQL_COLUMN_TIME] = TimeZoneHelper.ToUserLocal(new DateTime(((DateTime)row[SQL_COLUMN_TIME]).Ticks, DateTimeKind.Utc), _usertz);
+                    pickedOut = LocalTimeCopies(pickedOut, SQL_COLUMN_TIME);
 
                     // If two slots map to the same local key, the first one is kept and the later
                     // one is skipped instead of throwing.
@@ -801,9 +794,7 @@ ORDER BY QE.EVENT_TIME, QE.SEQUENCE_NUMBER";
                         && (DateTime)_r[SQL_COLUMN_TIME] <= endTime
                         && BaseMatrixQuery.LocalDayOfWeek((DateTime)_r[SQL_COLUMN_TIME], _usertz) == (int)innerTick).ToList();
 
-                    pickedOut = pickedOut.Select(r => { var copy = r.Table.NewRow(); copy.ItemArray = r.ItemArray; return copy; }).ToList();
-                    foreach (var row in pickedOut)
-                        row[SQL_COLUMN_TIME] = TimeZoneHelper.ToUserLocal(new DateTime(((DateTime)row[SQL_COLUMN_TIME]).Ticks, DateTimeKind.Utc), _usertz);
+                    pickedOut = LocalTimeCopies(pickedOut, SQL_COLUMN_TIME);
 
                     innerSeconds.Add(innerTick, pickedOut);
                 }
@@ -862,9 +853,7 @@ ORDER BY QE.EVENT_TIME, QE.SEQUENCE_NUMBER";
                         data.AsEnumerable().Where(_r => TimeZoneHelper.ToUserLocal(new DateTime(((DateTime)_r[SQL_COLUMN_TIME]).Ticks, DateTimeKind.Utc), _usertz) >= newInnerStart
                             && TimeZoneHelper.ToUserLocal(new DateTime(((DateTime)_r[SQL_COLUMN_TIME]).Ticks, DateTimeKind.Utc), _usertz) <= newInnerEnd).ToList();
 
-                    pickedOut = pickedOut.Select(r => { var copy = r.Table.NewRow(); copy.ItemArray = r.ItemArray; return copy; }).ToList();
-                    foreach (var row in pickedOut)
-                        row[SQL_COLUMN_TIME] = TimeZoneHelper.ToUserLocal(new DateTime(((DateTime)row[SQL_COLUMN_TIME]).Ticks, DateTimeKind.Utc), _usertz);
+                    pickedOut = LocalTimeCopies(pickedOut, SQL_COLUMN_TIME);
 
                     if (outer.Type == TimePeriodType.Week || outer.Type == TimePeriodType.Day)
                     {
